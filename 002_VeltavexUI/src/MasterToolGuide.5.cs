@@ -1,0 +1,5 @@
+namespace Veltavex.UI;
+
+public static partial class MasterToolGuide
+{
+}
