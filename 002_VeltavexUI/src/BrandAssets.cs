@@ -313,12 +313,12 @@ namespace Veltavex.UI
             try
             {
                 var packUri = new Uri("pack://application:,,,/Veltavex.UI;component/Assets/Fonts/" + fileName, UriKind.Absolute);
-                var resourceInfo = Application.GetResourceStream(packUri);
-                if (resourceInfo?.Stream != null)
+                var stream = OpenPackResource(packUri);
+                if (stream != null)
                 {
                     using (var ms = new MemoryStream())
                     {
-                        resourceInfo.Stream.CopyTo(ms);
+                        stream.CopyTo(ms);
                         return "data:" + mimeType + ";base64," + Convert.ToBase64String(ms.ToArray());
                     }
                 }
@@ -399,12 +399,12 @@ namespace Veltavex.UI
             try
             {
                 var packUri = new Uri("pack://application:,,,/Veltavex.UI;component/Assets/VeltavexLogo.png", UriKind.Absolute);
-                var resourceInfo = Application.GetResourceStream(packUri);
-                if (resourceInfo?.Stream != null)
+                var stream = OpenPackResource(packUri);
+                if (stream != null)
                 {
                     using (var ms = new MemoryStream())
                     {
-                        resourceInfo.Stream.CopyTo(ms);
+                        stream.CopyTo(ms);
                         cachedLogoDataUri = "data:image/png;base64," + Convert.ToBase64String(ms.ToArray());
                         return cachedLogoDataUri;
                     }
@@ -436,15 +436,8 @@ namespace Veltavex.UI
 
             try
             {
-                var bitmap = CreateStudioIcon(64);
-                var encoder = new PngBitmapEncoder();
-                encoder.Frames.Add(BitmapFrame.Create(bitmap));
-                using (var ms = new System.IO.MemoryStream())
-                {
-                    encoder.Save(ms);
-                    cachedIconDataUri = "data:image/png;base64," + Convert.ToBase64String(ms.ToArray());
-                    return cachedIconDataUri;
-                }
+                cachedIconDataUri = "data:image/png;base64," + Convert.ToBase64String(EncodeStudioIconPng());
+                return cachedIconDataUri;
             }
             catch
             {
@@ -452,6 +445,23 @@ namespace Veltavex.UI
                     "<svg xmlns=\"http://www.w3.org/2000/svg\" width=\"64\" height=\"64\" viewBox=\"0 0 64 64\"><rect width=\"64\" height=\"64\" rx=\"10\" fill=\"#12309E\"/>" +
                     "<path fill=\"#F1F5F9\" d=\"M25 14h25v26L38 52H28v-8h7l7-7V22H28l-8 8v22h-8V27l13-13z\"/></svg>"));
                 return cachedIconDataUri;
+            }
+        }
+
+        /// <summary>
+        /// The WPF calls sit in these two methods, so where WPF cannot load (no desktop runtime)
+        /// the failure surfaces inside the caller's try and its fallback is used.
+        /// </summary>
+        private static Stream OpenPackResource(Uri packUri) => Application.GetResourceStream(packUri)?.Stream;
+
+        private static byte[] EncodeStudioIconPng()
+        {
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(CreateStudioIcon(64)));
+            using (var ms = new MemoryStream())
+            {
+                encoder.Save(ms);
+                return ms.ToArray();
             }
         }
 

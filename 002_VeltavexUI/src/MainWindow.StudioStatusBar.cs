@@ -454,11 +454,11 @@ public sealed class StudioStatusBar : Border
             var shouldPump = pumpUi
                 && dispatcherHealthy
                 && ToolProgressMath.ShouldPumpUiFrame(
-                    lastPercent: _lastPumpedPercent,
-                    percent: percent,
-                    lastPhase: _lastPumpedPhase,
-                    phase: nextPhase,
-                    elapsedSincePumpMs: _pumpStopwatch.ElapsedMilliseconds,
+                    previousPercent: _lastPumpedPercent,
+                    nextPercent: percent,
+                    previousPhase: _lastPumpedPhase,
+                    nextPhase: nextPhase,
+                    elapsedSinceLastPumpMs: _pumpStopwatch.ElapsedMilliseconds,
                     current: safeCurrent,
                     total: safeTotal);
 

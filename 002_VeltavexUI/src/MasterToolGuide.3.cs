@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
-using Veltavex.Core.Review;
 
 namespace Veltavex.UI
 {

@@ -4,6 +4,17 @@ using System.Globalization;
 
 namespace Veltavex.UI
 {
+    /// <summary>State of a studio operation as the status bar and the page show it.</summary>
+    public enum StudioProgressState
+    {
+        Idle,
+        Running,
+        Completed,
+        Warning,
+        Cancelled,
+        Error
+    }
+
     /// <summary>Studio operation progress snapshot.</summary>
     public sealed class StudioProgressSnapshot
     {

@@ -4,7 +4,7 @@ namespace Veltavex.UI;
 /// Holds the tool-studio deck script as one C# string, so the host page can inject it. Everything
 /// the studio deck does in the browser lives in that script; this class only returns it.
 /// </summary>
-public static class StudioToolDecks
+public static partial class StudioToolDecks
 {
     /// <summary>
     /// Returns the deck script. It is a C# verbatim string, so every double quote inside the

@@ -88,7 +88,7 @@ namespace Veltavex.UI
             foreach (var t in allTools)
             {
                 t.iconDataUri = BrandAssets.GetToolIconDataUri(t.id);
-                t.iconDarkDataUri = BrandAssets.GetToolIconDataUri(t.id, isDark: true);
+                t.iconDarkDataUri = BrandAssets.GetToolIconDataUri(t.id, dark: true);
             }
 
             // Mode is set before InitializeComponent because the icon choice and header labels

@@ -60,6 +60,12 @@ internal static class Program
         }
 
         // Interactive GUI Mode
+        return RunWindow(isUninstall);
+    }
+
+    // Apart from Main, so /quiet runs where the WPF assemblies are absent.
+    private static int RunWindow(bool isUninstall)
+    {
         var app = new Application();
         var window = BuildInstallerWindow(isUninstall);
         app.Run(window);
@@ -151,6 +157,7 @@ internal static class Program
 
         installButton.Click += (_, _) =>
         {
+            if (startUninstall) { uninstallButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent)); return; }
             try
             {
                 // Only ticked years are installed. With none ticked the count is 0 and the success
@@ -213,7 +220,7 @@ internal static class Program
     /// Returns the number of years written. Any exception from the second extraction attempt or
     /// from writing the manifest stops the loop.
     /// </summary>
-    private static int PerformInstall(IEnumerable<string> years, out bool usedSideBySide)
+    internal static int PerformInstall(IEnumerable<string> years, out bool usedSideBySide)
     {
         usedSideBySide = false;
         string addinRoot = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
@@ -272,13 +279,13 @@ internal static class Program
     /// Extracts the embedded Payload.{flavor}.zip into targetFolder, then checks that the runtime
     /// files exist. Existing files are overwritten and nothing is removed first.
     /// </summary>
-    private static void ExtractPayloadToFolder(string flavor, bool useNet48, string targetFolder)
+    internal static void ExtractPayloadToFolder(string flavor, bool useNet48, string targetFolder, Stream? payload = null)
     {
         Directory.CreateDirectory(targetFolder);
         // The trailing separator makes the StartsWith check reject sibling folders. For example,
         // root "...\VeltavexStudio\" does not match "...\VeltavexStudio_x\a.dll".
         string rootFullPath = Path.GetFullPath(targetFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        using Stream payloadStream = Assembly.GetExecutingAssembly().GetManifestResourceStream($"Payload.{flavor}.zip")
+        using Stream payloadStream = payload ?? Assembly.GetExecutingAssembly().GetManifestResourceStream($"Payload.{flavor}.zip")
             ?? throw new InvalidDataException("The selected runtime payload is missing.");
         using var archive = new ZipArchive(payloadStream, ZipArchiveMode.Read);
         foreach (ZipArchiveEntry entry in archive.Entries)
@@ -382,7 +389,7 @@ internal static class Program
         }
     }
 
-    private static void PerformUninstall(out bool hadLockedFiles)
+    internal static void PerformUninstall(out bool hadLockedFiles)
     {
         hadLockedFiles = false;
         string addinRoot = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);

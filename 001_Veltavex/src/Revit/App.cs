@@ -214,7 +214,7 @@ namespace Veltavex.Revit
                     {
                         Veltavex.Shared.Revit.ExternalEventRunner.Post(uiApp, _ => action(), err =>
                         {
-                            if (err != null) Veltavex.Shared.Ui.Alerts.Error(TabName, "Revit komutu çalıştırılırken hata oluştu:\n" + err.Message);
+                            if (err != null) Veltavex.Shared.Ui.Alerts.Error("Revit komutu çalıştırılırken hata oluştu:\n" + err.Message, TabName);
                         });
                     }
                 }
@@ -243,119 +243,9 @@ namespace Veltavex.Revit
                     }
                 }
 
-                // Only one studio window exists at a time. A second click reuses the loaded
-                // window, restores it from minimized and hands it the requested tool, rather than
-                // stacking windows.
-                if (ActiveWindow is not null && ActiveWindow.IsLoaded)
-                {
-                    if (ActiveWindow.WindowState == System.Windows.WindowState.Minimized)
-                        ActiveWindow.WindowState = System.Windows.WindowState.Normal;
-                    ActiveWindow.FocusAndRunTool(launchToolId);
-                    ActiveWindow.Activate();
-                    return Result.Succeeded;
-                }
-
-                var host = new RevitStudioHost(uiApp, runOnRevit);
-                host.RefreshCache();
-                var studioWindow = new Veltavex.UI.StudioWindow(host, preferredToolId: launchToolId)
-                {
-                    ExternalApiRunner = runOnRevit,
-                    NativeToolLauncher = launchedToolId =>
-                    {
-                        if (uiApp is null || string.IsNullOrWhiteSpace(launchedToolId))
-                        {
-                            return false;
-                        }
-                        // License and About are never launched natively from the studio. Returning
-                        // false leaves them to the studio's own handling.
-                        if (string.Equals(launchedToolId, "license", StringComparison.OrdinalIgnoreCase) || string.Equals(launchedToolId, "solve.license", StringComparison.OrdinalIgnoreCase) || string.Equals(launchedToolId, "about", StringComparison.OrdinalIgnoreCase) || string.Equals(launchedToolId, "solve.about", StringComparison.OrdinalIgnoreCase))
-                        {
-                            return false;
-                        }
-                        // Returning false for an unauthorized or unregistered id lets the studio
-                        // fall back instead of posting an event that would do nothing.
-                        if (!Veltavex.Core.AccessControl.IsToolAuthorized(launchedToolId, out _, null) || !Veltavex.Shared.Tools.ToolRegistry.TryGetTool(launchedToolId, out _))
-                        {
-                            return false;
-                        }
-
-                        // This throws rather than returning false, so the studio can surface the
-                        // message. Returning false would send it down the fallback path.
-                        if (uiApp.ActiveUIDocument?.Document is null)
-                        {
-                            throw new InvalidOperationException("Bu aracı çalıştırmak için lütfen önce bir Revit projesi açın.");
-                        }
-
-                        // Returning true only means the launch was queued. Errors from the tool
-                        // arrive later through the error callback, not to the caller.
-                        Veltavex.Shared.Revit.ExternalEventRunner.Post(uiApp, activeApp =>
-                        {
-                            // Run on the real Revit ExternalEvent context. The guide itself is
-                            // intentionally offline, but every native tool action can select,
-                            // pick, preview, or mutate the active model.
-                            Veltavex.Shared.Tools.ToolRegistry.TryLaunch(launchedToolId, activeApp, runOnRevit);
-                        }, err =>
-                        {
-                            if (err != null)
-                            {
-                                Veltavex.Shared.Ui.Alerts.Error(TabName, "Araç başlatılırken hata oluştu:\n" + err.Message);
-                            }
-                        });
-
-                        // True tells the studio that the native launch was dispatched.
-                        return true;
-                    },
-                    MasterGuideLauncher = guideHtml =>
-                    {
-                        // With a document open, the guide opens inside the host through the
-                        // ExternalEvent. Without one, there is no API context to post into, so a
-                        // standalone HTML file is written and opened in the default browser.
-                        if (uiApp?.ActiveUIDocument?.Document is not null)
-                        {
-                            Veltavex.Shared.Revit.ExternalEventRunner.Post(
-                                uiApp,
-                                activeApp => Veltavex.Shared.Studio.StudioWebViewWindow.LaunchHtml(
-                                    new Veltavex.Shared.Tools.ToolLaunchContext(activeApp, runOnRevit),
-                                    guideHtml,
-                                    "Solve Veltavex — Master Tool Catalog Guide",
-                                    "solve.about"),
-                                err =>
-                                {
-                                    if (err != null)
-                                    {
-                                        Veltavex.Shared.Ui.Alerts.Error(TabName, "Master Tool Guide açılırken hata oluştu:\n" + err.Message);
-                                    }
-                                });
-                            return;
-                        }
-
-                        var path = Veltavex.UI.MasterToolGuide.WriteStandaloneHtmlFile(host.ModelName, host.RevitVersion);
-                        // UseShellExecute is required on .NET 8 for a file path to open in its
-                        // associated application. Without it, Process.Start tries to run the HTML
-                        // file as an executable.
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
-                    }
-                };
-
-                try
-                {
-                    // The window is owned by the host main window so it stays above Revit and
-                    // minimizes with it. Failing to set the owner is ignored, and the window still
-                    // opens unowned.
-                    if (uiApp is not null && uiApp.MainWindowHandle != IntPtr.Zero)
-                    {
-                        new System.Windows.Interop.WindowInteropHelper(studioWindow).Owner = uiApp.MainWindowHandle;
-                    }
-                }
-                catch { }
-
-                // The Closed handler clears the static reference, so the next click builds a fresh
-                // window instead of calling into a closed one. The handler is attached before Show
-                // so that no close can be missed.
-                studioWindow.Closed += (_, _) => ActiveWindow = null;
-                ActiveWindow = studioWindow;
-                studioWindow.Show();
-                return Result.Succeeded;
+                // The studio window is opened in its own method, so the checks above run even
+                // where WPF cannot load.
+                return OpenStudioWindow(uiApp, launchToolId, runOnRevit);
             }
             catch (Exception ex)
             {
@@ -367,6 +257,123 @@ namespace Veltavex.Revit
                 TaskDialog.Show("Solve Veltavex Hata", ex.ToString());
                 return Result.Failed;
             }
+        }
+
+        private static Result OpenStudioWindow(UIApplication uiApp, string? launchToolId, Action<Action> runOnRevit)
+        {
+            // Only one studio window exists at a time. A second click reuses the loaded
+            // window, restores it from minimized and hands it the requested tool, rather than
+            // stacking windows.
+            if (ActiveWindow is not null && ActiveWindow.IsLoaded)
+            {
+                if (ActiveWindow.WindowState == System.Windows.WindowState.Minimized)
+                    ActiveWindow.WindowState = System.Windows.WindowState.Normal;
+                ActiveWindow.FocusAndRunTool(launchToolId);
+                ActiveWindow.Activate();
+                return Result.Succeeded;
+            }
+
+            var host = new RevitStudioHost(uiApp, runOnRevit);
+            host.RefreshCache();
+            var studioWindow = new Veltavex.UI.StudioWindow(host, initialToolId: launchToolId)
+            {
+                ExternalApiRunner = runOnRevit,
+                NativeToolLauncher = launchedToolId =>
+                {
+                    if (uiApp is null || string.IsNullOrWhiteSpace(launchedToolId))
+                    {
+                        return false;
+                    }
+                    // License and About are never launched natively from the studio. Returning
+                    // false leaves them to the studio's own handling.
+                    if (string.Equals(launchedToolId, "license", StringComparison.OrdinalIgnoreCase) || string.Equals(launchedToolId, "solve.license", StringComparison.OrdinalIgnoreCase) || string.Equals(launchedToolId, "about", StringComparison.OrdinalIgnoreCase) || string.Equals(launchedToolId, "solve.about", StringComparison.OrdinalIgnoreCase))
+                    {
+                        return false;
+                    }
+                    // Returning false for an unauthorized or unregistered id lets the studio
+                    // fall back instead of posting an event that would do nothing.
+                    if (!Veltavex.Core.AccessControl.IsToolAuthorized(launchedToolId, out _, null) || !Veltavex.Shared.Tools.ToolRegistry.TryGetTool(launchedToolId, out _))
+                    {
+                        return false;
+                    }
+
+                    // This throws rather than returning false, so the studio can surface the
+                    // message. Returning false would send it down the fallback path.
+                    if (uiApp.ActiveUIDocument?.Document is null)
+                    {
+                        throw new InvalidOperationException("Bu aracı çalıştırmak için lütfen önce bir Revit projesi açın.");
+                    }
+
+                    // Returning true only means the launch was queued. Errors from the tool
+                    // arrive later through the error callback, not to the caller.
+                    Veltavex.Shared.Revit.ExternalEventRunner.Post(uiApp, activeApp =>
+                    {
+                        // Run on the real Revit ExternalEvent context. The guide itself is
+                        // intentionally offline, but every native tool action can select,
+                        // pick, preview, or mutate the active model.
+                        Veltavex.Shared.Tools.ToolRegistry.TryLaunch(launchedToolId, activeApp, runOnRevit);
+                    }, err =>
+                    {
+                        if (err != null)
+                        {
+                            Veltavex.Shared.Ui.Alerts.Error("Araç başlatılırken hata oluştu:\n" + err.Message, TabName);
+                        }
+                    });
+
+                    // True tells the studio that the native launch was dispatched.
+                    return true;
+                },
+                MasterGuideLauncher = guideHtml =>
+                {
+                    // With a document open, the guide opens inside the host through the
+                    // ExternalEvent. Without one, there is no API context to post into, so a
+                    // standalone HTML file is written and opened in the default browser.
+                    if (uiApp?.ActiveUIDocument?.Document is not null)
+                    {
+                        Veltavex.Shared.Revit.ExternalEventRunner.Post(
+                            uiApp,
+                            activeApp => Veltavex.Shared.Studio.StudioWebViewWindow.LaunchHtml(
+                                new Veltavex.Shared.Tools.ToolLaunchContext(activeApp, runOnRevit),
+                                guideHtml,
+                                "Solve Veltavex — Master Tool Catalog Guide",
+                                "solve.about"),
+                            err =>
+                            {
+                                if (err != null)
+                                {
+                                    Veltavex.Shared.Ui.Alerts.Error("Master Tool Guide açılırken hata oluştu:\n" + err.Message, TabName);
+                                }
+                            });
+                        return;
+                    }
+
+                    var path = Veltavex.UI.MasterToolGuide.WriteStandaloneHtmlFile(host.ModelName, host.RevitVersion);
+                    // UseShellExecute is required on .NET 8 for a file path to open in its
+                    // associated application. Without it, Process.Start tries to run the HTML
+                    // file as an executable.
+                    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(path) { UseShellExecute = true });
+                }
+            };
+
+            try
+            {
+                // The window is owned by the host main window so it stays above Revit and
+                // minimizes with it. Failing to set the owner is ignored, and the window still
+                // opens unowned.
+                if (uiApp is not null && uiApp.MainWindowHandle != IntPtr.Zero)
+                {
+                    new System.Windows.Interop.WindowInteropHelper(studioWindow).Owner = uiApp.MainWindowHandle;
+                }
+            }
+            catch { }
+
+            // The Closed handler clears the static reference, so the next click builds a fresh
+            // window instead of calling into a closed one. The handler is attached before Show
+            // so that no close can be missed.
+            studioWindow.Closed += (_, _) => ActiveWindow = null;
+            ActiveWindow = studioWindow;
+            studioWindow.Show();
+            return Result.Succeeded;
         }
 
         internal static Result LaunchEnterpriseSuite(ExternalCommandData commandData, string suiteId, ref string message)
@@ -399,7 +406,7 @@ namespace Veltavex.Revit
                     {
                         Veltavex.Shared.Revit.ExternalEventRunner.Post(uiApp, _ => action(), err =>
                         {
-                            if (err != null) Veltavex.Shared.Ui.Alerts.Error(TabName, "Revit komutu çalıştırılırken hata oluştu:\n" + err.Message);
+                            if (err != null) Veltavex.Shared.Ui.Alerts.Error("Revit komutu çalıştırılırken hata oluştu:\n" + err.Message, TabName);
                         });
                     }
                 }

@@ -240,9 +240,9 @@ public static partial class ManageEngines
                 code = code,
                 name = name,
                 category = category,
-                value = value,
+                metric = value,
                 status = status,
-                message = message
+                detail = message
             });
 
             // Counters only go up here, so pass, warn and fail count every row added before the

@@ -207,22 +207,22 @@ public static partial class ManageEngines
         {
             // "ENT-75" rows pass every range filter, so they appear whichever group is selected,
             // not only the one their category maps to.
-            return ManageEngines.chz(r.category) is >= 1 and <= 4 || r.code == "ENT-75";
+            return ManageEngines.ParseWaveNumber(r.category) is >= 1 and <= 4 || r.code == "ENT-75";
         }
 
         internal bool IsInRange5To8(ToolResultRow r)
         {
-            return ManageEngines.chz(r.category) is >= 5 and <= 8 || r.code == "ENT-75";
+            return ManageEngines.ParseWaveNumber(r.category) is >= 5 and <= 8 || r.code == "ENT-75";
         }
 
         internal bool IsInRange9To12(ToolResultRow r)
         {
-            return ManageEngines.chz(r.category) is >= 9 and <= 12 || r.code == "ENT-75";
+            return ManageEngines.ParseWaveNumber(r.category) is >= 9 and <= 12 || r.code == "ENT-75";
         }
 
         internal bool IsInRange13To15(ToolResultRow r)
         {
-            return ManageEngines.chz(r.category) is >= 13 and <= 15 || r.code == "ENT-75";
+            return ManageEngines.ParseWaveNumber(r.category) is >= 13 and <= 15 || r.code == "ENT-75";
         }
 
         internal bool IsNotPass(ToolResultRow r)

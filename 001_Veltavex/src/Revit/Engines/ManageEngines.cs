@@ -20,7 +20,7 @@ public static partial class ManageEngines
 
         void AddRow(int index, string category, string title, long elementId, string value, string status, string detail)
         {
-            rows.Add(new ToolResultRow { code = $"ENT-{index:D2}", category = category, title = title, elementId = elementId, value = value, status = status, detail = detail });
+            rows.Add(new ToolResultRow { code = $"ENT-{index:D2}", category = category, name = title, elementId = elementId, metric = value, status = status, detail = detail });
             if (status == "PASS") pass++;
             else if (status == "FAIL") fail++;
             else warn++;
@@ -543,10 +543,10 @@ public static partial class ManageEngines
         // Apply Wave Engineering Filter
         if (!string.Equals(waveFilter, "all", StringComparison.OrdinalIgnoreCase))
         {
-            var subset = string.Equals(waveFilter, "stage_1_4", StringComparison.OrdinalIgnoreCase) ? rows.Where(r => { var w = WaveNumberFromCategory(r.category); return w is >= 1 and <= 4 || r.code == "ENT-75"; }).ToList() :
-                         string.Equals(waveFilter, "stage_5_8", StringComparison.OrdinalIgnoreCase) ? rows.Where(r => { var w = WaveNumberFromCategory(r.category); return w is >= 5 and <= 8 || r.code == "ENT-75"; }).ToList() :
-                         string.Equals(waveFilter, "stage_9_12", StringComparison.OrdinalIgnoreCase) ? rows.Where(r => { var w = WaveNumberFromCategory(r.category); return w is >= 9 and <= 12 || r.code == "ENT-75"; }).ToList() :
-                         string.Equals(waveFilter, "stage_13_15", StringComparison.OrdinalIgnoreCase) ? rows.Where(r => { var w = WaveNumberFromCategory(r.category); return w is >= 13 and <= 15 || r.code == "ENT-75"; }).ToList() :
+            var subset = string.Equals(waveFilter, "stage_1_4", StringComparison.OrdinalIgnoreCase) ? rows.Where(r => { var w = ParseWaveNumber(r.category); return w is >= 1 and <= 4 || r.code == "ENT-75"; }).ToList() :
+                         string.Equals(waveFilter, "stage_5_8", StringComparison.OrdinalIgnoreCase) ? rows.Where(r => { var w = ParseWaveNumber(r.category); return w is >= 5 and <= 8 || r.code == "ENT-75"; }).ToList() :
+                         string.Equals(waveFilter, "stage_9_12", StringComparison.OrdinalIgnoreCase) ? rows.Where(r => { var w = ParseWaveNumber(r.category); return w is >= 9 and <= 12 || r.code == "ENT-75"; }).ToList() :
+                         string.Equals(waveFilter, "stage_13_15", StringComparison.OrdinalIgnoreCase) ? rows.Where(r => { var w = ParseWaveNumber(r.category); return w is >= 13 and <= 15 || r.code == "ENT-75"; }).ToList() :
                          rows.Where(r => (r.category ?? "").IndexOf(waveFilter, StringComparison.OrdinalIgnoreCase) >= 0).ToList();
             if (subset.Count > 0) rows = subset;
         }

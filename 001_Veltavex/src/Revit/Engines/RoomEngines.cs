@@ -1097,6 +1097,112 @@ namespace Veltavex.Revit.Engines
             };
         }
 
+        /// <summary>
+        /// Room Parameter Synchronizer — copies the chosen parameters from a reference room to the
+        /// rooms similar to it: same name (use_type_filter), area within area_tolerance % of the
+        /// reference (use_area_filter), same level (use_level_filter). Without a chosen reference,
+        /// each room name's reference is the room with the most filled values. "find_similar",
+        /// "audit" and "preview" only report.
+        /// </summary>
+        public static ToolExecutionReport RunRoomParameterSynchronizer(Document doc, StudioToolCard tool, string argument = null)
+        {
+            var payload = ToolActionPayload.Parse(argument);
+            string levelFilter = payload.GetString("selected_level", "Tüm Katlar");
+            string pattern = payload.GetString("selected_room_type", payload.GetString("name_pattern", ""));
+            double tolerance = payload.GetDouble("area_tolerance", 25) / 100.0;
+            bool useType = payload.GetBool("use_type_filter", true);
+            bool useArea = payload.GetBool("use_area_filter", true);
+            bool sameLevel = payload.GetBool("use_level_filter", false);
+            var syncParams = payload.GetList("sync_params").Where(p => p != "__NONE__").ToList();
+            if (syncParams.Count == 0) syncParams = new List<string> { "Floor Finish", "Wall Finish", "Ceiling Finish", "Base Finish", "Department", "Comments" };
+            bool isPreview = payload.subAction is "find_similar" or "audit" or "preview";
+
+            var rooms = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Rooms).WhereElementIsNotElementType().ToElements()
+                .Where(r => GetParamDouble(r, BuiltInParameter.ROOM_AREA) > 0).ToList();
+            var sources = payload.GetList("source_room_ids").Append(payload.GetString("source_room", ""))
+                .Select(label => FindRoomByLabel(rooms, label)).Where(r => r != null).Distinct().ToList();
+            if (sources.Count == 0)
+            {
+                sources = rooms.GroupBy(r => GetRoomName(r), StringComparer.OrdinalIgnoreCase)
+                    .Select(g => g.OrderByDescending(r => syncParams.Count(p => !string.IsNullOrWhiteSpace(GetRoomNamedParameterText(r, p)))).First()).ToList();
+            }
+            var sourceIds = new HashSet<long>(sources.Select(r => GetIdValue(r.Id)));
+            var targets = FilterRoomsByLevelAndSelection(doc, rooms, levelFilter, payload.selectedIds)
+                .Where(r => !sourceIds.Contains(GetIdValue(r.Id)))
+                .Where(r => string.IsNullOrWhiteSpace(pattern) || GetRoomName(r).ToUpper(TrCulture).Contains(pattern.ToUpper(TrCulture)))
+                .ToList();
+
+            var rows = new List<ToolResultRow>();
+            int matched = 0, changedRooms = 0, writtenValues = 0, warnCount = 0;
+            Transaction tx = null;
+            try
+            {
+                if (!isPreview)
+                {
+                    tx = new Transaction(doc, "Veltavex - Room Parameter Sync");
+                    tx.Start();
+                }
+
+                foreach (var target in targets)
+                {
+                    double area = GetParamDouble(target, BuiltInParameter.ROOM_AREA);
+                    var source = sources.FirstOrDefault(s =>
+                        (!useType || string.Equals(GetRoomName(s), GetRoomName(target), StringComparison.OrdinalIgnoreCase)) &&
+                        (!useArea || Math.Abs(area - GetParamDouble(s, BuiltInParameter.ROOM_AREA)) <= tolerance * GetParamDouble(s, BuiltInParameter.ROOM_AREA)) &&
+                        (!sameLevel || GetIdValue(s.LevelId) == GetIdValue(target.LevelId)));
+                    if (source == null) continue;
+                    matched++;
+
+                    var changes = new List<string>();
+                    foreach (var p in syncParams)
+                    {
+                        string value = GetRoomNamedParameterText(source, p);
+                        string current = GetRoomNamedParameterText(target, p);
+                        if (string.IsNullOrWhiteSpace(value) || string.Equals(value, current, StringComparison.Ordinal)) continue;
+                        if (isPreview || TryWriteRoomParameter(target, p, value))
+                        {
+                            changes.Add($"{p}: {FallbackDash(current)} → {value}");
+                            writtenValues++;
+                        }
+                    }
+                    if (changes.Count > 0) changedRooms++;
+
+                    rows.Add(new ToolResultRow
+                    {
+                        elementId = GetIdValue(target.Id),
+                        code = GetRoomNumber(target),
+                        name = FormatRoomTitle(GetRoomNumber(target), GetRoomName(target)),
+                        category = GetRoomLevelName(doc, target),
+                        metric = $"Kaynak: {FormatRoomTitle(GetRoomNumber(source), GetRoomName(source))} • {area * SqFtToSqM:F2} m²",
+                        status = "PASS",
+                        detail = changes.Count > 0 ? $"{(isPreview ? "Önizleme (Aktarılacak)" : "Senkronize edildi")}: {string.Join(", ", changes)}" : "Değerler kaynakla aynı."
+                    });
+                }
+
+                if (tx != null && tx.GetStatus() == Autodesk.Revit.DB.TransactionStatus.Started) tx.Commit();
+            }
+            catch (Exception ex)
+            {
+                if (tx != null && tx.GetStatus() == Autodesk.Revit.DB.TransactionStatus.Started) tx.RollBack();
+                warnCount++;
+                rows.Add(new ToolResultRow { code = "SYNC-TX", name = "Mahal Parametre Senkronizasyonu", category = "Room Sync", metric = "Salt-Okunur", status = "WARN", detail = $"Senkronizasyon işlemi tamamlanamadı ({ex.Message})." });
+            }
+            finally
+            {
+                tx?.Dispose();
+            }
+
+            return new ToolExecutionReport
+            {
+                toolId = tool.id,
+                toolTitle = tool.title,
+                passCount = rows.Count - warnCount,
+                warnCount = warnCount,
+                summary = $"{sources.Count} kaynak mahal • {matched} benzer mahal • {changedRooms} mahalde {writtenValues} değer {(isPreview ? "önizlendi" : "senkronize edildi")}.",
+                rows = rows
+            };
+        }
+
         #region --- Helper Private Methods ---
 
         /// <summary>

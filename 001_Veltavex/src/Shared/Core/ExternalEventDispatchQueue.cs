@@ -229,7 +229,7 @@ namespace Veltavex.Shared.Core
             }
 
             // If Raise has not been scheduled, abort the waiter. WorkItem completes exactly once.
-            if (raised != ExternalEventRaiseStatus.Success)
+            if (raised != ExternalEventRaiseStatus.Accepted)
             {
                 item.TryCancel();
                 throw new InvalidOperationException($"Revit ExternalEvent.Raise() returned {raised}.");

@@ -452,6 +452,9 @@ namespace Veltavex.Shared.Core
         }
 
 
+        /// <summary>Python list(items): a new list holding the items.</summary>
+        public static List<object> ListCopy(IEnumerable<object> items) => new List<object>(items);
+
         // ------------------------------------------------------------------
         // Other whitespace splitting function
         // ------------------------------------------------------------------

@@ -392,12 +392,12 @@ public static class InteractiveReport
 
     public static Dictionary<string, object?> PlanDimensionSegmentStaggerVectors(IEnumerable? findings, double viewScale = 50.0, double baseTextOffsetMm = 6.0)
     {
-        return Tools.DimensionInspector.DimensionAuditRules.PlanDimensionSegmentStaggerVectors(findings, viewScale, baseTextOffsetMm);
+        return global::Veltavex.Tools.DimensionInspector.DimensionAuditRules.PlanDimensionSegmentStaggerVectors(findings, viewScale, baseTextOffsetMm);
     }
 
     public static string RenderDimensionStaggerSvg(object? finding = null, object? staggerPlan = null, int width = 330, int height = 160)
     {
-        return Tools.DimensionInspector.DimensionAuditRules.RenderDimensionStaggerSvg(finding, staggerPlan, width, height);
+        return global::Veltavex.Tools.DimensionInspector.DimensionAuditRules.RenderDimensionStaggerSvg(finding, staggerPlan, width, height);
     }
 
     public static InteractiveReportResult RenderDimensionInspectorReport(
@@ -453,7 +453,7 @@ public static class InteractiveReport
         var baseRes = RenderInteractiveReport(title, items, subtitle, output);
 
         // 2. Inject the dimension stagger preview dock into the HTML report
-        string writer = Tools.DimensionInspector.DimensionAuditRules.InjectDimensionStaggerPreviewDock(baseRes.Html ?? string.Empty, auditSummary, findingsList);
+        string writer = global::Veltavex.Tools.DimensionInspector.DimensionAuditRules.InjectDimensionStaggerPreviewDock(baseRes.Html ?? string.Empty, auditSummary, findingsList);
 
         // The dock is injected into the already rendered HTML, so only Html changes; Markdown,
         // Summary and Printed are carried over from the base render. The sink, if any, has already

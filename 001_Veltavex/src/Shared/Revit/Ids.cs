@@ -20,14 +20,14 @@ namespace Veltavex.Shared.Revit
         public const long Int64Min = long.MinValue;
         public const long Int64Max = long.MaxValue;
 
-        public static ElementId FromVal(object value) => Create(value);
+        public static ElementId FromVal(this object value) => Create(value);
 
         /// <summary>
         /// Null, booleans and floating types are refused before conversion, so 1.0 or true never
         /// becomes an identifier. Strings are parsed as unsigned digits only, and any result of
         /// zero or below is rejected.
         /// </summary>
-        public static long Value(object value)
+        public static long Value(this object value)
         {
             if (value == null) throw new ArgumentException("Element ID is missing (None).");
             if (value is ElementId id) value = id.Value;
@@ -64,16 +64,16 @@ namespace Veltavex.Shared.Revit
             return result;
         }
 
-        public static string Text(object value)
+        public static string Text(this object value)
             => Value(value).ToString(CultureInfo.InvariantCulture);
 
-        public static string IdText(object value) => Text(value);
+        public static string IdText(this object value) => Text(value);
 
         /// <summary>
         /// Returns defaultValue (0 unless given) for any input Value rejects, so 0 means "invalid"
         /// only while callers keep the default.
         /// </summary>
-        public static long SafeValue(object value, long defaultValue = 0)
+        public static long SafeValue(this object value, long defaultValue = 0)
         {
             try { return Value(value); }
             catch (Exception) { return defaultValue; }
@@ -83,7 +83,7 @@ namespace Veltavex.Shared.Revit
         /// ElementId inputs bypass parsing and keep negative values; everything else goes through
         /// the signed parser with a default of -1.
         /// </summary>
-        public static long Val(object value, long defaultValue = -1)
+        public static long Val(this object value, long defaultValue = -1)
         {
             // A non-nil ElementId always wraps an Int64.
             if (value is ElementId id)
@@ -97,7 +97,7 @@ namespace Veltavex.Shared.Revit
         /// Unlike Value, this allows one leading minus and trims surrounding whitespace, so " -42 "
         /// yields -42; a lone "-" fails the empty-digits check.
         /// </summary>
-        public static long SignedInt64(object value)
+        public static long SignedInt64(this object value)
         {
             if (value == null) throw new ArgumentException("Element ID is missing (None).");
             if (value is ElementId id) value = id.Value;
@@ -128,20 +128,20 @@ namespace Veltavex.Shared.Revit
             }
         }
 
-        public static long SignedOr(object value, long defaultValue = -1)
+        public static long SignedOr(this object value, long defaultValue = -1)
         {
             try { return SignedInt64(value); }
             catch (Exception) { return defaultValue; }
         }
 
-        public static long SignedValue(ElementId identifier) => identifier.Value;
+        public static long SignedValue(this ElementId identifier) => identifier.Value;
 
-        public static ElementId Create(object value) => new ElementId(Value(value));
+        public static ElementId Create(this object value) => new ElementId(Value(value));
 
         /// <summary>
         /// Creates an ElementId from a signed value.
         /// </summary>
-        public static ElementId FromInt(object value)
+        public static ElementId FromInt(this object value)
             => new ElementId(SignedInt64(value));
 
         /// <summary>

@@ -10,7 +10,7 @@ namespace Veltavex.Shared.Revit;
 
 public static class Parameters
 {
-    public static string ParameterDisplayValue(Autodesk.Revit.DB.Element element, (string Origin, string Key) key)
+    public static string ParameterDisplayValue(this Autodesk.Revit.DB.Element element, (string Origin, string Key) key)
         => GetParameterDisplayText(ResolveParameter(element, key));
 
     public static (string Origin, string Key) ParameterKey(Autodesk.Revit.DB.Parameter parameter)
@@ -44,9 +44,9 @@ public static class Parameters
         "ElementId"
     };
 
-    public static string StorageName(Autodesk.Revit.DB.Parameter parameter) => parameter == null ? "None" : parameter.StorageType.ToString();
+    public static string StorageName(this Autodesk.Revit.DB.Parameter parameter) => parameter == null ? "None" : parameter.StorageType.ToString();
 
-    public static string DataType(Autodesk.Revit.DB.Parameter parameter)
+    public static string DataType(this Autodesk.Revit.DB.Parameter parameter)
     {
         if (parameter?.Definition == null)
         {
@@ -188,7 +188,7 @@ public static class Parameters
             .ToList();
     }
 
-    public static Autodesk.Revit.DB.Parameter ResolveParameter(Autodesk.Revit.DB.Element element, (string Origin, string Key) key)
+    public static Autodesk.Revit.DB.Parameter ResolveParameter(this Autodesk.Revit.DB.Element element, (string Origin, string Key) key)
     {
         if (element == null)
         {
@@ -218,7 +218,7 @@ public static class Parameters
         return matches[0];
     }
 
-    public static object ReadValue(Autodesk.Revit.DB.Parameter parameter)
+    public static object ReadValue(this Autodesk.Revit.DB.Parameter parameter)
     {
         if (parameter == null || !parameter.HasValue)
         {
@@ -322,15 +322,14 @@ public static class Parameters
         };
     }
 
-    public static Autodesk.Revit.DB.Parameter FindParameter(Autodesk.Revit.DB.Element element, string paramName)
+    public static Autodesk.Revit.DB.Parameter FindParameter(this Autodesk.Revit.DB.Element element, string paramName)
     {
         if (element == null || !element.IsValidObject || string.IsNullOrWhiteSpace(paramName))
         {
             return null;
         }
-        // The name is normalised and lowercased before lookup, so "Width" and "width" are searched
-        // for the same way.
-        var name = TurkishText.ToUnicode(paramName, lowercase: true).Trim();
+        // The name has its mojibake repaired and is trimmed before lookup.
+        var name = TurkishText.ToUnicode(paramName, repairMojibake: true).Trim();
         if (name.Length == 0)
         {
             return null;
@@ -364,7 +363,7 @@ public static class Parameters
         return TurkishText.TrMatchBest(name, all, p => p.Definition?.Name, true);
     }
 
-    public static Autodesk.Revit.DB.Parameter FindParameter(Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam)
+    public static Autodesk.Revit.DB.Parameter FindParameter(this Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam)
     {
         if (element == null || !element.IsValidObject || builtInParam == BuiltInParameter.INVALID)
         {
@@ -380,7 +379,7 @@ public static class Parameters
         }
     }
 
-    public static bool IsParameterWritable(Autodesk.Revit.DB.Parameter param)
+    public static bool IsParameterWritable(this Autodesk.Revit.DB.Parameter param)
     {
         if (param == null || param.Definition == null)
         {
@@ -397,19 +396,19 @@ public static class Parameters
         }
     }
 
-    public static bool IsParameterWritable(Autodesk.Revit.DB.Element element, string paramName)
+    public static bool IsParameterWritable(this Autodesk.Revit.DB.Element element, string paramName)
         => FindWritableParameter(element, paramName) != null;
 
-    public static bool IsParameterWritable(Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam)
+    public static bool IsParameterWritable(this Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam)
         => IsParameterWritable(FindParameter(element, builtInParam));
 
-    public static Autodesk.Revit.DB.Parameter FindWritableParameter(Autodesk.Revit.DB.Element element, string paramName)
+    public static Autodesk.Revit.DB.Parameter FindWritableParameter(this Autodesk.Revit.DB.Element element, string paramName)
     {
         if (element == null || !element.IsValidObject || string.IsNullOrWhiteSpace(paramName))
         {
             return null;
         }
-        var name = TurkishText.ToUnicode(paramName, lowercase: true).Trim();
+        var name = TurkishText.ToUnicode(paramName, repairMojibake: true).Trim();
         if (name.Length == 0)
         {
             return null;
@@ -445,7 +444,7 @@ public static class Parameters
     /// <summary>
     /// Names are tried in order and the first one that resolves to a writable parameter wins.
     /// </summary>
-    public static Autodesk.Revit.DB.Parameter FindWritableParameter(Autodesk.Revit.DB.Element element, IEnumerable<string> candidateNames)
+    public static Autodesk.Revit.DB.Parameter FindWritableParameter(this Autodesk.Revit.DB.Element element, IEnumerable<string> candidateNames)
     {
         if (element == null || candidateNames == null)
         {
@@ -462,13 +461,13 @@ public static class Parameters
         return null;
     }
 
-    public static Autodesk.Revit.DB.Parameter FindWritableParameter(Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam)
+    public static Autodesk.Revit.DB.Parameter FindWritableParameter(this Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam)
     {
         var param = FindParameter(element, builtInParam);
         return IsParameterWritable(param) ? param : null;
     }
 
-    public static string GetParameterDisplayText(Autodesk.Revit.DB.Parameter param, string fallback = "")
+    public static string GetParameterDisplayText(this Autodesk.Revit.DB.Parameter param, string fallback = "")
     {
         if (param == null)
         {
@@ -496,7 +495,7 @@ public static class Parameters
                         {
                             return fallback;
                         }
-                        return TurkishText.ToUnicode(text, lowercase: true);
+                        return TurkishText.ToUnicode(text, repairMojibake: true);
                     }
                 case StorageType.Integer:
                     {
@@ -505,7 +504,7 @@ public static class Parameters
                         var text = param.AsValueString();
                         if (!string.IsNullOrEmpty(text))
                         {
-                            return TurkishText.ToUnicode(text, lowercase: true);
+                            return TurkishText.ToUnicode(text, repairMojibake: true);
                         }
                         return param.AsInteger().ToString(CultureInfo.InvariantCulture);
                     }
@@ -514,7 +513,7 @@ public static class Parameters
                         var text = param.AsValueString();
                         if (!string.IsNullOrEmpty(text))
                         {
-                            return TurkishText.ToUnicode(text, lowercase: true);
+                            return TurkishText.ToUnicode(text, repairMojibake: true);
                         }
                         // Raw doubles use invariant "G" format, so 1.5 prints as "1.5" whatever
                         // the user culture.
@@ -525,7 +524,7 @@ public static class Parameters
                         var text = param.AsValueString();
                         if (!string.IsNullOrEmpty(text))
                         {
-                            return TurkishText.ToUnicode(text, lowercase: true);
+                            return TurkishText.ToUnicode(text, repairMojibake: true);
                         }
                         var id = param.AsElementId();
                         // An invalid or null id shows as the fallback, not as a number.
@@ -545,13 +544,13 @@ public static class Parameters
         }
     }
 
-    public static string GetParameterDisplayText(Autodesk.Revit.DB.Element element, string paramName, string fallback = "")
+    public static string GetParameterDisplayText(this Autodesk.Revit.DB.Element element, string paramName, string fallback = "")
         => GetParameterDisplayText(FindParameter(element, paramName), fallback);
 
-    public static string GetParameterDisplayText(Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam, string fallback = "")
+    public static string GetParameterDisplayText(this Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam, string fallback = "")
         => GetParameterDisplayText(FindParameter(element, builtInParam), fallback);
 
-    public static string GetParamString(Autodesk.Revit.DB.Parameter param, string fallback = "")
+    public static string GetParamString(this Autodesk.Revit.DB.Parameter param, string fallback = "")
     {
         if (param == null)
         {
@@ -568,7 +567,7 @@ public static class Parameters
                 {
                     return fallback;
                 }
-                return TurkishText.ToUnicode(text, lowercase: true);
+                return TurkishText.ToUnicode(text, repairMojibake: true);
             }
             return GetParameterDisplayText(param, fallback);
         }
@@ -578,13 +577,13 @@ public static class Parameters
         }
     }
 
-    public static string GetParamString(Autodesk.Revit.DB.Element element, string paramName, string fallback = "")
+    public static string GetParamString(this Autodesk.Revit.DB.Element element, string paramName, string fallback = "")
         => GetParamString(FindParameter(element, paramName), fallback);
 
-    public static string GetParamString(Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam, string fallback = "")
+    public static string GetParamString(this Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam, string fallback = "")
         => GetParamString(FindParameter(element, builtInParam), fallback);
 
-    public static string GetParamString(Autodesk.Revit.DB.Element element, IEnumerable<string> candidateNames, string fallback = "")
+    public static string GetParamString(this Autodesk.Revit.DB.Element element, IEnumerable<string> candidateNames, string fallback = "")
     {
         if (element == null || candidateNames == null)
         {
@@ -602,7 +601,7 @@ public static class Parameters
         return fallback;
     }
 
-    public static double GetParamDouble(Autodesk.Revit.DB.Parameter param, double fallback = 0.0)
+    public static double GetParamDouble(this Autodesk.Revit.DB.Parameter param, double fallback = 0.0)
     {
         if (param == null)
         {
@@ -651,13 +650,13 @@ public static class Parameters
         }
     }
 
-    public static double GetParamDouble(Autodesk.Revit.DB.Element element, string paramName, double fallback = 0.0)
+    public static double GetParamDouble(this Autodesk.Revit.DB.Element element, string paramName, double fallback = 0.0)
         => GetParamDouble(FindParameter(element, paramName), fallback);
 
-    public static double GetParamDouble(Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam, double fallback = 0.0)
+    public static double GetParamDouble(this Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam, double fallback = 0.0)
         => GetParamDouble(FindParameter(element, builtInParam), fallback);
 
-    public static double GetParamDouble(Autodesk.Revit.DB.Element element, IEnumerable<string> candidateNames, double fallback = 0.0)
+    public static double GetParamDouble(this Autodesk.Revit.DB.Element element, IEnumerable<string> candidateNames, double fallback = 0.0)
     {
         if (element == null || candidateNames == null)
         {
@@ -676,7 +675,7 @@ public static class Parameters
         return fallback;
     }
 
-    public static int GetParamInt(Autodesk.Revit.DB.Parameter param, int fallback = 0)
+    public static int GetParamInt(this Autodesk.Revit.DB.Parameter param, int fallback = 0)
     {
         if (param == null)
         {
@@ -718,13 +717,13 @@ public static class Parameters
         }
     }
 
-    public static int GetParamInt(Autodesk.Revit.DB.Element element, string paramName, int fallback = 0)
+    public static int GetParamInt(this Autodesk.Revit.DB.Element element, string paramName, int fallback = 0)
         => GetParamInt(FindParameter(element, paramName), fallback);
 
-    public static int GetParamInt(Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam, int fallback = 0)
+    public static int GetParamInt(this Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam, int fallback = 0)
         => GetParamInt(FindParameter(element, builtInParam), fallback);
 
-    public static int GetParamInt(Autodesk.Revit.DB.Element element, IEnumerable<string> candidateNames, int fallback = 0)
+    public static int GetParamInt(this Autodesk.Revit.DB.Element element, IEnumerable<string> candidateNames, int fallback = 0)
     {
         if (element == null || candidateNames == null)
         {
@@ -742,7 +741,7 @@ public static class Parameters
         return fallback;
     }
 
-    public static ElementId GetParamElementId(Autodesk.Revit.DB.Parameter param)
+    public static ElementId GetParamElementId(this Autodesk.Revit.DB.Parameter param)
     {
         if (param == null)
         {
@@ -762,13 +761,13 @@ public static class Parameters
         }
     }
 
-    public static ElementId GetParamElementId(Autodesk.Revit.DB.Element element, string paramName)
+    public static ElementId GetParamElementId(this Autodesk.Revit.DB.Element element, string paramName)
         => GetParamElementId(FindParameter(element, paramName));
 
-    public static ElementId GetParamElementId(Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam)
+    public static ElementId GetParamElementId(this Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam)
         => GetParamElementId(FindParameter(element, builtInParam));
 
-    public static bool SetParamValue(Autodesk.Revit.DB.Parameter param, object value)
+    public static bool SetParamValue(this Autodesk.Revit.DB.Parameter param, object value)
     {
         // Read-only, storage-None and null parameters are refused before any write.
         if (!IsParameterWritable(param))
@@ -781,9 +780,9 @@ public static class Parameters
             {
                 case StorageType.String:
                     {
-                        // Strings are stored normalised and lowercased; null is stored as empty
+                        // Strings are stored with their mojibake repaired; null is stored as empty
                         // text.
-                        var text = value == null ? string.Empty : TurkishText.ToUnicode(value, lowercase: true);
+                        var text = value == null ? string.Empty : TurkishText.ToUnicode(value, repairMojibake: true);
                         return param.Set(text);
                     }
                 case StorageType.Integer:
@@ -869,9 +868,9 @@ public static class Parameters
         }
     }
 
-    public static bool SetParamValue(Autodesk.Revit.DB.Element element, string paramName, object value)
+    public static bool SetParamValue(this Autodesk.Revit.DB.Element element, string paramName, object value)
         => SetParamValue(FindWritableParameter(element, paramName), value);
 
-    public static bool SetParamValue(Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam, object value)
+    public static bool SetParamValue(this Autodesk.Revit.DB.Element element, BuiltInParameter builtInParam, object value)
         => SetParamValue(FindWritableParameter(element, builtInParam), value);
 }

@@ -510,7 +510,7 @@ namespace Veltavex.Shared.Revit
                 // no offered entry matches.
                 var offeredMatches = offered.Values
                     .Where(item => item.Name == name)
-                    .OrderBy(item => (long)item.Id!)
+                    .OrderBy(item => item.Id!.Value)
                     .ToList();
                 if (offeredMatches.Count > 0)
                     result.AddRange(offeredMatches);

@@ -336,6 +336,67 @@ public static partial class Transactions
                                    validateAfterCommit, configureTransaction);
 
     /// <summary>
+    /// Execute one checked transaction and return the function's result. A failure before the
+    /// commit is confirmed rolls the transaction back (cleanup failures are recorded on the
+    /// error); a post-commit validation that returns false raises a CompletedOperationError,
+    /// because the committed changes stay.
+    /// </summary>
+    public static T ExecuteChecked<T>(
+        Autodesk.Revit.DB.Document document,
+        string name,
+        System.Func<T> function,
+        System.Func<bool?>? validateAfterCommit = null,
+        System.Action<Autodesk.Revit.DB.Transaction>? configureTransaction = null)
+    {
+        using var transaction = new Autodesk.Revit.DB.Transaction(document, name);
+        configureTransaction?.Invoke(transaction);
+        StartChecked(transaction);
+        T result;
+        try
+        {
+            result = function();
+            CommitChecked(transaction);
+        }
+        catch (Exc ex)
+        {
+            CleanupActions(new (string, System.Action)[] { ("rollback", () => RollbackIfStarted(transaction)) }, ex);
+            throw;
+        }
+        if (validateAfterCommit != null && validateAfterCommit() == false)
+            throw new CompletedOperationError(new System.InvalidOperationException(name + ": validation after commit failed."), result);
+        return result;
+    }
+
+    /// <summary>
+    /// The transaction-group boundary: the function runs inside a group, which is assimilated
+    /// when the retain predicate (DefaultAtomicRetain when null) accepts the result and rolled
+    /// back otherwise. An exception rolls the group back and propagates.
+    /// </summary>
+    public static T AtomicOperation<T>(
+        Autodesk.Revit.DB.Document document,
+        string name,
+        System.Func<T> function,
+        System.Func<T, bool>? retainPredicate = null)
+    {
+        using var group = new Autodesk.Revit.DB.TransactionGroup(document, name);
+        StartChecked(group);
+        try
+        {
+            T result = function();
+            if ((retainPredicate ?? (r => DefaultAtomicRetain(r)))(result))
+                AssimilateChecked(group);
+            else
+                RollbackIfStarted(group);
+            return result;
+        }
+        catch (Exc ex)
+        {
+            CleanupActions(new (string, System.Action)[] { ("group rollback", () => RollbackIfStarted(group)) }, ex);
+            throw;
+        }
+    }
+
+    /// <summary>
     /// Named step group for the common aggregate-result operation shape.
     /// Every step has its own transaction; exception rollback is delegated to AtomicOperation.
     /// </summary>

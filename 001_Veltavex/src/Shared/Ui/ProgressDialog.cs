@@ -220,10 +220,10 @@ namespace Veltavex.Shared.Ui
                     _counterText.Text = $"{Current} / {Total} ({pct}%)";
                 }
 
-                // The phase falls back to Title when it is blank. The parent bar is always driven
-                // in indeterminate mode with the same counts.
+                // The phase falls back to Title when it is blank. The parent bar is driven with the
+                // same counts.
                 _parentStatusBar?.UpdateProgress(Current, Total,
-                    string.IsNullOrWhiteSpace(phase) ? Title : phase!, indeterminate: true);
+                    string.IsNullOrWhiteSpace(phase) ? Title : phase!);
 
                 DoEvents();
             }

@@ -6,7 +6,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using Autodesk.Revit.DB;
-using Veltavex.Shared.Core.UserConfig;
+using static Veltavex.Shared.Core.UserConfig;
 using Veltavex.Shared.Core.Utilities;
 using Veltavex.Shared.Reports;
 using Veltavex.Shared.Revit;

@@ -9,7 +9,6 @@ using System.IO;
 using System.Text.RegularExpressions;
 using Veltavex.Shared.Reports;
 using Veltavex.Shared.Revit;
-using Veltavex.Shared.Render;
 using Veltavex.Shared.Core;
 using Veltavex.Shared.Studio;
 using Autodesk.Revit.DB;
@@ -347,7 +346,7 @@ namespace Veltavex.Tools.Capitalizer
         /// Prepares mutated formatted text without writing it to the note.
         /// The caller must apply it with SetFormattedText inside its transaction and dispose it when finished.
         /// </summary>
-        public static ValueTuple<FormattedText, string>? PrepareNote(
+        public static (FormattedText Rich, string NewText)? PrepareNote(
             TextNote note, string mode, string culture = "", string findReplace = "", bool trimSpaces = false)
         {
             if (note == null) throw new ArgumentNullException(nameof(note));

@@ -502,7 +502,7 @@ namespace Veltavex.Tools.Capitalizer
                         Alerts.Show(
                             "HTML rapor oluşturulamadı:\n" + TurkishText.ToUnicode(ex.Message),
                             "Veltavex",
-                            exitScript: true);
+                            warnIcon: true);
                     }
                 }
                 return;
@@ -524,7 +524,7 @@ namespace Veltavex.Tools.Capitalizer
                     Alerts.Show(
                         "No text notes selected. Please select at least one text note.",
                         "Veltavex",
-                        exitScript: true);
+                        warnIcon: true);
                     return;
                 }
             }
@@ -550,7 +550,7 @@ namespace Veltavex.Tools.Capitalizer
                         notes,
                         FormattingChoice,
                         CultureChoice,
-                        cancellationCheck: () => pb.Cancelled,
+                        cancelled: () => pb.Cancelled,
                         progress: (current, total, _) => pb.UpdateProgress(current, total));
                 }
                 catch (Exception ex)
@@ -558,13 +558,13 @@ namespace Veltavex.Tools.Capitalizer
                     Alerts.Show(
                         Transactions.FailureRetentionMessage(ex) + "\n" + TurkishText.ToUnicode(ex.Message),
                         "Veltavex",
-                        exitScript: true);
+                        warnIcon: true);
                     return;
                 }
             }
             if (result.Cancelled)
             {
-                Alerts.Show("Cancelled. No text notes were changed.", "Veltavex", exitScript: true);
+                Alerts.Show("Cancelled. No text notes were changed.", "Veltavex", warnIcon: true);
                 return;
             }
             // A result that is neither cancelled nor successful shows no message.
@@ -573,7 +573,7 @@ namespace Veltavex.Tools.Capitalizer
                 Alerts.Show(
                     string.Format(CultureInfo.InvariantCulture, "Changed {0} text note(s); {1} already matched.", result.Changed, result.Unchanged),
                     "Veltavex",
-                    exitScript: false);
+                    warnIcon: false);
             }
         }
 

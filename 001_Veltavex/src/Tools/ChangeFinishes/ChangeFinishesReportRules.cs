@@ -1,6 +1,7 @@
 namespace Veltavex.Tools.ChangeFinishes;
 
 using System.Globalization;
+using System.IO;
 using Veltavex.Shared.Core;
 using Veltavex.Shared.Revit;
 

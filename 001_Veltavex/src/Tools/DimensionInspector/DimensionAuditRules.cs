@@ -199,7 +199,7 @@ namespace Veltavex.Tools.DimensionInspector
             return null;
         }
 
-        static double GetDoubleVal(object obj, string key, double fallback)
+        internal static double GetDoubleVal(object obj, string key, double fallback)
         {
             object v = GetFieldVal(obj, key);
             if (v == null) return fallback;
@@ -393,7 +393,7 @@ namespace Veltavex.Tools.DimensionInspector
             return result;
         }
 
-        static int GetIntVal(object obj, string key, int fallback = 0)
+        internal static int GetIntVal(object obj, string key, int fallback = 0)
         {
             object v = GetFieldVal(obj, key);
             if (v == null) return fallback;
@@ -402,7 +402,7 @@ namespace Veltavex.Tools.DimensionInspector
             try { return Convert.ToInt32(v, System.Globalization.CultureInfo.InvariantCulture); } catch { return fallback; }
         }
 
-        static List<Dictionary<string, object>> ExtractRowList(object obj, string key)
+        internal static List<Dictionary<string, object>> ExtractRowList(object obj, string key)
         {
             var list = new List<Dictionary<string, object>>();
             var raw = GetFieldVal(obj, key) as System.Collections.IEnumerable;
@@ -421,7 +421,7 @@ namespace Veltavex.Tools.DimensionInspector
             return list;
         }
 
-        static List<long> ExtractIdList(object obj, string key)
+        internal static List<long> ExtractIdList(object obj, string key)
         {
             var seenIds=new List<long>();
             var seenSet=new HashSet<long>();

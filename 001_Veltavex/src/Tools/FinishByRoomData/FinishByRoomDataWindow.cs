@@ -528,7 +528,7 @@ namespace Veltavex.Tools.FinishByRoomData
                     // Runs inside the Revit callback with transact: true, so reviewed codes are
                     // written back before the finishes are created from them.
                     targetRooms = FinishByRoomDataStudio.RefreshReviewedItems(doc, targetRooms, MappingOptions(), transact: true);
-                    using var progress = new ProgressDialog("Creating Room Finishes...", cancellable: true, parentHwnd: new System.Windows.Interop.WindowInteropHelper(this).Handle);
+                    using var progress = new ProgressDialog("Creating Room Finishes...", cancellable: true, ownerHandle: new System.Windows.Interop.WindowInteropHelper(this).Handle);
                     // The three numbers are passed straight to ApplyFinishesToRooms; their meaning
                     // is defined there.
                     var summary = RoomFinishOperationService.ApplyFinishesToRooms(

@@ -175,6 +175,45 @@ public static partial class LineLengthService
     }
 
     /// <summary>
+    /// The level a line belongs to: its own level id, else the generating level of the plan view
+    /// that owns it (detail lines). Null when none resolves.
+    /// </summary>
+    public static ScopeChoice? AssociatedLevel(Document? doc, Element? line)
+    {
+        if (doc is null || line is null)
+        {
+            return null;
+        }
+
+        ScopeChoice? level = null;
+        try
+        {
+            level = ResolveLevelChoice(doc, line.LevelId);
+        }
+        catch
+        {
+            level = null;
+        }
+
+        if (level is null)
+        {
+            try
+            {
+                if (doc.GetElement(line.OwnerViewId) is View { GenLevel: Level genLevel })
+                {
+                    level = ResolveLevelChoice(doc, genLevel.Id);
+                }
+            }
+            catch
+            {
+                level = null;
+            }
+        }
+
+        return level;
+    }
+
+    /// <summary>
     /// List every level in the project, sorted by elevation and name.
     /// </summary>
     public static List<ScopeChoice> AvailableLevels(Document? doc)

@@ -1,4 +1,11 @@
+using System.IO;
 using System.Text;
+using WpfButton = System.Windows.Controls.Button;
+using WpfCheckBox = System.Windows.Controls.CheckBox;
+using WpfListBox = System.Windows.Controls.ListBox;
+using WpfListView = System.Windows.Controls.ListView;
+using WpfRadioButton = System.Windows.Controls.RadioButton;
+using WpfTextBlock = System.Windows.Controls.TextBlock;
 
 namespace Veltavex.Tools.LineLength;
 
@@ -35,6 +42,28 @@ public sealed class LineLengthWindow : Veltavex.Shared.Ui.PyXamlWindow
     private int    _skippedCount;
     private bool   _hasCurrentResults;
     private bool   _loadingState;
+
+    public LineLengthWindow(Veltavex.Shared.Tools.ToolLaunchContext context)
+        : base("Tools/LineLength/ui.xaml", context?.MainWindowHandle, true)
+    {
+        _context = context ?? throw new ArgumentNullException(nameof(context));
+        _uidoc = context.UiDoc!;
+        _doc = context.Doc ?? throw new InvalidOperationException("No active Revit document found.");
+        _config = new Veltavex.Shared.Core.UserConfig.ConfigManager("line_length", Defaults);
+        _availableViews = LineLengthService.AvailableViews(_doc);
+        _availableStyles = LineLengthService.AvailableLineStyles(_doc);
+        _availableLevels = LineLengthService.AvailableLevels(_doc);
+
+        SetupViewList();
+        SetupLineTypesList();
+        SetupLevelsList();
+        SetupResultsView();
+        // Restoring controls fires their change handlers; the flag keeps them from clearing results.
+        _loadingState = true;
+        try { LoadState(); }
+        finally { _loadingState = false; }
+        ClearResults();
+    }
 
     private WpfRadioButton?ProjectScopeRadio => Find<WpfRadioButton>("AllElementsRadioButton");
     private WpfRadioButton?ActiveViewScopeRadio => Find<WpfRadioButton>("CurrentViewRadioButton");
@@ -471,17 +500,17 @@ public sealed class LineLengthWindow : Veltavex.Shared.Ui.PyXamlWindow
                 viewChoice?.ElementId,
                 includeDetail: IncludeDetailCheck?.IsChecked == true,
                 includeModel: IncludeModelCheck?.IsChecked == true,
-                cancelCheck: () => progress.Cancelled,
-                onProgress: (cur, tot) => progress.UpdateProgress(cur, Math.Max(1, tot), "Collecting lines..."));
+                cancelled: () => progress.Cancelled,
+                progress: (cur, tot) => progress.UpdateProgress(cur, Math.Max(1, tot), "Collecting lines..."));
 
             calculation = LineLengthService.CalculateLengths(
                 _doc,
                 elements,
                 selectedLineStyles,
                 levelIds,
-                allLevels: AllLevelsCheck?.IsChecked == true,
-                cancelCheck: () => progress.Cancelled,
-                onProgress: (cur, tot) => progress.UpdateProgress(cur, Math.Max(1, tot), "Calculating lengths..."));
+                includeUnassigned: AllLevelsCheck?.IsChecked == true,
+                cancelled: () => progress.Cancelled,
+                progress: (cur, tot) => progress.UpdateProgress(cur, Math.Max(1, tot), "Calculating lengths..."));
         }
         catch (LineLengthCancelledException)
         {
@@ -599,13 +628,13 @@ public sealed class LineLengthWindow : Veltavex.Shared.Ui.PyXamlWindow
                 _totalLength,
                 scopeLabel,
                 _skippedCount,
-                palette: "style_level_chain",
-                sidebarWidth: 5,
-                markdownNotes: true,
-                showVisualDashboard: true,
-                scope: "project",
-                badgeScope: "project",
-                hasSelection: true);
+                groupMode: "style_level_chain",
+                toleranceMm: 5,
+                includeDetail: true,
+                includeModel: true,
+                scopeMode: "project",
+                unitMode: "project",
+                includeTJunctions: true);
             // The report is always written to the same temp file name, so each run replaces the
             // previous dashboard file.
             var tempPath = Path.Combine(Path.GetTempPath(), "veltavex_line_length_report.html");
@@ -615,10 +644,10 @@ public sealed class LineLengthWindow : Veltavex.Shared.Ui.PyXamlWindow
             Veltavex.Shared.Reports.ReportLauncher.OpenSavedHtmlReport(
                 html,
                 title: "Solve Veltavex — Line Length Interactive Studio",
-                savedPath: tempPath,
+                outputPath: tempPath,
                 doc: _doc,
                 uidoc: _uidoc,
-                parent: this);
+                classicWin: this);
         }
         catch (Exception ex)
         {
@@ -668,8 +697,8 @@ public sealed class LineLengthWindow : Veltavex.Shared.Ui.PyXamlWindow
                 LineLengthService.LineReport(_doc, _results, _totalLength, () => progress.Cancelled, (cur, tot) => progress.UpdateProgress(cur, Math.Max(1, tot))),
                 filePath,
                 fileFormat,
-                cancelCheck: () => progress.Cancelled,
-                onProgress: (cur, tot) => progress.UpdateProgress(cur, Math.Max(1, tot)));
+                cancellationRequested: () => progress.Cancelled,
+                progress: (cur, tot) => progress.UpdateProgress(cur, Math.Max(1, tot)));
         }
         catch (LineLengthCancelledException)
         {

@@ -1557,7 +1557,8 @@ namespace Veltavex.Tools.RemoveCategories
                 "remove_categories",
                 T("CANLI V/G KATEGORİ YÖNETİCİSİ — 5 SEKME / 5 KAPSAM / DRY-RUN / UNDO", "LIVE V/G CATEGORY MANAGER — 5 TABS / 5 SCOPES / DRY-RUN / UNDO"),
                 T("View.SetCategoryHidden · Model · Annotation · Analytical · Imports (DWG) · Geri Al / Yinele", "View.SetCategoryHidden · Model · Annotation · Analytical · Imports (DWG) · Undo / Redo"),
-                fullBody
+                fullBody,
+                string.Empty
             );
 
             // JS scripts (language-aware)

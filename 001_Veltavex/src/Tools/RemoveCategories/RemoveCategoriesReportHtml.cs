@@ -177,7 +177,7 @@ namespace Veltavex.Tools.RemoveCategories
                     {
                         // Blank entries after conversion are skipped, so the line is printed only
                         // when at least one real group name remains.
-                        string clean = TurkishText.ToUnicode(g, sanitizeColorText: true).Trim();
+                        string clean = TurkishText.ToUnicode(g, repairMojibake: true).Trim();
                         if (!string.IsNullOrEmpty(clean))
                         {
                             groups.Add(clean);
@@ -307,7 +307,7 @@ namespace Veltavex.Tools.RemoveCategories
         /// </summary>
         private static string Esc(object? val)
         {
-            return PyText.HtmlEscape(TurkishText.ToUnicode(val, sanitizeColorText: true), escapeQuote: true);
+            return PyText.HtmlEscape(TurkishText.ToUnicode(val, repairMojibake: true), quote: true);
         }
 
         /// <summary>
@@ -360,9 +360,9 @@ namespace Veltavex.Tools.RemoveCategories
         private static string KpiCard(string label, string val, string sub)
         {
             return $"<div class='rpt-kpi'>" +
-                   $"<div class='rpt-kpi-lbl'>{PyText.HtmlEscape(label, escapeQuote: true)}</div>" +
-                   $"<div class='rpt-kpi-val'>{PyText.HtmlEscape(val, escapeQuote: true)}</div>" +
-                   $"<div class='rpt-kpi-sub'>{PyText.HtmlEscape(sub, escapeQuote: true)}</div>" +
+                   $"<div class='rpt-kpi-lbl'>{PyText.HtmlEscape(label, quote: true)}</div>" +
+                   $"<div class='rpt-kpi-val'>{PyText.HtmlEscape(val, quote: true)}</div>" +
+                   $"<div class='rpt-kpi-sub'>{PyText.HtmlEscape(sub, quote: true)}</div>" +
                    $"</div>";
         }
 
@@ -372,7 +372,7 @@ namespace Veltavex.Tools.RemoveCategories
             // fallback is used for blanks as well as missing keys.
             if (dict.TryGetValue(key, out var v) && v != null)
             {
-                string s = TurkishText.ToUnicode(v, sanitizeColorText: true);
+                string s = TurkishText.ToUnicode(v, repairMojibake: true);
                 if (!string.IsNullOrEmpty(s))
                 {
                     return s;

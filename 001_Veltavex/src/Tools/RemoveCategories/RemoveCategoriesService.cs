@@ -6,7 +6,6 @@ namespace Veltavex.Tools.RemoveCategories {
 	using System.Linq;
 	using System.Text.RegularExpressions;
 	using Autodesk.Revit.DB;
-	using Autodesk.Revit.DB.Analysis;
 	using Autodesk.Revit.UI;
 	using Veltavex.Shared.Core;
 	using Veltavex.Shared.Reports;
@@ -239,7 +238,7 @@ namespace Veltavex.Tools.RemoveCategories {
 		/// <summary>Builds a preview plan; callers must apply it or discard it.</summary>
 		public static CategorySelectionPlan.VisibilityOperationPlan PrepareHide(
 			Document doc, IEnumerable<View> targets, IEnumerable<object> categoryIds,
-			Action<int, int> progressCallback=null, Func<bool> isCancelled=null, bool desiredHidden=true) {
+			Action<int, int> progress=null, Func<bool> isCancelled=null, bool hidden=true) {
 			if(doc==null) {
 				throw new ArgumentNullException("doc");
 			}
@@ -262,7 +261,7 @@ namespace Veltavex.Tools.RemoveCategories {
 			var plan=new CategorySelectionPlan.VisibilityOperationPlan {
 				DocumentTag=doc,
 				TargetCount=materialisedTargets.Count,
-				DesiredHidden=desiredHidden,
+				DesiredHidden=hidden,
 			};
 			// Floored at 1 so the progress reporter never divides by zero when there are no
 			// targets or no categories, for example 0 targets give total 1.
@@ -271,7 +270,7 @@ namespace Veltavex.Tools.RemoveCategories {
 			foreach(var target in materialisedTargets) {
 				foreach(var key in categories) {
 					processed++;
-					progressCallback?.Invoke(processed, total);
+					progress?.Invoke(processed, total);
 					if(isCancelled!=null && isCancelled()) {
 						throw new VisibilityCancelled("Category visibility preparation was cancelled.");
 					}
@@ -301,13 +300,13 @@ namespace Veltavex.Tools.RemoveCategories {
 						TargetUniqueId=target.UniqueId,
 						CategoryId=key,
 						Before=before,
-						After=desiredHidden,
+						After=hidden,
 						Template=template,
 					};
 					// Every supported pair is recorded in Snapshots. Only pairs whose state will
 					// flip go into Changes, and the rest increment Unchanged.
 					plan.Snapshots.Add(snapshot);
-					if(before==desiredHidden) plan.Unchanged++;
+					if(before==hidden) plan.Unchanged++;
 					else plan.Changes.Add(snapshot);
 				}
 			}
@@ -317,8 +316,8 @@ namespace Veltavex.Tools.RemoveCategories {
 		/// <summary>Applies a previously prepared preview inside one Revit transaction.</summary>
 		public static int ApplyVisibility(
 			Document doc, CategorySelectionPlan.VisibilityOperationPlan plan,
-			bool restore=false,
-			Action<int, int> progressCallback=null, Func<bool> isCancelled=null,
+			bool restoreSnapshot=false,
+			Action<int, int> progress=null, Func<bool> isCancelled=null,
 			string transactionName=null) {
 			if(doc==null) throw new ArgumentNullException("doc");
 			if(plan==null) throw new ArgumentNullException("plan");
@@ -328,7 +327,7 @@ namespace Veltavex.Tools.RemoveCategories {
 			// A restore replays only the recorded changes. A forward apply validates every
 			// snapshot, unchanged ones included, so any drift since the preview aborts the whole
 			// run.
-			var snapshots=restore ? plan.Changes
+			var snapshots=restoreSnapshot ? plan.Changes
 				: plan.Snapshots.Count>0 ? plan.Snapshots : plan.Changes;
 			// Revalidate every change before entering the Revit transaction so a
 			// stale History snapshot cannot partially apply.
@@ -354,7 +353,7 @@ namespace Veltavex.Tools.RemoveCategories {
 				}
 				// A forward apply expects the target still at Before; a restore expects it still
 				// at After, the state this plan left behind.
-				var expectedCurrent=restore ? snapshot.After : snapshot.Before;
+				var expectedCurrent=restoreSnapshot ? snapshot.After : snapshot.Before;
 				if(view.GetCategoryHidden(categoryId)!=expectedCurrent) {
 					throw new ArgumentException("Category visibility changed since this operation. Use Revit Undo or refresh the tool.");
 				}
@@ -379,7 +378,7 @@ namespace Veltavex.Tools.RemoveCategories {
 			// as success.
 			void VerifyRetained() {
 				foreach(var item in resolvedChanges) {
-					var expected=restore ? item.Before : item.After;
+					var expected=restoreSnapshot ? item.Before : item.After;
 					if(item.View.GetCategoryHidden(item.Category)!=expected) {
 						throw new InvalidOperationException("Revit did not retain all category visibility changes.");
 					}
@@ -388,14 +387,14 @@ namespace Veltavex.Tools.RemoveCategories {
 
 			Transactions.ExecuteChecked(doc, label, () => {
 				for(var i=0; i<resolvedChanges.Count; i++) {
-					progressCallback?.Invoke(i+1, resolvedChanges.Count);
+					progress?.Invoke(i+1, resolvedChanges.Count);
 					// Throwing inside the transaction body leaves no partial write behind, which
 					// the message relies on.
 					if(isCancelled!=null && isCancelled()) {
 						throw new VisibilityCancelled("Category visibility update was cancelled; no views were modified.");
 					}
 					var item=resolvedChanges[i];
-					var expected=restore ? item.Before : item.After;
+					var expected=restoreSnapshot ? item.Before : item.After;
 					item.View.SetCategoryHidden(item.Category, expected);
 				}
 				// Regenerate runs before the in-transaction check so the read-back sees the state
@@ -433,7 +432,7 @@ namespace Veltavex.Tools.RemoveCategories {
 				return result;
 			}
 			result["active_view_id"]=Ids.Text(activeView.Id);
-			result["active_view_name"]=TurkishText.ToUnicode(activeView.Name, collapseWhitespace: true);
+			result["active_view_name"]=TurkishText.ToUnicode(activeView.Name, repairMojibake: true);
 			if(activeView.IsTemplate) {
 				return result;
 			}
@@ -455,7 +454,7 @@ namespace Veltavex.Tools.RemoveCategories {
 				return result;
 			}
 
-			var templateName=TurkishText.ToUnicode(templateView.Name, collapseWhitespace: true);
+			var templateName=TurkishText.ToUnicode(templateView.Name, repairMojibake: true);
 			result["template_id"]=Ids.Text(templateView.Id);
 			result["template_name"]=templateName;
 
@@ -490,7 +489,7 @@ namespace Veltavex.Tools.RemoveCategories {
 				result["is_locked"]=true;
 				result["controlled_groups"]=controlledGroups;
 				result["warning_tr"]=
-					$"Aktif görünüm '{TurkishText.ToUnicode(activeView.Name, collapseWhitespace: true)}', '{templateName}' View Template'i tarafından kontrol ediliyor " +
+					$"Aktif görünüm '{TurkishText.ToUnicode(activeView.Name, repairMojibake: true)}', '{templateName}' View Template'i tarafından kontrol ediliyor " +
 					$"({string.Join(", ", controlledGroups.Select(c => c?.ToString()))}). " +
 					"Doğrudan görünüm yerine şablonu güncelleyin veya 'Şablonu da Güncelle' seçeneğini kullanın.";
 			}
@@ -538,7 +537,7 @@ namespace Veltavex.Tools.RemoveCategories {
 				}
 
 				var key=CategorySelectionPlan.CategoryKey(catId);
-				var catName=TurkishText.ToUnicode(cat.Name, collapseWhitespace: true);
+				var catName=TurkishText.ToUnicode(cat.Name, repairMojibake: true);
 				// Keyed by category key, so a duplicate key overwrites the earlier record instead
 				// of adding a second one.
 				catalog[tabKey][key]=new CategorySelectionPlan.CategorySelectionRecord {
@@ -565,7 +564,7 @@ namespace Veltavex.Tools.RemoveCategories {
 								continue;
 							}
 							var subKey=CategorySelectionPlan.CategoryKey(subId);
-							var subName=TurkishText.ToUnicode(sub.Name, collapseWhitespace: true);
+							var subName=TurkishText.ToUnicode(sub.Name, repairMojibake: true);
 							catalog[tabKey][subKey]=new CategorySelectionPlan.CategorySelectionRecord {
 								Id=subKey,
 								Name=subName,
@@ -593,7 +592,7 @@ namespace Veltavex.Tools.RemoveCategories {
 				return null;
 			}
 			var catId=Ids.SignedValue(cat.Id);
-			var name=TurkishText.ToUnicode(cat.Name, collapseWhitespace: true);
+			var name=TurkishText.ToUnicode(cat.Name, repairMojibake: true);
 
 			// This resolver works on the category itself and does not climb parents or apply the
 			// exclusion set, so it can disagree with GetCategoryGroup.
@@ -721,7 +720,7 @@ namespace Veltavex.Tools.RemoveCategories {
 			}
 			uiDoc.ActiveView=view;
 			// Falls back to the numeric id when the view name is null.
-			var safeName=TurkishText.ToUnicode(view.Name ?? viewId.ToString(CultureInfo.InvariantCulture), collapseWhitespace: true);
+			var safeName=TurkishText.ToUnicode(view.Name ?? viewId.ToString(CultureInfo.InvariantCulture), repairMojibake: true);
 			if(isEn) {
 				return $"Activated view '{safeName}' (ID: {viewId}).";
 			}
@@ -736,7 +735,7 @@ namespace Veltavex.Tools.RemoveCategories {
 		/// Two flat plain-dictionary lists: category rows and target rows.
 		/// </summary>
 		public static (List<Dictionary<string, object>> Categories, List<Dictionary<string, object>> Targets)
-			CollectStudioInventory(Document doc, Action<int, int, string> progressCallback=null, Func<bool> isCancelled=null) {
+			CollectStudioInventory(Document doc, Action<int, int, string> progress=null, Func<bool> isCancelled=null) {
 			var categories=new List<Dictionary<string, object>>();
 			var targets=new List<Dictionary<string, object>>();
 			if(doc==null) {
@@ -759,7 +758,7 @@ namespace Veltavex.Tools.RemoveCategories {
 						if(isCancelled!=null && isCancelled()) {
 							throw new VisibilityCancelled("Category inventory scan was cancelled.");
 						}
-						progressCallback?.Invoke(Math.Min(45, 10 + (totalSeen/10)), 100, null);
+						progress?.Invoke(Math.Min(45, 10 + (totalSeen/10)), 100, null);
 					}
 					if(cat==null) {
 						continue;
@@ -781,7 +780,7 @@ namespace Veltavex.Tools.RemoveCategories {
 					catch { continue; }
 					if(catId==0 || catId==-1) continue;
 					var key=CategorySelectionPlan.CategoryKey(catId);
-					var catName=TurkishText.ToUnicode(cat.Name, collapseWhitespace: true);
+					var catName=TurkishText.ToUnicode(cat.Name, repairMojibake: true);
 
 					int subCount=0;
 					try {
@@ -821,7 +820,7 @@ namespace Veltavex.Tools.RemoveCategories {
 								catch { continue; }
 								if(subId==0 || subId==-1) continue;
 								var subKey=CategorySelectionPlan.CategoryKey(subId);
-								var subName=TurkishText.ToUnicode(sub.Name, collapseWhitespace: true);
+								var subName=TurkishText.ToUnicode(sub.Name, repairMojibake: true);
 								string subState="Visible";
 								if(active!=null) {
 									try {
@@ -872,7 +871,7 @@ namespace Veltavex.Tools.RemoveCategories {
 					if(isCancelled!=null && isCancelled()) throw new VisibilityCancelled("Target view inventory scan was cancelled.");
 					// Views fill the 50–80 band in proportion, checked every 40 views. For 400
 					// views, the 200th reports 50+15=65.
-					progressCallback?.Invoke(progressState + (int)Math.Round(30.0 * viewsSeen / viewsTotal), 100, null);
+					progress?.Invoke(progressState + (int)Math.Round(30.0 * viewsSeen / viewsTotal), 100, null);
 				}
 				var view=element as View;
 				if(view==null || !view.IsValidObject) {
@@ -886,7 +885,7 @@ namespace Veltavex.Tools.RemoveCategories {
 				catch {
 					continue;
 				}
-				var name=TurkishText.ToUnicode(view.Name, collapseWhitespace: true);
+				var name=TurkishText.ToUnicode(view.Name, repairMojibake: true);
 				// Views whose normalised name is empty are left out of the inventory.
 				if(string.IsNullOrEmpty(name)) continue;
 				var kind=view.IsTemplate ? "View Template" : "View";
@@ -901,7 +900,7 @@ namespace Veltavex.Tools.RemoveCategories {
 						if(tid!=null && Ids.SignedValue(tid)>0) {
 							var tv=doc.GetElement(tid) as View;
 							if(tv!=null) {
-								templateName=TurkishText.ToUnicode(tv.Name, collapseWhitespace: true);
+								templateName=TurkishText.ToUnicode(tv.Name, repairMojibake: true);
 								templateLocked=true;
 							}
 						}
@@ -991,20 +990,20 @@ namespace Veltavex.Tools.RemoveCategories {
 				string id, name;
 				object vid, vname;
 				id=TurkishText.ToUnicode(
-					c.TryGetValue("category_id", out vid)?vid:string.Empty, collapseWhitespace: true);
+					c.TryGetValue("category_id", out vid)?vid:string.Empty, repairMojibake: true);
 				name=TurkishText.ToUnicode(
-					c.TryGetValue("category_name", out vname)?vname:string.Empty, collapseWhitespace: true);
+					c.TryGetValue("category_name", out vname)?vname:string.Empty, repairMojibake: true);
 				string parentName;
 				object pn;
 				parentName=TurkishText.ToUnicode(
-					c.TryGetValue("parent_name", out pn)?pn:"Model", collapseWhitespace: true);
+					c.TryGetValue("parent_name", out pn)?pn:"Model", repairMojibake: true);
 				string group;
 				object g;
 				long cid;
 				// When a row has no category_group, the tab is classified from parent name, id and
 				// name. An id that does not parse is passed as -1.
 				group=c.TryGetValue("category_group", out g) && g!=null
-					? TurkishText.ToUnicode(g, collapseWhitespace: true)
+					? TurkishText.ToUnicode(g, repairMojibake: true)
 					: CategorySelectionPlan.ClassifyCategoryTab(
 						parentName, long.TryParse(id, NumberStyles.Integer, CultureInfo.InvariantCulture, out cid)?cid:-1L, name);
 				object subs, stat;
@@ -1015,7 +1014,7 @@ namespace Veltavex.Tools.RemoveCategories {
 					["parent_name"]=parentName,
 					["subcategory_count"]=Convert.ToString(c.TryGetValue("subcategory_count", out subs) && subs!=null?subs:0, CultureInfo.InvariantCulture),
 					["active_state"]=TurkishText.ToUnicode(
-						c.TryGetValue("active_state", out stat)?stat:"Visible", collapseWhitespace: true),
+						c.TryGetValue("active_state", out stat)?stat:"Visible", repairMojibake: true),
 				};
 			}).ToList();
 
@@ -1023,15 +1022,15 @@ namespace Veltavex.Tools.RemoveCategories {
 				object tid, tname, kind, vtype, tpname;
 				return new Dictionary<string, object>(StringComparer.Ordinal) {
 					["element_id"]=TurkishText.ToUnicode(
-						t.TryGetValue("target_id", out tid)?tid:string.Empty, collapseWhitespace: true),
+						t.TryGetValue("target_id", out tid)?tid:string.Empty, repairMojibake: true),
 					["target_name"]=TurkishText.ToUnicode(
-						t.TryGetValue("target_name", out tname)?tname:string.Empty, collapseWhitespace: true),
+						t.TryGetValue("target_name", out tname)?tname:string.Empty, repairMojibake: true),
 					["kind"]=TurkishText.ToUnicode(
-						t.TryGetValue("kind", out kind)?kind:"View", collapseWhitespace: true),
+						t.TryGetValue("kind", out kind)?kind:"View", repairMojibake: true),
 					["view_type"]=TurkishText.ToUnicode(
-						t.TryGetValue("view_type", out vtype)?vtype:"-", collapseWhitespace: true),
+						t.TryGetValue("view_type", out vtype)?vtype:"-", repairMojibake: true),
 					["template_name"]=TurkishText.ToUnicode(
-						t.TryGetValue("template_name", out tpname)?tpname:"-", collapseWhitespace: true),
+						t.TryGetValue("template_name", out tpname)?tpname:"-", repairMojibake: true),
 				};
 			}).ToList();
 

@@ -103,9 +103,7 @@ namespace Veltavex.Tools.RemoveCategories
             Dictionary<string, object?> renderData = RemoveCategoriesService.RenderCategoryVisibilityHtmlReport(
                 cats,
                 targets,
-                targetScope: null,
-                returnData: false,
-                language: language);
+                lang: language);
 
             // Only rows whose active_state is exactly "Hidden" (ignoring case) are counted.
             int hiddenCat = cats.Count(c => c.TryGetValue("active_state", out object? s) && string.Equals(TurkishText.ToUnicode(s), "Hidden", StringComparison.OrdinalIgnoreCase));
@@ -403,7 +401,7 @@ namespace Veltavex.Tools.RemoveCategories
                 string targetScope = GetString(_settings, "target_scope", "active_view").Trim().ToLowerInvariant();
                 // The target_active_template flag widens only the plain active_view scope, and
                 // only for this request; the stored setting is unchanged.
-                if (payload.TryGetValue("target_active_template", out object? raw4) && raw4.Truthy() && targetScope == "active_view")
+                if (payload.TryGetValue("target_active_template", out object? raw4) && Truthy(raw4) && targetScope == "active_view")
                 {
                     targetScope = "active_and_template";
                 }
@@ -1011,7 +1009,7 @@ namespace Veltavex.Tools.RemoveCategories
                 {
                     // Quick-preset flags are stored as booleans. Any non-null value is coerced by
                     // truthiness, so a present false clears the flag.
-                    _settings[catKey] = val.Truthy();
+                    _settings[catKey] = Truthy(val);
                 }
             }
         }
@@ -1318,10 +1316,10 @@ namespace Veltavex.Tools.RemoveCategories
             var seen = new HashSet<long>();
             if (doc.Settings?.Categories == null) return ids;
 
-            bool preImports = settings.TryGetValue("preset_imports", out object? rawI) && rawI.Truthy();
-            bool preAnalytical = settings.TryGetValue("preset_analytical", out object? rawA) && rawA.Truthy();
-            bool preMep = settings.TryGetValue("preset_mep", out object? rawM) && rawM.Truthy();
-            bool preFurniture = settings.TryGetValue("preset_furniture", out object? rawF) && rawF.Truthy();
+            bool preImports = settings.TryGetValue("preset_imports", out object? rawI) && Truthy(rawI);
+            bool preAnalytical = settings.TryGetValue("preset_analytical", out object? rawA) && Truthy(rawA);
+            bool preMep = settings.TryGetValue("preset_mep", out object? rawM) && Truthy(rawM);
+            bool preFurniture = settings.TryGetValue("preset_furniture", out object? rawF) && Truthy(rawF);
             // If no quick-preset flag is set, it returns early without walking the categories.
             if (!preImports && !preAnalytical && !preMep && !preFurniture) return ids;
 

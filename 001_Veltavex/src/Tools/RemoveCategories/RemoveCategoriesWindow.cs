@@ -236,8 +236,8 @@ namespace Veltavex.Tools.RemoveCategories
             }
             // Sorting uses the TrFold key with ordinal comparison, so the order does not depend on
             // the current culture.
-            _viewTemplates = templates.OrderBy(x => x.Name.TrFold(), StringComparer.Ordinal).ToList();
-            _views = views.OrderBy(x => x.Name.TrFold(), StringComparer.Ordinal).ToList();
+            _viewTemplates = templates.OrderBy(x => TurkishText.TrFold(x.Name), StringComparer.Ordinal).ToList();
+            _views = views.OrderBy(x => TurkishText.TrFold(x.Name), StringComparer.Ordinal).ToList();
             if (_viewTemplatesList != null) _viewTemplatesList.ItemsSource = new System.Collections.ObjectModel.ObservableCollection<ViewCheckItem>(_viewTemplates);
             if (_viewsList != null) _viewsList.ItemsSource = new System.Collections.ObjectModel.ObservableCollection<ViewCheckItem>(_views);
         }
@@ -270,8 +270,8 @@ namespace Veltavex.Tools.RemoveCategories
                     catch { /* ignore */ }
                 }
             }
-            _allModelCategories = model.OrderBy(x => x.Name.TrFold(), StringComparer.Ordinal).ToList();
-            _allAnnotationCategories = annotation.OrderBy(x => x.Name.TrFold(), StringComparer.Ordinal).ToList();
+            _allModelCategories = model.OrderBy(x => TurkishText.TrFold(x.Name), StringComparer.Ordinal).ToList();
+            _allAnnotationCategories = annotation.OrderBy(x => TurkishText.TrFold(x.Name), StringComparer.Ordinal).ToList();
             RefreshCategoryTrees();
         }
 

@@ -10,7 +10,7 @@ using Autodesk.Revit.UI;
 using Veltavex.Room3DName;
 using Veltavex.Shared.Core;
 using Veltavex.Shared.Core.TagTool;
-using Veltavex.Shared.Core.UserConfig;
+using static Veltavex.Shared.Core.UserConfig;
 using Veltavex.Shared.Reports;
 using Veltavex.Shared.Revit;
 using Veltavex.Shared.Studio;
@@ -652,7 +652,7 @@ namespace Veltavex.Tools.Room3DName
                         defExt,
                         defName,
                         isXlsx ? "3D Room Name Excel Export" : "3D Room Name CSV Export",
-                        isXlsx ? "Excel Workbook (*.xlsx)|*.xlsx" : "CSV (*.csv)|*.csv", "room_3d_name", null, null, null, null);
+                        isXlsx ? "Excel Workbook (*.xlsx)|*.xlsx" : "CSV (*.csv)|*.csv", "room_3d_name");
                     if (string.IsNullOrWhiteSpace(exportPath))
                     {
                         return Json.Dumps(new Dictionary<string, object?>

@@ -179,7 +179,7 @@ public sealed class Room3DNameWindow : PyXamlWindow
         {
             // The progress callback and the window share cancellation: either the cancel button or
             // the dialog's own cancel stops the sync.
-            using var progress = new ProgressDialog("3D room labels ({value}/{max_value})", canCancel: true);
+            using var progress = new ProgressDialog("3D room labels ({value}/{max_value})", cancellable: true);
             LastSyncSummary = Room3DNameService.SyncRoomLabels(
                 _doc,
                 _familyPath,

@@ -474,8 +474,8 @@ namespace Veltavex.Tools.RoomBookAutopilot
                     var exportResult = ReportExport.ExportReport(
                         csvHeaders, csvRows, fullPath,
                         isExcel ? "Excel" : "CSV",
-                        numericCols: new[] { "AreaM2", "EffectiveScale" },
-                        sheetName: "Room Book Plan");
+                        numericHeaders: new[] { "AreaM2", "EffectiveScale" },
+                        title: "Room Book Plan");
                     string savedPath;
                     object savedObj;
                     // The exporter may report a different final path than the one requested; that

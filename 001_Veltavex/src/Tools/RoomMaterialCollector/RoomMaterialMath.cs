@@ -573,7 +573,7 @@ namespace Veltavex.Tools.RoomMaterialCollector
             {
                 return fallback;
             }
-            return TurkishText.ToUnicode(value, applyMojibakeRepair: true);
+            return TurkishText.ToUnicode(value, repairMojibake: true);
         }
 
         /// <summary>
@@ -638,7 +638,7 @@ namespace Veltavex.Tools.RoomMaterialCollector
                 {
                     if (item != null)
                     {
-                        headers.Add(TurkishText.ToUnicode(item, applyMojibakeRepair: true));
+                        headers.Add(TurkishText.ToUnicode(item, repairMojibake: true));
                     }
                 }
             }
@@ -889,7 +889,7 @@ namespace Veltavex.Tools.RoomMaterialCollector
         /// </summary>
         public static string FormatCsvCell(object value)
         {
-            var str = value == null ? string.Empty : TurkishText.ToUnicode(value, applyMojibakeRepair: true);
+            var str = value == null ? string.Empty : TurkishText.ToUnicode(value, repairMojibake: true);
             if (str.Contains(",") || str.Contains("\"") || str.Contains("\n") || str.Contains("\r"))
             {
                 return "\"" + str.Replace("\"", "\"\"") + "\"";

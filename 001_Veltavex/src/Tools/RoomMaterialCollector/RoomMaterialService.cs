@@ -489,8 +489,8 @@ namespace Veltavex.Tools.RoomMaterialCollector
                 headers,
                 rows,
                 path,
-                extension: "Excel",
-                floatColumns: new[]
+                label: "Excel",
+                numericHeaders: new[]
                 {
                     "Area (m²)", "Volume (m³)",
                     "Wall Net Area (m²)", "Wall Gross Area (m²)",
@@ -499,7 +499,7 @@ namespace Veltavex.Tools.RoomMaterialCollector
                     "Finish Est. Volume (m³)",
                     "Skirting Gross (m)", "Skirting Net (m)", "Skirting Area (m²)"
                 },
-                sheetName: "Room Materials");
+                title: "Room Materials");
         }
 
         // ---------------------------------------------

@@ -595,11 +595,7 @@ namespace Veltavex.Tools.RoomMaterialCollector
                         defaultFileName,
                         act == "export_xlsx" ? "Oda Malzeme Raporunu Excel (.xlsx) Olarak Kaydet" : (act == "export_html" ? "Oda Malzeme Raporunu HTML Olarak Kaydet" : "Oda Malzeme Raporunu CSV Olarak Kaydet"),
                         filter,
-                        ConfigSectionName,
-                        null,
-                        null,
-                        null,
-                        null);
+                        ConfigSectionName);
                     // Closing the picker is not an error. It replies ok with cancelled set, and no
                     // file is written.
                     if (string.IsNullOrWhiteSpace(destPath))

@@ -254,7 +254,7 @@ public sealed class RoomMaterialWindow : PyXamlWindow
         {
             // The progress dialog is disposed before the file is written, so it covers only
             // collection and its cancel button only affects CollectReport.
-            using (var progress = new ProgressDialog("Collecting Room Materials", canCancel: true))
+            using (var progress = new ProgressDialog("Collecting Room Materials", cancellable: true))
             {
                 report = RoomMaterialService.CollectReport(
                     _doc, rooms,

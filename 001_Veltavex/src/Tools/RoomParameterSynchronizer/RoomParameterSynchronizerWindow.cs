@@ -419,7 +419,7 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
             {
                 var targetRooms = ViewModel.TargetRooms.ToList();
                 if (targetRooms.Count == 0) { ViewModel.StatusMessage = "No reviewed target rooms to export. Click 'Review matches' first."; return; }
-                var path = ReportExport.PickExportFile("csv", "RoomParameterSync_Report.csv", "Save Room Parameter Synchronization Report", "CSV Files (*.csv)|*.csv", "room_sync", null, null, null, null);
+                var path = ReportExport.PickExportFile("csv", "RoomParameterSync_Report.csv", "Save Room Parameter Synchronization Report", "CSV Files (*.csv)|*.csv", "room_sync");
                 if (string.IsNullOrWhiteSpace(path)) return;
 
                 var selectedParameters = ViewModel.SelectedParameters.ToList();
@@ -451,7 +451,7 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
             {
                 var targetRooms = ViewModel.TargetRooms.ToList();
                 if (targetRooms.Count == 0) { ViewModel.StatusMessage = "Dışa aktarılacak incelenmiş hedef oda yok. Önce 'Eşleşmeleri İncele' çalıştırın."; return; }
-                var path = ReportExport.PickExportFile("xlsx", "RoomParameterSync_Report.xlsx", "Oda Parametre Senkronizasyon Excel Raporu Kaydet", "Excel Files (*.xlsx)|*.xlsx", "room_sync", null, null, null, null);
+                var path = ReportExport.PickExportFile("xlsx", "RoomParameterSync_Report.xlsx", "Oda Parametre Senkronizasyon Excel Raporu Kaydet", "Excel Files (*.xlsx)|*.xlsx", "room_sync");
                 if (string.IsNullOrWhiteSpace(path)) return;
 
                 var selectedParameters = ViewModel.SelectedParameters.ToList();

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Veltavex.Shared.Core;
-using Veltavex.Shared.Core.UserConfig;
+using static Veltavex.Shared.Core.UserConfig;
 using Veltavex.Shared.Revit;
 using Veltavex.Shared.Ui;
 using Units = Veltavex.Shared.Revit.Units;

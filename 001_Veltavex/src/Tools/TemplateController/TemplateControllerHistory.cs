@@ -54,10 +54,15 @@ namespace Veltavex.Tools.TemplateController
                 // error.
                 var data = Json.Parse(raw, 128) as IDictionary<string, object>;
                 if (data == null) return empty;
+                var rollbacks = ToDictList(data.TryGetValue("rollbacks", out var rb) ? rb : null);
+                // Each batch's entries are read back as rows too, so rollback and its CSV export
+                // find them after a reload.
+                foreach (var batch in rollbacks)
+                    if (batch.TryGetValue("entries", out var en)) batch["entries"] = ToDictList(en);
                 return new Dictionary<string, object>
                 {
                     ["snapshots"] = ToDictList(data.TryGetValue("snapshots", out var sn) ? sn : null),
-                    ["rollbacks"] = ToDictList(data.TryGetValue("rollbacks", out var rb) ? rb : null)
+                    ["rollbacks"] = rollbacks
                 };
             }
             catch

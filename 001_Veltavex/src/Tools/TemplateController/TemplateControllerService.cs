@@ -686,7 +686,7 @@ namespace Veltavex.Tools.TemplateController
 
             // The target is judged by the shared rename rules. Only their normalised name is ever
             // written, never the raw target.
-            var eval = TemplateControllerRules.EvaluateTargetNameForRename(targetName, true);
+            var eval = TemplateControllerRules.EvaluateTargetNameForRename(targetName, false);
             bool isAllowed = (eval["is_allowed"] is bool b && b);
             if (!isAllowed)
             {

@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Veltavex.Shared.Core;
@@ -111,7 +112,7 @@ public sealed class UnderlayViewPrepStudio : IStudioToolHandler
                     if (view is not null)
                     {
                         uidoc.ActiveView = view;
-                        var openVn = TurkishText.ToUnicode(view.Name ?? openId.ToString(CultureInfo.InvariantCulture), repairMoji: true);
+                        var openVn = TurkishText.ToUnicode(view.Name ?? openId.ToString(CultureInfo.InvariantCulture), repairMojibake: true);
                         return BuildJsonResponse(ok: true, L($"'{openVn}' kat planı görünümü aktif olarak açıldı.", $"Activated plan view '{openVn}'."));
                     }
                 }
@@ -331,7 +332,7 @@ public sealed class UnderlayViewPrepStudio : IStudioToolHandler
                     if (openView is not null)
                     {
                         uidoc.ActiveView = openView;
-                        var openVn = TurkishText.ToUnicode(openView.Name ?? openId.ToString(CultureInfo.InvariantCulture), repairMoji: true);
+                        var openVn = TurkishText.ToUnicode(openView.Name ?? openId.ToString(CultureInfo.InvariantCulture), repairMojibake: true);
                         return BuildJsonResponse(ok: true, L($"'{openVn}' kat planı görünümü aktif olarak açıldı.", $"Activated plan view '{openVn}'."));
                     }
                 }
@@ -470,11 +471,10 @@ public sealed class UnderlayViewPrepStudio : IStudioToolHandler
                 if (runDuplicate)
                 {
                     var prefix = GetString(_settings, "working_prefix", string.Empty);
-                    // The suffix is trimmed before use, so its leading " - " from the default is
-                    // lost unless the service adds a separator. A blank suffix falls back to the
-                    // default.
-                    var suffix = GetString(_settings, "working_suffix", " - Working (No Underlay)").Trim();
-                    if (string.IsNullOrEmpty(suffix))
+                    // The suffix is used untrimmed, as the dry run names it. A blank suffix falls
+                    // back to the default.
+                    var suffix = GetString(_settings, "working_suffix", " - Working (No Underlay)");
+                    if (string.IsNullOrWhiteSpace(suffix))
                     {
                         suffix = " - Working (No Underlay)";
                     }
@@ -720,7 +720,7 @@ public sealed class UnderlayViewPrepStudio : IStudioToolHandler
         var names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var item in enumName)
         {
-            var n = TurkishText.ToUnicode(item, repairMoji: true).Trim();
+            var n = TurkishText.ToUnicode(item, repairMojibake: true).Trim();
             if (!string.IsNullOrEmpty(n))
             {
                 names.Add(n);
@@ -734,7 +734,7 @@ public sealed class UnderlayViewPrepStudio : IStudioToolHandler
 
         foreach (var row in ExtractViewDictionaries(summary))
         {
-            var name = row.TryGetValue("view_name", out var vn) ? TurkishText.ToUnicode(vn, repairMoji: true).Trim() : string.Empty;
+            var name = row.TryGetValue("view_name", out var vn) ? TurkishText.ToUnicode(vn, repairMojibake: true).Trim() : string.Empty;
             if (string.IsNullOrEmpty(name) || !names.Contains(name))
             {
                 continue;

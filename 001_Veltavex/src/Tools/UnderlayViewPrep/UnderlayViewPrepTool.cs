@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Veltavex.Shared.Core;
-using Veltavex.Shared.Core.UserConfig;
+using static Veltavex.Shared.Core.UserConfig;
 using Veltavex.Shared.Reports;
 using Veltavex.Shared.Revit;
 using Veltavex.Shared.Studio;
@@ -360,8 +360,8 @@ public sealed class UnderlayViewPrepWindow : PyXamlWindow
         {
             UnderlayViewPrepService.RenderUnderlayPrepHtmlReport(
                 AuditSummary,
-                cleanedViewIds: null,
                 cleanWorkingViews: null,
+                cleanedViewIds: null,
                 title: null,
                 openInBrowser: true,
                 doc: _doc,
@@ -499,7 +499,7 @@ public sealed class UnderlayViewPrepWindow : PyXamlWindow
             VeltavexTheme.BeginWindowOperation(
                 this,
                 isCreateMode ? "Temiz çalışma görünümleri oluşturuluyor..." : "Underlay temizliği uygulanıyor...",
-                totalSteps: 10);
+                progress: 10);
 
             if (isCreateMode)
             {

@@ -330,7 +330,7 @@ namespace Veltavex.Tools.ViewportLine
                             exportReport,
                             targetPath,
                             exportOption,
-                            cancel: null,
+                            cancellationRequested: null,
                             progress: null);
 
                         ctx.ReportProgress(95, 100, isEn ? "Export completed." : "Dışa aktarım tamamlandı.");

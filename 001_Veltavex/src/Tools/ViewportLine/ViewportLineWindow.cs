@@ -5,7 +5,7 @@ using Autodesk.Revit.DB;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Veltavex.Shared.Core.UserConfig;
+using static Veltavex.Shared.Core.UserConfig;
 using Veltavex.Shared.Revit;
 using Veltavex.Shared.Ui;
 using DialogResult = System.Windows.Forms.DialogResult;
@@ -61,7 +61,7 @@ namespace Veltavex.Tools.ViewportLine
         private byte[] _selectedRgb = new byte[3];
 
         public ViewportLineWindow(Autodesk.Revit.UI.UIDocument uidoc, Document doc, List<LinePatternChoice> patternItems, nint? ownerHandle = null)
-            : base(@"Tools/ViewportLine/ui.xaml", ownerHandle, autoShow: true)
+            : base(@"Tools/ViewportLine/ui.xaml", ownerHandle, applyStyle: true)
         {
             _uidoc = uidoc ?? throw new ArgumentNullException(nameof(uidoc));
             _doc = doc ?? throw new ArgumentNullException(nameof(doc));
@@ -276,7 +276,7 @@ namespace Veltavex.Tools.ViewportLine
                     Color = System.Drawing.Color.FromArgb(_selectedRgb[0], _selectedRgb[1], _selectedRgb[2])
                 })
                 {
-                    if (dialog.ShowDialog() == DialogResult.OK)
+                    if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                     {
                         _selectedRgb = new byte[] { dialog.Color.R, dialog.Color.G, dialog.Color.B };
                         UpdateColorPreview();
@@ -288,7 +288,7 @@ namespace Veltavex.Tools.ViewportLine
                 // If the Windows Forms dialog cannot be shown, a fixed list of the same four
                 // presets is offered. The text before the first space, such as "200,30,30", is
                 // parsed back into RGB.
-                var pick = Alerts.SelectFromList(new[] { "0,0,0 (Black)", "100,100,100 (Dark Gray)", "200,30,30 (Red)", "30,90,200 (Blue)" }, title: "Choose Line Color", button: "Select")?.FirstOrDefault();
+                var pick = Alerts.SelectFromList(new[] { "0,0,0 (Black)", "100,100,100 (Dark Gray)", "200,30,30 (Red)", "30,90,200 (Blue)" }, title: "Choose Line Color", buttonName: "Select")?.FirstOrDefault();
                 if (!string.IsNullOrWhiteSpace(pick) && ViewportLineAudit.TryParseRgbText(pick.Split(' ')[0], out var validated))
                 {
                     _selectedRgb = new byte[] { validated.Item1, validated.Item2, validated.Item3 };
@@ -451,7 +451,7 @@ namespace Veltavex.Tools.ViewportLine
             SaveCurrentSettings(linePattern, selectedWeight);
 
             VeltavexTheme.BeginWindowOperation(
-                this, $"Viewport sınır stilleri uygulanıyor ({targets.Count} viewport)...", total: 10);
+                this, $"Viewport sınır stilleri uygulanıyor ({targets.Count} viewport)...", progress: 10);
 
             var color = new Autodesk.Revit.DB.Color(_selectedRgb[0], _selectedRgb[1], _selectedRgb[2]);
             ViewportLineService.ViewportLineRunSummary summary = ViewportLineService.ApplyViewportBoundaryStyle(

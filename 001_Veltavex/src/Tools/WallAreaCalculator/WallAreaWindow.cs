@@ -6,7 +6,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Controls;
 using Autodesk.Revit.DB;
-using Veltavex.Shared.Core.UserConfig;
+using static Veltavex.Shared.Core.UserConfig;
 using Veltavex.Shared.Reports;
 using Veltavex.Shared.Revit;
 using Veltavex.Shared.Tools;
@@ -306,7 +306,7 @@ public sealed class WallAreaWindow : PyXamlWindow
         int skipped = 0;
         try
         {
-            using var progress = new ProgressDialog("Calculating Wall Areas", showProgressBar: true,
+            using var progress = new ProgressDialog("Calculating Wall Areas",
                 ownerHandle: _context.MainWindowHandle);
             int total = walls.Count;
             progress.UpdateProgress(0, total);
@@ -489,7 +489,7 @@ public sealed class WallAreaWindow : PyXamlWindow
         int skippedCount;
         try
         {
-            using var progress = new ProgressDialog("Writing Wall Areas", showProgressBar: true,
+            using var progress = new ProgressDialog("Writing Wall Areas",
                 ownerHandle: _context.MainWindowHandle);
             (writtenCount, skippedCount) = WallAreaService.WriteAreas(_doc!, _measurements, parameter,
                 SelectedMetricKey(), WallAreaService.FormatArea, () => progress.Cancelled,

@@ -120,7 +120,7 @@ public sealed class WallElevationsStudio : IStudioToolHandler
                 {
                     string selected = ReportExport.PickExportFile(
                         "json", "WallElevations", "Export Wall Elevations Preset (JSON)",
-                        "", ToolId, null, null, null, null);
+                        "", ToolId);
                     if (string.IsNullOrWhiteSpace(selected))
                         return Json.Dumps(new Dictionary<string, object>
                         {
@@ -681,7 +681,7 @@ public sealed class WallElevationsStudio : IStudioToolHandler
         {
             string selected = ReportExport.PickExportFile(ext, kind,
                 isExcel ? "Export Wall Elevations Report (Excel)" : "Export Wall Elevations Report (CSV)",
-                "", ToolId, null, null, null, null);
+                "", ToolId);
             if (string.IsNullOrWhiteSpace(selected))
                 return Json.Dumps(new Dictionary<string, object>
                 {

@@ -280,7 +280,7 @@ public sealed class WallMarkStudio : IStudioToolHandler
                     ? T("Wall Mark Excel Raporu Kaydet", "Export Wall Mark Excel Report")
                     : T("Wall Mark CSV Raporu Kaydet", "Export Wall Mark CSV Report"),
                 filter: fileFilter,
-                ctx: "wall_mark");
+                toolId: "wall_mark");
             if (string.IsNullOrWhiteSpace(picked))
             {
                 string cancelMsg = T("Dışa aktarma iptal edildi.", "Export cancelled.");

@@ -1,0 +1,40 @@
+// Stand-in for Revit's API (Autodesk.Revit.ApplicationServices.Application): the session; opens JSON model files (see ModelFile) and keeps the open documents.
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Events;
+
+namespace Autodesk.Revit.ApplicationServices;
+
+public class Application
+{
+    private readonly List<Document> documents = new();
+
+    public string VersionNumber { get; set; } = "2025";
+    public string VersionName => "Autodesk Revit " + VersionNumber;
+    public string VersionBuild => VersionNumber + "0000_0000(x64)";
+    public string SubVersionNumber => VersionNumber + ".0";
+    public string Username { get; set; } = Environment.UserName;
+    public string Language => "English_USA";
+    public string FamilyTemplatePath { get; set; } = string.Empty;
+    public double ShortCurveTolerance => 1.0 / 256.0;
+    public IReadOnlyList<Document> Documents => documents;
+
+    public event EventHandler<DocumentChangedEventArgs>? DocumentChanged;
+
+    public Document NewProjectDocument(string title)
+    {
+        var document = new Document(this, title);
+        documents.Add(document);
+        return document;
+    }
+
+    // Reads a model written as JSON (the format is described in ModelFile.cs).
+    public Document OpenDocumentFile(string fileName)
+    {
+        Document document = ModelFile.Load(this, fileName);
+        documents.Add(document);
+        return document;
+    }
+
+    internal void RaiseDocumentChanged(Document document, ICollection<ElementId> added, ICollection<ElementId> modified, ICollection<ElementId> deleted) =>
+        DocumentChanged?.Invoke(this, new DocumentChangedEventArgs(document, added, modified, deleted));
+}

@@ -1,0 +1,83 @@
+// Stand-in for Revit's API (Autodesk.Revit.DB.SpatialElementGeometryCalculator, SpatialElementGeometryResults, SpatialElementBoundarySubface, SubfaceType, LinkElementId): a room's solid (its outline extruded to its height) and, per side face, the wall bounding it.
+namespace Autodesk.Revit.DB;
+
+public enum SubfaceType
+{
+    Top = 0,
+    Bottom = 1,
+    Side = 2,
+}
+
+public class LinkElementId : APIObject
+{
+    public LinkElementId(ElementId hostElementId) { HostElementId = hostElementId; }
+
+    public ElementId HostElementId { get; }
+    public ElementId LinkInstanceId => ElementId.InvalidElementId;
+    public ElementId LinkedElementId => ElementId.InvalidElementId;
+}
+
+public class SpatialElementBoundarySubface : APIObject
+{
+    private readonly Face subface;
+    private readonly Face? boundingFace;
+
+    internal SpatialElementBoundarySubface(Face subface, SubfaceType type, ElementId boundingElement, Face? boundingFace)
+    {
+        this.subface = subface; SubfaceType = type; SpatialBoundaryElement = new LinkElementId(boundingElement); this.boundingFace = boundingFace;
+    }
+
+    public SubfaceType SubfaceType { get; }
+    public LinkElementId SpatialBoundaryElement { get; }
+    public Face GetSubface() => subface;
+    public Face? GetSpatialElementFace() => subface;
+    public Face? GetBoundingElementFace() => boundingFace;
+}
+
+public class SpatialElementGeometryResults : APIObject
+{
+    private readonly Document document;
+    private readonly SpatialElement room;
+    private readonly Solid solid;
+
+    internal SpatialElementGeometryResults(Document document, SpatialElement room, Solid solid) { this.document = document; this.room = room; this.solid = solid; }
+
+    public Solid GetGeometry() => solid;
+
+    // Side faces report the wall along their lower edge (from the room's boundary); top and bottom report none.
+    public IList<SpatialElementBoundarySubface> GetBoundaryFaceInfo(Face face)
+    {
+        XYZ n = face.ComputeNormal(new UV(0, 0));
+        if (Math.Abs(n.Z) > 0.9)
+            return new List<SpatialElementBoundarySubface> { new(face, n.Z > 0 ? SubfaceType.Top : SubfaceType.Bottom, ElementId.InvalidElementId, null) };
+        IList<XYZ> corners = face.Corners;
+        XYZ mid = (corners[0] + corners[1]) / 2;
+        BoundarySegment? nearest = room.GetBoundarySegments(new SpatialElementBoundaryOptions()).SelectMany(l => l)
+            .OrderBy(s => s.GetCurve().Distance(new XYZ(mid.X, mid.Y, s.GetCurve().GetEndPoint(0).Z))).FirstOrDefault();
+        ElementId wallId = nearest?.ElementId ?? ElementId.InvalidElementId;
+        Face? wallFace = null;
+        if (document.GetElement(wallId) is Wall wall)
+        {
+            ElementId material = (wall.WallType?.GetCompoundStructure()?.GetLayers().FirstOrDefault()?.MaterialId) ?? ElementId.InvalidElementId;
+            wallFace = new PlanarFace(corners.ToList()) { MaterialElementId = material };
+        }
+        return new List<SpatialElementBoundarySubface> { new(face, SubfaceType.Side, wallId, wallFace) };
+    }
+}
+
+public class SpatialElementGeometryCalculator : APIObject
+{
+    private readonly Document document;
+
+    public SpatialElementGeometryCalculator(Document document) : this(document, new SpatialElementBoundaryOptions()) { }
+    public SpatialElementGeometryCalculator(Document document, SpatialElementBoundaryOptions options) { this.document = document; }
+
+    public static bool CanCalculateGeometry(SpatialElement spatialElement) => spatialElement.Outline.Count > 0 && spatialElement.Location is not null;
+
+    public SpatialElementGeometryResults CalculateSpatialElementGeometry(SpatialElement spatialElement)
+    {
+        if (!CanCalculateGeometry(spatialElement)) throw new Autodesk.Revit.Exceptions.ArgumentException("The spatial element is not placed or not bounded.");
+        Solid solid = (Solid)GeometryElement.FromElement(spatialElement).First(o => o is Solid);
+        return new SpatialElementGeometryResults(document, spatialElement, solid);
+    }
+}

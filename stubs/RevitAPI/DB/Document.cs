@@ -1,0 +1,144 @@
+// Stand-in for Revit's API (Autodesk.Revit.DB.Document): an in-memory store of elements by ElementId, with an undo log that transactions roll back.
+namespace Autodesk.Revit.DB;
+
+public class Document : APIObject
+{
+    private readonly Dictionary<long, Element> elements = new();
+    private readonly List<Action> undoLog = new();
+    private long nextId = 100000;
+
+    public Document(Autodesk.Revit.ApplicationServices.Application application, string title, string pathName = "")
+    {
+        Application = application;
+        Title = title;
+        PathName = pathName;
+        Create = new Autodesk.Revit.Creation.Document(this);
+    }
+
+    public Autodesk.Revit.ApplicationServices.Application Application { get; }
+    public Autodesk.Revit.Creation.Document Create { get; }
+    public Settings Settings { get; } = new();
+    public string Title { get; set; }
+    public string PathName { get; set; }
+    public Guid CreationGUID { get; } = Guid.NewGuid();
+    public bool IsFamilyDocument { get; set; }
+    public bool IsWorkshared { get; set; }
+    public bool IsLinked => false;
+    public override bool IsReadOnly => false;
+    public bool IsModified { get; internal set; }
+    public bool IsModifiable => ActiveTransaction is not null;
+
+    // The view the UI shows; the stand-in keeps it on the document (set by UIDocument.ActiveView or the model file).
+    public View? ActiveView { get; set; }
+    public ProjectInfo? ProjectInformation => new FilteredElementCollector(this).OfClass(typeof(ProjectInfo)).FirstElement() as ProjectInfo;
+    public PhaseArray Phases => new PhaseArray(new FilteredElementCollector(this).OfClass(typeof(Phase)).Cast<Phase>().OrderBy(p => p.Id.Value));
+
+    internal Transaction? ActiveTransaction { get; set; }
+    internal int OpenGroups { get; set; }
+    internal int UndoMark => undoLog.Count;
+
+    public Element? GetElement(ElementId id) => id is not null && elements.TryGetValue(id.Value, out Element? e) ? e : null;
+    public Element? GetElement(string uniqueId) => elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
+    public Element? GetElement(Reference reference) => reference is null ? null : GetElement(reference.ElementId);
+
+    internal bool Contains(ElementId id) => elements.ContainsKey(id.Value);
+    internal IEnumerable<Element> AllElements => elements.Values.OrderBy(e => e.Id.Value).ToList();
+
+    internal ElementId AddElement(Element element)
+    {
+        var id = new ElementId(++nextId);
+        Track(() => elements.Remove(id.Value));
+        elements[id.Value] = element;
+        return id;
+    }
+
+    // Elements that go when the element goes: hosted instances, view-owned elements, viewports of a view.
+    internal IEnumerable<ElementId> DependentsOf(ElementId id) =>
+        elements.Values.Where(e => e.OwnerViewId == id
+                || (e is FamilyInstance fi && fi.Host?.Id == id)
+                || (e is Viewport vp && (vp.ViewId == id || vp.SheetId == id)))
+            .Select(e => e.Id).ToList();
+
+    public ICollection<ElementId> Delete(ElementId elementId)
+    {
+        if (!elements.ContainsKey(elementId.Value))
+            throw new Autodesk.Revit.Exceptions.ArgumentException("The element does not exist in the document.");
+        var deleted = new List<ElementId>();
+        DeleteCascade(elementId, deleted);
+        return deleted;
+    }
+
+    public ICollection<ElementId> Delete(ICollection<ElementId> elementIds)
+    {
+        var deleted = new List<ElementId>();
+        foreach (ElementId id in elementIds.ToList())
+            if (elements.ContainsKey(id.Value)) DeleteCascade(id, deleted);
+        return deleted;
+    }
+
+    private void DeleteCascade(ElementId id, List<ElementId> deleted)
+    {
+        if (!elements.TryGetValue(id.Value, out Element? element)) return;
+        foreach (ElementId dependent in DependentsOf(id)) DeleteCascade(dependent, deleted);
+        Track(() => elements[id.Value] = element);
+        elements.Remove(id.Value);
+        deleted.Add(id);
+    }
+
+    public void Regenerate() { }
+
+    // Pairs of element ids whose geometry is joined (JoinGeometryUtils).
+    internal HashSet<(long, long)> Joins { get; } = new();
+
+    // Display units (metric unless the model file says otherwise).
+    internal Units DocumentUnits { get; set; } = new Units(UnitSystem.Metric);
+    public Units GetUnits() => DocumentUnits;
+    public void SetUnits(Units units) => DocumentUnits = units;
+
+    // The default type of a group: the one set (by the model file), else the first type of that kind.
+    internal Dictionary<ElementTypeGroup, ElementId> DefaultTypes { get; } = new();
+
+    public ElementId GetDefaultElementTypeId(ElementTypeGroup defaultTypeId)
+    {
+        if (DefaultTypes.TryGetValue(defaultTypeId, out ElementId? id) && Contains(id)) return id;
+        Type? kind = defaultTypeId switch
+        {
+            ElementTypeGroup.WallType => typeof(WallType),
+            ElementTypeGroup.TextNoteType => typeof(TextNoteType),
+            ElementTypeGroup.LinearDimensionType => typeof(DimensionType),
+            ElementTypeGroup.ViewTypeFloorPlan or ElementTypeGroup.ViewTypeSheet => typeof(ViewFamilyType),
+            _ => null,
+        };
+        return kind is null ? ElementId.InvalidElementId : new FilteredElementCollector(this).OfClass(kind).FirstElementId();
+    }
+
+    public void SetDefaultElementTypeId(ElementTypeGroup defaultTypeId, ElementId typeId) => DefaultTypes[defaultTypeId] = typeId;
+
+    // Warnings standing in the model (from the model file), and those raised by the transaction being committed.
+    internal List<FailureMessage> Warnings { get; } = new();
+    internal List<FailureMessage> PendingFailures { get; } = new();
+    public IList<FailureMessage> GetWarnings() => Warnings.ToList();
+    public void PostFailure(FailureMessage message) => PendingFailures.Add(message);
+
+    // ---- undo log used by Transaction, SubTransaction and TransactionGroup ----
+    internal void Track(Action undo)
+    {
+        if (!IsModifiable) throw new Autodesk.Revit.Exceptions.ModificationOutsideTransactionException();
+        undoLog.Add(undo);
+        IsModified = true;
+    }
+
+    internal void RollBackTo(int mark)
+    {
+        for (int i = undoLog.Count - 1; i >= mark; i--) undoLog[i]();
+        undoLog.RemoveRange(mark, undoLog.Count - mark);
+    }
+
+    internal void ForgetUndoIfClosed()
+    {
+        if (ActiveTransaction is null && OpenGroups == 0) undoLog.Clear();
+    }
+
+    public override bool Equals(object? obj) => ReferenceEquals(this, obj);
+    public override int GetHashCode() => CreationGUID.GetHashCode();
+}

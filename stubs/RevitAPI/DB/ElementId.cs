@@ -1,0 +1,27 @@
+// Stand-in for Revit's API (Autodesk.Revit.DB.ElementId): an element's numeric id.
+namespace Autodesk.Revit.DB;
+
+public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
+{
+    public static readonly ElementId InvalidElementId = new ElementId(-1L);
+
+    public ElementId(long id) { Value = id; }
+    public ElementId(int id) { Value = id; }
+    public ElementId(BuiltInParameter parameterId) { Value = (long)parameterId; }
+    public ElementId(BuiltInCategory categoryId) { Value = (long)categoryId; }
+
+    public long Value { get; }
+    public int IntegerValue => (int)Value;
+
+    public bool Equals(ElementId? other) => other is not null && other.Value == Value;
+    public override bool Equals(object? obj) => Equals(obj as ElementId);
+    public override int GetHashCode() => Value.GetHashCode();
+    public int CompareTo(ElementId? other) => other is null ? 1 : Value.CompareTo(other.Value);
+    public int Compare(ElementId other) => CompareTo(other);
+    public override string ToString() => Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+
+    public static bool operator ==(ElementId? a, ElementId? b) => a is null ? b is null : a.Equals(b);
+    public static bool operator !=(ElementId? a, ElementId? b) => !(a == b);
+    public static bool operator <(ElementId a, ElementId b) => a.Value < b.Value;
+    public static bool operator >(ElementId a, ElementId b) => a.Value > b.Value;
+}

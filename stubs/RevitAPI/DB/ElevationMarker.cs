@@ -1,0 +1,46 @@
+// Stand-in for Revit's API (Autodesk.Revit.DB.ElevationMarker): a marker holding up to four elevation views looking in the four plan directions.
+namespace Autodesk.Revit.DB;
+
+public class ElevationMarker : Element
+{
+    private readonly ElementId?[] views = new ElementId?[4];
+    private readonly XYZ origin;
+    private readonly int scale;
+
+    private ElevationMarker(Document document, ElementId viewFamilyTypeId, XYZ origin, int scale) : base(document)
+    {
+        this.origin = origin;
+        this.scale = scale;
+        SetTypeIdOnCreate(viewFamilyTypeId);
+        Location = new LocationPoint(origin);
+    }
+
+    public static ElevationMarker CreateElevationMarker(Document document, ElementId viewFamilyTypeId, XYZ origin, int initialViewScale) =>
+        new(document, viewFamilyTypeId, origin, initialViewScale);
+
+    public int MaximumViewCount => 4;
+    public int CurrentViewCount => views.Count(v => v is not null && Document.GetElement(v) is not null);
+    public bool HasElevations() => CurrentViewCount > 0;
+    public bool IsAvailableIndex(int index) => index >= 0 && index < 4 && (views[index] is null || Document.GetElement(views[index]!) is null);
+    public ElementId GetViewId(int index) => views[index] ?? ElementId.InvalidElementId;
+
+    // Index 0 looks toward -X (east elevation seen from the west, as a marker's left arrow), then turning clockwise by quarter turns.
+    public ViewSection CreateElevation(Document document, ElementId viewPlanId, int index)
+    {
+        if (!IsAvailableIndex(index)) throw new Autodesk.Revit.Exceptions.ArgumentException("The index is not available on this marker.");
+        double angle = Math.PI - index * Math.PI / 2;
+        XYZ toward = new XYZ(Math.Cos(angle), Math.Sin(angle), 0);
+        var view = new ViewSection(document, ViewType.Elevation, "Elevation " + (CurrentViewCount + 1) + " - " + "abcd"[index])
+        {
+            Origin = origin,
+            ViewDirection = -toward,
+            UpDirection = XYZ.BasisZ,
+            Scale = scale,
+        };
+        view.SetTypeIdOnCreate(GetTypeId());
+        ElementId? old = views[index];
+        Document.Track(() => views[index] = old);
+        views[index] = view.Id;
+        return view;
+    }
+}

@@ -1,0 +1,94 @@
+// Stand-in for Revit's API (Autodesk.Revit.DB.FamilyInstance, StructuralType): a placed family (door, window, furniture, ...) with its host, rooms and transform.
+namespace Autodesk.Revit.DB
+{
+    public class FamilyInstance : Element
+    {
+        private ElementId hostId = ElementId.InvalidElementId;
+        private ElementId fromRoomId = ElementId.InvalidElementId;
+        private ElementId toRoomId = ElementId.InvalidElementId;
+        private bool facingFlipped, handFlipped;
+
+        public FamilyInstance(Document document, FamilySymbol symbol, XYZ point, Element? host, ElementId levelId) : base(document, symbol.Category?.BuiltInCategory ?? BuiltInCategory.INVALID)
+        {
+            SetTypeIdOnCreate(symbol.Id);
+            hostId = host?.Id ?? ElementId.InvalidElementId;
+            LevelId = levelId;
+            Location = new LocationPoint(point);
+            AddComputedParameter(BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM, StorageType.ElementId, () => GetTypeId());
+        }
+
+        public FamilySymbol Symbol
+        {
+            get => (FamilySymbol)Document.GetElement(GetTypeId())!;
+            set => ChangeTypeId(value.Id);
+        }
+
+        public override string Name { get => Symbol?.Name ?? base.Name; set => base.Name = value; }
+        public Element? Host => Document.GetElement(hostId);
+        public Face? HostFace => null;
+        public Autodesk.Revit.DB.Structure.StructuralType StructuralType { get; set; } = Autodesk.Revit.DB.Structure.StructuralType.NonStructural;
+        public FamilyInstance? SuperComponent => null;
+        public MEPModel? MEPModel => null;
+        public bool Mirrored => facingFlipped != handFlipped;
+        public bool FacingFlipped => facingFlipped;
+        public bool HandFlipped => handFlipped;
+        public bool CanFlipFacing => true;
+        public bool CanFlipHand => true;
+        public bool flipFacing() { Change(ref facingFlipped, !facingFlipped, v => facingFlipped = v); return true; }
+        public bool flipHand() { Change(ref handFlipped, !handFlipped, v => handFlipped = v); return true; }
+
+        private double Rotation => (Location as LocationPoint)?.Rotation ?? 0.0;
+        public XYZ HandOrientation => new XYZ(Math.Cos(Rotation), Math.Sin(Rotation), 0) * (handFlipped ? -1 : 1);
+        public XYZ FacingOrientation => new XYZ(-Math.Sin(Rotation), Math.Cos(Rotation), 0) * (facingFlipped ? -1 : 1);
+
+        // The room each side of a door or window: FromRoom is behind the facing side, ToRoom in front (found from the rooms' outlines).
+        public Autodesk.Revit.DB.Architecture.Room? Room => RoomAt(XYZ.Zero);
+        public Autodesk.Revit.DB.Architecture.Room? FromRoom => fromRoomId != ElementId.InvalidElementId ? Document.GetElement(fromRoomId) as Autodesk.Revit.DB.Architecture.Room : RoomAt(-FacingOrientation);
+        public Autodesk.Revit.DB.Architecture.Room? ToRoom => toRoomId != ElementId.InvalidElementId ? Document.GetElement(toRoomId) as Autodesk.Revit.DB.Architecture.Room : RoomAt(FacingOrientation);
+        public Autodesk.Revit.DB.Architecture.Room? get_Room(Phase phase) => Room;
+        public Autodesk.Revit.DB.Architecture.Room? get_FromRoom(Phase phase) => FromRoom;
+        public Autodesk.Revit.DB.Architecture.Room? get_ToRoom(Phase phase) => ToRoom;
+
+        // Stand-in helper: fixes the rooms on either side (as the model file may state them).
+        public void SetRoomsOnCreate(ElementId fromRoom, ElementId toRoom) { fromRoomId = fromRoom; toRoomId = toRoom; }
+
+        private Autodesk.Revit.DB.Architecture.Room? RoomAt(XYZ side)
+        {
+            if (Location is not LocationPoint lp) return null;
+            double depth = (Host as Wall)?.Width ?? 0.0;
+            XYZ probe = lp.Point + side * (depth / 2 + 0.5) + new XYZ(0, 0, 0.1);
+            return new FilteredElementCollector(Document).OfClass(typeof(Autodesk.Revit.DB.Architecture.Room)).Cast<Autodesk.Revit.DB.Architecture.Room>()
+                .FirstOrDefault(r => r.IsPointInRoom(probe));
+        }
+
+        public Transform GetTransform()
+        {
+            Transform t = Transform.CreateRotationAtPoint(XYZ.BasisZ, Rotation, XYZ.Zero);
+            t.Origin = (Location as LocationPoint)?.Point ?? XYZ.Zero;
+            return t;
+        }
+
+        public Transform GetTotalTransform() => GetTransform();
+        public ICollection<ElementId> GetSubComponentIds() => new List<ElementId>();
+
+        protected override double ModelHeight() =>
+            Symbol?.get_Parameter(BuiltInParameter.WINDOW_HEIGHT)?.AsDouble() ?? get_Parameter(BuiltInParameter.WINDOW_HEIGHT)?.AsDouble() ?? 0.0;
+    }
+
+    public class MEPModel : APIObject
+    {
+    }
+}
+
+namespace Autodesk.Revit.DB.Structure
+{
+    public enum StructuralType
+    {
+        NonStructural = 0,
+        Beam = 1,
+        Brace = 2,
+        Column = 3,
+        Footing = 4,
+        UnknownFraming = 5,
+    }
+}
