@@ -35,6 +35,8 @@ public class Application
         return document;
     }
 
+    internal void Forget(Document document) => documents.Remove(document);
+
     internal void RaiseDocumentChanged(Document document, ICollection<ElementId> added, ICollection<ElementId> modified, ICollection<ElementId> deleted) =>
         DocumentChanged?.Invoke(this, new DocumentChangedEventArgs(document, added, modified, deleted));
 }

@@ -69,4 +69,6 @@ public enum BuiltInCategory
     OST_Levels = -2000062,
     OST_Viewports = -2000063,
     OST_CropBoundary = -2000292,
+    OST_RasterImages = -2000560,
+    OST_DetailComponents = -2000064,
 }

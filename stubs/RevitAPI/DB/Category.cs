@@ -49,9 +49,17 @@ public class Category : APIObject
     public static Category? GetCategory(Document document, ElementId categoryId) =>
         document.Settings.Categories.FirstOrDefault(c => c.Id == categoryId) ?? document.Settings.Categories.SelectMany(c => c.SubCategories).FirstOrDefault(c => c.Id == categoryId);
 
-    // "OST_StructuralColumns" -> "Structural Columns".
+    // The names the project's code compares with where they differ from the id; else "OST_StructuralColumns" -> "Structural Columns".
+    private static readonly Dictionary<BuiltInCategory, string> Names = new()
+    {
+        [BuiltInCategory.OST_GenericModel] = "Generic Models", [BuiltInCategory.OST_SpecialityEquipment] = "Specialty Equipment",
+        [BuiltInCategory.OST_CurtainWallPanels] = "Curtain Panels",
+        [BuiltInCategory.OST_PipeCurves] = "Pipes", [BuiltInCategory.OST_DuctCurves] = "Ducts", [BuiltInCategory.OST_Conduit] = "Conduits",
+        [BuiltInCategory.OST_CableTray] = "Cable Trays", [BuiltInCategory.OST_PipeFitting] = "Pipe Fittings",
+    };
+
     internal static string NameOf(BuiltInCategory categoryId) =>
-        Regex.Replace(categoryId.ToString().Replace("OST_", string.Empty), "(?<=[a-z])(?=[A-Z])", " ");
+        Names.TryGetValue(categoryId, out string? name) ? name : Regex.Replace(categoryId.ToString().Replace("OST_", string.Empty), "(?<=[a-z])(?=[A-Z])", " ");
 }
 
 public class CategoryNameMap : APIObject, IEnumerable<Category>

@@ -33,6 +33,9 @@ public class Document : APIObject
     public ProjectInfo? ProjectInformation => new FilteredElementCollector(this).OfClass(typeof(ProjectInfo)).FirstElement() as ProjectInfo;
     public PhaseArray Phases => new PhaseArray(new FilteredElementCollector(this).OfClass(typeof(Phase)).Cast<Phase>().OrderBy(p => p.Id.Value));
 
+    // The selection a model file starts with (the host puts it into the UIDocument's Selection).
+    public ICollection<ElementId> InitialSelection { get; internal set; } = new List<ElementId>();
+
     internal Transaction? ActiveTransaction { get; set; }
     internal int OpenGroups { get; set; }
     internal int UndoMark => undoLog.Count;
@@ -48,6 +51,7 @@ public class Document : APIObject
     {
         var id = new ElementId(++nextId);
         Track(() => elements.Remove(id.Value));
+        Added.Add(id.Value);
         elements[id.Value] = element;
         return id;
     }
@@ -81,11 +85,20 @@ public class Document : APIObject
         if (!elements.TryGetValue(id.Value, out Element? element)) return;
         foreach (ElementId dependent in DependentsOf(id)) DeleteCascade(dependent, deleted);
         Track(() => elements[id.Value] = element);
+        Deleted.Add(id.Value);
         elements.Remove(id.Value);
         deleted.Add(id);
     }
 
     public void Regenerate() { }
+
+    public bool Close() => Close(true);
+    public bool Close(bool saveModified)
+    {
+        if (ActiveTransaction is not null) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The document has an open transaction.");
+        Application.Forget(this);
+        return true;
+    }
 
     // Pairs of element ids whose geometry is joined (JoinGeometryUtils).
     internal HashSet<(long, long)> Joins { get; } = new();
@@ -120,6 +133,28 @@ public class Document : APIObject
     public IList<FailureMessage> GetWarnings() => Warnings.ToList();
     public void PostFailure(FailureMessage message) => PendingFailures.Add(message);
 
+    // What the open transaction added, changed and deleted (for Application.DocumentChanged).
+    internal HashSet<long> Added { get; } = new();
+    internal HashSet<long> Modified { get; } = new();
+    internal HashSet<long> Deleted { get; } = new();
+
+    internal void Track(Action undo, ElementId changed)
+    {
+        Track(undo);
+        Modified.Add(changed.Value);
+    }
+
+    internal void RaiseChanged()
+    {
+        var added = Added.Where(elements.ContainsKey).Select(i => new ElementId(i)).ToList();
+        var deleted = Deleted.Where(i => !elements.ContainsKey(i) && !Added.Contains(i)).Select(i => new ElementId(i)).ToList();
+        var modified = Modified.Where(i => elements.ContainsKey(i) && !Added.Contains(i)).Select(i => new ElementId(i)).ToList();
+        ClearChanges();
+        if (added.Count + deleted.Count + modified.Count > 0) Application.RaiseDocumentChanged(this, added, modified, deleted);
+    }
+
+    internal void ClearChanges() { Added.Clear(); Modified.Clear(); Deleted.Clear(); }
+
     // ---- undo log used by Transaction, SubTransaction and TransactionGroup ----
     internal void Track(Action undo)
     {
@@ -141,4 +176,7 @@ public class Document : APIObject
 
     public override bool Equals(object? obj) => ReferenceEquals(this, obj);
     public override int GetHashCode() => CreationGUID.GetHashCode();
+
+    private WorksetTable? worksetTable;
+    public WorksetTable GetWorksetTable() => worksetTable ??= new WorksetTable();
 }

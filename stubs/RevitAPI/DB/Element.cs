@@ -29,9 +29,10 @@ public partial class Element : APIObject
     public string UniqueId { get; }
     public override bool IsValidObject => Document.Contains(Id);
 
+    // An element with no name of its own shows its type's name (walls, floors, ...), as in Revit.
     public virtual string Name
     {
-        get => name;
+        get => name.Length == 0 && typeId != ElementId.InvalidElementId && Document.GetElement(typeId) is Element type ? type.Name : name;
         set => Change(ref name, value, v => name = v);
     }
 
@@ -63,6 +64,9 @@ public partial class Element : APIObject
     public virtual ElementOnPhaseStatus GetPhaseStatus(ElementId phaseId) =>
         demolishedPhaseId == phaseId ? ElementOnPhaseStatus.Demolished : createdPhaseId == phaseId ? ElementOnPhaseStatus.New : ElementOnPhaseStatus.Existing;
     public bool ArePhasesModifiable() => true;
+    // Model elements carry phases; types, views and annotations do not.
+    public bool HasPhases() => this is not ElementType && this is not View && Category?.CategoryType == CategoryType.Model && OwnerViewId == ElementId.InvalidElementId;
+    public bool IsPhaseCreatedValid(ElementId createdPhaseId) => HasPhases() && Document.GetElement(createdPhaseId) is Phase;
 
     public ICollection<ElementId> GetMaterialIds(bool returnPaintMaterials) =>
         returnPaintMaterials
@@ -156,7 +160,7 @@ public partial class Element : APIObject
     protected void Change<T>(ref T field, T value, Action<T> restore)
     {
         T old = field;
-        Document.Track(() => restore(old));
+        Document.Track(() => restore(old), Id);
         field = value;
     }
 }

@@ -141,3 +141,12 @@ public class FilterElementIdRule : FilterRule
     public override bool ElementPasses(Element element) =>
         provider.Find(element) is Parameter p && p.StorageType == StorageType.ElementId && evaluator.Evaluate(p.AsElementId().Value, value.Value);
 }
+
+public class ElementDesignOptionFilter : ElementFilter
+{
+    private readonly ElementId designOptionId;
+
+    public ElementDesignOptionFilter(ElementId designOptionId, bool inverted = false) : base(inverted) { this.designOptionId = designOptionId; }
+
+    protected override bool Test(Element element) => (element.DesignOption?.Id ?? ElementId.InvalidElementId) == designOptionId;
+}

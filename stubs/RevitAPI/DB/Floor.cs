@@ -1,9 +1,9 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB.Floor, Ceiling): slabs drawn from boundary loops on a level, with their area from the outline.
+// Stand-in for Revit's API (Autodesk.Revit.DB.CeilingAndFloor, Floor, Ceiling): slabs drawn from boundary loops on a level, with their area from the outline.
 namespace Autodesk.Revit.DB;
 
-public class Floor : HostObject
+public class CeilingAndFloor : HostObject
 {
-    public Floor(Document document, BuiltInCategory category, IList<CurveLoop> profile, ElementId typeId, ElementId levelId) : base(document, category)
+    public CeilingAndFloor(Document document, BuiltInCategory category, IList<CurveLoop> profile, ElementId typeId, ElementId levelId) : base(document, category)
     {
         Profile = profile.ToList();
         SetTypeIdOnCreate(typeId);
@@ -15,13 +15,9 @@ public class Floor : HostObject
         AddComputedParameter(BuiltInParameter.HOST_THICKNESS_PARAM, StorageType.Double, () => Thickness, SpecTypeId.Length);
     }
 
-    public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId) =>
-        new(document, BuiltInCategory.OST_Floors, profile, floorTypeId, levelId);
-
     public IList<CurveLoop> Profile { get; }
     public double Area => Profile.Select((loop, i) => Math.Abs(SpatialElement.SignedArea(loop)) * (i == 0 ? 1 : -1)).Sum();
     public double Thickness => (Document.GetElement(GetTypeId()) as HostObjAttributes)?.GetCompoundStructure()?.GetWidth() ?? 0.0;
-    public FloorType? FloorType => Document.GetElement(GetTypeId()) as FloorType;
 
     protected override double MaterialVolume() => Area * Thickness;
 
@@ -34,7 +30,16 @@ public class Floor : HostObject
     }
 }
 
-public class Ceiling : Floor
+public class Floor : CeilingAndFloor
+{
+    public Floor(Document document, IList<CurveLoop> profile, ElementId typeId, ElementId levelId) : base(document, BuiltInCategory.OST_Floors, profile, typeId, levelId) { }
+
+    public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId) => new(document, profile, floorTypeId, levelId);
+
+    public FloorType? FloorType => Document.GetElement(GetTypeId()) as FloorType;
+}
+
+public class Ceiling : CeilingAndFloor
 {
     public Ceiling(Document document, IList<CurveLoop> profile, ElementId typeId, ElementId levelId) : base(document, BuiltInCategory.OST_Ceilings, profile, typeId, levelId)
     {

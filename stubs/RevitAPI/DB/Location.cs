@@ -8,7 +8,7 @@ public class Location : APIObject
     public virtual bool Move(XYZ translation) => false;
     public virtual bool Rotate(Line axis, double angle) => false;
 
-    protected void Record(Action undo) => Owner?.Document.Track(undo);
+    protected void Record(Action undo) { if (Owner is not null) Owner.Document.Track(undo, Owner.Id); }
 }
 
 public class LocationPoint : Location

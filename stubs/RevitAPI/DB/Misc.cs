@@ -32,6 +32,9 @@ public class DesignOption : Element
     public DesignOption(Document document) : base(document) { }
 
     public bool IsPrimary { get; set; }
+
+    // The model has no design option being edited here.
+    public static ElementId GetActiveDesignOptionId(Document document) => ElementId.InvalidElementId;
 }
 
 public class ProjectInfo : Element

@@ -95,13 +95,16 @@ public class Parameter : APIObject
         return Set(parsed);
     }
 
+    // Stand-in helper: the value a model file gives (read-only parameters included).
+    public void SetOnCreate(object? newValue) => value = Normalize(StorageType, newValue);
+
     public bool ClearValue() => !readOnly && Store(null);
 
     private bool Store(object? newValue)
     {
         if (readOnly || compute is not null) return false;
         object? old = value;
-        Element.Document?.Track(() => value = old);
+        Element.Document?.Track(() => value = old, Element.Id);
         value = Normalize(StorageType, newValue);
         return true;
     }

@@ -50,7 +50,9 @@ public class Transaction : APIObject
         document.PendingFailures.Clear();
         document.ActiveTransaction = null;
         document.ForgetUndoIfClosed();
-        return status = TransactionStatus.Committed;
+        status = TransactionStatus.Committed;
+        document.RaiseChanged();
+        return status;
     }
 
     public TransactionStatus RollBack() => RollBack(failureHandlingOptions);
@@ -60,6 +62,7 @@ public class Transaction : APIObject
         RequireStarted();
         document.RollBackTo(mark);
         document.PendingFailures.Clear();
+        document.ClearChanges();
         document.ActiveTransaction = null;
         document.ForgetUndoIfClosed();
         return status = TransactionStatus.RolledBack;

@@ -100,6 +100,10 @@ public class View : Element
     internal bool Hides(ElementId id) => hiddenElements.Contains(id.Value);
 
     public bool CanCategoryBeHidden(ElementId categoryId) => true;
+
+    // The crop region as a shape (the crop box's rectangle unless a shape was set).
+    public ViewCropRegionShapeManager GetCropRegionShapeManager() => new(this);
+    internal IList<CurveLoop>? CropShape { get; set; }
     public bool GetCategoryHidden(ElementId categoryId) => hiddenCategories.Contains(categoryId.Value);
 
     public void SetCategoryHidden(ElementId categoryId, bool hide)
@@ -189,6 +193,9 @@ public class View : Element
     public void IsolateElementsTemporary(ICollection<ElementId> elementIds) => isolatedElements = elementIds.Select(id => id.Value).ToHashSet();
     public bool IsTemporaryHideIsolateActive() => isolatedElements is not null;
     public void DisableTemporaryViewMode(TemporaryViewMode mode) { if (mode == TemporaryViewMode.TemporaryHideIsolate) isolatedElements = null; }
+    // Templates, sheets and schedules take no temporary modes or element overrides.
+    public bool CanUseTemporaryVisibilityModes() => !IsTemplate && ViewType is not (ViewType.DrawingSheet or ViewType.Schedule);
+    public bool AreGraphicsOverridesAllowed() => CanUseTemporaryVisibilityModes();
 }
 
 public class OverrideGraphicSettings : APIObject
@@ -198,7 +205,7 @@ public class OverrideGraphicSettings : APIObject
     {
         ProjectionLineColor = other.ProjectionLineColor; ProjectionLineWeight = other.ProjectionLineWeight; Halftone = other.Halftone;
         Transparency = other.Transparency; SurfaceForegroundPatternColor = other.SurfaceForegroundPatternColor; SurfaceForegroundPatternId = other.SurfaceForegroundPatternId;
-        ProjectionLinePatternId = other.ProjectionLinePatternId;
+        ProjectionLinePatternId = other.ProjectionLinePatternId; CutLineColor = other.CutLineColor;
     }
 
     public Color ProjectionLineColor { get; private set; } = Color.InvalidColorValue;
@@ -216,4 +223,42 @@ public class OverrideGraphicSettings : APIObject
     public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId fillPatternId) { SurfaceForegroundPatternId = fillPatternId; return this; }
     public ElementId ProjectionLinePatternId { get; private set; } = ElementId.InvalidElementId;
     public OverrideGraphicSettings SetProjectionLinePatternId(ElementId linePatternId) { ProjectionLinePatternId = linePatternId; return this; }
+    public Color CutLineColor { get; private set; } = Color.InvalidColorValue;
+    public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
+}
+
+public class ViewCropRegionShapeManager : APIObject
+{
+    private readonly View view;
+
+    internal ViewCropRegionShapeManager(View view) { this.view = view; }
+
+    public bool CanHaveShape => view is ViewPlan or ViewSection;
+    public bool ShapeSet => view.CropShape is not null;
+
+    public IList<CurveLoop> GetCropShape()
+    {
+        if (view.CropShape is not null) return view.CropShape.ToList();
+        if (view.CropBox is not BoundingBoxXYZ box) return new List<CurveLoop>();
+        XYZ a = box.Transform.OfPoint(box.Min), b = box.Transform.OfPoint(new XYZ(box.Max.X, box.Min.Y, box.Min.Z));
+        XYZ c = box.Transform.OfPoint(new XYZ(box.Max.X, box.Max.Y, box.Min.Z)), d = box.Transform.OfPoint(new XYZ(box.Min.X, box.Max.Y, box.Min.Z));
+        return new List<CurveLoop> { CurveLoop.Create(new List<Curve> { Line.CreateBound(a, b), Line.CreateBound(b, c), Line.CreateBound(c, d), Line.CreateBound(d, a) }) };
+    }
+
+    public IList<CurveLoop> GetAnnotationCropShape() => GetCropShape();
+
+    public void SetCropShape(CurveLoop boundary)
+    {
+        if (!CanHaveShape || boundary.IsOpen()) throw new Autodesk.Revit.Exceptions.ArgumentException("The boundary is not a valid crop shape.");
+        IList<CurveLoop>? old = view.CropShape;
+        view.Document.Track(() => view.CropShape = old, view.Id);
+        view.CropShape = new List<CurveLoop> { boundary };
+    }
+
+    public void RemoveCropRegionShape()
+    {
+        IList<CurveLoop>? old = view.CropShape;
+        view.Document.Track(() => view.CropShape = old, view.Id);
+        view.CropShape = null;
+    }
 }

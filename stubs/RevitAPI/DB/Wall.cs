@@ -14,7 +14,7 @@ public class HostObject : Element
     public HostObject(Document document, BuiltInCategory category) : base(document, category) { }
 
     // Instances hosted by this element (doors, windows, ...).
-    public IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeEmbeddedWalls, bool includeSharedEmbeddedInserts) =>
+    public IList<ElementId> FindInserts(bool addRectOpenings, bool includeShadows, bool includeWalls, bool includeAll) =>
         new FilteredElementCollector(Document).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Where(f => f.Host?.Id == Id).Select(f => f.Id).ToList();
 }
 

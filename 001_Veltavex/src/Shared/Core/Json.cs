@@ -85,10 +85,13 @@ public static class Json
                     return;
                 case DateTime dt: sb.Append(Quote(dt.ToString("o", CultureInfo.InvariantCulture), ensureAscii)); return;
                 case IFormattable f when v.GetType().IsPrimitive || v is decimal: sb.Append(f.ToString(null, CultureInfo.InvariantCulture)); return;
+                case IDictionary<string, object?> members:
+                    Members(members.Select(p => (p.Key, p.Value)), level);
+                    return;
                 case IDictionary dict:
-                    var pairs = dict.Cast<DictionaryEntry>().Select(p => (Key: KeyText(p.Key), p.Value));
-                    if (sortKeys) pairs = pairs.OrderBy(p => p.Key, StringComparer.Ordinal);
-                    Container('{', '}', pairs.Select(p => (Action)(() => { sb.Append(Quote(p.Key, ensureAscii)).Append(keySep); Emit(p.Value, level + 1); })).ToList(), level);
+                    var entries = new List<(string, object?)>();
+                    foreach (DictionaryEntry entry in dict) entries.Add((KeyText(entry.Key), entry.Value));
+                    Members(entries, level);
                     return;
                 case IEnumerable list:
                     Container('[', ']', list.Cast<object?>().Select(x => (Action)(() => Emit(x, level + 1))).ToList(), level);
@@ -102,6 +105,11 @@ public static class Json
             var map = new Dictionary<string, object?>(StringComparer.Ordinal);
             foreach (var p in props) map[p.Name] = p.GetValue(v);
             Emit(map, level);
+        }
+        void Members(IEnumerable<(string Key, object? Value)> pairs, int level)
+        {
+            if (sortKeys) pairs = pairs.OrderBy(p => p.Key, StringComparer.Ordinal);
+            Container('{', '}', pairs.Select(p => (Action)(() => { sb.Append(Quote(p.Key, ensureAscii)).Append(keySep); Emit(p.Value, level + 1); })).ToList(), level);
         }
         void Container(char open, char close, List<Action> items, int level)
         {

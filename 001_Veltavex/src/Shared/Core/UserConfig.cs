@@ -100,6 +100,7 @@ public static class UserConfig
     {
         readonly string _name;
         readonly Dictionary<string, object?> _data;
+        readonly HashSet<string> _copied = new HashSet<string>(StringComparer.Ordinal);
 
         public ConfigManager(string name, IDictionary<string, object?>? defaults)
         {
@@ -157,9 +158,11 @@ public static class UserConfig
 
         public void SetUiState(string key, object? value) { Nested("ui_state")[key] = value; Save(); }
 
+        /// <summary>The named sub-object, copied on first use so the caller's defaults are never changed.</summary>
         Dictionary<string, object?> Nested(string name)
         {
-            if (_data.TryGetValue(name, out var value) && value is Dictionary<string, object?> map) return map;
+            if (_data.TryGetValue(name, out var value) && value is Dictionary<string, object?> map && _copied.Contains(name)) return map;
+            _copied.Add(name);
             var copy = value is IDictionary<string, object?> other
                 ? new Dictionary<string, object?>(other, StringComparer.Ordinal)
                 : new Dictionary<string, object?>(StringComparer.Ordinal);

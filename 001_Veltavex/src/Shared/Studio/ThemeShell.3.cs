@@ -13,10 +13,10 @@ namespace Veltavex.Shared.Studio
         public static string EnhanceStudioHtmlForWebView(string html, string toolKey, string deckHtml = null, string lang = null)
         {
             var norm = Core.UiI18n.NormalizeLang(lang ?? GetUiLanguage());
-            html = EnsureHtmlWcagA11y(InjectVeltavexBrandingIntoHtml(html ?? string.Empty), norm);
+            html = InjectVeltavexBrandingIntoHtml(html ?? string.Empty);
             if (!string.IsNullOrWhiteSpace(deckHtml) && !html.Contains("prmToolSpecificStudioDeck"))
                 html = InsertStudioDeckMarkup(html, toolKey, deckHtml);
-            html = InjectToolIconBadgeIfMissing(html, toolKey);
+            html = EnsureHtmlWcagA11y(InjectToolIconBadgeIfMissing(html, toolKey), norm);
             if (html.Contains("veltavex-studio-bridge")) return html;
             var script = "<script id=\"veltavex-studio-bridge\">" + StudioBridgeScript(toolKey) + NativeDeckBridgeScript
                          + Core.UiI18n.BuildI18nJsPayload(norm, html) + "</script>";

@@ -30,7 +30,7 @@ namespace Veltavex.Tools.AiQcChecker
             // classic dialog re-checks the context before opening it.
             Veltavex.Shared.Studio.StudioWebViewWindow.Launch(
                 ctx, new AiQcCheckerStudio(),
-                onClassicFallback: () => LaunchClassic(ctx));
+                fallback: () => LaunchClassic(ctx));
         }
 
         public void LaunchClassic(ToolLaunchContext ctx)

@@ -85,14 +85,14 @@ public sealed partial class AutoDimensionService {
             }
             var roomOption = room.DesignOption;
             var roomOptionId = roomOption is null
-                ? 0 : Ids.SafeValue(roomOption.Id, fail: 0);
+                ? 0 : Ids.SafeValue(roomOption.Id, defaultValue: 0);
             // A design option id of zero or below is stored as no option.
             long? roomOptionValue = roomOptionId <= 0
                 ? null : roomOptionId;
             var viewOptionId = view.DesignOption is null
                 ? 0 : Ids.SafeValue(
                     view.DesignOption.Id,
-                    fail: 0);
+                    defaultValue: 0);
             // With no view design option, the comparison value falls back to the view discipline
             // parameter, and a room in a design option then passes only when that option is
             // primary.

@@ -32,7 +32,14 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
     public string ToolId => "solve.capitalizer";
 
     /// <summary>Current interactive Studio window.</summary>
-    public StudioWebViewWindow? Window { get; set; }
+    public StudioWebViewWindow? Window { get => (StudioWebViewWindow?)_window; set => _window = value; }
+
+    // The window is held untyped and used only in methods of its own, so the handler also runs
+    // where no WPF window can load (no window is set there).
+    private object? _window;
+    private bool WindowCancelled() => _window is not null && StudioCancelled();
+    private bool StudioCancelled() => Window!.IsOperationCancelled;
+    private void PumpWindow() => Window!.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, (Action)(() => { }));
 
     /// <summary>
     /// Initial render. The persisted UI state (active tab, filters, search, scroll, page) is passed to the page.
@@ -311,7 +318,7 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
                 // loop cheap.
                 if (++scanned % 250 == 0)
                 {
-                    if (ctx.IsCancelled || Window?.IsOperationCancelled == true)
+                    if (ctx.IsCancelled || WindowCancelled())
                         throw new OperationCanceledException(Lig("Proje taraması kullanıcı tarafından iptal edildi.", "Project scan cancelled by user."));
                     // The bar moves from 10 to at most 70. For example, 1500 scanned gives 10 + 10
                     // = 20, and 9000 or more gives 70.
@@ -470,9 +477,9 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
         {
             // An empty call at background priority lets the WPF window process pending input, such
             // as a cancel click, before cancellation is tested.
-            Window?.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, (Action)(() => { }));
+            if (_window is not null) PumpWindow();
             ctx.ValidateActiveDocument();
-            if (ctx.IsCancelled || Window?.IsOperationCancelled == true)
+            if (ctx.IsCancelled || WindowCancelled())
                 throw new OperationCanceledException(Lip("İşlem kullanıcı tarafından iptal edildi.", "Operation cancelled by user."));
         }
 
@@ -520,7 +527,7 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
             if (notes.Count > 0)
             {
                 var result = CapitalizerService.ChangeNotes(ctx.Doc, notes, options.Mode, options.Culture,
-                    () => ctx.IsCancelled || Window?.IsOperationCancelled == true,
+                    () => ctx.IsCancelled || WindowCancelled(),
                     (current, total) =>
                     {
                         // Notes fill 15 to 90 percent in proportion to all work. For example, with

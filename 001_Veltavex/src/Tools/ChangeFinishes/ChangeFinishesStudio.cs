@@ -360,7 +360,7 @@ public sealed class ChangeFinishesStudio : IStudioToolHandler
                 // before matching. These four keys must exist in _columns, or the indexer throws.
                 FinishSelectionRules.LoadOrSaveFinishColumnSettings(
                     _columns["room_name_param"], _columns["wall_code_param"],
-                    _columns["floor_code_param"], _columns["ceiling_code_param"], pref: true);
+                    _columns["floor_code_param"], _columns["ceiling_code_param"], save: true);
                 // A missing or blank base column is passed as null.
                 var baseColumnName = _columns.TryGetValue("base_code_param", out var baseColumn) ? baseColumn : "";
                 RoomFinishOperationService.ApplyScheduleToFinishRows(

@@ -20,7 +20,7 @@ public sealed class ChangeFinishesTool : IVeltavexTool
             context,
             studio,
             "Solve Veltavex — Change Room Finishes",
-            launchClassicFallback: () => LaunchClassic(context));
+            fallback: () => LaunchClassic(context));
 
         // A null window means the studio did not open; shift-click forces the classic dialog,
         // otherwise the registry decides.

@@ -242,7 +242,6 @@ public sealed class ChangeFinishesWindow : PyXamlWindow
                 html: html,
                 title: "Solve Veltavex — Change Room Finishes",
                 studioId: "solve.change_finishes",
-                bridgeFactory: null,
                 backend: studio
             );
 

@@ -31,8 +31,8 @@ public sealed class EnterpriseTool : IVeltavexTool
             context,
             new EnterpriseStudio(session),
             "Enterprise BIM Auditor — 5 Alt Stüdyo & Hub",
-            classicAction: () => new EnterpriseWindow(context, session).ShowDialog(),
-            centerOnRevit: false);
+            fallback: () => new EnterpriseWindow(context, session).ShowDialog(),
+            rehostFallback: false);
     }
 
     /// <summary>Alt stüdyo (5 job) — default Studio-first; Shift → classic WPF.</summary>
@@ -57,8 +57,8 @@ public sealed class EnterpriseTool : IVeltavexTool
             context,
             new EnterpriseStudio(session),
             title,
-            classicAction: () => new EnterpriseWindow(context, session).ShowDialog(),
-            centerOnRevit: false);
+            fallback: () => new EnterpriseWindow(context, session).ShowDialog(),
+            rehostFallback: false);
     }
 
     public void LaunchClassic(ToolLaunchContext context)

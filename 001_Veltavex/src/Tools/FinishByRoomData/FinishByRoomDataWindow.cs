@@ -442,8 +442,8 @@ namespace Veltavex.Tools.FinishByRoomData
                     _context,
                     html,
                     "Solve Veltavex — Finish By Room Data",
-                    helpTopic: "solve.finish_by_room_data",
-                    session: session);
+                    studioId: "solve.finish_by_room_data",
+                    backend: session);
 
                 // When the embedded web view cannot be created, the same HTML is written to a
                 // fixed temp file and opened in the default browser. That file is overwritten on
@@ -545,7 +545,7 @@ namespace Veltavex.Tools.FinishByRoomData
             }
             catch (Exception rex)
             {
-                var msg = Veltavex.Shared.Revit.Transactions.OperationFailureMessage(rex, doc: null);
+                var msg = Veltavex.Shared.Revit.Transactions.OperationFailureMessage(rex);
                 SetStatus(msg);
                 Alerts.Error(msg, "Room Finisher — Creation Failed", this);
             }

@@ -105,19 +105,7 @@ namespace Veltavex.Tools.LineLength
                 // when the action then fails.
                 UpdateUiState(payload);
 
-                // This finds the window that hosts this handler, so its own cancel flag can be
-                // honoured.
-                StudioWebViewWindow? studio = System.Windows.Application.Current?.Windows.OfType<StudioWebViewWindow>().FirstOrDefault(window => window.Handler == this);
-
-                Func<bool> isCancelled = () =>
-                {
-                    // Pumping the WPF dispatcher at Background priority lets the window handle
-                    // pending input before the cancel flags are read. Without it, a click on a
-                    // cancel button in the same UI thread could not register during a long scan.
-                    System.Windows.Application.Current?.Dispatcher.Invoke(new Action(() => { }), System.Windows.Threading.DispatcherPriority.Background);
-                    if (ctx!.IsCancelled) return true;
-                    return studio?.IsOperationCancelled ?? false;
-                };
+                Func<bool> isCancelled = HostCancellation(ctx!);
 
                 string actionName = (subAction ?? string.Empty).Trim().ToLowerInvariant();
 
@@ -549,6 +537,33 @@ namespace Veltavex.Tools.LineLength
                     ["status_message_tr"] = msg,
                 }, null, 128);
             }
+        }
+
+        /// <summary>
+        /// The cancel check of the window hosting this handler. Where WPF cannot load there is no
+        /// WPF application (as when Application.Current is null), and only the context cancels.
+        /// </summary>
+        private Func<bool> HostCancellation(ToolLaunchContext ctx)
+        {
+            try { return WindowCancellation(ctx); }
+            catch (FileNotFoundException) { return () => ctx.IsCancelled; }
+        }
+
+        private Func<bool> WindowCancellation(ToolLaunchContext ctx)
+        {
+            // This finds the window that hosts this handler, so its own cancel flag can be
+            // honoured.
+            StudioWebViewWindow? studio = System.Windows.Application.Current?.Windows.OfType<StudioWebViewWindow>().FirstOrDefault(window => window.Handler == this);
+
+            return () =>
+            {
+                // Pumping the WPF dispatcher at Background priority lets the window handle
+                // pending input before the cancel flags are read. Without it, a click on a
+                // cancel button in the same UI thread could not register during a long scan.
+                System.Windows.Application.Current?.Dispatcher.Invoke(new Action(() => { }), System.Windows.Threading.DispatcherPriority.Background);
+                if (ctx!.IsCancelled) return true;
+                return studio?.IsOperationCancelled ?? false;
+            };
         }
 
         /// <summary>

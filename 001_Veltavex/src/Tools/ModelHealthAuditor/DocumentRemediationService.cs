@@ -32,6 +32,11 @@ public static partial class DocumentRemediationService
             ? e.Cast<object?>().Select(Ids.Value).Distinct().ToList()
             : new List<long>();
 
+    /// <summary>Placed model elements that carry a Mark parameter (types and annotations have none).</summary>
+    private static IEnumerable<Element> MarkElements(Document doc) =>
+        new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements()
+            .Where(e => e.Category != null && e.get_Parameter(BuiltInParameter.ALL_MODEL_MARK) != null);
+
     private static bool Enabled(Dictionary<string, object?> step) => PyText.Truthy(Get(step, "enabled"));
 
     /// <summary>

@@ -84,10 +84,10 @@ namespace Veltavex.Tools.ModelHealthAuditor {
                 // Health is stored as returned, not copied, so every caller in the batch shares
                 // one dictionary and a caller that mutates it changes it for later callers.
                 return cache.Health ?? (cache.Health = ModelHealthService.CollectAndAuditModelHealth(
-                    doc, "by_signature", null, null, 300, includeWallStats: true, includeRoomStats: true, includeSheetStats: true));
+                    doc, "by_signature", null, null, 300, includeSheetPlacement: true, includeHygiene: true));
             }
             return ModelHealthService.CollectAndAuditModelHealth(
-                doc, "by_signature", null, null, 300, includeWallStats: true, includeRoomStats: true, includeSheetStats: true);
+                doc, "by_signature", null, null, 300, includeSheetPlacement: true, includeHygiene: true);
         }
 
         static string ParameterText(Element element, BuiltInParameter builtIn, string fallback) {

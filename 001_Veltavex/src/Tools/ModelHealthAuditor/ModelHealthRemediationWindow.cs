@@ -41,7 +41,7 @@ public sealed class ModelHealthRemediationWindow : Window
                 // = 1.5 ft shows as 457.2. Invariant culture keeps the decimal point a dot in
                 // Turkish too. A kind that is not a mark, has no full start/end pair and does not
                 // start with "delete" is shown by its raw kind text.
-                var text = action.Kind == "mark" ? $"Mark -> {action.Mark}" :
+                var change = action.Kind == "mark" ? $"Mark -> {action.Mark}" :
                     action.Start != null && action.End != null ? string.Format(CultureInfo.InvariantCulture,
                         "{0} ({1:0.0}, {2:0.0}, {3:0.0}) mm -> ({4:0.0}, {5:0.0}, {6:0.0}) mm",
                         isEn ? "Geometry" : "Geometri",
@@ -54,7 +54,7 @@ public sealed class ModelHealthRemediationWindow : Window
                 {
                     IsSelected = true, Source = "Warning", Action = action.Kind,
                     Targets = "#" + action.ElementId + (action.SecondaryId > 0 ? ", #" + action.SecondaryId : ""),
-                    Change = text, WarningAction = action
+                    Change = change, WarningAction = action
                 });
             }
         // Only steps whose "enabled" value is truthy produce rows. One row is added per target ID,

@@ -12,9 +12,9 @@ namespace Veltavex.Tools.ModelHealthAuditor
 {
     public static class ModelHealthReportHtml
     {
-        private static object Get(IDictionary<string, object> row, string key) { object v; return row != null && row.TryGetValue(key, out v) ? v : null; }
-        private static string Text(IDictionary<string, object> row, string key) { return TurkishText.ToUnicode(Get(row, key), true); }
-        private static List<Dictionary<string, object>> Rows(object raw) { if (!(raw is IEnumerable e)) return new List<Dictionary<string, object>>(); return e.Cast<object>().OfType<Dictionary<string, object>>().ToList(); }
+        internal static object Get(IDictionary<string, object> row, string key) { object v; return row != null && row.TryGetValue(key, out v) ? v : null; }
+        internal static string Text(IDictionary<string, object> row, string key) { return TurkishText.ToUnicode(Get(row, key), true); }
+        internal static List<Dictionary<string, object>> Rows(object raw) { if (!(raw is IEnumerable e)) return new List<Dictionary<string, object>>(); return e.Cast<object>().OfType<Dictionary<string, object>>().ToList(); }
         private static long TryParsePositiveId(object raw)
         {
             // Fractional and boolean values are refused outright so that 1.7 or true never turns
@@ -30,7 +30,7 @@ namespace Veltavex.Tools.ModelHealthAuditor
             try { long parsed = Convert.ToInt64(raw, CultureInfo.InvariantCulture); return parsed > 0 ? parsed : 0; }
             catch { return 0; }
         }
-        private static List<long> IdsFrom(object raw)
+        internal static List<long> IdsFrom(object raw)
         {
             // A single string may carry several ids separated by commas, semicolons or spaces, so
             // "12, 15;15 0" yields 12 and 15; other enumerables are read item by item, and
@@ -40,7 +40,7 @@ namespace Veltavex.Tools.ModelHealthAuditor
             // first-seen order, so links never repeat an id.
             return values.Select(TryParsePositiveId).Where(id => id > 0).Distinct().ToList();
         }
-        private static List<long> FindingIds(Dictionary<string, object> finding)
+        internal static List<long> FindingIds(Dictionary<string, object> finding)
         {
             // The "element_ids" list is preferred and "all_element_ids" is used only when that key
             // is absent or null; the single "element_id" is the fallback only when neither gives a

@@ -6,7 +6,7 @@ using System.IO.Compression;
 using System;
 using System.Windows;
 using Veltavex.Shared.Core;
-using Veltavex.Shared.UI;
+using Veltavex.Shared.Ui;
 
 namespace Veltavex.Tools.ModelHealthAuditor
 {
@@ -90,7 +90,7 @@ namespace Veltavex.Tools.ModelHealthAuditor
                 // The whole warning count is passed so each group can work out its share against
                 // all warnings, not just its own workset.
                 var g = WarningGroup(kv.Value, warnList.Count, "by_workset", "WORKSET_" + kv.Key,
-                    $"Workset: {kv.Key} ({kv.Value.Count} Uyarı | {crossCounts[kv.Key]} Disiplinlerarası)");
+                    $"Workset: {kv.Key} ({kv.Value.Count} Uyarı | {crossCounts[kv.Key]} Disiplinlerarası)", "");
                 g["group_type"] = "by_workset";
                 g["title"] = kv.Key;
                 g["workset_name"] = kv.Key;
@@ -106,6 +106,43 @@ namespace Veltavex.Tools.ModelHealthAuditor
                 ["owner_leaderboard"] = owners.Values.OrderByDescending(o => WN(o, "warning_count", 0)).ToList(),
                 ["cross_workset_conflict_count"] = crossWs,
                 ["cross_workset_pairs"] = wsPairs.Values.OrderByDescending(p => WN(p, "warning_count", 0)).ToList(),
+            };
+        }
+
+        private struct CompositionScope { public List<Dictionary<string, object>> compositions; }
+        private struct BreachScope { public List<Dictionary<string, object>> breaches; }
+        private struct SvgBuilderScope { public System.Text.StringBuilder sb; }
+        private struct SvgDetailScope { public System.Text.StringBuilder sb; }
+
+        private static int CountCompositionStatus(List<Dictionary<string, object>> compositions, string status) => compositions.Count(c => WS(c, "status", "") == status);
+        private static int CountStatus(List<Dictionary<string, object>> findings, params string[] statuses) => findings.Count(f => statuses.Contains(WS(f, "status", "")));
+
+        /// <summary>
+        /// ISO 19650 CDE gate on the warning dashboard: per stage, limits on critical, high and
+        /// total warnings. A critical breach fails the stage; other breaches pass it with
+        /// conditions. The verdict of the given stage decides the CDE transition.
+        /// </summary>
+        private static Dictionary<string, object> EvaluateBepWarningStageGate(Dictionary<string, object> dashboard, string stage)
+        {
+            var kpis = WDict(WGet(dashboard, "kpis"));
+            int critical = (int)WN(kpis, "critical_count"), high = (int)WN(kpis, "high_count"), total = (int)WN(kpis, "total_warnings");
+            var limits = new Dictionary<string, int[]> { ["SD"] = new[] { 5, 20, 150 }, ["DD"] = new[] { 2, 10, 100 }, ["CD"] = new[] { 0, 5, 50 }, ["IFC"] = new[] { 0, 0, 20 } };
+            var matrix = new Dictionary<string, object>();
+            foreach (var kv in limits)
+            {
+                var scope = new BreachScope { breaches = new List<Dictionary<string, object>>() };
+                if (critical > kv.Value[0]) AddBreach("critical_count", critical, kv.Value[0], $"{kv.Key}: {critical} kritik uyarı (sınır {kv.Value[0]}).", ref scope);
+                if (high > kv.Value[1]) AddBreach("high_count", high, kv.Value[1], $"{kv.Key}: {high} yüksek uyarı (sınır {kv.Value[1]}).", ref scope);
+                if (total > kv.Value[2]) AddBreach("total_warnings", total, kv.Value[2], $"{kv.Key}: {total} uyarı (sınır {kv.Value[2]}).", ref scope);
+                string verdict = scope.breaches.Count == 0 ? "PASS" : critical > kv.Value[0] ? "FAIL" : "CONDITIONAL_PASS";
+                matrix[kv.Key] = new Dictionary<string, object> { ["verdict"] = verdict, ["breaches"] = scope.breaches };
+            }
+            var gate = WDict(WGet(matrix, stage));
+            string gateVerdict = WS(gate, "verdict", "PASS");
+            return new Dictionary<string, object>
+            {
+                ["stage"] = stage, ["gate_verdict"] = gateVerdict, ["breaches"] = WGet(gate, "breaches"), ["stage_readiness_matrix"] = matrix,
+                ["cde_transition_status"] = gateVerdict == "PASS" ? "READY_FOR_SHARED_AND_PUBLISHED" : gateVerdict == "CONDITIONAL_PASS" ? "SHARED_WITH_CONDITIONS" : "BLOCKED_WORK_IN_PROGRESS",
             };
         }
 

@@ -39,16 +39,16 @@ namespace Veltavex.Tools.ModelHealthAuditor
                 WS(WGet(f, "category")) == "Model Warnings" && WTruthy(WGet(f, "needs_action"))).ToList();
 
             // Ids are collected only from findings flagged needs_action in each category.
-            var roomIds = bvs(roomIssues, "element_id");
-            var microWallIds = bvs(wallIssues, "element_id");
-            var warningIds = bvs(warningIssues, "element_id");
+            var roomIds = ExtractElementIds(roomIssues, "element_id");
+            var microWallIds = ExtractElementIds(wallIssues, "element_id");
+            var warningIds = ExtractElementIds(warningIssues, "element_id");
             // The presence of the "views" key decides the source. Even an empty views list means
             // plan-view findings are ignored and no underlay ids are reported.
             var underlayIds = viewPrepSummary.ContainsKey("views")
-                ? bvs(WDList(WGet(viewPrepSummary, "views")).Where(v => WTruthy(WGet(v, "underlay_active"))), "view_id")
-                : bvs(findings.Where(f => WS(WGet(f, "category")) == "Views & Underlays" && WTruthy(WGet(f, "needs_action"))), "element_id");
-            var dimIds = bvs(WDList(WGet(dimensionSummary, "dimensions")).Where(r => WTruthy(WGet(r, "needs_action"))), "element_id");
-            var refIds = bvs(WDList(WGet(dimensionSummary, "walls")).Where(r => WTruthy(WGet(r, "needs_action"))), "element_id");
+                ? ExtractElementIds(WDList(WGet(viewPrepSummary, "views")).Where(v => WTruthy(WGet(v, "underlay_active"))), "view_id")
+                : ExtractElementIds(findings.Where(f => WS(WGet(f, "category")) == "Views & Underlays" && WTruthy(WGet(f, "needs_action"))), "element_id");
+            var dimIds = ExtractElementIds(WDList(WGet(dimensionSummary, "dimensions")).Where(r => WTruthy(WGet(r, "needs_action"))), "element_id");
+            var refIds = ExtractElementIds(WDList(WGet(dimensionSummary, "walls")).Where(r => WTruthy(WGet(r, "needs_action"))), "element_id");
 
             // Blocking ids are de-duplicated per tool, because several tools concatenate
             // overlapping id lists.

@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
+using System.IO;
 using System.Reflection;
 using Veltavex.Shared.Core;
 using Veltavex.Shared.Reports;
@@ -239,7 +240,7 @@ public static partial class ModelHealthRules
         var preview = WDList(p["viewport_cards"]);
         // Titles are cut to 75 characters before escaping, so entities are never split. The svg
         // fields are inserted unescaped because they hold markup.
-        var vpBlocks = string.Join("\n", preview.Select(v => RenderHtmlTemplate(154, PFDict(
+        var vpBlocks = string.Join("\n", preview.Select(v => FormatSheetLine(154, PFDict(
             "vid", WH(v["viewport_id"]),
             "pmode", WH(v["projection_mode"]),
             "gid", WH(v["group_id"]),
@@ -252,7 +253,7 @@ public static partial class ModelHealthRules
         var optSteps = WDList(p["optimal_steps"]);
         var stepRows = new List<string>();
         foreach (var s in optSteps)
-            stepRows.Add(RenderHtmlTemplate(179, PFDict(
+            stepRows.Add(FormatSheetLine(179, PFDict(
                 "sno", (int)WN(s, "step_number", 1),
                 "eid", WGet(s, "target_element_id", 0L),
                 "cat", WH(WGet(s, "target_category", "Element")),
@@ -261,7 +262,7 @@ public static partial class ModelHealthRules
                 "rcnt", (int)WN(s, "resolved_warning_count", 0),
                 "rms", WR(WN(s, "saved_regen_ms", 0), 0),
                 "cpct", WN(s, "cumulative_resolved_pct", 0))));
-        return BrandAssetsHtml.InjectVeltavexBrandingIntoHtml(RenderHtmlTemplate(201, PFDict(
+        return BrandAssetsHtml.InjectVeltavexBrandingIntoHtml(FormatSheetLine(201, PFDict(
             "sheet_no", WH(p["sheet_number"]),
             "rev", WH(p["revision"]),
             "model", WH(p["model_title"]),

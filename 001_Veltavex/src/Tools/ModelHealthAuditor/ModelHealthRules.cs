@@ -31,6 +31,35 @@ namespace Veltavex.Tools.ModelHealthAuditor
         private static readonly Dictionary<string, WarningDomainDefinition> DomainById;
         private static readonly Lazy<Dictionary<string, object>> SheetTemplates;
 
+        static ModelHealthRules()
+        {
+            GroupingModes = new[] { "by_signature", "by_domain", "by_level", "by_category_pair", "by_keystone", "by_severity", "by_hotzone", "by_workset" };
+            SeverityRanks = new Dictionary<string, int> { ["CRITICAL"] = 4, ["HIGH"] = 3, ["MEDIUM"] = 2, ["LOW"] = 1 };
+            // Catalog order is match priority; the first domain whose keyword is in the text wins.
+            WarningDomainCatalog = new List<WarningDomainDefinition>
+            {
+                Domain("JOIN_GEOMETRY", "Birleşim Geometrisi", "Join Geometry", "MEDIUM", 40, "UNJOINED_GAP", "AUTO_UNJOIN_NON_INTERSECTING", true, "Kesişmeyen elemanlar birleştirilmiş.", "Birleşimi kaldırın.", "do not intersect", "joined but"),
+                Domain("DUPLICATE_MARKS", "Tekrarlanan Mark", "Duplicate Marks", "LOW", 10, "GENERIC_PAIR", "AUTO_REINDEX_DUPLICATE_MARKS", true, "Aynı Mark değeri birden çok elemanda.", "Mark değerlerini yeniden numaralandırın.", "same mark", "duplicate mark"),
+                Domain("ROOM_SPATIAL", "Mahal ve Sınırlar", "Rooms & Boundaries", "MEDIUM", 35, "GENERIC_PAIR", "AUTO_PURGE_OR_RETAG_ROOMS", true, "Mahal sınırı veya etiketi hatalı.", "Mahali silin, sınırını veya etiketini düzeltin.", "room", "mahal"),
+                Domain("OFF_AXIS", "Eksen Dışı Çizim", "Off-Axis Geometry", "LOW", 15, "OFF_AXIS_ANGLE", "snap_off_axis_to_orthogonal", true, "Eleman eksenden hafifçe sapmış.", "Elemanı dik eksene hizalayın.", "off axis"),
+                Domain("WALL_OVERLAP", "Duvar Çakışması", "Wall Overlap", "HIGH", 60, "OVERLAP_BOX", "delete_duplicate_or_trim_overlap", true, "Duvarlar üst üste biniyor.", "Çakışan duvarı kırpın veya silin.", "overlap"),
+                Domain("DUPLICATE_INSTANCES", "Çift Eleman", "Duplicate Instances", "HIGH", 50, "DUPLICATE_BADGE", "inspect_and_isolate", true, "Aynı yerde özdeş elemanlar var.", "Fazla kopyayı silin.", "identical instances", "aynı yerde"),
+                Domain("MEP_CONNECTIVITY", "MEP Bağlantısı", "MEP Connectivity", "MEDIUM", 30, "MEP_CONNECTOR", "MANUAL_INSPECTION", false, "MEP bağlantısı kopuk.", "Bağlantıları yeniden kurun.", "connector", "duct", "pipe"),
+                Domain("HOSTED_INSERTS", "Barındırılan Elemanlar", "Hosted Inserts", "MEDIUM", 25, "HOST_INSERT", "MANUAL_INSPECTION", false, "Eleman barındırıcısını kesemiyor.", "Barındırıcıyı ve konumu kontrol edin.", "host", "cut", "opening"),
+                Domain("GENERAL_MODEL_HYGIENE", "Genel Model Hijyeni", "General Model Hygiene", "MEDIUM", 25, "GENERIC_PAIR", "inspect_and_isolate", false, "Genel Revit uyarısı.", "Elemanları inceleyip elle düzeltin."),
+            };
+            DomainById = WarningDomainCatalog.ToDictionary(d => d.DomainId, StringComparer.Ordinal);
+            DomainCausalPriority = WarningDomainCatalog.Select((d, i) => (d.DomainId, i + 1)).ToDictionary(p => p.DomainId, p => p.Item2, StringComparer.Ordinal);
+            SheetTemplates = new Lazy<Dictionary<string, object>>(() => WDict(LoadWarningResource("warning-report-templates.json")["sheet"]));
+            ExecutiveTemplates = new Lazy<Dictionary<string, object>>(() => WDict(LoadWarningResource("warning-report-templates.json")["executive"]));
+        }
+
+        private static WarningDomainDefinition Domain(string id, string titleTr, string titleEn, string severity, double regenMs, string archetype, string strategy, bool auto, string rootCause, string steps, params string[] keywords) => new WarningDomainDefinition
+        {
+            DomainId = id, TitleTr = titleTr, TitleEn = titleEn, DefaultSeverity = severity, RegenPenaltyMs = regenMs, PreviewArchetype = archetype,
+            AutoRemediationStrategy = strategy, CanAutoRemediate = auto, RootCauseTr = rootCause, ResolutionStepsTr = steps, Keywords = keywords
+        };
+
         private static List<string> CleanRemediationIds(object values)
         {
             // Ids are compared ordinally after trimming, and the first occurrence keeps its
@@ -273,6 +302,11 @@ namespace Veltavex.Tools.ModelHealthAuditor
                 "total_planned_actions", plannedActions, "total_target_count", plannedActions,
                 "can_execute", plannedActions > 0, "estimated_score_gain", scoreGain,
                 "dry_run_summary", summary);
+
+            Dictionary<string, object> MakeRemediationStep(string action, string title, string risk, string enableKey, List<string> ids, List<Dictionary<string, object>> details, int gain) => PFDict(
+                "action_type", action, "title", title, "risk_level", risk, "enabled", WTruthy(cfg[enableKey]),
+                "target_ids", ids, "target_count", ids.Count, "preview_items", details, "estimated_score_gain", gain);
+            Dictionary<string, object> MakeStaggerDetail(string id) => PFDict("element_id", id, "cramped_segments", 0, "operation", staggerOperation);
         }
 
         public static Dictionary<string, object> SummarizeDocumentRemediationOutcome(

@@ -8,9 +8,7 @@ using System.Text.Json;
 using Veltavex.Shared.Core;
 using Veltavex.Shared.Revit;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Electrical;
 using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Architecture;
 using Veltavex.Tools.UnderlayViewPrep;
 

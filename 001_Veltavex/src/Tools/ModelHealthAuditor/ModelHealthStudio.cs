@@ -324,7 +324,9 @@ document.addEventListener('click',function(e){var a=e.target.closest?e.target.cl
             if (context.Doc == null || context.Doc.IsFamilyDocument) throw new InvalidOperationException("Model Health Auditor için aktif bir Revit proje belgesi gerekiyor.");
             var session = new ModelHealthSession(context.Doc);
             session.InitializeLazy(context);
-            StudioWebViewWindow.Launch(context, new ModelHealthStudio(session), "Model Health & Warning Intelligence", null, () => new ModelHealthWindow(context, session).ShowDialog(), false);
+            var studio = new ModelHealthStudio(session);
+            StudioRouter.RegisterHandler(studio, "solve.health");
+            StudioWebViewWindow.Launch(context, studio, "Model Health & Warning Intelligence", null, () => new ModelHealthWindow(context, session).ShowDialog(), false);
         }
         public void LaunchClassic(ToolLaunchContext context) => new ModelHealthWindow(context, Session(context)).ShowDialog();
     }

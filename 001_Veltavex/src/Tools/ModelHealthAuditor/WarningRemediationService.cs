@@ -405,7 +405,7 @@ public static class WarningRemediationService
         // The first Revalidate runs outside the transaction so stale previews fail before anything
         // opens; the second repeats it inside, and the trailing ApplyChecked callback is passed as
         // the postcondition check for the checked transaction.
-        return document.ExecuteChecked(
+        return Transactions.ExecuteChecked(document,
             "Veltavex Warning Auto-Remediation",
             () =>
             {

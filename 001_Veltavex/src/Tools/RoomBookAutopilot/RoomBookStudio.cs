@@ -503,7 +503,7 @@ namespace Veltavex.Tools.RoomBookAutopilot
                     string reportPath = HtmlReportBuilder.SaveAndOpenHtmlReport(
                         html,
                         "room_book_autopilot_executive_report",
-                        reportTitle: en ? "Room Book Executive Report" : "Room Book Yönetici Raporu",
+                        title: en ? "Room Book Executive Report" : "Room Book Yönetici Raporu",
                         doc: doc,
                         uiDoc: ctx.UiDoc);
 

@@ -804,7 +804,7 @@ namespace Veltavex.Tools.RoomMaterialCollector
             string html = RoomMaterialMath.RenderMaterialCollectorHtmlString(report, coverage, csi, title, "tr");
             return HtmlReportBuilder.SaveAndOpenHtmlReport(
                 html,
-                reportPrefix: "veltavex_room_materials",
+                defaultPrefix: "veltavex_room_materials",
                 outputPath: outputPath,
                 openBrowser: openBrowser,
                 reportTitle: title,

@@ -24,7 +24,7 @@ namespace Veltavex.Tools.TemplateController
         /// <summary>
         /// Renders the complete naming &amp; template compliance audit report HTML.
         /// </summary>
-        /// <param name="auditData">Result dictionary from TemplateControllerRules.RunFullAudit.</param>
+        /// <param name="auditData">Result dictionary from TemplateControllerService.PrecollectProjectData.</param>
         /// <param name="modelTitle">BIM model title or path stem.</param>
         /// <param name="historySnapshots">Optional compliance history snapshots.</param>
         /// <param name="rollbackBatches">Optional rollback batch manifest history.</param>

@@ -37,7 +37,7 @@ public sealed class TemplateControllerTool : IVeltavexTool
         }
 
         // The classic callback validates the context again before opening the dialog.
-        StudioWebViewWindow.Launch(ctx, new TemplateControllerStudio(), onClassic: () =>
+        StudioWebViewWindow.Launch(ctx, new TemplateControllerStudio(), fallback: () =>
         {
             LaunchClassic(ctx);
         });

@@ -83,7 +83,7 @@ public static class UnderlayViewPrepService
         var template = doc.GetElement(view.ViewTemplateId) as View;
         var status = UnderlayViewPrepRules.SummarizePlanUnderlayStatus(
             Ids.Value(view.Id), view.Name, view.GenLevel?.Name ?? string.Empty, view.GenLevel?.Elevation,
-            Ids.Value(baseId), LevelName(doc, baseId), Ids.Value(topId), LevelName(doc, topId), orientation,
+            Ids.SafeValue(baseId, 0), LevelName(doc, baseId), Ids.SafeValue(topId, 0), LevelName(doc, topId), orientation,
             template is null ? null : Ids.Value(template.Id), template?.Name, TemplateLocksUnderlay(doc, view));
         status.ViewType = view.ViewType.ToString();
         status.CropBoxEnabled = view.CropBoxActive;
@@ -193,7 +193,7 @@ public static class UnderlayViewPrepService
         view.get_Parameter(BuiltInParameter.VIEW_UNDERLAY_BOTTOM_ID)?.Set(ElementId.InvalidElementId);
 
     private static bool HasUnderlay(View view) =>
-        Ids.Value(view.get_Parameter(BuiltInParameter.VIEW_UNDERLAY_BOTTOM_ID)?.AsElementId() ?? ElementId.InvalidElementId) > 0;
+        Ids.SafeValue(view.get_Parameter(BuiltInParameter.VIEW_UNDERLAY_BOTTOM_ID)?.AsElementId(), 0) > 0;
 
     /// <summary>
     /// Duplicates each plan (with detailing when asked) as prefix + name + suffix, made unique as

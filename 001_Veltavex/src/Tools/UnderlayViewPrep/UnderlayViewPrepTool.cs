@@ -35,7 +35,7 @@ public sealed class UnderlayViewPrepTool : IVeltavexTool
             ctx,
             new UnderlayViewPrepStudio(),
             title: "Underlay & Working View Preparation — Interactive Studio",
-            onFallback: () => LaunchClassic(ctx));
+            fallback: () => LaunchClassic(ctx));
         if (launched == null)
         {
             LaunchClassic(ctx);

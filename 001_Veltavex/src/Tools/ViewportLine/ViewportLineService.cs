@@ -81,7 +81,7 @@ namespace Veltavex.Tools.ViewportLine
                     MaxXFt = box?.MaximumPoint.X,
                     MaxYFt = box?.MaximumPoint.Y,
                     IsLocked = vp.Pinned,
-                    IsTemplateControlled = Ids.Value(view.ViewTemplateId) > 0,
+                    IsTemplateControlled = Ids.SafeValue(view.ViewTemplateId, 0) > 0,
                     IsCropActive = view.CropBoxActive,
                 };
                 if (box != null)
@@ -125,7 +125,7 @@ namespace Veltavex.Tools.ViewportLine
             }
             var result = ViewportLineAudit.AuditSheets(inputs, toleranceMm, activeSheetId);
             var titleBlockSheets = new HashSet<long>(new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_TitleBlocks)
-                .WhereElementIsNotElementType().ToElements().Select(tb => Ids.Value(tb.OwnerViewId)));
+                .WhereElementIsNotElementType().ToElements().Select(tb => Ids.SafeValue(tb.OwnerViewId, 0)));
             var report = result.ToDictionary();
             foreach (var f in (List<Dictionary<string, object>>)report["findings"]) f["detail"] = f["explanation"];
             report["is_lazy_catalog"] = false;
@@ -211,7 +211,7 @@ namespace Veltavex.Tools.ViewportLine
                     if (view == null) { summary.Failed++; summary.Errors.Add("Viewport " + Ids.Value(vp.Id) + ": view not found."); continue; }
                     if (vp.Pinned) { summary.SkippedLocked++; summary.Errors.Add(ViewLabel(view) + ": viewport is pinned."); continue; }
                     var cropId = FindCropBoundaryId(doc, view);
-                    if (Ids.Value(cropId) <= 0) { summary.SkippedNoCropElement++; summary.Errors.Add(ViewLabel(view) + ": no crop boundary."); continue; }
+                    if (Ids.SafeValue(cropId, 0) <= 0) { summary.SkippedNoCropElement++; summary.Errors.Add(ViewLabel(view) + ": no crop boundary."); continue; }
                     try
                     {
                         var ogs = view.GetElementOverrides(cropId);
@@ -220,7 +220,7 @@ namespace Veltavex.Tools.ViewportLine
                         ogs.SetProjectionLineColor(color);
                         view.SetElementOverrides(cropId, ogs);
                         var back = view.GetElementOverrides(cropId);
-                        if (back.ProjectionLineWeight == lineWeight && Ids.Value(back.ProjectionLinePatternId) == Ids.Value(patternId)) summary.Updated++;
+                        if (back.ProjectionLineWeight == lineWeight && Ids.SignedValue(back.ProjectionLinePatternId) == Ids.SignedValue(patternId)) summary.Updated++;
                         else { summary.Failed++; summary.Errors.Add(ViewLabel(view) + ": override did not hold."); }
                     }
                     catch (Exception ex) { summary.Failed++; summary.Errors.Add(ViewLabel(view) + ": " + ex.Message); }
@@ -242,7 +242,7 @@ namespace Veltavex.Tools.ViewportLine
                 if (cancel != null && cancel()) throw new OperationCanceledException();
                 var view = doc.GetElement(vp.ViewId) as View;
                 var sheet = doc.GetElement(vp.SheetId) as ViewSheet;
-                var status = view == null ? "FAILED" : vp.Pinned ? "SKIP_LOCKED" : Ids.Value(FindCropBoundaryId(doc, view)) <= 0 ? "SKIP_NO_CROP" : "WILL_STYLE";
+                var status = view == null ? "FAILED" : vp.Pinned ? "SKIP_LOCKED" : Ids.SafeValue(FindCropBoundaryId(doc, view), 0) <= 0 ? "SKIP_NO_CROP" : "WILL_STYLE";
                 if (status == "WILL_STYLE") affected++;
                 ops.Add(new Dictionary<string, object>(StringComparer.Ordinal)
                 {

@@ -29,7 +29,7 @@ namespace Veltavex.Tools.ViewportLine
                 context,
                 new ViewportLineStudio(),
                 title: "Viewport Line",
-                onFallbackToClassic: () => LaunchClassic(context)
+                fallback: () => LaunchClassic(context)
             );
             if (win == null)
             {

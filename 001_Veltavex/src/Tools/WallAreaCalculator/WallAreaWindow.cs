@@ -349,7 +349,7 @@ public sealed class WallAreaWindow : PyXamlWindow
         {
             ClearResults();
             RefreshParameters(walls);
-            Alerts.Show(ex.Message, "Veltavex", isWarning: true);
+            Alerts.Show(ex.Message, "Veltavex", warnIcon: true);
             return;
         }
 
@@ -423,7 +423,7 @@ public sealed class WallAreaWindow : PyXamlWindow
             string tempOut = Path.Combine(Path.GetTempPath(), "veltavex_wall_area_report.html");
             File.WriteAllText(tempOut, html, new UTF8Encoding(false));
             ReportLauncher.OpenSavedHtmlReport(html, "Solve Veltavex — Wall Area Interactive Studio", tempOut,
-                doc: _doc, uidoc: _uidoc, owner: this);
+                doc: _doc, uidoc: _uidoc, classicWin: this);
         }
         catch (Exception ex)
         {

@@ -14,7 +14,7 @@ namespace Veltavex.Tools.WallMarkTo;
 /// egzersiz/fire-rating karakterlerini devralma ve sequential wall mark üretme
 /// matematiği. Revit API'sine bağlı değildir.
 /// </summary>
-public static class WallMarkMath
+public static partial class WallMarkMath
 {
     /// <summary>
     /// Keys are compared ordinally. The display label falls back to Label when DisplayLabel is

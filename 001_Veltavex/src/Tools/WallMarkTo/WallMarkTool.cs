@@ -31,7 +31,7 @@ public sealed class WallMarkTool : Veltavex.Shared.Tools.IVeltavexTool
         // The UI language defaults to "tr" when unset, so the Turkish title is shown unless the
         // language is explicitly "en" (case-insensitive).
         var isEnglish = string.Equals(ThemeShell.GetUiLanguage("tr"), "en", StringComparison.OrdinalIgnoreCase);
-        StudioWebViewWindow.Launch(ctx, studio, isEnglish ? "Wall Mark To — Host-to-Hosted & Sequential Wall Numbering Studio" : "Wall Mark To — Duvar Pozlandırma & Konuk Eleman Parametre Aktarımı", fallbackClassicOpen: () => LaunchClassic(ctx));
+        StudioWebViewWindow.Launch(ctx, studio, isEnglish ? "Wall Mark To — Host-to-Hosted & Sequential Wall Numbering Studio" : "Wall Mark To — Duvar Pozlandırma & Konuk Eleman Parametre Aktarımı", fallback: () => LaunchClassic(ctx));
         return Result.Succeeded;
     }
 

@@ -212,7 +212,7 @@ public sealed class WallMarkWindow : PyXamlWindow
             // unset-source rows alone do not enable it.
             if (Find<Wpf.Button>("UpdateButton") is { } button) button.IsEnabled = _reviewedPlan.Changes.Count > 0;
         }
-        catch (Exception exception) { Alerts.Show(exception.Message, "Parameter preview", isError: true); }
+        catch (Exception exception) { Alerts.Show(exception.Message, "Parameter preview", warnIcon: true); }
     }
 
     public void update_marks(object sender, System.Windows.RoutedEventArgs e)
@@ -220,7 +220,7 @@ public sealed class WallMarkWindow : PyXamlWindow
         // Applies exactly the reviewed plan, not the current UI state, and the user must confirm
         // that same summary before anything is written.
         var plan = _reviewedPlan;
-        if (plan is null) { Alerts.Show("Preview changes before applying reviewed values.", "Veltavex", isError: true); return; }
+        if (plan is null) { Alerts.Show("Preview changes before applying reviewed values.", "Veltavex", warnIcon: true); return; }
         if (!Alerts.Confirm(ConfirmMessage(plan), "Confirm Parameter Transfer", true)) return;
         try
         {
@@ -239,7 +239,7 @@ public sealed class WallMarkWindow : PyXamlWindow
         catch (Exception exception)
         {
             InvalidatePreview();
-            Alerts.Show(Transactions.FailureRetentionMessage(exception), "Parameter transfer", isError: true);
+            Alerts.Show(Transactions.FailureRetentionMessage(exception), "Parameter transfer", warnIcon: true);
         }
     }
 

@@ -44,7 +44,7 @@ public sealed class WallOpeningTool : IVeltavexTool
             title: english
                 ? "Wall Opening By Elements — Penetration & Fire-Stop Studio"
                 : "Wall Opening By Elements — Duvar Geçiş & Fire-Stop Stüdyosu",
-            fallback: () => LaunchClassic(ctx), captureScene: false);
+            fallback: () => LaunchClassic(ctx), rehostFallback: false);
     }
 
     public void LaunchClassic(ToolLaunchContext ctx)

@@ -5,13 +5,6 @@ public class GeometryObject : APIObject
 {
     public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
     public bool IsElementGeometry => true;
-    public Visibility Visibility => Visibility.Visible;
-}
-
-public enum Visibility
-{
-    Invisible = 0,
-    Visible = 1,
 }
 
 public abstract class Curve : GeometryObject
