@@ -5,22 +5,20 @@ using Veltavex.Stubs;
 
 namespace Veltavex.Tests;
 
-/// <summary>Starts stubs/LicenseServer on a free 127.0.0.1 port and points AccessControl's setting at it.</summary>
-public sealed class CoreLicenseServerFixture : IDisposable
+/// <summary>Starts stubs/LicenseServer once per test run on a free 127.0.0.1 port and points AccessControl's setting at it.</summary>
+public sealed class CoreLicenseServerFixture
 {
-    private readonly HttpListener server;
-
-    public CoreLicenseServerFixture()
+    private static readonly Lazy<int> Port = new(() =>
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         int port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
-        server = LicenseServer.Start(port);
-        Environment.SetEnvironmentVariable("VELTAVEX_LICENSE_SERVER", $"http://127.0.0.1:{port}");
-    }
+        LicenseServer.Start(port);
+        return port;
+    });
 
-    public void Dispose() => server.Close();
+    public CoreLicenseServerFixture() => Environment.SetEnvironmentVariable("VELTAVEX_LICENSE_SERVER", $"http://127.0.0.1:{Port.Value}");
 }
 
 public class CoreAccessControlTests : IClassFixture<CoreLicenseServerFixture>

@@ -20,6 +20,26 @@ public class Application
 
     public event EventHandler<DocumentChangedEventArgs>? DocumentChanged;
 
+    // A family document from a template file: a reference level and plan, the solid fill, a filled region type and an invisible line style.
+    public Document NewFamilyDocument(string templateFileName)
+    {
+        if (!System.IO.File.Exists(templateFileName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The family template does not exist.");
+        var document = new Document(this, "Family1") { IsFamilyDocument = true };
+        using (var t = new Transaction(document, "Family Template"))
+        {
+            t.Start();
+            var level = Level.Create(document, 0.0);
+            level.Name = "Ref. Level";
+            document.ActiveView = new ViewPlan(document, ViewType.FloorPlan, "Ref. Level", level.Id);
+            new FillPatternElement(document, "<Solid fill>", FillPatternTarget.Drafting);
+            new FilledRegionType(document, "Solid Black");
+            new GraphicsStyle(document, "<Invisible lines>");
+            t.Commit();
+        }
+        documents.Add(document);
+        return document;
+    }
+
     public Document NewProjectDocument(string title)
     {
         var document = new Document(this, title);

@@ -1,4 +1,4 @@
-// Stand-in for Revit's API: reads and writes the JSON model files the stand-in opens in place of .rvt files.
+// Stand-in for Revit's API (Autodesk.Revit.ApplicationServices.ModelFile): reads and writes the JSON model files the stand-in opens in place of .rvt files.
 //
 // A model file is one JSON object. Lengths are in "length_unit" ("mm" by default; also "cm", "m", "ft"); points are [x, y] or [x, y, z].
 // Every item may have an "id" (a name other items use to point at it) and "parameters": {"<name or BUILT_IN_PARAMETER>": value}

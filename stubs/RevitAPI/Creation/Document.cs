@@ -42,6 +42,12 @@ namespace Autodesk.Revit.Creation
 
         public ModelCurve NewModelCurve(Curve geometryCurve, SketchPlane sketchPlane) =>
             geometryCurve is Line ? new ModelLine(document, geometryCurve, sketchPlane) : new ModelCurve(document, geometryCurve, sketchPlane);
+
+        public Group NewGroup(ICollection<ElementId> elementIds)
+        {
+            int n = new FilteredElementCollector(document).OfClass(typeof(GroupType)).GetElementCount() + 1;
+            return new Group(document, new GroupType(document, BuiltInCategory.OST_IOSModelGroups, "Group " + n), elementIds);
+        }
     }
 }
 

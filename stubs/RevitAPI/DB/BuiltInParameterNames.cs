@@ -1,4 +1,4 @@
-// Stand-in for Revit's API: the display names the stand-in gives built-in parameters (so LookupParameter finds them by name).
+// Stand-in for Revit's API (Autodesk.Revit.DB.BuiltInParameterNames): the display names the stand-in gives built-in parameters (so LookupParameter finds them by name).
 namespace Autodesk.Revit.DB;
 
 internal static class BuiltInParameterNames

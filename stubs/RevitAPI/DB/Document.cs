@@ -177,6 +177,55 @@ public class Document : APIObject
     public override bool Equals(object? obj) => ReferenceEquals(this, obj);
     public override int GetHashCode() => CreationGUID.GetHashCode();
 
+    // Export stands in for what only Revit draws: no PDF is written (false); each image is a blank 1x1 PNG named after the view.
+    public bool Export(string folder, IList<ElementId> viewIds, PDFExportOptions options) => false;
+    public void ExportImage(ImageExportOptions options)
+    {
+        byte[] png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8/5+hHgAHggJ/PchI7wAAAABJRU5ErkJggg==");
+        foreach (ElementId id in options.ViewIds)
+            File.WriteAllBytes(options.FilePath + " - " + (GetElement(id)?.Name ?? id.ToString()) + ".png", png);
+    }
+
     private WorksetTable? worksetTable;
     public WorksetTable GetWorksetTable() => worksetTable ??= new WorksetTable();
+
+    // Family documents: one per family of this document, kept so their element ids stay the same on each edit.
+    private readonly Dictionary<long, Document> familyDocuments = new();
+    public Document EditFamily(Family family)
+    {
+        if (IsFamilyDocument || !family.IsEditable) throw new Autodesk.Revit.Exceptions.ArgumentException("The family cannot be edited.");
+        if (!familyDocuments.TryGetValue(family.Id.Value, out Document? familyDocument))
+            familyDocuments[family.Id.Value] = familyDocument = new Document(Application, family.Name + ".rfa") { IsFamilyDocument = true };
+        return familyDocument;
+    }
+
+    // Loads this family document into a project: the family of the same name is reloaded (when the options allow) or a new one is made.
+    public Family LoadFamily(Document targetDocument, IFamilyLoadOptions familyLoadOptions)
+    {
+        string name = System.IO.Path.GetFileNameWithoutExtension(Title);
+        Family? family = new FilteredElementCollector(targetDocument).OfClass(typeof(Family)).Cast<Family>().FirstOrDefault(f => f.Name == name);
+        if (family is not null && !familyLoadOptions.OnFamilyFound(true, out _)) return family;
+        if (family is null)
+        {
+            using var t = new Transaction(targetDocument, "Load Family");
+            t.Start();
+            family = new Family(targetDocument, BuiltInCategory.OST_GenericAnnotation, name);
+            t.Commit();
+        }
+        targetDocument.familyDocuments[family.Id.Value] = this;
+        return family;
+    }
+
+    public void SaveAs(string filepath, SaveAsOptions options)
+    {
+        if (System.IO.File.Exists(filepath) && !options.OverwriteExistingFile) throw new Autodesk.Revit.Exceptions.InvalidOperationException("The file already exists.");
+        Autodesk.Revit.ApplicationServices.ModelFile.Save(this, filepath);
+        PathName = filepath;
+        Title = System.IO.Path.GetFileName(filepath);
+    }
+}
+
+public class SaveAsOptions : APIObject
+{
+    public bool OverwriteExistingFile { get; set; }
 }

@@ -13,6 +13,8 @@ public class FillPattern : APIObject
 
     public string Name { get; set; }
     public FillPatternTarget Target { get; set; }
+    // No pattern grids are kept: a pattern named like Revit's "<Solid fill>" is the solid fill.
+    public bool IsSolidFill => Name.Contains("Solid", StringComparison.OrdinalIgnoreCase);
 }
 
 public class FillPatternElement : Element

@@ -7,7 +7,6 @@ public class FilteredElementCollector : APIObject, IEnumerable<Element>
 {
     private readonly Document document;
     private readonly List<Func<Element, bool>> conditions = new();
-    private readonly HashSet<long>? extraIds;
 
     public FilteredElementCollector(Document document) { this.document = document; }
 
@@ -25,13 +24,6 @@ public class FilteredElementCollector : APIObject, IEnumerable<Element>
         if (document.GetElement(viewId) is not View view)
             throw new Autodesk.Revit.Exceptions.ArgumentException("viewId is not a view.");
         conditions.Add(e => view.Shows(e));
-    }
-
-    private FilteredElementCollector(Document document, IEnumerable<Func<Element, bool>> conditions, HashSet<long>? extraIds)
-    {
-        this.document = document;
-        this.conditions.AddRange(conditions);
-        this.extraIds = extraIds;
     }
 
     private FilteredElementCollector Where(Func<Element, bool> condition) { conditions.Add(condition); return this; }

@@ -11,7 +11,6 @@ public class UIControlledApplication
     public Autodesk.Revit.ApplicationServices.Application ControlledApplication { get; }
     public IReadOnlyList<string> Tabs => tabs;
     public IReadOnlyList<RibbonPanel> Panels => panels;
-    public event EventHandler<Autodesk.Revit.UI.Events.IdlingEventArgs>? Idling;
 
     public void CreateRibbonTab(string tabName)
     {

@@ -210,6 +210,19 @@ namespace Veltavex.Tools.AiQcChecker
         /// Scan door instances hosted in walls, returning fire-rating strings and STC values
         /// per door/wall pair so the shared rule can evaluate mismatches across disciplines.
         /// </summary>
+        /// <summary>Placed elements with a non-empty Mark, for the duplicate-mark rule.</summary>
+        internal static List<DuplicateMarkRecord> CollectElementsWithMarks(Document doc, Func<bool> isCancelled = null)
+        {
+            var records = new List<DuplicateMarkRecord>();
+            foreach (var el in new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements())
+            {
+                if (isCancelled != null && isCancelled()) throw new OperationCanceledException("İşlem kullanıcı tarafından iptal edildi.");
+                string mark = (el.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() ?? string.Empty).Trim();
+                if (mark.Length > 0 && el.Category != null) records.Add(new DuplicateMarkRecord { ElementId = Ids.Val(el.Id, -1), Category = el.Category.Name, Mark = mark, Name = el.Name ?? string.Empty });
+            }
+            return records;
+        }
+
         internal static List<DoorWallFireRecord> CollectDoorWallFireRecords(Document doc, Func<bool> isCancelled = null)
         {
             // Returns only doors hosted in a wall whose fire rating or STC is set; walls with
@@ -612,16 +625,16 @@ namespace Veltavex.Tools.AiQcChecker
                 }
             }
             var trimmed = QcRulesCore.TrimAnnotationItemsToByteBudget(annItems, MaxAnnotationJsonBytes);
-            if (trimmed.Removed > 0)
+            if (trimmed.Omitted > 0)
             {
                 // The three lists are added in step, so trimming the same tail range keeps them
-                // aligned; items past KeptCount are removed.
-                annItems.RemoveRange(trimmed.KeptCount, trimmed.Removed);
-                ids.RemoveRange(trimmed.KeptCount, trimmed.Removed);
-                annEvidence.RemoveRange(trimmed.KeptCount, trimmed.Removed);
-                truncated += trimmed.Removed;
+                // aligned; items past Included are removed.
+                annItems.RemoveRange(trimmed.Included, trimmed.Omitted);
+                ids.RemoveRange(trimmed.Included, trimmed.Omitted);
+                annEvidence.RemoveRange(trimmed.Included, trimmed.Omitted);
+                truncated += trimmed.Omitted;
             }
-            string cite = trimmed.Cite;
+            string cite = trimmed.Json;
             string viewName = ((view.Name) ?? "Active View");
             string viewType = view.ViewType.ToString();
             string prompt = QcRulesCore.BuildQcPrompt(viewName, viewType, rules, cite, total, truncated, activeCategories);

@@ -8,7 +8,6 @@ using System.Windows;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Events;
 using Autodesk.Revit.UI;
-using Veltavex.Shared.Ai;
 using Veltavex.Shared.Core;
 using Veltavex.Shared.Reports;
 using Veltavex.Shared.Revit;

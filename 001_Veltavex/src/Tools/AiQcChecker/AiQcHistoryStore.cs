@@ -263,7 +263,7 @@ public static class AiQcHistoryStore
 
         var total = actionRows.Sum(r => r.CandidateCount);
         // The savings estimate uses a fixed hourly rate of 65 USD.
-        var savings = QcRulesCore.EstimateRemediationTimeAndCostSavings(total, counts, defaultHourlyRateUsd: 65.0);
+        var savings = QcRulesCore.EstimateRemediationTimeAndCostSavings(total, counts, hourlyRateUsd: 65.0);
         var scope = isFullViewScope
             ? (en ? "Full Active View Scope" : "Tüm Aktif Görünüm Kapsamı")
             : (en

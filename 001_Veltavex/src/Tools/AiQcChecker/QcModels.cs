@@ -329,4 +329,68 @@ namespace Veltavex.Tools.AiQcChecker
         /// </summary>
         public Dictionary<string, int> RuleCounts { get; set; } = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
     }
+
+    /// <summary>One element with a non-empty Mark, as the duplicate-mark rule reads it.</summary>
+    public sealed class DuplicateMarkRecord
+    {
+        public long ElementId { get; set; }
+        public string Category { get; set; } = "Elements";
+        public string Mark { get; set; } = string.Empty;
+        public string Name { get; set; } = string.Empty;
+    }
+
+    /// <summary>Score and count changes of a QC run against the one before; "baseline" when there was none.</summary>
+    public sealed class QcHistoryDiff
+    {
+        public double ScoreDelta { get; set; }
+        public int IssueCountDelta { get; set; }
+        public int HighDelta { get; set; }
+        public int MediumDelta { get; set; }
+        public int LowDelta { get; set; }
+        public List<string> ResolvedRules { get; set; } = new List<string>();
+        public List<string> NewRules { get; set; } = new List<string>();
+        public List<string> PersistentRules { get; set; } = new List<string>();
+        public string TrendDirection { get; set; } = "baseline";
+    }
+
+    /// <summary>What the remediation plan reads from the model: the targets of each fix.</summary>
+    public sealed class RemediationAuditSnapshot
+    {
+        public List<long> UnplacedRoomIds { get; set; } = new List<long>();
+        public List<long> ActiveUnderlayViewIds { get; set; } = new List<long>();
+        public List<long> CrowdedDimensionIds { get; set; } = new List<long>();
+        public List<MissingMarkCandidate> MissingMarkElements { get; set; } = new List<MissingMarkCandidate>();
+        public List<string> ExistingMarks { get; set; } = new List<string>();
+    }
+
+    public sealed class RemediationActionItem
+    {
+        public string ActionId { get; set; } = string.Empty;
+        public string Title { get; set; } = string.Empty;
+        public string Category { get; set; } = string.Empty;
+        public string RiskLevel { get; set; } = string.Empty;
+        public int CandidateCount { get; set; }
+        public List<long> TargetIds { get; set; } = new List<long>();
+        public string Description { get; set; } = string.Empty;
+        public List<MarkAssignmentProposal> Assignments { get; set; } = new List<MarkAssignmentProposal>();
+    }
+
+    public sealed class RemediationActionExecutionResult
+    {
+        public int FixedCount { get; set; }
+        public List<long> FixedIds { get; set; } = new List<long>();
+        public List<string> Skipped { get; set; } = new List<string>();
+        public List<string> Errors { get; set; } = new List<string>();
+    }
+
+    public sealed class RemediationOutcomeSummaryRow
+    {
+        public string ActionId { get; set; } = string.Empty;
+        public string Title { get; set; } = string.Empty;
+        public string Status { get; set; } = string.Empty;
+        public int PlannedCount { get; set; }
+        public int FixedCount { get; set; }
+        public int SkippedCount { get; set; }
+        public int ErrorCount { get; set; }
+    }
 }

@@ -1,8 +1,8 @@
 using System.Globalization;
+using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using Veltavex.Shared.Core;
-using Veltavex.Tools.Utils;
 
 namespace Veltavex.Tools.AiQcChecker;
 

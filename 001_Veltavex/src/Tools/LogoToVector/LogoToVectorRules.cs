@@ -65,7 +65,7 @@ namespace Veltavex.Tools.LogoToVector
             if (type == typeof(string)) return Convert.ToString(raw, CultureInfo.InvariantCulture) ?? string.Empty;
             var text = Convert.ToString(raw, CultureInfo.InvariantCulture);
             return type == typeof(int)
-                ? (int)Math.Round(double.Parse(text!, NumberStyles.Float, CultureInfo.InvariantCulture))
+                ? (object)(int)Math.Round(double.Parse(text!, NumberStyles.Float, CultureInfo.InvariantCulture))
                 : double.Parse(text!, NumberStyles.Float, CultureInfo.InvariantCulture);
         }
 

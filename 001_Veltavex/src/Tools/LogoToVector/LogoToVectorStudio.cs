@@ -239,24 +239,22 @@ public sealed class LogoToVectorStudio : Veltavex.Shared.Studio.IStudioToolHandl
 
                 case "pick_file":
                 {
-                    var ofd = new Microsoft.Win32.OpenFileDialog
-                    {
-                        Title = isEn ? "Select Logo Image (PNG / JPEG / BMP / TIFF)" : "Logo Dosyası Seç (PNG / JPEG / BMP / TIFF)",
-                        Filter = isEn
+                    var pickedFile = ShowFileDialog(false,
+                        isEn ? "Select Logo Image (PNG / JPEG / BMP / TIFF)" : "Logo Dosyası Seç (PNG / JPEG / BMP / TIFF)",
+                        isEn
                             ? "Image Files (*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff)|*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff|All Files (*.*)|*.*"
-                            : "Görüntü Dosyaları (*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff)|*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff|Tüm Dosyalar (*.*)|*.*"
-                    };
-                    if (ofd.ShowDialog() != true || string.IsNullOrWhiteSpace(ofd.FileName))
+                            : "Görüntü Dosyaları (*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff)|*.png;*.jpg;*.jpeg;*.bmp;*.tif;*.tiff|Tüm Dosyalar (*.*)|*.*");
+                    if (string.IsNullOrWhiteSpace(pickedFile))
                         return BuildJsonResponse(false, isEn ? "File selection cancelled." : "Dosya seçimi iptal edildi.", null, null);
 
-                    var bytes = File.ReadAllBytes(ofd.FileName);
+                    var bytes = File.ReadAllBytes(pickedFile);
                     // The limit is 20 × 1024 × 1024 = 20,971,520 bytes. The file is read fully
                     // before the size is checked.
                     if (bytes.Length > MaxUploadedFileBytes)
                         return BuildJsonResponse(false, isEn ? "Selected image exceeds the 20 MB limit." : "Seçilen görüntü dosyası 20 MB sınırını aşıyor.", null, null);
 
                     _currentSourceBytes = bytes;
-                    _currentSourceName = Path.GetFileNameWithoutExtension(ofd.FileName);
+                    _currentSourceName = Path.GetFileNameWithoutExtension(pickedFile);
                     _options.SelectedCandidateKey = string.Empty;
                     _options.SourceMode = "file";
                     // Same reset as for a candidate selection: colors and the dry run are tied to
@@ -270,9 +268,9 @@ public sealed class LogoToVectorStudio : Veltavex.Shared.Studio.IStudioToolHandl
                     ctx.ReportProgress(2, 2, isEn ? "Image vectorization complete." : "Görsel vektörleştirme tamamlandı.");
                     PersistUserSettingsSafe(_options);
                     return BuildJsonResponse(true,
-                        isEn ? $"'{Path.GetFileName(ofd.FileName)}' vectorized ({_lastVectorDoc.Stats.RegionCount} FilledRegions)." : $"'{Path.GetFileName(ofd.FileName)}' vektörleştirildi ({_lastVectorDoc.Stats.RegionCount} FilledRegion).",
+                        isEn ? $"'{Path.GetFileName(pickedFile)}' vectorized ({_lastVectorDoc.Stats.RegionCount} FilledRegions)." : $"'{Path.GetFileName(pickedFile)}' vektörleştirildi ({_lastVectorDoc.Stats.RegionCount} FilledRegion).",
                         vectorDoc: _lastVectorDoc,
-                        extra: new Dictionary<string, object?> { ["file_name"] = Path.GetFileName(ofd.FileName) });
+                        extra: new Dictionary<string, object?> { ["file_name"] = Path.GetFileName(pickedFile) });
                 }
 
                 case "upload_file":
@@ -370,18 +368,16 @@ public sealed class LogoToVectorStudio : Veltavex.Shared.Studio.IStudioToolHandl
                         return BuildJsonResponse(false, isEn ? "No vector SVG is ready to export." : "Dışa aktarılacak hazır vektör SVG bulunamadı.", null, null);
 
                     var defaultName = LogoToVectorRules.SanitizeName(_currentSourceName, "logo_vector") + ".svg";
-                    var sfd = new Microsoft.Win32.SaveFileDialog
-                    {
-                        Title = isEn ? "Save Vector SVG" : "Vektör SVG Kaydet",
-                        Filter = isEn ? "SVG File (*.svg)|*.svg" : "SVG Dosyası (*.svg)|*.svg",
-                        FileName = defaultName,
-                        DefaultExt = "svg"
-                    };
-                    if (sfd.ShowDialog() != true || string.IsNullOrWhiteSpace(sfd.FileName))
+                    var svgPath = ShowFileDialog(true,
+                        isEn ? "Save Vector SVG" : "Vektör SVG Kaydet",
+                        isEn ? "SVG File (*.svg)|*.svg" : "SVG Dosyası (*.svg)|*.svg",
+                        defaultName,
+                        "svg");
+                    if (string.IsNullOrWhiteSpace(svgPath))
                         return BuildJsonResponse(false, isEn ? "SVG export cancelled." : "SVG kaydetme iptal edildi.", null, null);
 
-                    File.WriteAllText(sfd.FileName, _lastVectorDoc.PreviewSvg!, System.Text.Encoding.UTF8);
-                    return BuildJsonResponse(true, (isEn ? "SVG saved: " : "SVG kaydedildi: ") + sfd.FileName, null, null, new Dictionary<string, object?> { ["export_path"] = sfd.FileName });
+                    File.WriteAllText(svgPath, _lastVectorDoc.PreviewSvg!, System.Text.Encoding.UTF8);
+                    return BuildJsonResponse(true, (isEn ? "SVG saved: " : "SVG kaydedildi: ") + svgPath, null, null, new Dictionary<string, object?> { ["export_path"] = svgPath });
                 }
 
                 case "export_html_report":
@@ -409,20 +405,18 @@ public sealed class LogoToVectorStudio : Veltavex.Shared.Studio.IStudioToolHandl
 
                 case "pick_save_rfa":
                 {
-                    var sfd = new Microsoft.Win32.SaveFileDialog
-                    {
-                        Title = isEn ? "Save Generic Annotation Family (.rfa)" : "Generic Annotation Family (.rfa) Kaydet",
-                        Filter = "Revit Family (*.rfa)|*.rfa",
-                        FileName = LogoToVectorRules.SanitizeName(_options.FamilyName, "PRMT_Logo_Vector") + ".rfa",
-                        DefaultExt = "rfa"
-                    };
+                    var rfaPath = ShowFileDialog(true,
+                        isEn ? "Save Generic Annotation Family (.rfa)" : "Generic Annotation Family (.rfa) Kaydet",
+                        "Revit Family (*.rfa)|*.rfa",
+                        LogoToVectorRules.SanitizeName(_options.FamilyName, "PRMT_Logo_Vector") + ".rfa",
+                        "rfa");
                     // Only the path is stored here. Nothing is written until apply uses
                     // SaveRfaPath.
-                    if (sfd.ShowDialog() != true || string.IsNullOrWhiteSpace(sfd.FileName))
+                    if (string.IsNullOrWhiteSpace(rfaPath))
                         return BuildJsonResponse(false, isEn ? ".rfa path selection cancelled." : ".rfa dosya yolu seçimi iptal edildi.", null, null);
 
-                    _options.SaveRfaPath = sfd.FileName;
-                    return BuildJsonResponse(true, (isEn ? "Family save path set: " : "Family kayıt yolu ayarlandı: ") + sfd.FileName, null, null, new Dictionary<string, object?> { ["save_rfa_path"] = sfd.FileName });
+                    _options.SaveRfaPath = rfaPath;
+                    return BuildJsonResponse(true, (isEn ? "Family save path set: " : "Family kayıt yolu ayarlandı: ") + rfaPath, null, null, new Dictionary<string, object?> { ["save_rfa_path"] = rfaPath });
                 }
 
                 case "apply":
@@ -585,6 +579,20 @@ public sealed class LogoToVectorStudio : Veltavex.Shared.Studio.IStudioToolHandl
         }
 
         _options = merged;
+    }
+
+    /// <summary>
+    /// Shows the WPF open or save file dialog and returns the chosen path, or null. It sits in its
+    /// own method so the action switch loads without the WPF assemblies.
+    /// </summary>
+    private static string? ShowFileDialog(bool save, string title, string filter, string fileName = "", string defaultExt = "")
+    {
+        Microsoft.Win32.FileDialog dialog = save
+            ? new Microsoft.Win32.SaveFileDialog { FileName = fileName, DefaultExt = defaultExt }
+            : new Microsoft.Win32.OpenFileDialog();
+        dialog.Title = title;
+        dialog.Filter = filter;
+        return dialog.ShowDialog() == true ? dialog.FileName : null;
     }
 
     private static long ParseLongFromPayload(IDictionary<string, object?> payload, string key)

@@ -12,7 +12,7 @@ namespace Veltavex.Tools.ModelHealthAuditor
 {
     public sealed class ModelHealthStudio : IStudioToolHandler
     {
-        private readonly ModelHealthSession _session;
+        private ModelHealthSession _session;
         private readonly string? _reportHtml;
 
         /// <summary>
@@ -75,6 +75,13 @@ document.addEventListener('click',function(e){var a=e.target.closest?e.target.cl
   if(href.indexOf('veltavex://')===0||href.indexOf('revit://veltavex')===0){e.preventDefault();e.stopImmediatePropagation();window.__healthNativeRoute(href);}},true);
 </script>";
 
+        /// <summary>
+        /// The form StudioRouter discovers: the session opens on the active document at the first call.
+        /// </summary>
+        public ModelHealthStudio() { }
+
+        private ModelHealthSession Session(ToolLaunchContext context) => _session ??= new ModelHealthSession(context.Doc ?? throw new InvalidOperationException("Model Health Auditor için aktif bir Revit proje belgesi gerekiyor."));
+
         public ModelHealthStudio(ModelHealthSession session, string? reportHtml = null)
         {
             _session = session;
@@ -106,7 +113,7 @@ document.addEventListener('click',function(e){var a=e.target.closest?e.target.cl
         public string RenderInitialHtml(ToolLaunchContext context)
         {
             context.ReportProgress(10, 100, "Model Health oturumu doğrulanıyor...");
-            _session.Validate(context);
+            Session(context).Validate(context);
             if (_reportHtml == null && !_session.HasScanned && _session.Summary.Count == 0)
             {
                 _session.InitializeLazy(context);
@@ -137,7 +144,7 @@ document.addEventListener('click',function(e){var a=e.target.closest?e.target.cl
             object? Text(string key) => payload.TryGetValue(key, out var value) ? value : null;
             try
             {
-                var document = _session.Validate(context);
+                var document = Session(context).Validate(context);
                 var action = subAction.Trim().ToLowerInvariant();
                 // UI state is stored before the action runs, so a later reload_html reflects the
                 // toggles sent with this request.

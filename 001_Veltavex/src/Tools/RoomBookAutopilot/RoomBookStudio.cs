@@ -505,7 +505,7 @@ namespace Veltavex.Tools.RoomBookAutopilot
                         "room_book_autopilot_executive_report",
                         title: en ? "Room Book Executive Report" : "Room Book Yönetici Raporu",
                         doc: doc,
-                        uiDoc: ctx.UiDoc);
+                        uidoc: ctx.UiDoc);
 
                     return SerializeStudioResponse(true,
                         (en ? "Printable HTML report saved: " : "Yazdırılabilir HTML rapor kaydedildi: ") + Path.GetFileName(reportPath),

@@ -807,8 +807,8 @@ namespace Veltavex.Tools.RoomMaterialCollector
                 defaultPrefix: "veltavex_room_materials",
                 outputPath: outputPath,
                 openBrowser: openBrowser,
-                reportTitle: title,
-                classicWinHandle: classicWin,
+                title: title,
+                classicWin: classicWin,
                 doc: doc,
                 uidoc: uidoc);
         }

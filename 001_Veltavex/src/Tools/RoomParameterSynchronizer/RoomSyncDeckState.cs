@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Veltavex.UI.Theming;
 using Wpf = System.Windows.Controls;
 
 namespace Veltavex.Tools.RoomParameterSynchronizer;
@@ -49,13 +48,13 @@ namespace Veltavex.Tools.RoomParameterSynchronizer;
         public string NamePattern { get; init; } = string.Empty;
 
         // ── Parameter pickers ──
-        public IList<(string Tag, string Display, bool IsDual)> SourceRoomOptions { get; init; }
+        public IList<(string Id, string Label, bool Selected)> SourceRoomOptions { get; init; }
             = new List<(string, string, bool)>();
         /// <summary>
-        /// Each entry carries a tag, a display label and an IsDual flag; lists start empty until
+        /// Each entry carries an id, a display label and a Selected flag; lists start empty until
         /// options are supplied.
         /// </summary>
-        public IList<(string Tag, string Display, bool IsDual)> ParameterOptions { get; init; }
+        public IList<(string Id, string Label, bool Selected)> ParameterOptions { get; init; }
             = new List<(string, string, bool)>();
 
         /// <summary>Advisor summary HTML.</summary>

@@ -4,7 +4,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Selection;
 using Veltavex.Shared.Studio;
 using Veltavex.Shared.Tools;
-using Veltavex.Shared.UI;
 
 namespace Veltavex.Tools.RoomTo3D;
 

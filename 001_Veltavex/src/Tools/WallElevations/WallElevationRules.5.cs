@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Veltavex.Shared.Core;
+using JsonDict = System.Collections.Generic.Dictionary<string, object?>;
 
 namespace Veltavex.Tools.WallElevations;
 

@@ -379,7 +379,7 @@ public sealed class WallElevationsStudio : IStudioToolHandler
                     throw new InvalidOperationException("Seçili bir mahal aktif kat filtresinin dışında.");
                 ctx?.ReportProgress(45, 100, "Seçili mahal görünüşleri siliniyor...");
                 var (deleted, markers, protectedCount) = WallElevationService.DeleteOwnedViewsForElements(
-                    doc, activeChecked, roomMode: true, cancel: () => ctx?.ThrowIfCancelled());
+                    doc, activeChecked, isRoomMode: true, checkCancel: () => ctx?.ThrowIfCancelled());
                 // Views that are currently active are protected and counted, not deleted. A run
                 // can therefore remove nothing yet still report that active views were kept.
                 payload["status_message"] = deleted > 0
@@ -435,9 +435,9 @@ public sealed class WallElevationsStudio : IStudioToolHandler
                     : $"Mahal iç görünüşleri oluşturuluyor ({checked2.Count} mahal)...");
                 WallElevationService.BatchResult rb = WallElevationService.CreateRoomInteriorElevationsBatch(
                     doc, roomOriginPlan, checked2, run.ElevTypeId, roomOptions,
-                    templateId: run.TemplateId, namingTemplate: namingTemplate, customNames: run.CustomNames,
-                    placeOnSheet: run.PlaceOnSheet, sheetPrefix: run.SheetPrefix, titleblockId: run.TitleblockId,
-                    updateOwned: updateOwned, sheetScale: run.SheetScale, sheetStartNumber: run.SheetStartNumber,
+                    viewTemplateId: run.TemplateId, namingTemplate: namingTemplate, customNames: run.CustomNames,
+                    placeOnSheet: run.PlaceOnSheet, sheetPrefix: run.SheetPrefix, titleblockTypeId: run.TitleblockId,
+                    updateOwned: updateOwned, viewScale: run.SheetScale, sheetStartNumber: run.SheetStartNumber,
                     sheetGapMm: run.SheetGapMm, slotOrder: run.SlotOrder, slotOverrides: run.SlotOverrides,
                     progress: (cur, tot) => ctx?.ReportProgress(25 + (int)Math.Round(48.0 * cur / Math.Max(1, tot)), 100,
                         $"Mahal iç görünüşleri oluşturuluyor ({cur}/{tot})..."),
@@ -447,13 +447,13 @@ public sealed class WallElevationsStudio : IStudioToolHandler
                     planSheetMode: run.PlanSheetMode, planSheetScale: run.PlanSheetScale,
                     viewportTypeId: run.ViewportTypeId,
                     placeExistingOnSheets: run.PlaceExistingOnSheets,
-                    cancel: () => ctx?.ThrowIfCancelled(),
+                    checkCancel: () => ctx?.ThrowIfCancelled(),
                     cropBoxVisible: run.CropBoxVisible,
                     detailLevel: run.DetailLevel,
                     displayStyle: run.DisplayStyle,
                     sheetNumberTemplate: run.SheetNumberTemplate,
                     autoFitPlanScale: run.AutoFitPlanScale,
-                    planTemplateId: run.PlanTemplateId);
+                    planViewTemplateId: run.PlanTemplateId);
                 string roomDetail = run.PlaceOnSheet && rb.SheetsCreated > 0
                     ? $" Placed onto {rb.SheetsCreated} sheet(s) (1:{run.SheetScale})." : string.Empty;
                 payload["status_message"] = action == "preview_bounds"
@@ -469,7 +469,7 @@ public sealed class WallElevationsStudio : IStudioToolHandler
             ctx?.ReportProgress(75, 100, "Mahal aday listesi yenileniyor...");
             List<Dictionary<string, object>> rows = WallElevationService.CollectRoomElevationCandidates(
                 doc, activeView, roomEntities, namingTemplate,
-                excParam: excParam, excludeText: excText, excludeMode: excMode);
+                exceptionParam: excParam, exceptionText: excText, exceptionMode: excMode);
 
             if (action == "export_csv" || action == "export_excel")
             {
@@ -525,7 +525,7 @@ public sealed class WallElevationsStudio : IStudioToolHandler
                 throw new InvalidOperationException("Seçili bir duvar aktif kapsam veya filtrelerin dışında.");
             ctx?.ReportProgress(45, 100, "Seçili araç sahipli görünüşler siliniyor...");
             var (deleted, markers, protectedCount) = WallElevationService.DeleteOwnedViewsForElements(
-                doc, activeChecked, roomMode: false, cancel: () => ctx?.ThrowIfCancelled());
+                doc, activeChecked, isRoomMode: false, checkCancel: () => ctx?.ThrowIfCancelled());
             payload["status_message"] = deleted > 0
                 ? $"{deleted} duvar görünüşü ({markers} boş işaretçi) silindi." + (protectedCount > 0 ? $" ({protectedCount} aktif görünüş korundu.)" : string.Empty)
                 : protectedCount > 0
@@ -581,16 +581,16 @@ public sealed class WallElevationsStudio : IStudioToolHandler
             // example, with 4 walls the first callback reports 25 + round(48 × 1 / 4) = 37 and the
             // last reports 73. Math.Min keeps the shown counter from passing the total.
             WallElevationService.BatchResult b = WallElevationService.CreateBatch(doc, originPlan, checkedWalls,
-                run.ElevTypeId, options, levelFilterValue: viewNameParam,
-                makeUiDoc: () => ctx.UiApp.ActiveUIDocument,
+                run.ElevTypeId, options, nameParameter: viewNameParam,
+                active: () => ctx.UiApp.ActiveUIDocument,
                 customNames: run.CustomNames, placeOnSheet: run.PlaceOnSheet, sheetPrefix: run.SheetPrefix,
                 progress: (cur, tot) => ctx?.ReportProgress(25 + (int)Math.Round(48.0 * (cur + 1) / Math.Max(1, tot)), 100,
                     $"Duvar görünüşleri oluşturuluyor ({Math.Min(tot, cur + 1)}/{tot})..."),
                 updateOwned: updateOwned,
-                templateId: run.TemplateId,
+                viewTemplateId: run.TemplateId,
                 namingTemplate: namingTemplate,
-                titleblockId: run.TitleblockId,
-                sheetScale: run.SheetScale,
+                titleblockTypeId: run.TitleblockId,
+                viewScale: run.SheetScale,
                 sheetStartNumber: run.SheetStartNumber,
                 sheetGapMm: run.SheetGapMm,
                 slotOrder: run.SlotOrder,
@@ -606,7 +606,7 @@ public sealed class WallElevationsStudio : IStudioToolHandler
                 planSheetScale: run.PlanSheetScale,
                 viewportTypeId: run.ViewportTypeId,
                 placeExistingOnSheets: run.PlaceExistingOnSheets,
-                cancel: () => ctx?.ThrowIfCancelled(),
+                checkCancel: () => ctx?.ThrowIfCancelled(),
                 orientationReference: run.OrientationReference,
                 cropBoxVisible: run.CropBoxVisible,
                 detailLevel: run.DetailLevel,
@@ -633,10 +633,10 @@ public sealed class WallElevationsStudio : IStudioToolHandler
         string refreshOrientation = WallElevationRules.NormalizeOrientationReference(
             GetString(payload, "orientation_reference", "line_normal"));
         List<Dictionary<string, object>> allRows = WallElevationService.CollectWallElevationCandidates(doc, scopeView, walls,
-            levelFilterValue: viewNameParam,
-            excParam: excParam,
-            excludeText: excText,
-            excludeMode: excMode,
+            viewNameParam: viewNameParam,
+            exceptionParam: excParam,
+            exceptionText: excText,
+            exceptionMode: excMode,
             namingTemplate: namingTemplate,
             excludeCurtain: excludeCurtain,
             orientationReference: refreshOrientation);

@@ -575,7 +575,7 @@ namespace Veltavex.Tools.WallElevations
                 GetSelectedParamChoice(ViewNameParameterComboBox),
                 ExceptionCheckBox?.IsChecked == true ? GetSelectedParamChoice(ExceptionParameterComboBox) : null,
                 ExceptionTextBox?.Text, "contains", null, true, "line_normal");
-            var html = WallElevationService.RenderWallElevationsHtmlReport(candidates, drawScale: 50);
+            var html = WallElevationService.RenderWallElevationsHtmlReport(candidates, scaleDenominator: 50);
             HtmlReportBuilder.SaveAndOpenHtmlReport(html, "WallElevations_Readiness_Studio");
         }
 

@@ -204,11 +204,11 @@ namespace Veltavex.Tools.WallMarkTo
 
             // If no common wall parameters exist, the given text is shown as the placeholder
             // option.
-            string srcOptsHtml = BuildParamOptionsHtml(wallSrcList, defaultSourceToken, T("Ortak duvar parametresi yok", "No common wall parameters"));
-            string trgOptsHtml = BuildParamOptionsHtml(hostTargetList, defaultTargetToken, T("Yazılabilir ortak hedef parametre yok", "No common writable target parameters"));
+            string srcOptsHtml = BuildParamOptionsHtml(wallSrcList, defaultSourceToken, T("Ortak duvar parametresi yok", "No common wall parameters")).ToString();
+            string trgOptsHtml = BuildParamOptionsHtml(hostTargetList, defaultTargetToken, T("Yazılabilir ortak hedef parametre yok", "No common writable target parameters")).ToString();
             // The placeholder text here is "Mark", although seqWallParams is never empty after the
             // fallback above.
-            string seqOptsHtml = BuildParamOptionsHtml(seqWallParams, defaultSeqToken, "Mark");
+            string seqOptsHtml = BuildParamOptionsHtml(seqWallParams, defaultSeqToken, "Mark").ToString();
 
             var wwfBlock = new StringBuilder();
             // The audit block is emitted only when at least one usable finding exists; otherwise

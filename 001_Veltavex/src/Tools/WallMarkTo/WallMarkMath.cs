@@ -256,12 +256,12 @@ namespace Veltavex.Tools.WallMarkTo
             {
                 string t = (Convert.ToString(x, CultureInfo.InvariantCulture) ?? string.Empty).Trim();
                 if (t.Length == 0) return;
-                if (seenTok.Add(t)) result.TokenList.Add(t);
+                if (seenTok.Add(t)) result.Tokens.Add(t);
                 // Only positive values that fit in a long become element ids; "0", negatives and
                 // overlong digit runs stay tokens only.
                 if (long.TryParse(t, NumberStyles.Integer, CultureInfo.InvariantCulture, out long n) && n > 0
                     && seenId.Add(n))
-                    result.ElementIdList.Add(n);
+                    result.NumericIds.Add(n);
             }
 
             void AddFromText(string blob)

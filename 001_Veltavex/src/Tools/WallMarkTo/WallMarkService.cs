@@ -1126,16 +1126,16 @@ public static class WallMarkService
         // Empty inputs give empty choice lists instead of calling CommonParameterChoices.
         result.WallSourceChoices = result.AllHostWalls.Count > 0 ? Parameters.CommonParameterChoices(result.AllHostWalls) : new();
         result.WallTypeSourceChoices = hostTypes.Count > 0 ? Parameters.CommonParameterChoices(hostTypes) : new();
-        result.TargetChoices = result.AllHostedElements.Count > 0 ? Parameters.CommonParameterChoices(result.AllHostedElements, instance: true) : new();
+        result.TargetChoices = result.AllHostedElements.Count > 0 ? Parameters.CommonParameterChoices(result.AllHostedElements, writable: true) : new();
         // Only text parameters are offered for numbering, since sequential numbering writes
         // strings.
         result.WallStringParams = result.AllWalls.Count > 0
-            ? Parameters.CommonParameterChoices(result.AllWalls.Cast<Element>().ToList(), instance: true).Where(c => string.Equals(c.Storage, "String", StringComparison.Ordinal)).ToList()
+            ? Parameters.CommonParameterChoices(result.AllWalls.Cast<Element>().ToList(), writable: true).Where(c => string.Equals(c.Storage, "String", StringComparison.Ordinal)).ToList()
             : new();
 
         var uniqueWallTypesForNumbering = wallTypesById.Values.ToList();
         result.WallTypeStringParams = uniqueWallTypesForNumbering.Count > 0
-            ? Parameters.CommonParameterChoices(uniqueWallTypesForNumbering, instance: true).Where(c => string.Equals(c.Storage, "String", StringComparison.Ordinal)).ToList()
+            ? Parameters.CommonParameterChoices(uniqueWallTypesForNumbering, writable: true).Where(c => string.Equals(c.Storage, "String", StringComparison.Ordinal)).ToList()
             : new();
 
         progress?.Invoke(72, 100, null);

@@ -305,10 +305,10 @@ public sealed class WallMarkStudio : IStudioToolHandler
 
             string html = WallMarkReportHtml.Render(
                 mode, previewRows, _lastHostedTypes, _lastFireAcousticAudit,
-                buildingName: string.IsNullOrWhiteSpace(doc.Title) ? "Revit BIM Model" : doc.Title,
+                modelTitle: string.IsNullOrWhiteSpace(doc.Title) ? "Revit BIM Model" : doc.Title,
                 changedCount: _lastChangedCount, unchangedCount: _lastUnchangedCount,
                 skippedCount: _lastSkippedCount, unsetCount: _lastUnsetCount,
-                distinctWallCount: _lastDistinctWallCount, lang: lang);
+                distinctHostWallCount: _lastDistinctWallCount, lang: lang);
 
             // Atomik yaz — UTF-8 (BOM'suz) Türkçe karakterler korunur.
             UserConfig.AtomicWriteBytes(filePath, new UTF8Encoding(false).GetBytes(html));
@@ -677,9 +677,9 @@ public sealed class WallMarkStudio : IStudioToolHandler
                 doc,
                 appliedPlan,
                 "Transfer wall-hosted parameter values",
-                progressLogInterval: appliedPlan.Changes.Count <= 100 ? null : 100,
-                onProgress: (cur, tot) => ctx.ReportProgress(20 + (int)Math.Round(70.0 * cur / Math.Max(1, tot)), 100, isEn ? $"Transferring parameters ({cur}/{tot})..." : $"Parametreler aktarılıyor ({cur}/{tot})..."),
-                cancelled: () => ctx.IsCancelled
+                batchSize: appliedPlan.Changes.Count <= 100 ? null : 100,
+                progressCallback: (cur, tot) => ctx.ReportProgress(20 + (int)Math.Round(70.0 * cur / Math.Max(1, tot)), 100, isEn ? $"Transferring parameters ({cur}/{tot})..." : $"Parametreler aktarılıyor ({cur}/{tot})..."),
+                isCancelled: () => ctx.IsCancelled
             );
 
             ctx.ReportProgress(95, 100, T("Parametre aktarımı doğrulandı.", "Parameter transfer verified."));
@@ -917,9 +917,9 @@ public sealed class WallMarkStudio : IStudioToolHandler
             : $"Sıralı numaralandırma uygulanıyor ({applied.Plan.Changes.Count} duvar)...");
 
         int confirmed = WallMarkService.ApplySequentialWallPlan(doc, applied,
-            progressLogInterval: applied.Plan.Changes.Count <= 100 ? null : 100,
-            onProgress: (cur, tot) => ctx.ReportProgress(20 + (int)Math.Round(72.0 * cur / Math.Max(1, tot)), 100, isEn ? $"Numbering walls ({cur}/{tot})..." : $"Duvarlar numaralandırılıyor ({cur}/{tot})..."),
-            cancelled: () => ctx.IsCancelled);
+            batchSize: applied.Plan.Changes.Count <= 100 ? null : 100,
+            progressCallback: (cur, tot) => ctx.ReportProgress(20 + (int)Math.Round(72.0 * cur / Math.Max(1, tot)), 100, isEn ? $"Numbering walls ({cur}/{tot})..." : $"Duvarlar numaralandırılıyor ({cur}/{tot})..."),
+            isCancelled: () => ctx.IsCancelled);
 
         ctx.ReportProgress(95, 100, T("Sıralı numaralandırma tamamlandı.", "Sequential numbering completed."));
 

@@ -101,7 +101,7 @@ public sealed class WallMarkWindow : PyXamlWindow
         {
             for (var i = 0; i < choices.Count; i++)
             {
-                var key = choices[i].Key;
+                (string Kind, string Value) key = choices[i].Key;
                 if (key.Kind == previousKey.Value.Kind && key.Value == previousKey.Value.Value)
                 {
                     comboBox.SelectedIndex = i;
@@ -124,8 +124,8 @@ public sealed class WallMarkWindow : PyXamlWindow
         var hostWalls = WallMarkService.HostWalls(selectedElements);
         // Source choices come from the host walls and target choices from the hosted elements.
         // Only the target list includes suffix-capable entries.
-        var hostChoices = hostWalls.Count > 0 ? Parameters.CommonParameterChoices(hostWalls, includeSuffix: false) : new List<ParameterChoice>();
-        var elementChoices = selectedElements.Count > 0 ? Parameters.CommonParameterChoices(selectedElements, includeSuffix: true) : new List<ParameterChoice>();
+        var hostChoices = hostWalls.Count > 0 ? Parameters.CommonParameterChoices(hostWalls, writable: false) : new List<ParameterChoice>();
+        var elementChoices = selectedElements.Count > 0 ? Parameters.CommonParameterChoices(selectedElements, writable: true) : new List<ParameterChoice>();
         RestoreParameterSelection(_sourceParamCombobox, hostChoices, previousTarget);
         RestoreParameterSelection(_targetParamCombobox, elementChoices, previousElement);
         if (_applyButton is not null) _applyButton.IsEnabled = selectedElements.Count > 0 && (_sourceParamCombobox?.Items.Count ?? 0) > 0 && (_targetParamCombobox?.Items.Count ?? 0) > 0;
@@ -230,7 +230,7 @@ public sealed class WallMarkWindow : PyXamlWindow
                 plan,
                 "Transfer wall-hosted parameter values",
                 progressCallback: (cur, total) => progress.UpdateProgress(cur, total),
-                cancelCheck: () => progress.Cancelled);
+                isCancelled: () => progress.Cancelled);
             // The preview is cleared after both success and failure, so a plan is never applied
             // twice and the user must re-preview against the new model state.
             InvalidatePreview();
