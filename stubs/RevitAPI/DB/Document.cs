@@ -189,6 +189,12 @@ public class Document : APIObject
     private WorksetTable? worksetTable;
     public WorksetTable GetWorksetTable() => worksetTable ??= new WorksetTable();
 
+    // A family document's own family (set when the document is made), its parameters and types, and its form factory.
+    public Family? OwnerFamily { get; internal set; }
+    private FamilyManager? familyManager;
+    public FamilyManager? FamilyManager => IsFamilyDocument ? familyManager ??= new FamilyManager() : null;
+    public Autodesk.Revit.Creation.FamilyItemFactory FamilyCreate => new(this);
+
     // Family documents: one per family of this document, kept so their element ids stay the same on each edit.
     private readonly Dictionary<long, Document> familyDocuments = new();
     public Document EditFamily(Family family)

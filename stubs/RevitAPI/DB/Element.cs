@@ -153,6 +153,10 @@ public partial class Element : APIObject
         return parameter;
     }
 
+    // The types this element may take: the document's types of its own category.
+    public ICollection<ElementId> GetValidTypes() =>
+        Document.AllElements.OfType<ElementType>().Where(t => t.Category is not null && t.Category.Id == Category?.Id).Select(t => t.Id).ToList();
+
     private static ForgeTypeId DefaultDataType(StorageType storageType) =>
         storageType == StorageType.String ? SpecTypeId.String.Text : storageType == StorageType.Integer ? SpecTypeId.Int : storageType == StorageType.Double ? SpecTypeId.Number : new ForgeTypeId();
 

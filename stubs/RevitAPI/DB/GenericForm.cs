@@ -6,6 +6,7 @@ public class GenericForm : Element
     protected GenericForm(Document document, Solid solid) : base(document) { Solid = solid; }
 
     internal Solid Solid { get; }
+    public Category? Subcategory { get; set; }
 
     public override GeometryElement? get_Geometry(Options options) => new(new List<GeometryObject> { Solid });
 

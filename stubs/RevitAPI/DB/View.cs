@@ -167,6 +167,9 @@ public class View : Element
         }
     }
 
+    // Any view but a template can be duplicated here, with any option.
+    public bool CanViewBeDuplicated(ViewDuplicateOption duplicateOption) => !IsTemplate;
+
     public ElementId Duplicate(ViewDuplicateOption duplicateOption)
     {
         View copy = CreateCopy();
@@ -196,6 +199,7 @@ public class View : Element
     // Templates, sheets and schedules take no temporary modes or element overrides.
     public bool CanUseTemporaryVisibilityModes() => !IsTemplate && ViewType is not (ViewType.DrawingSheet or ViewType.Schedule);
     public bool AreGraphicsOverridesAllowed() => CanUseTemporaryVisibilityModes();
+    public bool IsAssemblyView => false;
 }
 
 public class OverrideGraphicSettings : APIObject
@@ -225,6 +229,8 @@ public class OverrideGraphicSettings : APIObject
     public OverrideGraphicSettings SetProjectionLinePatternId(ElementId linePatternId) { ProjectionLinePatternId = linePatternId; return this; }
     public Color CutLineColor { get; private set; } = Color.InvalidColorValue;
     public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
+    public bool IsSurfaceForegroundPatternVisible { get; private set; } = true;
+    public OverrideGraphicSettings SetSurfaceForegroundPatternVisible(bool visible) { IsSurfaceForegroundPatternVisible = visible; return this; }
 }
 
 public class ViewCropRegionShapeManager : APIObject

@@ -25,6 +25,20 @@ public sealed class GeminiClient
         Timeout = Timeout.InfiniteTimeSpan
     };
 
+    /// <summary>
+    /// Root of the Gemini REST calls. The setting VELTAVEX_GEMINI_BASE_URL (environment variable)
+    /// points it at another server, such as the stand-in in stubs/Gemini; unset, Google's address
+    /// is used.
+    /// </summary>
+    public static string ModelsUrl
+    {
+        get
+        {
+            string configured = Environment.GetEnvironmentVariable("VELTAVEX_GEMINI_BASE_URL");
+            return (string.IsNullOrWhiteSpace(configured) ? "https://generativelanguage.googleapis.com" : configured.Trim().TrimEnd('/')) + "/v1beta/models";
+        }
+    }
+
     public string ApiKey { get; }
     public string Model { get; }
     public int TimeoutSeconds { get; }
@@ -53,7 +67,7 @@ public sealed class GeminiClient
 
         byte[] payloadBytes = QcRulesCore.BuildGeminiPayload(imageBase64, prompt, mimeType);
         string escapedModel = Uri.EscapeDataString(Model);
-        string url = "https://generativelanguage.googleapis.com/v1beta/models/" + escapedModel + ":generateContent";
+        string url = ModelsUrl + "/" + escapedModel + ":generateContent";
 
         // Sends the key as a header so it never appears in the URL.
         using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, url))
@@ -126,7 +140,7 @@ public sealed class GeminiClient
         int timeout = Math.Max(3, timeoutSeconds);
         try
         {
-            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, "https://generativelanguage.googleapis.com/v1beta/models?pageSize=100"))
+            using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, ModelsUrl + "?pageSize=100"))
             {
                 request.Headers.Add("x-goog-api-key", key);
                 using (CancellationTokenSource timeoutCts = new CancellationTokenSource(TimeSpan.FromSeconds(timeout)))

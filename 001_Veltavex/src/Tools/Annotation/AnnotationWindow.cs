@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Autodesk.Revit.DB;
 using static Veltavex.Shared.Core.UserConfig;
-using Veltavex.Shared.Core.Utilities;
 using Veltavex.Shared.Reports;
 using Veltavex.Shared.Revit;
 using Veltavex.Shared.Tools;

@@ -4,10 +4,7 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Veltavex.Core;
 using Veltavex.Shared.Revit;
-using Veltavex.Tools.Feasibility;
-using Veltavex.Tools.Abstractions;
 using Veltavex.Tools.UnderlayViewPrep;
-using Veltavex.UI.Interfaces;
 using Autodesk.Revit.DB.Architecture;
 
 namespace Veltavex.Tools.Annotation;

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using Veltavex.Shared.Annotation;
 using Veltavex.Shared.Core;
 using Veltavex.Shared.Revit;
 using Autodesk.Revit.DB;

@@ -12,7 +12,6 @@ using Autodesk.Revit.UI;
 using Autodesk.Revit.UI.Events;
 using Veltavex.Shared.Core;
 using Veltavex.Shared.Revit;
-using static Veltavex.Tools.Detail.CoordinationClassicSchedule;
 
 namespace Veltavex.Tools.Annotation;
 

@@ -5,9 +5,6 @@ using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Veltavex.Shared.Json;
-using Veltavex.Shared.Navigation;
-using Veltavex.Shared.Preview;
 using Veltavex.Shared.Revit;
 using Veltavex.Shared.Ui;
 

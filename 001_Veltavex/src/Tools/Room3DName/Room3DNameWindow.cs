@@ -183,10 +183,10 @@ public sealed class Room3DNameWindow : PyXamlWindow
             LastSyncSummary = Room3DNameService.SyncRoomLabels(
                 _doc,
                 _familyPath,
-                scope: Scope,
+                scopeMode: Scope,
                 selectedIds: SelectedIds,
-                progress: (cur, total, phase) => progress.UpdateProgress(cur, total, phase),
-                cancelRequested: () => _cancelRequested || progress.Cancelled);
+                progressCallback: (cur, total, phase) => progress.UpdateProgress(cur, total, phase),
+                isCancelledCallback: () => _cancelRequested || progress.Cancelled);
             Status.Text = Room3DNameMath.FormatSyncCompletedMessage(LastSyncSummary, Scope);
         }
         catch (Exception ex)

@@ -492,7 +492,7 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
                 // 0.65 is passed as a fixed threshold to the intelligence pass. Studio actions
                 // from the report are routed back through the handler using this window's launch
                 // context.
-                RoomParameterSynchronizerService.RunFullRoomSyncIntelligencePass(Doc, null, null, null, 0.65, true, null, this, UiDoc, (action, payload) => handler.ExecuteStudioAction(_ctx, action, payload), null, null);
+                RoomParameterSynchronizerService.RunFullRoomSyncIntelligencePass(Doc, null, null, null, 0.65, true, null, this, UiDoc, (Func<string, IDictionary<string, object>, string>)((action, payload) => handler.ExecuteStudioAction(_ctx, action, payload)), null, null);
                 ViewModel.StatusMessage = "İnteraktif HTML Raporu açıldı.";
             }
             catch (Exception ex) { ViewModel.StatusMessage = "HTML rapor oluşturulamadı: " + ex.Message; }

@@ -269,7 +269,7 @@ public static partial class RoomTo3DService
         }
         // The loops must also form a valid profile together, for example an outer loop with holes
         // inside it; 0.999 is passed as the tolerance for that check.
-        if (!BoundaryValidation.IsValidHorizontalBoundary(loops, 0.999))
+        if (!Veltavex.Shared.Revit.BoundaryValidation.IsValidHorizontalBoundary(loops, 0.999))
             throw new ArgumentException(
                 "Room boundary loops do not form a valid horizontal floor profile");
         return loops;
@@ -660,6 +660,14 @@ public static partial class RoomTo3DService
                 }
             }
         }
+    }
+
+    /// <summary>The placed instance's own base-level offset (a writable length), or null when it
+    /// has none; the family's named Offset parameters are not used.</summary>
+    public static Parameter SelectLevelOffsetParameter(Element instance)
+    {
+        var parameter = instance?.get_Parameter(BuiltInParameter.FAMILY_BASE_LEVEL_OFFSET_PARAM);
+        return parameter != null && !parameter.IsReadOnly && parameter.StorageType == StorageType.Double ? parameter : null;
     }
 
     private static IEnumerable<string> CandidateBundleDirectories()

@@ -280,7 +280,7 @@ namespace Veltavex.Tools.RoomTo3D
                 IsMass = isMass,
                 CreationMode = string.IsNullOrEmpty(win.CreationMode) ? "family" : win.CreationMode,
                 HeightMode = heightMode,
-                PreviewRecords = previewRecords ?? win.BuildRoom3DRecords(useSelection: true),
+                PreviewRecords = previewRecords ?? win.BuildRoom3DRecords(fallbackAll: false),
                 DryRunSummaryHtml = BuildDryRunBannerHtml(_lastDryRun, resolvedLang),
                 UiState = _uiState.Count > 0 ? new Dictionary<string, object>(_uiState, StringComparer.Ordinal) : null,
             };
@@ -664,7 +664,7 @@ namespace Veltavex.Tools.RoomTo3D
             win.StudioCancellation = () => ctx.IsCancelled;
 
             ctx.ReportProgress(55, 100, en ? "Compiling 3D room mass summaries..." : "3B oda kütle özetleri derleniyor...");
-            List<Dictionary<string, object>> rows = win.BuildRoom3DRecords(useSelection: true);
+            List<Dictionary<string, object>> rows = win.BuildRoom3DRecords(fallbackAll: false);
 
             ctx.ReportProgress(85, 100, en ? "Preparing Room To 3D Studio report..." : "Room To 3D Studio raporu hazırlanıyor...");
             string baseRuntimeHtml = RoomTo3DService.RenderRoomTo3DHtmlReport(rows, null, false, win, ctx.Doc, ctx.UiDoc).TryGetValue("html", out object htmlObj) && htmlObj is string htmlStr ? htmlStr : string.Empty;
@@ -933,14 +933,14 @@ namespace Veltavex.Tools.RoomTo3D
                     case "reset_rft_default":
                         win.SetDefaultRftPath();
                         updatedRft = win.tb_rft_path?.Text ?? string.Empty;
-                        // Rows that only refresh the table use useSelection: false, so the view is
-                        // not narrowed to the current selection.
-                        currentRows = win.BuildRoom3DRecords(useSelection: false);
+                        // Rows that only refresh the table use fallbackAll: true, so an empty scope
+                        // falls back to every room in the project.
+                        currentRows = win.BuildRoom3DRecords(fallbackAll: true);
                         break;
                     case "browse_rft":
                         win.BrowseRFT_Click(null, null);
                         updatedRft = win.tb_rft_path?.Text ?? string.Empty;
-                        currentRows = win.BuildRoom3DRecords(useSelection: false);
+                        currentRows = win.BuildRoom3DRecords(fallbackAll: true);
                         break;
                     case "preview_rooms":
                     case "check_conflicts":
@@ -951,7 +951,7 @@ namespace Veltavex.Tools.RoomTo3D
                         // the selection that the preview just resolved.
                         List<Room> roomsToInspect = win.GetSelectedRooms();
                         ctx.ReportProgress(65, 100, en ? "Checking 3D family/DirectShape conflicts..." : "3B family çakışmaları kontrol ediliyor...");
-                        List<Dictionary<string, object>> conflicts = RoomTo3DService.InspectExistingRoom3DConflicts(doc, roomsToInspect, prefix, isMass);
+                        List<Dictionary<string, object>> conflicts = RoomTo3DService.InspectExistingRoom3DConflicts(doc, roomsToInspect, prefix, win.StudioCancellation);
                         if (conflicts.Count > 0)
                         {
                             IEnumerable<string> names = conflicts.Take(5).Select(c => TurkishText.ToUnicode(c.TryGetValue("family_name", out object fn) ? fn : string.Empty));
@@ -959,7 +959,7 @@ namespace Veltavex.Tools.RoomTo3D
                                 ? $"Conflict Detected: {conflicts.Count} room(s) already have 3D shapes ({string.Join(", ", names)}). Check overwrite confirmation or use a new Prefix."
                                 : $"Çakışma Tespiti: {conflicts.Count} odada mevcut 3B hacim/family bulundu ({string.Join(", ", names)}). Üzerine yazmak için onay kutusunu işaretleyin veya farklı bir önek (Prefix) girin.";
                         }
-                        currentRows = win.BuildRoom3DRecords(useSelection: false);
+                        currentRows = win.BuildRoom3DRecords(fallbackAll: true);
                         // Setting conflictHtml here also drives switchToTab further down, so
                         // preview and dry-run results move the client to the rooms tab.
                         conflictHtml = "rooms";
@@ -967,7 +967,7 @@ namespace Veltavex.Tools.RoomTo3D
                     case "dryrun_create":
                     case "dryrun":
                         ctx.ReportProgress(35, 100, en ? "Running Dry-Run volumetric & conflict preflight..." : "Dry-Run hacim ve çakışma ön izlemesi hesaplanıyor...");
-                        currentRows = win.BuildRoom3DRecords(useSelection: false);
+                        currentRows = win.BuildRoom3DRecords(fallbackAll: true);
                         // The dry run is computed from rows only and never opens a transaction.
                         // Its summary is cached in _lastDryRun so that later renders and the
                         // printable report can show it.
@@ -979,19 +979,19 @@ namespace Veltavex.Tools.RoomTo3D
                         break;
                     case "select_shapes":
                         win.SelectShapes_Click(null, null);
-                        currentRows = win.BuildRoom3DRecords(useSelection: false);
+                        currentRows = win.BuildRoom3DRecords(fallbackAll: true);
                         break;
                     case "open_3d_view":
                     case "open_view":
                         win.Open3DView_Click(null, null);
-                        currentRows = win.BuildRoom3DRecords(useSelection: false);
+                        currentRows = win.BuildRoom3DRecords(fallbackAll: true);
                         break;
                     case "export_csv":
                         ctx.ReportProgress(25, 100, en ? "Preparing room records for CSV export..." : "Oda kayıtları CSV aktarımı için hazırlanıyor...");
-                        // Exports use useSelection: true, so only the rooms in the current
-                        // selection are written. An empty result throws instead of producing an
+                        // Exports use fallbackAll: false, so only the rooms in the current
+                        // scope are written. An empty result throws instead of producing an
                         // empty file.
-                        currentRows = win.BuildRoom3DRecords(useSelection: true);
+                        currentRows = win.BuildRoom3DRecords(fallbackAll: false);
                         if (currentRows.Count == 0)
                         {
                             throw new InvalidOperationException(en ? "No room records found to export." : "Dışa aktarılacak oda kaydı bulunamadı.");
@@ -1008,7 +1008,7 @@ namespace Veltavex.Tools.RoomTo3D
                         break;
                     case "export_xlsx":
                         ctx.ReportProgress(25, 100, en ? "Preparing room records for Excel export..." : "Oda kayıtları Excel aktarımı için hazırlanıyor...");
-                        currentRows = win.BuildRoom3DRecords(useSelection: true);
+                        currentRows = win.BuildRoom3DRecords(fallbackAll: false);
                         if (currentRows.Count == 0)
                         {
                             throw new InvalidOperationException(en ? "No room records found to export." : "Dışa aktarılacak oda kaydı bulunamadı.");
@@ -1023,11 +1023,11 @@ namespace Veltavex.Tools.RoomTo3D
                         break;
                     case "open_html_report":
                         win.OpenHtmlReport_Click(null, null);
-                        currentRows = win.BuildRoom3DRecords(useSelection: false);
+                        currentRows = win.BuildRoom3DRecords(fallbackAll: true);
                         break;
                     case "export_html_report":
                         ctx.ReportProgress(35, 100, en ? "Building printable RoomTo3D HTML report..." : "Yazdırılabilir RoomTo3D HTML raporu oluşturuluyor...");
-                        currentRows = win.BuildRoom3DRecords(useSelection: true);
+                        currentRows = win.BuildRoom3DRecords(fallbackAll: false);
                         if (currentRows.Count == 0)
                         {
                             throw new InvalidOperationException(en ? "No room records found to export." : "Dışa aktarılacak oda kaydı bulunamadı.");
@@ -1050,7 +1050,7 @@ namespace Veltavex.Tools.RoomTo3D
                         {
                             throw new InvalidOperationException(en ? "No rooms found in selected scope or table. Model unchanged." : "Seçili kapsamda veya tabloda işlenecek oda bulunamadı. Model değiştirilmedi.");
                         }
-                        List<Dictionary<string, object>> existingConflicts = RoomTo3DService.InspectExistingRoom3DConflicts(doc, roomsCreate, prefix, isMass);
+                        List<Dictionary<string, object>> existingConflicts = RoomTo3DService.InspectExistingRoom3DConflicts(doc, roomsCreate, prefix, win.StudioCancellation);
                         // Creation only goes ahead when there are no conflicts or the overwrite
                         // box was ticked. Otherwise the guard message becomes the status and the
                         // model is left unchanged.
@@ -1086,7 +1086,7 @@ namespace Veltavex.Tools.RoomTo3D
                         ctx.ReportProgress(92, 100, en ? "Refreshing room records..." : "Güncel oda kayıtları yenileniyor...");
                         // Rows are rebuilt after creation so that statuses such as "Already
                         // Exists" reflect the shapes that were just made.
-                        currentRows = win.BuildRoom3DRecords(useSelection: false);
+                        currentRows = win.BuildRoom3DRecords(fallbackAll: true);
                         break;
                     default:
                         // An unknown action returns a JSON error instead of throwing. No rows are
@@ -1116,10 +1116,9 @@ namespace Veltavex.Tools.RoomTo3D
             // on every action. A null _lastDryRun gives the "ready" placeholder.
             string btmScript = BuildRoomsTableScript(currentRows, subAction, statusLine, conflictHtml, updatedRft, BuildDryRunBannerHtml(_lastDryRun, lang), BuildDepartmentPaletteHtml(currentRows, en), switchToTab: conflictHtml);
 
-            // ok is false whenever conflictHtml was set, which happens in the preview, conflict
-            // and dry-run branches. For create and run, ok also needs LastOperationSucceeded.
-            // Every other action is ok by default.
-            bool opOk = string.IsNullOrEmpty(conflictHtml) && (subAction != "run" && subAction != "create_views" || win.LastOperationSucceeded);
+            // For create and run, ok needs LastOperationSucceeded. Every other action that got
+            // here is ok.
+            bool opOk = subAction != "run" && subAction != "create_views" || win.LastOperationSucceeded;
             return Json.Dumps(new Dictionary<string, object> { ["ok"] = opOk, ["message"] = statusLine, ["script"] = btmScript });
         }
     }

@@ -1259,7 +1259,7 @@ namespace Veltavex.Tools.RoomTo3D
                     this,
                     Doc,
                     UiDoc,
-                    (subAction, payload) => handler.ExecuteStudioAction(_ctx, subAction, payload))
+                    (Func<string, IDictionary<string, object>, string>)((subAction, payload) => handler.ExecuteStudioAction(_ctx, subAction, payload)))
                     .TryGetValue("output_path", out object value)
                     ? value?.ToString() ?? string.Empty
                     : string.Empty;

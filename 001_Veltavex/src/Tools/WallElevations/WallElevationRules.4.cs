@@ -561,8 +561,8 @@ namespace Veltavex.Tools.WallElevations
             // Overlap is rechecked on both pages, because a clamped centre can push a larger box
             // onto its neighbours. When pageA and pageB are the same page, it is just checked
             // twice.
-            pageA.HasOverlap = HasAnyWallSlotOverlap(pageA.Slots);
-            pageB.HasOverlap = HasAnyWallSlotOverlap(pageB.Slots);
+            pageA.HasOverlap = HasAnyWallSlotOverlap(pageA.Slots, 1.5);
+            pageB.HasOverlap = HasAnyWallSlotOverlap(pageB.Slots, 1.5);
             plan.HasCustomLayout = true;
             plan.HasAnyOverlap = plan.Sheets.Any(p => p.HasOverlap);
             return true;

@@ -5,7 +5,7 @@ namespace Veltavex.Tools.WallElevations
 {
     public static partial class WallElevationRules
     {
-        private sealed partial class HtmlRenderState
+        private sealed partial class DialogBuildState
         {
             /// <summary>
             /// Marks the option whose value equals the current display style as selected; the value

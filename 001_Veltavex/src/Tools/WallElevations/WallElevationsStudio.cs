@@ -613,7 +613,7 @@ public sealed class WallElevationsStudio : IStudioToolHandler
                 displayStyle: run.DisplayStyle,
                 sheetNumberTemplate: run.SheetNumberTemplate,
                 autoFitPlanScale: run.AutoFitPlanScale,
-                planTemplateId: run.PlanTemplateId);
+                planViewTemplateId: run.PlanTemplateId);
             string detail = run.PlaceOnSheet && b.SheetsCreated > 0
                 ? $" Placed onto {b.SheetsCreated} sheet(s) (1:{run.SheetScale})." : string.Empty;
             payload["status_message"] = action == "preview_bounds"

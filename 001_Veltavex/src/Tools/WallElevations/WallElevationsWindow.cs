@@ -83,6 +83,22 @@ namespace Veltavex.Tools.WallElevations
         private Button CancelButton => Find<Button>("StopButton");
         private Button CreateButton => Find<Button>("CreateButton");
 
+        public WallElevationsWindow(ToolLaunchContext ctx)
+            : base("Tools/WallElevations/ui.xaml", ctx?.MainWindowHandle, true)
+        {
+            _ctx = ctx ?? throw new ArgumentNullException(nameof(ctx));
+            _doc = ctx.Doc;
+            _uidoc = ctx.UiDoc;
+            _activeView = _doc?.ActiveView;
+            using (InitializingWindow())
+            {
+                InitializeData();
+                WireButtons();
+                LoadSettings();
+            }
+            UpdateWallStats();
+        }
+
         // ----------------------------------------------------------- init
         private void InitializeData()
         {

@@ -1,0 +1,7 @@
+namespace Veltavex.Tools.RoomTo3D
+{
+    public sealed class RoomShapeCancelled : System.OperationCanceledException
+    {
+        public RoomShapeCancelled(string message = "Room shape creation cancelled") : base(message) { }
+    }
+}
