@@ -34,9 +34,10 @@ public class Application
             new FillPatternElement(document, "<Solid fill>", FillPatternTarget.Drafting);
             new FilledRegionType(document, "Solid Black");
             new GraphicsStyle(document, "<Invisible lines>");
-            // The family's category follows the template's name (a mass template makes a mass family).
-            document.OwnerFamily = new Family(document, System.IO.Path.GetFileName(templateFileName).Contains("Mass", StringComparison.OrdinalIgnoreCase)
-                ? BuiltInCategory.OST_Mass : BuiltInCategory.OST_GenericModel, "Family1");
+            // The family's category follows the template's name (mass, annotation, else generic model).
+            string template = System.IO.Path.GetFileName(templateFileName);
+            document.OwnerFamily = new Family(document, template.Contains("Mass", StringComparison.OrdinalIgnoreCase) ? BuiltInCategory.OST_Mass
+                : template.Contains("Annotation", StringComparison.OrdinalIgnoreCase) ? BuiltInCategory.OST_GenericAnnotation : BuiltInCategory.OST_GenericModel, "Family1");
             t.Commit();
         }
         documents.Add(document);

@@ -42,6 +42,7 @@ public class Category : APIObject
     public CategoryNameMap SubCategories { get; } = new();
     public bool AllowsBoundParameters => CategoryType == CategoryType.Model;
     public bool HasMaterialQuantities => CategoryType == CategoryType.Model;
+    public bool CanAddSubcategory => Parent is null && CategoryType != CategoryType.Internal;
     public Material? Material { get; set; }
     public bool get_AllowsVisibilityControl(View view) => view.CanCategoryBeHidden(Id);
 

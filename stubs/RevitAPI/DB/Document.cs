@@ -215,11 +215,33 @@ public class Document : APIObject
         {
             using var t = new Transaction(targetDocument, "Load Family");
             t.Start();
-            family = new Family(targetDocument, BuiltInCategory.OST_GenericAnnotation, name);
+            family = new Family(targetDocument, OwnerFamily?.FamilyCategory?.BuiltInCategory ?? BuiltInCategory.OST_GenericAnnotation, name);
+            new FamilySymbol(targetDocument, family.FamilyCategory.BuiltInCategory, FamilyManager?.CurrentType?.Name ?? name) { Family = family };
             t.Commit();
         }
         targetDocument.familyDocuments[family.Id.Value] = this;
         return family;
+    }
+
+    // Loads a family file. A family file here is a small JSON object: {"category": "OST_...", "format": "<year>", "types": [names],
+    // "parameters": [{"name", "type": "string|length|number|integer", "instance": bool}]}; instances placed later get its instance parameters.
+    public bool LoadFamily(string filename, out Family family)
+    {
+        var root = (System.Text.Json.Nodes.JsonObject)System.Text.Json.Nodes.JsonNode.Parse(System.IO.File.ReadAllText(filename))!;
+        string name = System.IO.Path.GetFileNameWithoutExtension(filename);
+        family = new FilteredElementCollector(this).OfClass(typeof(Family)).Cast<Family>().FirstOrDefault(f => f.Name == name)!;
+        if (family is not null) return false;
+        var category = Enum.Parse<BuiltInCategory>(root["category"]!.ToString());
+        var parameters = (root["parameters"] as System.Text.Json.Nodes.JsonArray ?? new()).Select(p => (Name: p!["name"]!.ToString(), Type: p["type"]?.ToString() switch
+            { "length" or "number" => StorageType.Double, "integer" => StorageType.Integer, _ => StorageType.String }, Instance: p["instance"]?.GetValue<bool>() ?? true)).ToList();
+        family = new Family(this, category, name);
+        family.InstanceParameters.AddRange(parameters.Where(p => p.Instance).Select(p => (p.Name, p.Type)));
+        foreach (string typeName in (root["types"] as System.Text.Json.Nodes.JsonArray ?? new()).Select(n => n!.ToString()))
+        {
+            var symbol = new FamilySymbol(this, category, typeName) { Family = family };
+            foreach (var p in parameters.Where(p => !p.Instance)) symbol.AddParameter(p.Name, p.Type, p.Type == StorageType.String ? string.Empty : 0.0);
+        }
+        return true;
     }
 
     public void SaveAs(string filepath, SaveAsOptions options)

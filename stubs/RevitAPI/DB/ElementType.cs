@@ -52,6 +52,8 @@ public class Family : Element
     }
 
     public Category FamilyCategory { get; set; }
+    // The instance parameters each placed instance of the family gets (from a loaded family file).
+    internal List<(string Name, StorageType Type)> InstanceParameters { get; } = new();
     public bool IsInPlace { get; set; }
     public bool IsEditable => !IsInPlace;
 

@@ -15,6 +15,7 @@ namespace Autodesk.Revit.DB
             LevelId = levelId;
             Location = new LocationPoint(point);
             AddComputedParameter(BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM, StorageType.ElementId, () => GetTypeId());
+            foreach (var (name, type) in symbol.Family?.InstanceParameters ?? new()) AddParameter(name, type, type == StorageType.String ? string.Empty : 0);
         }
 
         public FamilySymbol Symbol
@@ -77,6 +78,7 @@ namespace Autodesk.Revit.DB
 
     public class MEPModel : APIObject
     {
+        public ConnectorManager? ConnectorManager => null;
     }
 }
 

@@ -200,6 +200,8 @@ public class View : Element
     public bool CanUseTemporaryVisibilityModes() => !IsTemplate && ViewType is not (ViewType.DrawingSheet or ViewType.Schedule);
     public bool AreGraphicsOverridesAllowed() => CanUseTemporaryVisibilityModes();
     public bool IsAssemblyView => false;
+    // The stand-in makes no dependent views, so no view has a primary view.
+    public ElementId GetPrimaryViewId() => ElementId.InvalidElementId;
 }
 
 public class OverrideGraphicSettings : APIObject

@@ -29,6 +29,7 @@ public class ViewFamilyType : ElementType
     public ViewFamilyType(Document document, ViewFamily viewFamily, string name) : base(document, BuiltInCategory.INVALID, name) { ViewFamily = viewFamily; }
 
     public ViewFamily ViewFamily { get; set; }
+    public ElementId DefaultTemplateId { get; set; } = ElementId.InvalidElementId;
 }
 
 public class ViewPlan : View
@@ -48,6 +49,12 @@ public class ViewPlan : View
 
     public override Level? GenLevel => Document.GetElement(levelId) as Level;
     public PlanViewRange GetViewRange() => new PlanViewRange(levelId);
+    // The underlay: the bottom and top levels shown under the plan (invalid ids show none).
+    public void SetUnderlayRange(ElementId bottomLevelId, ElementId topLevelId)
+    {
+        get_Parameter(BuiltInParameter.VIEW_UNDERLAY_BOTTOM_ID)!.Set(bottomLevelId);
+        get_Parameter(BuiltInParameter.VIEW_UNDERLAY_TOP_LEVEL)!.Set(topLevelId);
+    }
 
     public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
     {

@@ -798,7 +798,10 @@ namespace Veltavex.Tools.AiQcChecker
                 return BuildFullStudioHtml(ctx, _cachedOfflineQc, CombinedSupplementIssues(), modelOverride, rulesOverride, activeCategories, customRulesJson);
             }
 
-            if (action == "fetch_models")
+            // The two branches that reach the studio window run as local functions, so this method
+            // itself loads no WPF type and runs wherever the window does not.
+            if (action == "fetch_models") return FetchModels();
+            string FetchModels()
             {
                 string apiKey = AiCredentialStore.GetApiKey("gemini");
                 var win = FindStudioWindow();
@@ -1238,7 +1241,8 @@ namespace Veltavex.Tools.AiQcChecker
                 });
             }
 
-            if (action == "ai_analyze" || action == "run_ai_audit")
+            if (action == "ai_analyze" || action == "run_ai_audit") return RunAiAudit();
+            string RunAiAudit()
             {
                 if (doc == null || activeView == null)
                     return JsonFailure(isEn ? "No active Revit view or sheet found." : "Aktif bir Revit görünümü veya paftası bulunamadı.");

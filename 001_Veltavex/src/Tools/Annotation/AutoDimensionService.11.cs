@@ -65,6 +65,8 @@ namespace Veltavex.Tools.Annotation
             }
             List<Dictionary<string,object>> facts=new List<Dictionary<string,object>>();
             HashSet<int> blocked=new HashSet<int>();
+            // A blocked row is dropped from placement; an unblocked one keeps its original baseline. Both are reported.
+            void NativeBlock(int id,string reason,bool block){if(block)blocked.Add(id);issues.Add(new Dictionary<string,object>{["view_name"]=view.Name??"View",["category"]="Surface Lane",["element_id_text"]=string.Join(",",rows[id].Hosts),["reason"]=reason});}
             Dictionary<string,List<XYZ>> atlas=new Dictionary<string,List<XYZ>>(StringComparer.Ordinal);
             Dictionary<int,XYZ> outwards=new Dictionary<int,XYZ>();
             // Rows are processed by their smallest host id and then by ordinal kind. This fixes
@@ -127,7 +129,7 @@ namespace Veltavex.Tools.Annotation
                 double sign=row.Axis.DotProduct(axisVector)>=0?1:-1;
                 // The outer bound is the farthest far bound among all hosts, so the lane clears
                 // the most protruding wall or panel.
-                facts.Add(new Dictionary<string,object>{{"row_id",rowId},{"kind",row.Kind},{"exterior",true},{"surface_verified",true},{"axis",new[]{axisVector.X,axisVector.Y}},{"outward",new[]{outward.X,outward.Y}},{"interval",new[]{row.References.Min(value=>sign*value.Value),row.References.Max(value=>sign*value.Value)}},{"outer_bound",bounds.Max(value=>value.Far)},{"component",components[0].Value},{"run",importance},{"facade",facadeId},{"offset",clearance},{"row_spacing",tierSpacing[row]}});
+                facts.Add(new Dictionary<string,object>{{"row_id",rowId},{"kind",row.Kind},{"exterior",true},{"surface_verified",true},{"axis",new[]{axisVector.X,axisVector.Y}},{"outward",new[]{outward.X,outward.Y}},{"interval",new[]{row.References.Min(value=>sign*value.position),row.References.Max(value=>sign*value.position)}},{"outer_bound",bounds.Max(value=>value.Far)},{"component",components[0].Value},{"run",importance},{"facade",facadeId},{"offset",clearance},{"row_spacing",tierSpacing[row]}});
                 outwards[rowId]=outward;
             }
             foreach(Dictionary<string,object> surfaceCandidate in (List<Dictionary<string,object>>)ArchitecturalLaneRules.PlanSurfaceLanes(facts)["rows"])
@@ -220,7 +222,7 @@ namespace Veltavex.Tools.Annotation
             // string-keyed dictionary throws on cast.
             return values==null?Enumerable.Empty<Dictionary<string,object>>():values.Cast<Dictionary<string,object>>();
         }
-        sealed class NativeLocalRow { public List<long> Hosts=new List<long>(); public XYZ Axis,Outward,Origin,ContinuityOrigin; public Wall Host; public string Kind="detail"; public bool Exterior; public List<(Reference Reference,double Value)> References=new List<(Reference,double)>(),Ends=new List<(Reference,double)>(),FallbackReferences; public List<long> OpeningIds=new List<long>(); }
+        sealed class NativeLocalRow { public List<long> Hosts=new List<long>(); public XYZ Axis,Outward,Origin,ContinuityOrigin; public Wall Host; public string Kind="detail"; public bool Exterior; public List<(Reference reference,double position)> References=new List<(Reference,double)>(),Ends=new List<(Reference,double)>(),FallbackReferences; public List<long> OpeningIds=new List<long>(); }
         internal static string TextlessState(Dimension dimension)
         {
             Dictionary<string,object> state=DimensionIdentity.TargetState(dimension);

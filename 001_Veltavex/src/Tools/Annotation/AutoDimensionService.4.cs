@@ -75,7 +75,7 @@ public sealed partial class AutoDimensionService
                     // References are sorted and deduplicated by UniqueNativePositions, so any gap
                     // that is not positive means bad input and drops the whole view to the
                     // fallback.
-                    var length = row.References[index + 1].Position - row.References[index].Position;
+                    var length = row.References[index + 1].position - row.References[index].position;
                     if (length <= 0.0 || double.IsNaN(length) || double.IsInfinity(length))
                         throw new ArgumentException("Expected native font-format length is not finite and positive.");
                     var label = style.Prefix + UnitFormatUtils.Format(

@@ -129,7 +129,7 @@ continue;
 Autodesk.Revit.DB.XYZ axis = line.Direction.Normalize();
 Autodesk.Revit.DB.XYZ normal = DeterminePlacementNormal(
         wall, line, "architectural", GetString(settings, "wall_side", "external"), null);
-WallEndReferenceEntry anchors = DimensionReferences.ResolveWallEndReferences(
+WallEndReferenceResolution anchors = DimensionReferences.ResolveWallEndReferences(
         _doc,
         wall,
         view,
@@ -172,7 +172,7 @@ unsupported.Add(opening);
 try
 {
 List<(Autodesk.Revit.DB.Reference Reference, double Position)> openingReferences =
-entry.References.Select(item => (item.Reference, item.Position)).OrderBy(item => item.Position).ToList();
+entry.References.Select(item => (item.reference, item.positionFt)).OrderBy(item => item.Position).ToList();
 OpeningCalibrationRules.ValidateGroup(
             openingReferences.Select(item => item.Position),
             "jambs");

@@ -95,10 +95,10 @@ public sealed partial class AutoDimensionService
                         ["uid"] = dimension.UniqueId, ["id"] = dimension.Id.Value(),
                         ["type"] = dimension.GetTypeId().SignedOr(-1), ["pinned"] = dimension.Pinned,
                         ["group"] = dimension.GroupId.SignedValue(), ["parameters"] = DimensionReferences.ParameterState(dimension),
-                        ["line"] = line, ["hidden"] = dimension.IsHidden(view), ["has_leader"] = cfc(dimension, "HasLeader"),
+                        ["line"] = line, ["hidden"] = dimension.IsHidden(view), ["has_leader"] = NativeProperty(dimension, "HasLeader"),
                         ["references"] = native.Cast<Reference>().Select(r => r.ConvertToStableRepresentation(doc)).ToArray(),
                         ["labels"] = labels.Select(label => new[] { "Value", "TextPosition", "LeaderEndPosition", "IsLocked",
-                            "ValueOverride", "Above", "Below", "Prefix", "Suffix" }.ToDictionary(name => name, name => (object)cfc(label, name))).ToList()
+                            "ValueOverride", "Above", "Below", "Prefix", "Suffix" }.ToDictionary(name => name, name => (object)NativeProperty(label, name))).ToList()
                     };
                 }
             }
@@ -177,7 +177,7 @@ public sealed partial class AutoDimensionService
         List<Action> guards, List<Dictionary<string, object>> audits, bool preview, bool auditOnly)
     {
         NativeDrawingScene before = auditOnly ? CaptureNativeDrawing(_doc, target, null, false) : null;
-        OverviewSourceCapture capture = CaptureOverviewSources(_doc, target, walls, settings);
+        OverviewCapture capture = CaptureOverviewSources(_doc, target, walls, settings);
         string retained = OverviewDigest(capture.Snapshot);
         // Compares the source digest taken at capture with a fresh one; each row and the final
         // audit call this so that no dimension is written after a source or wall scan change.
@@ -206,7 +206,7 @@ public sealed partial class AutoDimensionService
             .Select(item => (string)item["id"]));
         // Only issues that name a host and whose host was not offered an opening row are reported;
         // an issue without "host_id" is always dropped.
-        foreach (Dictionary<string, object> issue in capture.Issues.Concat(cfd(plan["issues"]))
+        foreach (Dictionary<string, object> issue in capture.Issues.Concat(DrawingRows(plan["issues"]))
             .Where(row => !resolvedOpeningEvents.Contains(row.TryGetValue("event_id", out object issueEvent) ? issueEvent as string : null)
                 && row.TryGetValue("host_id", out object host)
                 && !offeredOpenings.Contains(Convert.ToInt64(host, CultureInfo.InvariantCulture))))
@@ -214,7 +214,7 @@ public sealed partial class AutoDimensionService
                 ["category"] = "Overview source review", ["element_id_text"] = Convert.ToString(
                     issue.TryGetValue("host_id", out object host) ? host : "", CultureInfo.InvariantCulture),
                 ["reason"] = GetString(issue, "reason", GetString(issue, "message", "Unverified overview requirement."))});
-        foreach (Dictionary<string, object> selected in cfd(plan["selected"]))
+        foreach (Dictionary<string, object> selected in DrawingRows(plan["selected"]))
         {
             List<string> eventIds = ((IEnumerable<object>)selected["event_ids"]).Cast<string>().ToList();
             List<Dictionary<string, object>> chain = eventIds.Select(id => events[id]).ToList();
@@ -271,7 +271,7 @@ public sealed partial class AutoDimensionService
         overviewGuard();
         // Keeps only semantic requirements with at least one covered obligation, copying each row
         // so the plan's own dictionaries are not changed, then adds the opening obligations.
-        List<Dictionary<string, object>> scan = cfd(plan["semantic_requirements"])
+        List<Dictionary<string, object>> scan = DrawingRows(plan["semantic_requirements"])
             .Where(row => ((IEnumerable<object>)row["obligation_ids"]).Cast<string>().Any(id => covered.Contains(id)))
             .Select(row => new Dictionary<string, object>(row)).ToList(); scan.AddRange(openingObligations);
         index.SemanticRequirements.AddRange(scan);

@@ -26,6 +26,23 @@ public static partial class EnterpriseRoomMaterialRemediation
         { "Ceiling Finish", BuiltInParameter.ROOM_FINISH_CEILING }
     };
 
+    /// <summary>
+    /// Captures the identity and the fields a correction may touch: a material's class; a room's
+    /// upper offset, unbounded height and finishes. Execute compares these texts before writing.
+    /// </summary>
+    private static string Snapshot(Element element)
+    {
+        var state = new Dictionary<string, object?> { ["uid"] = element.UniqueId, ["name"] = element.Name };
+        if (element is Material material) state["class"] = material.MaterialClass;
+        if (element is Room room)
+        {
+            state["upper_offset"] = room.get_Parameter(BuiltInParameter.ROOM_UPPER_OFFSET)?.AsDouble();
+            state["height"] = room.UnboundedHeight;
+            state["finishes"] = FinishParameters.ToDictionary(p => p.Key, p => (object?)room.get_Parameter(p.Value)?.AsString());
+        }
+        return IronPythonJson.Dumps(state);
+    }
+
     private static string SyncSourceContext(Document doc, Dictionary<string, object?> plan)
     {
         var sources = new Dictionary<long, string>();

@@ -455,7 +455,7 @@ public static partial class EnterpriseCollectors
                 var cursor = 0;
                 // Each queue pulls its records lazily, so bounding boxes are only computed for
                 // elements that Balance actually draws, not for every collected element.
-                queues.Add(new EnterpriseSpatialClashRules.Queue(category.Discipline, () =>
+                queues.Add(new EnterpriseSpatialClashRules.Queue(category.Hint, () =>
                 {
                     if (cursor >= pairs.Count)
                     {
@@ -477,7 +477,7 @@ public static partial class EnterpriseCollectors
                     if (transform is not null)
                     {
                         bb = EnterpriseSpatialClashRules.WorldAxisAabb(
-                            box.Value.Min, box.Value.Max, transform, (p, m) => Box3Methods.TransformPoint(m, p));
+                            box.Value.Min, box.Value.Max, transform, (p, m) => m.OfPoint(p));
                     }
                     return new System.Collections.Generic.Dictionary<string, object?>
                     {

@@ -400,6 +400,12 @@ namespace Veltavex.Tools.EnterpriseBimAuditor
             ("OST_ElectricalEquipment", "Electrical", 2.0)
         };
 
+        private struct AssetParameterSnapshot { public List<double> lengths; public List<string> overrides; }
+
+        private struct Context { public Document doc; public Element element; public IEnumerable<string> categories; }
+
+        private struct Probe { public bool hasSolid; public Dictionary<long, Element> found; }
+
         private static void AddLength(double? value, string text, ref AssetParameterSnapshot snapshot)
         {
             // The length is converted from feet to millimetres and rounded to 3 places, so 1.0

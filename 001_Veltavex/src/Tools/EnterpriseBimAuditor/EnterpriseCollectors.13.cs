@@ -87,8 +87,8 @@ public static partial class EnterpriseCollectors {
         try {
             var projectPoint = BasePoint.GetProjectBasePoint(d);
             var surveyPoint = BasePoint.GetSurveyPoint(d);
-            row["project_base_point_mm"] = Pt(projectPoint.Position);
-            row["survey_point_mm"] = Pt(surveyPoint.Position);
+            row["project_base_point_mm"] = Feet2mm(projectPoint.Position);
+            row["survey_point_mm"] = Feet2mm(surveyPoint.Position);
             using var position = d.ActiveProjectLocation.GetProjectPosition(XYZ.Zero);
             // The angle is in radians; 180 / π turns it into degrees.
             row["true_north_degrees"] = position.Angle * 180 / Math.PI;

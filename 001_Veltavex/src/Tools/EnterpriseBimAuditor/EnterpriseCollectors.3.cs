@@ -160,8 +160,8 @@ public static partial class EnterpriseCollectors {
 		});
 	}
 	private static Dictionary<string, object> ElectricalCircuitRecord(Element circuit) {
-		string number = TextOrFallback(ElectricalText(circuit, "CircuitNumber"), () => ElectricalParameterText(circuit, new[] {"Circuit Number"}, new[] {"RBS_ELEC_CIRCUIT_NUMBER"}));
-		string panel = TextOrFallback(ElectricalText(circuit, "PanelName"), () => ElectricalParameterText(circuit, new[] {"Panel"}, new[] {"RBS_ELEC_CIRCUIT_PANEL_PARAM"}));
+		string number = Or(ElectricalText(circuit, "CircuitNumber"), () => ElectricalParameterText(circuit, new[] {"Circuit Number"}, new[] {"RBS_ELEC_CIRCUIT_NUMBER"}));
+		string panel = Or(ElectricalText(circuit, "PanelName"), () => ElectricalParameterText(circuit, new[] {"Panel"}, new[] {"RBS_ELEC_CIRCUIT_PANEL_PARAM"}));
 		double? voltage = ElectricalNumber(circuit, "Voltage", UnitTypeId.Volts) ?? ElectricalParameter(circuit, new[] {"Voltage"}, new[] {"RBS_ELEC_VOLTAGE"}, UnitTypeId.Volts);
 		// The parameter is tried before the API property here, unlike voltage and load, where the
 		// property comes first.
@@ -170,7 +170,7 @@ public static partial class EnterpriseCollectors {
 		double? load = ElectricalNumber(circuit, "ApparentLoad", UnitTypeId.VoltAmperes) ?? ElectricalParameter(circuit, new[] {"Apparent Load"}, new[] {"RBS_ELEC_APPARENT_LOAD"}, UnitTypeId.VoltAmperes);
 		return EnterpriseElectricalRules.Normalize(new Dictionary<string, object> {
 			["element_id"] = Ids.Val(circuit.Id, 0), ["record_kind"] = "circuit",
-			["name"] = TextOrFallback(ElectricalText(circuit, "LoadName"), () => TextOrFallback(ElectricalParameterText(circuit, new[] {"Load Name"}, new[] {"RBS_ELEC_CIRCUIT_NAME"}), () => number)),
+			["name"] = Or(ElectricalText(circuit, "LoadName"), () => Or(ElectricalParameterText(circuit, new[] {"Load Name"}, new[] {"RBS_ELEC_CIRCUIT_NAME"}), () => number)),
 			["panel_name"] = panel, ["circuit_number"] = number,
 			["voltage_drop_pct"] = drop.HasValue && voltage.HasValue && voltage.Value != 0 ? drop.Value / voltage.Value * 100.0 : null,
 			["wire_length_m"] = lengthFeet * 0.3048, ["apparent_load_va"] = load, ["voltage_v"] = voltage,

@@ -57,7 +57,7 @@ namespace Veltavex.Tools.EnterpriseBimAuditor
                     var b = (BasePoint)element; var p = b.Position;
                     // A shared base point is the survey point, and any other is the project base
                     // point. The angle parameter is read in radians and converted to degrees.
-                    points.Add(new Dictionary<string,object>{["element_id"]=Ids.Val(element.Id),["point_type"]=b.IsShared?"SurveyPoint":"ProjectBasePoint",["is_pinned"]=element.Pinned,["position_x_ft"]=p?.X??0,["position_y_ft"]=p?.Y??0,["position_z_ft"]=p?.Z??0,["ew_ft"]=Actual(b,BuiltInParameter.BASEPOINT_EASTWEST_PARAM),["ns_ft"]=Actual(b,BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM),["elev_ft"]=Actual(b,BuiltInParameter.BASEPOINT_ELEVATION_PARAM),["angle_deg"]=Actual(b,BuiltInParameter.BASEPOINT_ANGLETON_PARAM)*180/Math.PI});
+                    points.Add(new Dictionary<string,object>{["element_id"]=Ids.Val(element.Id),["point_type"]=b.IsShared?"SurveyPoint":"ProjectBasePoint",["is_pinned"]=element.Pinned,["position_x_ft"]=p?.X??0,["position_y_ft"]=p?.Y??0,["position_z_ft"]=p?.Z??0,["ew_ft"]=BasePointParameter(b,BuiltInParameter.BASEPOINT_EASTWEST_PARAM),["ns_ft"]=BasePointParameter(b,BuiltInParameter.BASEPOINT_NORTHSOUTH_PARAM),["elev_ft"]=BasePointParameter(b,BuiltInParameter.BASEPOINT_ELEVATION_PARAM),["angle_deg"]=BasePointParameter(b,BuiltInParameter.BASEPOINT_ANGLETON_PARAM)*180/Math.PI});
                 }catch{}
             }}catch{}
             // The location stays empty when no active project location can be read.

@@ -4,7 +4,6 @@ using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Plumbing;
 using Veltavex.Shared.Core;
 using Veltavex.Shared.Revit;
 
@@ -343,7 +342,7 @@ namespace Veltavex.Tools.EnterpriseBimAuditor
         {
             var domains = new System.Collections.Generic.Dictionary<string, object>
             {
-                ["health_summary"] = asDictionary(Veltavex.Tools.ModelHealthAuditor.ModelHealthService
+                ["health_summary"] = AsDictionary(Veltavex.Tools.ModelHealthAuditor.ModelHealthService
                     .CollectAndAuditModelHealth(doc, "by_signature", null, null, 300, true, true, true)),
                 ["underlay_summary"] = Veltavex.Tools.UnderlayViewPrep.UnderlayViewPrepService
                     .AuditPlanViews(doc, (IEnumerable<long>)null, false, (Action<int, int, string>)null, (Func<bool>)null, true),
@@ -351,11 +350,11 @@ namespace Veltavex.Tools.EnterpriseBimAuditor
                     ? Veltavex.Tools.DimensionInspector.DimensionInspectorService
                         .AuditViewDimensionsAndWalls(doc, doc.ActiveView, null, null, 100.0, null, null)
                     : new System.Collections.Generic.Dictionary<string, object> { ["flagged_dimension_count"] = 0, ["flagged_wall_count"] = 0 },
-                ["sheet_summary"] = asDictionary(Veltavex.Tools.ModelHealthAuditor.ExecutiveAuditService
+                ["sheet_summary"] = AsDictionary(Veltavex.Tools.ModelHealthAuditor.ExecutiveAuditService
                     .AuditSheetsAndViewports(doc)),
-                ["room_summary"] = asDictionary(Veltavex.Tools.ModelHealthAuditor.ExecutiveAuditService
+                ["room_summary"] = AsDictionary(Veltavex.Tools.ModelHealthAuditor.ExecutiveAuditService
                     .AuditDocumentRoomAnalytics(doc)),
-                ["wall_summary"] = asDictionary(Veltavex.Tools.ModelHealthAuditor.ExecutiveAuditService
+                ["wall_summary"] = AsDictionary(Veltavex.Tools.ModelHealthAuditor.ExecutiveAuditService
                     .AuditDocumentWallCoordination(doc)),
                 ["naming_summary"] = AuditNaming(doc),
                 ["parameter_summary"] = AuditParameterCompleteness(doc),

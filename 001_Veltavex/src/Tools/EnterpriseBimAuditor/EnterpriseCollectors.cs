@@ -312,6 +312,17 @@ public static partial class EnterpriseCollectors
             return item;
         });
 
+    public static EvidenceCollection CollectKeynotes(Document doc) =>
+        EnterpriseModelReader.Collect(doc, new[] { "OST_Walls", "OST_Floors", "OST_Roofs", "OST_Ceilings", "OST_Doors", "OST_Windows" }, (d, e) =>
+        {
+            var item = EnterpriseModelReader.Identity(e);
+            item["keynote"] = EnterpriseModelReader.Text(d, e, ["Keynote"], new[] { "KEYNOTE_PARAM" });
+            // No keynote table is read, so a keynote counts as existing when its value is set.
+            item["keynote_exists"] = item["keynote"] != null;
+            item["specification_section"] = EnterpriseModelReader.Text(d, e, ["Specification Section", "Spec Section"]);
+            return item;
+        });
+
     public static EvidenceCollection CollectCommissioning(Document doc) =>
         EnterpriseModelReader.Collect(doc, new[] { "OST_MechanicalEquipment", "OST_ElectricalEquipment" }, (d, e) =>
         {

@@ -1,6 +1,7 @@
 namespace Veltavex.Tools.EnterpriseBimAuditor;
 
 using System.Globalization;
+using System.IO;
 using System.Reflection;
 using Veltavex.Shared.Core;
 using Veltavex.Shared.Reports;
@@ -616,7 +617,7 @@ public static class EnterpriseDeliveryRules
                 return new Dictionary<string, object?> { ["key"] = parts[0], ["label"] = parts[1] };
             }).ToList();
             html = HtmlReportBuilder.BuildExecutiveHtmlReport(S(spec["title"]), S(spec["subtitle"]), L(spec["kpis"]),
-                [new Dictionary<string, object?> { ["title"] = spec["title"], ["subtitle"] = spec["subtitle"], ["columns"] = cols, ["rows"] = spec["rows"] }], "VELTAVEX BIM", null);
+                new[] { new Dictionary<string, object?> { ["title"] = spec["title"], ["subtitle"] = spec["subtitle"], ["columns"] = cols, ["rows"] = spec["rows"] } }, "VELTAVEX BIM", null);
         }
         else
             html = HtmlReportBuilder.BuildExecutiveHtmlReport(S(spec["tool_title"]), S(spec["subtitle"]), L(spec["kpis"]), L(spec["sections"]), S(spec["badge_text"]), null);

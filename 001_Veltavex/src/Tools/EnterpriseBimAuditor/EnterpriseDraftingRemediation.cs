@@ -65,7 +65,7 @@ namespace Veltavex.Tools.EnterpriseBimAuditor
         private static Dictionary<string,object> State(Element element)
         {
             var d=new Dictionary<string,object>{["uid"]=element.UniqueId,["type"]=Ids.Val(element.GetTypeId(),-1L),["owner_view"]=Ids.Val(element.OwnerViewId,-1L),["pinned"]=element.Pinned,["group"]=Ids.Val(element.GroupId,-1L),["name"]=element.Name};
-            if(element is TextNote text) using(FormattedText f=text.GetFormattedText()) { FormattedNoteSnapshot snap=CapitalizerService.FormattedSnapshot(f); d["text"]=snap.Text; d["styles"]=snap.UnitStyles; d["paragraphs"]=snap.Paragraphs.Select(p=>(object)new object[]{p.Text,p.Style,p.Justification}).ToList(); }
+            if(element is TextNote text) using(FormattedText f=text.GetFormattedText()) { FormattedNoteSnapshot snap=CapitalizerService.FormattedSnapshot(f); d["text"]=snap.Text; d["styles"]=snap.UnitStyles; d["paragraphs"]=snap.Paragraphs.Select(p=>(object)new object[]{p.Text,p.Level,p.NumberWidth}).ToList(); }
             if(element is Dimension dim)
             {
                 var segs=new List<object>();

@@ -7,7 +7,6 @@ using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Veltavex.Shared.Core;
 using Veltavex.Shared.Revit;
-using Veltavex.Tools.EnterpriseBimAuditor.Engines;
 
 namespace Veltavex.Tools.EnterpriseBimAuditor;
 

@@ -125,6 +125,16 @@ namespace Veltavex.Tools.EnterpriseBimAuditor
             return new[] { newMin, newMax };
         }
 
+        /// <summary>World axis-aligned box around the eight transformed corners of a local box.</summary>
+        public static (Autodesk.Revit.DB.XYZ Min, Autodesk.Revit.DB.XYZ Max) WorldAxisAabb<T>(Autodesk.Revit.DB.XYZ min, Autodesk.Revit.DB.XYZ max, T transform,
+            Func<Autodesk.Revit.DB.XYZ, T, Autodesk.Revit.DB.XYZ> apply)
+        {
+            var corners = new[] { min.X, max.X }.SelectMany(x => new[] { min.Y, max.Y }.SelectMany(y => new[] { min.Z, max.Z }
+                .Select(z => apply(new Autodesk.Revit.DB.XYZ(x, y, z), transform)))).ToList();
+            return (new Autodesk.Revit.DB.XYZ(corners.Min(p => p.X), corners.Min(p => p.Y), corners.Min(p => p.Z)),
+                new Autodesk.Revit.DB.XYZ(corners.Max(p => p.X), corners.Max(p => p.Y), corners.Max(p => p.Z)));
+        }
+
         // -------------------------------------------------- balance an input queue
 
         /// <summary>A local queue for one discipline. Pop() returns null when

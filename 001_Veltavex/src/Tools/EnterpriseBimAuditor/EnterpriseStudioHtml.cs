@@ -181,7 +181,7 @@ public static class EnterpriseStudioHtml
                 ["standard"] = Default(row, "standard"),
                 ["supports_remediation"] = supportsRem,
                 ["remediation_kind"] = remKind,
-                ["dedicated_tool"] = dedTool.HasValue ? new Dictionary<string, object?> { ["tool_id"] = dedTool.Value.ToolId, ["label"] = (isEn ? dedTool.Value.LabelEn : dedTool.Value.LabelTr) } : null,
+                ["dedicated_tool"] = dedTool.HasValue ? new Dictionary<string, object?> { ["tool_id"] = dedTool.Value.Target, ["label"] = (isEn ? dedTool.Value.TitleEn : dedTool.Value.TitleTr) } : null,
                 ["executed"] = isExecuted,
                 ["status"] = status,
                 ["score"] = PyText.Round(score, 1),
@@ -195,7 +195,7 @@ public static class EnterpriseStudioHtml
             var remBadge = remKind == "MODEL_FIX" ? $@"<span class=""tag tag-fix"">{H(knt("Model Düzeltmesi", "Model Fix"))}</span>" : (remKind == "AUDIT_STAMP" ? $@"<span class=""tag tag-stamp"">{H(knt("Yorum Damgası", "Audit Stamp"))}</span>" : $@"<span class=""tag tag-audit"">{H(knt("Salt Denetim", "Audit Only"))}</span>");
             // The button sits in the title cell, not the actions cell, so it stops propagation
             // itself; otherwise opening the tool would also select the row.
-            var dedStr = dedTool.HasValue ? string.Format(CultureInfo.InvariantCulture, " <button type=\"button\" class=\"tag tag-tool\" onclick=\"event.stopPropagation();triggerRevitAction('open_dedicated_tool','','{0}')\">{1}</button>", H(dedTool.Value.ToolId), H(isEn ? dedTool.Value.LabelEn : dedTool.Value.LabelTr)) : "";
+            var dedStr = dedTool.HasValue ? string.Format(CultureInfo.InvariantCulture, " <button type=\"button\" class=\"tag tag-tool\" onclick=\"event.stopPropagation();triggerRevitAction('open_dedicated_tool','','{0}')\">{1}</button>", H(dedTool.Value.Target), H(isEn ? dedTool.Value.TitleEn : dedTool.Value.TitleTr)) : "";
             var heavyFlag = EnterpriseSuiteCatalog.IsHeavySheetViewportEngine(engineId) ? " <span class=\"tag tag-heavy\">" + H(knt("Pafta/VP (Opsiyonel)", "Sheet/VP (Optional)")) + "</span>" : "";
             var idsCsv = string.Join(",", eids.Take(15));
             var firstIds = eids.Count > 0 ? string.Join(", ", eids.Take(4).Select(v => "#" + v)) : knt("Temiz", "Clean");

@@ -1,6 +1,5 @@
 using Veltavex.Shared.Studio;
 using Veltavex.Shared.Tools;
-using Veltavex.Tools.BimGovernance;
 
 namespace Veltavex.Tools.EnterpriseBimAuditor;
 

@@ -553,7 +553,7 @@ namespace Veltavex.Tools.ModelHealthAuditor {
                     ["view_name"] = row.ViewName,
                     ["has_underlay"] = row.HasActiveUnderlay,
                     ["underlay_base_level_name"] = string.IsNullOrEmpty(row.UnderlayBaseName) ? "Active Level" : row.UnderlayBaseName,
-                    ["view_scale"] = 50
+                    ["view_scale"] = (document.GetElement(Veltavex.Shared.Revit.Ids.Create(row.ViewId)) as View)?.Scale ?? 50
                 }).ToList();
             }
 

@@ -10,6 +10,7 @@ using Veltavex.Shared.Tools;
 
 namespace Veltavex.Tools.ModelHealthAuditor
 {
+    [VeltavexTool("solve.health")]
     public sealed class ModelHealthStudio : IStudioToolHandler
     {
         private ModelHealthSession _session;

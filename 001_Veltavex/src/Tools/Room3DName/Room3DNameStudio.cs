@@ -14,6 +14,7 @@ using Veltavex.Shared.Revit;
 using Veltavex.Shared.Studio;
 using Veltavex.Shared.Tools;
 using WpfApplication = System.Windows.Application;
+using Units = Veltavex.Shared.Revit.Units;
 
 namespace Veltavex.Tools.Room3DName
 {
@@ -198,6 +199,36 @@ namespace Veltavex.Tools.Room3DName
             }
         }
 
+        private static void ShowClassicWindow(ToolLaunchContext ctx) =>
+            new Room3DNameWindow(ctx.Doc, ctx.UiDoc, ctx.UiDoc?.Selection?.GetElementIds(), null, ctx.MainWindowHandle).ShowDialog();
+
+        /// <summary>
+        /// The cancel check of the studio window hosting this handler. Where WPF cannot load there
+        /// is no WPF application (as when Application.Current is null), and only the context cancels.
+        /// </summary>
+        private Func<bool> HostCancellation(ToolLaunchContext ctx)
+        {
+            try { return WindowCancellation(ctx); }
+            catch (FileNotFoundException) { return () => ctx.IsCancelled; }
+        }
+
+        private Func<bool> WindowCancellation(ToolLaunchContext ctx)
+        {
+            // Finds the studio window that hosts this handler so its own cancel button can be
+            // honoured alongside the context flag.
+            StudioWebViewWindow? studio = WpfApplication.Current?.Windows
+                .OfType<StudioWebViewWindow>()
+                .FirstOrDefault(window => ReferenceEquals(window.Handler, this));
+            return () =>
+            {
+                // Pumping the dispatcher at Background priority lets queued UI input, such as a
+                // cancel click, be processed while long work runs on this thread. This happens on
+                // every cancellation poll.
+                WpfApplication.Current?.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() => { }));
+                return ctx.IsCancelled || (studio?.IsOperationCancelled ?? false);
+            };
+        }
+
         private string ExecuteStudioActionCore(ToolLaunchContext ctx, string subAction, IDictionary<string, object?>? payload, string lang, bool en)
         {
             string action = (subAction ?? string.Empty).Trim().ToLowerInvariant();
@@ -206,16 +237,7 @@ namespace Veltavex.Tools.Room3DName
             // there is no document and nothing was shown.
             if (action == "classic" || action == "open_classic")
             {
-                if (ctx?.Doc != null)
-                {
-                    var win = new Room3DNameWindow(
-                        ctx.Doc,
-                        ctx.UiDoc,
-                        ctx.UiDoc?.Selection?.GetElementIds(),
-                        null,
-                        ctx.MainWindowHandle);
-                    win.ShowDialog();
-                }
+                if (ctx?.Doc != null) ShowClassicWindow(ctx);
                 return Json.Dumps(new Dictionary<string, object?>
                 {
                     ["ok"] = true,
@@ -230,22 +252,10 @@ namespace Veltavex.Tools.Room3DName
             }
             ctx.ValidateActiveDocument();
 
-            // Finds the studio window that hosts this handler so its own cancel button can be
-            // honoured alongside the context flag.
-            StudioWebViewWindow? studio = WpfApplication.Current?.Windows
-                .OfType<StudioWebViewWindow>()
-                .FirstOrDefault(window => ReferenceEquals(window.Handler, this));
             Document doc = ctx.Doc;
             UIDocument? uiDoc = ctx.UiDoc;
 
-            Func<bool> isCancelled = () =>
-            {
-                // Pumping the dispatcher at Background priority lets queued UI input, such as a
-                // cancel click, be processed while long work runs on this thread. This happens on
-                // every cancellation poll.
-                WpfApplication.Current?.Dispatcher.Invoke(DispatcherPriority.Background, new Action(() => { }));
-                return ctx.IsCancelled || (studio?.IsOperationCancelled ?? false);
-            };
+            Func<bool> isCancelled = HostCancellation(ctx);
 
             string scopeMode = NormalizeScopeMode(GetPayloadString(payload, "scope", "all_rooms"));
             // NormalizeScopeMode only maps aliases and passes anything else through, so unknown

@@ -1010,6 +1010,18 @@ namespace Veltavex.Tools.RoomMaterialCollector
             return false;
         }
 
+        /// <summary>
+        /// Opening area (width × height) in m², and for a door its width in metres, which the
+        /// skirting length loses.
+        /// </summary>
+        private static (double AreaM2, double DoorWidthM) MeasureOpeningMetrics(FamilyInstance fi)
+        {
+            double width = ReadInstanceOrSymbolLength(fi, BuiltInParameter.WINDOW_WIDTH);
+            double height = ReadInstanceOrSymbolLength(fi, BuiltInParameter.WINDOW_HEIGHT);
+            bool isDoor = fi.Category != null && fi.Category.Id.SafeValue() == (long)BuiltInCategory.OST_Doors;
+            return (RoomMaterialMath.ConvertSquareFeetToM2(width * height), isDoor ? width * 0.3048 : 0d);
+        }
+
         private static double ReadInstanceOrSymbolLength(FamilyInstance fi, params BuiltInParameter[] builtInParameters)
         {
             foreach (BuiltInParameter bip in builtInParameters)

@@ -9,7 +9,6 @@ using Veltavex.Shared.Ui;
 using Veltavex.Shared.Studio;
 using Veltavex.Shared.Tools;
 using Veltavex.Shared.Core;
-using Veltavex.Shared.Reporting;
 namespace Veltavex.Tools.RoomMaterialCollector;
 
 [Veltavex.Shared.Tools.VeltavexTool("solve.room_materials")]
@@ -92,7 +91,7 @@ public sealed class RoomMaterialWindow : PyXamlWindow
     public Dictionary<string, object>? LastReport { get; private set; }
 
     public RoomMaterialWindow(Document doc, UIDocument? uidoc = null, IEnumerable<ElementId>? selectedIds = null, nint? ownerHandle = null)
-        : base("Tools/RoomMaterialCollector/ui.xaml", ownerHandle, isToolWindow: true)
+        : base("Tools/RoomMaterialCollector/ui.xaml", ownerHandle)
     {
         _doc = doc ?? throw new ArgumentNullException(nameof(doc));
         _uidoc = uidoc!;
@@ -203,7 +202,7 @@ public sealed class RoomMaterialWindow : PyXamlWindow
             if (report != null)
                 RoomMaterialService.RenderRoomMaterialHtmlReport(
                     report, "Oda Malzeme & CSI MasterFormat Raporu",
-                    openInBrowser: true, doc: _doc, uidoc: _uidoc, owner: this);
+                    openBrowser: true, doc: _doc, uidoc: _uidoc, classicWin: this);
         }
         catch (Exception ex) { Alerts.Show(ex.Message, WindowTitleText, true); }
     }
@@ -262,8 +261,8 @@ public sealed class RoomMaterialWindow : PyXamlWindow
                     includeVolume: _cbVolume?.IsChecked == true,
                     includeElements: _cbElements?.IsChecked == true,
                     includeMaterials: _cbMaterials?.IsChecked == true,
-                    progress: (cur, tot, phase) => progress.UpdateProgress(cur, tot, phase),
-                    isCancelled: () => progress.Cancelled);
+                    progressCallback: (cur, tot, phase) => progress.UpdateProgress(cur, tot, phase),
+                    isCancelledCallback: () => progress.Cancelled);
             }
             // CollectReport returns null when cancelled through isCancelled; no file is written in
             // that case.
@@ -285,7 +284,7 @@ public sealed class RoomMaterialWindow : PyXamlWindow
         {
             RoomMaterialService.RenderRoomMaterialHtmlReport(
                 report, "Oda Malzeme & CSI MasterFormat Raporu",
-                openInBrowser: true, doc: _doc, uidoc: _uidoc, owner: null);
+                openBrowser: true, doc: _doc, uidoc: _uidoc, classicWin: null);
         }
         catch
         {

@@ -29,6 +29,9 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
         private IDictionary<string, object> _lastAdvisorPass;
         private readonly Dictionary<string, object> _uiState = new Dictionary<string, object>(StringComparer.Ordinal);
 
+        // The parameterless form lets StudioRouter discover the handler.
+        public RoomParameterSynchronizerStudio() : this(null) { }
+
         public RoomParameterSynchronizerStudio(RoomParameterSynchronizerWindow existingWindow = null)
         {
             _window = existingWindow;

@@ -25,6 +25,9 @@ namespace Veltavex.Tools.RoomTo3D
         private RoomTo3DWindow _window;
         private RoomTo3DDryRunSummary _lastDryRun;
 
+        // The parameterless form lets StudioRouter discover the handler.
+        public RoomTo3DStudio() : this(null) { }
+
         public RoomTo3DStudio(RoomTo3DWindow existingWindow = null)
         {
             _window = existingWindow;

@@ -2,7 +2,6 @@ using System.Globalization;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.UI;
-using Veltavex.Shared.Models;
 using Veltavex.Shared.Revit;
 using Veltavex.Shared.Tools;
 using Veltavex.Shared.Ui;

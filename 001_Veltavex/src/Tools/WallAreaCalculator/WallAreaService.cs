@@ -1491,6 +1491,32 @@ namespace Veltavex.Tools.WallAreaCalculator
         }
 
         /// <summary>
+        /// Estimated cut without deleting anything: the sum of width × height of the wall's inserts,
+        /// read from the instance and then from its type; inserts without both sizes add nothing.
+        /// </summary>
+        private static double EstimateWallInsertsCutAreaFast(Document doc, Element wall, double net)
+        {
+            double total = 0d;
+            foreach (ElementId id in DiscoverWallInsertIds(doc, wall))
+            {
+                Element insert = doc.GetElement(id);
+                if (insert == null)
+                {
+                    continue;
+                }
+
+                Element type = doc.GetElement(insert.GetTypeId());
+                double width = ReadPositiveDoubleBip(insert, new[] { BuiltInParameter.WINDOW_WIDTH });
+                double height = ReadPositiveDoubleBip(insert, new[] { BuiltInParameter.WINDOW_HEIGHT });
+                if (width <= 0d && type != null) width = ReadPositiveDoubleBip(type, new[] { BuiltInParameter.WINDOW_WIDTH });
+                if (height <= 0d && type != null) height = ReadPositiveDoubleBip(type, new[] { BuiltInParameter.WINDOW_HEIGHT });
+                total += width * height;
+            }
+
+            return total;
+        }
+
+        /// <summary>
         /// Returns the first positive, finite double value (in Revit internal units) among the
         /// given built-in parameters; 0 when none has one.
         /// </summary>

@@ -114,10 +114,10 @@ public sealed class WallAreaStudio : IStudioToolHandler
             measurements = WallAreaService.BuildFastWallAreaMeasurements(
                 doc,
                 walls,
-                exactProbe: true,
-                cancellationCheck: () => ctx?.IsCancelled ?? false,
-                allowDetailedSolidInsertFallback: false,
-                incrementalProgress: (cur, tot) => ctx?.ReportProgress(20 + (int)Math.Round(60.0 * cur / Math.Max(1, tot)), 100, isEn ? $"Measuring wall areas ({cur}/{tot})..." : $"Duvar alanları ölçülüyor ({cur}/{tot})..."));
+                runExactProbe: true,
+                cancelled: () => ctx?.IsCancelled ?? false,
+                forcePerWallExact: false,
+                progress: (cur, tot) => ctx?.ReportProgress(20 + (int)Math.Round(60.0 * cur / Math.Max(1, tot)), 100, isEn ? $"Measuring wall areas ({cur}/{tot})..." : $"Duvar alanları ölçülüyor ({cur}/{tot})..."));
         }
         catch (OperationCanceledException)
         {
@@ -152,16 +152,7 @@ public sealed class WallAreaStudio : IStudioToolHandler
         // own message.
         ctx!.ValidateActiveDocument();
 
-        var studio = Application.Current?.Windows.OfType<StudioWebViewWindow>().FirstOrDefault(window => ReferenceEquals(window.Handler, this));
-        // Pumps the WPF dispatcher at Background priority before reading the flag, so a queued
-        // click on the window's cancel button is handled first. Without this, a long loop on the
-        // UI thread would never see the cancel.
-        Func<bool> Cancelled = () =>
-        {
-            // Best effort: ensure WPF messages are processed before we read window state
-            Application.Current?.Dispatcher.Invoke(() => { }, DispatcherPriority.Background);
-            return ctx.IsCancelled || (studio?.IsOperationCancelled ?? false);
-        };
+        Func<bool> Cancelled = HostCancellation(ctx);
 
         UpdateUiState(payload);
         try
@@ -503,16 +494,16 @@ public sealed class WallAreaStudio : IStudioToolHandler
                     measurements,
                     scopeLabel,
                     string.IsNullOrWhiteSpace(doc.Title) ? "Revit BIM Model" : doc.Title,
-                    openingDeduction: subtractOpenings,
-                    blockLength: blockLength,
-                    blockHeight: blockHeight,
-                    wallThickness: wallThickness,
-                    mortarJoint: mortarJoint,
-                    plasterThickness: plasterThickness,
-                    model: null,
+                    useGrossArea: subtractOpenings,
+                    blockLengthMm: blockLength,
+                    blockHeightMm: blockHeight,
+                    wallThicknessMm: wallThickness,
+                    mortarJointMm: mortarJoint,
+                    plasterThicknessMm: plasterThickness,
+                    formatAreaFromSqFt: null,
                     lang: lang,
                     displayUnit: displayUnit,
-                    projectUnitMode: projectUnitMode);
+                    projectAreaUnitMode: projectUnitMode);
 
                 // The report is written as UTF-8 without a byte order mark, through an atomic
                 // replace.
@@ -684,6 +675,30 @@ public sealed class WallAreaStudio : IStudioToolHandler
         }
 
         return Veltavex.Shared.Core.Json.Dumps(new Dictionary<string, object?> { ["ok"] = false, ["message"] = isEn ? $"Unknown wall area action: {subAction}" : $"Bilinmeyen duvar alanı işlemi: {subAction}" });
+    }
+
+    /// <summary>
+    /// The cancel check of the window hosting this handler. Where WPF cannot load there is no WPF
+    /// application (as when Application.Current is null), and only the context cancels.
+    /// </summary>
+    private Func<bool> HostCancellation(ToolLaunchContext ctx)
+    {
+        try { return WindowCancellation(ctx); }
+        catch (FileNotFoundException) { return () => ctx.IsCancelled; }
+    }
+
+    private Func<bool> WindowCancellation(ToolLaunchContext ctx)
+    {
+        var studio = Application.Current?.Windows.OfType<StudioWebViewWindow>().FirstOrDefault(window => ReferenceEquals(window.Handler, this));
+        // Pumps the WPF dispatcher at Background priority before reading the flag, so a queued
+        // click on the window's cancel button is handled first. Without this, a long loop on the
+        // UI thread would never see the cancel.
+        return () =>
+        {
+            // Best effort: ensure WPF messages are processed before we read window state
+            Application.Current?.Dispatcher.Invoke(() => { }, DispatcherPriority.Background);
+            return ctx.IsCancelled || (studio?.IsOperationCancelled ?? false);
+        };
     }
 
     /// <summary>

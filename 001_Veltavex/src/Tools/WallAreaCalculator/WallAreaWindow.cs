@@ -72,6 +72,29 @@ public sealed class WallAreaWindow : PyXamlWindow
     bool _hasCurrentMeasurements;
     bool _loadingState;
 
+    public WallAreaWindow(ToolLaunchContext context)
+        : base("Tools/WallAreaCalculator/ui.xaml", context?.MainWindowHandle, true)
+    {
+        _context = context ?? throw new ArgumentNullException(nameof(context));
+        _uidoc = context.UiDoc;
+        _doc = context.Doc;
+        _config = new ConfigManager("wall_area", Defaults);
+        SetupLevels();
+        SetupMetrics();
+        SetupResultsView();
+        _loadingState = true;
+        try
+        {
+            LoadState();
+        }
+        finally
+        {
+            _loadingState = false;
+        }
+
+        ClearResults();
+    }
+
     /// <summary>
     /// Builds the level list sorted by elevation. Levels that share a name get an ID suffix in
     /// their label so the combo box can tell them apart. The first level is preselected.
