@@ -263,7 +263,13 @@ public static class ModelFile
                     break;
                 case ViewType.ThreeD: view = new View3D(doc, name); break;
                 case ViewType.DraftingView: view = new ViewDrafting(doc, name); break;
-                case ViewType.Section or ViewType.Elevation or ViewType.Detail: view = new ViewSection(doc, viewType, name); break;
+                case ViewType.Section or ViewType.Elevation or ViewType.Detail:
+                    view = new ViewSection(doc, viewType, name);
+                    // Elevations and sections get their view family type (found or made), as plans do.
+                    var sectionFamily = viewType == ViewType.Elevation ? ViewFamily.Elevation : viewType == ViewType.Section ? ViewFamily.Section : ViewFamily.Detail;
+                    view.SetTypeIdOnCreate((new FilteredElementCollector(doc).OfClass(typeof(ViewFamilyType)).Cast<ViewFamilyType>().FirstOrDefault(t => t.ViewFamily == sectionFamily)
+                        ?? new ViewFamilyType(doc, sectionFamily, sectionFamily.ToString())).Id);
+                    break;
                 case ViewType.Schedule:
                     string categoryName = Str(o, "category") ?? "Rooms";
                     var schedule = new ViewSchedule(doc, name, new ElementId(Enum.Parse<BuiltInCategory>(categoryName.StartsWith("OST_") ? categoryName : "OST_" + categoryName)));

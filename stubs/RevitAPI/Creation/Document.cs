@@ -61,6 +61,8 @@ namespace Autodesk.Revit.DB
             Host = host;
             BoundaryRect = new List<XYZ> { start, end };
             LevelId = host.LevelId;
+            AddParameter(BuiltInParameter.ALL_MODEL_MARK, StorageType.String, string.Empty);
+            AddParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, string.Empty);
         }
 
         public Element Host { get; }

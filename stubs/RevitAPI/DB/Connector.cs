@@ -12,6 +12,8 @@ namespace Autodesk.Revit.DB
         public Plumbing.PipeSystemType PipeSystemType { get; set; }
         public Mechanical.DuctSystemType DuctSystemType { get; set; }
         public ConnectorSet AllRefs { get; } = new ConnectorSet();
+        public double Flow { get; set; }
+        public double PressureDrop { get; set; }
         public bool IsConnected => AllRefs.Count > 0;
 
         public void ConnectTo(Connector other) { AllRefs.Add(other); other.AllRefs.Add(this); }

@@ -24,6 +24,11 @@ public class DimensionType : ElementType
     public DimensionType(Document document, string name) : this(document, BuiltInCategory.OST_Dimensions, name) { }
 
     public DimensionStyleType StyleType { get; set; } = DimensionStyleType.Linear;
+    public int AlternateUnits { get; set; }
+    public string Prefix { get; set; } = string.Empty;
+    public string Suffix { get; set; } = string.Empty;
+    public ForgeTypeId GetSpecTypeId() => SpecTypeId.Length;
+    public FormatOptions GetUnitsFormatOptions() => new();
 }
 
 public class DimensionSegment : APIObject
@@ -98,6 +103,9 @@ public class Dimension : Element
     public XYZ TextPosition { get => textPosition ?? Origin; set => textPosition = value; }
     public XYZ LeaderEndPosition { get; set; } = XYZ.Zero;
     public bool IsTextPositionAdjustable() => true;
+    public bool AreSegmentsEqual { get; set; }
+    public bool AreReferencesAvailable => true;
+    public View? View => Document.GetElement(OwnerViewId) as View;
 
     // Where each referenced element meets the dimension line (by projecting its location on the line), in order along it.
     private IList<double> Positions() =>

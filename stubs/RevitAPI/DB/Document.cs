@@ -35,6 +35,10 @@ public class Document : APIObject
 
     // The selection a model file starts with (the host puts it into the UIDocument's Selection).
     public ICollection<ElementId> InitialSelection { get; internal set; } = new List<ElementId>();
+    public ProjectLocation? ActiveProjectLocation => new FilteredElementCollector(this).OfClass(typeof(ProjectLocation)).FirstElement() as ProjectLocation;
+    public BindingMap ParameterBindings { get; } = new BindingMap();
+    public Autodesk.Revit.DB.Architecture.Room? GetRoomAtPoint(XYZ point, Phase phase) =>
+        new FilteredElementCollector(this).OfClass(typeof(Autodesk.Revit.DB.Architecture.Room)).Cast<Autodesk.Revit.DB.Architecture.Room>().FirstOrDefault(r => r.IsPointInRoom(point));
 
     internal Transaction? ActiveTransaction { get; set; }
     internal int OpenGroups { get; set; }

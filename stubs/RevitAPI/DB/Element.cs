@@ -114,6 +114,7 @@ public partial class Element : APIObject
     protected virtual double ModelHeight() => 0.0;
 
     public virtual GeometryElement? get_Geometry(Options options) => GeometryElement.FromElement(this);
+    public GeometryObject? GetGeometryObjectFromReference(Reference reference) => reference.FaceIndex is int i && i >= 0 ? get_Geometry(new Options())?.OfType<Solid>().SelectMany(s => s.Faces).FirstOrDefault(f => f.Index == i) : null;
 
     // ---- parameters ----
     public ParameterSet Parameters => new ParameterSet(parameters);

@@ -13,5 +13,6 @@ public static class ElementTransformUtils
     {
         Element element = document.GetElement(elementToRotate) ?? throw new Autodesk.Revit.Exceptions.ArgumentException("The element does not exist in the document.");
         if (element.Location?.Rotate(axis, angle) != true) throw new Autodesk.Revit.Exceptions.ArgumentException("The element cannot be rotated.");
+        (element as ElevationMarker)?.RotateViews(axis, angle);
     }
 }

@@ -66,6 +66,9 @@ public class FamilySymbol : ElementType
     private bool active = true;
     private ElementId familyId = ElementId.InvalidElementId;
 
+    public FamilyThermalProperties? ThermalProperties { get; set; }
+    public FamilyThermalProperties? GetThermalProperties() => ThermalProperties;
+
     public FamilySymbol(Document document, BuiltInCategory category, string name) : base(document, category, name)
     {
         AddComputedParameter(BuiltInParameter.SYMBOL_FAMILY_AND_TYPE_NAMES_PARAM, StorageType.String, () => FamilyName + ": " + Name);

@@ -43,4 +43,16 @@ public class ElevationMarker : Element
         views[index] = view.Id;
         return view;
     }
+
+    // Turning the marker turns the views it holds with it (called by ElementTransformUtils.RotateElement).
+    internal void RotateViews(Line axis, double angle)
+    {
+        Transform turn = Transform.CreateRotationAtPoint(axis.Direction, angle, axis.GetEndPoint(0));
+        foreach (ElementId? id in views)
+            if (id is not null && Document.GetElement(id) is View view)
+            {
+                view.ViewDirection = turn.OfVector(view.ViewDirection);
+                view.Origin = turn.OfPoint(view.Origin);
+            }
+    }
 }

@@ -1,6 +1,8 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB.FamilyInstance, StructuralType): a placed family (door, window, furniture, ...) with its host, rooms and transform.
 namespace Autodesk.Revit.DB
 {
+    public enum FamilyInstanceReferenceType { Left, CenterLeftRight, Right, Front, CenterFrontBack, Back, Bottom, CenterElevation, Top, StrongReference, WeakReference, NotAReference }
+
     public class FamilyInstance : Element
     {
         private ElementId hostId = ElementId.InvalidElementId;
@@ -16,6 +18,9 @@ namespace Autodesk.Revit.DB
             Location = new LocationPoint(point);
             AddComputedParameter(BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM, StorageType.ElementId, () => GetTypeId());
             foreach (var (name, type) in symbol.Family?.InstanceParameters ?? new()) AddParameter(name, type, type == StorageType.String ? string.Empty : 0);
+            // Every placed family carries the instance Mark and Comments, as in Revit.
+            AddParameter(BuiltInParameter.ALL_MODEL_MARK, StorageType.String, string.Empty);
+            AddParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, string.Empty);
         }
 
         public FamilySymbol Symbol
@@ -40,6 +45,14 @@ namespace Autodesk.Revit.DB
 
         private double Rotation => (Location as LocationPoint)?.Rotation ?? 0.0;
         public XYZ HandOrientation => new XYZ(Math.Cos(Rotation), Math.Sin(Rotation), 0) * (handFlipped ? -1 : 1);
+        // Left/Right: the jambs, half the Width either side of the location along the hand; CenterLeftRight: the location.
+        public IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType)
+        {
+            if (Location is not LocationPoint lp) return new List<Reference>();
+            double half = (Symbol?.get_Parameter(BuiltInParameter.WINDOW_WIDTH)?.AsDouble() ?? get_Parameter(BuiltInParameter.WINDOW_WIDTH)?.AsDouble() ?? 0.0) / 2;
+            double? side = referenceType switch { FamilyInstanceReferenceType.Left => -half, FamilyInstanceReferenceType.Right => half, FamilyInstanceReferenceType.CenterLeftRight => 0.0, _ => null };
+            return side is double d && (half > 0 || d == 0) ? new List<Reference> { new Reference(Id) { GlobalPoint = lp.Point + HandOrientation * d, FaceIndex = -1 - (int)referenceType } } : new List<Reference>();
+        }
         public XYZ FacingOrientation => new XYZ(-Math.Sin(Rotation), Math.Cos(Rotation), 0) * (facingFlipped ? -1 : 1);
 
         // The room each side of a door or window: FromRoom is behind the facing side, ToRoom in front (found from the rooms' outlines).

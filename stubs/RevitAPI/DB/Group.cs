@@ -4,6 +4,8 @@ namespace Autodesk.Revit.DB;
 public class GroupType : ElementType
 {
     public GroupType(Document document, BuiltInCategory category, string name) : base(document, category, name) { }
+
+    public IEnumerable<Group> Groups => new FilteredElementCollector(Document).OfClass(typeof(Group)).Cast<Group>().Where(g => g.GetTypeId() == Id).ToList();
 }
 
 public class Group : Element

@@ -10,5 +10,7 @@ public class IndependentTag : Element
     }
 
     public string TagText { get; set; }
+    public ICollection<ElementId> TaggedLocalElementIds { get; set; } = new List<ElementId>();
+    public ISet<LinkElementId> GetTaggedElementIds() => TaggedLocalElementIds.Select(id => new LinkElementId(id)).ToHashSet();
     public XYZ TagHeadPosition { get; set; } = XYZ.Zero;
 }

@@ -17,6 +17,8 @@ public class ImportInstance : Element
 public class RevitLinkType : ElementType
 {
     public RevitLinkType(Document document, BuiltInCategory category, string name) : base(document, category, name) { }
+
+    public bool IsNestedLink { get; set; }
 }
 
 public class RevitLinkInstance : Element

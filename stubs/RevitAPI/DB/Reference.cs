@@ -12,12 +12,19 @@ public class Reference : APIObject
     public ElementId LinkedElementId => ElementId.InvalidElementId;
     public XYZ? GlobalPoint { get; internal set; }
     public UV? UVPoint { get; internal set; }
-    public ElementReferenceType ElementReferenceType => ElementReferenceType.REFERENCE_TYPE_NONE;
+    internal int? FaceIndex { get; init; }
+    public ElementReferenceType ElementReferenceType => FaceIndex is null ? ElementReferenceType.REFERENCE_TYPE_NONE : ElementReferenceType.REFERENCE_TYPE_SURFACE;
 
-    public string ConvertToStableRepresentation(Document document) => document.GetElement(ElementId)?.UniqueId ?? ElementId.ToString();
+    public string ConvertToStableRepresentation(Document document) => (document.GetElement(ElementId)?.UniqueId ?? ElementId.ToString()) + (FaceIndex is int i ? ":" + i + ":SURFACE" : "");
 
-    public static Reference? ParseFromStableRepresentation(Document document, string representation) =>
-        document.GetElement(representation) is Element e ? new Reference(e) : null;
+    public static Reference? ParseFromStableRepresentation(Document document, string representation)
+    {
+        var parts = representation.Split(':');
+        if (document.GetElement(parts[0]) is not Element e) return null;
+        if (parts.Length < 3 || !int.TryParse(parts[1], out int index)) return new Reference(e);
+        if (index < 0) return (e as FamilyInstance)?.GetReferences((FamilyInstanceReferenceType)(-1 - index)).FirstOrDefault();
+        return e.get_Geometry(new Options { ComputeReferences = true })?.OfType<Solid>().SelectMany(s => s.Faces).FirstOrDefault(f => f.Index == index)?.Reference;
+    }
 }
 
 public enum ElementReferenceType

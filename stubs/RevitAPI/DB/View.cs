@@ -125,6 +125,20 @@ public class View : Element
 
     public OverrideGraphicSettings GetElementOverrides(ElementId elementId) => overrides.TryGetValue(elementId.Value, out var o) ? o : new OverrideGraphicSettings();
 
+    public OverrideGraphicSettings GetCategoryOverrides(ElementId categoryId) => new OverrideGraphicSettings();
+
+    // Stand-in helper: view filters applied to the view, with their enabled state.
+    private readonly Dictionary<long, bool> filters = new();
+    public void AddFilter(ElementId filterElementId) { Document.Track(() => filters.Remove(filterElementId.Value)); filters[filterElementId.Value] = true; }
+    public ICollection<ElementId> GetFilters() => filters.Keys.Select(v => new ElementId(v)).ToList();
+    public bool GetIsFilterEnabled(ElementId filterElementId) => filters.TryGetValue(filterElementId.Value, out bool on) && on;
+    public void SetIsFilterEnabled(ElementId filterElementId, bool enable)
+    {
+        bool was = filters[filterElementId.Value];
+        Document.Track(() => filters[filterElementId.Value] = was);
+        filters[filterElementId.Value] = enable;
+    }
+
     public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrideGraphicSettings)
     {
         bool had = overrides.TryGetValue(elementId.Value, out var old);
@@ -232,6 +246,18 @@ public class OverrideGraphicSettings : APIObject
     public Color CutLineColor { get; private set; } = Color.InvalidColorValue;
     public OverrideGraphicSettings SetCutLineColor(Color color) { CutLineColor = color; return this; }
     public bool IsSurfaceForegroundPatternVisible { get; private set; } = true;
+    public int CutLineWeight { get; private set; } = -1;
+    public ViewDetailLevel DetailLevel { get; private set; } = ViewDetailLevel.Undefined;
+    public bool IsSurfaceBackgroundPatternVisible { get; private set; } = true;
+    public bool IsCutForegroundPatternVisible { get; private set; } = true;
+    public bool IsCutBackgroundPatternVisible { get; private set; } = true;
+    public ElementId CutLinePatternId { get; private set; } = ElementId.InvalidElementId;
+    public ElementId SurfaceBackgroundPatternId { get; private set; } = ElementId.InvalidElementId;
+    public ElementId CutForegroundPatternId { get; private set; } = ElementId.InvalidElementId;
+    public ElementId CutBackgroundPatternId { get; private set; } = ElementId.InvalidElementId;
+    public Color SurfaceBackgroundPatternColor { get; private set; } = Color.InvalidColorValue;
+    public Color CutForegroundPatternColor { get; private set; } = Color.InvalidColorValue;
+    public Color CutBackgroundPatternColor { get; private set; } = Color.InvalidColorValue;
     public OverrideGraphicSettings SetSurfaceForegroundPatternVisible(bool visible) { IsSurfaceForegroundPatternVisible = visible; return this; }
 }
 
@@ -253,7 +279,8 @@ public class ViewCropRegionShapeManager : APIObject
         return new List<CurveLoop> { CurveLoop.Create(new List<Curve> { Line.CreateBound(a, b), Line.CreateBound(b, c), Line.CreateBound(c, d), Line.CreateBound(d, a) }) };
     }
 
-    public IList<CurveLoop> GetAnnotationCropShape() => GetCropShape();
+    public bool Split => false;
+    public CurveLoop? GetAnnotationCropShape() => GetCropShape().FirstOrDefault();
 
     public void SetCropShape(CurveLoop boundary)
     {

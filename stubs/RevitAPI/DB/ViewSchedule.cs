@@ -61,6 +61,7 @@ public class ScheduleDefinition : APIObject
     public bool ShowHeaders { get; set; } = true;
 
     public int GetFieldCount() => fields.Count;
+    public int GetFilterCount() => 0;
     public IList<ScheduleFieldId> GetFieldOrder() => fields.Select(f => f.FieldId).ToList();
     public ScheduleField GetField(ScheduleFieldId fieldId) => fields.First(f => f.FieldId.Equals(fieldId));
     public ScheduleField GetField(int index) => fields[index];
@@ -115,6 +116,8 @@ public class ViewSchedule : TableView
     public static ViewSchedule CreateSchedule(Document document, ElementId categoryId) => new(document, "Schedule", categoryId);
 
     public ScheduleDefinition Definition { get; }
+    public bool IsTitleblockRevisionSchedule { get; set; }
+    public bool IsInternalKeynoteSchedule { get; set; }
     public TableData GetTableData() => new(this);
 
     // Header: the title. Body: the headings row (when shown), then one row per element of the category, sorted by the sort fields.

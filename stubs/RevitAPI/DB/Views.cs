@@ -181,6 +181,8 @@ public class ViewSheet : View
     }
 
     public bool IsPlaceholder { get; set; }
+    public ISet<ElementId> GetAllRevisionIds() => new FilteredElementCollector(Document).OfClass(typeof(RevisionCloud)).Cast<RevisionCloud>()
+        .Where(c => c.OwnerViewId == Id || GetAllPlacedViews().Contains(c.OwnerViewId)).Select(c => c.RevisionId).ToHashSet();
 
     public ICollection<ElementId> GetAllViewports() =>
         new FilteredElementCollector(Document).OfClass(typeof(Viewport)).Cast<Viewport>().Where(v => v.SheetId == Id).Select(v => v.Id).ToList();

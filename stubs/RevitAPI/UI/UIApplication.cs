@@ -41,7 +41,7 @@ public class UIApplication : APIObject
     public UIDocument OpenAndActivateDocument(string fileName)
     {
         Document document = Application.OpenDocumentFile(fileName);
-        ActiveUIDocument = new UIDocument(document);
+        ActiveUIDocument = new UIDocument(document) { Application = this };
         return ActiveUIDocument;
     }
 }
@@ -57,6 +57,7 @@ public class UIDocument : APIObject
     public Document Document { get; }
     public Autodesk.Revit.UI.Selection.Selection Selection { get; }
     public ElementId? LastShownElementId { get; private set; }
+    public UIApplication Application { get; init; }
 
     public View? ActiveView
     {

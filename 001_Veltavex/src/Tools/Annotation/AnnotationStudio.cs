@@ -1,3 +1,4 @@
+using System.IO;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Veltavex.Shared.Core;
@@ -1081,9 +1082,9 @@ public sealed class AnnotationStudio : IStudioToolHandler, IDisposable
         if (_aiRequest is not null || _modelRequest is not null) throw new InvalidOperationException("Wait for or cancel the current AI request.");
         if (action == "ai_refresh_models")
         {
-            var key = GeminiCredentials.GetApiKey() ?? throw new InvalidOperationException("Save a Gemini API key first.");
+            var modelKey = GeminiCredentials.GetApiKey() ?? throw new InvalidOperationException("Save a Gemini API key first.");
             _aiCancellation?.Dispose(); _aiCancellation = new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(40));
-            _modelRequest = AnnotationAiNetwork.Models(key, _aiCancellation.Token);
+            _modelRequest = AnnotationAiNetwork.Models(modelKey, _aiCancellation.Token);
             return Pending();
         }
         if (action == "ai_mcp")

@@ -224,8 +224,8 @@ public sealed partial class AutoDimensionService {
         var first = new XYZ(
                 loopPoints[0][0],
                 loopPoints[0][1],
-                loopPoints[0][2]),
-            second = new XYZ(
+                loopPoints[0][2]);
+        var second = new XYZ(
                 loopPoints[^1][0],
                 loopPoints[^1][1],
                 loopPoints[^1][2]);

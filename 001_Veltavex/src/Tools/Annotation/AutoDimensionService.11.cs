@@ -19,7 +19,7 @@ namespace Veltavex.Tools.Annotation
     {
         private static readonly Guid OverviewSchemaId = new Guid("9bd99e4d-e469-41c4-a769-3cd5dafb6545");
         private sealed class OverviewCapture { public Dictionary<string,object> Plain=new Dictionary<string,object>(); public Dictionary<string,object> Snapshot=new Dictionary<string,object>(); public Dictionary<string,Reference> Bindings=new Dictionary<string,Reference>(StringComparer.Ordinal); public List<Dictionary<string,object>> Issues=new List<Dictionary<string,object>>(); }
-        private sealed class OverviewProof { public string Key=""; public string Kind="planar_face"; public Reference Reference; public XYZ Origin; public XYZ Normal; public List<List<(XYZ,XYZ)>> Trim=new List<List<(XYZ,XYZ)>>(); }
+        private sealed class OverviewProof { public string Key=""; public string Kind="planar_face"; public Reference Reference; public XYZ Origin; public XYZ Normal; public List<List<(XYZ Start,XYZ End)>> Trim=new List<List<(XYZ,XYZ)>>(); }
         private sealed class OverviewCandidate { public OverviewProof Proof; public string Kind=""; public string Role=""; public double Coordinate; public List<(double Lo,double Hi)> Intervals=new List<(double,double)>(); }
         private sealed class OverviewMatch { public OverviewCandidate Candidate; public string Occurrence=""; public List<(double Lo,double Hi)> Intervals=new List<(double,double)>(); public HashSet<string> Primitives=new HashSet<string>(StringComparer.Ordinal); }
         /// <summary>
@@ -222,7 +222,7 @@ namespace Veltavex.Tools.Annotation
             // string-keyed dictionary throws on cast.
             return values==null?Enumerable.Empty<Dictionary<string,object>>():values.Cast<Dictionary<string,object>>();
         }
-        sealed class NativeLocalRow { public List<long> Hosts=new List<long>(); public XYZ Axis,Outward,Origin,ContinuityOrigin; public Wall Host; public string Kind="detail"; public bool Exterior; public List<(Reference reference,double position)> References=new List<(Reference,double)>(),Ends=new List<(Reference,double)>(),FallbackReferences; public List<long> OpeningIds=new List<long>(); }
+        sealed class NativeLocalRow { public List<long> Hosts=new List<long>(); public XYZ Axis,Outward,Origin,ContinuityOrigin; public Wall Host; public string Kind="detail"; public bool Exterior; public List<(Reference reference,double position)> References=new List<(Reference,double)>(),Ends=new List<(Reference,double)>(),FallbackReferences; public List<long> OpeningIds=new List<long>(); public int SurfaceTier; }
         internal static string TextlessState(Dimension dimension)
         {
             Dictionary<string,object> state=DimensionIdentity.TargetState(dimension);

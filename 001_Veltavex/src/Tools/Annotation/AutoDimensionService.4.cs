@@ -252,6 +252,7 @@ public sealed partial class AutoDimensionService
                     "Continuous native row lost its two physical end references.");
             // The merged row sits at the largest tier any member uses, and a tier of 0 counts as
             // 1. The seed origin is reset along the outward direction to exactly that offset.
+            var tierOffset = selected.Max(row => row.Origin.DotProduct(seed.Outward));
             var constantOffset = selected.Max(row => tierOffset * Math.Max(1, row.SurfaceTier));
             var replacement = new NativeLocalRow
             {

@@ -113,6 +113,9 @@ List<Dictionary<string, object>> issues,
 List<Dictionary<string, object>> requirements,
 HashSet<long> offered)
 {
+// An overview opening finding, reported on the overview view against the element id.
+Dictionary<string, object> Issue(long id, string reason) => new Dictionary<string, object>
+{ ["view_name"] = view.Name, ["category"] = "Overview hosted opening", ["element_id_text"] = id.ToString(System.Globalization.CultureInfo.InvariantCulture), ["reason"] = reason };
 int count = 0;
 // Openings are grouped by host wall. Single throws if a host id matches no wall or more than one.
 foreach (var group in OverviewOpenings(_doc, view, walls, settings)
@@ -294,7 +297,7 @@ private static string OverviewDigest(object value)
 using (var sha = System.Security.Cryptography.SHA256.Create())
 return BitConverter.ToString(
         sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(
-        Veltavex.Shared.Core.IronPythonJson.Dumps(Sorted(value)))))
+        Veltavex.Shared.Core.IronPythonJson.Dumps(CanonicalEvidence(value)))))
         .Replace("-", "").ToLowerInvariant();
 }
 private static List<(double Min, double Max)> MergeOverviewIntervals(

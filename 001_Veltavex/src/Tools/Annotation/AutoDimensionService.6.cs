@@ -26,6 +26,13 @@ namespace Veltavex.Tools.Annotation {
                 return Math.Abs((cb - it) * tx - (@is - sw) * tr) <= 1E-06 * up && vm / up >= -1E-06 && vm / up <= up + 1E-06;
             }
             var result = new OverviewCapture();
+            // Source findings are kept as issues of the capture, keyed by code, with their host, reference and axis.
+            void Mui(string code, string reason, long? owner = null, string? referenceKey = null, string? axisName = null) =>
+                result.Issues.Add(new Dictionary<string, object> { ["code"] = code, ["reason"] = reason, ["host_id"] = owner, ["reference_key"] = referenceKey, ["axis_name"] = axisName });
+            // World points in view (right, up) coordinates.
+            double[] uv(double[] point) { var p = new XYZ(point[0], point[1], point.Length > 2 ? point[2] : 0.0); return new[] { p.DotProduct(view.RightDirection), p.DotProduct(view.UpDirection) }; }
+            static Dictionary<string, object> UnitSafe(Dictionary<string, object> primitive) => new(primitive);
+            static bool Available(Element element) => element.IsValidObject;
             var graphics = NativeViewGraphics.Capture(doc, view);
             var nativeErrors = (List<string>)graphics["errors"]!;
             if (nativeErrors.Count > 0) {

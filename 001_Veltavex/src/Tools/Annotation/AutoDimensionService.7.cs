@@ -183,6 +183,11 @@ public sealed partial class AutoDimensionService
         // audit call this so that no dimension is written after a source or wall scan change.
         Action overviewGuard = () => { if (retained != OverviewDigest(capture.Snapshot)) throw new InvalidOperationException("An overview source or the wall scan changed; dimensions were not written."); };
         guards.Add(overviewGuard);
+        // Each chain event measures to the native reference bound to it at capture.
+        Reference ResolveObservedReference(NativeDrawingScene scene, Dictionary<string, object> observed) =>
+            capture.Bindings.TryGetValue((string)observed["id"], out Reference bound) ? bound
+                : throw new InvalidOperationException("An overview event has no bound native reference.");
+        XYZ Point(double value, XYZ along, XYZ across, double at) => along * value + across * at + new XYZ(0, 0, target.Origin.Z);
         string direction = GetString(settings, "direction_mode", "all");
         // The scan step setting is in millimetres and is converted to feet by 304.8; the default
         // 1000 mm is about 3.28 ft.
@@ -275,7 +280,7 @@ public sealed partial class AutoDimensionService
             .Where(row => ((IEnumerable<object>)row["obligation_ids"]).Cast<string>().Any(id => covered.Contains(id)))
             .Select(row => new Dictionary<string, object>(row)).ToList(); scan.AddRange(openingObligations);
         index.SemanticRequirements.AddRange(scan);
-        List<long> rowIds = created.Where(row => DeclaredSemanticRows.Contains((string)row["candidate_kind"]))
+        List<long> rowIds = created.Where(row => DeclaredSemanticRows.Contains((string)row["kind"]))
             .Select(row => Convert.ToInt64(row["dimension_id"], CultureInfo.InvariantCulture)).ToList();
         // Text collision fixing and fingerprint refresh change the model, so they are skipped
         // during audit-only runs.
@@ -289,6 +294,8 @@ public sealed partial class AutoDimensionService
         audit["target_section_verified"] = false; audit["exterior_classification_verified"] = false;
         audits.Add(audit); return rows;
     }
+    // Row kinds the overview plan declares as semantic rows.
+    static readonly HashSet<string> DeclaredSemanticRows = new(StringComparer.Ordinal) { "overview_chain", "overview_overall" };
     static List<Dictionary<string, object>> DrawingRows(object value)
     {
         IEnumerable values = value as IEnumerable;

@@ -95,7 +95,7 @@ public sealed partial class AutoDimensionService
             } var rendered = RenderedDimensionLayoutRules.SolveRenderedLayout(
                 DrawingRows(state.Plain["labels"]), DrawingRows(state.Plain["obstacles"]),
                 state.Plain["bounds"] as double[], DrawingStrings(state.Plain["unknowns"]),
-                nativeMeasurements: nativeMeasurements.Count == 0 ? null : nativeMeasurements, textFirst: textFirst,
+                displacementOrigins: nativeMeasurements.Count == 0 ? null : nativeMeasurements, textFirst: textFirst,
                 maxModelIncrease: maxModelIncrease, modelBaseline: baseline);
             var applied = new List<(string Id, NativeTextHandle Handle, XYZ Original, XYZ Moved)>();
             foreach (var move in DrawingRows(rendered["moves"]))

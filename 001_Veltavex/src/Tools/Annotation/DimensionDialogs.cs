@@ -7,6 +7,7 @@ using System.Globalization;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using Grid = System.Windows.Controls.Grid;
 
 namespace Veltavex.Tools.Annotation;
 

@@ -392,8 +392,8 @@ public sealed class ChangeFinishesStudio : IStudioToolHandler
                 var manualReview = manualMode && string.IsNullOrEmpty(_activeScheduleUid);
                 var impact = ChangeFinishesReportHtml.ComputeDryRunImpact(
                     rowsList.Cast<IDictionary<string, object?>>(),
-                    mappingValid: _mappingValid && (_reviewedInputs is null || Inputs() == _reviewedInputs),
-                    manualReview: manualReview,
+                    scheduleMappingValid: _mappingValid && (_reviewedInputs is null || Inputs() == _reviewedInputs),
+                    manualMode: manualReview,
                     lang: ThemeShell.GetUiLanguage("tr"));
                 var changedRows = Convert.ToInt32(impact["changed_rows"], CultureInfo.InvariantCulture);
                 var affectedElements = Convert.ToInt32(impact["affected_elements"], CultureInfo.InvariantCulture);
@@ -527,8 +527,7 @@ public sealed class ChangeFinishesStudio : IStudioToolHandler
                         selected,
                         zoom: true,
                         sectionBox: action == "sectionbox",
-                        isolate: action == "isolate",
-                        unhide: false);
+                        isolate: action == "isolate");
                 _statusBanner = Loc(
                     $"Görünüm ({action}): {selected.Count} eleman odaklandı.",
                     $"View ({action}): focused {selected.Count} element(s).");
@@ -633,7 +632,7 @@ public sealed class ChangeFinishesStudio : IStudioToolHandler
                 {
                     var reportHtml = ChangeFinishesReportHtml.RenderExecutiveHtml(
                         State(doc),
-                        title: doc.Title ?? "Revit BIM Model",
+                        modelTitle: doc.Title ?? "Revit BIM Model",
                         lang: ThemeShell.GetUiLanguage("tr"));
                     UserConfig.AtomicWrite(path, reportHtml);
                     ctx.ReportProgress(95, 100, Loc("Yönetici raporu kaydedildi.", "Executive report saved."));

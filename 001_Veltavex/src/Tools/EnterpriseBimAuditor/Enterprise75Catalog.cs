@@ -79,7 +79,7 @@ public static class Enterprise75Catalog
         var profile=profiles[key];
         var engines=Engines().Where(e=>profile.Waves.Contains(Number(e,"wave"))).ToList();
         return new(StringComparer.Ordinal){["stage"]=key,["title_tr"]=profile.Title,["waves_included"]=profile.Waves.OrderBy(w=>w).ToArray(),
-            ["engine_count"]=engines.Count,["remediable_count"]=engines.Count(e=>Flag(e,"remediable")),
+            ["engine_count"]=engines.Count,["remediable_count"]=engines.Count(e=>Flag(e,"supports_remediation")),
             ["engine_ids"]=engines.Select(e=>Text(e,"engine_id",Text(e,"id",""))!).ToList()};
     }
     /// <summary>

@@ -348,7 +348,7 @@ namespace Veltavex.Tools.EnterpriseBimAuditor
             }
             // The apply step and the verify step run inside one checked transaction. A throw from
             // verify is expected to undo every change in this batch, not just the failing element.
-            if (rows.Count > 0) doc.ExecuteChecked(
+            if (rows.Count > 0) Transactions.ExecuteChecked(doc, 
                 TransactionsByEngine[review.EngineId],
                 () =>
                 {

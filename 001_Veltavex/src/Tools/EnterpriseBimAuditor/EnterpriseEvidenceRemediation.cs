@@ -356,6 +356,18 @@ public static partial class EnterpriseEvidenceRemediation
         return TextChange(element, parameterName, bip, old => EnterpriseEvidenceStampRules.Propose(engine, Ids.Val(element.Id), old, text, area, open));
     }
 
+    /// <summary>
+    /// Targets in id order: an audit-candidate engine corrects only its candidates; a stamp engine
+    /// takes the elements its audit flagged, and Proposal decides which of them apply.
+    /// </summary>
+    private static List<Element> Collect(Document doc, string engine, Dictionary<long, Dictionary<string, object?>> candidates)
+    {
+        IEnumerable<long> ids = AuditKeys.ContainsKey(engine)
+            ? candidates.Keys
+            : Items(Get(EnterpriseAuditService.RunSingle(doc, engine), "element_ids")).Select(Ids.SafeValue).Where(id => id > 0);
+        return ids.Distinct().OrderBy(id => id).Select(id => doc.GetElement(Ids.Create(id))).Where(e => e is not null).ToList();
+    }
+
     public static ReviewedEvidenceRemediation Prepare(Document doc, string engineId)
     {
         if (doc is null || !doc.IsValidObject || doc.IsReadOnly) throw new InvalidOperationException("An editable source document is required.");

@@ -27,7 +27,7 @@ public sealed class EnterpriseWindow : PyXamlWindow {
     /// The web view host is hidden and the classic WPF grid is shown, so this window always uses
     /// the WPF layout.
     /// </summary>
-    public EnterpriseWindow(ToolLaunchContext context, EnterpriseSession session) : base("Veltavex.Tools.EnterpriseBimAuditor.ui.xaml", context.MainWindowHandle, allowResize: true) { _context = context; _session = session; ((UIElement)C<Border>("webViewHostBorder")).Visibility = Visibility.Collapsed; ((UIElement)C<Grid>("classicWpfRootGrid")).Visibility = Visibility.Visible; Populate(); }
+    public EnterpriseWindow(ToolLaunchContext context, EnterpriseSession session) : base("Veltavex.Tools.EnterpriseBimAuditor.ui.xaml", context.MainWindowHandle, applyStyle: true) { _context = context; _session = session; ((UIElement)C<Border>("webViewHostBorder")).Visibility = Visibility.Collapsed; ((UIElement)C<Grid>("classicWpfRootGrid")).Visibility = Visibility.Visible; Populate(); }
     private readonly List<EnterpriseChoice> _all = [];
     /// <summary>
     /// A missing control throws and names the control, rather than failing later on a null.

@@ -352,7 +352,7 @@ namespace Veltavex.Tools.FinishByRoomData
 						if (_navigator == null) _navigator = new WarningNavigator(doc);
 						if (uiApp.ActiveUIDocument != null)
 							_navigator.Navigate(uiApp.ActiveUIDocument, new[] { id }, zoom: true,
-								sectionBox: action == "sectionbox", isolate: action == "isolate", display3D: false);
+								sectionBox: action == "sectionbox", isolate: action == "isolate");
 						_statusBanner = Loc($"Görünüm ({action}): Mahal #{id} odaklandı.", $"View ({action}): focused Room #{id}.");
 						html = Response(doc, preserveEditor: true);
 						return;
@@ -802,7 +802,7 @@ namespace Veltavex.Tools.FinishByRoomData
 		private string Render()
 		{
 			var lang = ThemeShell.GetUiLanguage("tr");
-			var hints = RoomFinishStudioReportRules.Html(_items.Select(RoomFinishStudioReportRules.Record), lang: lang);
+			var hints = RoomFinishStudioReportRules.Html(_items.Select(RoomFinishStudioReportRules.Record), language: lang);
 			// A missing or invalid document yields an empty parameter list instead of throwing.
 			var roomParams = _document != null && _document.IsValidObject ? RoomFinishOperationService.CollectRoomParameterNames(_document) : (IReadOnlyList<string>)Array.Empty<string>();
 			return ThemeShell.EnhanceStudioHtmlForWebView(BindHtml(hints, _options, roomParams, _statusBanner, Json.Dumps(NativeChoices()), Json.Dumps(BuildMeta(_document, roomParams)), lang, _uiState), "finish_by_room_data", null, lang);

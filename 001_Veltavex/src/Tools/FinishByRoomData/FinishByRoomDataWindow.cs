@@ -480,9 +480,8 @@ namespace Veltavex.Tools.FinishByRoomData
             {
                 return;
             }
-            // Reviewed codes are read back without a transaction here, since this path only reads
-            // and does not change the model.
-            var reviewed = FinishByRoomDataStudio.RefreshReviewedItems(doc, _allItems, MappingOptions(), transact: false);
+            // Matching only reads, so mapped parameters edited since review are simply picked up.
+            var reviewed = FinishByRoomDataStudio.RefreshReviewedItems(doc, _allItems, MappingOptions(), requireSameMapping: false);
             _allItems.Clear(); _allItems.AddRange(reviewed);
             // The exception patterns are passed again because RefreshScheduleItemsTypeMatches
             // reruns the matching on the reviewed codes.
@@ -525,9 +524,8 @@ namespace Veltavex.Tools.FinishByRoomData
                     {
                         return;
                     }
-                    // Runs inside the Revit callback with transact: true, so reviewed codes are
-                    // written back before the finishes are created from them.
-                    targetRooms = FinishByRoomDataStudio.RefreshReviewedItems(doc, targetRooms, MappingOptions(), transact: true);
+                    // Creation requires the mapped parameters to be unchanged since review.
+                    targetRooms = FinishByRoomDataStudio.RefreshReviewedItems(doc, targetRooms, MappingOptions(), requireSameMapping: true);
                     using var progress = new ProgressDialog("Creating Room Finishes...", cancellable: true, ownerHandle: new System.Windows.Interop.WindowInteropHelper(this).Handle);
                     // The three numbers are passed straight to ApplyFinishesToRooms; their meaning
                     // is defined there.

@@ -210,15 +210,15 @@ public sealed class WallElevationsStudio : IStudioToolHandler
                 }
                 else
                 {
-                    var dialog = new OpenFileDialog { Filter = "JSON settings|*.json" };
-                    if (dialog.ShowDialog() != true)
+                    string pickedSettings = PickSettingsFile();
+                    if (pickedSettings == null)
                         return Json.Dumps(new Dictionary<string, object>
                         {
                             ["handled"] = true, ["cmd"] = "tool_action", ["ok"] = false,
                             ["message"] = "Settings import cancelled.",
                         });
                     settings = WallElevationRules.ValidatedStudioSettings(
-                        Json.Parse(File.ReadAllText(dialog.FileName)) as Dictionary<string, object>
+                        Json.Parse(File.ReadAllText(pickedSettings)) as Dictionary<string, object>
                         ?? throw new ArgumentException("Expected a JSON settings object."));
                 }
             }
@@ -1031,6 +1031,13 @@ public sealed class WallElevationsStudio : IStudioToolHandler
         raw["exception_text"] = excText;
         raw["exception_mode"] = excMode;
         return WallElevationRules.ValidatedOptions(raw);
+    }
+
+    // The open dialog (WPF) stays in its own method, so the action code loads where WPF cannot.
+    private static string PickSettingsFile()
+    {
+        var dialog = new OpenFileDialog { Filter = "JSON settings|*.json" };
+        return dialog.ShowDialog() == true ? dialog.FileName : null;
     }
 
     private static Dictionary<long, string> ParseCustomNames(IDictionary<string, object> payload)

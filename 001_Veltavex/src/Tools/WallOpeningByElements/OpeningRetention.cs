@@ -92,8 +92,8 @@ internal sealed class OpeningRetention(Document document)
                 var along = point.Point.DotProduct(entry.Axis);
                 left = along - entry.Width / 2;
                 right = along + entry.Width / 2;
-                bottom = box.minZ;
-                top = box.maxZ;
+                bottom = box.MinZ;
+                top = box.MaxZ;
                 if (instance.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() != entry.Mark)
                     throw new InvalidOperationException("Sleeve mark did not retain the requested value.");
             }
@@ -158,7 +158,7 @@ internal sealed class OpeningRetention(Document document)
         throw new InvalidOperationException("Required writable sleeve instance dimension is unavailable.");
     }
 
-    internal static (double minX, double minY, double minZ, double maxX, double maxY, double maxZ) WorldBounds(Element element)
+    internal static (double MinX, double MinY, double MinZ, double MaxX, double MaxY, double MaxZ) WorldBounds(Element element)
     {
         // A null view asks for the model bounding box. Its corners are taken through the box
         // transform so all eight land in world coordinates before the extremes are taken.

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Globalization;
+using System.IO;
 using System.IO.Compression;
 using System.Text;
 using Autodesk.Revit.DB;
@@ -244,7 +245,7 @@ public static class WallOpeningService
         XYZ p = a + (b - a) * (da / (da - db));
         along = (p - p0).DotProduct(axis);
         var bounds = OpeningRetention.WorldBounds(wall);
-        if (along < 0 || along > line.Length || p.Z < bounds.minZ || p.Z > bounds.maxZ) return false;
+        if (along < 0 || along > line.Length || p.Z < bounds.MinZ || p.Z > bounds.MaxZ) return false;
         point = p;
         return true;
     }
@@ -255,8 +256,8 @@ public static class WallOpeningService
         var line = (Line)((LocationCurve)wall.Location).Curve;
         XYZ p0 = line.GetEndPoint(0), axis = line.Direction.Normalize();
         var b = OpeningRetention.WorldBounds(element);
-        double u1 = (new XYZ(b.minX, b.minY, 0) - new XYZ(p0.X, p0.Y, 0)).DotProduct(axis), u2 = (new XYZ(b.maxX, b.maxY, 0) - new XYZ(p0.X, p0.Y, 0)).DotProduct(axis);
-        return (Math.Min(u1, u2), b.minZ, Math.Max(u1, u2), b.maxZ);
+        double u1 = (new XYZ(b.MinX, b.MinY, 0) - new XYZ(p0.X, p0.Y, 0)).DotProduct(axis), u2 = (new XYZ(b.MaxX, b.MaxY, 0) - new XYZ(p0.X, p0.Y, 0)).DotProduct(axis);
+        return (Math.Min(u1, u2), b.MinZ, Math.Max(u1, u2), b.MaxZ);
     }
 
     /// <summary>
@@ -294,7 +295,7 @@ public static class WallOpeningService
         {
             Cancel();
             if (!TrySourceRun(element, transform, out XYZ a, out XYZ b, out double w, out double h)) continue;
-            string discipline = SourceCategories.FirstOrDefault(c => element.Category != null && Ids.Value(element.Category.Id) == (long)c.Category).Discipline ?? "X";
+            string discipline = SourceCategories.FirstOrDefault(c => element.Category != null && Ids.SignedValue(element.Category.Id) == (long)c.Category).Discipline ?? "X";
             foreach (Wall wall in walls)
             {
                 if (!TryCross(wall, a, b, out XYZ point, out _)) continue;

@@ -142,7 +142,7 @@ namespace Veltavex.Tools.WallOpeningByElements
                 // A string is itself IEnumerable, so it is excluded here. Without that check, a
                 // text list like "12,34" would be enumerated character by character instead of
                 // being parsed as batch text.
-                List<long> ids = !(idsRaw is string) && idsRaw is System.Collections.IEnumerable targetDirect ? targetDirect.Cast<object>().Where(x => !WallOpeningRules.IsEmptySelectionSentinel(x)).Select(Ids.Value).ToList() : Ids.ParseBatchText(TurkishText.ToUnicode(idsRaw, true)).Ids;
+                List<long> ids = !(idsRaw is string) && idsRaw is System.Collections.IEnumerable targetDirect ? targetDirect.Cast<object>().Where(x => !WallOpeningRules.IsEmptySelectionSentinel(x)).Select(Ids.Value).ToList() : Ids.ParseBatchText(TurkishText.ToUnicode(idsRaw, true)).Values;
                 if (ids.Count == 0) throw new ArgumentException("Select an existing opening or host wall.");
                 bool isolate = action == "isolate";
                 _navigator.Navigate(ctx.UiDoc, ids, true, !isolate, isolate);
@@ -154,7 +154,7 @@ namespace Veltavex.Tools.WallOpeningByElements
                 object rawIds = payload.TryGetValue("element_ids", out var eid) ? eid : (payload.TryGetValue("ids", out var oid) ? oid : null);
                 // Unlike sectionbox/isolate, an empty selection here returns ok=false JSON instead
                 // of throwing.
-                List<long> ids = !(rawIds is string) && rawIds is System.Collections.IEnumerable eids ? eids.Cast<object>().Where(x => !WallOpeningRules.IsEmptySelectionSentinel(x)).Select(Ids.Value).ToList() : Ids.ParseBatchText(TurkishText.ToUnicode(rawIds, true)).Ids;
+                List<long> ids = !(rawIds is string) && rawIds is System.Collections.IEnumerable eids ? eids.Cast<object>().Where(x => !WallOpeningRules.IsEmptySelectionSentinel(x)).Select(Ids.Value).ToList() : Ids.ParseBatchText(TurkishText.ToUnicode(rawIds, true)).Values;
                 if (ids.Count == 0)
                 {
                     string noIdsMessage = T("Görünümde açılacak geçerli boşluk veya duvar ID bulunamadı.", "No valid opening or host wall ID found to open in view.");
@@ -459,7 +459,7 @@ namespace Veltavex.Tools.WallOpeningByElements
                                 // Text that matches no link name falls through to ID/range
                                 // parsing.
                                 var rangeO = WallOpeningRules.ParseOpeningIdSelection(idStr);
-                                selectedIds.AddRange(rangeO.ids);
+                                selectedIds.AddRange(rangeO.Ids);
                             }
                         }
                     }

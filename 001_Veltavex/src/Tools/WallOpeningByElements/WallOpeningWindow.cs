@@ -38,7 +38,7 @@ public sealed class WallOpeningWindow : PyXamlWindow
     private List<string> _allWallTypeNames = new();
 
     public WallOpeningWindow(UIApplication uiApp, nint? ownerHandle = null)
-        : base("Tools/WallOpeningByElements/ui.xaml", ownerHandle, useAdsk: true)
+        : base("Tools/WallOpeningByElements/ui.xaml", ownerHandle, applyStyle: true)
     {
         _context = new ToolLaunchContext(uiApp ?? throw new ArgumentNullException(nameof(uiApp)));
         Title = "Veltavex | Wall Penetrations (Linked Models)";

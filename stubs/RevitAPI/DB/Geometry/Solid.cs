@@ -27,7 +27,7 @@ public class GeometryElement : GeometryObject, IEnumerable<GeometryObject>
             Wall wall when wall.Location is LocationCurve lc && lc.Curve is Line && wall.get_BoundingBox(null) is BoundingBoxXYZ box => Solid.WallPrism(wall, lc.Curve, box.Min.Z, box.Max.Z),
             _ => element.get_BoundingBox(null) is BoundingBoxXYZ b && b.Max.Z > b.Min.Z ? Solid.Box(b.Min, b.Max) : null,
         };
-        if (solid is not null) list.Add(solid);
+        if (solid is not null) { solid.OwnerId = element.Id; list.Add(solid); }
         if (element is CurveElement ce) list.Add(ce.GeometryCurve);
         return new GeometryElement(list);
     }
@@ -102,7 +102,8 @@ public class Solid : GeometryObject
     }
 
     internal ElementId MaterialId { get; set; } = ElementId.InvalidElementId;
-    public FaceArray Faces => new(facePolygons.Select(f => (Face)new PlanarFace(f) { MaterialElementId = MaterialId }));
+    internal ElementId OwnerId { get; set; } = ElementId.InvalidElementId;
+    public FaceArray Faces => new(facePolygons.Select((f, i) => (Face)new PlanarFace(f) { MaterialElementId = MaterialId, OwnerId = OwnerId, Index = i }));
 
     public EdgeArray Edges
     {
@@ -149,7 +150,10 @@ public class Face : GeometryObject
     internal Face(List<XYZ> polygon) { this.polygon = polygon; }
 
     public double Area => PlanarFace.Newell(polygon).GetLength() / 2;
-    public Reference? Reference => null;
+    internal ElementId OwnerId { get; init; } = ElementId.InvalidElementId;
+    internal int Index { get; init; }
+    // An element's face gives a reference to that face (a point on it, and its index in the stable form).
+    public Reference? Reference => OwnerId == ElementId.InvalidElementId ? null : new Reference(OwnerId) { GlobalPoint = polygon[0], FaceIndex = Index };
     public ElementId MaterialElementId { get; internal set; } = ElementId.InvalidElementId;
     internal IList<XYZ> Corners => polygon;
 
@@ -203,6 +207,10 @@ public class Edge : GeometryObject
     internal Edge(Curve curve) { this.curve = curve; }
 
     public Curve AsCurve() => curve;
+    public Reference? Reference => null;
+    public int Id => 0;
+    public XYZ Evaluate(double parameter) => curve.Evaluate(parameter, true);
+    public double GetEndParameter(int index) => index == 0 ? 0.0 : 1.0;
     public double ApproximateLength => curve.Length;
     public IList<XYZ> Tessellate() => curve.Tessellate();
 }

@@ -1,0 +1,91 @@
+using System.Text.Json;
+using Autodesk.Revit.DB;
+using Veltavex.Tools.WallAreaCalculator;
+
+namespace Veltavex.Tests;
+
+public class WallAreaCalculatorTests
+{
+    private const double SqMmToSqFt = WallSampleModel.Mm * WallSampleModel.Mm;
+    private static readonly Guid AreaOutGuid = new("6f1d0c52-8e43-4a0e-9d7e-1b2c3d4e5f60");
+
+    // The sample with a shared area parameter "Area Out" (0) on every wall, for the tool to write into.
+    private static WallSampleModel Open()
+    {
+        var m = WallSampleModel.Open();
+        using var t = new Transaction(m.Doc, "area parameter");
+        t.Start();
+        foreach (var wall in m.Walls) wall.AddParameter("Area Out", StorageType.Double, 0.0, SpecTypeId.Area, sharedGuid: AreaOutGuid);
+        t.Commit();
+        return m;
+    }
+
+    private static double AreaOut(WallSampleModel m, string mark) => m.Wall(mark).LookupParameter("Area Out")!.AsDouble();
+
+    private static Dictionary<string, object?> Write(string metric, bool exact = true) => new()
+    {
+        ["scope"] = "all", ["target_param"] = "Area Out", ["metric"] = metric, ["exact_probe"] = exact,
+    };
+
+    [Fact]
+    public void Write_parameter_stores_each_walls_net_area_with_its_openings_deducted()
+    {
+        var m = Open();
+        var reply = JsonDocument.Parse(new WallAreaStudio().ExecuteStudioAction(m.Context, "write_parameter", Write("net"))).RootElement;
+
+        Assert.True(reply.GetProperty("ok").GetBoolean());
+        Assert.Equal((5000 * 3000 - 900 * 2100) * SqMmToSqFt, AreaOut(m, "W-05"), 6);
+        Assert.Equal((8000 * 3000 - 1200 * 1500) * SqMmToSqFt, AreaOut(m, "W-01"), 6);
+        Assert.Equal(5000 * 3000 * SqMmToSqFt, AreaOut(m, "W-02"), 6);
+    }
+
+    [Fact]
+    public void Gross_metric_measures_the_wall_with_its_inserts_removed_and_rolls_the_removal_back()
+    {
+        var m = Open();
+        new WallAreaStudio().ExecuteStudioAction(m.Context, "write_parameter", Write("without_inserts"));
+
+        Assert.Equal(5000 * 3000 * SqMmToSqFt, AreaOut(m, "W-05"), 6);
+        Assert.Equal(8000 * 3000 * SqMmToSqFt, AreaOut(m, "W-01"), 6);
+        // The door and the window deleted by the probe are back.
+        Assert.NotNull(m.Hosted("W-05"));
+        Assert.NotNull(m.Hosted("W-01"));
+    }
+
+    [Fact]
+    public void Cut_metric_is_the_area_of_the_openings_in_each_wall()
+    {
+        var m = Open();
+        new WallAreaStudio().ExecuteStudioAction(m.Context, "write_parameter", Write("cut"));
+
+        Assert.Equal(900 * 2100 * SqMmToSqFt, AreaOut(m, "W-05"), 6);
+        Assert.Equal(0.0, AreaOut(m, "W-03"), 6);
+    }
+
+    [Fact]
+    public void Writing_is_refused_without_the_exact_probe_and_when_every_row_is_unchecked()
+    {
+        var m = Open();
+        var studio = new WallAreaStudio();
+        Assert.Throws<InvalidOperationException>(() => studio.ExecuteStudioAction(m.Context, "write_parameter", Write("net", exact: false)));
+
+        var unchecked_ = Write("net");
+        unchecked_["checked_wall_ids"] = new List<object>();
+        var reply = JsonDocument.Parse(studio.ExecuteStudioAction(m.Context, "write_parameter", unchecked_)).RootElement;
+        Assert.False(reply.GetProperty("ok").GetBoolean());
+
+        Assert.All(m.Walls, w => Assert.Equal(0.0, w.LookupParameter("Area Out")!.AsDouble()));
+    }
+
+    [Fact]
+    public void Checked_rows_limit_the_write_to_those_walls()
+    {
+        var m = Open();
+        var payload = Write("net");
+        payload["checked_wall_ids"] = new List<object> { m.Wall("W-02").Id.Value };
+        new WallAreaStudio().ExecuteStudioAction(m.Context, "write_parameter", payload);
+
+        Assert.Equal(5000 * 3000 * SqMmToSqFt, AreaOut(m, "W-02"), 6);
+        Assert.Equal(0.0, AreaOut(m, "W-05"));
+    }
+}
