@@ -19,6 +19,16 @@ public class RevitLinkType : ElementType
     public RevitLinkType(Document document, BuiltInCategory category, string name) : base(document, category, name) { }
 
     public bool IsNestedLink { get; set; }
+
+    // Each host phase maps to the linked model's phase of the same name (the model of a placed instance of this type).
+    public IDictionary<ElementId, ElementId> GetPhaseMap()
+    {
+        Document? linked = Document.AllElements.OfType<RevitLinkInstance>().FirstOrDefault(i => i.GetTypeId() == Id)?.GetLinkDocument();
+        var linkedPhases = linked?.AllElements.OfType<Phase>().ToList() ?? new List<Phase>();
+        return Document.AllElements.OfType<Phase>()
+            .Select(p => (Host: p.Id, Linked: linkedPhases.FirstOrDefault(l => l.Name == p.Name)?.Id))
+            .Where(m => m.Linked is not null).ToDictionary(m => m.Host, m => m.Linked!);
+    }
 }
 
 public class RevitLinkInstance : Element

@@ -196,6 +196,9 @@ public class View : Element
 
     protected virtual View CreateCopy() => new View(Document, ViewType, Name);
 
+    // No view here overrides how a link shows: every link is displayed by the host view.
+    public RevitLinkGraphicsSettings GetLinkOverrides(ElementId linkId) => new RevitLinkGraphicsSettings();
+
     // A template controls each of its parameters; none is marked as not controlled here.
     public IList<ElementId> GetTemplateParameterIds() => GetOrderedParameters().Select(p => p.Id).ToList();
     public ICollection<ElementId> GetNonControlledTemplateParameterIds() => new List<ElementId>();

@@ -252,7 +252,8 @@ namespace Veltavex.Tools.Annotation
     }
     internal static class AnnotationAiNetwork
     {
-        private const string ModelsUrl = "https://generativelanguage.googleapis.com/v1beta/models";
+        // The same address setting as AI QC's Gemini client (VELTAVEX_GEMINI_BASE_URL).
+        private static string ModelsUrl => Veltavex.Tools.AiQcChecker.GeminiClient.ModelsUrl;
         public static async Task<List<string>> Models(string key, CancellationToken cancellation)
         {
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
@@ -279,7 +280,7 @@ namespace Veltavex.Tools.Annotation
             // parseable.
             var body = new Dictionary<string, object>{["contents"]=new[]{new Dictionary<string,object>{["parts"]=new object[]{new Dictionary<string,object>{["text"]=prompt},new Dictionary<string,object>{["inline_data"]=new Dictionary<string,object>{["mime_type"]=mimeType,["data"]=imageBase64}}}}},["generationConfig"]=new Dictionary<string,object>{["temperature"]=0.1,["responseMimeType"]="application/json"}};
             using var client = new HttpClient { Timeout = TimeSpan.FromSeconds(120) };
-            using var request = new HttpRequestMessage(HttpMethod.Post, "https://generativelanguage.googleapis.com/v1beta/models/" + Uri.EscapeDataString(model) + ":generateContent");
+            using var request = new HttpRequestMessage(HttpMethod.Post, ModelsUrl + "/" + Uri.EscapeDataString(model) + ":generateContent");
             request.Headers.Add("x-goog-api-key", key);
             request.Content = new StringContent(Json.ToJson(body), Encoding.UTF8, "application/json");
             using var response = await client.SendAsync(request, cancellation).ConfigureAwait(false);

@@ -740,7 +740,9 @@ public sealed class AnnotationStudio : IStudioToolHandler, IDisposable
         var byBatch = new Dictionary<string, (long MaxId, List<Dictionary<string, object?>> Rows)>(StringComparer.Ordinal);
         foreach (var row in ownedRows)
         {
-            if (row.TryGetValue("removable", out var rm) && rm is bool ok && ok && row.TryGetValue("record", out var rec) && rec is not null)
+            // Every tracked row joins its run, removable or not, so a changed row keeps its run from
+            // being chosen in part and an older run from standing in for it.
+            if (row.TryGetValue("record", out var rec) && rec is not null)
             {
                 var recVal = Convert.ToString(rec, System.Globalization.CultureInfo.InvariantCulture);
                 if (!string.IsNullOrWhiteSpace(recVal))
@@ -762,7 +764,8 @@ public sealed class AnnotationStudio : IStudioToolHandler, IDisposable
         }
         // No qualifying batch gives an empty list, and callers treat that as nothing to remove.
         if (byBatch.Count == 0) return new List<Dictionary<string, object?>>();
-        return byBatch.Values.OrderByDescending(b => b.MaxId).First().Rows;
+        var latest = byBatch.Values.OrderByDescending(b => b.MaxId).First().Rows;
+        return latest.All(row => row.TryGetValue("removable", out var rm) && rm is bool ok && ok) ? latest : new List<Dictionary<string, object?>>();
     }
 
     /// <summary>

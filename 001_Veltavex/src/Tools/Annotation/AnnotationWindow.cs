@@ -32,6 +32,20 @@ namespace Veltavex.Tools.Annotation
         private bool _syncingPreset;
         private bool _loadingState;
 
+        public AnnotationWindow(ToolLaunchContext context) : base("Tools/Annotation/ui.xaml", context.MainWindowHandle, true)
+        {
+            _context = context;
+            _uidoc = context.UiDoc;
+            _doc = context.Doc ?? throw new InvalidOperationException("Open a project before using Auto Dimension.");
+            _service = new AutoDimensionService(_doc, _doc.ActiveView, _uidoc?.Selection.GetElementIds());
+            _config = AutoDimensionConfig.CreateConfigManager();
+            PopulateInitialData();
+            LoadSavedSettings();
+            WireControlEvents();
+            UpdateDynamicControlStates();
+            UpdateSpacingHint();
+        }
+
         private TextBlock CurrentViewInfo => Find<TextBlock>("currentViewInfo");
         private RadioButton CurrentViewRadio => Find<RadioButton>("currentViewRadio");
         private RadioButton SelectedViewRadio => Find<RadioButton>("selectedViewRadio");

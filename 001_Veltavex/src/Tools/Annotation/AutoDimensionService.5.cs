@@ -175,7 +175,7 @@ unsupported.Add(opening);
 try
 {
 List<(Autodesk.Revit.DB.Reference Reference, double Position)> openingReferences =
-entry.References.Select(item => (item.reference, item.positionFt)).OrderBy(item => item.Position).ToList();
+entry.References.Select(item => (Reference: item.reference, Position: item.positionFt)).OrderBy(item => item.Position).ToList();
 OpeningCalibrationRules.ValidateGroup(
             openingReferences.Select(item => item.Position),
             "jambs");

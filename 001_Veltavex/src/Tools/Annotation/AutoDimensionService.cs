@@ -161,6 +161,20 @@ public sealed partial class AutoDimensionService
         // selected walls.
         var selectedRules = footprintRules.Where(r => selected.Contains(Convert.ToInt64(r["id"], CultureInfo.InvariantCulture))).ToList();
         int created = 0, skipped = 0, adjusted = 0;
+        void MarkIssue(string category, List<long> ids, string reason) => issues.Add(new Dictionary<string, object?>
+        {
+            ["view_name"] = view.Name ?? "View", ["category"] = category, ["element_id_text"] = string.Join(", ", ids),
+            ["source_ids"] = ids, ["reason"] = reason,
+        });
+        // Room-clear and interior-chain rows are queued with the local rows, so they are created,
+        // merged and counted with them.
+        void _PlaceLocalRow(Line line, XYZ axis, XYZ tangent, List<(Reference, double)> references, string kind, long hostId) =>
+            pendingFacadeRows.Add(new NativeLocalRow
+            {
+                Kind = kind, Host = byId[hostId], Axis = axis, Outward = tangent, Origin = line.Evaluate(0.5, true),
+                ContinuityOrigin = line.Evaluate(0.5, true), Exterior = false, Hosts = [hostId],
+                References = references, Ends = [references[0], references[^1]],
+            });
         if (roomClear || interiorChain)
         {
             // The first tolerance argument is 0.1 m converted to feet, about 0.33, then raised to

@@ -188,7 +188,7 @@ public static class DimensionReferences
     public static OpeningReferenceEntry ResolveOpeningReferencesOnWall(Document doc, Wall wall, FamilyInstance opening, XYZ axis, string mode)
     {
         var entry = new OpeningReferenceEntry { InsertId = opening.Id, CategoryName = opening.Category?.Name ?? "" };
-        var kinds = mode == "center" ? new[] { (FamilyInstanceReferenceType.CenterLeftRight, "center") }
+        var kinds = mode is "center" or "centerline" ? new[] { (FamilyInstanceReferenceType.CenterLeftRight, "center") }
             : mode == "both" ? new[] { (FamilyInstanceReferenceType.Left, "left"), (FamilyInstanceReferenceType.CenterLeftRight, "center"), (FamilyInstanceReferenceType.Right, "right") }
             : new[] { (FamilyInstanceReferenceType.Left, "left"), (FamilyInstanceReferenceType.Right, "right") };
         var direction = axis.Normalize();
@@ -207,7 +207,7 @@ public static class DimensionReferences
         if (entry.References.Count != kinds.Length)
         {
             entry.References.Clear();
-            entry.UnsupportedReason = "Family " + AutoDimensionService.SafeElementName(opening.Symbol) + " lacks named " + (mode == "center" ? "center" : "Left/Right") + " references.";
+            entry.UnsupportedReason = "Family " + AutoDimensionService.SafeElementName(opening.Symbol) + " lacks named " + (mode is "center" or "centerline" ? "center" : "Left/Right") + " references.";
         }
         return entry;
     }

@@ -682,6 +682,17 @@ public static class RenderedDimensionLayoutRules
         return LayoutReport((Dictionary<string, object>)solved["final"], Rows(solved["labels"]).Count,
             true);
     }
+    /// <summary>A layout's score, compared in order (lower is better): collisions, labels outside the bounds, unknowns.</summary>
+    public static IReadOnlyList<int> Score(IDictionary<string, object> layout) =>
+        new[] { Values(Get(layout, "collisions")).Count, Values(Get(layout, "outside")).Count, Values(Get(layout, "unknowns")).Count };
+
+    /// <summary>A model point moved by a view-unit offset (dx along right, dy along up; factor view units per foot).</summary>
+    public static Autodesk.Revit.DB.XYZ ViewToModel(object anchor, double dx, double dy, Autodesk.Revit.DB.XYZ right, Autodesk.Revit.DB.XYZ up, double factor)
+    {
+        var point = Values(anchor).Select(N).ToArray();
+        return new Autodesk.Revit.DB.XYZ(point[0], point[1], point.Length > 2 ? point[2] : 0.0) + right * (dx / factor) + up * (dy / factor);
+    }
+
     public static Dictionary<string, object> SolveRenderedLayout(
         IEnumerable<IDictionary<string, object>> labels, IEnumerable<IDictionary<string, object>> obstacles = null,
         double[] bounds = null, IEnumerable<string> unknowns = null,

@@ -659,13 +659,12 @@ public sealed class ChangeFinishesStudio : IStudioToolHandler
                 _cancelRequested = false;
                 // The studio window that owns this handler can also cancel the update through
                 // IsOperationCancelled.
-                var window = System.Windows.Application.Current?.Windows.OfType<StudioWebViewWindow>()
-                    .FirstOrDefault(w => ReferenceEquals(w.Handler, this));
+                var windowCancelled = HostCancellation();
                 var update = RoomFinishOperationService.ApplyConfiguredFinishUpdates(
                     doc,
                     _rows,
                     cancellationRequested: () => _cancelRequested || ctx.IsCancelled
-                                                || (window?.IsOperationCancelled ?? false),
+                                                || windowCancelled(),
                     onProgress: (done, total) => ctx.ReportProgress(
                         done,
                         total,
@@ -715,6 +714,23 @@ public sealed class ChangeFinishesStudio : IStudioToolHandler
                 ["status_message_tr"] = message,
             });
         }
+    }
+
+    /// <summary>
+    /// The cancel flag of the studio window hosting this handler; where WPF cannot load there is no
+    /// such window (as when Application.Current is null).
+    /// </summary>
+    private Func<bool> HostCancellation()
+    {
+        try { return WindowCancellation(); }
+        catch (FileNotFoundException) { return () => false; }
+    }
+
+    private Func<bool> WindowCancellation()
+    {
+        var window = System.Windows.Application.Current?.Windows.OfType<StudioWebViewWindow>()
+            .FirstOrDefault(w => ReferenceEquals(w.Handler, this));
+        return () => window?.IsOperationCancelled ?? false;
     }
 
     /// <summary>
@@ -929,7 +945,7 @@ public sealed class ChangeFinishesStudio : IStudioToolHandler
             _columns.ToDictionary(p => p.Key, p => (object?)p.Value, StringComparer.Ordinal),
             projectTypes,
             statusMessage: _statusBanner,
-            mappingValid: _mappingValid);
+            scheduleMappingValid: _mappingValid);
         // Skirting finish types and the base column are added after the shared state is built.
         if (state["finish_types"] is Dictionary<string, object?> ft
             && projectTypes.TryGetValue("Skirting", out var sk))

@@ -39,6 +39,16 @@ public sealed class ChangeFinishesWindow : PyXamlWindow
     public ChangeFinishesViewModel ViewModel { get; }
     public ChangeFinishesViewModel vm => ViewModel;
 
+    public ChangeFinishesWindow(ToolLaunchContext context)
+        : base("Tools/ChangeFinishes/ui.xaml", context?.MainWindowHandle)
+    {
+        _context = context ?? throw new ArgumentNullException(nameof(context));
+        _document = context.Doc ?? throw new InvalidOperationException("No active Revit document.");
+        ViewModel = new ChangeFinishesViewModel();
+        DataContext = ViewModel;
+        using (InitializingWindow()) InitializeColumnInputsAndData();
+    }
+
     public ComboBox? ScheduleComboBox => Find<ComboBox>("ScheduleComboBox");
     public TextBox? RoomNameParamTextBox => Find<TextBox>("RoomNameParamTextBox");
     public TextBox? WallCodeParamTextBox => Find<TextBox>("WallCodeParamTextBox");

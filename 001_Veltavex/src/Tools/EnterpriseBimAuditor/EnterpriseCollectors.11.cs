@@ -477,7 +477,8 @@ public static partial class EnterpriseCollectors
                     if (transform is not null)
                     {
                         bb = EnterpriseSpatialClashRules.WorldAxisAabb(
-                            box.Value.Min, box.Value.Max, transform, (p, m) => m.OfPoint(p));
+                            box.Value.Min, box.Value.Max, transform, (p, m) => new XYZ(
+                                m[0] + m[3] * p.X + m[6] * p.Y + m[9] * p.Z, m[1] + m[4] * p.X + m[7] * p.Y + m[10] * p.Z, m[2] + m[5] * p.X + m[8] * p.Y + m[11] * p.Z));
                     }
                     return new System.Collections.Generic.Dictionary<string, object?>
                     {

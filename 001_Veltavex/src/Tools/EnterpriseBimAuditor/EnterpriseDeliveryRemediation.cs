@@ -377,7 +377,7 @@ namespace Veltavex.Tools.EnterpriseBimAuditor
                         }
                     }
                 },
-                verify: () =>
+                validateAfterCommit: () =>
                 {
                     // Each element is snapshotted after the writes and compared with the
                     // precomputed expected JSON. This catches a value Revit normalised, ignored or

@@ -79,6 +79,41 @@ namespace Veltavex.Tools.EnterpriseBimAuditor
             d["comments"]=comment?.AsString(); d["comments_id"]=Ids.Val(comment?.Id,-1L); d["comments_readonly"]=comment?.IsReadOnly; d["comments_storage"]=comment?.StorageType.ToString(); d["design_option"]=Ids.Val(element.DesignOption?.Id,-1L);
             return d;
         }
+        /// <summary>
+        /// Builds the reviewed rows of one kind without changing the model: notes of the active
+        /// view not in Turkish all-caps; dimensions of the active view with a value override;
+        /// keystone elements of the warning graph; elements demolished in their own phase.
+        /// </summary>
+        public static ReviewedDraftingRemediation Prepare(Document doc,string kind)
+        {
+            var rows=new List<Dictionary<string,object>>(); var states=new Dictionary<long,string>();
+            void Add(Element e,object oldValue,object newValue){ long id=Ids.Val(e.Id,-1L); rows.Add(new Dictionary<string,object>{["element_id"]=id,["name"]=e.Name,["old_value"]=oldValue,["new_value"]=newValue}); states[id]=IronPythonJson.Dumps(State(e)); }
+            ElementId viewId=doc.ActiveView?.Id??ElementId.InvalidElementId;
+            if(kind=="typography")
+                foreach(TextNote note in new FilteredElementCollector(doc).OfClass(typeof(TextNote)).Cast<TextNote>().Where(n=>n.OwnerViewId==viewId))
+                { string upper=CapitalizerService.CaseMapping(note.Text??"","all_caps","tr-TR").Item1; if(upper!=(note.Text??"")) Add(note,note.Text,upper); }
+            else if(kind=="dimension_overrides")
+                foreach(Dimension dim in new FilteredElementCollector(doc).OfClass(typeof(Dimension)).Cast<Dimension>().Where(d=>d.OwnerViewId==viewId))
+                {
+                    var overrides=new List<string>();
+                    using(DimensionSegmentArray array=dim.Segments) if(array!=null&&array.Size>0) foreach(DimensionSegment segment in array) try{ if(!string.IsNullOrWhiteSpace(segment.ValueOverride)) overrides.Add(segment.ValueOverride); } finally{segment.Dispose();}
+                    if(!string.IsNullOrWhiteSpace(dim.ValueOverride)) overrides.Add(dim.ValueOverride);
+                    if(overrides.Count>0) Add(dim,string.Join(" | ",overrides),"");
+                }
+            else if(kind=="warning_hubs")
+                foreach(var finding in ((IEnumerable<object>)EnterpriseCollectors.AuditWarningRootcause(doc)["findings"]).Cast<Dictionary<string,object>>().Where(f=>(string)f["rule_id"]=="WARNING_KEYSTONE_ROOT_CAUSE"))
+                {
+                    Element e=doc.GetElement(Ids.Create(finding["element_id"])); Parameter p=e?.get_Parameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS);
+                    if(p==null||p.IsReadOnly) continue;
+                    string tag=EnterpriseGeometryRemediation.AppendTag(p.AsString(),"WARNING-HUB:","WARNING-HUB:"+PyText.Str(finding["warning_degree"])+"_WARNINGS");
+                    if(tag!=null) Add(e,p.AsString(),tag);
+                }
+            else if(kind=="same_phase_demolition")
+                foreach(Element e in new FilteredElementCollector(doc).WhereElementIsNotElementType().ToElements().Where(e=>e.HasPhases()&&Ids.Val(e.DemolishedPhaseId,-1L)>0&&e.DemolishedPhaseId==e.CreatedPhaseId))
+                    Add(e,Ids.Val(e.DemolishedPhaseId,-1L),-1L);
+            else throw new ArgumentException("Unsupported drafting correction: "+kind);
+            return new ReviewedDraftingRemediation(doc,kind,rows,states,Context(doc,kind));
+        }
         public static Dictionary<string,object> Execute(Document doc,ReviewedDraftingRemediation reviewed,IEnumerable<long> selectedIds=null)
         {
             if(!Equals(doc,reviewed.Document)||!doc.IsValidObject||doc.IsReadOnly) throw new InvalidOperationException("The reviewed document changed or is read-only.");

@@ -66,6 +66,21 @@ static IEnumerable<long> ReportIds(Dictionary<string,object> report,string key)=
 /// </summary>
 static double StairProperty(Element element,string name,double fallback){var property=element.GetType().GetProperty(name);double value=property is null?fallback:Convert.ToDouble(property.GetValue(element)??0,CultureInfo.InvariantCulture);return value==0?fallback:value;}
 /// <summary>
+/// Builds the reviewed rows of one engine without changing the model: each target's changes and
+/// its encoded state. Pin engines pin what is unpinned; the view engines re-enable disabled view
+/// filters, crop regions of sheet views and section boxes of 3D sheet views. Engines of the table
+/// without a planner here are refused rather than given an empty plan.
+/// </summary>
+public static ReviewedGeometryRemediation Prepare(Document doc,string engineId){if(!TransactionsByEngine.ContainsKey(engineId))throw new ArgumentException("Unsupported geometry correction: "+engineId);List<Dictionary<string,object>> rows=new();Dictionary<long,string> states=new();
+void Add(Element element,List<Dictionary<string,object>> changes){if(changes.Count==0)return;var row=new Dictionary<string,object>{{"element_id",element.Id.Val()},{"name",element.Name},{"changes",changes}};rows.Add(row);states[element.Id.Val()]=Encode(State(element,row));}
+var placed=new HashSet<long>(Elements(doc,null,typeof(ViewSheet)).Cast<ViewSheet>().SelectMany(sheet=>sheet.GetAllPlacedViews()).Select(id=>id.Val()));
+if(engineId is "datum_alignment_audit" or "site_coordinate_survey_audit" or "group_assembly_hygiene_audit"){var targets=engineId=="datum_alignment_audit"?Elements(doc,new[]{"OST_Grids","OST_Levels"}):engineId=="site_coordinate_survey_audit"?Elements(doc,null,typeof(BasePoint)):Elements(doc,new[]{"OST_IOSModelGroups"});foreach(var element in targets.OrderBy(e=>e.Id.Val())){var changes=new List<Dictionary<string,object>>();Pin(changes,element);Add(element,changes);}}
+else if(engineId=="view_filter_graphic_override_audit"){foreach(View view in Elements(doc,null,typeof(View)).Cast<View>().Where(v=>!v.IsTemplate).OrderBy(v=>v.Id.Val())){var changes=new List<Dictionary<string,object>>();foreach(var filterId in view.GetFilters()){var filter=doc.GetElement(filterId);if(filter is null||view.GetIsFilterEnabled(filterId))continue;changes.Add(new(){{"kind","filter_enabled"},{"reference_id",filterId.Val()},{"reference_uid",filter.UniqueId},{"old_value",false},{"new_value",true}});}Add(view,changes);}}
+else if(engineId=="view_crop_scale_audit"){foreach(View view in Elements(doc,null,typeof(View)).Cast<View>().Where(v=>placed.Contains(v.Id.Val())&&!v.IsTemplate&&v is not ViewSheet&&v is not ViewSchedule).OrderBy(v=>v.Id.Val())){var changes=new List<Dictionary<string,object>>();Property(changes,"crop_active",view.CropBoxActive,true);Add(view,changes);}}
+else if(engineId=="scope_box_section_box_audit"){foreach(View3D view in Elements(doc,null,typeof(View3D)).Cast<View3D>().Where(v=>placed.Contains(v.Id.Val())&&!v.IsTemplate).OrderBy(v=>v.Id.Val())){var changes=new List<Dictionary<string,object>>();Property(changes,"section_active",view.IsSectionBoxActive,true);Add(view,changes);}}
+else throw new NotSupportedException("Bu motorun yerel düzeltme bağlantısı henüz tamamlanmadı: "+engineId);
+return new ReviewedGeometryRemediation(doc,engineId,rows,states);}
+/// <summary>
 /// Re-runs Prepare against the live document and compares each selected row's encoded form with the
 /// reviewed row, so any drift in target, scope or proposed value aborts before a transaction opens.
 /// The expected post-state is the reviewed snapshot with each change's new_value put in place,

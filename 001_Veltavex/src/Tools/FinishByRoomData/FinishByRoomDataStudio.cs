@@ -329,11 +329,7 @@ namespace Veltavex.Tools.FinishByRoomData
 					RequireDocument(doc);
 					// Finds the window owned by this handler so its own cancel flag can stop long
 					// operations too.
-					var window = System.Windows.Application.Current?.Windows.OfType<StudioWebViewWindow>().FirstOrDefault(w => ReferenceEquals(w.Handler, this));
-					bool ownerCancelled()
-					{
-						return ctx.IsCancelled || window?.IsOperationCancelled == true;
-					}
+					var ownerCancelled = HostCancellation(ctx);
 					if (action == "reset_view")
 					{
 						if (uiApp.ActiveUIDocument != null && _navigator != null) 
@@ -589,6 +585,22 @@ namespace Veltavex.Tools.FinishByRoomData
 					{ "status_message_tr", m }
 				});
 			}
+		}
+
+		/// <summary>
+		/// The context's cancel flag and that of the studio window hosting this handler; where WPF
+		/// cannot load there is no such window (as when Application.Current is null).
+		/// </summary>
+		private Func<bool> HostCancellation(ToolLaunchContext ctx)
+		{
+			try { return WindowCancellation(ctx); }
+			catch (FileNotFoundException) { return () => ctx.IsCancelled; }
+		}
+
+		private Func<bool> WindowCancellation(ToolLaunchContext ctx)
+		{
+			var window = System.Windows.Application.Current?.Windows.OfType<StudioWebViewWindow>().FirstOrDefault(w => ReferenceEquals(w.Handler, this));
+			return () => ctx.IsCancelled || window?.IsOperationCancelled == true;
 		}
 
 		private bool Boolean(string key, bool fallback)

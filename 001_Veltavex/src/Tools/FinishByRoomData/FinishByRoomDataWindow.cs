@@ -38,6 +38,18 @@ namespace Veltavex.Tools.FinishByRoomData
 
         public ObservableCollection<ScheduleDataItem> VisibleItems { get; }
 
+        public FinishByRoomDataWindow(ToolLaunchContext context)
+            : base("Tools/FinishByRoomData/ui.xaml", context?.MainWindowHandle)
+        {
+            _context = context ?? throw new ArgumentNullException(nameof(context));
+            _document = context.Doc;
+            _allItems = new List<ScheduleDataItem>();
+            VisibleItems = new ObservableCollection<ScheduleDataItem>();
+            if (DataListView != null) DataListView.ItemsSource = VisibleItems;
+            ConfigureTypeBindings();
+            using (InitializingWindow()) InitializeControlsAndLoadRooms();
+        }
+
         public ComboBox FloorParamCombo => Find<ComboBox>("FloorParamCombo");
         public ComboBox WallParamCombo => Find<ComboBox>("WallParamCombo");
         public ComboBox CeilingParamCombo => Find<ComboBox>("CeilingParamCombo");

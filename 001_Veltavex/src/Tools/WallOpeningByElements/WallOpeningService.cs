@@ -362,6 +362,7 @@ public static class WallOpeningService
         int created = 0, failed = 0;
         var createdUids = new HashSet<string>(StringComparer.Ordinal);
         var createdRecords = new List<Dictionary<string, object>>();
+        var retention = new OpeningRetention(doc);
         using (var tx = new Transaction(doc, "Veltavex: Wall Openings By Elements"))
         {
             tx.Start();
@@ -372,9 +373,9 @@ public static class WallOpeningService
                 {
                     Cancel();
                     var hit = planned[i];
+                    Element made = null;
                     try
                     {
-                        Element made;
                         if (native)
                         {
                             XYZ half = hit.WallAxis * (hit.WidthFt / 2) + XYZ.BasisZ * (hit.HeightFt / 2);
@@ -387,14 +388,22 @@ public static class WallOpeningService
                             OpeningRetention.SetSleeve(instance, hit);
                             made = instance;
                         }
-                        createdUids.Add(made.UniqueId);
-                        created++;
                     }
                     catch (OperationCanceledException) { throw; }
-                    catch (Exception) { failed++; }
+                    catch (Exception)
+                    {
+                        failed++;
+                        if (made != null && made.IsValidObject) doc.Delete(made.Id);
+                        continue;
+                    }
+                    // The cut is recorded as placed; the check before commit compares every one with it.
+                    retention.Record(made, hit, !native);
+                    createdUids.Add(made.UniqueId);
+                    created++;
                     progress?.Invoke(45 + (int)Math.Round(40.0 * (i + 1) / Math.Max(1, planned.Count)), 100, $"Açıklık {i + 1}/{planned.Count}");
                 }
                 doc.Regenerate();
+                retention.Validate();
                 createdRecords = PenetrationAuditService.Collect(doc, isCancelled).Where(r => createdUids.Contains((string)r["element_uid"])).Select(r => new Dictionary<string, object>(r)).ToList();
                 if (preview) tx.RollBack(); else tx.Commit();
             }
