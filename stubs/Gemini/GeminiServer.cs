@@ -76,10 +76,10 @@ namespace Veltavex.Stubs
                 var parts = (JsonNode.Parse(reader.ReadToEnd())?["contents"]?[0]?["parts"] as JsonArray) ?? new JsonArray();
                 string prompt = string.Concat(parts.Select(p => (string?)p?["text"] ?? ""));
                 var image = parts.Select(p => p?["inline_data"] ?? p?["inlineData"]).FirstOrDefault(d => d != null);
-                JsonObject? answer = prompt.Contains("MAPPED_ANNOTATIONS:") ? QcReview(prompt, image) : null;
+                JsonObject? answer = prompt.Contains("MAPPED_ANNOTATIONS:") ? QcReview(prompt, image) : prompt.Contains("\"dimension_groups\"") && prompt.Contains("Context: ") ? DimensionGroups(prompt) : null;
                 if (answer == null)
                 {
-                    Reply(context, Error(400, "The stand-in answers only the prompts it knows (the QC review).", "INVALID_ARGUMENT"));
+                    Reply(context, Error(400, "The stand-in answers only the prompts it knows (the QC review, the dimension plan).", "INVALID_ARGUMENT"));
                     return;
                 }
                 Reply(context, (200, new JsonObject
@@ -94,6 +94,30 @@ namespace Veltavex.Stubs
                 return;
             }
             Reply(context, Error(404, "Not found.", "NOT_FOUND"));
+        }
+
+        /// <summary>
+        /// The dimension plan the Auto Dimension prompt asks for: per direction, one overall chain
+        /// between the outermost walls of the context that run across it.
+        /// </summary>
+        private static JsonObject DimensionGroups(string prompt)
+        {
+            int start = prompt.IndexOf("Context: ", StringComparison.Ordinal) + "Context: ".Length;
+            int end = prompt.IndexOf("\nUser instructions: ", start, StringComparison.Ordinal);
+            var elements = (JsonNode.Parse(prompt[start..(end < 0 ? prompt.Length : end)])?["elements"] as JsonArray) ?? new JsonArray();
+            var groups = new JsonArray();
+            foreach (var (across, chain, side, axis) in new[] { ("Vertical", "Horizontal", "above", 0), ("Horizontal", "Vertical", "right", 1) })
+            {
+                var walls = elements.Where(e => (string?)e?["kind"] == "Wall" && (string?)e?["direction"] == across)
+                    .OrderBy(e => (double)e!["line"]![axis]!).ToList();
+                if (walls.Count < 2) continue;
+                groups.Add(new JsonObject
+                {
+                    ["elements"] = new JsonArray((string?)walls[0]!["id"], (string?)walls[^1]!["id"]), ["direction"] = chain, ["side"] = side,
+                    ["reference_mode"] = "overall", ["rationale"] = "Overall " + chain.ToLowerInvariant() + " extent",
+                });
+            }
+            return new JsonObject { ["dimension_groups"] = groups };
         }
 
         /// <summary>

@@ -41,6 +41,8 @@ public static class Program
             "info" => session.Info(),
             "studio" => session.Studio(rest.Skip(1).ToList()),
             "guide" => session.Guide(),
+            "click" => session.Click(rest.Skip(1).ToList()),
+            "hub" => session.Hub(rest.Skip(1).ToList()),
             _ => Unknown(rest[0]),
         };
         if (save is not null)

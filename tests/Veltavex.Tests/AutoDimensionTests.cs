@@ -150,3 +150,56 @@ public class AutoDimensionTests
         Assert.Equal(rows, Owned(doc).Count);
     }
 }
+
+[CollectionDefinition("AutoDimensionGemini", DisableParallelization = true)]
+public class AutoDimensionGeminiCollection { }
+
+// Runs alone: it points the Gemini address setting at its own stand-in for the length of the test.
+[Collection("AutoDimensionGemini")]
+public class AutoDimensionGeminiTests
+{
+    [Fact]
+    public void Ai_propose_asks_the_gemini_stand_in_then_applies_the_checked_overall_chains()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using var server = Veltavex.Stubs.GeminiServer.Start(port);
+        var previous = (Url: Environment.GetEnvironmentVariable("VELTAVEX_GEMINI_BASE_URL"), Key: Environment.GetEnvironmentVariable("GEMINI_API_KEY"));
+        Environment.SetEnvironmentVariable("VELTAVEX_GEMINI_BASE_URL", $"http://127.0.0.1:{port}");
+        Environment.SetEnvironmentVariable("GEMINI_API_KEY", "test-key");
+        try
+        {
+            var app = new Autodesk.Revit.ApplicationServices.Application();
+            var doc = Autodesk.Revit.ApplicationServices.ModelFile.Read(app, File.ReadAllText(Path.Combine(Sample(), "basic.json")));
+            var ctx = new ToolLaunchContext(new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) });
+            var studio = new AnnotationStudio();
+            var payload = new Dictionary<string, object> { ["ai_exterior"] = false, ["ai_offset_mm"] = "1500" };
+            var reply = JsonDocument.Parse(studio.ExecuteStudioAction(ctx, "ai_propose", payload)).RootElement;
+            for (int i = 0; i < 100 && reply.TryGetProperty("pending", out var pending) && pending.GetBoolean(); i++)
+            {
+                Thread.Sleep(100);
+                reply = JsonDocument.Parse(studio.ExecuteStudioAction(ctx, "ai_poll", payload)).RootElement;
+            }
+            Assert.True(reply.GetProperty("ai_ready").GetBoolean(), reply.GetProperty("message").GetString());
+            // The stand-in proposes one overall chain per direction, between the outermost walls.
+            Assert.Equal(2, reply.GetProperty("ai_rows").GetArrayLength());
+            var before = new FilteredElementCollector(doc, doc.ActiveView.Id).OfClass(typeof(Dimension)).Count();
+
+            var applied = JsonDocument.Parse(studio.ExecuteStudioAction(ctx, "ai_apply", payload)).RootElement;
+
+            Assert.True(applied.GetProperty("ok").GetBoolean());
+            var owned = DimensionIdentity.InspectOwned(doc, new[] { doc.ActiveView });
+            Assert.Equal(before + 2, new FilteredElementCollector(doc, doc.ActiveView.Id).OfClass(typeof(Dimension)).Count());
+            Assert.Equal(2, owned.Count);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("VELTAVEX_GEMINI_BASE_URL", previous.Url);
+            Environment.SetEnvironmentVariable("GEMINI_API_KEY", previous.Key);
+        }
+    }
+
+    private static string Sample([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", "RevitHost", "samples");
+}

@@ -133,6 +133,51 @@ public class EnterpriseBimAuditorTests
     }
 
     [Fact]
+    public void Cad_fix_pins_the_unpinned_imports_the_audit_reports()
+    {
+        var m = Build();
+        ImportInstance cad;
+        using (var t = new Transaction(m.Doc, "import"))
+        {
+            t.Start();
+            cad = new ImportInstance(m.Doc, "site.dwg", ElementId.InvalidElementId);
+            t.Commit();
+        }
+
+        var plan = EnterpriseRemediationRouter.Prepare(m.Doc, "cad_import_dwg_hygiene_audit");
+        plan.Execute(null!);
+
+        Assert.Single(plan.Rows);
+        Assert.True(cad.Pinned);
+    }
+
+    [Fact]
+    public void View_filter_fix_re_enables_only_the_disabled_filters()
+    {
+        var m = Build();
+        ViewPlan plan;
+        FilterElement off, on;
+        using (var t = new Transaction(m.Doc, "filters"))
+        {
+            t.Start();
+            plan = new ViewPlan(m.Doc, ViewType.FloorPlan, "Plan", new FilteredElementCollector(m.Doc).OfClass(typeof(Level)).First().Id);
+            off = new FilterElement(m.Doc, "Off");
+            on = new FilterElement(m.Doc, "On");
+            plan.AddFilter(off.Id); plan.AddFilter(on.Id);
+            plan.SetIsFilterEnabled(off.Id, false);
+            t.Commit();
+        }
+
+        var review = EnterpriseRemediationRouter.Prepare(m.Doc, "view_filter_graphic_override_audit");
+        review.Execute(null!);
+
+        var changes = (System.Collections.IEnumerable)review.Rows.Single()["changes"];
+        Assert.Single(changes.Cast<object>());
+        Assert.True(plan.GetIsFilterEnabled(off.Id));
+        Assert.True(plan.GetIsFilterEnabled(on.Id));
+    }
+
+    [Fact]
     public void Material_class_and_room_height_fixes_write_the_reviewed_values()
     {
         var m = Build();

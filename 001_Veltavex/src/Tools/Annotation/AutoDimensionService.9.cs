@@ -170,6 +170,10 @@ public sealed partial class AutoDimensionService
         updated["original_model_contact_counts"] = baseline;
         updated["partially_restored_label_ids"] = partiallyRestored.OrderBy(id => id, StringComparer.Ordinal).ToList();
         updated["method"] = "native_rendered_text_and_curves";
+        // The final scene's labels, obstacles and unmapped ids travel with the layout, as the repair report reads them.
+        updated["labels"] = state.Plain["labels"];
+        updated["obstacles"] = state.Plain["obstacles"];
+        updated["unmapped_label_ids"] = state.Plain["unmapped_label_ids"];
         return updated;
     }
 

@@ -215,7 +215,7 @@ namespace Veltavex.Tools.EnterpriseBimAuditor
             // Only ids reported as unpinned by the CAD import audit can be pinned. Every other
             // import instance is left out of the review.
             var cadPinnable = engineId == "cad_import_dwg_hygiene_audit"
-                ? new HashSet<long>(((IEnumerable<object>)EnterpriseCollectors.AuditCadImports(doc)["unpinned_cad_ids"])
+                ? new HashSet<long>(((System.Collections.IEnumerable)EnterpriseCollectors.AuditCadImports(doc)["unpinned_cad_ids"])
                     .Cast<object>().Select(Ids.Value))
                 : null;
             foreach (var element in Collect(doc, classes))

@@ -1018,7 +1018,7 @@ namespace Veltavex.Tools.RoomMaterialCollector
         {
             double width = ReadInstanceOrSymbolLength(fi, BuiltInParameter.WINDOW_WIDTH);
             double height = ReadInstanceOrSymbolLength(fi, BuiltInParameter.WINDOW_HEIGHT);
-            bool isDoor = fi.Category != null && fi.Category.Id.SafeValue() == (long)BuiltInCategory.OST_Doors;
+            bool isDoor = fi.Category?.Id.Value == (long)BuiltInCategory.OST_Doors;
             return (RoomMaterialMath.ConvertSquareFeetToM2(width * height), isDoor ? width * 0.3048 : 0d);
         }
 

@@ -205,15 +205,7 @@ namespace Veltavex.Tools.RoomMaterialCollector
             // is skipped, but the reply still reports success.
             if (act == "classic" || act == "open_classic")
             {
-                if (ctx?.Doc != null)
-                {
-                    var win = new RoomMaterialWindow(
-                        ctx.Doc,
-                        ctx.UiDoc,
-                        ctx.UiDoc?.Selection?.GetElementIds(),
-                        ctx.MainWindowHandle);
-                    win.ShowDialog();
-                }
+                if (ctx?.Doc != null) ShowClassicWindow(ctx);
                 return Json.Dumps(new Dictionary<string, object>
                 {
                     ["ok"] = true,
@@ -248,27 +240,7 @@ namespace Veltavex.Tools.RoomMaterialCollector
                 throw new ArgumentException(en ? "Unsupported room material action." : "Tanınmayan oda malzeme işlemi.");
             }
 
-            StudioWebViewWindow studio = null;
-            var app = System.Windows.Application.Current;
-            if (app != null)
-            {
-                // Only the Studio window whose handler is this same instance counts, so a cancel
-                // in another tool's window is not picked up.
-                studio = app.Windows.OfType<StudioWebViewWindow>().FirstOrDefault(window => ReferenceEquals(window.Handler, this));
-            }
-
-            Func<bool> isCancelledFunc = () =>
-            {
-                // Pumping the dispatcher at Background priority lets pending UI input, such as a
-                // cancel click in the Studio window, run before the flags are read. Without it, a
-                // long synchronous analysis would only see the cancel request after it had
-                // finished.
-                System.Windows.Application.Current?.Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Background);
-                // A cancel can come from either source: the host context or the Studio window
-                // bound to this handler. The window may be null when no WPF application or
-                // matching window exists.
-                return ctx.IsCancelled || (studio?.IsOperationCancelled ?? false);
-            };
+            Func<bool> isCancelledFunc = HostCancellation(ctx);
 
             var doc = ctx.Doc;
             var uidoc = ctx.UiDoc;
@@ -805,6 +777,44 @@ namespace Veltavex.Tools.RoomMaterialCollector
                 && !double.IsNaN(parsed) && !double.IsInfinity(parsed) && parsed >= 0.0)
                 return parsed;
             return fallback;
+        }
+
+        private static void ShowClassicWindow(ToolLaunchContext ctx) =>
+            new RoomMaterialWindow(ctx.Doc, ctx.UiDoc, ctx.UiDoc?.Selection?.GetElementIds(), ctx.MainWindowHandle).ShowDialog();
+
+        /// <summary>
+        /// The cancel check of the studio window hosting this handler. Where WPF cannot load there
+        /// is no WPF application (as when Application.Current is null), and only the context cancels.
+        /// </summary>
+        private Func<bool> HostCancellation(ToolLaunchContext ctx)
+        {
+            try { return WindowCancellation(ctx); }
+            catch (FileNotFoundException) { return () => ctx.IsCancelled; }
+        }
+
+        private Func<bool> WindowCancellation(ToolLaunchContext ctx)
+        {
+            StudioWebViewWindow studio = null;
+            var app = System.Windows.Application.Current;
+            if (app != null)
+            {
+                // Only the Studio window whose handler is this same instance counts, so a cancel
+                // in another tool's window is not picked up.
+                studio = app.Windows.OfType<StudioWebViewWindow>().FirstOrDefault(window => ReferenceEquals(window.Handler, this));
+            }
+
+            return () =>
+            {
+                // Pumping the dispatcher at Background priority lets pending UI input, such as a
+                // cancel click in the Studio window, run before the flags are read. Without it, a
+                // long synchronous analysis would only see the cancel request after it had
+                // finished.
+                System.Windows.Application.Current?.Dispatcher.Invoke(() => { }, System.Windows.Threading.DispatcherPriority.Background);
+                // A cancel can come from either source: the host context or the Studio window
+                // bound to this handler. The window may be null when no WPF application or
+                // matching window exists.
+                return ctx.IsCancelled || (studio?.IsOperationCancelled ?? false);
+            };
         }
 
         private static string GetPayloadString(IDictionary<string, object> payload, string key, string fallback)
