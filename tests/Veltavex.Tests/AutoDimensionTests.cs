@@ -133,6 +133,27 @@ public class AutoDimensionTests
     }
 
     [Fact]
+    public void Overview_mode_dimensions_the_selected_walls_in_a_new_overview_view_and_leaves_the_plan()
+    {
+        var (doc, ctx) = Build();
+        var plan = doc.ActiveView;
+        var walls = new FilteredElementCollector(doc).OfClass(typeof(Wall)).ToElementIds();
+        ctx.UiDoc!.Selection.SetElementIds(walls);
+        var views = new FilteredElementCollector(doc).OfClass(typeof(View)).ToElementIds();
+        var planDimensions = Dimensions(doc).Count;
+
+        var reply = Post(new AnnotationStudio(), ctx, "create_dimensions", new() { ["layout_family_index"] = 1 });
+
+        Assert.True(reply.GetProperty("ok").GetBoolean(), reply.GetProperty("message").GetString());
+        var overview = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().Single(v => !views.Contains(v.Id));
+        var drawn = new FilteredElementCollector(doc, overview.Id).OfClass(typeof(Dimension)).Count();
+        Assert.Equal(reply.GetProperty("created_count").GetInt32(), drawn);
+        Assert.True(drawn > 0);
+        Assert.Equal(drawn, DimensionIdentity.InspectOwned(doc, new[] { overview }).Count);
+        Assert.Equal(planDimensions, new FilteredElementCollector(doc, plan.Id).OfClass(typeof(Dimension)).Count());
+    }
+
+    [Fact]
     public void Ai_deterministic_plan_previews_then_applies_stamped_strings()
     {
         var (doc, ctx) = Build();

@@ -87,7 +87,8 @@ public class FinishByRoomDataTests
         Assert.All(finishWalls.Cast<Element>().Append(floor).Append(ceiling), e => Assert.Equal(office.UniqueId, FinishIdentity.ReadPayload(e)!["room"]));
         var owned = reply.GetProperty("meta").GetProperty("rows").GetProperty(office.Id.Value.ToString());
         Assert.Equal(10, owned.GetProperty("owned_total").GetInt32());
-        Assert.Contains("review", reply.GetProperty("message").GetString()!, StringComparison.OrdinalIgnoreCase);
+        // Room 102 has no codes, so each of its four categories needs review.
+        Assert.Contains("Needs review: 4", reply.GetProperty("message").GetString());
 
         var deleted = m.Post("delete_owned", new() { ["selectedIds"] = new List<object?> { office.Id.Value } });
 
@@ -95,5 +96,64 @@ public class FinishByRoomDataTests
         Assert.Equal(5, m.All<Wall>().Count);
         Assert.Empty(m.All<Floor>());
         Assert.Empty(m.All<Ceiling>());
+    }
+
+    [Fact]
+    public void Dry_run_plans_without_building_and_a_second_run_keeps_the_owned_finishes_it_finds()
+    {
+        var m = Build();
+        m.Post("reload_rooms");
+
+        var dry = m.Post("dryrun_create").GetProperty("dryrun_impact");
+
+        Assert.Equal(3, dry.GetProperty("total_planned_categories").GetInt32());
+        Assert.Equal(3, dry.GetProperty("needs_review").GetInt32());
+        Assert.Empty(m.All<Floor>());
+
+        m.Post("run");
+        var again = m.Post("run");
+
+        Assert.Contains("Existing: 3 categories / 6 elements", again.GetProperty("message").GetString());
+        Assert.Equal(9, m.All<Wall>().Count);
+        Assert.Single(m.All<Floor>());
+    }
+
+    [Fact]
+    public void Update_owned_replaces_finishes_whose_room_changed_shape()
+    {
+        var m = Build();
+        m.Post("reload_rooms");
+        m.Post("run", new() { ["create_walls"] = false, ["create_ceilings"] = false });
+        Room office = m.Room("101");
+        using (var t = new Transaction(m.Doc, "shrink room"))
+        {
+            t.Start();
+            office.Outline = new List<CurveLoop> { CurveLoop.Create(new List<Curve> {
+                Line.CreateBound(new XYZ(100 * Mm, 100 * Mm, 0), new XYZ(2000 * Mm, 100 * Mm, 0)), Line.CreateBound(new XYZ(2000 * Mm, 100 * Mm, 0), new XYZ(2000 * Mm, 4900 * Mm, 0)),
+                Line.CreateBound(new XYZ(2000 * Mm, 4900 * Mm, 0), new XYZ(100 * Mm, 4900 * Mm, 0)), Line.CreateBound(new XYZ(100 * Mm, 4900 * Mm, 0), new XYZ(100 * Mm, 100 * Mm, 0)) }) };
+            t.Commit();
+        }
+
+        var kept = m.Post("run", new() { ["create_walls"] = false, ["create_ceilings"] = false });
+        Assert.Contains("Room geometry", kept.GetProperty("message").GetString());
+        Assert.NotEqual(office.Area, Assert.Single(m.All<Floor>()).Area, 6);
+
+        var replaced = m.Post("update_owned", new() { ["create_walls"] = false, ["create_ceilings"] = false });
+
+        Assert.True(replaced.GetProperty("ok").GetBoolean());
+        Assert.Equal(office.Area, Assert.Single(m.All<Floor>()).Area, 6);
+        Assert.Contains("Updated/replaced: 1", replaced.GetProperty("message").GetString());
+    }
+
+    [Fact]
+    public void Run_with_every_category_switched_off_is_refused()
+    {
+        var m = Build();
+        m.Post("reload_rooms");
+
+        var error = Assert.Throws<ArgumentException>(() => m.Post("run", new() { ["create_walls"] = false, ["create_floors"] = false, ["create_ceilings"] = false }));
+
+        Assert.Contains("at least one finish category", error.Message);
+        Assert.Empty(m.All<Floor>());
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB.CustomExporter, IExportContext2D and the 2D export nodes): walks a view's elements through the context; no drawn geometry.
+// Stand-in for Revit's API (Autodesk.Revit.DB.CustomExporter, IExportContext2D and the 2D export nodes): walks a view's elements through the context, model elements with their solids' edges as line segments; no text or annotation graphics.
 namespace Autodesk.Revit.DB;
 
 public enum RenderNodeAction { Proceed, Skip }
@@ -108,6 +108,11 @@ public class CustomExporter : IDisposable
                 if (context.IsCanceled()) break;
                 var node = new ElementNode { Document = document, ElementId = element.Id };
                 context2D.OnElementBegin2D(node);
+                // A model element's drawn lines: the edges of its solids (no hidden-line removal).
+                if (element.Category?.CategoryType != CategoryType.Annotation && element.get_Geometry(new Options { View = view }) is GeometryElement geometry)
+                    foreach (var solid in geometry.OfType<Solid>())
+                        foreach (Edge edge in solid.Edges)
+                            context2D.OnLineSegment(new LineSegment { StartPoint = edge.AsCurve().GetEndPoint(0), EndPoint = edge.AsCurve().GetEndPoint(1) });
                 context2D.OnElementEnd2D(node);
             }
         context.OnViewEnd(view.Id);

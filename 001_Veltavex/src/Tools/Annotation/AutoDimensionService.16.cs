@@ -201,8 +201,15 @@ public sealed partial class AutoDimensionService
         return points is null || points.Count == 0 ? null : (points.Min(), points.Max());
     }
 
-    static void ShowActive(UIDocument uidoc, View view) =>
-        new AutoDimensionService(uidoc.Document, view).FocusRetainedOverview(uidoc.Document, null, uidoc, view);
+    /// <summary>Selects and shows the overview's unchanged tracked dimensions, when it has any.</summary>
+    static void ShowActive(UIDocument uidoc, View view)
+    {
+        var ids = DimensionIdentity.InspectOwned(uidoc.Document, new[] { view }).Where(row => (bool)row["removable"]!)
+            .Select(row => Ids.Create(Convert.ToInt64(row["dimension_id"], CultureInfo.InvariantCulture))).ToList();
+        if (ids.Count == 0) return;
+        uidoc.Selection.SetElementIds(ids);
+        uidoc.ShowElements(ids);
+    }
 
     static Reference ResolveOverviewReference(Reference reference, ref Document doc, ref Wall wall) => StableReference(reference, doc, wall);
 

@@ -62,7 +62,7 @@ namespace Veltavex.Tools.Annotation {
                 foreach (var warning in wallProofWarnings) Mui("overview_native_geometry", warning, owner);
                 var visibleWallPrimitives = primitives
                     .Where(primitive => DimensionReferences.IdentityEquals(
-                        (string)primitive["owner_id"]!,
+                        Convert.ToString(primitive["owner_id"], CultureInfo.InvariantCulture)!,
                         Convert.ToInt64(primitive["owner_id"], CultureInfo.InvariantCulture),
                         (string?)primitive["owner_uid"],
                         owner,

@@ -234,11 +234,11 @@ public sealed partial class AutoDimensionService
             // The traverse station falls back to the row station when the plan gives no separate
             // traverse.
             double traverse = Convert.ToDouble(selected.TryGetValue("traverse_station_ft", out object value) ? value : selected["station_ft"], CultureInfo.InvariantCulture);
-            // Every reference in the chain must have a scan interval that starts and ends within
-            // tolerance of the traverse station, so the dimension line only crosses elements seen
-            // at that station.
+            // Every reference in the chain must have a scan interval that holds the traverse
+            // station within tolerance, so the dimension line only crosses elements seen at that
+            // station.
             foreach (Dictionary<string, object> link in chain)
-                if (!((double[][])link["scan_intervals_ft"]).Any(item => Math.Abs(item[0] - traverse) <= DrawingTolerance.Feet && Math.Abs(item[1] - traverse) <= DrawingTolerance.Feet))
+                if (!((double[][])link["scan_intervals_ft"]).Any(item => item[0] - DrawingTolerance.Feet <= traverse && traverse <= item[1] + DrawingTolerance.Feet))
                     throw new InvalidOperationException("Overview traverse left original finite visible support.");
             XYZ axis = (string)selected["axis_name"] == "view_x" ? target.RightDirection : target.UpDirection;
             XYZ transverse = (string)selected["axis_name"] == "view_x" ? target.UpDirection : target.RightDirection;
@@ -274,10 +274,10 @@ public sealed partial class AutoDimensionService
             } finally { line.Dispose(); }
         }
         overviewGuard();
-        // Keeps only semantic requirements with at least one covered obligation, copying each row
-        // so the plan's own dictionaries are not changed, then adds the opening obligations.
+        // Keeps only the semantic requirements a created row covers, copying each row so the
+        // plan's own dictionaries are not changed, then adds the opening obligations.
         List<Dictionary<string, object>> scan = DrawingRows(plan["semantic_requirements"])
-            .Where(row => ((IEnumerable<object>)row["obligation_ids"]).Cast<string>().Any(id => covered.Contains(id)))
+            .Where(row => covered.Contains((string)row["id"]))
             .Select(row => new Dictionary<string, object>(row)).ToList(); scan.AddRange(openingObligations);
         index.SemanticRequirements.AddRange(scan);
         List<long> rowIds = created.Where(row => DeclaredSemanticRows.Contains((string)row["kind"]))

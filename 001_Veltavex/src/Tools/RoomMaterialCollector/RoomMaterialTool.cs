@@ -264,7 +264,7 @@ public sealed class RoomMaterialWindow : PyXamlWindow
                     progressCallback: (cur, tot, phase) => progress.UpdateProgress(cur, tot, phase),
                     isCancelledCallback: () => progress.Cancelled);
             }
-            // CollectReport returns null when cancelled through isCancelled; no file is written in
+            // CollectReport returns null when cancelled through isCancelledCallback; no file is written in
             // that case.
             if (report == null) { Alerts.Show("Export cancelled.", WindowTitleText, true); return; }
             if (useExcel) RoomMaterialService.WriteExcelXml(path, report);
