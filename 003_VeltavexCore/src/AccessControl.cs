@@ -231,7 +231,6 @@ namespace Veltavex.Core
 
         private static FirebaseSessionInfo OpenAccount(string uid, string idToken, string refreshToken, FirebaseSessionInfo session)
         {
-            session.uid = uid;
             session.idToken = idToken;
             session.refreshToken = refreshToken ?? "";
             return OpenCard("licenses/" + Uri.EscapeDataString(uid), idToken, session);

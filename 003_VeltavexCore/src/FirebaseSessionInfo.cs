@@ -11,7 +11,7 @@ namespace Veltavex.Core
     /// </summary>
     public sealed class FirebaseSessionInfo
     {
-        internal string uid = "", idToken = "", refreshToken = "", licenseKey = "";
+        internal string idToken = "", refreshToken = "", licenseKey = "";
         internal DateTime expiresUtc = DateTime.MinValue;
 
         public string email { get; internal set; } = "";

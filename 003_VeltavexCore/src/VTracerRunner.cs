@@ -8,7 +8,7 @@ namespace Veltavex.Core
 {
     /// <summary>
     /// Runs the vtracer program on a PNG and reads back the SVG it writes. The program is the one
-    /// the VELTAVEX_VTRACER setting names, else vtracer.exe beside this assembly, else "vtracer" on the PATH.
+    /// the VELTAVEX_VTRACER setting names, else vtracer.exe in the host program's base folder, else "vtracer" on the PATH.
     /// </summary>
     public static class VTracerRunner
     {

@@ -5,6 +5,7 @@
 //   commands: info                                      what the model holds
 //             studio <tool id> <action>[=json] ...      a tool's studio page, then the page's actions in order
 //             guide                                     the master tool guide's standalone HTML
+//             click <command class> / hub <tool id> [json]   a ribbon click / a studio hub run (Start.Revit.cs)
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -31,7 +32,7 @@ public static class Program
         }
         if (rest.Count == 0)
         {
-            Console.Error.WriteLine("usage: RevitHost <info|studio> [args...] [--model model.json] [--out folder] [--save changed.json]");
+            Console.Error.WriteLine("usage: RevitHost <info|studio|guide|click|hub> [args...] [--model model.json] [--out folder] [--save changed.json]");
             return 2;
         }
 

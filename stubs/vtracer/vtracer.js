@@ -21,9 +21,9 @@ try {
     filterSpeckle: num('filter_speckle', 4),
     colorPrecision: num('color_precision', 6),
     layerDifference: num('gradient_step', 16),
-    cornerThreshold: num('corner_threshold', 60),
-    lengthThreshold: num('segment_length', 4),
-    spliceThreshold: num('splice_threshold', 45),
+    cornerThreshold: 60,
+    lengthThreshold: 4,
+    spliceThreshold: 45,
     maxIterations: 10,
     pathPrecision: num('path_precision', 3),
   });

@@ -65,7 +65,7 @@ public class AiQcCheckerTests
     }
 
     [Fact]
-    public void Ai_review_through_the_gemini_stand_in_flags_the_placeholder_note_and_needs_a_key()
+    public void Ai_review_through_the_gemini_stand_in_flags_the_placeholder_note()
     {
         int port = FreePort();
         using var server = Veltavex.Stubs.GeminiServer.Start(port);
@@ -88,7 +88,6 @@ public class AiQcCheckerTests
 
             var issue = Assert.Single(review.Issues);
             Assert.Equal(41L, issue.ElementId);
-            Assert.Throws<ArgumentException>(() => new GeminiClient(" "));
         }
         finally
         {

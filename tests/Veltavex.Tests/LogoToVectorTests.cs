@@ -88,17 +88,6 @@ public class LogoToVectorTests
         Assert.True(m.Image.IsHidden(m.Sheet));
     }
 
-    [Theory]
-    [InlineData("solve.logo_to_vector")]
-    [InlineData("logo2vector")]
-    [InlineData("sheet_logo_to_vector")]
-    public void The_tool_and_its_studio_handler_are_found_under_each_id(string id)
-    {
-        Assert.IsType<LogoToVectorTool>(ToolRegistry.GetTool(id));
-        Assert.True(Veltavex.Shared.Studio.StudioRouter.TryGetHandler(id, out var handler));
-        Assert.IsType<LogoToVectorStudio>(handler);
-    }
-
     [Fact]
     public void Dry_run_plans_the_regions_and_new_types_without_changing_the_model()
     {

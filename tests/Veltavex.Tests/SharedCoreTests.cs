@@ -69,4 +69,18 @@ public class SharedCoreTests
         Assert.Equal("", TurkishText.ToUnicode(null));
         Assert.Equal("2.0", 2.0.ToUnicode());
     }
+
+    [Fact]
+    public void ToUnicode_options_reshape_breaks_spaces_escapes_and_letters()
+    {
+        string note = "Kat\r1\u000BOda\r\nİç";
+        Assert.Equal(note, note.ToUnicode());
+        Assert.Equal("Kat\n1\nOda\nİç", note.ToUnicode(preserveRevitBreaks: false));
+        Assert.Equal("Kat 1 Oda İç", note.ToUnicode(keepNewlines: false, preserveRevitBreaks: false));
+        Assert.Equal("Kat Planı", " Kat \t\n Planı  ".ToUnicode(collapseWhitespace: true));
+        Assert.Equal("Kat Planı", "Kat Plan\\u0131".ToUnicode(useUnicodeEscapes: true));
+        Assert.Equal("Duvar A", "\u001B[31mDuvar\u001B[0m A".ToUnicode(sanitizeColorText: true));
+        Assert.Equal("Igdir-Sisli cO", "Iğdır-Şişli çÖ".ToUnicode(fallbackAscii: true));
+        Assert.Equal("width", " Width ".ToUnicode(trimEnds: true, lowercase: true));
+    }
 }

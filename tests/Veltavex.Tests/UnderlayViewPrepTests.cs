@@ -138,10 +138,9 @@ public class UnderlayViewPrepTests
         var b = UnderlayViewPrepService.ResolveViewVerticalBoundsFt(m.Doc, m.WithUnderlay);
         var range = m.WithUnderlay.GetViewRange();
 
-        Assert.True(b.IsPlan);
         Assert.Equal(10.0 + range.GetOffset(PlanViewPlane.BottomClipPlane), b.BottomEleFt, 9);
         Assert.Equal(10.0 + range.GetOffset(PlanViewPlane.TopClipPlane), b.TopEleFt, 9);
         Assert.Equal(b.TopEleFt - b.BottomEleFt, b.HeightFeet, 9);
-        Assert.False(UnderlayViewPrepService.ResolveViewVerticalBoundsFt(m.Doc, m.Drafting).IsPlan);
+        Assert.Equal(0.0, UnderlayViewPrepService.ResolveViewVerticalBoundsFt(m.Doc, m.Drafting).TopEleFt);
     }
 }

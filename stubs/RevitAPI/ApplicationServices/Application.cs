@@ -9,14 +9,8 @@ public class Application
     private readonly List<Document> documents = new();
 
     public string VersionNumber { get; set; } = "2025";
-    public string VersionName => "Autodesk Revit " + VersionNumber;
-    public string VersionBuild => VersionNumber + "0000_0000(x64)";
-    public string SubVersionNumber => VersionNumber + ".0";
-    public string Username { get; set; } = Environment.UserName;
-    public string Language => "English_USA";
     public string FamilyTemplatePath { get; set; } = string.Empty;
     public double ShortCurveTolerance => 1.0 / 256.0;
-    public IReadOnlyList<Document> Documents => documents;
 
     public event EventHandler<DocumentChangedEventArgs>? DocumentChanged;
 

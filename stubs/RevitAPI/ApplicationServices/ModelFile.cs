@@ -227,7 +227,6 @@ public static class ModelFile
                     Str(o, "severity") == "error" ? FailureSeverity.Error : FailureSeverity.Warning,
                     ((o["elements"] as JsonArray) ?? new JsonArray()).Select(e => byName[e!.ToString()].Id)));
             tx.Commit();
-            doc.IsModified = false;
             doc.InitialSelection = ((root["selection"] as JsonArray) ?? new JsonArray()).Select(e => byName[e!.ToString()].Id).ToList();
             doc.ActiveView ??= new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().FirstOrDefault(v => !v.IsTemplate);
         }

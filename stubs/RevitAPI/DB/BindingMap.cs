@@ -8,15 +8,9 @@ public abstract class ElementBinding : Binding
     public CategorySet Categories { get; set; } = new CategorySet();
 }
 
-public class InstanceBinding : ElementBinding { }
-
-public class TypeBinding : ElementBinding { }
-
 public class BindingMap : APIObject
 {
     private readonly List<KeyValuePair<Definition, Binding>> items = new();
-
-    public bool Insert(Definition key, Binding item) { items.Add(new(key, item)); return true; }
 
     public DefinitionBindingMapIterator ForwardIterator() => new(items);
 }

@@ -40,10 +40,7 @@ public class Category : APIObject
     public CategoryType CategoryType { get; }
     public Category? Parent { get; }
     public CategoryNameMap SubCategories { get; } = new();
-    public bool AllowsBoundParameters => CategoryType == CategoryType.Model;
-    public bool HasMaterialQuantities => CategoryType == CategoryType.Model;
     public bool CanAddSubcategory => Parent is null && CategoryType != CategoryType.Internal;
-    public Material? Material { get; set; }
     public bool get_AllowsVisibilityControl(View view) => view.CanCategoryBeHidden(Id);
 
     public static Category GetCategory(Document document, BuiltInCategory categoryId) => document.Settings.Categories.get_Item(categoryId);
@@ -69,8 +66,6 @@ public class CategoryNameMap : APIObject, IEnumerable<Category>
 
     public int Size => items.Count;
     public bool IsEmpty => items.Count == 0;
-    public bool Contains(string name) => items.ContainsKey(name);
-    public Category get_Item(string name) => items[name];
     internal void Add(Category category) => items[category.Name] = category;
     public IEnumerator<Category> GetEnumerator() => items.Values.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -92,8 +87,6 @@ public class Categories : APIObject, IEnumerable<Category>
 
     public Category? get_Item(string name) => this.FirstOrDefault(c => c.Name == name);
     [System.Runtime.CompilerServices.IndexerName("ItemOf")] public Category this[BuiltInCategory categoryId] => get_Item(categoryId);
-    public int Size => this.Count();
-    public bool IsEmpty => false;
 
     public Category NewSubcategory(Category parentCategory, string name)
     {

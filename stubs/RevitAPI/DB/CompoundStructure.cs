@@ -5,12 +5,9 @@ public enum MaterialFunctionAssignment
 {
     None = 0,
     Structure = 1,
-    Substrate = 2,
     Insulation = 3,
     Finish1 = 4,
     Finish2 = 5,
-    Membrane = 6,
-    StructuralDeck = 7,
 }
 
 public class CompoundStructureLayer : APIObject
@@ -21,7 +18,6 @@ public class CompoundStructureLayer : APIObject
     public double Width { get; set; }
     public MaterialFunctionAssignment Function { get; set; }
     public ElementId MaterialId { get; set; } = ElementId.InvalidElementId;
-    public int LayerId { get; set; }
 }
 
 public class CompoundStructure : APIObject
@@ -33,8 +29,5 @@ public class CompoundStructure : APIObject
     public static CompoundStructure CreateSimpleCompoundStructure(IList<CompoundStructureLayer> layers) => new(layers);
 
     public IList<CompoundStructureLayer> GetLayers() => layers.ToList();
-    public int LayerCount => layers.Count;
     public double GetWidth() => layers.Sum(l => l.Width);
-    public double GetLayerWidth(int layerIdx) => layers[layerIdx].Width;
-    public ElementId GetMaterialId(int layerIdx) => layers[layerIdx].MaterialId;
 }

@@ -15,8 +15,6 @@ namespace Autodesk.Revit.DB
         public double Flow { get; set; }
         public double PressureDrop { get; set; }
         public bool IsConnected => AllRefs.Count > 0;
-
-        public void ConnectTo(Connector other) { AllRefs.Add(other); other.AllRefs.Add(this); }
     }
 
     public class ConnectorSet : List<Connector> { }
@@ -36,10 +34,10 @@ namespace Autodesk.Revit.DB
 
 namespace Autodesk.Revit.DB.Plumbing
 {
-    public enum PipeSystemType { UndefinedSystemType = 0, SupplyHydronic = 7, ReturnHydronic = 8, Sanitary = 16, Vent = 17, OtherPipe = 22 }
+    public enum PipeSystemType { UndefinedSystemType = 0, Sanitary = 16, Vent = 17 }
 }
 
 namespace Autodesk.Revit.DB.Mechanical
 {
-    public enum DuctSystemType { UndefinedSystemType = 0, SupplyAir = 1, ReturnAir = 2, ExhaustAir = 3, OtherAir = 4 }
+    public enum DuctSystemType { UndefinedSystemType = 0, SupplyAir = 1 }
 }

@@ -6,10 +6,6 @@ public enum CurveElementType
     Invalid = 0,
     ModelCurve = 1,
     DetailCurve = 2,
-    SymbolicCurve = 3,
-    RoomSeparation = 4,
-    AreaSeparation = 5,
-    SpaceSeparation = 6,
 }
 
 public class GraphicsStyle : Element
@@ -32,7 +28,6 @@ public class CurveElement : Element
 
     public CurveElementType CurveElementType { get; }
     public Curve GeometryCurve => ((LocationCurve)Location!).Curve;
-    public void SetGeometryCurve(Curve curve, bool overrideJoins) => ((LocationCurve)Location!).Curve = curve;
     public SketchPlane? SketchPlane { get; set; }
 
     public Element? LineStyle

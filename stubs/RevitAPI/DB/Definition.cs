@@ -14,7 +14,6 @@ public abstract class Definition : APIObject
     internal ForgeTypeId GroupTypeId { get; set; } = new ForgeTypeId();
 
     public ForgeTypeId GetDataType() => DataType;
-    public ForgeTypeId GetGroupTypeId() => GroupTypeId;
 }
 
 public class InternalDefinition : Definition
@@ -29,7 +28,6 @@ public class InternalDefinition : Definition
 
     public BuiltInParameter BuiltInParameter { get; }
     public ElementId Id { get; }
-    public bool Visible => true;
 }
 
 public class ExternalDefinition : Definition

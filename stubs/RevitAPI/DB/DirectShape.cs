@@ -14,9 +14,6 @@ public class DirectShape : Element
 
     public static DirectShape CreateElement(Document document, ElementId categoryId) => new(document, categoryId);
 
-    public string ApplicationId { get; set; } = string.Empty;
-    public string ApplicationDataId { get; set; } = string.Empty;
-
     public void SetShape(IList<GeometryObject> shape)
     {
         List<GeometryObject> old = this.shape;
@@ -24,7 +21,6 @@ public class DirectShape : Element
         this.shape = shape.ToList();
     }
 
-    public void AppendShape(IList<GeometryObject> shape) => SetShape(this.shape.Concat(shape).ToList());
     public void SetName(string name) => Name = name;
 
     public override GeometryElement? get_Geometry(Options options) => new(shape);

@@ -23,9 +23,7 @@ public class Document : APIObject
     public Guid CreationGUID { get; } = Guid.NewGuid();
     public bool IsFamilyDocument { get; set; }
     public bool IsWorkshared { get; set; }
-    public bool IsLinked => false;
     public override bool IsReadOnly => false;
-    public bool IsModified { get; internal set; }
     public bool IsModifiable => ActiveTransaction is not null;
 
     // The view the UI shows; the stand-in keeps it on the document (set by UIDocument.ActiveView or the model file).
@@ -129,13 +127,10 @@ public class Document : APIObject
         return kind is null ? ElementId.InvalidElementId : new FilteredElementCollector(this).OfClass(kind).FirstElementId();
     }
 
-    public void SetDefaultElementTypeId(ElementTypeGroup defaultTypeId, ElementId typeId) => DefaultTypes[defaultTypeId] = typeId;
-
     // Warnings standing in the model (from the model file), and those raised by the transaction being committed.
     internal List<FailureMessage> Warnings { get; } = new();
     internal List<FailureMessage> PendingFailures { get; } = new();
     public IList<FailureMessage> GetWarnings() => Warnings.ToList();
-    public void PostFailure(FailureMessage message) => PendingFailures.Add(message);
 
     // What the open transaction added, changed and deleted (for Application.DocumentChanged).
     internal HashSet<long> Added { get; } = new();
@@ -164,7 +159,6 @@ public class Document : APIObject
     {
         if (!IsModifiable) throw new Autodesk.Revit.Exceptions.ModificationOutsideTransactionException();
         undoLog.Add(undo);
-        IsModified = true;
     }
 
     internal void RollBackTo(int mark)

@@ -82,9 +82,7 @@ public partial class Element : APIObject
     // Bounding box from the element's stored geometry; null when it has none.
     public BoundingBoxXYZ? get_BoundingBox(View? view)
     {
-        BoundingBoxXYZ? box = ComputeBoundingBox();
-        if (box is not null && view is not null && !view.IsTemplate) box.Enabled = true;
-        return box;
+        return ComputeBoundingBox();
     }
 
     protected virtual BoundingBoxXYZ? ComputeBoundingBox()

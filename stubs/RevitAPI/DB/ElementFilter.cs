@@ -7,7 +7,6 @@ public abstract class ElementFilter : APIObject
 
     public bool Inverted { get; }
     public bool PassesFilter(Element element) => element is not null && Test(element) != Inverted;
-    public bool PassesFilter(Document document, ElementId elementId) => document.GetElement(elementId) is Element e && PassesFilter(e);
     protected abstract bool Test(Element element);
 }
 
@@ -18,7 +17,6 @@ public class ElementCategoryFilter : ElementFilter
     public ElementCategoryFilter(BuiltInCategory category, bool inverted = false) : this(new ElementId(category), inverted) { }
     public ElementCategoryFilter(ElementId categoryId, bool inverted = false) : base(inverted) { this.categoryId = categoryId; }
 
-    public ElementId CategoryId => categoryId;
     protected override bool Test(Element element) => element.Category?.Id == categoryId;
 }
 
@@ -56,16 +54,6 @@ public class LogicalOrFilter : ElementFilter
     public LogicalOrFilter(IList<ElementFilter> filters) { this.filters = filters.ToList(); }
 
     protected override bool Test(Element element) => filters.Any(f => f.PassesFilter(element));
-}
-
-public class LogicalAndFilter : ElementFilter
-{
-    private readonly List<ElementFilter> filters;
-
-    public LogicalAndFilter(ElementFilter filter1, ElementFilter filter2) : this(new List<ElementFilter> { filter1, filter2 }) { }
-    public LogicalAndFilter(IList<ElementFilter> filters) { this.filters = filters.ToList(); }
-
-    protected override bool Test(Element element) => filters.All(f => f.PassesFilter(element));
 }
 
 public class BoundingBoxIntersectsFilter : ElementFilter

@@ -11,13 +11,11 @@ public class ElementId : IEquatable<ElementId>, IComparable<ElementId>
     public ElementId(BuiltInCategory categoryId) { Value = (long)categoryId; }
 
     public long Value { get; }
-    public int IntegerValue => (int)Value;
 
     public bool Equals(ElementId? other) => other is not null && other.Value == Value;
     public override bool Equals(object? obj) => Equals(obj as ElementId);
     public override int GetHashCode() => Value.GetHashCode();
     public int CompareTo(ElementId? other) => other is null ? 1 : Value.CompareTo(other.Value);
-    public int Compare(ElementId other) => CompareTo(other);
     public override string ToString() => Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
 
     public static bool operator ==(ElementId? a, ElementId? b) => a is null ? b is null : a.Equals(b);

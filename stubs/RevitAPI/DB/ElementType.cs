@@ -11,7 +11,6 @@ public class ElementType : Element
     }
 
     public virtual string FamilyName { get; set; } = string.Empty;
-    public bool CanBeDeleted => true;
     public bool CanBeRenamed => true;
 
     public virtual ElementType Duplicate(string name)

@@ -22,7 +22,6 @@ public class ElevationMarker : Element
     public int CurrentViewCount => views.Count(v => v is not null && Document.GetElement(v) is not null);
     public bool HasElevations() => CurrentViewCount > 0;
     public bool IsAvailableIndex(int index) => index >= 0 && index < 4 && (views[index] is null || Document.GetElement(views[index]!) is null);
-    public ElementId GetViewId(int index) => views[index] ?? ElementId.InvalidElementId;
 
     // Index 0 looks toward -X (east elevation seen from the west, as a marker's left arrow), then turning clockwise by quarter turns.
     public ViewSection CreateElevation(Document document, ElementId viewPlanId, int index)

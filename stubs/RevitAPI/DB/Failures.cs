@@ -6,15 +6,12 @@ public enum FailureSeverity
     None = 0,
     Warning = 1,
     Error = 2,
-    DocumentCorruption = 3,
 }
 
 public enum FailureProcessingResult
 {
     Continue = 0,
     ProceedWithRollBack = 1,
-    ProceedWithCommit = 2,
-    WaitForUserInput = 3,
 }
 
 public interface IFailuresPreprocessor
@@ -25,10 +22,9 @@ public interface IFailuresPreprocessor
 public class FailureHandlingOptions : APIObject
 {
     internal IFailuresPreprocessor? FailuresPreprocessor { get; private set; }
-    internal bool ClearAfterRollback { get; private set; }
 
     public FailureHandlingOptions SetFailuresPreprocessor(IFailuresPreprocessor preprocessor) { FailuresPreprocessor = preprocessor; return this; }
-    public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) { ClearAfterRollback = clearAfterRollback; return this; }
+    public FailureHandlingOptions SetClearAfterRollback(bool clearAfterRollback) => this;
     public FailureHandlingOptions SetForcedModalHandling(bool forcedModal) => this;
     public FailureHandlingOptions SetDelayedMiniWarnings(bool delayed) => this;
 }
@@ -82,7 +78,6 @@ public class FailureMessageAccessor : FailureMessage
         : base(message.DefinitionId, message.Description, message.Severity, message.FailingElements, message.AdditionalElements) { Message = message; }
 
     internal FailureMessage Message { get; }
-    public ICollection<ElementId> GetFailingElementIds() => GetFailingElements();
 }
 
 public class FailuresAccessor : APIObject
@@ -96,11 +91,7 @@ public class FailuresAccessor : APIObject
         this.transaction = transaction;
     }
 
-    public Document GetDocument() => document;
-    public string GetTransactionName() => transaction.Name;
     public IList<FailureMessageAccessor> GetFailureMessages() => document.PendingFailures.Select(f => new FailureMessageAccessor(f)).ToList();
     public IList<FailureMessageAccessor> GetFailureMessages(FailureSeverity severity) => GetFailureMessages().Where(f => f.GetSeverity() == severity).ToList();
     public void DeleteAllWarnings() => document.PendingFailures.RemoveAll(f => f.GetSeverity() == FailureSeverity.Warning);
-    public void DeleteWarning(FailureMessageAccessor failure) => document.PendingFailures.Remove(failure.Message);
-    public FailureSeverity GetSeverity() => document.PendingFailures.Select(f => f.GetSeverity()).DefaultIfEmpty(FailureSeverity.None).Max();
 }

@@ -1,14 +1,13 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB.FamilyInstance, StructuralType): a placed family (door, window, furniture, ...) with its host, rooms and transform.
 namespace Autodesk.Revit.DB
 {
-    public enum FamilyInstanceReferenceType { Left, CenterLeftRight, Right, Front, CenterFrontBack, Back, Bottom, CenterElevation, Top, StrongReference, WeakReference, NotAReference }
+    public enum FamilyInstanceReferenceType { Left, CenterLeftRight, Right, Front, CenterFrontBack, Back, Bottom, CenterElevation, Top }
 
     public class FamilyInstance : Element
     {
         private ElementId hostId = ElementId.InvalidElementId;
         private ElementId fromRoomId = ElementId.InvalidElementId;
         private ElementId toRoomId = ElementId.InvalidElementId;
-        private bool facingFlipped, handFlipped;
 
         public FamilyInstance(Document document, FamilySymbol symbol, XYZ point, Element? host, ElementId levelId) : base(document, symbol.Category?.BuiltInCategory ?? BuiltInCategory.INVALID)
         {
@@ -31,20 +30,11 @@ namespace Autodesk.Revit.DB
 
         public override string Name { get => Symbol?.Name ?? base.Name; set => base.Name = value; }
         public Element? Host => Document.GetElement(hostId);
-        public Face? HostFace => null;
         public Autodesk.Revit.DB.Structure.StructuralType StructuralType { get; set; } = Autodesk.Revit.DB.Structure.StructuralType.NonStructural;
-        public FamilyInstance? SuperComponent => null;
         public MEPModel? MEPModel => null;
-        public bool Mirrored => facingFlipped != handFlipped;
-        public bool FacingFlipped => facingFlipped;
-        public bool HandFlipped => handFlipped;
-        public bool CanFlipFacing => true;
-        public bool CanFlipHand => true;
-        public bool flipFacing() { Change(ref facingFlipped, !facingFlipped, v => facingFlipped = v); return true; }
-        public bool flipHand() { Change(ref handFlipped, !handFlipped, v => handFlipped = v); return true; }
 
         private double Rotation => (Location as LocationPoint)?.Rotation ?? 0.0;
-        public XYZ HandOrientation => new XYZ(Math.Cos(Rotation), Math.Sin(Rotation), 0) * (handFlipped ? -1 : 1);
+        public XYZ HandOrientation => new XYZ(Math.Cos(Rotation), Math.Sin(Rotation), 0);
         // Left/Right: the jambs, half the Width either side of the location along the hand; CenterLeftRight: the location.
         public IList<Reference> GetReferences(FamilyInstanceReferenceType referenceType)
         {
@@ -53,7 +43,7 @@ namespace Autodesk.Revit.DB
             double? side = referenceType switch { FamilyInstanceReferenceType.Left => -half, FamilyInstanceReferenceType.Right => half, FamilyInstanceReferenceType.CenterLeftRight => 0.0, _ => null };
             return side is double d && (half > 0 || d == 0) ? new List<Reference> { new Reference(Id) { GlobalPoint = lp.Point + HandOrientation * d, FaceIndex = -1 - (int)referenceType } } : new List<Reference>();
         }
-        public XYZ FacingOrientation => new XYZ(-Math.Sin(Rotation), Math.Cos(Rotation), 0) * (facingFlipped ? -1 : 1);
+        public XYZ FacingOrientation => new XYZ(-Math.Sin(Rotation), Math.Cos(Rotation), 0);
 
         // The room each side of a door or window: FromRoom is behind the facing side, ToRoom in front (found from the rooms' outlines).
         public Autodesk.Revit.DB.Architecture.Room? Room => RoomAt(XYZ.Zero);
@@ -82,9 +72,6 @@ namespace Autodesk.Revit.DB
             return t;
         }
 
-        public Transform GetTotalTransform() => GetTransform();
-        public ICollection<ElementId> GetSubComponentIds() => new List<ElementId>();
-
         protected override double ModelHeight() =>
             Symbol?.get_Parameter(BuiltInParameter.WINDOW_HEIGHT)?.AsDouble() ?? get_Parameter(BuiltInParameter.WINDOW_HEIGHT)?.AsDouble() ?? 0.0;
     }
@@ -104,6 +91,5 @@ namespace Autodesk.Revit.DB.Structure
         Brace = 2,
         Column = 3,
         Footing = 4,
-        UnknownFraming = 5,
     }
 }

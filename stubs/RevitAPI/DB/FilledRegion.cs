@@ -40,7 +40,5 @@ public class FilledRegion : Element
     public static IList<ElementId> GetValidLineStyleIdsForFilledRegion(Document document) =>
         new FilteredElementCollector(document).OfClass(typeof(GraphicsStyle)).ToElementIds().ToList();
 
-    public IList<CurveLoop> GetBoundaries() => boundaries.ToList();
-    public ElementId GetLineStyleId() => lineStyleId;
     public void SetLineStyleId(ElementId id) => Change(ref lineStyleId, id, v => lineStyleId = v);
 }

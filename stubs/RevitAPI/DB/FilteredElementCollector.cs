@@ -33,36 +33,13 @@ public class FilteredElementCollector : APIObject, IEnumerable<Element>
     public FilteredElementCollector OfCategoryId(ElementId categoryId) => Where(e => e.Category?.Id == categoryId);
     public FilteredElementCollector WhereElementIsElementType() => Where(e => e is ElementType);
     public FilteredElementCollector WhereElementIsNotElementType() => Where(e => e is not ElementType);
-    public FilteredElementCollector WhereElementIsViewIndependent() => Where(e => !e.ViewSpecific);
-    public FilteredElementCollector OwnedByView(ElementId viewId) => Where(e => e.OwnerViewId == viewId);
     public FilteredElementCollector WherePasses(ElementFilter filter) => Where(filter.PassesFilter);
-    public FilteredElementCollector Excluding(ICollection<ElementId> idsToExclude)
-    {
-        var ids = new HashSet<long>(idsToExclude.Select(i => i.Value));
-        return Where(e => !ids.Contains(e.Id.Value));
-    }
-
-    public FilteredElementCollector UnionWith(FilteredElementCollector other)
-    {
-        var mine = new HashSet<long>(this.Select(e => e.Id.Value));
-        mine.UnionWith(other.Select(e => e.Id.Value));
-        conditions.Clear();
-        conditions.Add(e => mine.Contains(e.Id.Value));
-        return this;
-    }
-
-    public FilteredElementCollector IntersectWith(FilteredElementCollector other)
-    {
-        var theirs = new HashSet<long>(other.Select(e => e.Id.Value));
-        return Where(e => theirs.Contains(e.Id.Value));
-    }
 
     public IList<Element> ToElements() => this.ToList();
     public ICollection<ElementId> ToElementIds() => this.Select(e => e.Id).ToList();
     public Element? FirstElement() => this.FirstOrDefault();
     public ElementId FirstElementId() => FirstElement()?.Id ?? ElementId.InvalidElementId;
     public int GetElementCount() => this.Count();
-    public FilteredElementIdIterator GetElementIdIterator() => new(ToElementIds());
 
     public IEnumerator<Element> GetEnumerator() =>
         document.AllElements.Where(e => conditions.All(c => c(e))).GetEnumerator();
@@ -70,17 +47,4 @@ public class FilteredElementCollector : APIObject, IEnumerable<Element>
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
     public static bool IsViewValidForElementIteration(Document document, ElementId viewId) => document.GetElement(viewId) is View view && !view.IsTemplate;
-}
-
-public class FilteredElementIdIterator : IEnumerator<ElementId>
-{
-    private readonly IEnumerator<ElementId> inner;
-
-    internal FilteredElementIdIterator(ICollection<ElementId> ids) { inner = ids.GetEnumerator(); }
-
-    public ElementId Current => inner.Current;
-    object IEnumerator.Current => Current;
-    public bool MoveNext() => inner.MoveNext();
-    public void Reset() => inner.Reset();
-    public void Dispose() => inner.Dispose();
 }

@@ -35,8 +35,6 @@ public class Floor : CeilingAndFloor
     public Floor(Document document, IList<CurveLoop> profile, ElementId typeId, ElementId levelId) : base(document, BuiltInCategory.OST_Floors, profile, typeId, levelId) { }
 
     public static Floor Create(Document document, IList<CurveLoop> profile, ElementId floorTypeId, ElementId levelId) => new(document, profile, floorTypeId, levelId);
-
-    public FloorType? FloorType => Document.GetElement(GetTypeId()) as FloorType;
 }
 
 public class Ceiling : CeilingAndFloor

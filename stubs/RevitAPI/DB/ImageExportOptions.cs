@@ -1,9 +1,9 @@
 // Stand-in for Revit's API (Autodesk.Revit.DB.ImageExportOptions, PDFExportOptions and their enums): export settings; Document.ExportImage/Export use them.
 namespace Autodesk.Revit.DB;
 
-public enum ExportRange { VisibleRegionOfCurrentView = 0, CurrentView = 1, SetOfViews = 2 }
-public enum ImageFileType { BMP = 0, JPEGLossless = 1, JPEGMedium = 2, JPEGSmallest = 3, PNG = 4, TARGA = 5, TIFF = 6 }
-public enum ImageResolution { DPI_72 = 0, DPI_150 = 1, DPI_300 = 2, DPI_600 = 3 }
+public enum ExportRange { SetOfViews = 2 }
+public enum ImageFileType { BMP = 0, PNG = 4, TIFF = 6 }
+public enum ImageResolution { DPI_150 = 1 }
 public enum ZoomFitType { FitToPage = 0, Zoom = 1 }
 public enum FitDirectionType { Horizontal = 0, Vertical = 1 }
 

@@ -22,9 +22,5 @@ public static class JoinGeometryUtils
         document.Joins.Remove(key);
     }
 
-    public static ICollection<ElementId> GetJoinedElements(Document document, Element element) =>
-        document.Joins.Where(k => k.Item1 == element.Id.Value || k.Item2 == element.Id.Value)
-            .Select(k => new ElementId(k.Item1 == element.Id.Value ? k.Item2 : k.Item1)).ToList();
-
     private static (long, long) Key(Element a, Element b) => (Math.Min(a.Id.Value, b.Id.Value), Math.Max(a.Id.Value, b.Id.Value));
 }

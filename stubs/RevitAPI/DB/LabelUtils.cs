@@ -1,4 +1,4 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB.LabelUtils): the display labels of units, symbols, built-in parameters and categories.
+// Stand-in for Revit's API (Autodesk.Revit.DB.LabelUtils): the display labels of units and symbols.
 namespace Autodesk.Revit.DB;
 
 public static class LabelUtils
@@ -13,6 +13,4 @@ public static class LabelUtils
     }
 
     public static string GetLabelForSymbol(ForgeTypeId symbolTypeId) => SymbolTypeId.Text(symbolTypeId);
-    public static string GetLabelFor(BuiltInParameter parameterId) => BuiltInParameterNames.NameOf(parameterId);
-    public static string GetLabelFor(BuiltInCategory categoryId) => Category.NameOf(categoryId);
 }

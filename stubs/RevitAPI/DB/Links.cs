@@ -11,7 +11,6 @@ public class ImportInstance : Element
     }
 
     public bool IsLinked { get; set; }
-    public Transform GetTotalTransform() => Transform.Identity;
 }
 
 public class RevitLinkType : ElementType

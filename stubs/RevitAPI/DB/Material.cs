@@ -8,14 +8,10 @@ public class Material : Element
     public static ElementId Create(Document document, string name) => new Material(document, name).Id;
 
     public string MaterialClass { get; set; } = string.Empty;
-    public string MaterialCategory { get; set; } = string.Empty;
     public Color Color { get; set; } = new Color(128, 128, 128);
     public int Transparency { get; set; }
     public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
     public ElementId StructuralAssetId { get; set; } = ElementId.InvalidElementId;
-    public ElementId ThermalAssetId { get; set; } = ElementId.InvalidElementId;
-
-    public Material Duplicate(string name) => new(Document, name) { MaterialClass = MaterialClass, MaterialCategory = MaterialCategory, Color = Color, Transparency = Transparency };
 }
 
 public class Color : APIObject

@@ -6,12 +6,10 @@ namespace Autodesk.Revit.DB;
 public enum ElementOnPhaseStatus
 {
     None = 0,
-    Past = 1,
     Existing = 2,
     Demolished = 3,
     New = 4,
     Temporary = 5,
-    Future = 6,
 }
 
 public class WorksetId : IEquatable<WorksetId>
@@ -41,14 +39,6 @@ public class ProjectInfo : Element
 {
     public ProjectInfo(Document document) : base(document, BuiltInCategory.INVALID) { }
 
-    public string Number { get => Text("Project Number"); set => SetText("Project Number", value); }
-    public string OrganizationName { get => Text("Organization Name"); set => SetText("Organization Name", value); }
-    public string ClientName { get => Text("Client Name"); set => SetText("Client Name", value); }
-    public string Address { get => Text("Project Address"); set => SetText("Project Address", value); }
-    public string Status { get => Text("Project Status"); set => SetText("Project Status", value); }
-    public string BuildingName { get => Text("Building Name"); set => SetText("Building Name", value); }
-    public string Author { get => Text("Author"); set => SetText("Author", value); }
-
     private string Text(string name) => LookupParameter(name)?.AsString() ?? string.Empty;
     private void SetText(string name, string value) => (LookupParameter(name) ?? AddParameter(name, StorageType.String, string.Empty)).Set(value);
 }
@@ -64,9 +54,6 @@ public class PhaseArray : APIObject, IEnumerable<Phase>
 
     internal PhaseArray(IEnumerable<Phase> phases) { items = phases.ToList(); }
 
-    public int Size => items.Count;
-    public bool IsEmpty => items.Count == 0;
-    public Phase get_Item(int index) => items[index];
     public IEnumerator<Phase> GetEnumerator() => items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

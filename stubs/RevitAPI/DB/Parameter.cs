@@ -29,7 +29,6 @@ public class Parameter : APIObject
     public Definition Definition { get; }
     public StorageType StorageType { get; }
     public override bool IsReadOnly => readOnly;
-    public bool UserModifiable => !readOnly;
     public bool HasValue => Current is not null && !(Current is string s && s.Length == 0 && StorageType != StorageType.String);
     public bool IsShared => Definition is ExternalDefinition;
     public Guid GUID => Definition is ExternalDefinition external ? external.GUID : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The parameter is not a shared parameter.");
@@ -98,8 +97,6 @@ public class Parameter : APIObject
     // Stand-in helper: the value a model file gives (read-only parameters included).
     public void SetOnCreate(object? newValue) => value = Normalize(StorageType, newValue);
 
-    public bool ClearValue() => !readOnly && Store(null);
-
     private bool Store(object? newValue)
     {
         if (readOnly || compute is not null) return false;
@@ -130,10 +127,6 @@ public class ParameterSet : APIObject, IEnumerable<Parameter>
     public ParameterSet() : this(new List<Parameter>()) { }
     internal ParameterSet(IEnumerable<Parameter> parameters) { items = parameters.ToList(); }
 
-    public int Size => items.Count;
-    public bool IsEmpty => items.Count == 0;
-    public bool Contains(Parameter parameter) => items.Contains(parameter);
-    public bool Insert(Parameter parameter) { if (items.Contains(parameter)) return false; items.Add(parameter); return true; }
     public IEnumerator<Parameter> GetEnumerator() => items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

@@ -6,8 +6,6 @@ public enum PlanViewPlane
     TopClipPlane = 0,
     CutPlane = 1,
     BottomClipPlane = 2,
-    UnderlayBottom = 3,
-    ViewDepthPlane = 4,
 }
 
 public class PlanViewRange : APIObject

@@ -12,8 +12,5 @@ public class ProjectLocation : Element
 
 public class ProjectPosition : APIObject
 {
-    public double EastWest { get; set; }
-    public double NorthSouth { get; set; }
-    public double Elevation { get; set; }
     public double Angle { get; set; }
 }

@@ -9,9 +9,7 @@ public class Reference : APIObject
     internal Reference(ElementId elementId) { ElementId = elementId; }
 
     public ElementId ElementId { get; }
-    public ElementId LinkedElementId => ElementId.InvalidElementId;
     public XYZ? GlobalPoint { get; internal set; }
-    public UV? UVPoint { get; internal set; }
     internal int? FaceIndex { get; init; }
     public ElementReferenceType ElementReferenceType => FaceIndex is null ? ElementReferenceType.REFERENCE_TYPE_NONE : ElementReferenceType.REFERENCE_TYPE_SURFACE;
 
@@ -39,10 +37,7 @@ public class ReferenceArray : APIObject, IEnumerable<Reference>
     private readonly List<Reference> items = new();
 
     public int Size => items.Count;
-    public bool IsEmpty => items.Count == 0;
     public void Append(Reference reference) => items.Add(reference);
-    public Reference get_Item(int index) => items[index];
-    public void Clear() => items.Clear();
     public IEnumerator<Reference> GetEnumerator() => items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

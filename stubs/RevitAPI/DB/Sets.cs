@@ -9,8 +9,6 @@ public class ElementSet : APIObject, IEnumerable<Element>
 
     public int Size => items.Count;
     public bool IsEmpty => items.Count == 0;
-    public bool Insert(Element element) { if (items.Contains(element)) return false; items.Add(element); return true; }
-    public bool Contains(Element element) => items.Contains(element);
     public void Clear() => items.Clear();
     public IEnumerator<Element> GetEnumerator() => items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -21,9 +19,6 @@ public class CategorySet : APIObject, IEnumerable<Category>
     private readonly List<Category> items = new();
 
     public int Size => items.Count;
-    public bool IsEmpty => items.Count == 0;
-    public bool Insert(Category category) { if (items.Contains(category)) return false; items.Add(category); return true; }
-    public bool Contains(Category category) => items.Contains(category);
     public IEnumerator<Category> GetEnumerator() => items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

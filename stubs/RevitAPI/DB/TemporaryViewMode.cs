@@ -3,8 +3,5 @@ namespace Autodesk.Revit.DB;
 
 public enum TemporaryViewMode
 {
-    RevealHiddenElements = 0,
     TemporaryHideIsolate = 1,
-    WorksharingDisplay = 2,
-    TemporaryViewProperties = 3,
 }

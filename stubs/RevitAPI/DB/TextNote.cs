@@ -35,8 +35,6 @@ public class TextNoteOptions : APIObject
 
     public ElementId TypeId { get; set; } = ElementId.InvalidElementId;
     public HorizontalTextAlignment HorizontalAlignment { get; set; } = HorizontalTextAlignment.Left;
-    public VerticalTextAlignment VerticalAlignment { get; set; } = VerticalTextAlignment.Top;
-    public double Rotation { get; set; }
 }
 
 public class FormattedText : APIObject
@@ -112,13 +110,10 @@ public class TextElement : Element
     public double Width { get => width; set => Change(ref width, value, v => width = v); }
     public double Height => Math.Max(1, text.Split('\n').Length) * ((Document.GetElement(GetTypeId())?.get_Parameter(BuiltInParameter.TEXT_SIZE)?.AsDouble() ?? 2.5 / 304.8) * 1.5);
     public HorizontalTextAlignment HorizontalAlignment { get; set; } = HorizontalTextAlignment.Left;
-    public XYZ BaseDirection => XYZ.BasisX;
-    public XYZ UpDirection => XYZ.BasisY;
     private FormattedText? formatted;
     // The formatting set last is kept while the text is still the one it was set with.
     public FormattedText GetFormattedText() => formatted is not null && formatted.Text == text ? formatted.Copy() : new(text);
     public void SetFormattedText(FormattedText formattedText) { Text = formattedText.Text; formatted = formattedText.Copy(); }
-    public TextNoteType? TextNoteType => Document.GetElement(GetTypeId()) as TextNoteType;
 
     public static double GetMinimumAllowedWidth(Document document, ElementId typeId) => 1.0 / 304.8 * 2;
     public static double GetMaximumAllowedWidth(Document document, ElementId typeId) => 1.5;
@@ -153,7 +148,4 @@ public class TextNote : TextElement
         note.Width = width;
         return note;
     }
-
-    public bool HasLeader => false;
-    public bool IsTextWrappingActive => true;
 }

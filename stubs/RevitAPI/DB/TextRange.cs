@@ -11,10 +11,6 @@ public enum FormatStatus
 public enum ListType
 {
     None = 0,
-    Bullet = 1,
-    ArabicNumbers = 2,
-    LowerCaseLetters = 3,
-    UpperCaseLetters = 4,
 }
 
 public class TextRange : APIObject

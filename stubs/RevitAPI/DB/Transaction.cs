@@ -117,7 +117,6 @@ public class SubTransaction : APIObject
 
     public TransactionStatus GetStatus() => status;
     public bool HasStarted() => status == TransactionStatus.Started;
-    public bool HasEnded() => status is TransactionStatus.Committed or TransactionStatus.RolledBack;
 
     public override void Dispose()
     {
@@ -135,7 +134,6 @@ public class TransactionGroup : APIObject
     public TransactionGroup(Document document, string name) { this.document = document; Name = name; }
 
     public string Name { get; private set; }
-    public bool IsFailureHandlingForcedModal { get; set; }
 
     public TransactionStatus Start(string name) { Name = name; return Start(); }
 
@@ -148,7 +146,6 @@ public class TransactionGroup : APIObject
         return status = TransactionStatus.Started;
     }
 
-    public TransactionStatus Commit() => Close(TransactionStatus.Committed);
     public TransactionStatus Assimilate() => Close(TransactionStatus.Committed);
 
     public TransactionStatus RollBack()
@@ -167,8 +164,6 @@ public class TransactionGroup : APIObject
     }
 
     public TransactionStatus GetStatus() => status;
-    public bool HasStarted() => status == TransactionStatus.Started;
-    public bool HasEnded() => status is TransactionStatus.Committed or TransactionStatus.RolledBack;
 
     public override void Dispose()
     {

@@ -32,9 +32,7 @@ public class FormatOptions : APIObject
     public bool UseDefault { get; set; }
     public double Accuracy { get; set; } = 1.0;
     public ForgeTypeId GetUnitTypeId() => unitTypeId;
-    public void SetUnitTypeId(ForgeTypeId unitTypeId) => this.unitTypeId = unitTypeId;
     public ForgeTypeId GetSymbolTypeId() => symbolTypeId;
-    public void SetSymbolTypeId(ForgeTypeId symbolTypeId) => this.symbolTypeId = symbolTypeId;
 }
 
 public class Units : APIObject
@@ -52,8 +50,6 @@ public class Units : APIObject
 
     public FormatOptions GetFormatOptions(ForgeTypeId specTypeId) =>
         new(options.TryGetValue(specTypeId.TypeId, out FormatOptions? f) ? f : new FormatOptions(new ForgeTypeId()) { Accuracy = 0.01 });
-
-    public void SetFormatOptions(ForgeTypeId specTypeId, FormatOptions formatOptions) => options[specTypeId.TypeId] = new FormatOptions(formatOptions) { UseDefault = false };
 
     internal string Format(ForgeTypeId specTypeId, double value, bool forEditing)
     {
@@ -100,6 +96,5 @@ public static class UnitFormatUtils
 
 public class FormatValueOptions : APIObject
 {
-    public bool AppendUnitSymbol { get; set; }
     public void SetFormatOptions(FormatOptions formatOptions) { }
 }

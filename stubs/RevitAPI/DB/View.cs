@@ -43,17 +43,13 @@ public enum DisplayStyle
     Wireframe = 1,
     HLR = 2,
     Shading = 3,
-    ShadingWithEdges = 4,
     Rendering = 5,
-    Realistic = 6,
     FlatColors = 7,
-    RealisticWithEdges = 8,
 }
 
 public enum ViewDuplicateOption
 {
     Duplicate = 0,
-    AsDependent = 1,
     WithDetailing = 2,
 }
 
@@ -88,7 +84,6 @@ public class View : Element
     public BoundingBoxXYZ? CropBox { get => cropBox ?? ModelExtents(); set => Change(ref cropBox, value, v => cropBox = v); }
     public virtual Level? GenLevel => null;
     public bool CanBePrinted => !isTemplate && ViewType is not (ViewType.ProjectBrowser or ViewType.SystemBrowser or ViewType.Internal or ViewType.Undefined);
-    public string Title => Name;
 
     // Plan views look down; sections and elevations along their stored direction.
     public XYZ ViewDirection { get; set; } = XYZ.BasisZ;
@@ -96,7 +91,6 @@ public class View : Element
     public XYZ RightDirection => UpDirection.CrossProduct(ViewDirection);
     public XYZ Origin { get; set; } = XYZ.Zero;
 
-    internal ICollection<long> HiddenElementIds => hiddenElements;
     internal bool Hides(ElementId id) => hiddenElements.Contains(id.Value);
 
     public bool CanCategoryBeHidden(ElementId categoryId) => true;
@@ -114,7 +108,6 @@ public class View : Element
     }
 
     public void HideElements(ICollection<ElementId> elementIds) => SetHidden(elementIds, true);
-    public void UnhideElements(ICollection<ElementId> elementIds) => SetHidden(elementIds, false);
 
     private void SetHidden(ICollection<ElementId> elementIds, bool hide)
     {
@@ -203,11 +196,6 @@ public class View : Element
     public IList<ElementId> GetTemplateParameterIds() => GetOrderedParameters().Select(p => p.Id).ToList();
     public ICollection<ElementId> GetNonControlledTemplateParameterIds() => new List<ElementId>();
 
-    public void ApplyViewTemplateParameters(View viewTemplate)
-    {
-        Scale = viewTemplate.Scale; DetailLevel = viewTemplate.DetailLevel; DisplayStyle = viewTemplate.DisplayStyle;
-    }
-
     // Temporary hide/isolate: the ids left visible while it is on (null when off).
     private HashSet<long>? isolatedElements;
     public void IsolateElementsTemporary(ICollection<ElementId> elementIds) => isolatedElements = elementIds.Select(id => id.Value).ToHashSet();
@@ -240,7 +228,6 @@ public class OverrideGraphicSettings : APIObject
 
     public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
     public OverrideGraphicSettings SetProjectionLineWeight(int weight) { ProjectionLineWeight = weight; return this; }
-    public OverrideGraphicSettings SetHalftone(bool halftone) { Halftone = halftone; return this; }
     public OverrideGraphicSettings SetSurfaceTransparency(int transparency) { Transparency = transparency; return this; }
     public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color color) { SurfaceForegroundPatternColor = color; return this; }
     public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId fillPatternId) { SurfaceForegroundPatternId = fillPatternId; return this; }
@@ -271,7 +258,6 @@ public class ViewCropRegionShapeManager : APIObject
     internal ViewCropRegionShapeManager(View view) { this.view = view; }
 
     public bool CanHaveShape => view is ViewPlan or ViewSection;
-    public bool ShapeSet => view.CropShape is not null;
 
     public IList<CurveLoop> GetCropShape()
     {
@@ -291,12 +277,5 @@ public class ViewCropRegionShapeManager : APIObject
         IList<CurveLoop>? old = view.CropShape;
         view.Document.Track(() => view.CropShape = old, view.Id);
         view.CropShape = new List<CurveLoop> { boundary };
-    }
-
-    public void RemoveCropRegionShape()
-    {
-        IList<CurveLoop>? old = view.CropShape;
-        view.Document.Track(() => view.CropShape = old, view.Id);
-        view.CropShape = null;
     }
 }

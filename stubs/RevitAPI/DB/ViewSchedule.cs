@@ -7,7 +7,6 @@ public enum SectionType
     Header = 0,
     Body = 1,
     Summary = 2,
-    Footer = 3,
 }
 
 public class TableView : View
@@ -67,7 +66,6 @@ public class ScheduleDefinition : APIObject
     public ScheduleField GetField(int index) => fields[index];
     public int GetSortGroupFieldCount() => sortGroupFields.Count;
     public ScheduleSortGroupField GetSortGroupField(int index) => sortGroupFields[index];
-    public void AddSortGroupField(ScheduleSortGroupField field) => sortGroupFields.Add(field);
 
     // Stand-in helper: a field reading the named (or built-in) parameter.
     public ScheduleField AddField(string parameterName, BuiltInParameter builtInParameter = BuiltInParameter.INVALID)
@@ -89,7 +87,6 @@ public class TableSectionData : APIObject
     public int FirstRowNumber => 0;
     public int LastRowNumber => NumberOfRows - 1;
     public int FirstColumnNumber => 0;
-    public int LastColumnNumber => NumberOfColumns - 1;
 }
 
 public class TableData : APIObject
@@ -112,8 +109,6 @@ public class ViewSchedule : TableView
     {
         Definition = new ScheduleDefinition(categoryId);
     }
-
-    public static ViewSchedule CreateSchedule(Document document, ElementId categoryId) => new(document, "Schedule", categoryId);
 
     public ScheduleDefinition Definition { get; }
     public bool IsTitleblockRevisionSchedule { get; set; }

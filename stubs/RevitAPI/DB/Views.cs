@@ -6,11 +6,9 @@ public enum ViewFamily
     Invalid = 0,
     ThreeDimensional = 1,
     Walkthrough = 2,
-    ImageView = 3,
     Schedule = 4,
     CostReport = 5,
     LoadsReport = 6,
-    PressureLossReport = 7,
     Legend = 8,
     StructuralPlan = 9,
     FloorPlan = 10,
@@ -79,8 +77,6 @@ public class ViewSection : View
 {
     public ViewSection(Document document, ViewType viewType, string name) : base(document, viewType, name) { }
 
-    public static ViewSection CreateSection(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox) => Oriented(document, ViewType.Section, "Section", viewFamilyTypeId, sectionBox);
-
     public static View CreateCallout(Document document, ElementId parentViewId, ElementId viewFamilyTypeId, XYZ point1, XYZ point2)
     {
         View parent = document.GetElement(parentViewId) as View ?? throw new Autodesk.Revit.Exceptions.ArgumentException("parentViewId is not a view.");
@@ -94,18 +90,6 @@ public class ViewSection : View
         };
         callout.CropBoxActive = true;
         return callout;
-    }
-
-    internal static ViewSection Oriented(Document document, ViewType viewType, string name, ElementId viewFamilyTypeId, BoundingBoxXYZ box)
-    {
-        var view = new ViewSection(document, viewType, name);
-        view.SetTypeIdOnCreate(viewFamilyTypeId);
-        view.Origin = box.Transform.Origin;
-        view.ViewDirection = box.Transform.BasisZ;
-        view.UpDirection = box.Transform.BasisY;
-        view.CropBox = box;
-        view.CropBoxActive = true;
-        return view;
     }
 
     protected override View CreateCopy() => new ViewSection(Document, ViewType, Name);
@@ -220,7 +204,6 @@ public class Viewport : Element
 
     public ElementId SheetId { get; }
     public ElementId ViewId { get; }
-    public ElementId GetTypeIdOrDefault() => GetTypeId();
 
     public XYZ GetBoxCenter() => boxCenter;
     public void SetBoxCenter(XYZ point) => Change(ref boxCenter, point, v => boxCenter = v);
@@ -232,12 +215,6 @@ public class Viewport : Element
         double halfW = (uv.Max.U - uv.Min.U) / 2, halfH = (uv.Max.V - uv.Min.V) / 2;
         if (rotationAngle != 0) (halfW, halfH) = (halfH, halfW);
         return new Outline(new XYZ(boxCenter.X - halfW, boxCenter.Y - halfH, 0), new XYZ(boxCenter.X + halfW, boxCenter.Y + halfH, 0));
-    }
-
-    public Outline GetLabelOutline()
-    {
-        Outline box = GetBoxOutline();
-        return new Outline(new XYZ(box.MinimumPoint.X, box.MinimumPoint.Y - 0.03, 0), new XYZ(box.MinimumPoint.X + 0.25, box.MinimumPoint.Y - 0.01, 0));
     }
 
     protected override BoundingBoxXYZ? ComputeBoundingBox()

@@ -44,7 +44,6 @@ public enum WallFunction
     Foundation = 2,
     Retaining = 3,
     Soffit = 4,
-    CoreShaft = 5,
 }
 
 public class Wall : HostObject

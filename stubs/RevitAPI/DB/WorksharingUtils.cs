@@ -8,13 +8,12 @@ public static class WorksharingUtils
     public static ModelUpdatesStatus GetModelUpdatesStatus(Document document, ElementId elementId) => ModelUpdatesStatus.CurrentWithCentral;
 }
 
-public enum CheckoutStatus { OwnedByCurrentUser, OwnedByOtherUser, NotOwned }
+public enum CheckoutStatus { OwnedByOtherUser, NotOwned }
 
-public enum ModelUpdatesStatus { CurrentWithCentral, UpdatedInCentral, DeletedInCentral, NotYetInCentral }
+public enum ModelUpdatesStatus { CurrentWithCentral, DeletedInCentral }
 
 public class WorksharingTooltipInfo : APIObject
 {
     public string Creator { get; set; } = string.Empty;
     public string LastChangedBy { get; set; } = string.Empty;
-    public string Owner { get; set; } = string.Empty;
 }

@@ -3,5 +3,4 @@ namespace Autodesk.Revit.UI.Events;
 
 public class IdlingEventArgs : EventArgs
 {
-    public void SetRaiseWithoutDelay() { }
 }

@@ -27,8 +27,6 @@ public class ExternalEvent : IDisposable
     public static ExternalEvent Create(IExternalEventHandler handler) =>
         new(handler ?? throw new Autodesk.Revit.Exceptions.ArgumentNullException("handler"));
 
-    public bool IsPending { get { lock (Sync) return Raised.Contains(this); } }
-
     public ExternalEventRequest Raise()
     {
         lock (Sync)

@@ -31,6 +31,4 @@ public class ExternalCommandData : APIObject
     public ExternalCommandData(UIApplication application) { Application = application; }
 
     public UIApplication Application { get; }
-    public IDictionary<string, string> JournalData { get; } = new Dictionary<string, string>();
-    public View? View => Application.ActiveUIDocument?.ActiveView;
 }

@@ -6,11 +6,7 @@ public class UIControlledApplication
     private readonly List<string> tabs = new();
     private readonly List<RibbonPanel> panels = new();
 
-    public UIControlledApplication(Autodesk.Revit.ApplicationServices.Application application) { ControlledApplication = application; }
-
-    public Autodesk.Revit.ApplicationServices.Application ControlledApplication { get; }
-    public IReadOnlyList<string> Tabs => tabs;
-    public IReadOnlyList<RibbonPanel> Panels => panels;
+    public UIControlledApplication(Autodesk.Revit.ApplicationServices.Application application) { }
 
     public void CreateRibbonTab(string tabName)
     {
@@ -27,7 +23,6 @@ public class UIControlledApplication
     }
 
     public RibbonPanel CreateRibbonPanel(string panelName) => CreateRibbonPanel("Add-Ins", panelName);
-    public List<RibbonPanel> GetRibbonPanels(string tabName) => panels.Where(p => p.TabName == tabName).ToList();
 }
 
 public abstract class RibbonItemData
@@ -36,7 +31,6 @@ public abstract class RibbonItemData
 
     public string Name { get; }
     public string ToolTip { get; set; } = string.Empty;
-    public string LongDescription { get; set; } = string.Empty;
 }
 
 public abstract class ButtonData : RibbonItemData
@@ -51,14 +45,8 @@ public abstract class ButtonData : RibbonItemData
 
 public class PushButtonData : ButtonData
 {
-    public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text)
-    {
-        AssemblyName = assemblyName;
-        ClassName = className;
-    }
+    public PushButtonData(string name, string text, string assemblyName, string className) : base(name, text) { }
 
-    public string AssemblyName { get; set; }
-    public string ClassName { get; set; }
     public string AvailabilityClassName { get; set; } = string.Empty;
 }
 
@@ -69,28 +57,18 @@ public class SplitButtonData : ButtonData
 
 public abstract class RibbonItem
 {
-    protected RibbonItem(string name, string text) { Name = name; ItemText = text; }
+    protected RibbonItem(string name, string text) { Name = name; }
 
     public string Name { get; }
-    public string ItemText { get; set; }
     public string ToolTip { get; set; } = string.Empty;
-    public bool Enabled { get; set; } = true;
-    public bool Visible { get; set; } = true;
 }
 
 public class PushButton : RibbonItem
 {
     internal PushButton(PushButtonData data) : base(data.Name, data.Text)
     {
-        Data = data;
         ToolTip = data.ToolTip;
     }
-
-    public PushButtonData Data { get; }
-    public string AssemblyName => Data.AssemblyName;
-    public string ClassName => Data.ClassName;
-    public object? Image { get => Data.Image; set => Data.Image = value; }
-    public object? LargeImage { get => Data.LargeImage; set => Data.LargeImage = value; }
 }
 
 public class RibbonSeparator : RibbonItem
@@ -105,8 +83,6 @@ public class SplitButton : RibbonItem
     internal SplitButton(SplitButtonData data) : base(data.Name, data.Text) { }
 
     public bool IsSynchronizedWithCurrentItem { get; set; } = true;
-    public PushButton? CurrentButton => items.OfType<PushButton>().FirstOrDefault();
-    public IReadOnlyList<RibbonItem> Items => items;
 
     public PushButton AddPushButton(PushButtonData buttonData)
     {
@@ -116,21 +92,15 @@ public class SplitButton : RibbonItem
     }
 
     public void AddSeparator() => items.Add(new RibbonSeparator());
-    public IList<PushButton> GetItems() => items.OfType<PushButton>().ToList();
 }
 
 public class RibbonPanel
 {
     private readonly List<RibbonItem> items = new();
 
-    internal RibbonPanel(string tabName, string name) { TabName = tabName; Name = name; }
+    internal RibbonPanel(string tabName, string name) { Name = name; }
 
-    public string TabName { get; }
     public string Name { get; }
-    public string Title { get => Name; set { } }
-    public bool Enabled { get; set; } = true;
-    public bool Visible { get; set; } = true;
-    public IReadOnlyList<RibbonItem> Children => items;
 
     public RibbonItem AddItem(RibbonItemData itemData)
     {
@@ -143,7 +113,4 @@ public class RibbonPanel
         items.Add(item);
         return item;
     }
-
-    public void AddSeparator() => items.Add(new RibbonSeparator());
-    public IList<RibbonItem> GetItems() => items.ToList();
 }

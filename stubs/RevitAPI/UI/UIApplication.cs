@@ -1,4 +1,4 @@
-// Stand-in for Revit's API (Autodesk.Revit.UI.UIApplication, UIDocument, UIView, RevitCommandId): the UI session holding the active document, its view and selection; the thread that made it is the API thread.
+// Stand-in for Revit's API (Autodesk.Revit.UI.UIApplication, UIDocument, UIView): the UI session holding the active document, its view and selection; the thread that made it is the API thread.
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI.Events;
 
@@ -56,7 +56,6 @@ public class UIDocument : APIObject
 
     public Document Document { get; }
     public Autodesk.Revit.UI.Selection.Selection Selection { get; }
-    public ElementId? LastShownElementId { get; private set; }
     public UIApplication Application { get; init; }
 
     public View? ActiveView
@@ -65,12 +64,10 @@ public class UIDocument : APIObject
         set => Document.ActiveView = value;
     }
 
-    public View? ActiveGraphicalView => ActiveView;
-
-    // Shows elements: the stand-in selects nothing and just notes what was asked.
-    public void ShowElements(ElementId elementId) => LastShownElementId = elementId;
-    public void ShowElements(ICollection<ElementId> elementIds) => LastShownElementId = elementIds.FirstOrDefault();
-    public void ShowElements(Element element) => LastShownElementId = element.Id;
+    // Shows elements: nothing to zoom to here.
+    public void ShowElements(ElementId elementId) { }
+    public void ShowElements(ICollection<ElementId> elementIds) { }
+    public void ShowElements(Element element) { }
     public void RequestViewChange(View view) => ActiveView = view;
     public void RefreshActiveView() { }
 
@@ -84,7 +81,5 @@ public class UIView : APIObject
     internal UIView(View view) { this.view = view; }
 
     public ElementId ViewId => view.Id;
-    public IList<XYZ> GetZoomCorners() => view.CropBox is BoundingBoxXYZ b ? new List<XYZ> { b.Min, b.Max } : new List<XYZ> { XYZ.Zero, XYZ.Zero };
     public void ZoomAndCenterRectangle(XYZ viewCorner1, XYZ viewCorner2) { }
-    public void ZoomToFit() { }
 }

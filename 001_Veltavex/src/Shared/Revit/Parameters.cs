@@ -328,8 +328,9 @@ public static class Parameters
         {
             return null;
         }
-        // The name has its mojibake repaired and is trimmed before lookup.
-        var name = TurkishText.ToUnicode(paramName, repairMojibake: true).Trim();
+        // The name is normalised and lowercased before lookup, so "Width" and "width" are searched
+        // for the same way.
+        var name = TurkishText.ToUnicode(paramName, lowercase: true).Trim();
         if (name.Length == 0)
         {
             return null;
@@ -408,7 +409,7 @@ public static class Parameters
         {
             return null;
         }
-        var name = TurkishText.ToUnicode(paramName, repairMojibake: true).Trim();
+        var name = TurkishText.ToUnicode(paramName, lowercase: true).Trim();
         if (name.Length == 0)
         {
             return null;
@@ -495,7 +496,7 @@ public static class Parameters
                         {
                             return fallback;
                         }
-                        return TurkishText.ToUnicode(text, repairMojibake: true);
+                        return TurkishText.ToUnicode(text, lowercase: true);
                     }
                 case StorageType.Integer:
                     {
@@ -504,7 +505,7 @@ public static class Parameters
                         var text = param.AsValueString();
                         if (!string.IsNullOrEmpty(text))
                         {
-                            return TurkishText.ToUnicode(text, repairMojibake: true);
+                            return TurkishText.ToUnicode(text, lowercase: true);
                         }
                         return param.AsInteger().ToString(CultureInfo.InvariantCulture);
                     }
@@ -513,7 +514,7 @@ public static class Parameters
                         var text = param.AsValueString();
                         if (!string.IsNullOrEmpty(text))
                         {
-                            return TurkishText.ToUnicode(text, repairMojibake: true);
+                            return TurkishText.ToUnicode(text, lowercase: true);
                         }
                         // Raw doubles use invariant "G" format, so 1.5 prints as "1.5" whatever
                         // the user culture.
@@ -524,7 +525,7 @@ public static class Parameters
                         var text = param.AsValueString();
                         if (!string.IsNullOrEmpty(text))
                         {
-                            return TurkishText.ToUnicode(text, repairMojibake: true);
+                            return TurkishText.ToUnicode(text, lowercase: true);
                         }
                         var id = param.AsElementId();
                         // An invalid or null id shows as the fallback, not as a number.
@@ -567,7 +568,7 @@ public static class Parameters
                 {
                     return fallback;
                 }
-                return TurkishText.ToUnicode(text, repairMojibake: true);
+                return TurkishText.ToUnicode(text, lowercase: true);
             }
             return GetParameterDisplayText(param, fallback);
         }
@@ -780,9 +781,9 @@ public static class Parameters
             {
                 case StorageType.String:
                     {
-                        // Strings are stored with their mojibake repaired; null is stored as empty
+                        // Strings are stored normalised and lowercased; null is stored as empty
                         // text.
-                        var text = value == null ? string.Empty : TurkishText.ToUnicode(value, repairMojibake: true);
+                        var text = value == null ? string.Empty : TurkishText.ToUnicode(value, lowercase: true);
                         return param.Set(text);
                     }
                 case StorageType.Integer:

@@ -99,7 +99,7 @@ public static class RoomFinishOperationService
                 var row = new ChangeFinishesRow
                 {
                     NativeRoom = room, NativeElement = group.First(), Elements = group.Cast<object>().ToList(), RoomUniqueId = room.UniqueId,
-                    RoomId = Ids.Value(room.Id), RoomName = room.GetParamString(BuiltInParameter.ROOM_NAME), RoomNumber = room.Number,
+                    RoomId = Ids.Value(room.Id), RoomName = room.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString() ?? "", RoomNumber = room.Number,
                     RoomDepartment = room.GetParamString(BuiltInParameter.ROOM_DEPARTMENT), Level = room.Level?.Name,
                     ElementId = Ids.Value(group.First().Id), ElementType = group.Key.Category, AvailableTypes = typeNames[group.Key.Category].ToList(),
                     CurrentType = doc.GetElement(group.First().GetTypeId())?.Name, CurrentTypeId = group.Key.Type,
@@ -259,7 +259,7 @@ public static class RoomFinishOperationService
             Room room = rooms[i];
             var item = new ScheduleDataItem
             {
-                NativeRoom = room, RoomId = Ids.Value(room.Id), RoomUniqueId = room.UniqueId, RoomName = room.GetParamString(BuiltInParameter.ROOM_NAME),
+                NativeRoom = room, RoomId = Ids.Value(room.Id), RoomUniqueId = room.UniqueId, RoomName = room.get_Parameter(BuiltInParameter.ROOM_NAME)?.AsString() ?? "",
                 RoomNumber = room.Number, RoomDepartment = room.GetParamString(BuiltInParameter.ROOM_DEPARTMENT), LevelName = room.Level?.Name,
                 AreaSqm = room.Area * 0.09290304, PerimeterMm = room.Perimeter * 304.8,
             };

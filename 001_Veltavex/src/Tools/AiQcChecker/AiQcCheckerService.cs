@@ -206,10 +206,6 @@ namespace Veltavex.Tools.AiQcChecker
             return SourceQcResult(source, activeView?.Name ?? doc?.ActiveView?.Name ?? "Active Document");
         }
 
-        /// <summary>
-        /// Scan door instances hosted in walls, returning fire-rating strings and STC values
-        /// per door/wall pair so the shared rule can evaluate mismatches across disciplines.
-        /// </summary>
         /// <summary>Placed elements with a non-empty Mark, for the duplicate-mark rule.</summary>
         internal static List<DuplicateMarkRecord> CollectElementsWithMarks(Document doc, Func<bool> isCancelled = null)
         {
@@ -223,6 +219,10 @@ namespace Veltavex.Tools.AiQcChecker
             return records;
         }
 
+        /// <summary>
+        /// Scan door instances hosted in walls, returning fire-rating strings and STC values
+        /// per door/wall pair so the shared rule can evaluate mismatches across disciplines.
+        /// </summary>
         internal static List<DoorWallFireRecord> CollectDoorWallFireRecords(Document doc, Func<bool> isCancelled = null)
         {
             // Returns only doors hosted in a wall whose fire rating or STC is set; walls with

@@ -460,7 +460,7 @@ namespace Veltavex.Tools.Capitalizer
                 return LowerText(w.Substring(0, position)) + UpperText(w.Substring(position, 1)) + LowerText(w.Substring(position + 1));
             }
 
-            string normalized = TurkishText.ToUnicode(rawText ?? string.Empty, repairMojibake: true);
+            string normalized = TurkishText.ToUnicode(rawText ?? string.Empty, preserveRevitBreaks: true);
             if (string.IsNullOrEmpty(normalized)) return normalized;
 
             if (useTurkish.HasValue)
@@ -477,7 +477,7 @@ namespace Veltavex.Tools.Capitalizer
 
             // findReplace uses "search|replace" format, split at the first pipe. Text without a
             // pipe, or with nothing before the pipe, does nothing.
-            string searchReplace = TurkishText.ToUnicode(findReplace ?? string.Empty, repairMojibake: true).Trim();
+            string searchReplace = TurkishText.ToUnicode(findReplace ?? string.Empty, preserveRevitBreaks: true).Trim();
             int pipeIndex = searchReplace.IndexOf('|');
             if (pipeIndex >= 0)
             {
@@ -496,7 +496,7 @@ namespace Veltavex.Tools.Capitalizer
                 normalized = Regex.Replace(normalized, @"[ \t]{2,}", " ").Trim();
             }
 
-            string mode = TurkishText.ToUnicode(caseMode ?? "upper", repairMojibake: true).Trim().ToLowerInvariant();
+            string mode = TurkishText.ToUnicode(caseMode ?? "upper", preserveRevitBreaks: true).Trim().ToLowerInvariant();
 
             if (mode == "upper" || mode == "all_caps")
             {
@@ -676,11 +676,11 @@ namespace Veltavex.Tools.Capitalizer
                         {
                             // Dictionary text is decoded with Revit breaks not preserved. Typed
                             // preview records use Before unchanged.
-                            before = TurkishText.ToUnicode(beforeObj, repairMojibake: false);
+                            before = TurkishText.ToUnicode(beforeObj, preserveRevitBreaks: false);
                         }
                         else if (dict.TryGetValue("text", out object textObj) && textObj != null)
                         {
-                            before = TurkishText.ToUnicode(textObj, repairMojibake: false);
+                            before = TurkishText.ToUnicode(textObj, preserveRevitBreaks: false);
                         }
                     }
                     else if (record is IDictionary idict)
@@ -688,11 +688,11 @@ namespace Veltavex.Tools.Capitalizer
                         if (idict.Contains("note_id")) noteId = idict["note_id"];
                         if (idict.Contains("before") && idict["before"] != null)
                         {
-                            before = TurkishText.ToUnicode(idict["before"], repairMojibake: false);
+                            before = TurkishText.ToUnicode(idict["before"], preserveRevitBreaks: false);
                         }
                         else if (idict.Contains("text") && idict["text"] != null)
                         {
-                            before = TurkishText.ToUnicode(idict["text"], repairMojibake: false);
+                            before = TurkishText.ToUnicode(idict["text"], preserveRevitBreaks: false);
                         }
                     }
                     else

@@ -70,7 +70,7 @@ public static class ChangeFinishesReportHtml
             // If "selected_finish" is present it wins even when blank, and "sel" is then not
             // consulted. Only a missing key falls back to "sel".
             string sel = row.ContainsKey("selected_finish")
-                ? TurkishText.ToUnicode(row["selected_finish"], repairMojibake: true)
+                ? TurkishText.ToUnicode(row["selected_finish"], trimEnds: true)
                 : ReadText(row, "sel", "", "");
 
             // A list under "element_ids"/"eids" takes precedence. A single "element_id"/"eid" is
@@ -478,12 +478,12 @@ public static class ChangeFinishesReportHtml
     {
         if (!string.IsNullOrEmpty(primaryKey) && dict.TryGetValue(primaryKey, out var v) && v != null)
         {
-            string text = TurkishText.ToUnicode(v, repairMojibake: true);
+            string text = TurkishText.ToUnicode(v, trimEnds: true);
             if (text.Length > 0) return text;
         }
         if (!string.IsNullOrEmpty(secondaryKey) && dict.TryGetValue(secondaryKey, out var v2) && v2 != null)
         {
-            string text = TurkishText.ToUnicode(v2, repairMojibake: true);
+            string text = TurkishText.ToUnicode(v2, trimEnds: true);
             if (text.Length > 0) return text;
         }
         return fallback;
@@ -520,7 +520,7 @@ public static class ChangeFinishesReportHtml
         {
             foreach (var item in list)
             {
-                string s = TurkishText.ToUnicode(item, repairMojibake: true).Trim();
+                string s = TurkishText.ToUnicode(item, trimEnds: true).Trim();
                 if (s.Length > 0) result.Add(s);
             }
         }
@@ -546,5 +546,5 @@ public static class ChangeFinishesReportHtml
     /// Converts the value through TurkishText before escaping, so every dynamic value goes through
     /// the same normalization the readers use.
     /// </summary>
-    internal static string EscapeValue(object? val) => EscapeHtml(TurkishText.ToUnicode(val, repairMojibake: true));
+    internal static string EscapeValue(object? val) => EscapeHtml(TurkishText.ToUnicode(val, trimEnds: true));
 }

@@ -317,32 +317,6 @@ namespace Veltavex.Tools.DimensionInspector
             }
         }
 
-        /// <summary>
-        /// Opens the element's owner view (openOnly) or selects and zooms to the element in the
-        /// current view. Same job as AutoDimensionService.FocusOrOpenElementOrView.
-        /// </summary>
-        public static string FocusOrOpenElementView(UIDocument uiDoc, Document doc, long elementId, bool openOnly, string lang = "tr")
-        {
-            bool en = string.Equals((lang ?? "").Trim(), "en", StringComparison.OrdinalIgnoreCase);
-            ElementId id = Ids.Create(elementId);
-            Element target = doc.GetElement(id) ?? throw new InvalidOperationException(en
-                ? $"Element #{elementId} was not found in the active document."
-                : $"#{elementId} kimlikli eleman aktif belgede bulunamadı.");
-            if (openOnly && (target as View ?? doc.GetElement(target.OwnerViewId) as View) is View owner && !owner.IsTemplate)
-            {
-                uiDoc.ActiveView = owner;
-                if (!(target is View))
-                {
-                    uiDoc.Selection.SetElementIds(new List<ElementId> { id });
-                    try { uiDoc.ShowElements(id); } catch { }
-                }
-                return en ? "Opened view '" + owner.Name + "'." : "'" + owner.Name + "' görünümü açıldı.";
-            }
-            uiDoc.Selection.SetElementIds(new List<ElementId> { id });
-            try { uiDoc.ShowElements(id); } catch { }
-            return en ? $"Selected and focused element #{elementId} in Revit." : $"#{elementId} elemanı Revit'te seçildi ve odaklandı.";
-        }
-
         /// <summary>One export row per finding (headers, rows, sheet_name) for ReportExport.</summary>
         public static Dictionary<string, object> BuildDimensionInspectorExportReport(IDictionary<string, object> auditSummary)
         {

@@ -182,7 +182,7 @@ namespace Veltavex.Tools.DimensionInspector
                 {
                     long elementId = ExtractSingleElementId(payload);
                     bool openOnly = action == "open_view";
-                    string message = DimensionInspectorService.FocusOrOpenElementView(
+                    string message = Veltavex.Tools.Annotation.AutoDimensionService.FocusOrOpenElementOrView(
                         uiDoc,
                         doc,
                         elementId,

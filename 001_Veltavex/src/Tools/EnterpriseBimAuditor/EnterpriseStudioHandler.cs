@@ -119,7 +119,6 @@ public sealed class EnterpriseStudio : IStudioToolHandler
                     var preview = session.Preview(context, engineIds);
                     message = EnterpriseEvidence.S(preview["summary"]);
                     response["dry_run_steps"] = preview["steps"];
-                    response["dry_run_total"] = preview["total_targets"];
                     response["total_targets"] = preview["total_targets"];
                     response["conflicts"] = preview["conflicts"];
                     response["target_engine_ids"] = preview["target_engine_ids"];

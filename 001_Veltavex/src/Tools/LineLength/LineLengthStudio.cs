@@ -146,8 +146,8 @@ namespace Veltavex.Tools.LineLength
                     }
 
                     uiDoc.ActiveView = view;
-                    string openedTr = "'" + TurkishText.ToUnicode(view.Name, repairMojibake: true) + "' görünüşü açıldı.";
-                    string openedEn = "Opened view '" + TurkishText.ToUnicode(view.Name, repairMojibake: true) + "'.";
+                    string openedTr = "'" + TurkishText.ToUnicode(view.Name, useUnicodeEscapes: true) + "' görünüşü açıldı.";
+                    string openedEn = "Opened view '" + TurkishText.ToUnicode(view.Name, useUnicodeEscapes: true) + "'.";
                     string opened = L(openedTr, openedEn);
 
                     return Json.Dumps(new Dictionary<string, object?>

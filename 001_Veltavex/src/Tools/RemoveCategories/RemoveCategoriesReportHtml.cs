@@ -177,7 +177,7 @@ namespace Veltavex.Tools.RemoveCategories
                     {
                         // Blank entries after conversion are skipped, so the line is printed only
                         // when at least one real group name remains.
-                        string clean = TurkishText.ToUnicode(g, repairMojibake: true).Trim();
+                        string clean = TurkishText.ToUnicode(g, sanitizeColorText: true).Trim();
                         if (!string.IsNullOrEmpty(clean))
                         {
                             groups.Add(clean);
@@ -307,7 +307,7 @@ namespace Veltavex.Tools.RemoveCategories
         /// </summary>
         private static string Esc(object? val)
         {
-            return PyText.HtmlEscape(TurkishText.ToUnicode(val, repairMojibake: true), quote: true);
+            return PyText.HtmlEscape(TurkishText.ToUnicode(val, sanitizeColorText: true), quote: true);
         }
 
         /// <summary>
@@ -372,7 +372,7 @@ namespace Veltavex.Tools.RemoveCategories
             // fallback is used for blanks as well as missing keys.
             if (dict.TryGetValue(key, out var v) && v != null)
             {
-                string s = TurkishText.ToUnicode(v, repairMojibake: true);
+                string s = TurkishText.ToUnicode(v, sanitizeColorText: true);
                 if (!string.IsNullOrEmpty(s))
                 {
                     return s;

@@ -432,7 +432,7 @@ namespace Veltavex.Tools.RemoveCategories {
 				return result;
 			}
 			result["active_view_id"]=Ids.Text(activeView.Id);
-			result["active_view_name"]=TurkishText.ToUnicode(activeView.Name, repairMojibake: true);
+			result["active_view_name"]=TurkishText.ToUnicode(activeView.Name, collapseWhitespace: true);
 			if(activeView.IsTemplate) {
 				return result;
 			}
@@ -454,7 +454,7 @@ namespace Veltavex.Tools.RemoveCategories {
 				return result;
 			}
 
-			var templateName=TurkishText.ToUnicode(templateView.Name, repairMojibake: true);
+			var templateName=TurkishText.ToUnicode(templateView.Name, collapseWhitespace: true);
 			result["template_id"]=Ids.Text(templateView.Id);
 			result["template_name"]=templateName;
 
@@ -489,7 +489,7 @@ namespace Veltavex.Tools.RemoveCategories {
 				result["is_locked"]=true;
 				result["controlled_groups"]=controlledGroups;
 				result["warning_tr"]=
-					$"Aktif görünüm '{TurkishText.ToUnicode(activeView.Name, repairMojibake: true)}', '{templateName}' View Template'i tarafından kontrol ediliyor " +
+					$"Aktif görünüm '{TurkishText.ToUnicode(activeView.Name, collapseWhitespace: true)}', '{templateName}' View Template'i tarafından kontrol ediliyor " +
 					$"({string.Join(", ", controlledGroups.Select(c => c?.ToString()))}). " +
 					"Doğrudan görünüm yerine şablonu güncelleyin veya 'Şablonu da Güncelle' seçeneğini kullanın.";
 			}
@@ -537,7 +537,7 @@ namespace Veltavex.Tools.RemoveCategories {
 				}
 
 				var key=CategorySelectionPlan.CategoryKey(catId);
-				var catName=TurkishText.ToUnicode(cat.Name, repairMojibake: true);
+				var catName=TurkishText.ToUnicode(cat.Name, collapseWhitespace: true);
 				// Keyed by category key, so a duplicate key overwrites the earlier record instead
 				// of adding a second one.
 				catalog[tabKey][key]=new CategorySelectionPlan.CategorySelectionRecord {
@@ -564,7 +564,7 @@ namespace Veltavex.Tools.RemoveCategories {
 								continue;
 							}
 							var subKey=CategorySelectionPlan.CategoryKey(subId);
-							var subName=TurkishText.ToUnicode(sub.Name, repairMojibake: true);
+							var subName=TurkishText.ToUnicode(sub.Name, collapseWhitespace: true);
 							catalog[tabKey][subKey]=new CategorySelectionPlan.CategorySelectionRecord {
 								Id=subKey,
 								Name=subName,
@@ -592,7 +592,7 @@ namespace Veltavex.Tools.RemoveCategories {
 				return null;
 			}
 			var catId=Ids.SignedValue(cat.Id);
-			var name=TurkishText.ToUnicode(cat.Name, repairMojibake: true);
+			var name=TurkishText.ToUnicode(cat.Name, collapseWhitespace: true);
 
 			// This resolver works on the category itself and does not climb parents or apply the
 			// exclusion set, so it can disagree with GetCategoryGroup.
@@ -720,7 +720,7 @@ namespace Veltavex.Tools.RemoveCategories {
 			}
 			uiDoc.ActiveView=view;
 			// Falls back to the numeric id when the view name is null.
-			var safeName=TurkishText.ToUnicode(view.Name ?? viewId.ToString(CultureInfo.InvariantCulture), repairMojibake: true);
+			var safeName=TurkishText.ToUnicode(view.Name ?? viewId.ToString(CultureInfo.InvariantCulture), collapseWhitespace: true);
 			if(isEn) {
 				return $"Activated view '{safeName}' (ID: {viewId}).";
 			}
@@ -780,7 +780,7 @@ namespace Veltavex.Tools.RemoveCategories {
 					catch { continue; }
 					if(catId==0 || catId==-1) continue;
 					var key=CategorySelectionPlan.CategoryKey(catId);
-					var catName=TurkishText.ToUnicode(cat.Name, repairMojibake: true);
+					var catName=TurkishText.ToUnicode(cat.Name, collapseWhitespace: true);
 
 					int subCount=0;
 					try {
@@ -820,7 +820,7 @@ namespace Veltavex.Tools.RemoveCategories {
 								catch { continue; }
 								if(subId==0 || subId==-1) continue;
 								var subKey=CategorySelectionPlan.CategoryKey(subId);
-								var subName=TurkishText.ToUnicode(sub.Name, repairMojibake: true);
+								var subName=TurkishText.ToUnicode(sub.Name, collapseWhitespace: true);
 								string subState="Visible";
 								if(active!=null) {
 									try {
@@ -885,7 +885,7 @@ namespace Veltavex.Tools.RemoveCategories {
 				catch {
 					continue;
 				}
-				var name=TurkishText.ToUnicode(view.Name, repairMojibake: true);
+				var name=TurkishText.ToUnicode(view.Name, collapseWhitespace: true);
 				// Views whose normalised name is empty are left out of the inventory.
 				if(string.IsNullOrEmpty(name)) continue;
 				var kind=view.IsTemplate ? "View Template" : "View";
@@ -900,7 +900,7 @@ namespace Veltavex.Tools.RemoveCategories {
 						if(tid!=null && Ids.SignedValue(tid)>0) {
 							var tv=doc.GetElement(tid) as View;
 							if(tv!=null) {
-								templateName=TurkishText.ToUnicode(tv.Name, repairMojibake: true);
+								templateName=TurkishText.ToUnicode(tv.Name, collapseWhitespace: true);
 								templateLocked=true;
 							}
 						}
@@ -990,20 +990,20 @@ namespace Veltavex.Tools.RemoveCategories {
 				string id, name;
 				object vid, vname;
 				id=TurkishText.ToUnicode(
-					c.TryGetValue("category_id", out vid)?vid:string.Empty, repairMojibake: true);
+					c.TryGetValue("category_id", out vid)?vid:string.Empty, collapseWhitespace: true);
 				name=TurkishText.ToUnicode(
-					c.TryGetValue("category_name", out vname)?vname:string.Empty, repairMojibake: true);
+					c.TryGetValue("category_name", out vname)?vname:string.Empty, collapseWhitespace: true);
 				string parentName;
 				object pn;
 				parentName=TurkishText.ToUnicode(
-					c.TryGetValue("parent_name", out pn)?pn:"Model", repairMojibake: true);
+					c.TryGetValue("parent_name", out pn)?pn:"Model", collapseWhitespace: true);
 				string group;
 				object g;
 				long cid;
 				// When a row has no category_group, the tab is classified from parent name, id and
 				// name. An id that does not parse is passed as -1.
 				group=c.TryGetValue("category_group", out g) && g!=null
-					? TurkishText.ToUnicode(g, repairMojibake: true)
+					? TurkishText.ToUnicode(g, collapseWhitespace: true)
 					: CategorySelectionPlan.ClassifyCategoryTab(
 						parentName, long.TryParse(id, NumberStyles.Integer, CultureInfo.InvariantCulture, out cid)?cid:-1L, name);
 				object subs, stat;
@@ -1014,7 +1014,7 @@ namespace Veltavex.Tools.RemoveCategories {
 					["parent_name"]=parentName,
 					["subcategory_count"]=Convert.ToString(c.TryGetValue("subcategory_count", out subs) && subs!=null?subs:0, CultureInfo.InvariantCulture),
 					["active_state"]=TurkishText.ToUnicode(
-						c.TryGetValue("active_state", out stat)?stat:"Visible", repairMojibake: true),
+						c.TryGetValue("active_state", out stat)?stat:"Visible", collapseWhitespace: true),
 				};
 			}).ToList();
 
@@ -1022,15 +1022,15 @@ namespace Veltavex.Tools.RemoveCategories {
 				object tid, tname, kind, vtype, tpname;
 				return new Dictionary<string, object>(StringComparer.Ordinal) {
 					["element_id"]=TurkishText.ToUnicode(
-						t.TryGetValue("target_id", out tid)?tid:string.Empty, repairMojibake: true),
+						t.TryGetValue("target_id", out tid)?tid:string.Empty, collapseWhitespace: true),
 					["target_name"]=TurkishText.ToUnicode(
-						t.TryGetValue("target_name", out tname)?tname:string.Empty, repairMojibake: true),
+						t.TryGetValue("target_name", out tname)?tname:string.Empty, collapseWhitespace: true),
 					["kind"]=TurkishText.ToUnicode(
-						t.TryGetValue("kind", out kind)?kind:"View", repairMojibake: true),
+						t.TryGetValue("kind", out kind)?kind:"View", collapseWhitespace: true),
 					["view_type"]=TurkishText.ToUnicode(
-						t.TryGetValue("view_type", out vtype)?vtype:"-", repairMojibake: true),
+						t.TryGetValue("view_type", out vtype)?vtype:"-", collapseWhitespace: true),
 					["template_name"]=TurkishText.ToUnicode(
-						t.TryGetValue("template_name", out tpname)?tpname:"-", repairMojibake: true),
+						t.TryGetValue("template_name", out tpname)?tpname:"-", collapseWhitespace: true),
 				};
 			}).ToList();
 

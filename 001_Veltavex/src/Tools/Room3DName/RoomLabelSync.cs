@@ -94,7 +94,7 @@ public sealed class RoomLabelRecord
         if (!d.TryGetValue(key, out var v) || v is null) return fallback;
         // An entry that is empty after trimming counts as absent, so a stored "" for level_name
         // still comes back as "-".
-        var s = TurkishText.ToUnicode(v, repairMojibake: true);
+        var s = TurkishText.ToUnicode(v, trimEnds: true);
         return s.Length > 0 ? s : fallback;
     }
 

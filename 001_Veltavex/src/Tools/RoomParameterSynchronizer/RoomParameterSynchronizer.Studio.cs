@@ -17,6 +17,7 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
     /// <summary>
     /// Room Parameter Synchronizer — Veltavex Studio handler.
     /// </summary>
+    [Veltavex.Shared.Tools.VeltavexTool("solve.room_sync")]
     public sealed class RoomParameterSynchronizerStudio : IStudioToolHandler
     {
         /// <summary>

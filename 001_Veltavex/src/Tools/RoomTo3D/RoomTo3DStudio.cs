@@ -16,6 +16,7 @@ using Veltavex.Shared.Tools;
 
 namespace Veltavex.Tools.RoomTo3D
 {
+    [VeltavexTool("solve.room_to_3d")]
     public sealed class RoomTo3DStudio : IStudioToolHandler
     {
         public string ToolId => "room_to_3d";

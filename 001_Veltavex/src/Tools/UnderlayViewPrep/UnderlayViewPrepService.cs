@@ -18,7 +18,6 @@ public static class UnderlayViewPrepService
     /// <summary>Elevations (feet) of a plan's view range; all zero for a view that is not a plan.</summary>
     public sealed class ViewVerticalBounds
     {
-        public bool IsPlan { get; init; }
         public double BottomEleFt { get; init; }
         public double CutEleFt { get; init; }
         public double TopEleFt { get; init; }
@@ -39,7 +38,6 @@ public static class UnderlayViewPrepService
         }
         return new ViewVerticalBounds
         {
-            IsPlan = true,
             BottomEleFt = Elevation(PlanViewPlane.BottomClipPlane),
             CutEleFt = Elevation(PlanViewPlane.CutPlane),
             TopEleFt = Elevation(PlanViewPlane.TopClipPlane),

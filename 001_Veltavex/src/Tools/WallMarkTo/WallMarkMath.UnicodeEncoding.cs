@@ -77,7 +77,7 @@ namespace Veltavex.Tools.WallMarkTo
         /// </summary>
         public static string NormalizeSuffixPattern(string rawPattern)
         {
-            string pattern = TurkishText.ToUnicode(rawPattern, repairMojibake: true).Trim();
+            string pattern = TurkishText.ToUnicode(rawPattern, fallbackAscii: true).Trim();
             if (string.IsNullOrEmpty(pattern))
                 return "-{LETTER}";
             pattern = pattern.Replace("{n}", "{NUMBER}");
@@ -92,7 +92,7 @@ namespace Veltavex.Tools.WallMarkTo
 
         public static string EncodeParamKeyToken((string, string) key)
         {
-            return TurkishText.ToUnicode(key.Item1, repairMojibake: true) + ":" + TurkishText.ToUnicode(key.Item2, repairMojibake: true);
+            return TurkishText.ToUnicode(key.Item1, fallbackAscii: true) + ":" + TurkishText.ToUnicode(key.Item2, fallbackAscii: true);
         }
 
         /// <summary>
@@ -104,13 +104,13 @@ namespace Veltavex.Tools.WallMarkTo
             if (rawToken == null) return null;
             if (rawToken is ValueTuple<string, string> vt)
             {
-                return (TurkishText.ToUnicode(vt.Item1, repairMojibake: true), TurkishText.ToUnicode(vt.Item2, repairMojibake: true));
+                return (TurkishText.ToUnicode(vt.Item1, fallbackAscii: true), TurkishText.ToUnicode(vt.Item2, fallbackAscii: true));
             }
             if (rawToken is IList lst && lst.Count == 2 && lst[0] != null && lst[1] != null)
             {
-                return (TurkishText.ToUnicode(lst[0], repairMojibake: true), TurkishText.ToUnicode(lst[1], repairMojibake: true));
+                return (TurkishText.ToUnicode(lst[0], fallbackAscii: true), TurkishText.ToUnicode(lst[1], fallbackAscii: true));
             }
-            string token = TurkishText.ToUnicode(rawToken, repairMojibake: true).Trim();
+            string token = TurkishText.ToUnicode(rawToken, fallbackAscii: true).Trim();
             // The split is at the first colon, so the slug may itself contain colons. A leading
             // colon gives an empty kind, which is rejected.
             int colon = token.IndexOf(':');

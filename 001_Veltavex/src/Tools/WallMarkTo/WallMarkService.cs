@@ -73,7 +73,7 @@ public static class WallMarkService
                 string familyName = string.Empty;
                 try
                 {
-                    familyName = TurkishText.ToUnicode(symbol.Family?.Name, repairMojibake: true);
+                    familyName = TurkishText.ToUnicode(symbol.Family?.Name, keepNewlines: true);
                 }
                 catch
                 {
@@ -83,7 +83,7 @@ public static class WallMarkService
                 {
                     try
                     {
-                        familyName = TurkishText.ToUnicode(symbol.FamilyName, repairMojibake: true);
+                        familyName = TurkishText.ToUnicode(symbol.FamilyName, keepNewlines: true);
                     }
                     catch
                     {
@@ -100,7 +100,7 @@ public static class WallMarkService
                 string typeName = string.Empty;
                 try
                 {
-                    typeName = TurkishText.ToUnicode(symbol.Name, repairMojibake: true);
+                    typeName = TurkishText.ToUnicode(symbol.Name, keepNewlines: true);
                 }
                 catch
                 {
@@ -111,7 +111,7 @@ public static class WallMarkService
                     try
                     {
                         Parameter pType = symbol.get_Parameter(BuiltInParameter.SYMBOL_NAME_PARAM);
-                        typeName = pType != null ? TurkishText.ToUnicode(pType.AsString(), repairMojibake: true) : string.Empty;
+                        typeName = pType != null ? TurkishText.ToUnicode(pType.AsString(), keepNewlines: true) : string.Empty;
                     }
                     catch
                     {
@@ -128,7 +128,7 @@ public static class WallMarkService
                 {
                     if (fam.Category != null && !string.IsNullOrEmpty(fam.Category.Name))
                     {
-                        catName = TurkishText.ToUnicode(fam.Category.Name, repairMojibake: true);
+                        catName = TurkishText.ToUnicode(fam.Category.Name, keepNewlines: true);
                     }
                 }
                 catch
@@ -990,7 +990,7 @@ public static class WallMarkService
                         string familyName = string.Empty;
                         try
                         {
-                            familyName = TurkishText.ToUnicode(symbol.Family?.Name, repairMojibake: true);
+                            familyName = TurkishText.ToUnicode(symbol.Family?.Name, keepNewlines: true);
                         }
                         catch
                         {
@@ -999,7 +999,7 @@ public static class WallMarkService
                         {
                             try
                             {
-                                familyName = TurkishText.ToUnicode(symbol.FamilyName, repairMojibake: true);
+                                familyName = TurkishText.ToUnicode(symbol.FamilyName, keepNewlines: true);
                             }
                             catch
                             {
@@ -1013,7 +1013,7 @@ public static class WallMarkService
                         string typeName = string.Empty;
                         try
                         {
-                            typeName = TurkishText.ToUnicode(symbol.Name, repairMojibake: true);
+                            typeName = TurkishText.ToUnicode(symbol.Name, keepNewlines: true);
                         }
                         catch
                         {
@@ -1023,7 +1023,7 @@ public static class WallMarkService
                             try
                             {
                                 Parameter pType = symbol.get_Parameter(BuiltInParameter.SYMBOL_NAME_PARAM);
-                                typeName = pType != null ? TurkishText.ToUnicode(pType.AsString(), repairMojibake: true) : string.Empty;
+                                typeName = pType != null ? TurkishText.ToUnicode(pType.AsString(), keepNewlines: true) : string.Empty;
                             }
                             catch
                             {
@@ -1039,7 +1039,7 @@ public static class WallMarkService
                         {
                             if (fam.Category != null && !string.IsNullOrEmpty(fam.Category.Name))
                             {
-                                catName = TurkishText.ToUnicode(fam.Category.Name, repairMojibake: true);
+                                catName = TurkishText.ToUnicode(fam.Category.Name, keepNewlines: true);
                             }
                         }
                         catch
@@ -1088,7 +1088,7 @@ public static class WallMarkService
                 if (l is Level lvl && lvl.IsValidObject)
                 {
                     // A level with no name is stored as "L0".
-                    levelsDict[Ids.Value(lvl.Id)] = (TurkishText.ToUnicode(lvl.Name ?? "L0", repairMojibake: true), lvl.Elevation);
+                    levelsDict[Ids.Value(lvl.Id)] = (TurkishText.ToUnicode(lvl.Name ?? "L0", keepNewlines: true), lvl.Elevation);
                 }
             }
         }
@@ -1247,7 +1247,7 @@ public static class WallMarkService
             // to its own name.
             wallTypesById.TryGetValue(wtIdVal, out Element te);
 
-            string wtName = te != null && !string.IsNullOrWhiteSpace(te.Name) ? TurkishText.ToUnicode(te.Name, repairMojibake: true) : TurkishText.ToUnicode(w.Name ?? "Wall", repairMojibake: true);
+            string wtName = te != null && !string.IsNullOrWhiteSpace(te.Name) ? TurkishText.ToUnicode(te.Name, keepNewlines: true) : TurkishText.ToUnicode(w.Name ?? "Wall", keepNewlines: true);
             string lName = "L0";
             double lElev = 0.0;
             // A wall whose level is not found keeps "L0" at elevation 0.
@@ -1258,12 +1258,12 @@ public static class WallMarkService
             }
 
             var pMark = w.get_Parameter(BuiltInParameter.ALL_MODEL_MARK) ?? w.LookupParameter("Mark");
-            string curMark = pMark != null ? TurkishText.ToUnicode(pMark.AsString(), repairMojibake: true) : string.Empty;
+            string curMark = pMark != null ? TurkishText.ToUnicode(pMark.AsString(), keepNewlines: true) : string.Empty;
             // A missing Mark or Type Mark parameter is treated as read-only.
             bool isMarkRo = pMark == null || pMark.IsReadOnly;
 
             var pType = te?.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_MARK) ?? te?.LookupParameter("Type Mark");
-            string curTypeMark = pType != null ? TurkishText.ToUnicode(pType.AsString(), repairMojibake: true) : string.Empty;
+            string curTypeMark = pType != null ? TurkishText.ToUnicode(pType.AsString(), keepNewlines: true) : string.Empty;
             bool isTypeRo = pType == null || pType.IsReadOnly;
 
             result.Candidates.Add(new WallMarkMath.WallNumberingCandidateRecord
@@ -1487,12 +1487,12 @@ public static class WallMarkService
         // 2. Sections
         var typesRows = records.Select(r => new Dictionary<string, object>(StringComparer.Ordinal)
         {
-            ["element_id"] = TurkishText.ToUnicode(r.TryGetValue("first_instance_id", out var fid) && fid != null ? fid : (r.TryGetValue("type_id", out var tid) ? tid : string.Empty), repairMojibake: true),
-            ["type_id"] = TurkishText.ToUnicode(r.TryGetValue("type_id", out var ti) ? ti : string.Empty, repairMojibake: true),
-            ["label"] = TurkishText.ToUnicode(r.TryGetValue("label", out var l) ? l : string.Empty, repairMojibake: true),
-            ["category"] = TurkishText.ToUnicode(r.TryGetValue("category", out var c) ? c : "Hosted", repairMojibake: true),
+            ["element_id"] = TurkishText.ToUnicode(r.TryGetValue("first_instance_id", out var fid) && fid != null ? fid : (r.TryGetValue("type_id", out var tid) ? tid : string.Empty), keepNewlines: true),
+            ["type_id"] = TurkishText.ToUnicode(r.TryGetValue("type_id", out var ti) ? ti : string.Empty, keepNewlines: true),
+            ["label"] = TurkishText.ToUnicode(r.TryGetValue("label", out var l) ? l : string.Empty, keepNewlines: true),
+            ["category"] = TurkishText.ToUnicode(r.TryGetValue("category", out var c) ? c : "Hosted", keepNewlines: true),
             ["instance_count"] = Convert.ToString(r.TryGetValue("instance_count", out var cnt) && cnt != null ? cnt : 0, CultureInfo.InvariantCulture),
-            ["sample_host_ids"] = TurkishText.ToUnicode(r.TryGetValue("sample_host_ids", out var shid) ? shid : "-", repairMojibake: true)
+            ["sample_host_ids"] = TurkishText.ToUnicode(r.TryGetValue("sample_host_ids", out var shid) ? shid : "-", keepNewlines: true)
         }).ToList();
 
         var paramsRows = new List<Dictionary<string, object>>();
@@ -1560,13 +1560,13 @@ public static class WallMarkService
                 {
                     auditRows.Add(new Dictionary<string, object>(StringComparer.Ordinal)
                     {
-                        ["element_id"] = TurkishText.ToUnicode(m.TryGetValue("hosted_id", out var d) ? d : string.Empty, repairMojibake: true),
-                        ["host_wall_id"] = TurkishText.ToUnicode(m.TryGetValue("host_wall_id", out var h) ? h : string.Empty, repairMojibake: true),
-                        ["hosted_category"] = TurkishText.ToUnicode(m.TryGetValue("hosted_category", out var hc) ? hc : string.Empty, repairMojibake: true),
-                        ["check_type"] = TurkishText.ToUnicode(m.TryGetValue("check_type", out var ct) ? ct : string.Empty, repairMojibake: true),
-                        ["wall_value"] = TurkishText.ToUnicode(m.TryGetValue("wall_value", out var wv) ? wv : string.Empty, repairMojibake: true),
-                        ["hosted_value"] = TurkishText.ToUnicode(m.TryGetValue("hosted_value", out var hv) ? hv : string.Empty, repairMojibake: true),
-                        ["message_tr"] = TurkishText.ToUnicode(m.TryGetValue("message_tr", out var msg) ? msg : string.Empty, repairMojibake: true)
+                        ["element_id"] = TurkishText.ToUnicode(m.TryGetValue("hosted_id", out var d) ? d : string.Empty, keepNewlines: true),
+                        ["host_wall_id"] = TurkishText.ToUnicode(m.TryGetValue("host_wall_id", out var h) ? h : string.Empty, keepNewlines: true),
+                        ["hosted_category"] = TurkishText.ToUnicode(m.TryGetValue("hosted_category", out var hc) ? hc : string.Empty, keepNewlines: true),
+                        ["check_type"] = TurkishText.ToUnicode(m.TryGetValue("check_type", out var ct) ? ct : string.Empty, keepNewlines: true),
+                        ["wall_value"] = TurkishText.ToUnicode(m.TryGetValue("wall_value", out var wv) ? wv : string.Empty, keepNewlines: true),
+                        ["hosted_value"] = TurkishText.ToUnicode(m.TryGetValue("hosted_value", out var hv) ? hv : string.Empty, keepNewlines: true),
+                        ["message_tr"] = TurkishText.ToUnicode(m.TryGetValue("message_tr", out var msg) ? msg : string.Empty, keepNewlines: true)
                     });
                 }
             }
@@ -1715,7 +1715,7 @@ public static class WallMarkService
                     throw new ArgumentException($"Target parameter '{targetChoice.Name}' must be Text/String.");
                 }
 
-                var currentVal = TurkishText.ToUnicode(Parameters.ReadValue(param), repairMojibake: true);
+                var currentVal = TurkishText.ToUnicode(Parameters.ReadValue(param), keepNewlines: true);
                 // The current value and read-only flag are stored on the candidate record under
                 // the parameter name. The record object is shared with the caller's candidate
                 // list.
@@ -1791,7 +1791,7 @@ public static class WallMarkService
             throw new ArgumentException($"Target parameter '{targetChoice.Name}' became read-only on element {snap.TargetId}.");
         }
 
-        var curVal = TurkishText.ToUnicode(Parameters.ReadValue(param), repairMojibake: true);
+        var curVal = TurkishText.ToUnicode(Parameters.ReadValue(param), keepNewlines: true);
         // A null Before is compared as an empty string. Both sides go through the same ToUnicode
         // conversion used when the plan was built.
         var before = snap.Before ?? string.Empty;
@@ -1807,7 +1807,7 @@ public static class WallMarkService
     {
         foreach (var (_, param, snap) in items)
         {
-            var curVal = TurkishText.ToUnicode(Parameters.ReadValue(param), repairMojibake: true);
+            var curVal = TurkishText.ToUnicode(Parameters.ReadValue(param), keepNewlines: true);
             // The stored value is compared ordinally with After after the same ToUnicode
             // conversion as preview.
             if (!string.Equals(curVal, snap.After, StringComparison.Ordinal))

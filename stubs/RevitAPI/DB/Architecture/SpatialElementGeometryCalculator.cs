@@ -14,7 +14,6 @@ public class LinkElementId : APIObject
 
     public ElementId HostElementId { get; }
     public ElementId LinkInstanceId => ElementId.InvalidElementId;
-    public ElementId LinkedElementId => ElementId.InvalidElementId;
 }
 
 public class SpatialElementBoundarySubface : APIObject
@@ -30,7 +29,6 @@ public class SpatialElementBoundarySubface : APIObject
     public SubfaceType SubfaceType { get; }
     public LinkElementId SpatialBoundaryElement { get; }
     public Face GetSubface() => subface;
-    public Face? GetSpatialElementFace() => subface;
     public Face? GetBoundingElementFace() => boundingFace;
 }
 

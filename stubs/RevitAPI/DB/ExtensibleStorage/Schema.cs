@@ -4,7 +4,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
     public enum AccessLevel
     {
         Public = 1,
-        Vendor = 2,
         Application = 3,
     }
 
@@ -23,8 +22,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         internal string FieldName { get; }
         internal Type ValueType { get; }
-        public FieldBuilder SetDocumentation(string documentation) => this;
-        public FieldBuilder SetSpec(ForgeTypeId specTypeId) => this;
     }
 
     public class Schema : APIObject
@@ -41,16 +38,10 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
 
         public Guid GUID { get; }
         public string SchemaName { get; }
-        public AccessLevel ReadAccessLevel { get; internal set; } = AccessLevel.Public;
-        public AccessLevel WriteAccessLevel { get; internal set; } = AccessLevel.Public;
-        public bool ReadAccessGranted() => true;
-        public bool WriteAccessGranted() => true;
 
         public Field? GetField(string fieldName) => fields.FirstOrDefault(f => f.FieldName == fieldName);
-        public IList<Field> ListFields() => fields.ToList();
 
         public static Schema? Lookup(Guid guid) { lock (Registry) return Registry.TryGetValue(guid, out Schema? s) ? s : null; }
-        public static IList<Schema> ListSchemas() { lock (Registry) return Registry.Values.ToList(); }
 
         internal static Schema Register(Schema schema)
         {
@@ -68,15 +59,12 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
         private readonly Guid guid;
         private readonly List<FieldBuilder> fields = new();
         private string name = string.Empty;
-        private AccessLevel read = AccessLevel.Public, write = AccessLevel.Public;
 
         public SchemaBuilder(Guid guid) { this.guid = guid; }
 
         public SchemaBuilder SetSchemaName(string schemaName) { name = schemaName; return this; }
-        public SchemaBuilder SetReadAccessLevel(AccessLevel accessLevel) { read = accessLevel; return this; }
-        public SchemaBuilder SetWriteAccessLevel(AccessLevel accessLevel) { write = accessLevel; return this; }
-        public SchemaBuilder SetVendorId(string vendorId) => this;
-        public SchemaBuilder SetDocumentation(string documentation) => this;
+        public SchemaBuilder SetReadAccessLevel(AccessLevel accessLevel) => this;
+        public SchemaBuilder SetWriteAccessLevel(AccessLevel accessLevel) => this;
 
         public FieldBuilder AddSimpleField(string fieldName, Type fieldType)
         {
@@ -85,7 +73,7 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             return builder;
         }
 
-        public Schema Finish() => Schema.Register(new Schema(guid, name, fields) { ReadAccessLevel = read, WriteAccessLevel = write });
+        public Schema Finish() => Schema.Register(new Schema(guid, name, fields));
     }
 
     public class Entity : APIObject
@@ -115,8 +103,6 @@ namespace Autodesk.Revit.DB.ExtensibleStorage
             if (value is not null && !field.ValueType.IsInstanceOfType(value)) throw new Autodesk.Revit.Exceptions.ArgumentException("The value does not match the field's type.");
             values[fieldName] = value;
         }
-
-        public void Clear(Field field) => values.Remove(field.FieldName);
     }
 
     public class ExtensibleStorageFilter : ElementFilter

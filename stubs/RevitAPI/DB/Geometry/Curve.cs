@@ -1,10 +1,8 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB.GeometryObject, Curve, Line, Arc, IntersectionResult): bound and unbound curves with their parameters, lengths, points and transforms.
+// Stand-in for Revit's API (Autodesk.Revit.DB.GeometryObject, Curve, Line, IntersectionResult): bound and unbound curves with their parameters, lengths, points and transforms.
 namespace Autodesk.Revit.DB;
 
 public class GeometryObject : APIObject
 {
-    public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
-    public bool IsElementGeometry => true;
 }
 
 public abstract class Curve : GeometryObject
@@ -12,8 +10,6 @@ public abstract class Curve : GeometryObject
     protected double start, end;
 
     public bool IsBound { get; protected set; } = true;
-    public virtual bool IsCyclic => false;
-    public virtual double Period => 0.0;
     public Reference? Reference { get; internal set; }
 
     public abstract XYZ EvaluateRaw(double parameter);
@@ -22,15 +18,12 @@ public abstract class Curve : GeometryObject
     protected abstract Curve Copy(double start, double end, bool bound);
 
     public double Length => IsBound ? RawLength(start, end) : double.PositiveInfinity;
-    public double ApproximateLength => Length;
 
     public double GetEndParameter(int index) => Bound(index == 0 ? start : end);
     public XYZ GetEndPoint(int index) => EvaluateRaw(GetEndParameter(index));
-    public Reference GetEndPointReference(int index) => new Reference(Reference?.ElementId ?? ElementId.InvalidElementId) { GlobalPoint = GetEndPoint(index) };
 
     private double Bound(double value) => IsBound ? value : throw new Autodesk.Revit.Exceptions.InvalidOperationException("The curve is unbound.");
 
-    public double ComputeNormalizedParameter(double rawParameter) => (rawParameter - start) / (end - start);
     public double ComputeRawParameter(double normalizedParameter) => start + normalizedParameter * (end - start);
     public XYZ Evaluate(double parameter, bool normalized) => EvaluateRaw(normalized ? ComputeRawParameter(parameter) : parameter);
 
@@ -51,13 +44,6 @@ public abstract class Curve : GeometryObject
     }
 
     protected virtual int Segments() => 1;
-
-    public Curve Clone() => Copy(start, end, IsBound);
-    public Curve CreateReversed() => Reversed();
-    protected abstract Curve Reversed();
-
-    public void MakeBound(double endParameter1, double endParameter2) { start = endParameter1; end = endParameter2; IsBound = true; }
-    public void MakeUnbound() => IsBound = false;
 
     // Closest point on the curve (by parameter search over the bound range).
     public IntersectionResult? Project(XYZ point)
@@ -87,7 +73,6 @@ public abstract class Curve : GeometryObject
 public class IntersectionResult : APIObject
 {
     public XYZ XYZPoint { get; set; } = XYZ.Zero;
-    public UV? UVPoint { get; set; }
     public double Parameter { get; set; }
     public double Distance { get; set; }
 }
@@ -114,62 +99,10 @@ public class Line : Curve
     public override XYZ EvaluateRaw(double parameter) => origin + direction * parameter;
     protected override double RawLength(double from, double to) => Math.Abs(to - from);
     protected override Curve Copy(double s, double e, bool bound) => new Line { origin = origin, direction = direction, start = s, end = e, IsBound = bound, Reference = Reference };
-    protected override Curve Reversed() => IsBound ? CreateBound(GetEndPoint(1), GetEndPoint(0)) : CreateUnbound(origin, -direction);
 
     public override Curve CreateTransformed(Transform transform)
     {
         if (!IsBound) return CreateUnbound(transform.OfPoint(origin), transform.OfVector(direction));
         return CreateBound(transform.OfPoint(GetEndPoint(0)), transform.OfPoint(GetEndPoint(1)));
     }
-}
-
-public class Arc : Curve
-{
-    private XYZ center = XYZ.Zero, xDirection = XYZ.BasisX, yDirection = XYZ.BasisY;
-    private double radius;
-
-    private Arc() { }
-
-    public static Arc Create(XYZ center, double radius, double startAngle, double endAngle, XYZ xAxis, XYZ yAxis) =>
-        new() { center = center, radius = radius, xDirection = xAxis.Normalize(), yDirection = yAxis.Normalize(), start = startAngle, end = endAngle, IsBound = endAngle - startAngle < 2 * Math.PI - 1e-9 };
-
-    public static Arc Create(Plane plane, double radius, double startAngle, double endAngle) =>
-        Create(plane.Origin, radius, startAngle, endAngle, plane.XVec, plane.YVec);
-
-    // Arc through its two ends and a point on it.
-    public static Arc Create(XYZ end0, XYZ end1, XYZ pointOnArc)
-    {
-        XYZ a = end0, b = pointOnArc, c = end1;
-        XYZ ab = b - a, ac = c - a, n = ab.CrossProduct(ac);
-        double n2 = n.DotProduct(n);
-        if (n2 < 1e-18) throw new Autodesk.Revit.Exceptions.ArgumentException("The points are collinear.");
-        XYZ centerPoint = a + (n.CrossProduct(ab) * ac.DotProduct(ac) + ac.CrossProduct(n) * ab.DotProduct(ab)) / (2 * n2);
-        double r = centerPoint.DistanceTo(a);
-        XYZ normal = n.Normalize(), x = (a - centerPoint).Normalize(), y = normal.CrossProduct(x);
-        double Angle(XYZ p) { double t = Math.Atan2((p - centerPoint).DotProduct(y), (p - centerPoint).DotProduct(x)); return t < 0 ? t + 2 * Math.PI : t; }
-        return new Arc { center = centerPoint, radius = r, xDirection = x, yDirection = y, start = 0, end = Angle(c) };
-    }
-
-    public XYZ Center => center;
-    public double Radius => radius;
-    public XYZ XDirection => xDirection;
-    public XYZ YDirection => yDirection;
-    public XYZ Normal => xDirection.CrossProduct(yDirection).Normalize();
-    public override bool IsCyclic => true;
-    public override double Period => 2 * Math.PI;
-
-    public override XYZ EvaluateRaw(double parameter) => center + xDirection * (radius * Math.Cos(parameter)) + yDirection * (radius * Math.Sin(parameter));
-    protected override double RawLength(double from, double to) => Math.Abs(to - from) * radius;
-    protected override int Segments() => Math.Max(2, (int)Math.Ceiling(Math.Abs(end - start) / (Math.PI / 16)));
-    protected override Curve Copy(double s, double e, bool bound) =>
-        new Arc { center = center, radius = radius, xDirection = xDirection, yDirection = yDirection, start = s, end = e, IsBound = bound, Reference = Reference };
-    protected override Curve Reversed() =>
-        new Arc { center = center, radius = radius, xDirection = xDirection, yDirection = -yDirection, start = 2 * Math.PI - end, end = 2 * Math.PI - start, IsBound = IsBound };
-
-    public override Curve CreateTransformed(Transform transform) =>
-        new Arc
-        {
-            center = transform.OfPoint(center), radius = radius * transform.Scale, xDirection = transform.OfVector(xDirection).Normalize(),
-            yDirection = transform.OfVector(yDirection).Normalize(), start = start, end = end, IsBound = IsBound,
-        };
 }

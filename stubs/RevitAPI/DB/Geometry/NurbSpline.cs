@@ -16,9 +16,6 @@ public class NurbSpline : Curve
         return new NurbSpline { degree = degree, knots = knots.ToList(), controlPoints = controlPoints.ToList(), weights = weights.ToList(), start = knots[degree], end = knots[controlPoints.Count] };
     }
 
-    public int Degree => degree;
-    public IList<XYZ> CtrlPoints => controlPoints.ToList();
-
     public override XYZ EvaluateRaw(double t)
     {
         t = Math.Min(Math.Max(t, knots[degree]), knots[controlPoints.Count]);
@@ -50,14 +47,4 @@ public class NurbSpline : Curve
 
     protected override Curve Copy(double s, double e, bool bound) =>
         new NurbSpline { degree = degree, knots = knots.ToList(), weights = weights.ToList(), controlPoints = controlPoints.ToList(), start = s, end = e, IsBound = bound };
-
-    protected override Curve Reversed()
-    {
-        double lo = knots[0], hi = knots[^1];
-        return new NurbSpline
-        {
-            degree = degree, knots = knots.Select(x => lo + hi - x).Reverse().ToList(), weights = Enumerable.Reverse(weights).ToList(),
-            controlPoints = Enumerable.Reverse(controlPoints).ToList(), start = lo + hi - end, end = lo + hi - start, IsBound = IsBound,
-        };
-    }
 }

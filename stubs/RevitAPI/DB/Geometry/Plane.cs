@@ -13,26 +13,11 @@ public class Plane : GeometryObject
     public XYZ YVec { get; }
     public XYZ Normal { get; }
 
-    public static Plane CreateByOriginAndBasis(XYZ origin, XYZ basisX, XYZ basisY) => new(origin, basisX, basisY);
-
     public static Plane CreateByNormalAndOrigin(XYZ normal, XYZ origin)
     {
         XYZ n = normal.Normalize();
         XYZ x = Math.Abs(n.Z) > 0.9 ? XYZ.BasisX - n * n.X : XYZ.BasisZ.CrossProduct(n);
         x = x.Normalize();
         return new Plane(origin, x, n.CrossProduct(x));
-    }
-
-    public static Plane CreateByThreePoints(XYZ point1, XYZ point2, XYZ point3)
-    {
-        XYZ x = (point2 - point1).Normalize(), n = (point2 - point1).CrossProduct(point3 - point1).Normalize();
-        return new Plane(point1, x, n.CrossProduct(x));
-    }
-
-    public void Project(XYZ point, out UV uv, out double distance)
-    {
-        XYZ d = point - Origin;
-        uv = new UV(d.DotProduct(XVec), d.DotProduct(YVec));
-        distance = Math.Abs(d.DotProduct(Normal));
     }
 }

@@ -122,16 +122,8 @@ public class Solid : GeometryObject
         }
     }
 
-    public double SurfaceArea => Faces.Sum(f => f.Area);
-
     // Divergence theorem over the planar faces (outward normals).
     public double Volume => facePolygons.Sum(f => { var n = PlanarFace.Newell(f); return f[0].DotProduct(n) / 2; }) / 3;
-
-    public XYZ ComputeCentroid()
-    {
-        var pts = facePolygons.SelectMany(f => f).ToList();
-        return pts.Count == 0 ? XYZ.Zero : new XYZ(pts.Average(p => p.X), pts.Average(p => p.Y), pts.Average(p => p.Z));
-    }
 
     public BoundingBoxXYZ GetBoundingBox()
     {
@@ -169,9 +161,6 @@ public class Face : GeometryObject
         }
     }
 
-    public IList<CurveLoop> GetEdgesAsCurveLoops() =>
-        new List<CurveLoop> { CurveLoop.Create(polygon.Select((p, i) => (Curve)Line.CreateBound(p, polygon[(i + 1) % polygon.Count])).ToList()) };
-
     public XYZ ComputeNormal(UV point) => PlanarFace.Newell(polygon).Normalize();
 
     // Fan triangulation (the faces are convex here: rectangles, or room outlines as drawn).
@@ -185,8 +174,6 @@ public class PlanarFace : Face
 
     public XYZ FaceNormal => Newell(polygon).Normalize();
     public XYZ Origin => polygon[0];
-    public XYZ XVector => (polygon[1] - polygon[0]).Normalize();
-    public XYZ YVector => FaceNormal.CrossProduct(XVector);
 
     internal static XYZ Newell(IList<XYZ> p)
     {
@@ -211,7 +198,6 @@ public class Edge : GeometryObject
     public int Id => 0;
     public XYZ Evaluate(double parameter) => curve.Evaluate(parameter, true);
     public double GetEndParameter(int index) => index == 0 ? 0.0 : 1.0;
-    public double ApproximateLength => curve.Length;
     public IList<XYZ> Tessellate() => curve.Tessellate();
 }
 
@@ -235,7 +221,6 @@ public class MeshTriangle : APIObject
     internal MeshTriangle(IList<XYZ> vertices, (int, int, int) index) { this.vertices = vertices; this.index = index; }
 
     public XYZ get_Vertex(int i) => vertices[i == 0 ? index.a : i == 1 ? index.b : index.c];
-    public int get_Index(int i) => i == 0 ? index.a : i == 1 ? index.b : index.c;
 }
 
 public class FaceArray : APIObject, IEnumerable<Face>
@@ -245,8 +230,6 @@ public class FaceArray : APIObject, IEnumerable<Face>
     internal FaceArray(IEnumerable<Face> faces) { items = faces.ToList(); }
 
     public int Size => items.Count;
-    public bool IsEmpty => items.Count == 0;
-    public Face get_Item(int index) => items[index];
     public IEnumerator<Face> GetEnumerator() => items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -255,10 +238,7 @@ public class EdgeArray : APIObject, IEnumerable<Edge>
 {
     private readonly List<Edge> items = new();
 
-    public int Size => items.Count;
-    public bool IsEmpty => items.Count == 0;
     public void Append(Edge edge) => items.Add(edge);
-    public Edge get_Item(int index) => items[index];
     public IEnumerator<Edge> GetEnumerator() => items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
@@ -267,10 +247,7 @@ public class EdgeArrayArray : APIObject, IEnumerable<EdgeArray>
 {
     private readonly List<EdgeArray> items = new();
 
-    public int Size => items.Count;
-    public bool IsEmpty => items.Count == 0;
     public void Append(EdgeArray edges) => items.Add(edges);
-    public EdgeArray get_Item(int index) => items[index];
     public IEnumerator<EdgeArray> GetEnumerator() => items.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }

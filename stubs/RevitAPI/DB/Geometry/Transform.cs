@@ -13,23 +13,12 @@ public class Transform : APIObject
     public static Transform Identity => new() { Origin = XYZ.Zero, BasisX = XYZ.BasisX, BasisY = XYZ.BasisY, BasisZ = XYZ.BasisZ };
     public static Transform CreateTranslation(XYZ vector) { Transform t = Identity; t.Origin = vector; return t; }
 
-    public static Transform CreateRotation(XYZ axis, double angle) => CreateRotationAtPoint(axis, angle, XYZ.Zero);
-
     public static Transform CreateRotationAtPoint(XYZ axis, double angle, XYZ origin)
     {
         XYZ k = axis.Normalize();
         XYZ Rotate(XYZ v) => v * Math.Cos(angle) + k.CrossProduct(v) * Math.Sin(angle) + k * (k.DotProduct(v) * (1 - Math.Cos(angle)));
         var t = new Transform { BasisX = Rotate(XYZ.BasisX), BasisY = Rotate(XYZ.BasisY), BasisZ = Rotate(XYZ.BasisZ), Origin = XYZ.Zero };
         t.Origin = origin - t.OfVector(origin);
-        return t;
-    }
-
-    public static Transform CreateReflection(Plane plane)
-    {
-        XYZ n = plane.Normal.Normalize();
-        XYZ Reflect(XYZ v) => v - n * (2 * v.DotProduct(n));
-        var t = new Transform { BasisX = Reflect(XYZ.BasisX), BasisY = Reflect(XYZ.BasisY), BasisZ = Reflect(XYZ.BasisZ), Origin = XYZ.Zero };
-        t.Origin = plane.Origin - t.OfVector(plane.Origin);
         return t;
     }
 
@@ -43,7 +32,6 @@ public class Transform : APIObject
     public bool IsConformal => Math.Abs(BasisX.DotProduct(BasisY)) < 1e-9 && Math.Abs(BasisY.DotProduct(BasisZ)) < 1e-9 && Math.Abs(BasisX.DotProduct(BasisZ)) < 1e-9
         && Math.Abs(BasisX.GetLength() - BasisY.GetLength()) < 1e-9 && Math.Abs(BasisY.GetLength() - BasisZ.GetLength()) < 1e-9;
     public bool IsIdentity => Origin.IsZeroLength() && BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
-    public bool IsTranslation => BasisX.IsAlmostEqualTo(XYZ.BasisX) && BasisY.IsAlmostEqualTo(XYZ.BasisY) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ);
 
     public XYZ OfVector(XYZ vector) => BasisX * vector.X + BasisY * vector.Y + BasisZ * vector.Z;
     public XYZ OfPoint(XYZ point) => Origin + OfVector(point);
@@ -71,7 +59,4 @@ public class Transform : APIObject
             return inv;
         }
     }
-
-    public Transform ScaleBasis(double scale) => new() { Origin = Origin, BasisX = BasisX * scale, BasisY = BasisY * scale, BasisZ = BasisZ * scale };
-    public bool AlmostEqual(Transform right) => Origin.IsAlmostEqualTo(right.Origin) && BasisX.IsAlmostEqualTo(right.BasisX) && BasisY.IsAlmostEqualTo(right.BasisY) && BasisZ.IsAlmostEqualTo(right.BasisZ);
 }

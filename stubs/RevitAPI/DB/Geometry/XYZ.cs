@@ -30,22 +30,8 @@ public class XYZ : APIObject
     public XYZ Normalize() { double l = GetLength(); return l < 1e-12 ? Zero : Divide(l); }
     public double DistanceTo(XYZ source) => Subtract(source).GetLength();
     public bool IsZeroLength() => GetLength() < 1e-9;
-    public bool IsUnitLength() => Math.Abs(GetLength() - 1.0) < 1e-9;
     public bool IsAlmostEqualTo(XYZ source) => IsAlmostEqualTo(source, 1e-9);
     public bool IsAlmostEqualTo(XYZ source, double tolerance) => DistanceTo(source) <= tolerance;
-
-    public double AngleTo(XYZ source)
-    {
-        double d = GetLength() * source.GetLength();
-        return d < 1e-12 ? 0.0 : Math.Acos(Math.Clamp(DotProduct(source) / d, -1.0, 1.0));
-    }
-
-    public double AngleOnPlaneTo(XYZ right, XYZ normal)
-    {
-        XYZ a = this - normal.Multiply(DotProduct(normal)), b = right - normal.Multiply(right.DotProduct(normal));
-        double angle = Math.Atan2(normal.DotProduct(a.CrossProduct(b)), a.DotProduct(b));
-        return angle < 0 ? angle + 2 * Math.PI : angle;
-    }
 
     public static bool IsWithinLengthLimits(XYZ point) => Math.Abs(point.X) < 1e6 && Math.Abs(point.Y) < 1e6 && Math.Abs(point.Z) < 1e6;
 
@@ -62,8 +48,6 @@ public class XYZ : APIObject
 public class UV : APIObject
 {
     public static UV Zero { get; } = new(0, 0);
-    public static UV BasisU { get; } = new(1, 0);
-    public static UV BasisV { get; } = new(0, 1);
 
     public UV() : this(0, 0) { }
     public UV(double u, double v) { U = u; V = v; }
@@ -76,13 +60,8 @@ public class UV : APIObject
     public UV Multiply(double value) => new(U * value, V * value);
     public UV Divide(double value) => new(U / value, V / value);
     public UV Negate() => new(-U, -V);
-    public double DotProduct(UV source) => U * source.U + V * source.V;
-    public double CrossProduct(UV source) => U * source.V - V * source.U;
     public double GetLength() => Math.Sqrt(U * U + V * V);
-    public UV Normalize() { double l = GetLength(); return l < 1e-12 ? Zero : Divide(l); }
     public double DistanceTo(UV source) => Subtract(source).GetLength();
-    public bool IsAlmostEqualTo(UV source) => DistanceTo(source) <= 1e-9;
-    public bool IsAlmostEqualTo(UV source, double tolerance) => DistanceTo(source) <= tolerance;
 
     public static UV operator +(UV a, UV b) => a.Add(b);
     public static UV operator -(UV a, UV b) => a.Subtract(b);

@@ -7,11 +7,8 @@ public enum ObjectType
 {
     Nothing = 0,
     Element = 1,
-    PointOnElement = 2,
     Edge = 3,
     Face = 4,
-    LinkedElement = 5,
-    Subelement = 6,
 }
 
 public interface ISelectionFilter
