@@ -27,30 +27,27 @@ public class InstallerTests : IDisposable
     [Fact]
     public void Install_writes_each_years_manifest_at_the_extracted_addin_and_uninstall_removes_them()
     {
-        string[] years = { "2025", "2026" };
-        Assert.Equal(2, Program.PerformInstall(years, out bool sideBySide));
+        string[] years = { "2024", "2025", "2026" };
+        Assert.Equal(3, Program.PerformInstall(years, out bool sideBySide));
         Assert.False(sideBySide);
         foreach (string year in years)
         {
-            string assembly = (string)XDocument.Load(Path.Combine(YearDir(year), "VeltavexStudio.addin")).Descendants("Assembly").Single();
-            Assert.Equal(Path.Combine(YearDir(year), "VeltavexStudio", "Veltavex.Revit.dll"), assembly);
+            var manifest = XDocument.Load(Path.Combine(YearDir(year), "VeltavexStudio.addin"));
+            string assembly = (string)manifest.Descendants("Assembly").Single();
+            string folder = Path.Combine(YearDir(year), "VeltavexStudio");
+            Assert.Equal(Path.Combine(folder, "Veltavex.Revit.dll"), assembly);
+            Assert.Equal("Veltavex.Revit.App", (string)manifest.Descendants("FullClassName").Single());
             Assert.True(File.Exists(assembly));
-            Assert.True(File.Exists(Path.Combine(YearDir(year), "VeltavexStudio", "WebView2Loader.dll")));
+            Assert.True(File.Exists(Path.Combine(folder, "WebView2Loader.dll")));
+            Assert.True(File.Exists(Path.Combine(folder, "MiniExcel.dll")));
+            // 2024 (Revit on .NET Framework 4.8) gets Payload.net48.zip, which has no deps.json; the others get Payload.net8.zip.
+            Assert.Equal(year != "2024", File.Exists(Path.Combine(folder, "Veltavex.Revit.deps.json")));
         }
 
         Program.PerformUninstall(out bool hadLockedFiles);
         Assert.False(hadLockedFiles);
         foreach (string year in years)
             Assert.Empty(Directory.GetFileSystemEntries(YearDir(year), "VeltavexStudio*"));
-    }
-
-    [Fact]
-    public void A_year_whose_payload_is_not_embedded_fails_and_the_later_years_are_skipped()
-    {
-        // Revit 2024 takes Payload.net48.zip, which is not built (see the README).
-        Assert.Throws<InvalidDataException>(() => Program.PerformInstall(new[] { "2024", "2025" }, out _));
-        Assert.False(File.Exists(Path.Combine(YearDir("2024"), "VeltavexStudio.addin")));
-        Assert.False(Directory.Exists(YearDir("2025")));
     }
 
     [Theory]
