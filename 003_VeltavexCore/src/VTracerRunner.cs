@@ -8,7 +8,7 @@ namespace Veltavex.Core
 {
     /// <summary>
     /// Runs the vtracer program on a PNG and reads back the SVG it writes. The program is the one
-    /// the VELTAVEX_VTRACER setting names, else vtracer.exe in the host program's base folder, else "vtracer" on the PATH.
+    /// the VELTAVEX_VTRACER setting names, else vtracer.exe beside the add-in's own assemblies, else "vtracer" on the PATH.
     /// </summary>
     public static class VTracerRunner
     {
@@ -18,7 +18,7 @@ namespace Veltavex.Core
         {
             var configured = Environment.GetEnvironmentVariable(PathSetting);
             if (!string.IsNullOrWhiteSpace(configured)) return configured.Trim();
-            var beside = Path.Combine(AppContext.BaseDirectory, "vtracer.exe");
+            var beside = Path.Combine(Path.GetDirectoryName(typeof(VTracerRunner).Assembly.Location) ?? string.Empty, "vtracer.exe");
             return File.Exists(beside) ? beside : "vtracer";
         }
 

@@ -48,6 +48,7 @@ public static class Program
         };
         if (save is not null)
         {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(save))!);
             ModelFile.Save(session.Document, save, session.UiDoc.Selection.GetElementIds());
             Console.WriteLine("saved " + Path.GetFullPath(save));
         }
@@ -66,7 +67,8 @@ public sealed partial class Session
 {
     public Session(string modelPath, string outputFolder)
     {
-        Application = new Application();
+        // Revit's family templates folder: here the host's own (samples/Family Templates).
+        Application = new Application { FamilyTemplatePath = Path.Combine(AppContext.BaseDirectory, "samples", "Family Templates") };
         UiApp = new UIApplication(Application);
         UiDoc = UiApp.OpenAndActivateDocument(modelPath);
         UiDoc.Selection.SetElementIds(Document.InitialSelection);

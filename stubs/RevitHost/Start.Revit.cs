@@ -48,8 +48,8 @@ public sealed partial class Session
         Console.WriteLine($"{report.toolTitle}: {report.summary}");
         foreach (var row in report.rows)
             Console.WriteLine($"  {row.status,-4} {row.code} {row.name} | {row.metric} | {row.detail}");
-        Console.WriteLine("html " + Path.GetFullPath(report.htmlReportPath));
-        Console.WriteLine("csv  " + Path.GetFullPath(report.csvReportPath));
+        if (!string.IsNullOrEmpty(report.htmlReportPath)) Console.WriteLine("html " + Path.GetFullPath(report.htmlReportPath));
+        if (!string.IsNullOrEmpty(report.csvReportPath)) Console.WriteLine("csv  " + Path.GetFullPath(report.csvReportPath));
         return 0;
     }
 }

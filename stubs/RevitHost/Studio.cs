@@ -21,8 +21,9 @@ public sealed partial class Session
             return 2;
         }
         Directory.CreateDirectory(OutputFolder);
-        // Files the tools keep under the user folder (exports, reports, settings) go to the output folder.
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetFullPath(OutputFolder), "user"));
+        // Files the tools keep under the user folder (exports, reports, settings) go to the output folder; the folder must
+        // exist, or .NET gives no ApplicationData and they land in a shared temp folder.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Path.GetFullPath(OutputFolder), "user")).FullName);
         string toolId = args[0];
         if (!StudioRouter.TryGetHandler(toolId, out IStudioToolHandler handler) || handler is null)
         {

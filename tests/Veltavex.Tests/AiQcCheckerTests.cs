@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Globalization;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -30,42 +32,53 @@ public class AiQcCheckerTests
         return port;
     }
 
+    // The page's finding rows: rule id, severity and the element ids each row offers for selection.
+    private static List<(string Rule, string Severity, long[] Ids)> Findings(string page) =>
+        Regex.Matches(page, "<tr class='qc-finding-row'[^>]*data-severity='(\\w+)'>.*?<code>([^<]+)</code>(.*?)</tr>", RegexOptions.Singleline)
+            .Select(r => (r.Groups[2].Value, r.Groups[1].Value, Regex.Matches(r.Groups[3].Value, "value='(\\d+)'").Select(v => long.Parse(v.Groups[1].Value)).ToArray())).ToList();
+
+    // The score the page's donut shows.
+    private static double Score(string page) =>
+        double.Parse(Regex.Match(page, "qc-donut-svg[^>]*aria-label='[^']*?([0-9.]+) / 100").Groups[1].Value, CultureInfo.InvariantCulture);
+
+    private static ViewPlan Underlaid(Document doc) => new FilteredElementCollector(doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>().Single(v => v.Name == "Level 2");
+
     [Fact]
-    public void Offline_qc_reports_the_duplicate_door_mark_and_scores_it()
+    public void Offline_qc_lists_the_models_findings_and_scores_them()
     {
         var (doc, ctx) = Build();
         var doors = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Doors).WhereElementIsNotElementType().Select(d => d.Id.Value).OrderBy(v => v).ToList();
 
         string page = new AiQcCheckerStudio().ExecuteStudioAction(ctx, "run_offline_qc", new Dictionary<string, object?>());
-        var result = AiQcCheckerService.RunDeterministicDocumentQc(doc, doc.ActiveView);
 
-        Assert.Contains("QC-DUP-MARK", page);
-        var duplicate = result.Issues.Single(i => i.RuleCode == "QC-DUP-MARK");
-        Assert.Equal(doors, duplicate.AffectedIds.OrderBy(v => v));
-        Assert.True(result.Summary.QcScore < 100);
-        Assert.Equal(result.Issues.Count, result.Summary.TotalIssues);
+        var findings = Findings(page);
+        Assert.Equal(doors, findings.Single(f => f.Rule.StartsWith("QC-DUP-MARK")).Ids.OrderBy(v => v));
+        Assert.Equal(new[] { Underlaid(doc).Id.Value }, findings.Single(f => f.Rule == "QC-VIEW-UNDERLAY").Ids);
+        // Two High findings (the duplicate mark, the unplaced room) cost 12 each, three Medium 5 each.
+        Assert.Equal((2, 3), (findings.Count(f => f.Severity == "high"), findings.Count(f => f.Severity == "medium")));
+        Assert.Equal(100.0 - 24 - 15, Score(page));
     }
 
     [Fact]
-    public void Duplicate_marks_are_grouped_by_category_and_trimmed_mark_only()
+    public void Reviewed_apply_clears_the_underlay_and_the_score_gains_its_finding()
     {
-        var records = new[]
-        {
-            new DuplicateMarkRecord { ElementId = 1, Category = "Doors", Mark = "D-01" },
-            new DuplicateMarkRecord { ElementId = 2, Category = "Doors", Mark = " D-01 " },
-            new DuplicateMarkRecord { ElementId = 3, Category = "Windows", Mark = "D-01" },
-            new DuplicateMarkRecord { ElementId = 4, Category = "Doors", Mark = "" },
-            new DuplicateMarkRecord { ElementId = 5, Category = "Doors", Mark = "" },
-        };
+        var (doc, ctx) = Build();
+        var studio = new AiQcCheckerStudio();
+        var underlay = Underlaid(doc).get_Parameter(BuiltInParameter.VIEW_UNDERLAY_BOTTOM_ID)!;
+        studio.ExecuteStudioAction(ctx, "run_offline_qc", new Dictionary<string, object?>());
 
-        var groups = QcRulesCore.EvaluateDuplicateMarksRule(records).Violations;
+        string preview = studio.ExecuteStudioAction(ctx, "remediate_dryrun", new Dictionary<string, object?>());
+        Assert.True(underlay.AsElementId().Value > 0);
+        string page = studio.ExecuteStudioAction(ctx, "apply_dryrun", new Dictionary<string, object?>());
 
-        var group = Assert.Single(groups);
-        Assert.Equal(new long[] { 1, 2 }, group.ElementIds.OrderBy(v => v));
+        Assert.True(underlay.AsElementId().Value <= 0);
+        Assert.DoesNotContain(Findings(page), f => f.Rule == "QC-VIEW-UNDERLAY");
+        // The cleared underlay was a Medium finding: 5 points back.
+        Assert.Equal(Score(preview) + 5, Score(page));
     }
 
     [Fact]
-    public void Ai_review_through_the_gemini_stand_in_flags_the_placeholder_note()
+    public void Ai_review_keeps_the_answers_findings_on_the_notes_the_view_sent()
     {
         int port = FreePort();
         using var server = Veltavex.Stubs.GeminiServer.Start(port);
@@ -73,21 +86,29 @@ public class AiQcCheckerTests
         Environment.SetEnvironmentVariable("VELTAVEX_GEMINI_BASE_URL", $"http://127.0.0.1:{port}");
         try
         {
+            var (doc, _) = Build();
+            TextNote placeholder;
+            using (var t = new Transaction(doc, "notes"))
+            {
+                t.Start();
+                var type = new FilteredElementCollector(doc).OfClass(typeof(TextNoteType)).FirstElementId();
+                placeholder = TextNote.Create(doc, doc.ActiveView.Id, new XYZ(1, 1, 0), "TBD - confirm level", type);
+                TextNote.Create(doc, doc.ActiveView.Id, new XYZ(5, 1, 0), "LEVEL 1 PLAN", type);
+                t.Commit();
+            }
+            var context = AiQcCheckerService.BuildQcContext(doc, doc.ActiveView, "Check notes.");
+            var (image, mime) = AiQcCheckerService.CaptureDrawing(doc, doc.ActiveView, false);
             var models = GeminiClient.FetchAvailableModelsDetailed("test-key");
             Assert.False(models.UsedFallback, models.ErrorMessage);
-            var annotations = new List<Dictionary<string, object?>>
-            {
-                new() { ["id"] = 41L, ["category"] = "Text Notes", ["text"] = "TBD - confirm level" },
-                new() { ["id"] = 42L, ["category"] = "Text Notes", ["text"] = "LEVEL 1 PLAN" },
-            };
-            string prompt = QcRulesCore.BuildQcPrompt("Level 1", "FloorPlan", "Check notes.", QcRulesCore.TrimAnnotationItemsToByteBudget(annotations, 4096).Json, 2, 0);
-            string png = "iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mP8/5+hHgAHggJ/PchI7wAAAABJRU5ErkJggg==";
 
-            var reply = new GeminiClient("test-key", models.Models[0], 10).AnalyzeImage(png, prompt);
-            var review = QcRulesCore.ValidateQc(reply, new long[] { 41, 42 });
+            var reply = new GeminiClient("test-key", models.Models[0], 10).AnalyzeImage(image, context.Prompt, mime);
+            var review = QcRulesCore.ValidateQc(reply, context.MappedIds);
 
             var issue = Assert.Single(review.Issues);
-            Assert.Equal(41L, issue.ElementId);
+            Assert.Equal(((long?)placeholder.Id.Value, "AI-VISION-QC", "Gemini AI"), (issue.ElementId, issue.RuleId, issue.Source));
+            Assert.Equal(new[] { placeholder.Id.Value }, review.SelectableElementIds);
+            // An answer that names an element the prompt did not carry is refused whole.
+            Assert.Throws<ArgumentException>(() => QcRulesCore.ValidateQc(reply, context.MappedIds.Where(id => id != placeholder.Id.Value)));
         }
         finally
         {

@@ -207,6 +207,60 @@ public class EnterpriseBimAuditorTests
     }
 
     [Fact]
+    public void Each_profile_the_page_offers_runs_its_engines()
+    {
+        var m = Build();
+        var offered = System.Text.RegularExpressions.Regex.Matches(m.Studio.RenderInitialHtml(m.Ctx), "triggerRevitAction\\('run_bep_profile','','([A-Z0-9_]+)'\\)").Select(x => x.Groups[1].Value).ToList();
+        Assert.Contains("SUSTAINABILITY_ESG", offered);
+
+        foreach (var id in offered)
+        {
+            var reply = Run(m, "run_bep_profile", new() { ["ids"] = "", ["extra"] = id });
+
+            Assert.True(reply.GetProperty("ok").GetBoolean(), id + ": " + reply.GetProperty("message").GetString());
+            var engines = (List<string>)((Dictionary<string, object?>)EnterpriseStudio.BuildPresetProfiles()[id]!)["engine_ids"]!;
+            Assert.NotEmpty(engines);
+            Assert.Subset(m.Session.ExecutedEngineIds, engines.Where(e => !EnterpriseSuiteCatalog.IsHeavySheetViewportEngine(e)).ToHashSet());
+        }
+    }
+
+    [Fact]
+    public void Dry_run_of_the_visibility_engine_plans_the_view_hiding_walls()
+    {
+        var m = Build();
+        var walls = Category.GetCategory(m.Doc, BuiltInCategory.OST_Walls)!.Id;
+        ViewPlan plan;
+        using (var t = new Transaction(m.Doc, "hide walls"))
+        {
+            t.Start();
+            plan = new ViewPlan(m.Doc, ViewType.FloorPlan, "Plan", new FilteredElementCollector(m.Doc).OfClass(typeof(Level)).First().Id);
+            plan.SetCategoryHidden(walls, true);
+            t.Commit();
+        }
+
+        var reply = Run(m, "dryrun_engine", new() { ["ids"] = "", ["extra"] = "category_visibility_audit" });
+
+        Assert.True(reply.GetProperty("ok").GetBoolean(), reply.GetProperty("message").GetString());
+        var step = reply.GetProperty("dry_run_steps")[0];
+        Assert.Equal(1, step.GetProperty("count").GetInt32());
+        Assert.Equal(plan.Id.Value.ToString(), step.GetProperty("sample_ids").GetString());
+        Assert.True(plan.GetCategoryHidden(walls));
+    }
+
+    [Fact]
+    public void Engines_are_scored_by_the_score_they_report()
+    {
+        var m = Build();
+        foreach (var (engine, key) in new[] { ("offline_qc_rules", "qc_score"), ("master_bim_coordinator", "master_score"), ("parameter_matrix_audit", "completeness_score") })
+        {
+            var reply = Run(m, "run_engine", new() { ["ids"] = "", ["extra"] = engine });
+
+            var raw = (IDictionary<string, object>)m.Session.Results[engine]["raw_report"];
+            Assert.Equal(Math.Round(Convert.ToDouble(raw[key]), 1), reply.GetProperty("score").GetDouble());
+        }
+    }
+
+    [Fact]
     public void Unknown_actions_and_profiles_answer_with_an_error()
     {
         var m = Build();

@@ -68,6 +68,17 @@ public class LineLengthTests
     }
 
     [Fact]
+    public void The_reloaded_page_keeps_the_options_panel_its_buttons_read()
+    {
+        var m = Build();
+
+        var page = Run(m, "recalculate", new() { ["unit_mode"] = "m" }).GetProperty("reload_html").GetString()!;
+
+        Assert.Matches("<select id='ll-styles' multiple>.*<option value='Thin'>", page);
+        Assert.Contains("function llDeckPayload()", page);
+    }
+
+    [Fact]
     public void Select_lines_selects_only_the_chosen_style()
     {
         var m = Build();

@@ -144,6 +144,26 @@ public class LogoToVectorTests
     }
 
     [Fact]
+    public void An_O_keeps_its_counter_as_a_hole_in_its_region()
+    {
+        UseVTracerStandIn();
+        const int n = 40;
+        var bgra = new byte[n * n * 4];
+        for (int k = 0; k < n * n; k++)
+        {
+            int x = k % n, y = k / n;
+            // A black square (8..31) with a white counter (16..23) on a white ground.
+            byte v = x is >= 8 and < 32 && y is >= 8 and < 32 && !(x is >= 16 and < 24 && y is >= 16 and < 24) ? (byte)0 : (byte)255;
+            bgra[k * 4] = bgra[k * 4 + 1] = bgra[k * 4 + 2] = v; bgra[k * 4 + 3] = 255;
+        }
+
+        var doc = LogoToVectorRules.VectorizeRaster(LogoToVectorRules.EncodePng(n, n, bgra), new LogoToVectorOptions { TargetWidthMm = 40 });
+
+        var region = Assert.Single(Assert.Single(doc.Layers).Regions);
+        Assert.Single(region.HoleLoops);
+    }
+
+    [Fact]
     public void Png_pixels_survive_an_encode_decode_round_trip_and_other_bytes_are_refused()
     {
         var png = LogoPng();

@@ -61,6 +61,32 @@ public class ModelHealthAuditorTests
     }
 
     [Fact]
+    public void Preflight_underlay_gate_blocks_the_plan_showing_an_underlay()
+    {
+        var m = Build();
+        var level2 = new FilteredElementCollector(m.Doc).OfClass(typeof(ViewPlan)).Single(v => v.Name == "Level 2");
+
+        Run(m, "refresh", new());
+
+        var gate = ModelHealthSession.Rows(m.Session.Preflight["gates"]).Single(g => ModelHealthSession.Text(g, "gate_id") == "plan_underlays");
+        Assert.Equal("Blocked", ModelHealthSession.Text(gate, "status"));
+        Assert.Equal(new[] { level2.Id.Value }, ModelHealthSession.IdsFrom(gate["element_ids"]));
+    }
+
+    [Fact]
+    public void Health_panel_shows_the_pillars_the_score_is_made_of()
+    {
+        var m = Build();
+
+        var html = Run(m, "refresh", new()).GetProperty("reload_html").GetString()!;
+
+        var shown = System.Text.RegularExpressions.Regex.Matches(html, "mh-pillar-head\"><span>[^<]*</span><span style=\"color:[^;]*;\">([0-9.]+)</span>").Select(x => x.Groups[1].Value);
+        var pillars = (IDictionary<string, object>)m.Session.Scorecard["pillar_scores"];
+        Assert.Equal(pillars.Values.Select(v => Convert.ToDouble(v).ToString("0.0", System.Globalization.CultureInfo.InvariantCulture)), shown);
+        Assert.Contains(pillars.Values, v => Convert.ToDouble(v) < 100);
+    }
+
+    [Fact]
     public void Dry_run_lists_the_reviewed_fixes_and_leaves_the_model_unchanged()
     {
         var m = Build();

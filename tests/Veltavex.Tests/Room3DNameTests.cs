@@ -9,12 +9,12 @@ namespace Veltavex.Tests;
 
 public class Room3DNameTests
 {
-    // Two 3.8 x 4.8 m rooms on Level 1: "ofis" 101 and "Meeting" 102.
+    // Two 3.8 x 4.8 m rooms on Level 1: "Office" 101 and "Meeting" 102.
     private const string ModelJson = """
     {
       "levels": [ { "id": "L1", "name": "Level 1", "elevation": 0 } ],
       "rooms": [
-        { "id": "R1", "level": "L1", "name": "ofis", "number": "101", "height": 2800, "point": [2000, 2500],
+        { "id": "R1", "level": "L1", "name": "Office", "number": "101", "height": 2800, "point": [2000, 2500],
           "outline": [[100, 100], [3900, 100], [3900, 4900], [100, 4900]] },
         { "id": "R2", "level": "L1", "name": "Meeting", "number": "102", "height": 2800, "point": [6000, 2500],
           "outline": [[4100, 100], [7900, 100], [7900, 4900], [4100, 4900]] }
@@ -55,7 +55,7 @@ public class Room3DNameTests
         var labels = m.Labels();
         Assert.Equal(2, labels.Count);
         var office = labels.Single(l => Value(l, "Room Number") == "101");
-        Assert.Equal("ofis", Value(office, "Room Name"));
+        Assert.Equal("Office", Value(office, "Room Name"));
         Assert.Equal("18.24 m²", Value(office, "Room Area"));
         XYZ point = ((LocationPoint)office.Location!).Point;
         XYZ roomPoint = ((LocationPoint)m.Room("101").Location!).Point;

@@ -39,10 +39,10 @@ public class RoomBookTests
         public JsonElement Run() => Post("run", new() { ["selected_ids"] = new List<object> { Office.Id.Value } });
     }
 
-    private static Model Build()
+    private static Model Build(string json = ModelJson)
     {
         var app = new Autodesk.Revit.ApplicationServices.Application();
-        var doc = Autodesk.Revit.ApplicationServices.ModelFile.Read(app, ModelJson, "RoomBook");
+        var doc = Autodesk.Revit.ApplicationServices.ModelFile.Read(app, json, "RoomBook");
         var m = new Model { Doc = doc, Ctx = new ToolLaunchContext(new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) { ActiveView = doc.ActiveView } }) };
         m.Post("reset_settings");
         return m;
@@ -99,5 +99,21 @@ public class RoomBookTests
 
         Assert.Equal(1, again.GetProperty("skipped_count").GetInt32());
         Assert.Single(m.Sheets());
+    }
+
+    [Fact]
+    public void A_room_previewed_as_RB_104_is_made_as_RB_104()
+    {
+        // Offices 102 to 104 beside 101: the preview numbers all four rooms.
+        var m = Build(ModelJson.Replace("\"rooms\": [", "\"rooms\": [" + string.Concat(new[] { 2, 3, 4 }.Select(i =>
+            $"{{ \"id\": \"R{i}\", \"level\": \"L1\", \"name\": \"Office\", \"number\": \"10{i}\", \"height\": 2800, \"point\": [{i * 4000 - 2000}, 2500], " +
+            $"\"outline\": [[{i * 4000 - 3900}, 100], [{i * 4000 - 100}, 100], [{i * 4000 - 100}, 4900], [{i * 4000 - 3900}, 4900]] }},"))));
+        long room104 = new FilteredElementCollector(m.Doc).OfClass(typeof(SpatialElement)).OfType<Room>().Single(r => r.Number == "104").Id.Value;
+        var preview = m.Post("preview");
+        Assert.Equal("RB-104", preview.GetProperty("plans").EnumerateArray().Single(p => p.GetProperty("room_id").GetString() == room104.ToString()).GetProperty("sheet_number").GetString());
+
+        m.Post("run", new() { ["selected_ids"] = new List<object> { room104 } });
+
+        Assert.Equal("RB-104", m.Sheets().Single().SheetNumber);
     }
 }

@@ -10,8 +10,8 @@ namespace Veltavex.Tests;
 
 public class RoomMaterialCollectorTests
 {
-    private static Document Load([CallerFilePath] string here = "") => Autodesk.Revit.ApplicationServices.ModelFile.Load(new Autodesk.Revit.ApplicationServices.Application(),
-        Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", "RevitHost", "samples", "basic.json"));
+    private static Document Load(string sample = "basic.json", [CallerFilePath] string here = "") => Autodesk.Revit.ApplicationServices.ModelFile.Load(new Autodesk.Revit.ApplicationServices.Application(),
+        Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", "RevitHost", "samples", sample));
 
     [Fact]
     public void Write_comments_writes_each_rooms_material_summary_into_its_comments()
@@ -42,5 +42,19 @@ public class RoomMaterialCollectorTests
         // Perimeter 2 x (3.8 + 4.8) = 17.2 m, less the 0.9 m door.
         Assert.Equal("17.20", row["Skirting Gross (m)"]);
         Assert.Equal("16.30", row["Skirting Net (m)"]);
+    }
+
+    [Fact]
+    public void The_floor_under_a_room_gives_its_floor_material_and_area()
+    {
+        var doc = Load("room_finishes.json");
+        var office = new FilteredElementCollector(doc).OfClass(typeof(SpatialElement)).OfType<Room>().Single(r => r.Number == "101");
+
+        var report = RoomMaterialService.CollectReport(doc, new[] { office }, includeBreakdown: true);
+
+        var row = Assert.Single((IEnumerable<IDictionary<string, object>>)report["rows"]);
+        // The generic floor under the 3.8 x 4.8 m office is concrete.
+        Assert.StartsWith("Concrete [", (string)row["Floor Materials"]);
+        Assert.Equal("18.24", row["Floor Net Area (m²)"]);
     }
 }

@@ -86,6 +86,16 @@ public class RoomParameterSynchronizerTests
     }
 
     [Fact]
+    public void The_hub_advisor_audit_leaves_the_rooms_unchanged()
+    {
+        var (doc, _, _, other) = Build();
+
+        Veltavex.Revit.Engines.RoomEngines.RunRoomParameterSynchronizer(doc, new Veltavex.Core.StudioToolCard { id = "solve.room_sync" }, """{"subAction":"run_advisor_audit"}""");
+
+        Assert.Equal("Carpet", Floor(other));
+    }
+
+    [Fact]
     public void Nothing_chosen_is_refused()
     {
         var (doc, source, same, _) = Build();

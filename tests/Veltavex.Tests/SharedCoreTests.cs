@@ -1,5 +1,7 @@
 using System.Text;
+using Autodesk.Revit.DB;
 using Veltavex.Shared.Core;
+using Veltavex.Shared.Revit;
 
 namespace Veltavex.Tests;
 
@@ -82,5 +84,21 @@ public class SharedCoreTests
         Assert.Equal("Duvar A", "\u001B[31mDuvar\u001B[0m A".ToUnicode(sanitizeColorText: true));
         Assert.Equal("Igdir-Sisli cO", "Iğdır-Şişli çÖ".ToUnicode(fallbackAscii: true));
         Assert.Equal("width", " Width ".ToUnicode(trimEnds: true, lowercase: true));
+    }
+
+    [Fact]
+    public void A_parameter_value_read_and_written_back_keeps_its_case()
+    {
+        var doc = new Autodesk.Revit.ApplicationServices.Application().NewProjectDocument("Parameters");
+        using var t = new Transaction(doc, "write");
+        t.Start();
+        var source = new Element(doc, BuiltInCategory.OST_Rooms);
+        var target = new Element(doc, BuiltInCategory.OST_Rooms);
+        source.AddParameter("Comments", StorageType.String, "Office 101");
+        target.AddParameter("Comments", StorageType.String, "");
+
+        target.SetParamValue("comments", source.GetParamString("comments"));
+
+        Assert.Equal("Office 101", target.LookupParameter("Comments")!.AsString());
     }
 }

@@ -70,8 +70,8 @@ public class TemplateControllerTests
     public void FixAll_RenamesEveryInvalidNameToItsRuleTarget()
     {
         var m = Build();
-        Run(m, "validate_all");
-        Run(m, "fix_all");
+        Run(m, "validate_all", ("strip_copy", true));
+        Run(m, "fix_all", ("strip_copy", true));
 
         Assert.Equal("DR_Door_Single", m.Door.Name);
         Assert.Equal("WAL_Basic_Wall", m.Wall.Name);
@@ -80,6 +80,30 @@ public class TemplateControllerTests
         Assert.Equal("Level 1_01", m.Plan.Name);
         Assert.Equal("WIN_Window_Double", m.Window.Name);
         Assert.Equal("Level 1", m.Level.Name);
+    }
+
+    [Fact]
+    public void FixAll_FollowsThePrefixSeparatorAndStripCopyOptions()
+    {
+        var m = Build();
+        Family casement;
+        Material paint;
+        using (var t = new Transaction(m.Doc, "coded names"))
+        {
+            t.Start();
+            casement = new Family(m.Doc, BuiltInCategory.OST_Windows, "WIN_Casement");
+            paint = new Material(m.Doc, "09_Paint_White") { MaterialClass = "Paint" };
+            t.Commit();
+        }
+        var options = new (string, object?)[] { ("naming_prefix", "PRJ"), ("prefix", "PRJ"), ("separator", "-"), ("strip_copy", false) };
+
+        Run(m, "validate_all", options);
+        Run(m, "fix_all", options);
+
+        // The code a name already carries is not repeated; the separator joins materials too; the copy suffix stays.
+        Assert.Equal("PRJ-WIN-Casement", casement.Name);
+        Assert.Equal("PRJ-09-Paint_White", paint.Name);
+        Assert.Equal("PRJ-Level 1 Copy 1", m.Plan.Name);
     }
 
     [Fact]

@@ -104,6 +104,21 @@ public class UnderlayViewPrepTests
     }
 
     [Fact]
+    public void Table_rows_give_the_page_script_the_status_in_the_fourth_cell_and_the_sheet_in_the_ninth()
+    {
+        var m = Build();
+        var audit = UnderlayViewPrepService.AuditPlanViews(m.Doc, null, false, true, out _);
+
+        var html = UnderlayViewPrepService.RenderUnderlayPrepHtmlReport(audit, lang: "en");
+
+        var row = System.Text.RegularExpressions.Regex.Match(html, "<tr class='exec-row' data-id='" + m.WithUnderlay.Id.Value + "'>(.*?)</tr>").Groups[1].Value;
+        var cells = System.Text.RegularExpressions.Regex.Matches(row, "<td>(.*?)</td>").Select(c => c.Groups[1].Value).ToList();
+        Assert.DoesNotContain("prm-row-chk", row); // the script adds the checkbox
+        Assert.Contains("warning", cells[3]);
+        Assert.Equal("Unplaced", cells[8]);
+    }
+
+    [Fact]
     public void Apply_crop_options_sets_crop_box_and_annotation_crop_on_the_checked_plans()
     {
         var m = Build();

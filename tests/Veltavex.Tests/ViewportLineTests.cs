@@ -22,7 +22,7 @@ public class ViewportLineTests
     }
 
     // Two sheets, each with one floor-plan viewport; the second sits 20 mm right of the first and
-    // its view has a crop boundary element. The first sheet is the active view.
+    // its view is cropped (Crop2: the crop boundary the tool finds in it). The first sheet is the active view.
     private static Model Build(double driftMm = 20.0)
     {
         var m = new Model();
@@ -38,10 +38,11 @@ public class ViewportLineTests
             m.Sheet2 = new ViewSheet(m.Doc, "A102", "Level 2");
             m.Vp1 = Viewport.Create(m.Doc, m.Sheet1.Id, plan1.Id, new XYZ(1.0, 0.8, 0));
             m.Vp2 = Viewport.Create(m.Doc, m.Sheet2.Id, m.Plan2.Id, new XYZ(1.0 + driftMm * Mm, 0.8, 0));
-            m.Crop2 = new Element(m.Doc, BuiltInCategory.OST_CropBoundary) { OwnerViewId = m.Plan2.Id };
+            m.Plan2.CropBoxActive = true;
             new LinePatternElement(m.Doc, "Dash");
             t.Commit();
         }
+        m.Crop2 = m.Doc.GetElement(ViewportLineService.FindCropBoundaryId(m.Doc, m.Plan2))!;
         m.Doc.ActiveView = m.Sheet1;
         var uiApp = new UIApplication(app) { ActiveUIDocument = new UIDocument(m.Doc) };
         m.Ctx = new ToolLaunchContext(uiApp);

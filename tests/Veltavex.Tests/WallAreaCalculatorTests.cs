@@ -40,6 +40,35 @@ public class WallAreaCalculatorTests
     }
 
     [Fact]
+    public void A_project_parameter_bound_to_every_wall_is_offered_and_written_on_all_walls()
+    {
+        var m = WallSampleModel.Open();
+        using (var t = new Transaction(m.Doc, "project parameter"))
+        {
+            t.Start();
+            foreach (var wall in m.Walls) wall.AddParameter("Wall Area", StorageType.Double, 0.0, SpecTypeId.Area);
+            t.Commit();
+        }
+        var studio = new WallAreaStudio();
+
+        var offered = JsonDocument.Parse(studio.ExecuteStudioAction(m.Context, "refresh_parameters", new Dictionary<string, object?> { ["scope"] = "all" })).RootElement;
+        Assert.Contains("Wall Area", offered.GetProperty("payload").GetProperty("parameter_options").GetString());
+        studio.ExecuteStudioAction(m.Context, "write_parameter", new Dictionary<string, object?> { ["scope"] = "all", ["target_param"] = "Wall Area", ["metric"] = "net", ["exact_probe"] = true });
+
+        Assert.All(m.Walls, w => Assert.True(w.LookupParameter("Wall Area")!.AsDouble() > 0));
+    }
+
+    [Fact]
+    public void The_page_lists_the_models_levels_for_the_level_scope()
+    {
+        var m = WallSampleModel.Open("rooms.json"); // Level 1 and Level 2
+
+        var page = new WallAreaStudio().RenderInitialHtml(m.Context);
+
+        Assert.Matches("<select id='waLevel'><option[^>]*>Level 1</option><option[^>]*>Level 2</option></select>", page);
+    }
+
+    [Fact]
     public void Gross_metric_measures_the_wall_with_its_inserts_removed_and_rolls_the_removal_back()
     {
         var m = Open();

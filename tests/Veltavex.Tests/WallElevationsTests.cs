@@ -34,6 +34,17 @@ public class WallElevationsTests
     }
 
     [Fact]
+    public void Room_scope_makes_four_interior_elevations_per_room_one_per_direction()
+    {
+        var m = WallSampleModel.Open("rooms.json"); // rooms 101 Office and 102 Meeting
+        Run(m, "create_views", new() { ["scope"] = "rooms" });
+
+        var names = Elevations(m).Select(v => v.Name).Where(n => n.StartsWith("IE_")).OrderBy(n => n);
+        Assert.Equal(new[] { "IE_101_Office_E", "IE_101_Office_N", "IE_101_Office_S", "IE_101_Office_W",
+            "IE_102_Meeting_E", "IE_102_Meeting_N", "IE_102_Meeting_S", "IE_102_Meeting_W" }, names);
+    }
+
+    [Fact]
     public void Preview_bounds_tests_the_views_and_rolls_them_back()
     {
         var m = WallSampleModel.Open();

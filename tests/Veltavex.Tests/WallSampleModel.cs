@@ -15,10 +15,10 @@ internal sealed class WallSampleModel
     public Document Doc = null!;
     public ToolLaunchContext Context = null!;
 
-    public static WallSampleModel Open()
+    public static WallSampleModel Open(string sample = "walls.json")
     {
         var app = new Application();
-        var m = new WallSampleModel { Doc = ModelFile.Read(app, File.ReadAllText(Sample())) };
+        var m = new WallSampleModel { Doc = ModelFile.Read(app, File.ReadAllText(Sample(sample))) };
         var uiDoc = new UIDocument(m.Doc) { ActiveView = m.Doc.ActiveView };
         m.Context = new ToolLaunchContext(new UIApplication(app) { ActiveUIDocument = uiDoc });
         return m;
@@ -30,6 +30,6 @@ internal sealed class WallSampleModel
         new FilteredElementCollector(Doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Single(f => (f.Host as Wall) is Wall w && Mark(w) == mark);
     public static string Mark(Element e) => e.get_Parameter(BuiltInParameter.ALL_MODEL_MARK)?.AsString() ?? string.Empty;
 
-    private static string Sample([CallerFilePath] string here = "") =>
-        Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", "RevitHost", "samples", "walls.json");
+    private static string Sample(string sample, [CallerFilePath] string here = "") =>
+        Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", "RevitHost", "samples", sample);
 }

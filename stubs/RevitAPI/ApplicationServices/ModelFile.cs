@@ -9,13 +9,16 @@
 //   materials     [{id, name, class, color: [r,g,b]}]
 //   wall_types    [{id, name, kind: Basic|Curtain|Stacked, function: 0..5, layers: [{width, material, function}]}]
 //   floor_types   [{id, name, layers}]            text_note_types [{id, name, size}]   dimension_types [{id, name}]
-//   family_types  [{id, category: "Doors" (or OST_Doors), family, name, parameters}]      (doors, windows, furniture, title blocks, ...)
+//   family_types  [{id, category: "Doors" (or OST_Doors), family, name, parameters, instance_parameters}]      (doors, windows, furniture, title blocks, ...)
+//                 (instance_parameters {"<name or BUILT_IN_PARAMETER>": "length|area|...|string"}: what each instance placed from the family carries)
+//   fill_patterns [{id, name, target: Drafting|Model}]  (a name holding "Solid" is the solid fill)   filled_region_types [{id, name, pattern, color: [r,g,b]}]
 //   walls         [{id, type, level, start, end, height, base_offset, flipped, top_level, parameters}]
 //   floors        [{id, type, level, outline: [points], parameters}]
 //   rooms         [{id, level, name, number, point, outline: [points], holes: [[points]], height, parameters}]
 //   instances     [{id, type, level, host, location, rotation (degrees), from_room, to_room, parameters}]   ("doors" and "windows" are read the same way)
 //   views         [{id, type: FloorPlan|CeilingPlan|Section|Elevation|ThreeD|DraftingView|Legend|Schedule, name, level, scale, template, view_template, detail_level, crop: [min, max], active}]
 //   sheets        [{id, number, name, title_block, viewports: [{id, view, center}], parameters}]     (sheet coordinates in length_unit, on paper)
+//   images        [{id, view (a view or sheet), path (a PNG, relative to the model file), center, width (the height follows the pixels)}]
 //   dimensions    [{id, view, references: [ids], line: [start, end], type}]
 //   text_notes    [{id, view, text, position, width, type}]
 //   lines         [{id, view (detail line; none for a model line), start, end, style}]
@@ -107,6 +110,13 @@ public static class ModelFile
             foreach (var o in Items("floor_types")) { var type = new FloorType(doc, Str(o, "name") ?? "Floor"); Layers(o, type); Name(o, type); Params(o, type); }
             foreach (var o in Items("text_note_types")) { var type = new TextNoteType(doc, Str(o, "name") ?? "Text"); if (o["size"] is JsonNode s) type.get_Parameter(BuiltInParameter.TEXT_SIZE)!.Set(L(s)); Name(o, type); Params(o, type); }
             foreach (var o in Items("dimension_types")) { var type = new DimensionType(doc, Str(o, "name") ?? "Linear"); Name(o, type); Params(o, type); }
+            foreach (var o in Items("fill_patterns")) { var pattern = new FillPatternElement(doc, Str(o, "name") ?? "<Solid fill>", Enum.Parse<FillPatternTarget>(Str(o, "target") ?? "Drafting")); Name(o, pattern); Params(o, pattern); }
+            foreach (var o in Items("filled_region_types"))
+            {
+                var type = new FilledRegionType(doc, Str(o, "name") ?? "Filled Region") { ForegroundPatternId = Ref<FillPatternElement>(o, "pattern")?.Id ?? ElementId.InvalidElementId };
+                if (o["color"] is JsonArray c) type.ForegroundPatternColor = new Color(c[0]!.GetValue<byte>(), c[1]!.GetValue<byte>(), c[2]!.GetValue<byte>());
+                Name(o, type); Params(o, type);
+            }
             foreach (var o in Items("family_types"))
             {
                 string categoryName = Str(o, "category") ?? "GenericModel";
@@ -114,6 +124,8 @@ public static class ModelFile
                 string familyName = Str(o, "family") ?? categoryName;
                 var family = new FilteredElementCollector(doc).OfClass(typeof(Family)).Cast<Family>().FirstOrDefault(f => f.Name == familyName) ?? new Family(doc, category, familyName);
                 var symbol = new FamilySymbol(doc, category, Str(o, "name") ?? familyName) { Family = family };
+                foreach (var (key, kind) in o["instance_parameters"] as JsonObject ?? new JsonObject())
+                    if (Spec(kind?.ToString()) is { } spec) family.InstanceParameters.Add((key, spec.Item1, spec.Item2));
                 Name(o, symbol); Params(o, symbol);
             }
 
@@ -194,6 +206,16 @@ public static class ModelFile
                     Name(v, viewport);
                 }
                 if (o["active"]?.GetValue<bool>() == true) doc.ActiveView = sheet;
+            }
+            foreach (var o in Items("images"))
+            {
+                string file = Path.Combine(Path.GetDirectoryName(doc.PathName) ?? string.Empty, Str(o, "path") ?? string.Empty);
+                byte[] png = File.ReadAllBytes(file);
+                // A PNG's pixel width and height are the IHDR chunk's first two big-endian numbers.
+                int wide = (png[16] << 24) | (png[17] << 16) | (png[18] << 8) | png[19], high = (png[20] << 24) | (png[21] << 16) | (png[22] << 8) | png[23];
+                double width = L(o["width"], wide / 304.8);
+                var image = new ImageInstance(doc, Ref<View>(o, "view")!, new ImageType(doc, file, wide, high), P(o["center"]), width, width * high / wide);
+                Name(o, image); Params(o, image);
             }
             foreach (var o in Items("dimensions"))
             {
@@ -295,19 +317,10 @@ public static class ModelFile
                 Parameter? p = builtIn ? e.get_Parameter(bip) : e.LookupParameter(key);
                 if (p is null || readOnly)
                 {
-                    (StorageType st, ForgeTypeId? dataType) = kind switch
-                    {
-                        "length" => (StorageType.Double, SpecTypeId.Length),
-                        "area" => (StorageType.Double, SpecTypeId.Area),
-                        "volume" => (StorageType.Double, SpecTypeId.Volume),
-                        "angle" => (StorageType.Double, SpecTypeId.Angle),
-                        "integer" => (StorageType.Integer, SpecTypeId.Int),
-                        "element" => (StorageType.ElementId, (ForgeTypeId?)null),
-                        "string" => (StorageType.String, SpecTypeId.String.Text),
-                        _ => value is JsonValue jv && jv.TryGetValue(out string? _) ? (StorageType.String, SpecTypeId.String.Text)
+                    (StorageType st, ForgeTypeId? dataType) = Spec(kind) ?? (
+                        value is JsonValue jv && jv.TryGetValue(out string? _) ? (StorageType.String, SpecTypeId.String.Text)
                             : value is JsonValue jb && jb.TryGetValue(out bool _) ? (StorageType.Integer, SpecTypeId.Int)
-                            : builtIn && IsLengthName(key) ? (StorageType.Double, SpecTypeId.Length) : (StorageType.Double, SpecTypeId.Number),
-                    };
+                            : builtIn && IsLengthName(key) ? (StorageType.Double, SpecTypeId.Length) : (StorageType.Double, SpecTypeId.Number));
                     p = builtIn ? e.AddParameter(bip, st, null, dataType, readOnly) : e.AddParameter(key, st, null, dataType, readOnly);
                     SetValue(p, value, kind, force: true);
                     continue;
@@ -315,6 +328,19 @@ public static class ModelFile
                 SetValue(p, value, kind, force: false);
             }
         }
+
+        // The storage and data type a parameter's "type" names; null for none or another word.
+        private static (StorageType, ForgeTypeId?)? Spec(string? kind) => kind switch
+        {
+            "length" => (StorageType.Double, SpecTypeId.Length),
+            "area" => (StorageType.Double, SpecTypeId.Area),
+            "volume" => (StorageType.Double, SpecTypeId.Volume),
+            "angle" => (StorageType.Double, SpecTypeId.Angle),
+            "integer" => (StorageType.Integer, SpecTypeId.Int),
+            "element" => (StorageType.ElementId, (ForgeTypeId?)null),
+            "string" => (StorageType.String, SpecTypeId.String.Text),
+            _ => null,
+        };
 
         private static bool IsLengthName(string key) =>
             key.Contains("HEIGHT") || key.Contains("WIDTH") || key.Contains("OFFSET") || key.Contains("THICKNESS") || key.Contains("LENGTH") || key.Contains("ELEVATION");

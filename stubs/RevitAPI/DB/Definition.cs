@@ -19,11 +19,13 @@ public abstract class Definition : APIObject
 public class InternalDefinition : Definition
 {
     private static long nextSharedId = 900000;
+    // One project parameter (by name) is one definition id on every element it is bound to.
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<string, long> projectIds = new();
 
     public InternalDefinition(string name, BuiltInParameter builtInParameter, ForgeTypeId? dataType = null) : base(name, dataType)
     {
         BuiltInParameter = builtInParameter;
-        Id = builtInParameter != BuiltInParameter.INVALID ? new ElementId(builtInParameter) : new ElementId(Interlocked.Increment(ref nextSharedId));
+        Id = builtInParameter != BuiltInParameter.INVALID ? new ElementId(builtInParameter) : new ElementId(projectIds.GetOrAdd(name, _ => Interlocked.Increment(ref nextSharedId)));
     }
 
     public BuiltInParameter BuiltInParameter { get; }

@@ -233,7 +233,7 @@ public class Document : APIObject
         var parameters = (root["parameters"] as System.Text.Json.Nodes.JsonArray ?? new()).Select(p => (Name: p!["name"]!.ToString(), Type: p["type"]?.ToString() switch
             { "length" or "number" => StorageType.Double, "integer" => StorageType.Integer, _ => StorageType.String }, Instance: p["instance"]?.GetValue<bool>() ?? true)).ToList();
         family = new Family(this, category, name);
-        family.InstanceParameters.AddRange(parameters.Where(p => p.Instance).Select(p => (p.Name, p.Type)));
+        family.InstanceParameters.AddRange(parameters.Where(p => p.Instance).Select(p => (p.Name, p.Type, (ForgeTypeId?)null)));
         foreach (string typeName in (root["types"] as System.Text.Json.Nodes.JsonArray ?? new()).Select(n => n!.ToString()))
         {
             var symbol = new FamilySymbol(this, category, typeName) { Family = family };

@@ -30,7 +30,7 @@ public class ElementType : Element
         return copy;
     }
 
-    private static void CopyValue(Parameter from, Parameter to)
+    internal static void CopyValue(Parameter from, Parameter to)
     {
         switch (from.StorageType)
         {
@@ -51,8 +51,8 @@ public class Family : Element
     }
 
     public Category FamilyCategory { get; set; }
-    // The instance parameters each placed instance of the family gets (from a loaded family file).
-    internal List<(string Name, StorageType Type)> InstanceParameters { get; } = new();
+    // The instance parameters each placed instance of the family gets (from a loaded family file or a model file's family type).
+    internal List<(string Name, StorageType Type, ForgeTypeId? DataType)> InstanceParameters { get; } = new();
     public bool IsInPlace { get; set; }
     public bool IsEditable => !IsInPlace;
 

@@ -23,11 +23,11 @@ public class ElevationMarker : Element
     public bool HasElevations() => CurrentViewCount > 0;
     public bool IsAvailableIndex(int index) => index >= 0 && index < 4 && (views[index] is null || Document.GetElement(views[index]!) is null);
 
-    // Index 0 looks toward -X (east elevation seen from the west, as a marker's left arrow), then turning clockwise by quarter turns.
+    // Index 0 to 3 give the views whose ViewDirection (toward the viewer) points W, N, E, S, turning clockwise by quarter turns.
     public ViewSection CreateElevation(Document document, ElementId viewPlanId, int index)
     {
         if (!IsAvailableIndex(index)) throw new Autodesk.Revit.Exceptions.ArgumentException("The index is not available on this marker.");
-        double angle = Math.PI - index * Math.PI / 2;
+        double angle = -index * Math.PI / 2;
         XYZ toward = new XYZ(Math.Cos(angle), Math.Sin(angle), 0);
         var view = new ViewSection(document, ViewType.Elevation, "Elevation " + (CurrentViewCount + 1) + " - " + "abcd"[index])
         {

@@ -16,7 +16,9 @@ namespace Autodesk.Revit.DB
             LevelId = levelId;
             Location = new LocationPoint(point);
             AddComputedParameter(BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM, StorageType.ElementId, () => GetTypeId());
-            foreach (var (name, type) in symbol.Family?.InstanceParameters ?? new()) AddParameter(name, type, type == StorageType.String ? string.Empty : 0);
+            foreach (var (name, type, dataType) in symbol.Family?.InstanceParameters ?? new())
+                if (Enum.TryParse(name, out BuiltInParameter bip) && bip != BuiltInParameter.INVALID) AddParameter(bip, type, type == StorageType.String ? string.Empty : 0, dataType);
+                else AddParameter(name, type, type == StorageType.String ? string.Empty : 0, dataType);
             // Every placed family carries the instance Mark and Comments, as in Revit.
             AddParameter(BuiltInParameter.ALL_MODEL_MARK, StorageType.String, string.Empty);
             AddParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, string.Empty);
@@ -74,6 +76,15 @@ namespace Autodesk.Revit.DB
 
         protected override double ModelHeight() =>
             Symbol?.get_Parameter(BuiltInParameter.WINDOW_HEIGHT)?.AsDouble() ?? get_Parameter(BuiltInParameter.WINDOW_HEIGHT)?.AsDouble() ?? 0.0;
+
+        // An instance with a sill height stands on it: its extent rises from its level plus the sill, not from its point.
+        protected override BoundingBoxXYZ? ComputeBoundingBox()
+        {
+            BoundingBoxXYZ? box = base.ComputeBoundingBox();
+            if (box is null || Location is not LocationPoint lp || get_Parameter(BuiltInParameter.INSTANCE_SILL_HEIGHT_PARAM) is not Parameter sill) return box;
+            XYZ up = new XYZ(0, 0, ((Document.GetElement(LevelId) as Level)?.Elevation ?? 0.0) + sill.AsDouble() - lp.Point.Z);
+            return new BoundingBoxXYZ { Min = box.Min + up, Max = box.Max + up };
+        }
     }
 
     public class MEPModel : APIObject

@@ -79,7 +79,17 @@ public class View : Element
     public ElementId ViewTemplateId { get => viewTemplateId; set => Change(ref viewTemplateId, value, v => viewTemplateId = v); }
     public ViewDetailLevel DetailLevel { get => detailLevel; set => Change(ref detailLevel, value, v => detailLevel = v); }
     public DisplayStyle DisplayStyle { get => displayStyle; set => Change(ref displayStyle, value, v => displayStyle = v); }
-    public bool CropBoxActive { get => cropBoxActive; set => Change(ref cropBoxActive, value, v => cropBoxActive = v); }
+    // A cropped view has its crop region element (owned by the view), as Revit draws it.
+    public bool CropBoxActive
+    {
+        get => cropBoxActive;
+        set
+        {
+            Change(ref cropBoxActive, value, v => cropBoxActive = v);
+            if (value && !Document.AllElements.Any(e => e.OwnerViewId == Id && e.Category?.Id.Value == (long)BuiltInCategory.OST_CropBoundary))
+                new Element(Document, BuiltInCategory.OST_CropBoundary) { OwnerViewId = Id };
+        }
+    }
     public bool CropBoxVisible { get => cropBoxVisible; set => Change(ref cropBoxVisible, value, v => cropBoxVisible = v); }
     public BoundingBoxXYZ? CropBox { get => cropBox ?? ModelExtents(); set => Change(ref cropBox, value, v => cropBox = v); }
     public virtual Level? GenLevel => null;
@@ -182,8 +192,13 @@ public class View : Element
         View copy = CreateCopy();
         copy.Name = Name + " Copy 1";
         copy.scale = scale; copy.detailLevel = detailLevel; copy.displayStyle = displayStyle; copy.viewTemplateId = viewTemplateId;
-        copy.cropBox = cropBox; copy.cropBoxActive = cropBoxActive; copy.ViewDirection = ViewDirection; copy.UpDirection = UpDirection; copy.Origin = Origin;
+        copy.cropBox = cropBox; copy.CropBoxActive = cropBoxActive; copy.ViewDirection = ViewDirection; copy.UpDirection = UpDirection; copy.Origin = Origin;
         copy.hiddenCategories.UnionWith(hiddenCategories);
+        // The copy holds the view's parameters (its underlay, ...) with their values.
+        foreach (Parameter p in Parameters.Where(p => !p.IsReadOnly))
+            ElementType.CopyValue(p, p.Definition is InternalDefinition { BuiltInParameter: not BuiltInParameter.INVALID } d
+                ? copy.AddParameter(d.BuiltInParameter, p.StorageType, null, p.Definition.GetDataType())
+                : copy.AddParameter(p.Definition.Name, p.StorageType, null, p.Definition.GetDataType()));
         return copy.Id;
     }
 

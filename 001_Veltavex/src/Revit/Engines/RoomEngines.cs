@@ -1101,8 +1101,8 @@ namespace Veltavex.Revit.Engines
         /// Room Parameter Synchronizer — copies the chosen parameters from a reference room to the
         /// rooms similar to it: same name (use_type_filter), area within area_tolerance % of the
         /// reference (use_area_filter), same level (use_level_filter). Without a chosen reference,
-        /// each room name's reference is the room with the most filled values. "find_similar",
-        /// "audit" and "preview" only report.
+        /// each room name's reference is the room with the most filled values. Only "run" writes;
+        /// every other action only reports.
         /// </summary>
         public static ToolExecutionReport RunRoomParameterSynchronizer(Document doc, StudioToolCard tool, string argument = null)
         {
@@ -1115,7 +1115,7 @@ namespace Veltavex.Revit.Engines
             bool sameLevel = payload.GetBool("use_level_filter", false);
             var syncParams = payload.GetList("sync_params").Where(p => p != "__NONE__").ToList();
             if (syncParams.Count == 0) syncParams = new List<string> { "Floor Finish", "Wall Finish", "Ceiling Finish", "Base Finish", "Department", "Comments" };
-            bool isPreview = payload.subAction is "find_similar" or "audit" or "preview";
+            bool isPreview = !string.Equals(payload.subAction, "run", StringComparison.OrdinalIgnoreCase);
 
             var rooms = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Rooms).WhereElementIsNotElementType().ToElements()
                 .Where(r => GetParamDouble(r, BuiltInParameter.ROOM_AREA) > 0).ToList();

@@ -496,7 +496,7 @@ public static class Parameters
                         {
                             return fallback;
                         }
-                        return TurkishText.ToUnicode(text, lowercase: true);
+                        return TurkishText.ToUnicode(text);
                     }
                 case StorageType.Integer:
                     {
@@ -505,7 +505,7 @@ public static class Parameters
                         var text = param.AsValueString();
                         if (!string.IsNullOrEmpty(text))
                         {
-                            return TurkishText.ToUnicode(text, lowercase: true);
+                            return TurkishText.ToUnicode(text);
                         }
                         return param.AsInteger().ToString(CultureInfo.InvariantCulture);
                     }
@@ -514,7 +514,7 @@ public static class Parameters
                         var text = param.AsValueString();
                         if (!string.IsNullOrEmpty(text))
                         {
-                            return TurkishText.ToUnicode(text, lowercase: true);
+                            return TurkishText.ToUnicode(text);
                         }
                         // Raw doubles use invariant "G" format, so 1.5 prints as "1.5" whatever
                         // the user culture.
@@ -525,7 +525,7 @@ public static class Parameters
                         var text = param.AsValueString();
                         if (!string.IsNullOrEmpty(text))
                         {
-                            return TurkishText.ToUnicode(text, lowercase: true);
+                            return TurkishText.ToUnicode(text);
                         }
                         var id = param.AsElementId();
                         // An invalid or null id shows as the fallback, not as a number.
@@ -568,7 +568,7 @@ public static class Parameters
                 {
                     return fallback;
                 }
-                return TurkishText.ToUnicode(text, lowercase: true);
+                return TurkishText.ToUnicode(text);
             }
             return GetParameterDisplayText(param, fallback);
         }
@@ -781,9 +781,9 @@ public static class Parameters
             {
                 case StorageType.String:
                     {
-                        // Strings are stored normalised and lowercased; null is stored as empty
+                        // Strings are stored as given; null is stored as empty
                         // text.
-                        var text = value == null ? string.Empty : TurkishText.ToUnicode(value, lowercase: true);
+                        var text = value == null ? string.Empty : TurkishText.ToUnicode(value);
                         return param.Set(text);
                     }
                 case StorageType.Integer:

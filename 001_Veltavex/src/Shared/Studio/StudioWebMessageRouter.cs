@@ -11,11 +11,13 @@ namespace Veltavex.Shared.Studio
     /// Routes what a studio page posts to its tool handler, without WPF, so that
     /// StudioWebViewWindow, the example host and the tests share it:
     /// {action:'studio_action', tool, sub_action, payload, callback?},
-    /// {cmd:'tool_action', sub_action, payload, callback?}, {cmd:'open_classic'},
+    /// {cmd:'tool_action', sub_action, payload, callback?} (without payload, the message's own
+    /// other keys are the payload), {cmd:'open_classic'}, the master guide's {cmd:'launch_tool', toolId},
     /// the credential messages, and veltavex:// or revit:// links. A handler runs on the Revit
     /// thread (ctx.InvokeOnRevit) and its JSON reply goes back to the page through
     /// StudioRouter.BuildWebViewJsCallbackScript; a reply's "script" is run and its
-    /// "reload_html" replaces the page.
+    /// "reload_html" (or a reply that is itself a page) replaces the page. A message naming another
+    /// tool, and launch_tool, pass AccessControl for that tool first, as the ribbon does.
     /// </summary>
     public sealed class StudioWebMessageRouter
     {
@@ -75,8 +77,15 @@ namespace Veltavex.Shared.Studio
                 case "tool_action":
                 case "studio_action":
                     Dispatch(Text(msg, "tool"), Text(msg, "sub_action"),
-                        msg.TryGetValue("payload", out var payload) ? payload as IDictionary<string, object> : null,
+                        msg.TryGetValue("payload", out var payload) ? payload as IDictionary<string, object>
+                            : msg.Where(p => p.Key is not ("action" or "cmd" or "tool" or "sub_action" or "callback")).ToDictionary(p => p.Key, p => p.Value),
                         Text(msg, "callback"));
+                    return;
+                case "launch_tool":
+                    string toolId = Text(msg, "toolId");
+                    if (Veltavex.Core.AccessControl.IsToolAuthorized(toolId, out var refusal, null))
+                        _context.InvokeOnRevit(app => ToolRegistry.TryLaunch(toolId, app, _context.RunOnRevitThread));
+                    else Reply(Failure(refusal), Text(msg, "callback"));
                     return;
             }
         }
@@ -114,7 +123,14 @@ namespace Veltavex.Shared.Studio
             var handler = Handler;
             if (tool.Length > 0 && StudioRouter.TryGetHandler(tool, out var named) && named != null
                 && (handler == null || !string.Equals(named.ToolId, handler.ToolId, StringComparison.OrdinalIgnoreCase)))
+            {
+                if (!Veltavex.Core.AccessControl.IsToolAuthorized(tool, out var refusal, null))
+                {
+                    Reply(Failure(refusal), callback);
+                    return;
+                }
                 handler = named;
+            }
             if (handler == null) return;
             payload ??= new Dictionary<string, object>(StringComparer.Ordinal);
             _context.InvokeOnRevit(() =>
@@ -124,13 +140,15 @@ namespace Veltavex.Shared.Studio
                 {
                     reply = handler.ExecuteStudioAction(_context, string.IsNullOrEmpty(subAction) ? "run" : subAction, payload);
                 }
+                catch (ArgumentException) when (subAction == "select" && payload.TryGetValue("element_ids", out var raw) && raw is List<object> ids)
+                {
+                    // The handler takes no select (it refuses the action): the link's select sets the Revit selection itself.
+                    _context.UiDoc.Selection.SetElementIds(ids.Select(id => Ids.Create(id)).ToList());
+                    reply = Json.Dumps(new Dictionary<string, object> { ["ok"] = true, ["message"] = ids.Count + (ThemeShell.GetUiLanguage() == "en" ? " element(s) selected in Revit." : " eleman Revit'te seçildi.") });
+                }
                 catch (Exception ex)
                 {
-                    string message = Transactions.OperationFailureMessage(ex);
-                    reply = Json.Dumps(new Dictionary<string, object>
-                    {
-                        ["handled"] = true, ["ok"] = false, ["message"] = message, ["status_message_tr"] = message,
-                    });
+                    reply = Failure(Transactions.OperationFailureMessage(ex));
                 }
                 Reply(reply, callback);
             });
@@ -140,7 +158,7 @@ namespace Veltavex.Shared.Studio
         {
             object parsed;
             try { parsed = string.IsNullOrWhiteSpace(reply) ? null : Json.Parse(reply); }
-            catch (FormatException) { parsed = new Dictionary<string, object> { ["ok"] = true, ["message"] = reply }; }
+            catch (FormatException) { parsed = new Dictionary<string, object> { ["ok"] = true, [reply.TrimStart().StartsWith("<", StringComparison.Ordinal) ? "reload_html" : "message"] = reply }; }
             if (parsed is IDictionary<string, object> result)
             {
                 if (result.TryGetValue("reload_html", out var html) && html is string page && page.Length > 0)
@@ -153,6 +171,11 @@ namespace Veltavex.Shared.Studio
             }
             _executeScript(StudioRouter.BuildWebViewJsCallbackScript(callback, parsed ?? new Dictionary<string, object>()));
         }
+
+        private static string Failure(string message) => Json.Dumps(new Dictionary<string, object>
+        {
+            ["handled"] = true, ["ok"] = false, ["message"] = message, ["status_message_tr"] = message,
+        });
 
         private static string Text(IDictionary<string, object> map, string key)
             => map.TryGetValue(key, out var value) && value != null ? TurkishText.ToUnicode(value).Trim() : string.Empty;

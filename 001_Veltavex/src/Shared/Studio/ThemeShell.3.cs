@@ -14,7 +14,7 @@ namespace Veltavex.Shared.Studio
         {
             var norm = Core.UiI18n.NormalizeLang(lang ?? GetUiLanguage());
             html = InjectVeltavexBrandingIntoHtml(html ?? string.Empty);
-            if (!string.IsNullOrWhiteSpace(deckHtml) && !html.Contains("prmToolSpecificStudioDeck"))
+            if (!string.IsNullOrWhiteSpace(deckHtml) && !System.Text.RegularExpressions.Regex.IsMatch(html, @"\bid\s*=\s*[""']?prmToolSpecificStudioDeck\b"))
                 html = InsertStudioDeckMarkup(html, toolKey, deckHtml);
             html = EnsureHtmlWcagA11y(InjectToolIconBadgeIfMissing(html, toolKey), norm);
             if (html.Contains("veltavex-studio-bridge")) return html;
@@ -47,7 +47,7 @@ def('__veltavexShowOperationAlert',function(state,message,percent){window.__velt
 def('__veltavexOnStudioActionResult',function(r){if(r&&(r.status_message_tr||r.message))window.__veltavexShowToast(r.status_message_tr||r.message,r.ok===false?'error':'info');});
 def('__veltavexOnCredentialResult',function(r){if(r)window.__veltavexShowToast(r.ok?(r.has_secret?'✓ '+r.masked_preview:'✓'):String(r.error||'error'),r.ok?'info':'error');});
 var bar=null,cfg=null;
-function button(b,primary){var x=document.createElement('button');x.type='button';x.textContent=b.label||b.id;x.setAttribute('data-cmd',b.id||'');x.style.cssText='margin-left:8px;padding:7px 14px;border-radius:7px;border:1px solid #2563EB;font:600 13px Segoe UI,sans-serif;cursor:pointer;'+(primary?'background:#2563EB;color:#fff':'background:#fff;color:#1D4ED8');x.onclick=function(){if(!x.disabled&&typeof b.action==='function')b.action();};return x;}
+function button(b,primary){var x=document.createElement('button');x.type='button';x.textContent=b.label||b.id;x.setAttribute('data-cmd',b.id||'');x.style.cssText='margin-left:8px;padding:7px 14px;border-radius:7px;border:1px solid #2563EB;font:600 13px Segoe UI,sans-serif;cursor:pointer;'+(primary?'background:#2563EB;color:#fff':'background:#fff;color:#1D4ED8');x.onclick=function(){var f=b.action||b.onClick;if(!x.disabled&&typeof f==='function')f();};return x;}
 def('__veltavexRegisterCommandBar',function(c){cfg=c||{};bar=el('prmCommandBar','div','position:fixed;left:0;right:0;bottom:0;z-index:10000;display:flex;align-items:center;justify-content:flex-end;padding:8px 16px;background:rgba(248,250,252,.96);border-top:1px solid #CBD5E1');if(!bar)return;bar.innerHTML='';var s=document.createElement('span');s.id='prmCommandSync';s.style.cssText='margin-right:auto;font:12px Segoe UI,sans-serif;color:#475569';bar.appendChild(s);(cfg.secondary||[]).forEach(function(b){bar.appendChild(button(b,false));});if(cfg.primary)bar.appendChild(button(cfg.primary,true));if(document.body)document.body.style.paddingBottom='56px';});
 def('__veltavexSetCommandSync',function(text,tone){var s=document.getElementById('prmCommandSync');if(s){s.textContent=String(text||'');s.style.color=tone==='error'?'#B91C1C':tone==='ready'?'#15803D':'#475569';}});
 def('__veltavexUpdateCommandBar',function(u){if(!bar||!cfg||!u)return;var p=bar.querySelector('[data-cmd=""'+((cfg.primary&&cfg.primary.id)||'')+'""]');var label=u.primaryLabel||(u.primary&&u.primary.label);var off=u.primaryDisabled!=null?u.primaryDisabled:(u.primary?u.primary.disabled:null);if(p&&label)p.textContent=label;if(p&&off!=null)p.disabled=!!off;

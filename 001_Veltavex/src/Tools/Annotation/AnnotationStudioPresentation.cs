@@ -120,11 +120,17 @@ function spCollectAdPayload(subAction){
     ai_mode: (document.getElementById('spAdAiMode') && document.getElementById('spAdAiMode').value) || 'dimension',
     ai_offset_mm: (document.getElementById('spAdAiOffsetMm') && document.getElementById('spAdAiOffsetMm').value) || '1500',
     ai_model: (document.getElementById('spAdAiModel') && document.getElementById('spAdAiModel').value) || 'gemini-2.5-flash',
-    api_key: (document.getElementById('spAdAiApiKey') && document.getElementById('spAdAiApiKey').value) || ''
+    api_key: (document.getElementById('spAdAiApiKey') && document.getElementById('spAdAiApiKey').value) || '',
+    owned_ids: Array.prototype.map.call(document.querySelectorAll('.spAdOwnedChk:checked'), function(c){ return c.value; })
   };
 }
 function spAdSend(subAction){
   var payload = spCollectAdPayload(subAction);
+  // Removing tracked dimensions asks first; the handler refuses without confirm_remove.
+  if(subAction === 'remove_owned' || subAction === 'delete_latest_run'){
+    if(!window.confirm((window.__spAdConfig || {}).lang === 'en' ? 'Remove the tracked dimensions from the model?' : 'İzlenen ölçüler modelden silinsin mi?')) return;
+    payload.confirm_remove = true;
+  }
   if(window.chrome && window.chrome.webview && window.chrome.webview.postMessage){
     window.chrome.webview.postMessage(JSON.stringify(payload));
   }
@@ -398,7 +404,7 @@ function spAdSend(subAction){
                 .Append("</div><div class=\"ad-action-group\">")
                 .Append($"<button type=\"button\" class=\"sp-deck-btn sp-deck-btn-primary\" onclick=\"spAdSend('remove_owned')\">{Svg("trash")}{E(T("Seçili İzlenenleri Kaldır", "Remove Checked Tracked"))}</button>")
                 .Append($"<button type=\"button\" class=\"sp-deck-btn\" onclick=\"spAdSend('delete_latest_run')\">{Svg("trash")}{E(T("Son Çalıştırmayı Sil", "Delete Latest Run"))}</button>")
-                .Append("</div></div></div>");
+                .Append("</div></div><div id=\"spAdOwnedRows\" class=\"ad-owned-rows\"></div></div>");
 
             // The status line is a polite live region, so screen readers announce later text
             // changes without interrupting. Client code is expected to replace its text using the

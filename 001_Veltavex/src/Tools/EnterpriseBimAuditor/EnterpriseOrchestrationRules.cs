@@ -20,7 +20,11 @@ public static class EnterpriseOrchestrationRules
         "readiness_score", "executive_score", "current_score", "overall_score", "compliance_score",
         "health_score", "overall_bep_score", "handover_score", "dfma_readiness_score", "hydronic_score",
         "lps_compliance_score", "cx_readiness_score", "facade_structural_score", "reconciliation_score",
-        "acoustics_score", "cover_compliance_score", "damper_compliance_score", "score"
+        "acoustics_score", "cover_compliance_score", "damper_compliance_score", "qc_score", "master_score", "completeness_score",
+        "qto_reliability_score", "coordination_score", "finish_readiness_score", "composition_score", "datum_integrity_score",
+        "governance_score", "annotation_quality_score", "family_hygiene_score", "chain_integrity_score", "penetration_safety_score",
+        "workset_governance_score", "visibility_governance_score", "elevation_readiness_score", "typography_score",
+        "transmittal_readiness_score", "score"
     };
 
     /// <summary>

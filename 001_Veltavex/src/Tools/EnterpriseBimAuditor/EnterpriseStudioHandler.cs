@@ -54,10 +54,23 @@ public sealed class EnterpriseStudio : IStudioToolHandler
         StudioWebViewWindow.Launch(context, new EnterpriseStudio(session, html), title, null, () => new EnterpriseWindow(context, session).ShowDialog(), true);
     }
 
-    /// <summary>The RIBA LOD stage gates the page offers, keyed as in bepProfileSelect.</summary>
-    public static Dictionary<string, object?> BuildPresetProfiles() =>
-        new[] { "LOD200", "LOD300", "LOD350", "LOD400", "LOD500" }
+    /// <summary>
+    /// The RIBA LOD stage gates and the discipline profiles the page offers, keyed as in bepProfileSelect.
+    /// A discipline profile runs a suite's engines, or those of the catalogue domains its key names.
+    /// </summary>
+    public static Dictionary<string, object?> BuildPresetProfiles()
+    {
+        var profiles = new[] { "LOD200", "LOD300", "LOD350", "LOD400", "LOD500" }
             .ToDictionary(key => key, key => (object?)Enterprise75Catalog.BuildStageGateEngineProfilesForRibaLod(key), StringComparer.Ordinal);
+        List<string> Domains(string prefix) => Enterprise75Catalog.Engines().Where(e => EnterpriseEvidence.S(e["domain"]).StartsWith(prefix, StringComparison.Ordinal)).Select(e => EnterpriseEvidence.S(e["engine_id"])).ToList();
+        foreach (var (key, title, engineIds) in new[] {
+            ("ISO19650_CDE", "ISO 19650 CDE Disiplini", EnterpriseSuiteCatalog.GetSuite(EnterpriseSuiteCatalog.SuiteBepGovernance).EngineIds.ToList()),
+            ("MEP_SYSTEMS", "MEP Sistem Koordinasyonu", EnterpriseSuiteCatalog.GetSuite(EnterpriseSuiteCatalog.SuiteMepClash).EngineIds.ToList()),
+            ("FIRE_LIFE_SAFETY", "Yangın & Can Güvenliği", Domains("sustainability_life_safety")),
+            ("SUSTAINABILITY_ESG", "Sürdürülebilirlik & ESG", Domains("sustainability_")) })
+            profiles[key] = new Dictionary<string, object?>(StringComparer.Ordinal) { ["stage"] = key, ["title_tr"] = title, ["engine_count"] = engineIds.Count, ["engine_ids"] = engineIds };
+        return profiles;
+    }
 
     /// <summary>
     /// Returns JSON in every case: ok, message, and reload_html after actions that change the
@@ -147,6 +160,7 @@ public sealed class EnterpriseStudio : IStudioToolHandler
                 case "reset_view":
                     session.Navigator.Reset(document); message = "Bu oturumun görünüm vurguları ve kesit kutusu geri alındı."; break;
                 case "open_dedicated_tool":
+                    if (!Veltavex.Core.AccessControl.IsToolAuthorized(argument, out var refusal, null)) throw new UnauthorizedAccessException(refusal);
                     if (!ToolRegistry.TryLaunch(argument, context)) throw new InvalidOperationException("Araç bulunamadı: " + argument);
                     message = "Araç açıldı: " + argument; break;
                 case "open_guide":

@@ -365,7 +365,8 @@ namespace Veltavex.Tools.LineLength
                 // Handle requested sub-action
                 if (actionName == "recalculate" || actionName == "run" || actionName == "calculate" || actionName == "refresh" || actionName == "apply")
                 {
-                    string htmlReport = LineLengthService.RenderLineLengthHtmlReport(doc, result.Results, result.TotalLength, scopeLabel, result.SkippedCount, groupMode, toleranceMm, includeDetail, includeModel, scope, unitMode, includeTJunctions, uiLang, _uiState);
+                    // The reloaded page keeps the options panel (the command deck) the first page opened with.
+                    string htmlReport = ThemeShell.EnhanceStudioHtmlForWebView(LineLengthService.RenderLineLengthHtmlReport(doc, result.Results, result.TotalLength, scopeLabel, result.SkippedCount, groupMode, toleranceMm, includeDetail, includeModel, scope, unitMode, includeTJunctions, uiLang, _uiState), ToolId, GetCommandDeckHtml(doc, uiLang), uiLang);
                     string totalLengthStr = LineLengthMath.FormatLineLengthInUnit(result.TotalLength, unitMode, ft => LineLengthService.FormatLength(doc, ft));
                     string statusMsg = L($"Çizgi metrajı güncellendi: {result.MeasuredCount} çizgi, {result.Results.Count} stil, Toplam {totalLengthStr}", $"Line BOQ updated: {result.MeasuredCount} lines, {result.Results.Count} styles, Total {totalLengthStr}");
 

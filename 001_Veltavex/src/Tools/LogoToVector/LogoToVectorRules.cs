@@ -250,11 +250,13 @@ namespace Veltavex.Tools.LogoToVector
             return a / 2;
         }
 
+        // Traced as cutout whatever hierarchy the options name: each colour region comes with its
+        // counters as holes (the loops after a path's first), as VectorizeRaster reads them.
         private static VTracerOptions ToVTracerOptions(LogoToVectorOptions o) => new VTracerOptions
         {
             Mode = o.CurveMode, FilterSpeckle = o.FilterSpeckle, ColorPrecision = o.ColorPrecision, GradientStep = o.GradientStep,
             SimplifyTolerance = o.SimplifyTolerance, MaxColors = o.MaxColors, PaletteHex = new List<string>(o.LockedPalette),
-            Adaptive = o.AdaptiveThreshold, Clustering = o.Clustering, Hierarchical = o.Hierarchical, BwThreshold = o.BwThreshold,
+            Adaptive = o.AdaptiveThreshold, Clustering = o.Clustering, Hierarchical = "cutout", BwThreshold = o.BwThreshold,
         };
 
         private static (byte r, byte g, byte b) ParseHex(string hex)

@@ -238,7 +238,7 @@ namespace Veltavex.Tools.ModelHealthAuditor
             {
                 ["weighted_health_score"] = weighted,
                 ["letter_grade"] = letter,
-                ["pillar_scores"] = pillars,
+                ["pillar_scores"] = pillars.ToDictionary(kv => kv.Key, kv => (object)kv.Value),
                 ["actionable_finding_count"] = actionable
             };
         }

@@ -45,7 +45,7 @@ namespace Veltavex.Tools.ModelHealthAuditor
             // The presence of the "views" key decides the source. Even an empty views list means
             // plan-view findings are ignored and no underlay ids are reported.
             var underlayIds = viewPrepSummary.ContainsKey("views")
-                ? ExtractElementIds(WDList(WGet(viewPrepSummary, "views")).Where(v => WTruthy(WGet(v, "underlay_active"))), "view_id")
+                ? ExtractElementIds(WDList(WGet(viewPrepSummary, "views")).Where(v => WTruthy(WGet(v, "has_active_underlay"))), "view_id")
                 : ExtractElementIds(findings.Where(f => WS(WGet(f, "category")) == "Views & Underlays" && WTruthy(WGet(f, "needs_action"))), "element_id");
             var dimIds = ExtractElementIds(WDList(WGet(dimensionSummary, "dimensions")).Where(r => WTruthy(WGet(r, "needs_action"))), "element_id");
             var refIds = ExtractElementIds(WDList(WGet(dimensionSummary, "walls")).Where(r => WTruthy(WGet(r, "needs_action"))), "element_id");

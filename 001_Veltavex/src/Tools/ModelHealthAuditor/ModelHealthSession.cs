@@ -124,7 +124,7 @@ namespace Veltavex.Tools.ModelHealthAuditor
             var uiDoc = Validate(context);
             PreflightProfile = string.IsNullOrWhiteSpace(profile) ? "standard_qa" : profile.Trim();
             if (HasScanned) Preflight = ExecutiveAuditService.RunDocumentPreflight(Document, uiDoc.ActiveView, PreflightProfile, Summary, null, ScanSheetPlacement);
-            LastStatus = "Pre-Flight profili: " + PreflightProfile + (HasScanned ? " — " + Text(Preflight, "verdict") : "");
+            LastStatus = "Pre-Flight profili: " + PreflightProfile + (HasScanned ? " — " + Text(Preflight, "readiness_grade") : "");
         }
 
         public string DashboardHtml() => ModelHealthRules.RenderInteractiveWarningDashboardHtml(HasScanned ? Intelligence : null, null, Document.Title, Scorecard, Summary, LastStatus,

@@ -29,20 +29,19 @@ namespace Veltavex.Tools.RoomBookAutopilot
             opts ??= new RoomBookOptions();
             var result = new RoomBookExecutionResultDto { DocumentKey = GetDocumentKey(doc), RequestedCount = roomIds?.Count ?? 0 };
 
+            List<RoomBookCandidate> candidates = CollectCandidates(doc);
             List<RoomBookCandidate> rooms = RoomBookRules.ValidateReviewedSelection(
                 expectedDocKey, result.DocumentKey,
                 previewFingerprints == null ? null : new Dictionary<long, string>(previewFingerprints),
-                CollectCandidates(doc), roomIds ?? new List<long>());
+                candidates, roomIds ?? new List<long>());
 
-            // The plans number the sheets as the preview did, over the reviewed rooms only.
-            var planOpts = RoomBookRules.OptionsFromDictionary(RoomBookRules.OptionsToDictionary(opts));
-            planOpts.Scope = "all_rooms";
+            // The plans number the sheets as the preview did, over all candidates; the reviewed rooms' plans are kept.
             var sheets = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().ToList();
             var sheetNames = new HashSet<string>(sheets.Select(s => s.Name ?? string.Empty), StringComparer.OrdinalIgnoreCase);
             List<RoomSheetPlanDto> plans = RoomBookRules.BuildPreviewPlansWithExistingSheets(
-                rooms, planOpts,
+                candidates, opts,
                 new HashSet<string>(sheets.Select(s => s.SheetNumber ?? string.Empty), StringComparer.OrdinalIgnoreCase),
-                sheetNames);
+                sheetNames).Where(p => rooms.Any(r => r.RoomId == p.RoomId)).ToList();
 
             var views = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().ToList();
             var templates = views.Where(v => v.IsTemplate).ToList();

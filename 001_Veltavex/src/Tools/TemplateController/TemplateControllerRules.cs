@@ -44,23 +44,24 @@ namespace Veltavex.Tools.TemplateController
         }
 
         /// <summary>Materials: [PREFIX_]NN_Description, NN the MasterFormat division of the material class.</summary>
-        public static TokenMap ValidateMasterFormat(string name, string category, string prefix, bool asciiOnly)
+        public static TokenMap ValidateMasterFormat(string name, string category, string prefix, bool asciiOnly, string separator = "_")
         {
+            var sep = string.IsNullOrEmpty(separator) ? "_" : separator;
             var folded = TransliterateTurkish(category ?? string.Empty).ToLowerInvariant();
             // The first division whose "/"-separated keywords occur in the class wins; 01 is the fallback.
             var division = Conventions.Value.Where(r => Text(r, "section") == "Materials")
                 .FirstOrDefault(r => Text(r, "description").Split('/').Any(k => k.Trim().Length > 0 && folded.Contains(TransliterateTurkish(k.Trim()).ToLowerInvariant())));
             var code = division != null ? Text(division, "code") : "01";
-            var result = Judge(name ?? string.Empty, Lead(prefix, "_", asciiOnly) + code + "_", "_", asciiOnly, true, false, "MasterFormat");
+            var result = Judge(name ?? string.Empty, Lead(prefix, sep, asciiOnly) + code + sep, sep, asciiOnly, true, false, "MasterFormat");
             result["masterformat_code"] = code;
             return result;
         }
 
-        /// <summary>Views, sheets and levels: [PREFIX_]Name, with no copy suffix; single spaces allowed.</summary>
-        public static TokenMap EvaluateFileHealthRules(string name, string prefix, string separator, bool asciiOnly)
+        /// <summary>Views, sheets and levels: [PREFIX_]Name, with no copy suffix when stripCopy; single spaces allowed.</summary>
+        public static TokenMap EvaluateFileHealthRules(string name, string prefix, string separator, bool asciiOnly, bool stripCopy = true)
         {
             var sep = string.IsNullOrEmpty(separator) ? "_" : separator;
-            return Judge(name ?? string.Empty, Lead(prefix, sep, asciiOnly), sep, asciiOnly, true, true, "ISO 19650");
+            return Judge(name ?? string.Empty, Lead(prefix, sep, asciiOnly), sep, asciiOnly, true, stripCopy, "ISO 19650");
         }
 
         private static string Lead(string prefix, string sep, bool asciiOnly)
@@ -70,15 +71,15 @@ namespace Veltavex.Tools.TemplateController
         }
 
         /// <summary>
-        /// The suggestion is the lead followed by the cleaned rest of the name; a name is valid only
-        /// when it already equals its suggestion, so a suggestion always validates on the next audit.
+        /// The suggestion is the lead followed by the cleaned rest of the name, less the lead's parts
+        /// (prefix, code) it already starts with; a name is valid only when it already equals its
+        /// suggestion, so a suggestion always validates on the next audit.
         /// </summary>
         private static TokenMap Judge(string name, string lead, string sep, bool asciiOnly, bool allowSpaces, bool stripCopy, string standard)
         {
             var core = CleanCore(stripCopy ? StripCopySuffix(name) : name, sep, asciiOnly, allowSpaces);
             var bare = lead.Length > 0 ? lead.Substring(0, lead.Length - sep.Length) : string.Empty;
-            if (lead.Length > 0 && core.StartsWith(lead, StringComparison.OrdinalIgnoreCase)) core = core.Substring(lead.Length).Trim();
-            else if (bare.Length > 0 && string.Equals(core, bare, StringComparison.OrdinalIgnoreCase)) core = string.Empty;
+            core = core.Substring(Regex.Match(core, "^" + string.Concat(bare.Split(new[] { sep }, StringSplitOptions.RemoveEmptyEntries).Select(part => "(?:" + Regex.Escape(part) + @"(?:[\s_\-.]+|$))?")), RegexOptions.IgnoreCase).Length).Trim();
             var suggested = core.Length == 0 ? bare : lead + core;
 
             var issues = new List<string>();

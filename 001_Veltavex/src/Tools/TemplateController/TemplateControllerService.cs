@@ -202,7 +202,7 @@ namespace Veltavex.Tools.TemplateController
         public static List<TokenMap> ValidateMaterialsInProject(
             RevitDoc doc, string prefix = null, bool asciiOnly = true,
             string findText = null, string replaceText = null, bool stripCopy = false, bool enforceUpper = false,
-            Action<int, int, string> progress = null, Func<bool> isCancelled = null)
+            Action<int, int, string> progress = null, Func<bool> isCancelled = null, string separator = "_")
         {
             progress?.Invoke(1, 2, "Malzeme adlandirmasi denetleniyor...");
             var rows = new List<TokenMap>();
@@ -219,7 +219,7 @@ namespace Veltavex.Tools.TemplateController
                 // rules take this class, not a Revit category.
                 var catName = string.IsNullOrWhiteSpace(mat.MaterialClass) ? "Materials" : mat.MaterialClass;
                 var targetBase = stripCopy ? TemplateControllerRules.StripCopySuffix(currentName) : currentName;
-                var result = TemplateControllerRules.ValidateMasterFormat(targetBase, catName, prefix, asciiOnly);
+                var result = TemplateControllerRules.ValidateMasterFormat(targetBase, catName, prefix, asciiOnly, separator);
                 var suggested = TemplateControllerRules.ApplyNamingTransforms(TurkishText.ToUnicode(result["suggested_name"]), currentName, findText, replaceText, stripCopy, enforceUpper, asciiOnly);
 
                 var id = Ids.SafeValue(mat.Id);
@@ -292,7 +292,7 @@ namespace Veltavex.Tools.TemplateController
                     var targetBase = stripCopy ? TemplateControllerRules.StripCopySuffix(currentName) : currentName;
                     // Views, sheets and levels share one rule set, with no category input, unlike
                     // families and materials.
-                    var result = TemplateControllerRules.EvaluateFileHealthRules(targetBase, prefix, separator, asciiOnly);
+                    var result = TemplateControllerRules.EvaluateFileHealthRules(targetBase, prefix, separator, asciiOnly, stripCopy);
                     var suggested = TemplateControllerRules.ApplyNamingTransforms(TurkishText.ToUnicode(result["suggested_name"]), currentName, findText, replaceText, stripCopy, enforceUpper, asciiOnly);
 
                     var id = Ids.SafeValue(view.Id);
@@ -338,7 +338,7 @@ namespace Veltavex.Tools.TemplateController
                     if (string.IsNullOrWhiteSpace(currentName)) continue;
 
                     var targetBase = stripCopy ? TemplateControllerRules.StripCopySuffix(currentName) : currentName;
-                    var result = TemplateControllerRules.EvaluateFileHealthRules(targetBase, prefix, separator, asciiOnly);
+                    var result = TemplateControllerRules.EvaluateFileHealthRules(targetBase, prefix, separator, asciiOnly, stripCopy);
                     var suggested = TemplateControllerRules.ApplyNamingTransforms(TurkishText.ToUnicode(result["suggested_name"]), currentName, findText, replaceText, stripCopy, enforceUpper, asciiOnly);
 
                     var id = Ids.SafeValue(level.Id);
@@ -607,7 +607,7 @@ namespace Veltavex.Tools.TemplateController
             // scan.
             var materials = catMaterials
                 ? ValidateMaterialsInProject(doc, prefix, asciiOnly, findText, replaceText, stripCopy, enforceUpper,
-                    ScaleProgress(progress, 50, 18), isCancelled)
+                    ScaleProgress(progress, 50, 18), isCancelled, separator)
                 : new List<TokenMap>();
 
             progress?.Invoke(70, 100, "Görünüm, pafta ve katlar taranıyor...");
@@ -869,7 +869,7 @@ namespace Veltavex.Tools.TemplateController
             if (doMaterials)
             {
                 progress?.Invoke(30, 100, "Geçersiz malzeme adları taranıyor...");
-                var matRows = ValidateMaterialsInProject(doc, prefix, asciiOnly, progress: ScaleProgress(progress, 30, 15));
+                var matRows = ValidateMaterialsInProject(doc, prefix, asciiOnly, progress: ScaleProgress(progress, 30, 15), separator: separator);
                 candidates.AddRange(matRows.Where(r => !(r["is_valid"] is bool b && b) && r["can_rename"] is bool cb && cb));
             }
 

@@ -395,14 +395,19 @@ public static class UnderlayViewPrepService
         {
             sb.Append("<div class='exec-kpi'><span>" + E(label) + "</span><b>" + E(summary.TryGetValue(key, out var v) ? v : 0) + "</b></div>");
         }
-        sb.Append("</div><table class='exec-table'><thead><tr><th></th><th>" + E(T("Görünüm", "View")) + "</th><th>" + E(T("Kat", "Level")) + "</th><th>" + E(T("Altlık", "Underlay"))
-            + "</th><th>" + E(T("Şablon", "Template")) + "</th><th>" + E(T("Pafta", "Sheet")) + "</th><th>" + E(T("Durum", "Status")) + "</th></tr></thead><tbody>");
+        // The page script (UnderlayViewPrepRules) adds each row's checkbox and Open button, and reads the
+        // status from the fourth cell and the sheet placement from the ninth.
+        sb.Append("</div><table class='exec-table'><thead><tr><th>" + E(T("Görünüm", "View")) + "</th><th>" + E(T("Kat", "Level")) + "</th><th>" + E(T("Altlık", "Underlay"))
+            + "</th><th>" + E(T("Durum", "Status")) + "</th><th>" + E(T("Şablon", "Template")) + "</th><th>" + E(T("Aktif Kat Duvarı", "Active Story Walls")) + "</th><th>"
+            + E(T("Yalnız Altlık Duvarı", "Underlay Only Walls")) + "</th><th>" + E(T("Öneri", "Recommended Action")) + "</th><th>" + E(T("Pafta", "Sheet")) + "</th></tr></thead><tbody>");
         foreach (var row in Views(summary))
         {
             var id = row.TryGetValue("view_id", out var vid) ? vid : null;
             var note = cleaned.Contains(Ids.SafeValue(id, -1)) ? " (" + T("temizlendi", "cleared") + ")" : string.Empty;
-            sb.Append("<tr class='exec-row'><td><input type='checkbox' class='prm-row-chk' value='" + E(id) + "'></td><td>" + E(row["view_name"]) + "</td><td>" + E(row["level_name"])
-                + "</td><td>" + E(row["underlay_base_name"]) + "</td><td>" + E(row["template_name"]) + "</td><td>" + E(row["sheet_number"]) + "</td><td>" + E(row["status_badge"]) + E(note) + "</td></tr>");
+            var sheet = PyText.Truthy(row["is_on_sheet"]) ? T("Pafta ", "Sheet ") + row["sheet_number"] : T("Paftasız", "Unplaced");
+            sb.Append("<tr class='exec-row' data-id='" + E(id) + "'><td>" + E(row["view_name"]) + "</td><td>" + E(row["level_name"]) + "</td><td>" + E(row["underlay_base_name"])
+                + "</td><td>" + E(row["severity"]) + " · " + E(row["status_badge"]) + E(note) + "</td><td>" + E(row["template_name"]) + "</td><td>" + E(row["active_story_wall_count"])
+                + "</td><td>" + E(row["underlay_only_wall_count"]) + "</td><td>" + E(row["recommended_action"]) + "</td><td>" + E(sheet) + "</td></tr>");
         }
         sb.Append("</tbody></table>");
         var created = (cleanWorkingViews ?? Enumerable.Empty<IDictionary<string, object?>>()).ToList();

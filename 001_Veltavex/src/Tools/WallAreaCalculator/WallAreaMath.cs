@@ -567,7 +567,8 @@ public static class WallAreaMath
         IDictionary<string, object> uiState = null,
         IDictionary<string, object> dryRunPlan = null,
         string displayUnit = "auto",
-        string unitMode = "m2")
+        string unitMode = "m2",
+        IEnumerable<(string Id, string Name)> levelChoices = null)
     {
         bool isEn = string.Equals((lang ?? string.Empty).Trim(), "en", StringComparison.OrdinalIgnoreCase);
         string T(string tr, string en) => isEn ? en : tr;
@@ -578,7 +579,7 @@ public static class WallAreaMath
         var sb = new StringBuilder("<!DOCTYPE html><html><head><meta charset='utf-8'/><title>")
             .Append(HtmlEscape(T("Duvar Alanı Stüdyosu", "Wall Area Studio"))).Append("</title></head><body><h1>")
             .Append(HtmlEscape(T("Duvar Alanı & BOQ Metraj", "Wall Area & BOQ Takeoff"))).Append("</h1><p>").Append(HtmlEscape(scopeLabel)).Append("</p>");
-        sb.Append(ControlsHtml(Enumerable.Empty<(string, string)>(), choices, "all", "net", selectedParamKey, displayUnit, useGrossArea, isEn));
+        sb.Append(ControlsHtml(levelChoices, choices, "all", "net", selectedParamKey, displayUnit, useGrossArea, isEn));
         sb.Append("<div class='wa-kpis'>")
           .Append(HtmlEscape(string.Format(CultureInfo.InvariantCulture, T("{0} duvar | Net: {1} | Minha: {2} | Brüt: {3}", "{0} walls | Net: {1} | Cut: {2} | Gross: {3}"),
               kpis["wall_count"], kpis["total_net_disp"], kpis["total_cut_disp"], kpis["total_gross_disp"])))

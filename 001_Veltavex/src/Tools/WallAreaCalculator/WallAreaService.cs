@@ -2738,7 +2738,8 @@ namespace Veltavex.Tools.WallAreaCalculator
                 uiState: uiState,
                 dryRunPlan: dryRunPlan,
                 displayUnit: displayUnit,
-                unitMode: unitMode);
+                unitMode: unitMode,
+                levelChoices: doc == null ? null : new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).Select(l => (Ids.Text(l.Id), l.Name)).ToList());
 
             return BrandAssetsHtml.InjectVeltavexBrandingIntoHtml(rawHtml, 24);
         }

@@ -423,7 +423,7 @@ namespace Veltavex.Tools.WallElevations
         /// <summary>
         /// Sets a rectangular crop in the wall's vertical plane. Horizontally it runs along the
         /// wall line from its midpoint. Vertically it uses the limits from ElevationCropExtents,
-        /// built from the wall height, the top offset and the four margins.
+        /// built from the wall height, the base offset and the four margins.
         /// </summary>
         private static void ApplyWallCropBox(Autodesk.Revit.DB.View elevation, Wall wall, double leftOffset, double rightOffset, double topOffset, double bottomOffset)
         {
@@ -438,9 +438,9 @@ namespace Veltavex.Tools.WallElevations
             double endA = (wallLine.GetEndPoint(0) - origin).DotProduct(right);
             double endB = (wallLine.GetEndPoint(1) - origin).DotProduct(right);
             const int WallHeightParam = (int)BuiltInParameter.WALL_USER_HEIGHT_PARAM;
-            const int WallTopOffsetParam = (int)BuiltInParameter.WALL_TOP_OFFSET;
+            const int WallBaseOffsetParam = (int)BuiltInParameter.WALL_BASE_OFFSET;
             Parameter? userHeight = wall.get_Parameter((BuiltInParameter)WallHeightParam);
-            Parameter? topOffsetParameter = wall.get_Parameter((BuiltInParameter)WallTopOffsetParam);
+            Parameter? baseOffsetParameter = wall.get_Parameter((BuiltInParameter)WallBaseOffsetParam);
             double height;
             // The user height parameter is checked first. The bounding-box fallback is reached
             // only when that parameter is missing or non-positive.
@@ -448,11 +448,11 @@ namespace Veltavex.Tools.WallElevations
                 height = userHeight.AsDouble();
             else if (!TryGetWallHeightFeet(wall, activeView: null, out height) || height <= 1.0e-6)
                 throw new InvalidOperationException("Wall height is unavailable.");
-            double wallTopOffset = topOffsetParameter is not null && topOffsetParameter.HasValue ? topOffsetParameter.AsDouble() : 0.0;
+            double wallBaseOffset = baseOffsetParameter is not null && baseOffsetParameter.HasValue ? baseOffsetParameter.AsDouble() : 0.0;
             // Min/Max are taken so the order of endA and endB does not matter. The returned tuple
             // is (left, right, bottom, top) along the tangent and the Z axis.
             var bounds = WallElevationRules.ElevationCropExtents(Math.Min(endA, endB), Math.Max(endA, endB),
-                height, wallTopOffset, leftOffset, rightOffset, topOffset, bottomOffset);
+                height, wallBaseOffset, leftOffset, rightOffset, topOffset, bottomOffset);
             // The corners go counterclockwise in the elevation plane: bottom-left, bottom-right,
             // top-right, top-left. This gives CurveLoop.Create a closed, ordered loop.
             var points = new[]

@@ -1,4 +1,4 @@
-// Stand-in for Revit's API (Autodesk.Revit.DB.SpatialElementGeometryCalculator, SpatialElementGeometryResults, SpatialElementBoundarySubface, SubfaceType, LinkElementId): a room's solid (its outline extruded to its height) and, per side face, the wall bounding it.
+// Stand-in for Revit's API (Autodesk.Revit.DB.SpatialElementGeometryCalculator, SpatialElementGeometryResults, SpatialElementBoundarySubface, SubfaceType, LinkElementId): a room's solid (its outline extruded to its height) and, per face, the wall, floor or ceiling bounding it.
 namespace Autodesk.Revit.DB;
 
 public enum SubfaceType
@@ -42,13 +42,21 @@ public class SpatialElementGeometryResults : APIObject
 
     public Solid GetGeometry() => solid;
 
-    // Side faces report the wall along their lower edge (from the room's boundary); top and bottom report none.
+    // Side faces report the wall along their lower edge (from the room's boundary); the bottom (top) face the floor (ceiling)
+    // on the room's level whose outline holds the room's point, with the material of its layer facing the room (first / last).
     public IList<SpatialElementBoundarySubface> GetBoundaryFaceInfo(Face face)
     {
         XYZ n = face.ComputeNormal(new UV(0, 0));
-        if (Math.Abs(n.Z) > 0.9)
-            return new List<SpatialElementBoundarySubface> { new(face, n.Z > 0 ? SubfaceType.Top : SubfaceType.Bottom, ElementId.InvalidElementId, null) };
         IList<XYZ> corners = face.Corners;
+        if (Math.Abs(n.Z) > 0.9)
+        {
+            XYZ at = ((LocationPoint)room.Location!).Point;
+            CeilingAndFloor? slab = new FilteredElementCollector(document).OfCategory(n.Z > 0 ? BuiltInCategory.OST_Ceilings : BuiltInCategory.OST_Floors)
+                .OfType<CeilingAndFloor>().FirstOrDefault(s => s.LevelId == room.LevelId && s.Profile.Sum(l => SpatialElement.Crossings(l.Points(), at)) % 2 == 1);
+            var layers = (document.GetElement(slab?.GetTypeId() ?? ElementId.InvalidElementId) as HostObjAttributes)?.GetCompoundStructure()?.GetLayers();
+            Face? slabFace = slab is null ? null : new PlanarFace(corners.ToList()) { MaterialElementId = (n.Z > 0 ? layers?.LastOrDefault() : layers?.FirstOrDefault())?.MaterialId ?? ElementId.InvalidElementId };
+            return new List<SpatialElementBoundarySubface> { new(face, n.Z > 0 ? SubfaceType.Top : SubfaceType.Bottom, slab?.Id ?? ElementId.InvalidElementId, slabFace) };
+        }
         XYZ mid = (corners[0] + corners[1]) / 2;
         BoundarySegment? nearest = room.GetBoundarySegments(new SpatialElementBoundaryOptions()).SelectMany(l => l)
             .OrderBy(s => s.GetCurve().Distance(new XYZ(mid.X, mid.Y, s.GetCurve().GetEndPoint(0).Z))).FirstOrDefault();
