@@ -2739,7 +2739,7 @@ namespace Veltavex.Tools.WallAreaCalculator
                 dryRunPlan: dryRunPlan,
                 displayUnit: displayUnit,
                 unitMode: unitMode,
-                levelChoices: doc == null ? null : new FilteredElementCollector(doc).OfClass(typeof(Level)).Cast<Level>().OrderBy(l => l.Elevation).Select(l => (Ids.Text(l.Id), l.Name)).ToList());
+                levelChoices: doc == null ? null : WallAreaStudio.LevelChoices(doc));
 
             return BrandAssetsHtml.InjectVeltavexBrandingIntoHtml(rawHtml, 24);
         }

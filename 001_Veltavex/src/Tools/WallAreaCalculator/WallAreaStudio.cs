@@ -20,6 +20,22 @@ public sealed class WallAreaStudio : IStudioToolHandler
     private Dictionary<string, object?> _lastDryRunPlan = null!;
     public string ToolId => "solve.wall_area";
 
+    /// <summary>
+    /// The level scope's choices. Levels are ordered by elevation, then by name ignoring case, so levels at the
+    /// same height appear in a stable order.
+    /// </summary>
+    internal static List<(string Id, string Name)> LevelChoices(Autodesk.Revit.DB.Document doc)
+    {
+        var levelChoices = new List<(string Id, string Name)>();
+        using var levelCol = new Autodesk.Revit.DB.FilteredElementCollector(doc);
+        foreach (var lvl in levelCol.OfClass(typeof(Autodesk.Revit.DB.Level)).WhereElementIsNotElementType()
+            .Cast<Autodesk.Revit.DB.Level>().OrderBy(l => l.Elevation).ThenBy(l => l.Name, StringComparer.OrdinalIgnoreCase))
+        {
+            levelChoices.Add((Veltavex.Shared.Revit.Ids.Text(lvl.Id), lvl.Name ?? string.Empty));
+        }
+        return levelChoices;
+    }
+
     public static string GetCommandDeckHtml(Autodesk.Revit.DB.Document? doc = null, UIDocument? uidoc = null, string? lang = null, string? displayUnit = "auto")
     {
         var uiLang = string.IsNullOrWhiteSpace(lang) ? ThemeShell.GetUiLanguage("tr") : lang!.Trim();
@@ -32,14 +48,7 @@ public sealed class WallAreaStudio : IStudioToolHandler
         {
             try
             {
-                // Levels are ordered by elevation, then by name ignoring case, so levels at the
-                // same height appear in a stable order.
-                using var levelCol = new Autodesk.Revit.DB.FilteredElementCollector(doc);
-                foreach (var lvl in levelCol.OfClass(typeof(Autodesk.Revit.DB.Level)).WhereElementIsNotElementType()
-                    .Cast<Autodesk.Revit.DB.Level>().OrderBy(l => l.Elevation).ThenBy(l => l.Name, StringComparer.OrdinalIgnoreCase))
-                {
-                    levelChoices.Add((Veltavex.Shared.Revit.Ids.Text(lvl.Id), lvl.Name ?? string.Empty));
-                }
+                levelChoices = LevelChoices(doc);
             }
             catch
             {
