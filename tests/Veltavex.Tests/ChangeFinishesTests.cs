@@ -8,7 +8,8 @@ using Veltavex.Tools.ChangeFinishes;
 
 namespace Veltavex.Tests;
 
-public class ChangeFinishesTests
+[Collection("Roaming profile")]
+public class ChangeFinishesTests : TempConfigHome
 {
     // Rooms 101 and 102 share walls W1, W3 and W5; room 101 has a floor. The room finish schedule
     // gives 101 wall and floor codes and 102 none.

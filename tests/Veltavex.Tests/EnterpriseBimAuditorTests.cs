@@ -270,4 +270,33 @@ public class EnterpriseBimAuditorTests
         Assert.False(Run(m, "focus", new() { ["ids"] = "" }).GetProperty("ok").GetBoolean());
         Assert.Empty(m.Session.ExecutedEngineIds);
     }
+
+    [Fact]
+    public void Room_sync_fix_copies_the_missing_finishes_from_a_finished_room()
+    {
+        var doc = ModelFile.Read(new Application(), """
+        { "levels": [ { "id": "L1", "name": "Level 1", "elevation": 0 } ],
+          "rooms": [ { "id": "R1", "level": "L1", "name": "Office", "number": "101", "point": [1000, 1000], "outline": [[0, 0], [3000, 0], [3000, 3000], [0, 3000]],
+                       "parameters": { "ROOM_FINISH_FLOOR": "Carpet", "ROOM_FINISH_WALL": "Paint", "ROOM_FINISH_BASE": "Vinyl", "ROOM_FINISH_CEILING": "ACT" } },
+                     { "id": "R2", "level": "L1", "name": "Office", "number": "102", "point": [4000, 1000], "outline": [[3000, 0], [6000, 0], [6000, 3000], [3000, 3000]],
+                       "parameters": { "ROOM_FINISH_FLOOR": "Carpet" } } ] }
+        """);
+        var target = new FilteredElementCollector(doc).OfClass(typeof(Room)).Cast<Room>().Single(r => r.Number == "102");
+
+        EnterpriseRemediationRouter.Prepare(doc, "room_sync_planner").Execute(null!);
+
+        Assert.Equal("Paint", target.get_Parameter(BuiltInParameter.ROOM_FINISH_WALL)!.AsString());
+        Assert.Equal("ACT", target.get_Parameter(BuiltInParameter.ROOM_FINISH_CEILING)!.AsString());
+    }
+
+    [Fact]
+    public void Acoustic_ceiling_fix_plans_every_flagged_room_past_the_display_cap()
+    {
+        var rooms = string.Join(",", Enumerable.Range(0, 55).Select(i => $$"""{ "level": "L1", "name": "Room", "number": "{{i}}", "point": [{{i * 4000 + 1000}}, 1000], "outline": [[{{i * 4000}}, 0], [{{i * 4000 + 3000}}, 0], [{{i * 4000 + 3000}}, 3000], [{{i * 4000}}, 3000]] }"""));
+        var doc = ModelFile.Read(new Application(), $$"""{ "levels": [ { "id": "L1", "name": "Level 1", "elevation": 0 } ], "rooms": [ {{rooms}} ] }""");
+
+        var plan = EnterpriseRemediationRouter.Prepare(doc, "room_acoustics_rt60_sabine_audit");
+
+        Assert.Equal(55, plan.Rows.Count);
+    }
 }

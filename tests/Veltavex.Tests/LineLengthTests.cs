@@ -72,9 +72,10 @@ public class LineLengthTests
     {
         var m = Build();
 
-        var page = Run(m, "recalculate", new() { ["unit_mode"] = "m" }).GetProperty("reload_html").GetString()!;
+        var page = Run(m, "recalculate", new() { ["unit_mode"] = "cm", ["all_styles"] = false, ["style_ids"] = new List<object?> { "Thin" } }).GetProperty("reload_html").GetString()!;
 
-        Assert.Matches("<select id='ll-styles' multiple>.*<option value='Thin'>", page);
+        Assert.Contains("<select id='ll-styles' multiple><option value='Thin' selected>Thin</option><option value='Wide'>", page);
+        Assert.Contains("<option value='cm' selected>", page);
         Assert.Contains("function llDeckPayload()", page);
     }
 

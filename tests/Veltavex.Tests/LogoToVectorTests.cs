@@ -89,6 +89,23 @@ public class LogoToVectorTests
     }
 
     [Fact]
+    public void Apply_centres_the_regions_on_the_raster_they_replace()
+    {
+        UseVTracerStandIn();
+        var m = Build();
+
+        Run(new LogoToVectorStudio(), m, "apply", new() { ["selected_candidate_key"] = "doc:" + m.Image.Id.Value, ["output_mode"] = "filled_regions" });
+
+        // The 40 x 30 mm raster gives 1 mm a pixel: the blocks span x 8..36 and y 6..24 of it, so
+        // their box's middle is 2 mm right of the raster's centre and level with it.
+        var boxes = Regions(m.Doc).Select(r => r.get_BoundingBox(m.Sheet)!).ToList();
+        XYZ centre = m.Image.GetLocation(BoxPlacement.Center);
+        double midX = ((boxes.Min(b => b.Min.X) + boxes.Max(b => b.Max.X)) / 2 - centre.X) * 304.8;
+        double midY = ((boxes.Min(b => b.Min.Y) + boxes.Max(b => b.Max.Y)) / 2 - centre.Y) * 304.8;
+        Assert.Equal((2.0, 0.0), (Math.Round(midX, 1), Math.Round(midY, 1)));
+    }
+
+    [Fact]
     public void Dry_run_plans_the_regions_and_new_types_without_changing_the_model()
     {
         UseVTracerStandIn();

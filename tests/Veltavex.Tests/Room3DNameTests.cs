@@ -7,7 +7,8 @@ using Veltavex.Tools.Room3DName;
 
 namespace Veltavex.Tests;
 
-public class Room3DNameTests
+[Collection("Roaming profile")]
+public class Room3DNameTests : TempConfigHome
 {
     // Two 3.8 x 4.8 m rooms on Level 1: "Office" 101 and "Meeting" 102.
     private const string ModelJson = """

@@ -7,7 +7,8 @@ using Veltavex.Tools.RoomBookAutopilot;
 
 namespace Veltavex.Tests;
 
-public class RoomBookTests
+[Collection("Roaming profile")]
+public class RoomBookTests : TempConfigHome
 {
     // Room 101 "Office" on Level 1, with a floor plan, a ceiling plan, an elevation type, a title block and a text type.
     private const string ModelJson = """
@@ -115,5 +116,20 @@ public class RoomBookTests
         m.Post("run", new() { ["selected_ids"] = new List<object> { room104 } });
 
         Assert.Equal("RB-104", m.Sheets().Single().SheetNumber);
+    }
+
+    [Fact]
+    public void A_reviewed_room_outside_the_level_scope_gets_its_sheet_after_the_previewed_numbers()
+    {
+        // Store 201 on Level 2 beside Office 101 on Level 1; the scope is Level 1 and both rooms are checked.
+        var m = Build(ModelJson.Replace("\"levels\": [", "\"levels\": [ { \"id\": \"L2\", \"name\": \"Level 2\", \"elevation\": 3000 },")
+            .Replace("\"rooms\": [", "\"rooms\": [ { \"id\": \"R2\", \"level\": \"L2\", \"name\": \"Store\", \"number\": \"201\", \"height\": 2800, " +
+                "\"point\": [2000, 2500], \"outline\": [[100, 100], [3900, 100], [3900, 4900], [100, 4900]] },"));
+        var scope = new Dictionary<string, object> { ["scope"] = "by_level", ["levels"] = new List<object> { "Level 1" } };
+        m.Post("preview", new() { ["options"] = scope });
+
+        m.Post("run", new() { ["options"] = scope, ["selected_ids"] = new FilteredElementCollector(m.Doc).OfClass(typeof(SpatialElement)).Select(r => (object)r.Id.Value).ToList() });
+
+        Assert.Equal(new[] { "RB-101", "RB-102" }, m.Sheets().Select(s => s.SheetNumber).Order());
     }
 }

@@ -96,6 +96,18 @@ public class RoomParameterSynchronizerTests
     }
 
     [Fact]
+    public void A_hub_run_with_an_unknown_source_room_is_reported_and_writes_nothing()
+    {
+        var (doc, _, _, other) = Build();
+
+        var report = Veltavex.Revit.Engines.RoomEngines.RunRoomParameterSynchronizer(doc, new Veltavex.Core.StudioToolCard { id = "solve.room_sync" },
+            """{"subAction":"run","options":[{"key":"source_room","val":"999 - YOK"}],"multiOptions":[],"selectedIds":[]}""");
+
+        Assert.Equal("Carpet", Floor(other));
+        Assert.Equal(("SYNC-SRC", "WARN"), (Assert.Single(report.rows).code, report.rows[0].status));
+    }
+
+    [Fact]
     public void Nothing_chosen_is_refused()
     {
         var (doc, source, same, _) = Build();

@@ -12,23 +12,31 @@ using Veltavex.Tools.RoomMaterialCollector;
 
 namespace Veltavex.Tests;
 
-// What the studio pages post, through StudioWebMessageRouter as StudioWebViewWindow joins it. The licence stand-in
-// refuses; the tools keep their settings and history under XDG_CONFIG_HOME, pointed at a temp folder.
-[Collection("Roaming profile")]
-public class StudioRoutingTests : IClassFixture<CoreLicenseServerFixture>, IDisposable
+// Tests whose tools keep settings and history under the user folder point XDG_CONFIG_HOME at a temp folder for each
+// test; the variable is process-wide, so these classes run in the "Roaming profile" collection, one at a time.
+public abstract class TempConfigHome : IDisposable
 {
-    // The stand-in's refusal as it stands in the reply's JSON.
-    private static readonly string Refusal = Json.Dumps("Bu aracı kullanmak için giriş yapın veya 14 günlük ücretsiz denemeyi başlatın.").Trim('"');
     private readonly string? _savedConfigHome = Environment.GetEnvironmentVariable("XDG_CONFIG_HOME");
-    private readonly string _profile = Directory.CreateTempSubdirectory("veltavex-routing").FullName;
+    private readonly string _profile = Directory.CreateTempSubdirectory("veltavex-config").FullName;
 
-    public StudioRoutingTests(CoreLicenseServerFixture server) => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _profile);
+    protected TempConfigHome() => Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _profile);
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", _savedConfigHome);
         Directory.Delete(_profile, recursive: true);
     }
+}
+
+// What the studio pages post, through StudioWebMessageRouter as StudioWebViewWindow joins it. The licence stand-in
+// refuses; the tools keep their settings and history under XDG_CONFIG_HOME, pointed at a temp folder.
+[Collection("Roaming profile")]
+public class StudioRoutingTests : TempConfigHome, IClassFixture<CoreLicenseServerFixture>
+{
+    // The stand-in's refusal as it stands in the reply's JSON.
+    private static readonly string Refusal = Json.Dumps("Bu aracı kullanmak için giriş yapın veya 14 günlük ücretsiz denemeyi başlatın.").Trim('"');
+
+    public StudioRoutingTests(CoreLicenseServerFixture server) { }
 
     private sealed class RecordingHandler(string toolId) : IStudioToolHandler
     {
@@ -70,6 +78,20 @@ public class StudioRoutingTests : IClassFixture<CoreLicenseServerFixture>, IDisp
         Assert.Equal("preview_layout", action);
         Assert.Equal("-5", payload["offset_mm"]);
         Assert.False(payload.ContainsKey("action") || payload.ContainsKey("sub_action") || payload.ContainsKey("callback"));
+    }
+
+    [Fact]
+    public void An_action_posted_as_subAction_reaches_the_handler_as_that_action()
+    {
+        var handler = new RecordingHandler("routing_test_camel");
+        var router = new StudioWebMessageRouter(Open("basic.json"), handler, _ => { });
+
+        // Room Book's page names its action subAction, beside its options.
+        router.HandleWebMessage("{\"cmd\":\"tool_action\",\"subAction\":\"preview\",\"selected_ids\":[\"5\"],\"callback\":\"rbReceive\"}");
+
+        var (action, payload) = Assert.Single(handler.Calls);
+        Assert.Equal("preview", action);
+        Assert.False(payload.ContainsKey("subAction"));
     }
 
     [Fact]

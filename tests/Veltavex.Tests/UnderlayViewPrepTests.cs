@@ -116,6 +116,8 @@ public class UnderlayViewPrepTests
         Assert.DoesNotContain("prm-row-chk", row); // the script adds the checkbox
         Assert.Contains("warning", cells[3]);
         Assert.Equal("Unplaced", cells[8]);
+        var locked = System.Text.RegularExpressions.Regex.Match(html, "<tr class='exec-row' data-id='" + m.Locked.Id.Value + "'>(?:<td>.*?</td>){3}<td>(.*?)</td>").Groups[1].Value;
+        Assert.StartsWith("critical", locked); // the script's Template-Locked filter
     }
 
     [Fact]

@@ -69,6 +69,16 @@ public class WallAreaCalculatorTests
     }
 
     [Fact]
+    public void The_reloaded_page_keeps_the_level_scope_it_was_calculated_with()
+    {
+        var m = WallSampleModel.Open("rooms.json"); // Level 1 and Level 2
+
+        var reply = JsonDocument.Parse(new WallAreaStudio().ExecuteStudioAction(m.Context, "recalculate", new Dictionary<string, object?> { ["scope"] = "level", ["level_name"] = "Level 1" })).RootElement;
+
+        Assert.Matches("<select id='waScope'>.*<option value='level' selected>.*<select id='waLevel'><option value='Level 1' selected>", reply.GetProperty("reload_html").GetString());
+    }
+
+    [Fact]
     public void Gross_metric_measures_the_wall_with_its_inserts_removed_and_rolls_the_removal_back()
     {
         var m = Open();

@@ -77,6 +77,18 @@ public class WallOpeningByElementsTests
     }
 
     [Fact]
+    public void A_second_sleeve_run_places_no_sleeve_where_one_already_covers_the_cut()
+    {
+        var m = Open();
+        var studio = new WallOpeningStudio();
+        var options = new Dictionary<string, object>(Options()) { ["opening_method"] = "Family" };
+        studio.ExecuteStudioAction(m.Context, "run", options);
+        studio.ExecuteStudioAction(m.Context, "run", options);
+
+        Assert.Equal(2, new FilteredElementCollector(m.Doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Count(f => f.Symbol.Family?.Name == WallOpeningService.SleeveFamilyName));
+    }
+
+    [Fact]
     public void Stamp_bwk_marks_each_opening_with_its_builders_work_number()
     {
         var m = Open();

@@ -170,8 +170,9 @@ public static class ModelFile
                         ? doc.Create.NewFamilyInstance(location, symbol, host, level, Autodesk.Revit.DB.Structure.StructuralType.NonStructural)
                         : level is not null ? doc.Create.NewFamilyInstance(location, symbol, level, Autodesk.Revit.DB.Structure.StructuralType.NonStructural)
                         : doc.Create.NewFamilyInstance(location, symbol, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
-                    double rotation = o["rotation"]?.GetValue<double>() ?? (host?.Location is LocationCurve hc ? HostAngle(hc.Curve) : 0);
-                    if (rotation != 0) instance.Location!.Rotate(Line.CreateUnbound(location, XYZ.BasisZ), rotation * (o["rotation"] is null ? 1 : Math.PI / 180));
+                    // A hosted instance already lies along its host; a stated rotation (degrees) is the one it ends with.
+                    double rotation = (o["rotation"]?.GetValue<double>() * Math.PI / 180 - ((LocationPoint)instance.Location!).Rotation) ?? 0;
+                    if (rotation != 0) instance.Location!.Rotate(Line.CreateUnbound(location, XYZ.BasisZ), rotation);
                     if (o["from_room"] is not null || o["to_room"] is not null)
                         instance.SetRoomsOnCreate(Ref<Room>(o, "from_room")?.Id ?? ElementId.InvalidElementId, Ref<Room>(o, "to_room")?.Id ?? ElementId.InvalidElementId);
                     Name(o, instance); Params(o, instance);
@@ -252,8 +253,6 @@ public static class ModelFile
             doc.InitialSelection = ((root["selection"] as JsonArray) ?? new JsonArray()).Select(e => byName[e!.ToString()].Id).ToList();
             doc.ActiveView ??= new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().FirstOrDefault(v => !v.IsTemplate);
         }
-
-        private static double HostAngle(Curve c) { XYZ d = (c.GetEndPoint(1) - c.GetEndPoint(0)).Normalize(); return Math.Atan2(d.Y, d.X); }
 
         private static XYZ Centroid(CurveLoop loop)
         {

@@ -102,9 +102,9 @@ public partial class Element : APIObject
             case LocationPoint lp when this is FamilyInstance tb && Category?.BuiltInCategory == BuiltInCategory.OST_TitleBlocks:
                 // A title block spans its sheet (SHEET_WIDTH x SHEET_HEIGHT) up and right from its point.
                 return new BoundingBoxXYZ { Min = lp.Point, Max = lp.Point + new XYZ(TypeOrInstance(tb, BuiltInParameter.SHEET_WIDTH), TypeOrInstance(tb, BuiltInParameter.SHEET_HEIGHT), 0) };
-            case LocationPoint lp when this is FamilyInstance fi && Category?.BuiltInCategory is BuiltInCategory.OST_Doors or BuiltInCategory.OST_Windows:
+            case LocationPoint lp when this is FamilyInstance fi && (fi.Host is Wall || Category?.BuiltInCategory is BuiltInCategory.OST_Doors or BuiltInCategory.OST_Windows):
             {
-                // A door or window spans its width along its hand and its host wall's thickness across.
+                // A door, window or other wall-hosted instance spans its width along its hand and its host wall's thickness across.
                 XYZ w = fi.HandOrientation * (TypeOrInstance(fi, BuiltInParameter.WINDOW_WIDTH) / 2), t = fi.FacingOrientation * (((fi.Host as Wall)?.Width ?? 0.0) / 2);
                 XYZ half = new XYZ(Math.Abs(w.X) + Math.Abs(t.X), Math.Abs(w.Y) + Math.Abs(t.Y), 0.0);
                 return new BoundingBoxXYZ { Min = lp.Point - half, Max = lp.Point + half + new XYZ(0, 0, ModelHeight()) };
@@ -121,7 +121,9 @@ public partial class Element : APIObject
 
     protected virtual double ModelHeight() => 0.0;
 
-    private static double TypeOrInstance(FamilyInstance fi, BuiltInParameter p) => fi.Symbol?.get_Parameter(p)?.AsDouble() ?? fi.get_Parameter(p)?.AsDouble() ?? 0.0;
+    // The built-in parameter, or one declared under its name, of the type, else of the instance.
+    protected static double TypeOrInstance(FamilyInstance fi, BuiltInParameter p) =>
+        (fi.Symbol?.LookupParameter(BuiltInParameterNames.NameOf(p)) ?? fi.LookupParameter(BuiltInParameterNames.NameOf(p)))?.AsDouble() ?? 0.0;
 
     public virtual GeometryElement? get_Geometry(Options options) => GeometryElement.FromElement(this);
     public GeometryObject? GetGeometryObjectFromReference(Reference reference) => reference.FaceIndex is int i && i >= 0 ? get_Geometry(new Options())?.OfType<Solid>().SelectMany(s => s.Faces).FirstOrDefault(f => f.Index == i) : null;

@@ -14,7 +14,8 @@ namespace Autodesk.Revit.DB
             SetTypeIdOnCreate(symbol.Id);
             hostId = host?.Id ?? ElementId.InvalidElementId;
             LevelId = levelId;
-            Location = new LocationPoint(point);
+            // A hosted instance lies with its hand along its host's line (a wall's direction), as Revit places it.
+            Location = new LocationPoint(point, host?.Location is LocationCurve hc ? Math.Atan2(hc.Curve.GetEndPoint(1).Y - hc.Curve.GetEndPoint(0).Y, hc.Curve.GetEndPoint(1).X - hc.Curve.GetEndPoint(0).X) : 0.0);
             AddComputedParameter(BuiltInParameter.ELEM_FAMILY_AND_TYPE_PARAM, StorageType.ElementId, () => GetTypeId());
             foreach (var (name, type, dataType) in symbol.Family?.InstanceParameters ?? new())
                 if (Enum.TryParse(name, out BuiltInParameter bip) && bip != BuiltInParameter.INVALID) AddParameter(bip, type, type == StorageType.String ? string.Empty : 0, dataType);
@@ -74,8 +75,7 @@ namespace Autodesk.Revit.DB
             return t;
         }
 
-        protected override double ModelHeight() =>
-            Symbol?.get_Parameter(BuiltInParameter.WINDOW_HEIGHT)?.AsDouble() ?? get_Parameter(BuiltInParameter.WINDOW_HEIGHT)?.AsDouble() ?? 0.0;
+        protected override double ModelHeight() => TypeOrInstance(this, BuiltInParameter.WINDOW_HEIGHT);
 
         // An instance with a sill height stands on it: its extent rises from its level plus the sill, not from its point.
         protected override BoundingBoxXYZ? ComputeBoundingBox()

@@ -41,4 +41,11 @@ public class FilledRegion : Element
         new FilteredElementCollector(document).OfClass(typeof(GraphicsStyle)).ToElementIds().ToList();
 
     public void SetLineStyleId(ElementId id) => Change(ref lineStyleId, id, v => lineStyleId = v);
+
+    // A filled region's box spans its boundary loops.
+    protected override BoundingBoxXYZ? ComputeBoundingBox()
+    {
+        var pts = boundaries.SelectMany(l => l.Points()).ToList();
+        return new BoundingBoxXYZ { Min = new XYZ(pts.Min(p => p.X), pts.Min(p => p.Y), pts.Min(p => p.Z)), Max = new XYZ(pts.Max(p => p.X), pts.Max(p => p.Y), pts.Max(p => p.Z)) };
+    }
 }

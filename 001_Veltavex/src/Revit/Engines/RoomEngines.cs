@@ -1119,9 +1119,11 @@ namespace Veltavex.Revit.Engines
 
             var rooms = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Rooms).WhereElementIsNotElementType().ToElements()
                 .Where(r => GetParamDouble(r, BuiltInParameter.ROOM_AREA) > 0).ToList();
-            var sources = payload.GetList("source_room_ids").Append(payload.GetString("source_room", ""))
-                .Select(label => FindRoomByLabel(rooms, label)).Where(r => r != null).Distinct().ToList();
-            if (sources.Count == 0)
+            var namedSources = payload.GetList("source_room_ids").Append(payload.GetString("source_room", ""))
+                .Where(label => label != "__NONE__" && !string.IsNullOrWhiteSpace(label) && !label.StartsWith("Otomatik", StringComparison.OrdinalIgnoreCase)).ToList();
+            var unknownSources = namedSources.Where(label => FindRoomByLabel(rooms, label) == null).ToList();
+            var sources = namedSources.Select(label => FindRoomByLabel(rooms, label)).Where(r => r != null).Distinct().ToList();
+            if (namedSources.Count == 0)
             {
                 sources = rooms.GroupBy(r => GetRoomName(r), StringComparer.OrdinalIgnoreCase)
                     .Select(g => g.OrderByDescending(r => syncParams.Count(p => !string.IsNullOrWhiteSpace(GetRoomNamedParameterText(r, p)))).First()).ToList();
@@ -1134,6 +1136,12 @@ namespace Veltavex.Revit.Engines
 
             var rows = new List<ToolResultRow>();
             int matched = 0, changedRooms = 0, writtenValues = 0, warnCount = 0;
+            if (unknownSources.Count > 0)
+            {
+                targets.Clear();
+                warnCount++;
+                rows.Add(new ToolResultRow { code = "SYNC-SRC", name = "Mahal Parametre Senkronizasyonu", category = "Room Sync", metric = "Salt-Okunur", status = "WARN", detail = $"Kaynak mahal bulunamadı ({string.Join(", ", unknownSources)}); hiçbir değer yazılmadı." });
+            }
             Transaction tx = null;
             try
             {

@@ -11,7 +11,7 @@ namespace Veltavex.Shared.Studio
     /// Routes what a studio page posts to its tool handler, without WPF, so that
     /// StudioWebViewWindow, the example host and the tests share it:
     /// {action:'studio_action', tool, sub_action, payload, callback?},
-    /// {cmd:'tool_action', sub_action, payload, callback?} (without payload, the message's own
+    /// {cmd:'tool_action', sub_action (or subAction), payload, callback?} (without payload, the message's own
     /// other keys are the payload), {cmd:'open_classic'}, the master guide's {cmd:'launch_tool', toolId},
     /// the credential messages, and veltavex:// or revit:// links. A handler runs on the Revit
     /// thread (ctx.InvokeOnRevit) and its JSON reply goes back to the page through
@@ -76,9 +76,11 @@ namespace Veltavex.Shared.Studio
                     return;
                 case "tool_action":
                 case "studio_action":
-                    Dispatch(Text(msg, "tool"), Text(msg, "sub_action"),
+                    string subAction = Text(msg, "sub_action");
+                    if (subAction.Length == 0) subAction = Text(msg, "subAction");
+                    Dispatch(Text(msg, "tool"), subAction,
                         msg.TryGetValue("payload", out var payload) ? payload as IDictionary<string, object>
-                            : msg.Where(p => p.Key is not ("action" or "cmd" or "tool" or "sub_action" or "callback")).ToDictionary(p => p.Key, p => p.Value),
+                            : msg.Where(p => p.Key is not ("action" or "cmd" or "tool" or "sub_action" or "subAction" or "callback")).ToDictionary(p => p.Key, p => p.Value),
                         Text(msg, "callback"));
                     return;
                 case "launch_tool":

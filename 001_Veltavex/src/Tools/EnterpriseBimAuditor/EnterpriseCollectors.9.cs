@@ -252,7 +252,7 @@ namespace Veltavex.Tools.EnterpriseBimAuditor
                     rooms.Add(new System.Collections.Generic.Dictionary<string, object>
                     {
                         ["room_id"] = Ids.Val(room.Id, -1),
-                        ["name"] = name.Length > 0 ? name : (room.Name ?? "Unnamed"),
+                        ["room_name"] = name.Length > 0 ? name : (room.Name ?? "Unnamed"),
                         ["number"] = number.Length > 0 ? number : (room.Number ?? "?"),
                         ["department"] = department.Length > 0 ? department : "Unassigned",
                         ["level_name"] = level?.Name ?? "Unspecified Level",
@@ -262,10 +262,10 @@ namespace Veltavex.Tools.EnterpriseBimAuditor
                         ["has_location"] = room.Location != null,
                         ["finishes"] = new System.Collections.Generic.Dictionary<string, object>
                         {
-                            ["floor_finish"] = RoomMaterialText(room, BuiltInParameter.ROOM_FINISH_FLOOR, "Floor Finish"),
-                            ["wall_finish"] = RoomMaterialText(room, BuiltInParameter.ROOM_FINISH_WALL, "Wall Finish"),
-                            ["base_finish"] = RoomMaterialText(room, BuiltInParameter.ROOM_FINISH_BASE, "Base Finish"),
-                            ["ceiling_finish"] = RoomMaterialText(room, BuiltInParameter.ROOM_FINISH_CEILING, "Ceiling Finish")
+                            ["Floor Finish"] = RoomMaterialText(room, BuiltInParameter.ROOM_FINISH_FLOOR, "Floor Finish"),
+                            ["Wall Finish"] = RoomMaterialText(room, BuiltInParameter.ROOM_FINISH_WALL, "Wall Finish"),
+                            ["Base Finish"] = RoomMaterialText(room, BuiltInParameter.ROOM_FINISH_BASE, "Base Finish"),
+                            ["Ceiling Finish"] = RoomMaterialText(room, BuiltInParameter.ROOM_FINISH_CEILING, "Ceiling Finish")
                         }
                     });
                 }

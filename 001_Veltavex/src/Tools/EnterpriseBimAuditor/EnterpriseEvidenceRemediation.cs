@@ -364,7 +364,7 @@ public static partial class EnterpriseEvidenceRemediation
     {
         IEnumerable<long> ids = AuditKeys.ContainsKey(engine)
             ? candidates.Keys
-            : Items(Get(EnterpriseAuditService.RunSingle(doc, engine), "element_ids")).Select(id => Ids.SafeValue(id)).Where(id => id > 0);
+            : EnterpriseOrchestrationRules.ExtractReportElementIds((Dictionary<string, object>)EnterpriseAuditService.RunSingle(doc, engine)["raw_report"]!, int.MaxValue);
         return ids.Distinct().OrderBy(id => id).Select(id => doc.GetElement(Ids.Create(id))).Where(e => e is not null).ToList();
     }
 

@@ -100,10 +100,10 @@ public static class EnterpriseOrchestrationRules
     }
 
     /// <summary>
-    /// Returns up to 50 distinct positive IDs in first-seen order; input that cannot be read as an
-    /// ID is skipped silently.
+    /// Returns up to limit (50 for display) distinct positive IDs in first-seen order; input that
+    /// cannot be read as an ID is skipped silently.
     /// </summary>
-    public static List<long> ExtractReportElementIds(IDictionary<string, object> report)
+    public static List<long> ExtractReportElementIds(IDictionary<string, object> report, int limit = 50)
     {
         var ids = new List<long>();
         if (report == null) return ids;
@@ -124,8 +124,8 @@ public static class EnterpriseOrchestrationRules
                 }
                 var value = Convert.ToInt64(raw, CultureInfo.InvariantCulture);
                 // Zero and negative values and repeats are dropped, and the list stops growing at
-                // 50.
-                if (value > 0 && seen.Add(value) && ids.Count < 50) ids.Add(value);
+                // limit.
+                if (value > 0 && seen.Add(value) && ids.Count < limit) ids.Add(value);
             }
             catch (Exception ex) when (ex is ArgumentException or FormatException or InvalidCastException or OverflowException) { }
         }
@@ -135,7 +135,7 @@ public static class EnterpriseOrchestrationRules
             foreach (var raw in EnterpriseEvidence.Items(EnterpriseEvidence.Get(inner, key, null)))
             {
                 Add(raw);
-                if (ids.Count == 50) return ids;
+                if (ids.Count == limit) return ids;
             }
         }
         var keys = new List<string> { "findings", "violations", "flagged_views", "items" };
@@ -146,7 +146,7 @@ public static class EnterpriseOrchestrationRules
         foreach (var field in new[] { "element_id", "view_id", "room_id", "wall_id", "sheet_id", "id" })
         {
             Add(EnterpriseEvidence.Get(row, field, null));
-            if (ids.Count == 50) return ids;
+            if (ids.Count == limit) return ids;
         }
         return ids;
     }

@@ -323,25 +323,32 @@ public static class LineLengthMath
         return sb.ToString();
     }
 
-    /// <summary>The option deck: scope, view, line kinds, styles, levels, grouping, tolerance and units.</summary>
-    public static string RenderCommandDeckHtml(List<KeyValuePair<string, string>> views, List<KeyValuePair<string, string>> levels, List<string> styles, string lang)
+    /// <summary>
+    /// The option deck: scope, view, line kinds, styles, levels, grouping, tolerance and units,
+    /// each showing the given value (a reloaded page passes the options its table was computed with).
+    /// </summary>
+    public static string RenderCommandDeckHtml(List<KeyValuePair<string, string>> views, List<KeyValuePair<string, string>> levels, List<string> styles, string lang,
+        string scope = "project", string? viewId = null, bool includeDetail = true, bool includeModel = true, ICollection<string>? selectedStyles = null,
+        ICollection<string>? selectedLevels = null, string groupMode = "style_level_chain", double toleranceMm = 5.0, double minLengthMm = 0.0,
+        bool includeTJunctions = true, string unitMode = "project")
     {
         bool isEn = string.Equals((lang ?? string.Empty).Trim(), "en", StringComparison.OrdinalIgnoreCase);
         string L(string tr, string en) => HtmlEscape(isEn ? en : tr);
-        string Options(IEnumerable<KeyValuePair<string, string>> items) =>
-            string.Concat(items.Select(i => "<option value='" + HtmlEscape(i.Key) + "'>" + HtmlEscape(i.Value) + "</option>"));
+        string Options(IEnumerable<KeyValuePair<string, string>> items, Func<string, bool> selected) =>
+            string.Concat(items.Select(i => "<option value='" + HtmlEscape(i.Key) + "'" + (selected(i.Key) ? " selected" : string.Empty) + ">" + HtmlEscape(i.Value) + "</option>"));
+        string Checked(bool on) => on ? " checked" : string.Empty;
         var sb = new StringBuilder("<div id='ll-deck'><select id='ll-scope'>");
         sb.Append(Options(new[] { new KeyValuePair<string, string>("project", isEn ? "Entire Project" : "Tüm Proje"), new("active_view", isEn ? "Active View" : "Aktif Görünüm"),
-            new("view", isEn ? "Selected View" : "Seçilen Görünüm"), new("selected", isEn ? "Selected Lines" : "Seçili Çizgiler") }));
-        sb.Append("</select> <select id='ll-view'>").Append(Options(views)).Append("</select>")
-          .Append(" <label><input type='checkbox' id='ll-detail' checked> Detail</label> <label><input type='checkbox' id='ll-model' checked> Model</label>")
-          .Append(" <select id='ll-styles' multiple>").Append(Options(styles.Select(s => new KeyValuePair<string, string>(s, s)))).Append("</select>")
-          .Append(" <select id='ll-levels' multiple>").Append(Options(levels)).Append("</select>")
-          .Append(" <select id='ll-group'>").Append(Options(GroupModes.Select(m => new KeyValuePair<string, string>(m, m)))).Append("</select>")
-          .Append(" <label>").Append(L("Tolerans (mm)", "Tolerance (mm)")).Append(" <input id='ll-tol' value='5' size='4'></label>")
-          .Append(" <label>").Append(L("Min. uzunluk (mm)", "Min length (mm)")).Append(" <input id='ll-min' value='0' size='4'></label>")
-          .Append(" <label><input type='checkbox' id='ll-tj' checked> T</label> <select id='ll-unit'>")
-          .Append(Options(new[] { "project", "m", "cm", "mm", "ft" }.Select(u => new KeyValuePair<string, string>(u, u)))).Append("</select>")
+            new("view", isEn ? "Selected View" : "Seçilen Görünüm"), new("selected", isEn ? "Selected Lines" : "Seçili Çizgiler") }, k => k == scope));
+        sb.Append("</select> <select id='ll-view'>").Append(Options(views, k => k == viewId)).Append("</select>")
+          .Append(" <label><input type='checkbox' id='ll-detail'").Append(Checked(includeDetail)).Append("> Detail</label> <label><input type='checkbox' id='ll-model'").Append(Checked(includeModel)).Append("> Model</label>")
+          .Append(" <select id='ll-styles' multiple>").Append(Options(styles.Select(s => new KeyValuePair<string, string>(s, s)), k => selectedStyles?.Contains(k) == true)).Append("</select>")
+          .Append(" <select id='ll-levels' multiple>").Append(Options(levels, k => selectedLevels?.Contains(k) == true)).Append("</select>")
+          .Append(" <select id='ll-group'>").Append(Options(GroupModes.Select(m => new KeyValuePair<string, string>(m, m)), k => k == groupMode)).Append("</select>")
+          .Append(" <label>").Append(L("Tolerans (mm)", "Tolerance (mm)")).Append(" <input id='ll-tol' value='").Append(toleranceMm.ToString(CultureInfo.InvariantCulture)).Append("' size='4'></label>")
+          .Append(" <label>").Append(L("Min. uzunluk (mm)", "Min length (mm)")).Append(" <input id='ll-min' value='").Append(minLengthMm.ToString(CultureInfo.InvariantCulture)).Append("' size='4'></label>")
+          .Append(" <label><input type='checkbox' id='ll-tj'").Append(Checked(includeTJunctions)).Append("> T</label> <select id='ll-unit'>")
+          .Append(Options(new[] { "project", "m", "cm", "mm", "ft" }.Select(u => new KeyValuePair<string, string>(u, u)), k => k == unitMode)).Append("</select>")
           .Append(" <button onclick=\"llDeckPost('recalculate')\">").Append(L("Hesapla", "Calculate")).Append("</button></div>")
           .Append("<script>function llSel(id){return Array.prototype.filter.call(document.getElementById(id).options,function(o){return o.selected;}).map(function(o){return o.value;});}")
           .Append("function llDeckPayload(){var g=function(id){return document.getElementById(id);};var st=llSel('ll-styles'),lv=llSel('ll-levels');")

@@ -29,14 +29,19 @@ namespace Veltavex.Tools.LineLength
 
         public string ToolId => "solve.line_length";
 
-        /// <summary>Renders the command deck HTML with the available views, levels and line styles.</summary>
-        public static string GetCommandDeckHtml(Document? doc = null, string? lang = null)
+        /// <summary>
+        /// Renders the command deck HTML with the available views, levels and line styles, showing
+        /// the given options.
+        /// </summary>
+        public static string GetCommandDeckHtml(Document? doc = null, string? lang = null, string scope = "project", string? viewId = null, bool includeDetail = true, bool includeModel = true,
+            ICollection<string>? selectedStyles = null, ICollection<string>? selectedLevels = null, string groupMode = "style_level_chain", double toleranceMm = 5.0, double minLengthMm = 0.0,
+            bool includeTJunctions = true, string unitMode = "project")
         {
             string t = string.IsNullOrWhiteSpace(lang) ? ThemeShell.GetUiLanguage("tr") : lang!;
             var views = LineLengthService.AvailableViews(doc).Select(item => new KeyValuePair<string, string>(item.IdValue.ToString(CultureInfo.InvariantCulture), item.Label)).ToList();
             var levels = LineLengthService.AvailableLevels(doc).Select(item => new KeyValuePair<string, string>(item.IdValue.ToString(CultureInfo.InvariantCulture), item.Label)).ToList();
             var styles = LineLengthService.AvailableLineStyles(doc);
-            return LineLengthMath.RenderCommandDeckHtml(views, levels, styles, t);
+            return LineLengthMath.RenderCommandDeckHtml(views, levels, styles, t, scope, viewId, includeDetail, includeModel, selectedStyles, selectedLevels, groupMode, toleranceMm, minLengthMm, includeTJunctions, unitMode);
         }
 
         /// <summary>
@@ -365,8 +370,10 @@ namespace Veltavex.Tools.LineLength
                 // Handle requested sub-action
                 if (actionName == "recalculate" || actionName == "run" || actionName == "calculate" || actionName == "refresh" || actionName == "apply")
                 {
-                    // The reloaded page keeps the options panel (the command deck) the first page opened with.
-                    string htmlReport = ThemeShell.EnhanceStudioHtmlForWebView(LineLengthService.RenderLineLengthHtmlReport(doc, result.Results, result.TotalLength, scopeLabel, result.SkippedCount, groupMode, toleranceMm, includeDetail, includeModel, scope, unitMode, includeTJunctions, uiLang, _uiState), ToolId, GetCommandDeckHtml(doc, uiLang), uiLang);
+                    // The reloaded options panel (the command deck) shows the options this table was computed with.
+                    string deckHtml = GetCommandDeckHtml(doc, uiLang, scope, GetString(payload, "view_id", string.Empty), includeDetail, includeModel, lineStyles,
+                        filterLevels ? includedLevelIds.Select(id => Convert.ToString(id, CultureInfo.InvariantCulture) ?? string.Empty).ToList() : null, groupMode, toleranceMm, minLengthMm.Value, includeTJunctions, unitMode);
+                    string htmlReport = ThemeShell.EnhanceStudioHtmlForWebView(LineLengthService.RenderLineLengthHtmlReport(doc, result.Results, result.TotalLength, scopeLabel, result.SkippedCount, groupMode, toleranceMm, includeDetail, includeModel, scope, unitMode, includeTJunctions, uiLang, _uiState), ToolId, deckHtml, uiLang);
                     string totalLengthStr = LineLengthMath.FormatLineLengthInUnit(result.TotalLength, unitMode, ft => LineLengthService.FormatLength(doc, ft));
                     string statusMsg = L($"Çizgi metrajı güncellendi: {result.MeasuredCount} çizgi, {result.Results.Count} stil, Toplam {totalLengthStr}", $"Line BOQ updated: {result.MeasuredCount} lines, {result.Results.Count} styles, Total {totalLengthStr}");
 

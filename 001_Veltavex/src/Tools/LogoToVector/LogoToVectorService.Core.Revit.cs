@@ -1115,9 +1115,10 @@ namespace Veltavex.Tools.LogoToVector
             {
                 try
                 {
-                    // When the source image can still be read, its centre is used as it stands,
-                    // with no half-size offset. The other branches do apply one.
-                    return sourceInst.GetLocation(BoxPlacement.Center);
+                    // When the source image can still be read, the logo is centred on it: the same
+                    // half-size shift as the branches below, along the view's right and up directions.
+                    return sourceInst.GetLocation(BoxPlacement.Center) - SafeUnitVector(targetView.RightDirection, XYZ.BasisX) * (vectorDoc.TargetWidthMm / 609.6)
+                        - SafeUnitVector(targetView.UpDirection, XYZ.BasisY) * (vectorDoc.TargetHeightMm / 609.6);
                 }
                 catch { }
             }

@@ -35,13 +35,17 @@ namespace Veltavex.Tools.RoomBookAutopilot
                 previewFingerprints == null ? null : new Dictionary<long, string>(previewFingerprints),
                 candidates, roomIds ?? new List<long>());
 
-            // The plans number the sheets as the preview did, over all candidates; the reviewed rooms' plans are kept.
+            // The plans number the sheets as the preview did, over the scope's candidates; the reviewed rooms' plans are kept,
+            // and the reviewed rooms the scope leaves out are planned after them, past the numbers the preview uses.
             var sheets = new FilteredElementCollector(doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().ToList();
             var sheetNames = new HashSet<string>(sheets.Select(s => s.Name ?? string.Empty), StringComparer.OrdinalIgnoreCase);
-            List<RoomSheetPlanDto> plans = RoomBookRules.BuildPreviewPlansWithExistingSheets(
-                candidates, opts,
-                new HashSet<string>(sheets.Select(s => s.SheetNumber ?? string.Empty), StringComparer.OrdinalIgnoreCase),
-                sheetNames).Where(p => rooms.Any(r => r.RoomId == p.RoomId)).ToList();
+            var sheetNumbers = new HashSet<string>(sheets.Select(s => s.SheetNumber ?? string.Empty), StringComparer.OrdinalIgnoreCase);
+            List<RoomSheetPlanDto> scoped = RoomBookRules.BuildPreviewPlansWithExistingSheets(candidates, opts, sheetNumbers, sheetNames);
+            sheetNumbers.UnionWith(scoped.Select(p => p.SheetNumber));
+            var planOpts = RoomBookRules.OptionsFromDictionary(RoomBookRules.OptionsToDictionary(opts));
+            planOpts.Scope = "all_rooms";
+            List<RoomSheetPlanDto> plans = scoped.Where(p => rooms.Any(r => r.RoomId == p.RoomId)).Concat(RoomBookRules.BuildPreviewPlansWithExistingSheets(
+                rooms.Where(r => !scoped.Any(p => p.RoomId == r.RoomId)), planOpts, sheetNumbers, sheetNames)).ToList();
 
             var views = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>().ToList();
             var templates = views.Where(v => v.IsTemplate).ToList();

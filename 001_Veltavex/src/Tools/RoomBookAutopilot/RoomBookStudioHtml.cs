@@ -1108,6 +1108,7 @@ html.prm-dark .rb-svg-slot-label, html[data-theme='dark'] .rb-svg-slot-label, bo
 
   function collectOptions() {
     var scopeEl = byId('rbScope');
+    var lvlEl = byId('rbLevelFilter');
     var scaleEl = byId('rbScale');
     var marginEl = byId('rbCropMargin');
     var prefixEl = byId('rbPrefix');
@@ -1146,6 +1147,7 @@ html.prm-dark .rb-svg-slot-label, html[data-theme='dark'] .rb-svg-slot-label, bo
     return {
       scope: scopeEl && scopeEl.value ? String(scopeEl.value) : 'all_rooms',
       selected_ids: getSelectedIds(),
+      levels: lvlEl && lvlEl.value ? [String(lvlEl.value)] : [],
       view_scale: scaleVal,
       crop_margin_mm: marginVal,
       sheet_number_prefix: prefixEl && prefixEl.value !== undefined ? String(prefixEl.value) : 'RB-',

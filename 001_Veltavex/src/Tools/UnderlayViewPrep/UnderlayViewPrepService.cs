@@ -396,7 +396,7 @@ public static class UnderlayViewPrepService
             sb.Append("<div class='exec-kpi'><span>" + E(label) + "</span><b>" + E(summary.TryGetValue(key, out var v) ? v : 0) + "</b></div>");
         }
         // The page script (UnderlayViewPrepRules) adds each row's checkbox and Open button, and reads the
-        // status from the fourth cell and the sheet placement from the ninth.
+        // status from the fourth cell (an active underlay its view template locks reads "critical") and the sheet placement from the ninth.
         sb.Append("</div><table class='exec-table'><thead><tr><th>" + E(T("Görünüm", "View")) + "</th><th>" + E(T("Kat", "Level")) + "</th><th>" + E(T("Altlık", "Underlay"))
             + "</th><th>" + E(T("Durum", "Status")) + "</th><th>" + E(T("Şablon", "Template")) + "</th><th>" + E(T("Aktif Kat Duvarı", "Active Story Walls")) + "</th><th>"
             + E(T("Yalnız Altlık Duvarı", "Underlay Only Walls")) + "</th><th>" + E(T("Öneri", "Recommended Action")) + "</th><th>" + E(T("Pafta", "Sheet")) + "</th></tr></thead><tbody>");
@@ -406,7 +406,7 @@ public static class UnderlayViewPrepService
             var note = cleaned.Contains(Ids.SafeValue(id, -1)) ? " (" + T("temizlendi", "cleared") + ")" : string.Empty;
             var sheet = PyText.Truthy(row["is_on_sheet"]) ? T("Pafta ", "Sheet ") + row["sheet_number"] : T("Paftasız", "Unplaced");
             sb.Append("<tr class='exec-row' data-id='" + E(id) + "'><td>" + E(row["view_name"]) + "</td><td>" + E(row["level_name"]) + "</td><td>" + E(row["underlay_base_name"])
-                + "</td><td>" + E(row["severity"]) + " · " + E(row["status_badge"]) + E(note) + "</td><td>" + E(row["template_name"]) + "</td><td>" + E(row["active_story_wall_count"])
+                + "</td><td>" + E(PyText.Truthy(row["has_active_underlay"]) && PyText.Truthy(row["template_locks_underlay"]) ? "critical" : row["severity"]) + " · " + E(row["status_badge"]) + E(note) + "</td><td>" + E(row["template_name"]) + "</td><td>" + E(row["active_story_wall_count"])
                 + "</td><td>" + E(row["underlay_only_wall_count"]) + "</td><td>" + E(row["recommended_action"]) + "</td><td>" + E(sheet) + "</td></tr>");
         }
         sb.Append("</tbody></table>");

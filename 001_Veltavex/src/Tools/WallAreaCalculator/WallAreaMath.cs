@@ -513,13 +513,13 @@ public static class WallAreaMath
         string.Concat(items.Select(i => $"<option value='{HtmlEscape(i.Value)}'{(i.Value == selected ? " selected" : string.Empty)}>{HtmlEscape(i.Label)}</option>"));
 
     // The controls the page reads into every action's payload, and the function that posts it.
-    private static string ControlsHtml(IEnumerable<(string Id, string Name)> levels, IEnumerable<AreaParameterChoiceInfo> choices, string scope, string metric,
+    private static string ControlsHtml(IEnumerable<(string Id, string Name)> levels, IEnumerable<AreaParameterChoiceInfo> choices, string scope, string levelName, string metric,
         string selectedParamKey, string displayUnit, bool useGrossArea, bool isEn)
     {
         string T(string tr, string en) => isEn ? en : tr;
         var sb = new StringBuilder("<div class='wa-controls'>");
         sb.Append("<select id='waScope'>").Append(Options(new[] { ("all", T("Tüm Model", "All Walls")), ("active_view", T("Aktif Görünüm", "Active View")), ("selected", T("Seçili", "Selected")), ("level", T("Kat", "Level")) }, scope)).Append("</select>")
-          .Append("<select id='waLevel'>").Append(Options((levels ?? Enumerable.Empty<(string, string)>()).Select(l => (l.Name, l.Name)), string.Empty)).Append("</select>")
+          .Append("<select id='waLevel'>").Append(Options((levels ?? Enumerable.Empty<(string, string)>()).Select(l => (l.Name, l.Name)), levelName)).Append("</select>")
           .Append("<select id='waMetric'>").Append(Options(new[] { ("net", T("Net", "Net")), ("cut", T("Minha", "Cut")), ("without_inserts", T("Brüt", "Gross")) }, metric)).Append("</select>")
           .Append("<select id='waParam'>").Append(Options((choices ?? Enumerable.Empty<AreaParameterChoiceInfo>()).Select(c => (c.ConfigKey, c.Label)), selectedParamKey)).Append("</select>")
           .Append("<select id='waUnit'>").Append(Options(new[] { ("auto", "Auto"), ("m2", "m²"), ("ft2", "ft²"), ("in2", "in²") }, NormalizeDisplayUnit(displayUnit))).Append("</select>")
@@ -542,7 +542,7 @@ public static class WallAreaMath
         bool isEn = string.Equals((lang ?? string.Empty).Trim(), "en", StringComparison.OrdinalIgnoreCase);
         return "<div class='wa-deck'><h3>" + HtmlEscape(isEn ? "Wall Area" : "Duvar Alanı") + " — " + HtmlEscape(selectedParamName) + " ("
             + HtmlEscape(GetAreaUnitSymbol(ResolveEffectiveDisplayUnit(displayUnit, projectUnitMode))) + ")</h3>"
-            + ControlsHtml(levelChoices, parameterChoices, scope, metric, selectedParamKey, displayUnit, false, isEn) + "</div>";
+            + ControlsHtml(levelChoices, parameterChoices, scope, string.Empty, metric, selectedParamKey, displayUnit, false, isEn) + "</div>";
     }
 
     /// <summary>
@@ -579,7 +579,8 @@ public static class WallAreaMath
         var sb = new StringBuilder("<!DOCTYPE html><html><head><meta charset='utf-8'/><title>")
             .Append(HtmlEscape(T("Duvar Alanı Stüdyosu", "Wall Area Studio"))).Append("</title></head><body><h1>")
             .Append(HtmlEscape(T("Duvar Alanı & BOQ Metraj", "Wall Area & BOQ Takeoff"))).Append("</h1><p>").Append(HtmlEscape(scopeLabel)).Append("</p>");
-        sb.Append(ControlsHtml(levelChoices, choices, "all", "net", selectedParamKey, displayUnit, useGrossArea, isEn));
+        string Ui(string key, string fallback) => uiState != null && uiState.TryGetValue(key, out var v) && v != null ? TurkishText.ToUnicode(v) : fallback;
+        sb.Append(ControlsHtml(levelChoices, choices, Ui("scope", "all"), Ui("level_name", string.Empty), Ui("metric", "net"), selectedParamKey, displayUnit, useGrossArea, isEn));
         sb.Append("<div class='wa-kpis'>")
           .Append(HtmlEscape(string.Format(CultureInfo.InvariantCulture, T("{0} duvar | Net: {1} | Minha: {2} | Brüt: {3}", "{0} walls | Net: {1} | Cut: {2} | Gross: {3}"),
               kpis["wall_count"], kpis["total_net_disp"], kpis["total_cut_disp"], kpis["total_gross_disp"])))

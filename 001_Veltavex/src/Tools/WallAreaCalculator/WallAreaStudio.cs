@@ -275,6 +275,10 @@ public sealed class WallAreaStudio : IStudioToolHandler
             }
         }
 
+        // The reloaded page draws its controls with the scope, level and metric of this request.
+        _uiState["scope"] = scopeKey;
+        _uiState["level_name"] = levelName;
+        _uiState["metric"] = metric;
         var walls = WallAreaService.CollectWalls(doc, uidoc, scopeKey, targetLevelId, typeFilter, excludeCurtain, includeStacked);
 
         // An empty selection is reported back to the user instead of widening silently to the
