@@ -385,8 +385,8 @@ public static class WallOpeningService
                         else
                         {
                             var instance = doc.Create.NewFamilyInstance(hit.Center, symbol, hit.HostWall, doc.GetElement(hit.HostWall.LevelId) as Level, StructuralType.NonStructural);
-                            OpeningRetention.SetSleeve(instance, hit);
                             made = instance;
+                            OpeningRetention.SetSleeve(instance, hit);
                         }
                     }
                     catch (OperationCanceledException) { throw; }
