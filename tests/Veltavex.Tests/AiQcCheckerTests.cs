@@ -11,7 +11,8 @@ using Veltavex.Tools.AiQcChecker;
 
 namespace Veltavex.Tests;
 
-public class AiQcCheckerTests
+[Collection("Roaming profile")]
+public class AiQcCheckerTests : TempConfigHome
 {
     private static string Sample([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", "RevitHost", "samples", "model_health.json");
 

@@ -8,7 +8,8 @@ using Veltavex.Tools.Annotation;
 
 namespace Veltavex.Tests;
 
-public class AutoDimensionTests
+[Collection("Roaming profile")]
+public class AutoDimensionTests : TempConfigHome
 {
     private const double Mm = 304.8;
 

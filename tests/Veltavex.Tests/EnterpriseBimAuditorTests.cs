@@ -8,7 +8,8 @@ using Veltavex.Tools.EnterpriseBimAuditor;
 
 namespace Veltavex.Tests;
 
-public class EnterpriseBimAuditorTests
+[Collection("Roaming profile")]
+public class EnterpriseBimAuditorTests : TempConfigHome
 {
     // Two levels and two grids (grid A pinned), a material with no class, and a room whose upper
     // offset leaves it 1.5 m tall.

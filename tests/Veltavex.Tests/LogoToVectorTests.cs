@@ -9,7 +9,8 @@ using Veltavex.Tools.LogoToVector;
 
 namespace Veltavex.Tests;
 
-public class LogoToVectorTests
+[Collection("Roaming profile")]
+public class LogoToVectorTests : TempConfigHome
 {
     // The vtracer stand-in of the repository (stubs/vtracer, its npm package installed by .ci/run).
     private static void UseVTracerStandIn([CallerFilePath] string testFile = "")

@@ -9,7 +9,8 @@ using Veltavex.Tools.ModelHealthAuditor;
 
 namespace Veltavex.Tests;
 
-public class ModelHealthAuditorTests
+[Collection("Roaming profile")]
+public class ModelHealthAuditorTests : TempConfigHome
 {
     private sealed class Model
     {

@@ -8,7 +8,8 @@ using Veltavex.Tools.RoomMaterialCollector;
 
 namespace Veltavex.Tests;
 
-public class RoomMaterialCollectorTests
+[Collection("Roaming profile")]
+public class RoomMaterialCollectorTests : TempConfigHome
 {
     private static Document Load(string sample = "basic.json", [CallerFilePath] string here = "") => Autodesk.Revit.ApplicationServices.ModelFile.Load(new Autodesk.Revit.ApplicationServices.Application(),
         Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", "RevitHost", "samples", sample));

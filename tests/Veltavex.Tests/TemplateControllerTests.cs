@@ -8,7 +8,8 @@ using Veltavex.Tools.TemplateController;
 namespace Veltavex.Tests;
 
 /// <summary>Template / Naming Controller: studio jobs on a stand-in model, then the naming rules they rest on.</summary>
-public class TemplateControllerTests
+[Collection("Roaming profile")]
+public class TemplateControllerTests : TempConfigHome
 {
     private sealed class Model
     {

@@ -3,7 +3,8 @@ using Veltavex.Tools.WallOpeningByElements;
 
 namespace Veltavex.Tests;
 
-public class WallOpeningByElementsTests
+[Collection("Roaming profile")]
+public class WallOpeningByElementsTests : TempConfigHome
 {
     // The sample plus a 100 mm pipe at 1.5 m crossing W-03 at x = 6 m.
     private static WallSampleModel Open()
