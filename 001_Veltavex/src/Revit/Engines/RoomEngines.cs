@@ -1120,9 +1120,10 @@ namespace Veltavex.Revit.Engines
             var rooms = new FilteredElementCollector(doc).OfCategory(BuiltInCategory.OST_Rooms).WhereElementIsNotElementType().ToElements()
                 .Where(r => GetParamDouble(r, BuiltInParameter.ROOM_AREA) > 0).ToList();
             var namedSources = payload.GetList("source_room_ids").Append(payload.GetString("source_room", ""))
-                .Where(label => label != "__NONE__" && !string.IsNullOrWhiteSpace(label) && !label.StartsWith("Otomatik", StringComparison.OrdinalIgnoreCase)).ToList();
-            var unknownSources = namedSources.Where(label => FindRoomByLabel(rooms, label) == null).ToList();
-            var sources = namedSources.Select(label => FindRoomByLabel(rooms, label)).Where(r => r != null).Distinct().ToList();
+                .Where(label => label != "__NONE__" && !string.IsNullOrWhiteSpace(label) && !label.StartsWith("Otomatik", StringComparison.OrdinalIgnoreCase))
+                .Select(label => (label, room: FindRoomByLabel(rooms, label))).ToList();
+            var unknownSources = namedSources.Where(n => n.room == null).Select(n => n.label).ToList();
+            var sources = namedSources.Select(n => n.room).Where(r => r != null).Distinct().ToList();
             if (namedSources.Count == 0)
             {
                 sources = rooms.GroupBy(r => GetRoomName(r), StringComparer.OrdinalIgnoreCase)
