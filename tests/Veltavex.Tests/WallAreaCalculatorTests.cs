@@ -79,6 +79,23 @@ public class WallAreaCalculatorTests
     }
 
     [Fact]
+    public void The_first_page_opened_with_walls_selected_shows_and_writes_the_selected_scope()
+    {
+        var m = Open();
+        m.Context.UiDoc!.Selection.SetElementIds(new List<ElementId> { m.Wall("W-01").Id, m.Wall("W-02").Id });
+        var studio = new WallAreaStudio();
+
+        var page = studio.RenderInitialHtml(m.Context);
+        var scope = System.Text.RegularExpressions.Regex.Match(page, "<select id='waScope'>.*?<option value='(\\w+)' selected>").Groups[1].Value;
+        Assert.Equal("selected", scope);
+        var payload = Write("net");
+        payload["scope"] = scope;
+        studio.ExecuteStudioAction(m.Context, "write_parameter", payload);
+
+        Assert.Equal(new[] { "W-01", "W-02" }, m.Walls.Where(w => AreaOut(m, WallSampleModel.Mark(w)) > 0).Select(WallSampleModel.Mark).OrderBy(x => x));
+    }
+
+    [Fact]
     public void Gross_metric_measures_the_wall_with_its_inserts_removed_and_rolls_the_removal_back()
     {
         var m = Open();

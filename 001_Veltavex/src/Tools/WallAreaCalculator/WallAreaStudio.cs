@@ -109,6 +109,8 @@ public sealed class WallAreaStudio : IStudioToolHandler
 
         var selectedWalls = uidoc != null ? WallAreaService.CollectWalls(doc, uidoc, "selected") : new List<Autodesk.Revit.DB.Element>();
         var scopeKey = selectedWalls.Count > 0 ? "selected" : "all";
+        // The page's scope control shows the scope its table is measured with.
+        _uiState["scope"] = scopeKey;
 
         ctx!.ReportProgress(15, 100, dsu("Kapsamdaki duvarlar toplanıyor...", "Collecting walls in scope..."));
         var walls = selectedWalls.Count > 0 ? selectedWalls : WallAreaService.CollectWalls(doc, uidoc, "all");
