@@ -262,7 +262,7 @@ public static class AnnotationTextEngines
 
                             foreach (var vg in verticalGrids)
                             {
-                                var r = vg.L.Reference;
+                                var r = new Reference(vg.G);
                                 if (r != null) refArray.Append(r);
                                 var s = vg.L.GetEndPoint(0);
                                 var e = vg.L.GetEndPoint(1);
@@ -315,7 +315,7 @@ public static class AnnotationTextEngines
 
                             foreach (var hg in horizontalGrids)
                             {
-                                var r = hg.L.Reference;
+                                var r = new Reference(hg.G);
                                 if (r != null) refArray.Append(r);
                                 var s = hg.L.GetEndPoint(0);
                                 var e = hg.L.GetEndPoint(1);
