@@ -363,6 +363,10 @@ public static partial class ManageEngines
             // Normalization (fix)
             var fixedName = MultiSpaceRegex.Replace(rawName.Trim(), " ");
             fixedName = CopySuffixRegex.Replace(fixedName, "").Trim();
+            if (!allowSpaces)
+            {
+                fixedName = fixedName.Replace(" ", "_");
+            }
 
             // If removing the copy suffix leaves nothing, the name falls back to its trimmed
             // original so a blank name is never assigned.
