@@ -28,12 +28,12 @@ public static partial class ManageEngines
         }
 
         /// <summary>
-        /// Passes only when VIEW_SCALE exists and holds an element id above zero.
+        /// Passes only when VIEW_SCALE exists and holds an integer scale above zero.
         /// </summary>
         internal bool HasScaleElement(View v)
         {
             Parameter parameter = ((Element) v).get_Parameter(Autodesk.Revit.DB.BuiltInParameter.VIEW_SCALE);
-            return parameter != null && ManageEngines.GetIdValue(parameter.AsElementId()) > 0L;
+            return parameter != null && parameter.AsInteger() > 0;
         }
 
         internal bool HasCopySuffix(View v)
