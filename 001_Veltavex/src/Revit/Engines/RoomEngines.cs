@@ -1547,13 +1547,14 @@ namespace Veltavex.Revit.Engines
         private static (string prog, string floorCode, string wallCode, string ceilCode) ClassifyRoomFinishes(string roomName)
         {
             string up = (roomName ?? string.Empty).ToUpper(TrCulture);
+            string upEn = (roomName ?? string.Empty).ToUpperInvariant();
             // These are plain substring checks, so short keys such as "WC" and "HOL" also match
             // inside longer words.
-            if (up.Contains("WC") || up.Contains("BANYO") || up.Contains("TUVALET") || up.Contains("DUŞ") || up.Contains("MUTFAK") || up.Contains("ISLAK") || up.Contains("LAVABO") || up.Contains("BATH") || up.Contains("KITCHEN"))
+            if (up.Contains("WC") || up.Contains("BANYO") || up.Contains("TUVALET") || up.Contains("DUŞ") || up.Contains("MUTFAK") || up.Contains("ISLAK") || up.Contains("LAVABO") || upEn.Contains("BATH") || upEn.Contains("KITCHEN"))
                 return ("Islak Hacim", "Seramik", "Seramik", "Alçıpan Asma Tavan");
             if (up.Contains("TEKNİK") || up.Contains("DEPO") || up.Contains("OTOPARK") || up.Contains("SIĞINAK") || up.Contains("KAZAN") || up.Contains("JENERATÖR") || up.Contains("ELEKTRİK") || up.Contains("MEKANİK") || up.Contains("ARŞİV"))
                 return ("Teknik / Servis", "Epoksi", "Su Bazlı Boya", "Alçıpan Asma Tavan");
-            if (up.Contains("HOL") || up.Contains("KORİDOR") || up.Contains("LOBİ") || up.Contains("GİRİŞ") || up.Contains("MERDİVEN") || up.Contains("SAHANLIK") || up.Contains("FUAYE") || up.Contains("ANTRE") || up.Contains("HALL") || up.Contains("CORRIDOR"))
+            if (up.Contains("HOL") || up.Contains("KORİDOR") || up.Contains("LOBİ") || up.Contains("GİRİŞ") || up.Contains("MERDİVEN") || up.Contains("SAHANLIK") || up.Contains("FUAYE") || up.Contains("ANTRE") || upEn.Contains("HALL") || upEn.Contains("CORRIDOR"))
                 return ("Sirkülasyon", "Seramik", "Su Bazlı Boya", "Alçıpan Asma Tavan");
             return ("Ofis / Yaşam Mahalli", "Laminat Parke", "Su Bazlı Boya", "Alçıpan Asma Tavan");
         }
