@@ -509,10 +509,10 @@ public static class WallViewSheetEngines
                     planned++;
                     string expName = $"{basePrefix}_{dir}";
                     // A direction counts as existing on an exact name match. It also counts when
-                    // any elevation name contains the room number and ends with
-                    // "_N"/"_S"/"_E"/"_W", so similarly numbered rooms can match each other.
+                    // any elevation name starts with this room's "IE_{number}_" prefix and ends
+                    // with "_N"/"_S"/"_E"/"_W", so a renamed room still matches its own views.
                     bool exists = existingNames.Contains(expName) ||
-                                  existingViews.Any(ev => ev.IndexOf(cleanNo, StringComparison.OrdinalIgnoreCase) >= 0 && ev.EndsWith("_" + dir, StringComparison.OrdinalIgnoreCase));
+                                  existingViews.Any(ev => ev.StartsWith("IE_" + cleanNo + "_", StringComparison.OrdinalIgnoreCase) && ev.EndsWith("_" + dir, StringComparison.OrdinalIgnoreCase));
 
                     if (exists && skipExisting) continue;
 
@@ -529,12 +529,15 @@ public static class WallViewSheetEngines
 
                             ViewSection? newElevView = null;
 
-                            // A marker with four or more slots gets direction i in slot i (N, S,
-                            // E, W → 0, 1, 2, 3). Otherwise a single-slot marker is used per
-                            // direction and then rotated to face the wall.
-                            if (mainMarker.MaximumViewCount >= 4 && i < mainMarker.MaximumViewCount && mainMarker.IsAvailableIndex(i))
+                            // A marker with four or more slots gets each direction in its matching
+                            // slot; the slots' view directions (toward the viewer) point W, N, E,
+                            // S, and the N view looks at the north wall, so its direction points S
+                            // (as below): N, S, E, W → 3, 1, 0, 2. Otherwise a single-slot marker
+                            // is used per direction and then rotated to face the wall.
+                            int slot = dir switch { "N" => 3, "S" => 1, "E" => 0, "W" => 2, _ => i };
+                            if (mainMarker.MaximumViewCount >= 4 && slot < mainMarker.MaximumViewCount && mainMarker.IsAvailableIndex(slot))
                             {
-                                newElevView = mainMarker.CreateElevation(doc, activeOrFirst.Id, i);
+                                newElevView = mainMarker.CreateElevation(doc, activeOrFirst.Id, slot);
                             }
                             else
                             {
@@ -693,6 +696,9 @@ public static class WallViewSheetEngines
                             ViewSection? newWallElev = marker.CreateElevation(doc, anchorPlan.Id, 0);
                             if (newWallElev is not null)
                             {
+                                // The view is turned to look from the cut point toward the wall.
+                                XYZ wallFaceDir = wallOffFt > 0 ? normal : normal.Negate();
+                                Veltavex.Tools.WallElevations.WallElevationService.AlignElevationMarker(doc, marker.Id, newWallElev, cutPt, wallFaceDir);
                                 string uniqueName = EnsureUniqueViewName(existingNames, wallView);
                                 try { ((Element)newWallElev).Name = uniqueName; } catch { }
                                 if (sheetScale > 0)
@@ -1206,10 +1212,13 @@ public static class WallViewSheetEngines
                             Math.Min(bb.Max.Z, hit.max.Z + vertOffFt)
                         );
 
-                        // The width is the plan diagonal of the hit plus clearance on both sides,
-                        // with a minimum of 100 mm. Example: a 200 mm pipe with 25 mm clearance
-                        // gives 250 mm.
-                        double dxMm = Math.Max(100.0, (Math.Sqrt(Math.Pow(hit.max.X - hit.min.X, 2) + Math.Pow(hit.max.Y - hit.min.Y, 2)) * FeetToMm) + (2.0 * clearanceLeftMm));
+                        // The width is the hit's extent along the wall, within the wall's box,
+                        // plus clearance on both sides, with a minimum of 100 mm. Example: a 200
+                        // mm pipe with 25 mm clearance gives 250 mm.
+                        double ixFt = Math.Max(0.0, Math.Min(bb.Max.X, hit.max.X) - Math.Max(bb.Min.X, hit.min.X));
+                        double iyFt = Math.Max(0.0, Math.Min(bb.Max.Y, hit.max.Y) - Math.Max(bb.Min.Y, hit.min.Y));
+                        XYZ wallNormal = w.Orientation ?? XYZ.BasisY;
+                        double dxMm = Math.Max(100.0, ((Math.Abs(ixFt * wallNormal.Y) + Math.Abs(iyFt * wallNormal.X)) * FeetToMm) + (2.0 * clearanceLeftMm));
                         double dyMm = Math.Max(100.0, ((hit.max.Z - hit.min.Z) * FeetToMm) + (2.0 * clearanceTopMm));
 
                         // Sizes round up to the next step. Example: 253 mm with a 10 mm step
