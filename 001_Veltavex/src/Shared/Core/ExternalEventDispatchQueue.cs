@@ -205,10 +205,10 @@ namespace Veltavex.Shared.Core
         /// <summary>Clears any remaining entries in the queue without executing them.</summary>
         public void ClearPending()
         {
-            // Cancelling faults any RunSync or EnqueueAsync waiter with cancellation instead of
-            // leaving it to hang.
+            // Cancelling faults any RunSync or EnqueueAsync waiter, and calls a posted item's
+            // completion callback, with cancellation instead of leaving it to hang.
             while (_queue.TryDequeue(out var item))
-                item.TryCancel();
+                item.TryCancel(notifyCallback: true);
         }
 
         private void EnqueueAndRaise(WorkItem item)
@@ -281,12 +281,14 @@ namespace Veltavex.Shared.Core
 
             public Task? Task => _tcs?.Task;
 
-            public bool TryCancel()
+            public bool TryCancel(bool notifyCallback = false)
             {
                 if (Interlocked.CompareExchange(ref _state, StateCancelled, StatePending) != StatePending)
                     return false;
 
                 _tcs?.TrySetCanceled();
+                if (notifyCallback && _onCompleted is not null)
+                    SafeInvokeOnCompleted(_onCompleted, new OperationCanceledException());
                 SignalWake();
                 return true;
             }
