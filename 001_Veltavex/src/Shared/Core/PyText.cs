@@ -300,9 +300,13 @@ namespace Veltavex.Shared.Core
                     }
                 case '\0':
                 case 's':
-                    // With a comma and no type, numbers other than strings are converted to long,
-                    // so any fraction is rounded away before grouping.
-                    if (comma && value is IConvertible && !(value is string))
+                    // With a comma and no type, floats and decimals keep their text with the whole
+                    // part grouped; other non-string numbers are converted to long before grouping.
+                    if (comma && (value is double || value is float || value is decimal))
+                    {
+                        body = GroupIntegerPart(Str(value));
+                    }
+                    else if (comma && value is IConvertible && !(value is string))
                     {
                         long lv = Convert.ToInt64(value, CultureInfo.InvariantCulture);
                         body = lv.ToString("#,0", CultureInfo.InvariantCulture);
@@ -364,6 +368,24 @@ namespace Veltavex.Shared.Core
         /// Null counts as 0.0 so numeric specs on a missing value print zero instead of throwing.
         /// </summary>
         private static double ToDouble(object? v) => v == null ? 0.0 : Convert.ToDouble(v, CultureInfo.InvariantCulture);
+
+        /// <summary>
+        /// Inserts thousands separators into the leading digit run of the text, after any minus sign.
+        /// </summary>
+        private static string GroupIntegerPart(string text)
+        {
+            int start = text.StartsWith("-", StringComparison.Ordinal) ? 1 : 0;
+            int end = start;
+            while (end < text.Length && char.IsDigit(text[end])) end++;
+            var sb = new StringBuilder(text.Substring(0, start));
+            for (int k = start; k < end; k++)
+            {
+                if (k > start && (end - k) % 3 == 0) sb.Append(',');
+                sb.Append(text[k]);
+            }
+            sb.Append(text, end, text.Length - end);
+            return sb.ToString();
+        }
 
         // ------------------------------------------------------------------
         // String-method shims
