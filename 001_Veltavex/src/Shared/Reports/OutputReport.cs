@@ -219,9 +219,9 @@ public static class OutputReport
         // With ids 5 and 12 and no title, the link text is "5, 12" and the href ends
         // "element[]=5&element[]=12".
         var safeIds = (ids ?? Enumerable.Empty<long>()).Select(val => Ids.Text(val)).ToList();
-        string linkText = !string.IsNullOrEmpty(title)
+        string linkText = System.Net.WebUtility.HtmlEncode(!string.IsNullOrEmpty(title)
             ? title!
-            : (safeIds.Count > 0 ? string.Join(", ", safeIds) : "None");
+            : (safeIds.Count > 0 ? string.Join(", ", safeIds) : "None"));
 
         // With no ids there is nothing to select, so plain text is returned instead of a link.
         if (safeIds.Count == 0)
@@ -290,7 +290,7 @@ public static class OutputReport
                 else
                 {
                     // Items without ids are shown bold rather than as a link.
-                    itemLink = "**" + item.Label + "**";
+                    itemLink = "**" + System.Net.WebUtility.HtmlEncode(item.Label) + "**";
                 }
 
                 string suffix = !string.IsNullOrEmpty(item.Detail) ? " - " + item.Detail : string.Empty;
