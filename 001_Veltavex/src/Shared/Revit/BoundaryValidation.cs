@@ -18,8 +18,8 @@ namespace Veltavex.Shared.Revit
 
                 using (var plane = curveLoop.GetPlane())
                 {
-                    // Accepts a normal pointing straight up or down, so |Z| must be 1 within 1e-9.
-                    return Math.Abs(Math.Abs(plane.Normal.Z) - 1.0) <= 1e-9;
+                    // Accepts a normal pointing straight up or down, so |Z| must reach normalTolerance.
+                    return Math.Abs(plane.Normal.Z) >= normalTolerance;
                 }
             }
             catch
