@@ -229,7 +229,8 @@ namespace Veltavex.Shared.Revit
         // Each comma-separated code becomes a token that must be bounded by the start, the end or
         // an underscore; "A1" matches "X_A1_Y" but not "XA1".
         List<Regex> patterns = TurkishText.ToUnicode(codes, true).Split(',')
-            .Where(t => t.Trim().Length > 0)
+            .Select(t => t.Trim())
+            .Where(t => t.Length > 0)
             .Select(TurkishText.TrFold)
             .Where(t => t.Length > 0)
             .Select(t => new Regex(
