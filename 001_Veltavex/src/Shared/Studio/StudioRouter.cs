@@ -470,6 +470,7 @@ namespace Veltavex.Shared.Studio
             if (string.IsNullOrEmpty(key)) return;
             string path = GetSecretsFilePath();
             var existing = ReadSecretStore(path);
+            if (existing == null) throw new System.IO.IOException("Credential store could not be read.");
 
             if (string.IsNullOrEmpty(secretValue))
             {
@@ -505,7 +506,7 @@ namespace Veltavex.Shared.Studio
             }
             catch { }
             var store = ReadSecretStore(GetSecretsFilePath());
-            if (!store.TryGetValue(key, out var raw) || raw == null) return string.Empty;
+            if (store == null || !store.TryGetValue(key, out var raw) || raw == null) return string.Empty;
             string stored = Convert.ToString(raw, System.Globalization.CultureInfo.InvariantCulture) ?? string.Empty;
             // Entries without the "dpapi:" prefix are never returned as plain text.
             if (!stored.StartsWith("dpapi:", StringComparison.Ordinal)) return string.Empty;
@@ -590,7 +591,7 @@ namespace Veltavex.Shared.Studio
                         return new Dictionary<string, object>(dict, StringComparer.OrdinalIgnoreCase);
                 }
             }
-            catch { }
+            catch { return null; }
             return new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         }
 
