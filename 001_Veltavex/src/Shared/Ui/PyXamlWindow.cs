@@ -205,6 +205,16 @@ namespace Veltavex.Shared.Ui
             object inflated = XamlReader.Parse(strippedXaml);
             Window parsedWindow = inflated as Window;
 
+            // Names registered by the parser include elements outside the walked tree, such as
+            // context menu items, so they are cached before the parsed root is dropped.
+            if (inflated is DependencyObject inflatedRoot && NameScope.GetNameScope(inflatedRoot) is NameScope parsedScope)
+            {
+                foreach (var scopedEntry in parsedScope)
+                {
+                    RegisterNamedObject(scopedEntry.Key, scopedEntry.Value);
+                }
+            }
+
             if (parsedWindow is not null)
             {
                 // Window-level settings must be copied before Content moves, because the parsed
@@ -315,7 +325,7 @@ namespace Veltavex.Shared.Ui
                 if (match is null)
                 {
                     match = names.FirstOrDefault(n =>
-                        n.Replace('\\', '.').Replace('/', '.').EndsWith(normalized, StringComparison.OrdinalIgnoreCase));
+                        n.Replace('\\', '.').Replace('/', '.').EndsWith("." + normalized.TrimStart('.'), StringComparison.OrdinalIgnoreCase));
                 }
 
                 if (match is null && !string.IsNullOrEmpty(compactRequested))
@@ -446,7 +456,7 @@ namespace Veltavex.Shared.Ui
                     // Example Uid: "__prm_tpl:Click=OnPick;Checked=OnOn". Any existing Uid on the
                     // element is overwritten.
                     string combined = "__prm_tpl:" + string.Join(";", bundle);
-                    element.SetAttributeValue("Uid", combined);
+                    element.SetAttributeValue(element.Attribute(XamlNs + "Uid") is not null ? XamlNs + "Uid" : (XName)"Uid", combined);
                     continue;
                 }
 
