@@ -853,10 +853,9 @@ namespace Veltavex.Tools.AiQcChecker
             var data = new Dictionary<string, object>(StringComparer.Ordinal);
             if (File.Exists(configPath))
             {
-                // An unreadable config is replaced with a fresh one, dropping its previous
-                // contents.
+                // An unreadable config is left untouched and the registration is aborted.
                 try { data = Json.DeserializeDictionary(File.ReadAllText(configPath, Encoding.UTF8)) ?? new Dictionary<string, object>(StringComparer.Ordinal); }
-                catch { }
+                catch (Exception ex) { throw new InvalidOperationException("The existing MCP config could not be read; it was left unchanged.", ex); }
             }
             if (!data.TryGetValue("mcpServers", out object raw) || !(raw is IDictionary<string, object> servers))
             {
