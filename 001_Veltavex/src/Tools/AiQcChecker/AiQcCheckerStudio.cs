@@ -828,6 +828,8 @@ namespace Veltavex.Tools.AiQcChecker
                         win.Dispatcher.BeginInvoke(new Action(() =>
                         {
                             if (_disposed || !win.IsLoaded) return;
+                            try
+                            {
                             _availableModels = models;
                             SaveStudioPreferences(chosen, rulesOverride, null, activeCategories, _includeAi, customRulesJson, _includeSheetViewportAudit);
                             if (fetchResult.UsedFallback && !string.IsNullOrWhiteSpace(fetchResult.ErrorMessage))
@@ -853,6 +855,12 @@ namespace Veltavex.Tools.AiQcChecker
                             capturedUiState["ai_model"] = chosen;
                             string freshHtml = BuildFullStudioHtml(ctx, _cachedOfflineQc, CombinedSupplementIssues(), chosen, rulesOverride, activeCategories, customRulesJson);
                             win.UpdateStudioHtml(freshHtml, capturedUiState);
+                            }
+                            catch (Exception uiEx)
+                            {
+                                win.StatusBar?.SetError(uiEx.Message);
+                                PublishOperationOutcomeToJs(win, "error", uiEx.Message, 100);
+                            }
                         }));
                     })
                     {
