@@ -95,8 +95,11 @@ public static class AiQcHistoryStore
         }
     }
 
-    public static List<QcHistorySnapshot> LoadHistory(string historyPath)
+    public static List<QcHistorySnapshot> LoadHistory(string historyPath) => LoadHistory(historyPath, out _);
+
+    private static List<QcHistorySnapshot> LoadHistory(string historyPath, out bool failed)
     {
+        failed = false;
         var snapshots = new List<QcHistorySnapshot>();
         if (string.IsNullOrWhiteSpace(historyPath) || !File.Exists(historyPath))
             return snapshots;
@@ -147,6 +150,7 @@ public static class AiQcHistoryStore
         }
         catch
         {
+            failed = true;
             return new List<QcHistorySnapshot>();
         }
 
@@ -207,7 +211,7 @@ public static class AiQcHistoryStore
         if (snapshot is null)
             throw new ArgumentNullException(nameof(snapshot));
 
-        var loaded = LoadHistory(historyPath);
+        var loaded = LoadHistory(historyPath, out var loadFailed);
         // The diff is taken against the last snapshot on disk before the new one is added.
         // Reordering these steps would compare the snapshot with itself. With no prior history,
         // prev is null.
@@ -221,7 +225,8 @@ public static class AiQcHistoryStore
             loaded = loaded.Skip(loaded.Count - MaxSnapshots).ToList();
         }
 
-        SaveHistory(historyPath, loaded);
+        if (!loadFailed)
+            SaveHistory(historyPath, loaded);
         return (loaded, diff);
     }
 
