@@ -509,9 +509,10 @@ namespace Veltavex.Tools.AiQcChecker
             double wH = Math.Round((high / (double)total) * 420d, 1);
             double wM = Math.Round((med / (double)total) * 420d, 1);
             double wL = Math.Round((low / (double)total) * 420d, 1);
-            // The AI segment takes whatever remains of the 420 units, so rounding leftovers from
-            // the other three segments end up in it. The Max stops it from going negative.
-            double wA = Math.Max(0d, Math.Round(420d - wH - wM - wL, 1));
+            // When there are AI findings, the AI segment takes whatever remains of the 420 units,
+            // so rounding leftovers from the other three segments end up in it. The Max stops it
+            // from going negative.
+            double wA = aiCount > 0 ? Math.Max(0d, Math.Round(420d - wH - wM - wL, 1)) : 0d;
             string scoreColor = score >= 85 ? "#16a34a" : score >= 70 ? "#d97706" : "#dc2626";
             string safeGrade = WebUtility.HtmlEncode(grade);
             string gaugeHeader = isEn ? "HYBRID QC HEALTH SCORE" : "HİBRİT QC SAĞLIK SKORU";
