@@ -614,14 +614,15 @@ public static class QcRulesCore
 
     /// <summary>
     /// Takes the first run of one to three digits anywhere in the text. "90 min" gives 90, "1 hr"
-    /// gives 1 (not 60), and "1200" gives 120. No digits or a zero yields 0.
+    /// gives 60 (an hour unit right after the number is read as hours), and "1200" gives 120. No
+    /// digits or a zero yields 0.
     /// </summary>
     public static int ParseRatingMinutes(string? value)
     {
         if (string.IsNullOrWhiteSpace(value)) return 0;
-        var match = Regex.Match(value ?? string.Empty, @"(\d{1,3})");
+        var match = Regex.Match(value ?? string.Empty, @"(\d{1,3})\s*-?\s*(h)?", RegexOptions.IgnoreCase);
         if (!match.Success) return 0;
-        return int.TryParse(match.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var m) && m > 0 ? m : 0;
+        return int.TryParse(match.Groups[1].Value, NumberStyles.Integer, CultureInfo.InvariantCulture, out var m) && m > 0 ? m * (match.Groups[2].Success ? 60 : 1) : 0;
     }
 
     /// <summary>
