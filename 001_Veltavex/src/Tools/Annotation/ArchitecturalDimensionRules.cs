@@ -313,7 +313,10 @@ public static class ArchitecturalDimensionRules
         // Context walls are obstacles only. The planned walls are added last, so their own records
         // replace any context entry with the same id.
         foreach (var r in contextWallRecords ?? walls) allRecords[Id(r)] = r;
-        foreach (var r in walls) allRecords[Id(r)] = r;
+        foreach (var r in walls) {
+            var rd = Sub(V(r["end"]), V(r["start"]));
+            if (Math.Sqrt(Dot(rd, rd)) <= Epsilon) allRecords.Remove(Id(r)); else allRecords[Id(r)] = r;
+        }
         var plannedIds = new HashSet<long>(walls.Select(Id));
         var families = new List<Family>();
         foreach (var w in walls.OrderBy(Id)) {
