@@ -312,11 +312,11 @@ public sealed partial class AutoDimensionService {
                     .Select(sample => sample.Item2.DotProduct(tangent))
                     .ToList();
                 // Tessellated samples lying on the coordinate line must span at least the
-                // tolerance along the tangent; fewer than two such samples, or a wider span,
+                // tolerance along the tangent; fewer than two such samples, or a shorter span,
                 // throws.
                 if (mapped.Count < 2
                     || mapped.Max() - mapped.Min()
-                        > Tolerance) {
+                        <= Tolerance) {
                     throw new InvalidOperationException(
                         "Selected Room edge is not a planar "
                             + "boundary segment.");
