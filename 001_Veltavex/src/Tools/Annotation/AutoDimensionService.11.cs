@@ -75,7 +75,7 @@ namespace Veltavex.Tools.Annotation
                 NativeLocalRow row=rows[rowId];
                 var components=row.Hosts.Select(topology.Component).Distinct().ToList();
                 var runIds=row.Hosts.Select(id=>runs[id]).Distinct().ToList();
-                var facadeIds=row.Hosts.Select(id=>facades[id]).Distinct().ToList();
+                var facadeIds=row.Hosts.Select(id=>facades.TryGetValue(id,out string facade)?facade:null).Distinct().ToList();
                 string facadeId=facadeIds.Count==1?facadeIds[0]:null;
                 // A row is placed only when all its hosts are in one known component and form one
                 // run. A facade total may instead span several runs, as long as all its hosts
