@@ -136,9 +136,11 @@ public sealed partial class AutoDimensionService
             // After a partial rollback the scene is captured again so the batch is judged on the
             // positions that actually remain.
             if (rolledBack) { doc.Regenerate(); candidateScene = CaptureNativeDrawing(doc, view, ids, allowExisting); }
-            // The whole batch is undone when text-first still leaves any model contact, or when
-            // the new score is not strictly better than the previous one; ties count as no gain.
-            if (textFirst && maxModelIncrease is not null && Contacts(candidateScene).Any(pair => pair.Value > 0)
+            // The whole batch is undone when text-first still leaves a label over its allowed
+            // baseline-plus-increase model contacts, or when the new score is not strictly better
+            // than the previous one; ties count as no gain.
+            if (textFirst && maxModelIncrease is not null && Contacts(candidateScene).Any(pair =>
+                    pair.Value > (baseline.TryGetValue(pair.Key, out var limit) ? limit : 0) + maxModelIncrease.Value)
                 || Compare(RenderedDimensionLayoutRules.Score(candidateScene.Layout), RenderedDimensionLayoutRules.Score(state.Layout)) >= 0)
             {
                 foreach (var item in applied) item.Handle.Position = item.Original; doc.Regenerate();
