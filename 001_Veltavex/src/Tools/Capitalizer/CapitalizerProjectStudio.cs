@@ -56,6 +56,7 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
     // Last served review token and the options used to create it.
     private string _review = "";
     private CapitalizerProjectOptions? _options;
+    private bool _auditScan;
     private List<CapitalizerProjectRow> _rows = new();
 
     // Snapshots of TextNote formatting, keyed by ElementId.
@@ -115,6 +116,7 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
             if (action == "preview" || action == "run" && string.IsNullOrEmpty(_review) || action == "open_project_audit")
             {
                 _review = "";
+                _auditScan = action == "open_project_audit";
                 var scanPayload = NormalizeIfHub(payload);
                 if (action == "open_project_audit")
                 {
@@ -172,7 +174,7 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
             // whose fingerprint matches the ones used for that preview. Changing any setting
             // without previewing again is rejected here.
             if (_options == null || _review.Length == 0 || CapitalizerProjectOptions.String(payload, "review", "") != _review ||
-                CapitalizerProjectOptions.Read(NormalizeIfHub(payload)).Fingerprint != _options.Fingerprint)
+                CapitalizerProjectOptions.Read(CheckPayload(payload)).Fingerprint != _options.Fingerprint)
                 throw new InvalidOperationException(Lig("Önizleme güncel değil. Ayarlarınızla yeniden önizleyin.", "Preview is stale. Re-run preview with your current settings."));
 
 
@@ -269,6 +271,17 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
         if (payload.TryGetValue("ui_state", out object? raw) && raw is IDictionary<string, object?> bag)
             foreach (string key in UiStateKeys) if (bag.TryGetValue(key, out object? value) && value != null) _uiState[key] = value;
         foreach (string key in UiStateKeys) if (payload.TryGetValue(key, out object? direct) && direct != null) _uiState[key] = direct;
+    }
+
+    // After a project audit, later requests are checked against the all-category targets that
+    // audit scanned, whatever targets the page sends.
+    private IDictionary<string, object?> CheckPayload(IDictionary<string, object?> payload)
+    {
+        var normalized = NormalizeIfHub(payload);
+        if (!_auditScan) return normalized;
+        var copy = new Dictionary<string, object?>(normalized, StringComparer.Ordinal);
+        copy["targets"] = CapitalizerProjectOptions.Categories.Keys.ToList();
+        return copy;
     }
 
     /// <summary>
