@@ -469,8 +469,8 @@ namespace Veltavex.Tools.Capitalizer
                                 sheets = shCol.ToElements();
                             if (scope == "selected" || explicitRowFilter != null)
                                 sheets = sheets.Where(sh => selIdSet.Contains(Ids.SafeValue(sh?.Id, 0L))).ToList();
-                            else if (scope == "current_view" && doc!.ActiveView is ViewSheet actSh)
-                                sheets = new List<Element> { actSh };
+                            else if (scope == "current_view")
+                                sheets = doc!.ActiveView is ViewSheet actSh ? new List<Element> { actSh } : new List<Element>();
                             int sheetProcessed = 0;
                             foreach (var el in sheets)
                             {
