@@ -275,7 +275,17 @@ public sealed class ChangeFinishesWindow : PyXamlWindow
 
     private void CheckMaterials_Click(object sender, RoutedEventArgs e)
     {
-        var doc = CurrentDocument();
+        Document doc;
+        try
+        {
+            doc = CurrentDocument();
+        }
+        catch (InvalidOperationException ex)
+        {
+            SetStatus("Check Materials failed: " + ex.Message);
+            Alerts.Error(ex.Message, "Change Room Finishes", this);
+            return;
+        }
         if (doc is null) return;
 
         var selectedName = ScheduleComboBox?.SelectedItem as string ?? ViewModel.SelectedSchedule;
