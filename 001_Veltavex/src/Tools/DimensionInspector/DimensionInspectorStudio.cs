@@ -279,16 +279,16 @@ namespace Veltavex.Tools.DimensionInspector
                         snapMm,
                         (cur, tot, msg) => ctx.ReportProgress(isWriteOrExport ? Math.Max(1, (int)Math.Round(cur * 0.40)) : Math.Min(92, cur), 100, msg),
                         () => ctx.IsCancelled);
-                    _lastAudit = auditSummary;
+                    _lastAudit = CopyAuditSummary(auditSummary);
                     _lastSnapMm = snapMm;
                 }
                 else
                 {
                     // The copy is taken so that ApplyShortLimitModelThreshold, which rewrites the
                     // id lists and counts at the top level, does not change the cached dictionary.
-                    // Finding dictionaries are shared with the cache, so the flags it sets on them
-                    // stay in place.
-                    auditSummary = new Dictionary<string, object>(_lastAudit, StringComparer.Ordinal);
+                    // Finding dictionaries are copied as well, so the flags it sets on them do not
+                    // reach the cache.
+                    auditSummary = CopyAuditSummary(_lastAudit);
                 }
 
                 // This runs on every action, including those using the cache, because a
@@ -481,7 +481,7 @@ namespace Veltavex.Tools.DimensionInspector
                         snapMm,
                         (cur, tot, msg) => ctx.ReportProgress(76 + (int)Math.Round(20.0 * cur / Math.Max(1, tot)), 100, msg),
                         () => ctx.IsCancelled);
-                    _lastAudit = auditSummary;
+                    _lastAudit = CopyAuditSummary(auditSummary);
                     _lastSnapMm = snapMm;
                     ApplyShortLimitModelThreshold(auditSummary, shortLimitMm);
                     filteredFindings = FilterFindings(auditSummary, scope, flagOverrides, flagUnsnapped);
@@ -532,7 +532,7 @@ namespace Veltavex.Tools.DimensionInspector
                             snapMm,
                             (cur, tot, msg) => ctx.ReportProgress(76 + (int)Math.Round(20.0 * cur / Math.Max(1, tot)), 100, msg),
                             () => ctx.IsCancelled);
-                        _lastAudit = auditSummary;
+                        _lastAudit = CopyAuditSummary(auditSummary);
                         _lastSnapMm = snapMm;
                         ApplyShortLimitModelThreshold(auditSummary, shortLimitMm);
                         filteredFindings = FilterFindings(auditSummary, scope, flagOverrides, flagUnsnapped);
@@ -604,7 +604,7 @@ namespace Veltavex.Tools.DimensionInspector
                             snapMm,
                             (cur, tot, msg) => ctx.ReportProgress(76 + (int)Math.Round(20.0 * cur / Math.Max(1, tot)), 100, msg),
                             () => ctx.IsCancelled);
-                        _lastAudit = auditSummary;
+                        _lastAudit = CopyAuditSummary(auditSummary);
                         _lastSnapMm = snapMm;
                         ApplyShortLimitModelThreshold(auditSummary, shortLimitMm);
                         filteredFindings = FilterFindings(auditSummary, scope, flagOverrides, flagUnsnapped);
@@ -887,6 +887,15 @@ namespace Veltavex.Tools.DimensionInspector
             if (rows.Count > 0)
                 return rows[0];
             throw new ArgumentException("Select a valid positive element identifier.");
+        }
+
+        private static Dictionary<string, object> CopyAuditSummary(Dictionary<string, object> audit)
+        {
+            var copy = new Dictionary<string, object>(audit, StringComparer.Ordinal);
+            copy["findings"] = DimensionInspectorService.ExtractDictList(audit, "findings")
+                .Select(f => new Dictionary<string, object>(f, StringComparer.Ordinal))
+                .ToList();
+            return copy;
         }
 
         private static string GetString(IDictionary<string, object> dict, string key, string fallback)
