@@ -78,14 +78,14 @@ public static partial class EnterpriseCollectors
         }
         if (raw is null) return null;
         // An optional E, EI or REI prefix is accepted before the number, and a comma or dot
-        // decimal separator is allowed; for example "EI 60" gives 60. Text without digits stays
-        // undeclared.
+        // decimal separator is allowed; for example "EI 60" gives 60. An hour unit is converted
+        // to minutes, so "1 hr" gives 60. Text that is not a single rating stays undeclared.
         var match = Regex.Match(
-            raw, @"(?:REI|EI|E)?\s*(\d+(?:[.,]\d+)?)",
+            raw, @"^\s*(?:REI|EI|E)?\s*(\d+(?:[.,]\d+)?)[\s-]*(?:(hours?|hrs?|h)|min(?:utes?|s)?|dk)?\.?\s*$",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-        return match.Success
-            ? EnterpriseEvidence.OptionalFloat(match.Groups[1].Value)
-            : null;
+        if (!match.Success) return null;
+        var rating = EnterpriseEvidence.OptionalFloat(match.Groups[1].Value);
+        return match.Groups[2].Success ? rating * 60 : rating;
     }
 
     /// Observable door construction evidence. Facility thresholds stay in the predicate.
