@@ -309,7 +309,7 @@ public static class EnterpriseDeliveryRules
         var statuses = new Dictionary<long, bool>();
         foreach (var r in rev)
         {
-            long id = I(G(r, "revision_id", null)); long seq = I(Or(G(r, "sequence_number", null), 1));
+            long id = SafeI(G(r, "revision_id", null), 0); long seq = I(Or(G(r, "sequence_number", null), 1));
             bool issued = B(G(r, "issued", false)); statuses[id] = issued;
             // Issued-To is required only once the revision is issued. That case raises the
             // severity to high.
@@ -589,13 +589,13 @@ public static class EnterpriseDeliveryRules
         if (domain == "revision")
         {
             // readiness_score takes precedence over health_score, and both fall back to 100.
-            double score = N(Or(G(data, "readiness_score", null), Or(G(data, "health_score", null), 100.0)));
+            double score = N(G(data, "readiness_score", null) ?? G(data, "health_score", null) ?? 100.0);
             kpis[0]["value"] = score.ToString("F1", CultureInfo.InvariantCulture) + "/100"; kpis[1]["value"] = rows.Count.ToString(CultureInfo.InvariantCulture);
             spec["rows"] = rows; return spec;
         }
         // readiness_score is used when present. Otherwise CAD uses cad_hygiene_score, options use
         // design_option_score, and other domains use 100.
-        double sc = N(Or(G(data, domain == "transmittal" ? "transmittal_readiness_score" : "readiness_score", domain == "cad" ? G(data, "cad_hygiene_score", 100.0) : domain == "option" ? G(data, "design_option_score", 100.0) : 100.0), 100.0));
+        double sc = N(G(data, domain == "transmittal" ? "transmittal_readiness_score" : "readiness_score", null) ?? (domain == "cad" ? G(data, "cad_hygiene_score", null) : domain == "option" ? G(data, "design_option_score", null) : null) ?? 100.0);
         if (domain == "transmittal")
         { kpis[0]["value"] = I(G(data, "total_sheets", 0)); kpis[1]["value"] = I(G(data, "ready_sheet_count", 0)); kpis[2]["value"] = L(G(data, "findings", null)).Count; kpis[2]["tone"] = B(G(data, "findings", null)) ? "warn" : "good"; kpis[3]["value"] = sc.ToString("F1", CultureInfo.InvariantCulture) + "/100"; kpis[3]["tone"] = sc >= 80 ? "good" : "warn"; }
         else { kpis[0]["value"] = sc.ToString("F1", CultureInfo.InvariantCulture) + "/100"; kpis[0]["tone"] = sc >= 80 ? "good" : "warn"; if (domain == "cad") { int u = L(G(data, "unpinned_cad_ids", null)).Count; kpis[1]["value"] = u; kpis[1]["tone"] = u > 0 ? "warn" : "good"; kpis[2]["value"] = rows.Count; } else kpis[1]["value"] = rows.Count; }
