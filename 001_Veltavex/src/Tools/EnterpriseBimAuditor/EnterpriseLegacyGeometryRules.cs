@@ -96,13 +96,13 @@ public static class EnterpriseLegacyGeometryRules
         for (int i = 0; i < sorted.Count; i++) for (int j = i + 1; j < sorted.Count; j++)
         {
             double delta = Math.Abs(N(sorted[j], "elevation_mm") - N(sorted[i], "elevation_mm"));
-            if (delta < spacing) { ids.Add(sorted[i]["datum_id"]); ids.Add(sorted[j]["datum_id"]); close.Add(new Dictionary<string, object?> { ["level_id_a"] = sorted[i]["datum_id"], ["level_id_b"] = sorted[j]["datum_id"], ["delta_z_mm"] = PyText.Round(delta, 2) }); }
+            if (delta < spacing) { ids.Add(sorted[i]); ids.Add(sorted[j]); close.Add(new Dictionary<string, object?> { ["level_id_a"] = sorted[i]["datum_id"], ["level_id_b"] = sorted[j]["datum_id"], ["delta_z_mm"] = PyText.Round(delta, 2) }); }
         }
         foreach (var l in levels)
         {
             // This pass runs after EvaluateLevel and overwrites severity, status and detail. Any
             // earlier sub-millimetre or unpinned text in detail is replaced.
-            bool cl = ids.Contains(l["datum_id"]);
+            bool cl = ids.Contains(l);
             l["is_close_level"] = cl;
             if (cl) { l["severity"] = "High"; l["status"] = "Overlapping / Close Levels"; l["needs_action"] = true; l["detail"] = "Within " + F(spacing, 0) + " mm vertical spacing of another Level."; }
         }
