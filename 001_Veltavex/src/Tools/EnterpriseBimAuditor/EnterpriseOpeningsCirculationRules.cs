@@ -216,7 +216,7 @@ public static class EnterpriseOpeningsCirculationRules
         // A 14% allowance is added before dividing by the sheet area. For example, a net 10 m²
         // needs 11.4 / 19.26 = 0.59, which rounds up to 1 sheet.
         var required = net * 1.14; long jumbos = net > 0 ? (long)Math.Ceiling(required / (jw * jh / 1000000)) : 0;
-        return new() { ["panel_count"] = count, ["unique_cut_sizes"] = sizes.Count, ["net_glass_area_m2"] = PyText.Round(net, 2), ["Required_jumbo_sheets"] = jumbos, ["oversized_panel_ids"] = oversized };
+        return new() { ["panel_count"] = count, ["unique_cut_sizes"] = sizes.Count, ["net_glass_area_m2"] = PyText.Round(net, 2), ["required_jumbo_sheets"] = jumbos, ["oversized_panel_ids"] = oversized };
     }
 
     /// <summary>
