@@ -502,6 +502,9 @@ namespace Veltavex.Tools.EnterpriseBimAuditor
             int maxEntries = 20,
             string timestampIso = null)
         {
+            // An existing history that cannot be opened must not be replaced by a one-row list.
+            if (!string.IsNullOrWhiteSpace(historyPath) && File.Exists(historyPath))
+                using (File.OpenRead(historyPath)) { }
             var entries = LoadAuditHistory(historyPath);
             double score = 0d;
             // A missing or null score is stored as 0 rather than skipping the run, so every call
