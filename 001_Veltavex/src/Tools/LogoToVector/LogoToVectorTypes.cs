@@ -122,7 +122,8 @@ namespace Veltavex.Tools.LogoToVector
         /// </summary>
         public bool Equals(Vec2 other) => Math.Abs(X - other.X) < 1e-9 && Math.Abs(Y - other.Y) < 1e-9;
         public override bool Equals(object? obj) => obj is Vec2 v && Equals(v);
-        public override int GetHashCode() => X.GetHashCode() * 397 ^ Y.GetHashCode();
+        // Equality is tolerant, so no finer hash stays consistent with it; all values share one hash.
+        public override int GetHashCode() => 0;
     }
 
     /// <summary>
