@@ -331,6 +331,11 @@ namespace Veltavex.Tools.ModelHealthAuditor
             int maxEntries = 20,
             string timestampIso = null)
         {
+            if (!string.IsNullOrWhiteSpace(historyPath) && File.Exists(historyPath))
+            {
+                // Read and parse errors surface here so an existing history is not overwritten.
+                Json.Parse(File.ReadAllText(historyPath));
+            }
             var history = LoadWarningHistory(historyPath);
             var root = WDict(intelligence);
             var kpis = WDict(root.ContainsKey("kpis") ? root["kpis"] : null);
@@ -382,8 +387,8 @@ namespace Veltavex.Tools.ModelHealthAuditor
                 Directory.CreateDirectory(dir);
             }
 
-            // The whole trimmed list is rewritten each time. Entries lost to an unreadable file
-            // are not recovered.
+            // The whole trimmed list is rewritten each time. An unreadable file makes the append
+            // throw before anything is written.
             UserConfig.AtomicWrite(target, Json.Serialize(history, compact: false, indent: 2));
             return history;
         }
