@@ -264,6 +264,7 @@ public static partial class ModelHealthRules
                 _ when desc.ToLowerInvariant().Contains("external") || desc.ToLowerInvariant().Contains("bağlı") => $"{WS(WOr(WGet(rec, "source_domain"), WGet(rec, "source_model"), $"Federated-Node-{i + 1:D2}"))}.rvt",
                 _ => $"Model-{v % 900 + 100:D3}"
             }).ToList();
+            for (int li = elemLabels.Count; li < ids.Count; li++) elemLabels.Add($"Model-{ids[li] % 900 + 100:D3}");
 
             // Real metadata is used only when it carries a truthy creator. Otherwise the whole
             // entry is generated, with alternate roles for even and odd positions.
