@@ -181,7 +181,7 @@ namespace Veltavex.Tools.ModelHealthAuditor
                     // whatever the Revit UI culture.
                     sb.Append(string.Format(
                         System.Globalization.CultureInfo.InvariantCulture,
-                        "<span class=\"mh-muted\" style=\"font-size:11.5px;\">{0}: <strong>{1:0.1} MB</strong> &bull; {2}: <strong>{3:0.1} s</strong> &bull; Sync: <strong>{4:0.1} s</strong> &bull; {5}: <strong style=\"color:#059669;\">-{6:0.1} s</strong></span>",
+                        "<span class=\"mh-muted\" style=\"font-size:11.5px;\">{0}: <strong>{1:0.0} MB</strong> &bull; {2}: <strong>{3:0.0} s</strong> &bull; Sync: <strong>{4:0.0} s</strong> &bull; {5}: <strong style=\"color:#059669;\">-{6:0.0} s</strong></span>",
                         WH(T("Dosya", "File")), WN(osp, "file_size_mb"), WH(T("Açılış", "Open")), WN(osp, "estimated_open_seconds"), WN(osp, "estimated_sync_seconds"), WH(T("Kazanım", "Recoverable")), WN(osp, "recoverable_seconds_after_cleanup")));
                 }
                 sb.Append("</div>");
