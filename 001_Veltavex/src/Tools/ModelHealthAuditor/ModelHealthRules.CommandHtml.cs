@@ -63,7 +63,7 @@ namespace Veltavex.Tools.ModelHealthAuditor
                     sb.AppendFormat(CultureInfo.InvariantCulture, "<div class=\"mh-trunc-pill\">{0} <span>{1}</span><button type=\"button\" class=\"mh-trunc-btn\" onclick=\"triggerRevitAction('set_geometry_limit', '', 'all')\">{2}</button></div>", StudioSvgIcons.Icon("alert", "currentColor", 13), WH(string.Format(CultureInfo.InvariantCulture, T("Geometri ilk {0}/{1} uyarı için çizildi", "Geometry sampled for {0}/{1} warnings"), geometrySampled, totalRawWarnings)), WH(T("Tümünü Tara", "Scan All")));
                 }
 
-                sb.Append("</div><div class=\"mh-hero-right\">");
+                sb.Append("</div></div><div class=\"mh-hero-right\">");
                 // stroke-dasharray is one full circumference, so a single dash covers the whole
                 // ring and the offset decides how much shows. rotate(-90) starts the arc at twelve
                 // o'clock. Invariant culture keeps the decimal point a '.', which SVG needs; a
