@@ -655,6 +655,10 @@ namespace Veltavex.Tools.ModelHealthAuditor
       .replace(/'/g, '&#39;');
   }
 
+  function escJsAttr(val) {
+    return escHtml(String(val == null ? '' : val).replace(/\\/g, '\\\\').replace(/'/g, '\\\''));
+  }
+
   function syncMhStickyTop() {
     try {
       var banner = document.getElementById('jalderia-live-op-banner');
@@ -839,7 +843,7 @@ namespace Veltavex.Tools.ModelHealthAuditor
           var href = el.getAttribute('href') || '';
           var low = href.toLowerCase();
           if (low.indexOf('revit://veltavex') === 0 || low.indexOf('veltavex://') === 0) {
-            if (window.chrome && window.chrome.webview && typeof window.chrome.webview.postMessage === 'function') {
+            if (!el.getAttribute('onclick') && window.chrome && window.chrome.webview && typeof window.chrome.webview.postMessage === 'function') {
               ev.preventDefault();
               ev.stopPropagation();
               try { window.chrome.webview.postMessage(href); } catch (e) {}
@@ -1244,7 +1248,7 @@ namespace Veltavex.Tools.ModelHealthAuditor
       var items = r.items || [];
 
       html += '<tr id=""grp-row-' + i + '"" class=""' + trCls + '"" style=""cursor:pointer;"" onclick=""selectInspectorRow(' + i + ')"">' +
-        '<td style=""text-align:center;"" onclick=""event.stopPropagation();""><input type=""checkbox"" ' + (isSelected ? 'checked ' : '') + 'onchange=""toggleGroupSelection(\'' + escHtml(gKey) + '\', this.checked)"" /></td>' +
+        '<td style=""text-align:center;"" onclick=""event.stopPropagation();""><input type=""checkbox"" ' + (isSelected ? 'checked ' : '') + 'onchange=""toggleGroupSelection(\'' + escJsAttr(gKey) + '\', this.checked)"" /></td>' +
         '<td><span class=""badge ' + escHtml(sevCls) + '"">' + escHtml(mhLocalizeSev(sev)) + '</span></td>' +
         '<td><strong>' + escHtml(titlePrefix + (r.group_title || '')) + '</strong>' + autoBadge + newBadge + ownerHtml + '<br/>' +
           '<span class=""mh-muted"" style=""font-size:11px;""><strong>' + escHtml(mhT('Kök Neden:', 'Root Cause:')) + '</strong> ' + escHtml(r.root_cause_tr || '') + '</span>' +
@@ -1259,8 +1263,8 @@ namespace Veltavex.Tools.ModelHealthAuditor
           '<a class=""action-btn primary"" style=""display:inline-flex;padding:4px 8px;margin-right:4px;"" href=""revit://veltavex?cmd=focus&amp;ids=' + escHtml(ids) + '"" onclick=""selectInspectorRow(' + i + '); return triggerRevitAction(\'focus\', \'' + escHtml(ids) + '\', \'\')"">' + escHtml(mhT('Odakla', 'Focus')) + ' (' + ((r.sample_element_ids || []).length) + ')</a>' +
           '<a class=""action-btn secondary"" style=""display:inline-flex;padding:4px 8px;margin-right:4px;"" href=""revit://veltavex?cmd=sectionbox&amp;ids=' + escHtml(ids) + '"" onclick=""selectInspectorRow(' + i + '); return triggerRevitAction(\'sectionbox\', \'' + escHtml(ids) + '\', \'\')"">3B</a>' +
           '<a class=""action-btn secondary"" style=""display:inline-flex;padding:4px 8px;margin-right:4px;"" href=""revit://veltavex?cmd=isolate&amp;ids=' + escHtml(ids) + '"" onclick=""selectInspectorRow(' + i + '); return triggerRevitAction(\'isolate\', \'' + escHtml(ids) + '\', \'\')"">' + escHtml(mhT('İzole', 'Isolate')) + '</a>' +
-          '<button type=""button"" class=""action-btn secondary"" style=""display:inline-flex;padding:4px 8px;margin-right:4px;"" onclick=""toggleGroupDrilldown(\'' + escHtml(rowKey) + '\')"">' + (isExpanded ? escHtml(mhT('Gizle', 'Hide')) : (escHtml(mhT('Detay', 'Details')) + ' (' + items.length + ')')) + '</button>' +
-          '<button type=""button"" class=""action-btn secondary"" style=""display:inline-flex;padding:4px 8px;"" onclick=""selectInspectorRow(' + i + '); scrollToPreviewCard(\'' + escHtml(gKey) + '\', \'' + escHtml(r.domain_id || '') + '\')"">' + escHtml(mhT('Kart', 'Card')) + '</button>' +
+          '<button type=""button"" class=""action-btn secondary"" style=""display:inline-flex;padding:4px 8px;margin-right:4px;"" onclick=""toggleGroupDrilldown(\'' + escJsAttr(rowKey) + '\')"">' + (isExpanded ? escHtml(mhT('Gizle', 'Hide')) : (escHtml(mhT('Detay', 'Details')) + ' (' + items.length + ')')) + '</button>' +
+          '<button type=""button"" class=""action-btn secondary"" style=""display:inline-flex;padding:4px 8px;"" onclick=""selectInspectorRow(' + i + '); scrollToPreviewCard(\'' + escJsAttr(gKey) + '\', \'' + escJsAttr(r.domain_id || '') + '\')"">' + escHtml(mhT('Kart', 'Card')) + '</button>' +
         '</td>' +
         '</tr>';
 
