@@ -657,9 +657,9 @@ namespace Veltavex.Tools.RemoveCategories
                     visibilityMode = (Convert.ToString(vaRaw, CultureInfo.InvariantCulture) ?? visibilityMode).Trim().ToLowerInvariant();
                 }
 
-                // An apply with visibility mode reset is routed here, the same as the explicit
-                // reset actions.
-                if (action == "studio_reset_categories" || action == "reset_categories" || action == "reset" || action == "unhide_critical" || (action == "apply" && visibilityMode == "reset"))
+                // An apply or run with visibility mode reset is routed here, the same as the
+                // explicit reset actions.
+                if (action == "studio_reset_categories" || action == "reset_categories" || action == "reset" || action == "unhide_critical" || ((action == "apply" || action == "run") && visibilityMode == "reset"))
                 {
                     List<long> hiddenCatIds;
                     // With rows checked, only those valid categories are reset. Otherwise every
@@ -723,9 +723,9 @@ namespace Veltavex.Tools.RemoveCategories
                 }
                 else
                 {
-                    // For apply, run and preview, only an explicit "unhide" unhides; any other
-                    // mode hides.
-                    desiredHidden = visibilityMode != "unhide";
+                    // For apply, run and preview, an explicit "unhide" or "reset" unhides; any
+                    // other mode hides.
+                    desiredHidden = visibilityMode != "unhide" && visibilityMode != "reset";
                 }
 
                 var sigCatIds = new List<long>();
