@@ -603,11 +603,11 @@ namespace Veltavex.Tools.RemoveCategories
                 try
                 {
                     // The select_none calls set and then clear _updatingChecks in their own
-                    // finally blocks. The flag is set again here, but it is already false when the
-                    // loops below run; those loops change only item properties and raise no check
-                    // box events themselves.
+                    // finally blocks, so the flag is set again after them and stays set while the
+                    // loops below run.
                     select_none_model(this, new System.Windows.RoutedEventArgs());
                     select_none_annotation(this, new System.Windows.RoutedEventArgs());
+                    _updatingChecks = true;
                     // The indexer throws KeyNotFoundException if Selected lacks a group. That
                     // error is reported through the catch as a load error.
                     var modelSelected = result.Selected["model_categories"];
