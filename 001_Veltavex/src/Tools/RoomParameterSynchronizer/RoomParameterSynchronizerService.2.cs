@@ -173,7 +173,7 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
                 return;
             // A null or invalid roomId builds the current context from no room at all.
             var current = GetRoomContext(document, roomId is null || roomId == ElementId.InvalidElementId ? null : document.GetElement(roomId));
-            if (expected.PhaseUid is null || expected.OptionUid is not null || current.PhaseUid != expected.PhaseUid || current.OptionUid != expected.OptionUid)
+            if (expected.PhaseUid is null || current.PhaseUid != expected.PhaseUid || current.OptionUid != expected.OptionUid)
                 throw new ParameterTransferError("Room phase or design-option context changed.");
         }
     }
