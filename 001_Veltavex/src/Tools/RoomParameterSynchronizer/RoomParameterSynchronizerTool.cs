@@ -121,9 +121,9 @@ public sealed class RoomSyncData : INotifyPropertyChanged
         OptionName = Context.OptionName;
         ContextLabel = $"{LevelName} | {PhaseName} | {OptionName}";
 
-        // RoomType is taken from the type's name parameter and is empty when the room has no type
-        // or that value is missing.
-        RoomType = roomType?.get_Parameter(BuiltInParameter.SYMBOL_NAME_PARAM)?.AsString() ?? string.Empty;
+        // RoomType is taken from the room name, then the room type parameter, and falls back to
+        // "Default" when neither has a value.
+        RoomType = DetermineRoomType();
         ParameterChoices = new Dictionary<(string Source, string Name), ParameterChoice>();
         ParametersMap = new Dictionary<(string Source, string Name), object>();
         // Both maps are rebuilt from scratch, so a parameter removed from the room since the last
