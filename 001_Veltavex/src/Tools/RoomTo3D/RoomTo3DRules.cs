@@ -216,8 +216,18 @@ public static class RoomTo3DRules
             if (record is null)
                 continue;
             string department = DepartmentKey(record);
-            double area = Math.Max(0, SourceFloat(Or(GetDictVal(record, "area_m2"), 0.0)));
-            double height = Math.Max(0.1, SourceFloat(Or(GetDictVal(record, "height_m"), mean)));
+            // As in the plan summary, an unconvertible area or height adds nothing to the volume;
+            // an area read before a failing height still adds to the area total.
+            double area = 0;
+            double height = 0;
+            try
+            {
+                area = Math.Max(0, SourceFloat(Or(GetDictVal(record, "area_m2"), 0.0)));
+                height = Math.Max(0.1, SourceFloat(Or(GetDictVal(record, "height_m"), mean)));
+            }
+            catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException)
+            {
+            }
             if (!buckets.TryGetValue(department, out var bucket))
             {
                 buckets[department] = bucket = new Dictionary<string, object?>
