@@ -39,6 +39,7 @@ public static class TemplateControllerHistory
         string? actionName)
     {
         var history = LoadHistory(historyPath);
+        if (history.TryGetValue("error", out var loadErr) && loadErr is string loadMsg && loadMsg.Length > 0) throw new IOException(loadMsg);
         // A missing or null snapshots list starts a fresh list instead of failing.
         var snapshots = AsDictList(history.TryGetValue("snapshots", out var sv) && sv != null ? sv : new List<object?>());
 
@@ -127,6 +128,7 @@ public static class TemplateControllerHistory
         if (list.Count == 0) return new List<Dictionary<string, object?>>();
 
         var history = LoadHistory(historyPath);
+        if (history.TryGetValue("error", out var loadErr) && loadErr is string loadMsg && loadMsg.Length > 0) throw new IOException(loadMsg);
         var batches = AsDictList(history.TryGetValue("rollbacks", out var rv) && rv != null ? rv : new List<object?>());
         string now = DateTime.Now.ToString("dd.MM.yyyy HH:mm", System.Globalization.CultureInfo.InvariantCulture);
 

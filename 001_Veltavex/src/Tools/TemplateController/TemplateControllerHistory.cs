@@ -38,8 +38,11 @@ namespace Veltavex.Tools.TemplateController
             return Path.Combine(UserConfig.UserDirectory("TemplateControllerHistory"), safe + ".json");
         }
 
-        public static Dictionary<string, object> LoadHistory(string historyPath)
+        public static Dictionary<string, object> LoadHistory(string historyPath) => LoadHistory(historyPath, out _);
+
+        private static Dictionary<string, object> LoadHistory(string historyPath, out bool failed)
         {
+            failed = false;
             var empty = new Dictionary<string, object>
             {
                 ["snapshots"] = new List<Dictionary<string, object>>(),
@@ -51,7 +54,7 @@ namespace Veltavex.Tools.TemplateController
                 var raw = File.ReadAllText(historyPath, Encoding.UTF8);
                 if (string.IsNullOrWhiteSpace(raw)) return empty;
                 // Unreadable, non-object or failing JSON all yield empty history rather than an
-                // error.
+                // error; an unreadable or failing file is flagged so that no append overwrites it.
                 var data = Json.Parse(raw, 128) as IDictionary<string, object>;
                 if (data == null) return empty;
                 var rollbacks = ToDictList(data.TryGetValue("rollbacks", out var rb) ? rb : null);
@@ -67,6 +70,7 @@ namespace Veltavex.Tools.TemplateController
             }
             catch
             {
+                failed = true;
                 return empty;
             }
         }
@@ -77,7 +81,7 @@ namespace Veltavex.Tools.TemplateController
             string modelTitle = "Revit BIM Model",
             string actionName = "audit")
         {
-            var history = LoadHistory(historyPath);
+            var history = LoadHistory(historyPath, out var loadFailed);
             var snapshots = ToDictList(history["snapshots"]);
             var eh = execHealth ?? new Dictionary<string, object>();
             var snapshot = new Dictionary<string, object>
@@ -96,7 +100,8 @@ namespace Veltavex.Tools.TemplateController
             if (snapshots.Count > MaxSnapshots)
                 snapshots = snapshots.Skip(snapshots.Count - MaxSnapshots).ToList();
             history["snapshots"] = snapshots;
-            SaveHistory(historyPath, history);
+            if (!loadFailed)
+                SaveHistory(historyPath, history);
             return snapshots;
         }
 
@@ -106,7 +111,7 @@ namespace Veltavex.Tools.TemplateController
             string actionName,
             string transactionName)
         {
-            var history = LoadHistory(historyPath);
+            var history = LoadHistory(historyPath, out var loadFailed);
             var rollbacks = ToDictList(history["rollbacks"]);
             var entries = (rollbackEntries ?? Enumerable.Empty<IDictionary<string, object>>())
                 .Select(r => new Dictionary<string, object>
@@ -135,7 +140,8 @@ namespace Veltavex.Tools.TemplateController
             if (rollbacks.Count > MaxRollbacks)
                 rollbacks = rollbacks.Skip(rollbacks.Count - MaxRollbacks).ToList();
             history["rollbacks"] = rollbacks;
-            SaveHistory(historyPath, history);
+            if (!loadFailed)
+                SaveHistory(historyPath, history);
             return rollbacks;
         }
 
