@@ -1011,6 +1011,9 @@ namespace Veltavex.Tools.TemplateController
             // Any format other than "xlsx", in any case, gives a CSV export.
             var ext = string.Equals(format, "xlsx", StringComparison.OrdinalIgnoreCase) ? ".xlsx" : ".csv";
             var path = (exportPath ?? string.Empty).Trim();
+            // An existing folder gets the default report name inside it.
+            if (path.Length > 0 && Directory.Exists(path))
+                path = Path.Combine(path, "Naming_Validation_Report_" + DateTime.Now.ToString("yyyyMMdd_HHmmss", CultureInfo.InvariantCulture) + ext);
             // A given path is forced to the format's extension, for example "audit.txt" with
             // format "xlsx" becomes "audit.xlsx".
             if (path.Length > 0 && !string.Equals(Path.GetExtension(path), ext, StringComparison.OrdinalIgnoreCase))

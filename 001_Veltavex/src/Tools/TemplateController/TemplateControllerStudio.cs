@@ -484,7 +484,7 @@ public sealed class TemplateControllerStudio : IStudioToolHandler
                     // always timestamped.
                     if (!string.IsNullOrWhiteSpace(exportRaw))
                         htmlPath = Path.Combine(
-                            Path.GetDirectoryName(Path.GetFullPath(exportRaw)) ?? Shared.Core.UserConfig.UserDirectory("reports"),
+                            Directory.Exists(exportRaw) ? Path.GetFullPath(exportRaw) : Path.GetDirectoryName(Path.GetFullPath(exportRaw)) ?? Shared.Core.UserConfig.UserDirectory("reports"),
                             "Naming_Executive_Report_" + htmlStamp + ".html");
                     else
                         htmlPath = Path.Combine(Shared.Core.UserConfig.UserDirectory("reports"), "Naming_Executive_Report_" + htmlStamp + ".html");
