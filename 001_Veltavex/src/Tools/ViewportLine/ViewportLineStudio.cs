@@ -1118,8 +1118,8 @@ namespace Veltavex.Tools.ViewportLine
         /// </summary>
         private static double ParseToleranceMm(IDictionary<string, object> settings)
         {
-            var raw = GetString(settings, "drift_tolerance_mm", "2.5");
-            if (double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) && d >= 0.1 && d <= 500.0)
+            var raw = GetString(settings, "drift_tolerance_mm", "2.5").Replace(',', '.');
+            if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && d >= 0.1 && d <= 500.0)
             {
                 return d;
             }
@@ -1131,8 +1131,8 @@ namespace Veltavex.Tools.ViewportLine
         /// </summary>
         private static double ParseSnapMm(IDictionary<string, object> settings)
         {
-            var raw = GetString(settings, "snap_mm", "5");
-            if (double.TryParse(raw, NumberStyles.Any, CultureInfo.InvariantCulture, out var d) && d > 0.0 && d <= 500.0)
+            var raw = GetString(settings, "snap_mm", "5").Replace(',', '.');
+            if (double.TryParse(raw, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && d > 0.0 && d <= 500.0)
             {
                 return d;
             }
