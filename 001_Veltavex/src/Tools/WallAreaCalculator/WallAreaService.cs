@@ -964,11 +964,13 @@ namespace Veltavex.Tools.WallAreaCalculator
                 // itself fails, the flag stays false and the objects are only disposed.
                 probeRolledBack = true;
 
-                deletedIds = DeleteProbeInsertIds(doc, insertIds);
+                var deleteResult = DeleteProbeInsertIdsWithTracking(doc, insertIds);
+                deletedIds = deleteResult.Item1;
                 // An empty deletion result means nothing changed, so a "measured" area would equal
                 // net and look exact while being wrong. Throwing here turns the result into the
-                // non-exact path instead.
-                if (deletedIds.Count == 0)
+                // non-exact path instead. A requested insert that was not deleted takes the same
+                // path, because the reading would leave that opening in place.
+                if (deletedIds.Count == 0 || deleteResult.Item2.Count > 0)
                 {
                     throw new InvalidOperationException(
                         "Detected wall inserts could not be deleted for area probing.");
