@@ -409,6 +409,7 @@ public static partial class WallElevationRules
         // numbers differ from elevation sheet numbers.
         var hasSeqPlaceholder = Regex.IsMatch(template, @"(^|[-_])P\{Seq\}|\{PlanSeq\}", RegexOptions.IgnoreCase);
         var seq = Math.Max(1, desiredNumber);
+        string? previousEvaluated = null;
         while (true)
         {
             // Numbers below 100 are padded to two digits: 7 gives "07", 123 gives "123".
@@ -442,9 +443,14 @@ public static partial class WallElevationRules
             {
                 return evaluated;
             }
-            // The loop only stops when a free number is found or the result is empty. A template
+            // The loop stops when a free number is found or the result is empty. A template
             // with no sequence token gives the same text on every pass, so if that text is already
-            // taken the loop never ends.
+            // taken the prefix form is used instead.
+            if (string.Equals(evaluated, previousEvaluated, StringComparison.Ordinal))
+            {
+                return BuildUniqueWallSheetNumber(isPlanSheet ? (safePrefix + "P") : safePrefix, seq, occupiedSheetNumbers);
+            }
+            previousEvaluated = evaluated;
             seq += 1;
         }
     }
