@@ -2127,8 +2127,11 @@ namespace Veltavex.Tools.WallElevations
             "  if (!rect || !rect.width || !rect.height) {\r\n" +
             "    return { xMm: clientX, yMm: sh - clientY };\r\n" +
             "  }\r\n" +
-            "  var sx = ((clientX - rect.left) / rect.width) * sw;\r\n" +
-            "  var sy = ((clientY - rect.top) / rect.height) * sh;\r\n" +
+            "  var fit = Math.min(rect.width / sw, rect.height / sh);\r\n" +
+            "  var padX = (rect.width - sw * fit) * 0.5;\r\n" +
+            "  var padY = (rect.height - sh * fit) * 0.5;\r\n" +
+            "  var sx = (clientX - rect.left - padX) / fit;\r\n" +
+            "  var sy = (clientY - rect.top - padY) / fit;\r\n" +
             "  return { xMm: sx, yMm: sh - sy };\r\n" +
             "}\r\n" +
             "\r\n" +
