@@ -258,9 +258,16 @@ namespace Veltavex.Tools.WallElevations
                     var dialog = new SaveFileDialog { Filter = "JSON settings|*.json", FileName = "WallElevations.json" };
                     if (dialog.ShowDialog() == true)
                     {
-                        // The export writes validated options, so invalid UI values throw here
+                        // The export writes validated options, so invalid UI values are reported here
                         // instead of producing a file that import would reject.
-                        File.WriteAllText(dialog.FileName, Json.Dumps(WallElevationRules.ValidatedOptions(CollectRawOptions()), 2));
+                        try
+                        {
+                            File.WriteAllText(dialog.FileName, Json.Dumps(WallElevationRules.ValidatedOptions(CollectRawOptions()), 2));
+                        }
+                        catch (Exception ex)
+                        {
+                            Alerts.Warn(ex.Message, "Invalid Settings");
+                        }
                     }
                 };
             var import = Find<Button>("ImportSettingsButton");
