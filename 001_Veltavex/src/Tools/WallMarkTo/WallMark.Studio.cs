@@ -826,7 +826,7 @@ function collectWmPayload(){
     seq_target: ((document.getElementById('wmSeqTarget')||{}).value || 'wall_mark'),
     seq_target_param: (seqParamSel && seqParamSel.value) ? seqParamSel.value : seqParamText,
     seq_group_by: ((document.getElementById('wmSeqGroupBy')||{}).value || 'by_type'),
-    seq_prefix: ((document.getElementById('wmSeqPrefix')||{}).value || 'W'),
+    seq_prefix: ((document.getElementById('wmSeqPrefix')||{}).value !== undefined) ? document.getElementById('wmSeqPrefix').value : 'W',
     seq_separator: ((document.getElementById('wmSeqSeparator')||{}).value !== undefined) ? document.getElementById('wmSeqSeparator').value : '-',
     seq_suffix: ((document.getElementById('wmSeqSuffix')||{}).value || ''),
     seq_include_type: !!(document.getElementById('wmSeqIncludeType')||{}).checked,
