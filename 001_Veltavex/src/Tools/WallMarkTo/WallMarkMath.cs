@@ -630,7 +630,7 @@ namespace Veltavex.Tools.WallMarkTo
                 string current;
                 if (match.ExtraParamValues.TryGetValue(snap.TargetParamName, out string capturedParam))
                     current = capturedParam ?? string.Empty;
-                else if (snap.TargetKind == "type_mark")
+                else if (snap.TargetKind == "type_mark" || string.Equals(snap.TargetParamName, "Type Mark", StringComparison.OrdinalIgnoreCase))
                     current = match.CurrentTypeMark ?? string.Empty;
                 else
                     current = match.CurrentMark ?? string.Empty;
@@ -656,7 +656,8 @@ namespace Veltavex.Tools.WallMarkTo
                         w.ExtraParamValues[change.TargetParamName] = change.After;
                     }
                 }
-                else if (wallByUid.TryGetValue(change.TargetUniqueId, out var w))
+                else if (wallByUid.TryGetValue(change.TargetUniqueId, out var w)
+                    || (w = wallByUid.Values.FirstOrDefault(x => string.Equals(x.ElementIdText, change.TargetId, StringComparison.Ordinal))) != null)
                 {
                     w.CurrentMark = change.After;
                     w.ExtraParamValues[change.TargetParamName] = change.After;
