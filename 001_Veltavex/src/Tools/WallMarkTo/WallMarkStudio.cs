@@ -300,8 +300,8 @@ public sealed class WallMarkStudio : IStudioToolHandler
         if (isPrintable)
         {
             ctx.ReportProgress(45, 100, T("Yazdırılabilir HTML raporu hazırlanıyor...", "Rendering printable HTML report..."));
-            string mode = isSeq ? "sequential" : GetString(payload, "operation_mode", "transfer");
-            var previewRows = isSeq ? _lastSequentialPreviewRows : _lastTransferPreviewRows;
+            string mode = isSeq ? "sequential" : GetString(payload, "operation_mode", "transfer").Trim().ToLowerInvariant();
+            var previewRows = mode == "sequential" ? _lastSequentialPreviewRows : _lastTransferPreviewRows;
 
             string html = WallMarkReportHtml.Render(
                 mode, previewRows, _lastHostedTypes, _lastFireAcousticAudit,
