@@ -261,6 +261,7 @@ public sealed class WallMarkWindow : PyXamlWindow
         var rows = _reviewedPlan.Snapshots.Select(x => new object[] { x.TargetId, WallMarkMath.FormatPreviewValue(x.Before, x.Storage), WallMarkMath.FormatPreviewValue(x.Value, x.Storage) }).ToList();
         // Writes UTF-8 with a BOM through the shared CSV helper, with the same three columns as
         // the preview grid.
-        System.IO.File.WriteAllBytes(dialog.FileName, TurkishText.FormatCsvUtf8BomBytes(new[] { "Element ID", "Current value", "Proposed value" }, rows));
+        try { System.IO.File.WriteAllBytes(dialog.FileName, TurkishText.FormatCsvUtf8BomBytes(new[] { "Element ID", "Current value", "Proposed value" }, rows)); }
+        catch (Exception exception) when (exception is System.IO.IOException or UnauthorizedAccessException) { Alerts.Error(exception.Message, "CSV export", this); }
     }
 }
