@@ -419,7 +419,7 @@ namespace Veltavex.Tools.WallOpeningByElements
                 else
                 {
                     var allLinks = WallOpeningService.GetAllLinks(doc);
-                    var linkByName = allLinks.ToDictionary(l => l.Name, l => l.LinkInstanceId, StringComparer.OrdinalIgnoreCase);
+                    var linkByName = allLinks.GroupBy(l => l.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First().LinkInstanceId, StringComparer.OrdinalIgnoreCase);
                     var linkByIdentity = allLinks.ToDictionary(l => l.Name + " [ID " + l.LinkInstanceId.ToString(CultureInfo.InvariantCulture) + "]", l => l.LinkInstanceId, StringComparer.Ordinal);
 
                     var selectedIds = new List<long>();
