@@ -356,7 +356,9 @@ public sealed class WallOpeningWindow : PyXamlWindow
     {
         // With no document the count is left as it was rather than reset.
         if (Doc == null) return;
-        var opts = CollectUiOptions();
+        Dictionary<string, object> opts;
+        try { opts = CollectUiOptions(); }
+        catch (ArgumentException ex) { SetStatus(ex.Message); return; }
         var walls = WallOpeningService.CollectFilteredHostWalls(Doc, opts);
         SetTextBlock("CountDisplay", walls.Count.ToString(CultureInfo.InvariantCulture));
         SetTextBlock("StatusText", $"{walls.Count} host wall(s) match current filter criteria");
@@ -575,7 +577,7 @@ public sealed class WallOpeningWindow : PyXamlWindow
             return result;
         }
         // From a button this reaches the WireButton handler and is shown as an error; from the
-        // filter checkbox handlers it is not caught there.
+        // filter handlers UpdateMatchedWallCount shows it in the status line.
         throw new ArgumentException("A finite non-negative value is required: " + name);
     }
 
