@@ -134,7 +134,11 @@ namespace Veltavex.UI
             {
                 if (AccessControl.IsToolAuthorized(focusedToolId, out _))
                 {
-                    Loaded += (_, _) => ExecuteToolById(focusedToolId);
+                    Loaded += (_, _) =>
+                    {
+                        try { ExecuteToolById(focusedToolId); }
+                        catch (Exception ex) { SetHubStatus(ex.Message, StudioProgressState.Error); }
+                    };
                 }
             }
         }
@@ -901,7 +905,8 @@ namespace Veltavex.UI
                 if (!string.IsNullOrWhiteSpace(focusedToolId) && AccessControl.IsToolAuthorized(focusedToolId, out _))
                 {
                     viewMode = "tool";
-                    ExecuteToolById(focusedToolId);
+                    try { ExecuteToolById(focusedToolId); }
+                    catch (Exception ex) { SetHubStatus(ex.Message, StudioProgressState.Error); }
                 }
             }
         }
@@ -1216,9 +1221,10 @@ namespace Veltavex.UI
 
             var path = GetSecretsFilePath(overridePath);
             // The whole store is read, changed and rewritten, so two concurrent writers can lose
-            // one another's change. A malformed file reads as empty, and the next save replaces it
-            // with only this entry.
+            // one another's change. A file that cannot be read fails the save instead of being
+            // replaced with only this entry.
             var store = ReadSecretStore(path);
+            if (store == null) throw new IOException("Credential store could not be read.");
             // A null or empty secret deletes the entry instead of storing an encrypted empty
             // value, because DpapiProtect returns null for zero bytes and would otherwise raise
             // dpapi_protect_failed. A whitespace-only secret is still encrypted.
@@ -1264,7 +1270,7 @@ namespace Veltavex.UI
 
             var path = GetSecretsFilePath(overridePath);
             var store = ReadSecretStore(path);
-            if (!store.TryGetValue(service, out var stored) || stored == null)
+            if (store == null || !store.TryGetValue(service, out var stored) || stored == null)
             {
                 return string.Empty;
             }
@@ -1320,8 +1326,8 @@ namespace Veltavex.UI
                 {
                     return store;
                 }
-                // A file that is not a flat string-to-string JSON object throws and is treated as
-                // an empty store.
+                // A file that is not a flat string-to-string JSON object throws and reads as null,
+                // like a file that cannot be read.
                 var parsed = JsonSerializer.Deserialize<Dictionary<string, string>>(rawJson);
                 if (parsed != null)
                 {
@@ -1338,7 +1344,7 @@ namespace Veltavex.UI
             }
             catch
             {
-                // Ignore malformed store files.
+                return null;
             }
             return store;
         }
