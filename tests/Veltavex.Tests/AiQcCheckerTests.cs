@@ -17,10 +17,10 @@ public class AiQcCheckerTests : TempConfigHome
     private static string Sample([CallerFilePath] string here = "") => Path.Combine(Path.GetDirectoryName(here)!, "..", "..", "stubs", "RevitHost", "samples", "model_health.json");
 
     // The model health sample: two doors share Mark D-01, and a room stands outside any enclosure.
-    private static (Document Doc, ToolLaunchContext Ctx) Build()
+    private static (Document Doc, ToolLaunchContext Ctx) Build(Func<string, string>? edit = null)
     {
         var app = new Application();
-        var doc = ModelFile.Read(app, File.ReadAllText(Sample()));
+        var doc = ModelFile.Read(app, (edit ?? (json => json))(File.ReadAllText(Sample())));
         return (doc, new ToolLaunchContext(new UIApplication(app) { ActiveUIDocument = new UIDocument(doc) }));
     }
 
@@ -76,6 +76,32 @@ public class AiQcCheckerTests : TempConfigHome
         Assert.DoesNotContain(Findings(page), f => f.Rule == "QC-VIEW-UNDERLAY");
         // The cleared underlay was a Medium finding: 5 points back.
         Assert.Equal(Score(preview) + 5, Score(page));
+    }
+
+    [Fact]
+    public void A_door_rated_in_hours_meets_its_wall_rated_in_minutes()
+    {
+        var (_, ctx) = Build(json => json.Replace("\"ALL_MODEL_MARK\": \"W-05\"", "\"ALL_MODEL_MARK\": \"W-05\", \"FIRE_RATING\": \"60 min\"")
+            .Replace("\"ALL_MODEL_MARK\": \"D-01\"", "\"ALL_MODEL_MARK\": \"D-01\", \"FIRE_RATING\": \"1 hr\""));
+
+        string page = new AiQcCheckerStudio().ExecuteStudioAction(ctx, "run_offline_qc", new Dictionary<string, object?>());
+
+        Assert.DoesNotContain(Findings(page), f => f.Rule.StartsWith("QC-DOOR-FIRE"));
+    }
+
+    [Fact]
+    public void A_run_while_the_history_file_is_locked_keeps_the_earlier_snapshots()
+    {
+        var (doc, ctx) = Build();
+        var studio = new AiQcCheckerStudio();
+        studio.ExecuteStudioAction(ctx, "run_offline_qc", new Dictionary<string, object?>());
+        studio.ExecuteStudioAction(ctx, "run_offline_qc", new Dictionary<string, object?>());
+        string history = AiQcHistoryStore.DefaultHistoryPath(AiQcHistoryStore.BuildModelKey(doc.Title, doc.PathName));
+
+        using (new FileStream(history, FileMode.Open, FileAccess.Read, FileShare.None))
+            studio.ExecuteStudioAction(ctx, "run_offline_qc", new Dictionary<string, object?>());
+
+        Assert.Equal(2, AiQcHistoryStore.LoadHistory(history).Count);
     }
 
     [Fact]

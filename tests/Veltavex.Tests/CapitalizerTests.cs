@@ -7,7 +7,8 @@ using Veltavex.Tools.Capitalizer;
 
 namespace Veltavex.Tests;
 
-public class CapitalizerTests
+[Collection("Roaming profile")]
+public class CapitalizerTests : TempConfigHome
 {
     // A plan with the note "istanbul şubesi" (its first word bold), the room "mutfak" and the
     // levels "kat a" and "KAT A".
@@ -104,6 +105,33 @@ public class CapitalizerTests
 
         Assert.Throws<InvalidOperationException>(() => Run(studio, m, "apply", payload));
         Assert.Equal("istanbul şubesi", m.Note.Text);
+    }
+
+    [Fact]
+    public void Apply_after_the_project_audit_with_the_page_targets_is_not_refused_as_stale()
+    {
+        var m = Build();
+        var studio = new CapitalizerProjectStudio();
+        var audit = Run(studio, m, "open_project_audit", Options("notes"));
+        var payload = Options("notes");
+        payload["review"] = audit.GetProperty("review").GetString();
+        payload["selected_ids"] = new List<object?> { m.Room.Id.Value.ToString() };
+
+        Assert.True(Run(studio, m, "apply", payload).GetProperty("applied").GetBoolean());
+        Assert.Equal("MUTFAK", m.Room.get_Parameter(BuiltInParameter.ROOM_NAME)!.AsString());
+    }
+
+    [Fact]
+    public void Current_view_scope_on_a_plan_leaves_the_sheet_names_alone()
+    {
+        var m = Build();
+        ViewSheet sheet;
+        using (var t = new Transaction(m.Doc, "sheet")) { t.Start(); sheet = new ViewSheet(m.Doc, "A101", "kapak"); t.Commit(); }
+        var payload = new Dictionary<string, object?> { ["mode"] = "upper", ["scope"] = "current_view", ["target_notes"] = false, ["target_sheets"] = true };
+
+        new CapitalizerStudio().ExecuteStudioAction(m.Context, "run", payload);
+
+        Assert.Equal("kapak", sheet.Name);
     }
 
     [Fact]

@@ -119,6 +119,19 @@ public class DimensionInspectorTests
         Assert.Equal(1 + 5, lines.Count);
     }
 
+    [Fact]
+    public void Export_after_a_refresh_with_a_short_threshold_uses_the_threshold_it_is_sent()
+    {
+        var m = Build();
+        var studio = new DimensionInspectorStudio();
+        Run(studio, m, "refresh", new Dictionary<string, object> { ["short_limit_mm"] = 2500 });
+        string path = Path.Combine(Path.GetTempPath(), "t13_dimension_audit_" + Guid.NewGuid().ToString("N") + ".csv");
+        var reply = Run(studio, m, "export_csv", new Dictionary<string, object> { ["export_path"] = path, ["short_limit_mm"] = 0 });
+
+        var lines = File.ReadAllLines(reply.GetProperty("path").GetString()!).Where(l => l.Trim().Length > 0).ToList();
+        Assert.DoesNotContain(lines, l => l.Contains("Short Segment"));
+    }
+
     [Theory]
     [InlineData("2100", "", "Fake Dimension Override")]
     [InlineData("EQ", "", "Fake Text Override")]

@@ -32,10 +32,10 @@ public class EnterpriseBimAuditorTests : TempConfigHome
         public EnterpriseStudio Studio = null!;
     }
 
-    private static Model Build()
+    private static Model Build(string json = ModelJson)
     {
         var app = new Application();
-        var m = new Model { Doc = ModelFile.Read(app, ModelJson) };
+        var m = new Model { Doc = ModelFile.Read(app, json) };
         using (var t = new Transaction(m.Doc, "pin grid A"))
         {
             t.Start();
@@ -259,6 +259,37 @@ public class EnterpriseBimAuditorTests : TempConfigHome
             var raw = (IDictionary<string, object>)m.Session.Results[engine]["raw_report"];
             Assert.Equal(Math.Round(Convert.ToDouble(raw[key]), 1), reply.GetProperty("score").GetDouble());
         }
+    }
+
+    [Fact]
+    public void Fire_compartment_audit_reads_a_rating_in_hours_as_minutes()
+    {
+        var m = Build("""
+        { "levels": [ { "id": "L1", "name": "Level 1", "elevation": 0 } ], "grids": [ { "name": "A", "start": [0, 0], "end": [0, 9000] } ],
+          "wall_types": [ { "id": "WT", "name": "Fire Wall 200" } ],
+          "walls": [ { "type": "WT", "level": "L1", "start": [0, 0], "end": [6000, 0], "height": 3000, "parameters": { "FIRE_RATING": "2 hr" } } ] }
+        """);
+
+        Run(m, "run_engine", new() { ["ids"] = "", ["extra"] = "fire_damper_smoke_compartment_audit" });
+
+        var raw = (IDictionary<string, object>)m.Session.Results["fire_damper_smoke_compartment_audit"]["raw_report"];
+        var wallRow = ((System.Collections.IEnumerable)raw["records"]).Cast<IDictionary<string, object?>>().Single();
+        Assert.Equal(120.0, Convert.ToDouble(wallRow["fire_rating_min"]));
+    }
+
+    [Fact]
+    public void Batch_run_keeps_the_audit_history_while_the_history_file_is_locked()
+    {
+        var m = Build();
+        var history = EnterpriseSuiteCatalog.DefaultPersistentHistoryPath(m.Doc.Title);
+        var batch = new Dictionary<string, object> { ["ids"] = "", ["extra"] = "datum_alignment_audit" };
+        Run(m, "run_batch_engines", batch);
+        Run(m, "run_batch_engines", batch);
+
+        using (new FileStream(history, FileMode.Open, FileAccess.Read, FileShare.None))
+            Run(m, "run_batch_engines", batch);
+
+        Assert.Equal(2, EnterpriseSuiteCatalog.LoadAuditHistory(history).Count);
     }
 
     [Fact]

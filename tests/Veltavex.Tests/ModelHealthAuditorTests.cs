@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Autodesk.Revit.ApplicationServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Architecture;
@@ -23,10 +24,10 @@ public class ModelHealthAuditorTests : TempConfigHome
 
     // stubs/RevitHost/samples/model_health.json (overlapping walls, an unenclosed room, a duplicate door
     // Mark, each with its Revit warning) plus a room that was never placed.
-    private static Model Build()
+    private static Model Build(string? json = null)
     {
         var app = new Application();
-        var m = new Model { Doc = ModelFile.Read(app, File.ReadAllText(Sample())) };
+        var m = new Model { Doc = ModelFile.Read(app, json ?? File.ReadAllText(Sample())) };
         using (var t = new Transaction(m.Doc, "unplaced room"))
         {
             t.Start();
@@ -162,5 +163,32 @@ public class ModelHealthAuditorTests : TempConfigHome
 
         var gone = new Dictionary<string, object?>(duplicate) { ["element_ids"] = new List<object> { doors[0] } };
         Assert.Throws<InvalidOperationException>(() => WarningRemediationService.Prepare(m.Doc, new[] { gone }));
+    }
+
+    [Fact]
+    public void Refresh_reads_a_warning_shared_by_five_elements()
+    {
+        var json = JsonNode.Parse(File.ReadAllText(Sample()))!;
+        json["warnings"]!.AsArray().Add(new JsonObject { ["description"] = "Elements have duplicate 'Mark' values.", ["severity"] = "warning", ["elements"] = new JsonArray("W1", "W2", "W3", "W4", "W5") });
+        var m = Build(json.ToJsonString());
+
+        var reply = Run(m, "refresh", new());
+
+        Assert.True(reply.GetProperty("ok").GetBoolean(), reply.GetProperty("message").GetString());
+        var shared = ModelHealthSession.Rows(m.Session.Intelligence["warnings"]).Single(w => ModelHealthSession.FindingIds(w).Count == 5);
+        Assert.Equal(5, ModelHealthSession.Rows(shared["elements"]).Count);
+    }
+
+    [Fact]
+    public void Refresh_leaves_an_unreadable_warning_history_file_as_it_is()
+    {
+        var m = Build();
+        var path = ModelHealthRules.DefaultPersistentHistoryPath(m.Doc.Title);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        const string history = "[{\"timestamp_iso\": \"2026-01-05T09:00:00\", \"total_warnings\": 4}";
+        File.WriteAllText(path, history);
+
+        Assert.True(Run(m, "refresh", new()).GetProperty("ok").GetBoolean());
+        Assert.Equal(history, File.ReadAllText(path));
     }
 }

@@ -86,4 +86,17 @@ public class RemoveCategoriesTests
         Run(studio, m, "unhide_categories", new() { ["category_ids"] = m.Walls.Value.ToString(), ["target_scope"] = "active_view" });
         Assert.False(m.Plan.GetCategoryHidden(m.Walls));
     }
+
+    [Fact]
+    public void A_dry_run_in_reset_mode_unhides_the_checked_category_when_confirmed()
+    {
+        var m = Build();
+        using (var t = new Transaction(m.Doc, "hide")) { t.Start(); m.Plan.SetCategoryHidden(m.Walls, true); t.Commit(); }
+        var studio = new RemoveCategoriesStudio();
+
+        Run(studio, m, "studio_preview", new() { ["category_ids"] = m.Walls.Value.ToString(), ["target_scope"] = "active_view", ["visibility_mode"] = "reset" });
+        Run(studio, m, "apply_dryrun", new());
+
+        Assert.False(m.Plan.GetCategoryHidden(m.Walls));
+    }
 }

@@ -121,6 +121,20 @@ public class StudioRoutingTests : TempConfigHome, IClassFixture<CoreLicenseServe
     }
 
     [Fact]
+    public void Deleting_a_credential_keeps_a_store_file_that_cannot_be_read()
+    {
+        string store = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Veltavex", "settings", "credentials.dpapi.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(store)!);
+        File.WriteAllText(store, "{\"gemini\": \"dpapi:AQID\", \"maps\": ");
+        var scripts = new List<string>();
+
+        new StudioWebMessageRouter(Open("basic.json"), null, scripts.Add).HandleWebMessage("{\"action\":\"delete_credential\",\"service\":\"maps\"}");
+
+        Assert.Equal("{\"gemini\": \"dpapi:AQID\", \"maps\": ", File.ReadAllText(store));
+        Assert.Contains("\"ok\": false", Assert.Single(scripts));
+    }
+
+    [Fact]
     public void Room_material_row_link_selects_its_room_in_revit()
     {
         var ctx = Open("basic.json");

@@ -151,6 +151,17 @@ public class TemplateControllerTests : TempConfigHome
     }
 
     [Fact]
+    public void ExportHtmlReport_ToAnExistingFolderWritesInsideIt()
+    {
+        var m = Build();
+        var dir = Directory.CreateTempSubdirectory("naming_report").FullName;
+        var reply = Run(m, "export_html_report", ("export_path", dir));
+
+        Assert.Equal(dir, Path.GetDirectoryName(reply.GetProperty("export_path").GetString()));
+        Directory.Delete(dir, recursive: true);
+    }
+
+    [Fact]
     public void ApplyCsvMapping_UploadedDictionaryCodeLeadsTheTarget()
     {
         var m = Build();

@@ -67,6 +67,18 @@ public class ViewportLineTests
     }
 
     [Fact]
+    public void A_drift_tolerance_typed_with_a_decimal_comma_still_flags_and_aligns_the_drift()
+    {
+        var m = Build();
+        var studio = new ViewportLineStudio();
+
+        Run(studio, m, "audit_all_sheets", new Dictionary<string, object> { ["drift_tolerance_mm"] = "2,5" });
+        Run(studio, m, "align_drift");
+
+        Assert.Equal(m.Vp1.GetBoxCenter().X, m.Vp2.GetBoxCenter().X, 9);
+    }
+
+    [Fact]
     public void Apply_lines_overrides_the_crop_boundary_of_every_viewport_in_scope()
     {
         var m = Build();

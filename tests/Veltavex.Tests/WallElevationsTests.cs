@@ -44,6 +44,20 @@ public class WallElevationsTests
             "IE_102_Meeting_E", "IE_102_Meeting_N", "IE_102_Meeting_S", "IE_102_Meeting_W" }, names);
     }
 
+    [Fact(Timeout = 60000)]
+    public async Task A_sheet_number_template_without_a_sequence_still_numbers_each_sheet_of_the_level()
+    {
+        var m = WallSampleModel.Open();
+        await Task.Run(() => Run(m, "create_views", new()
+        {
+            ["place_on_sheet"] = true, ["sheet_number_template"] = "{Prefix}{Level}", ["plan_sheet_mode"] = "dedicated_per_level",
+        }));
+
+        var numbers = new FilteredElementCollector(m.Doc).OfClass(typeof(ViewSheet)).Cast<ViewSheet>().Select(s => s.SheetNumber).ToList();
+        Assert.Contains("WE-Level1", numbers);
+        Assert.Equal(numbers.Count, numbers.Distinct().Count());
+    }
+
     [Fact]
     public void Preview_bounds_tests_the_views_and_rolls_them_back()
     {

@@ -3,7 +3,8 @@ using Veltavex.Tools.WallMarkTo;
 
 namespace Veltavex.Tests;
 
-public class WallMarkToTests
+[Collection("Roaming profile")]
+public class WallMarkToTests : TempConfigHome
 {
     private static Dictionary<string, object?> Transfer(bool suffix = false, string writeMode = "all") => new()
     {
@@ -50,5 +51,20 @@ public class WallMarkToTests
 
         Assert.Equal("D-01", WallSampleModel.Mark(m.Hosted("W-05")));
         Assert.Equal(WallSampleModel.Mark(m.Wall("W-01")), WallSampleModel.Mark(m.Hosted("W-01")));
+    }
+
+    [Fact]
+    public void The_html_report_after_sequential_numbering_lists_the_numbered_walls()
+    {
+        var m = WallSampleModel.Open();
+        var studio = new WallMarkStudio();
+        var sequential = new Dictionary<string, object?> { ["operation_mode"] = "sequential", ["seq_target"] = "wall_mark", ["overwrite_mode"] = "all" };
+        studio.ExecuteStudioAction(m.Context, "studio_preview", sequential);
+        studio.ExecuteStudioAction(m.Context, "studio_apply", sequential);
+        string path = Path.Combine(Path.GetTempPath(), "wall_mark_" + Guid.NewGuid().ToString("N") + ".html");
+        studio.ExecuteStudioAction(m.Context, "export_html", new Dictionary<string, object?> { ["operation_mode"] = "sequential", ["export_path"] = path });
+
+        var html = File.ReadAllText(path);
+        Assert.All(m.Walls, w => Assert.Contains(WallSampleModel.Mark(w), html));
     }
 }
