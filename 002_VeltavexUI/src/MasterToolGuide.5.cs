@@ -1,5 +1,0 @@
-namespace Veltavex.UI;
-
-public static partial class MasterToolGuide
-{
-}
