@@ -68,6 +68,20 @@ public class TemplateControllerTests : TempConfigHome
     }
 
     [Fact]
+    public void FixAll_LeavesAHistoryFileThatCannotBeReadAsItIs()
+    {
+        var m = Build();
+        var historyPath = TemplateControllerHistory.DefaultHistoryPath(m.Doc.Title);
+        Directory.CreateDirectory(Path.GetDirectoryName(historyPath)!);
+        File.WriteAllText(historyPath, "{\"snapshots\": [");
+        Run(m, "validate_all", ("strip_copy", true));
+        Run(m, "fix_all", ("strip_copy", true));
+
+        Assert.Equal("DR_Door_Single", m.Door.Name);
+        Assert.Equal("{\"snapshots\": [", File.ReadAllText(historyPath));
+    }
+
+    [Fact]
     public void FixAll_RenamesEveryInvalidNameToItsRuleTarget()
     {
         var m = Build();
