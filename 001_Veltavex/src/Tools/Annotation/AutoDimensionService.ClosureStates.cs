@@ -17,7 +17,7 @@ namespace Veltavex.Tools.Annotation;
 /// </summary>
 public sealed partial class AutoDimensionService
 {
-    private sealed class awx
+    private sealed class NativeRoomGuard
         {
             public DB.Document doc;
             public DB.View view;
@@ -29,7 +29,7 @@ public sealed partial class AutoDimensionService
             public string boundaryState;
             public List<Dictionary<string, object>> issues;
 
-            internal void mxi()
+            internal void EnsureRoomsUnchanged()
             {
                 // The room inventory and the view state are re-serialized and compared with the
                 // captured strings. Any difference aborts the dimension creation.
@@ -38,7 +38,7 @@ public sealed partial class AutoDimensionService
                     throw new InvalidOperationException("Native Room inventory, phase, view scope or Finish boundary changed during dimension creation.");
             }
 
-            internal string mxj()
+            internal string BoundarySourceState()
             {
                 // Entries are ordered by key, so the serialized state is deterministic and
                 // comparable as a string.
@@ -60,21 +60,21 @@ public sealed partial class AutoDimensionService
                     }).ToList(), null, 128);
             }
 
-            internal void mxl()
+            internal void EnsureSourcesUnchanged()
             {
                 // Room and view checks run before the boundary geometry comparison, so those
                 // failures take precedence.
-                mxi();
-                if (mxj() != boundaryState)
+                EnsureRoomsUnchanged();
+                if (BoundarySourceState() != boundaryState)
                     throw new InvalidOperationException("Explicit Room boundary source geometry changed.");
             }
 
-            internal bool mxm(Dictionary<string, object> row)
+            internal bool IsSelectedWallRow(Dictionary<string, object> row)
             {
                 return selected.ContainsKey((long)row["id"]);
             }
 
-            internal void mxn(string reason, object room, string category = "Native Room")
+            internal void AddIssue(string reason, object room, string category = "Native Room")
             {
                 // The room id is formatted with the invariant culture. A null id becomes an empty
                 // string.
@@ -87,7 +87,7 @@ public sealed partial class AutoDimensionService
                 });
             }
 
-            internal bool mxo(long id)
+            internal bool IsBoundarySource(long id)
             {
                 return boundarySources.ContainsKey(id);
             }

@@ -320,7 +320,7 @@ public sealed partial class AutoDimensionService
         DimensionLayoutIndex index, bool smartCuration, List<Dictionary<string, object?>> createdRows,
         List<Dictionary<string, object?>> issues, bool baseSources, List<Action> guards)
     {
-        var state = new awx { doc = doc, view = view, restrict = restrict, issues = issues,
+        var state = new NativeRoomGuard { doc = doc, view = view, restrict = restrict, issues = issues,
             selected = measuredWalls.ToDictionary(wall => Ids.Value(wall.Id)) };
         var rooms = CaptureNativeRooms(doc, view, new HashSet<long>(state.selected.Keys), restrict);
         state.snapshot = NativeRoomSnapshot(rooms);
@@ -335,15 +335,15 @@ public sealed partial class AutoDimensionService
             new[] { view.RightDirection.X, view.RightDirection.Y }, new[] { view.UpDirection.X, view.UpDirection.Y }, direction,
             laneClearance: roomLanePaperMm * viewScale / 304.8);
         foreach (var issue in DrawingRows(plan["issues"]))
-            state.mxn(GetString(issue, "reason", "Native Room requirement is unverified."), issue.TryGetValue("room_id", out var room) ? room : null);
+            state.AddIssue(GetString(issue, "reason", "Native Room requirement is unverified."), issue.TryGetValue("room_id", out var room) ? room : null);
         index.SemanticRequirements.AddRange(DrawingRows(plan["semantic_requirements"]));
         state.boundarySources = new Dictionary<long, string>();
         var proposals = DrawingRows(plan["proposals"]);
         foreach (var proposal in proposals)
             foreach (var id in (long[])proposal["wall_ids"]!)
                 if (doc.GetElement(Ids.Create(id)) is Wall owner) state.boundarySources[id] = owner.UniqueId;
-        state.boundaryState = state.mxj();
-        guards.Add(state.mxl);
+        state.boundaryState = state.BoundarySourceState();
+        guards.Add(state.EnsureSourcesUnchanged);
         int created = 0;
         foreach (var proposal in proposals)
         {
@@ -353,7 +353,7 @@ public sealed partial class AutoDimensionService
             var sides = new[] { 0, 1 }.Select(side => NativeFinishBoundaryReference(doc, room, proposal, side, axis, tangent)).ToList();
             if (sides.Any(side => side.Reference is null))
             {
-                state.mxn("Room boundary has no native finish reference on both sides.", proposal["room_id"], "Native Room References");
+                state.AddIssue("Room boundary has no native finish reference on both sides.", proposal["room_id"], "Native Room References");
                 continue;
             }
             var center = new XYZ(0, 0, originZ) + tangent * Number(proposal, "u_position");
@@ -362,7 +362,7 @@ public sealed partial class AutoDimensionService
                 (sides[0].Reference!, Number(proposal, "v_start")), (sides[1].Reference!, Number(proposal, "v_end")),
             };
             using var line = Line.CreateBound(center + axis * (references.Min(r => r.position) - 1.0), center + axis * (references.Max(r => r.position) + 1.0));
-            state.mxl();
+            state.EnsureSourcesUnchanged();
             var dimension = TryCreateLinearDimensionRow(doc, view, line, axis, tangent, 0.0, originZ, references, style, "room_clear",
                 index, smartCuration, out _, out _);
             if (dimension is null) continue;
