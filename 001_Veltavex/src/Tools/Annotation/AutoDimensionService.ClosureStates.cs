@@ -168,9 +168,9 @@ public sealed partial class AutoDimensionService
         }
     }
 
-    private sealed partial class awv
+    private sealed partial class LaneReferenceCollector
         {
-            internal void mxd(DB.Curve curve, DB.Reference reference, Transform transform)
+            internal void AddEdgeReference(DB.Curve curve, DB.Reference reference, Transform transform)
             {
                 if (curve is not Line || !curve.IsBound)
                     return;
@@ -188,15 +188,15 @@ public sealed partial class AutoDimensionService
                 // Edge extent is projected onto the tangent and ordered min to max, so reversed
                 // edges test the same span.
                 double t0 = p0.DotProduct(tangent), t1 = p1.DotProduct(tangent);
-                if (mxc(Math.Min(t0, t1), Math.Max(t0, t1)))
+                if (ReachesLane(Math.Min(t0, t1), Math.Max(t0, t1)))
                 {
                     // The reference is recorded at the edge's mean axis coordinate with kind 1,
                     // which separates edges from planar faces (kind 0).
-                    mxb(reference, (p0.DotProduct(axis) + p1.DotProduct(axis)) * 0.5, 1);
+                    AddReference(reference, (p0.DotProduct(axis) + p1.DotProduct(axis)) * 0.5, 1);
                 }
             }
 
-            internal void mxe(DB.GeometryElement geometry, Transform transform)
+            internal void CollectReferences(DB.GeometryElement geometry, Transform transform)
             {
                 foreach (DB.GeometryObject obj in geometry)
                 {
@@ -204,7 +204,7 @@ public sealed partial class AutoDimensionService
                     {
                         using DB.GeometryElement sym = instance.GetSymbolGeometry();
                         using Transform t = transform.Multiply(instance.Transform);
-                        mxe(sym, t);
+                        CollectReferences(sym, t);
                         continue;
                     }
                     if (obj is Solid solid)
@@ -224,8 +224,8 @@ public sealed partial class AutoDimensionService
                             {
                                 continue;
                             }
-                            aww topPlane = default;
-                            topPlane.segments = new List<(double, double, double, double)>();
+                            FaceOutline faceOutline = default;
+                            faceOutline.segments = new List<(double, double, double, double)>();
                             // Any non-line edge in the face loops rejects the face, because the
                             // crossing and inside tests below assume straight segments.
                             bool exactLines = true;
@@ -243,7 +243,7 @@ public sealed partial class AutoDimensionService
                                     XYZ p1 = transform.OfPoint(curve.GetEndPoint(1));
                                     // Each edge is stored in the face's 2D frame as (tangent, Z)
                                     // for both ends.
-                                    topPlane.segments.Add((
+                                    faceOutline.segments.Add((
                                         p0.DotProduct(tangent), p0.Z,
                                         p1.DotProduct(tangent), p1.Z));
                                 }
@@ -255,7 +255,7 @@ public sealed partial class AutoDimensionService
                             // crossing segments add their interpolated tangent position.
                             // Horizontal segments at the height add both ends.
                             List<double> crossings = new List<double>();
-                            foreach (var segment in topPlane.segments)
+                            foreach (var segment in faceOutline.segments)
                             {
                                 if (Math.Abs(segment.Item2 - baseZ) <= 0.0032808398950131233)
                                     crossings.Add(segment.Item1);
@@ -287,7 +287,7 @@ public sealed partial class AutoDimensionService
                                 // An interval counts only if its midpoint at the dimension height
                                 // lies inside or on the face outline. For example, roots 0, 2 and
                                 // 5 give the candidates (0,2) and (2,5).
-                                if (!mxf((a + b) * 0.5, ref topPlane))
+                                if (!IsInsideFace((a + b) * 0.5, ref faceOutline))
                                     continue;
                                 // An interval that starts within 1 mm of the previous one's end is
                                 // joined to it, giving one continuous span.
@@ -302,9 +302,9 @@ public sealed partial class AutoDimensionService
                             }
                             // The face is referenced once, if any of its spans at the height
                             // passes the span check.
-                            if (intervals.Any(mxg))
+                            if (intervals.Any(IntervalReachesLane))
                             {
-                                mxb(planar.Reference, planarOrigin.DotProduct(axis), 0);
+                                AddReference(planar.Reference, planarOrigin.DotProduct(axis), 0);
                             }
                         }
                         // Solid edges are checked in addition to faces, so a solid can yield both
@@ -312,24 +312,24 @@ public sealed partial class AutoDimensionService
                         foreach (Edge edge in solid.Edges)
                         {
                             using Curve curve = edge.AsCurve();
-                            mxd(curve, edge.Reference, transform);
+                            AddEdgeReference(curve, edge.Reference, transform);
                         }
                         continue;
                     }
                     if (obj is Line line)
                     {
-                        mxd(line, line.Reference, transform);
+                        AddEdgeReference(line, line.Reference, transform);
                     }
                 }
             }
 
-            internal bool mxf(double u, ref aww topPlane)
+            internal bool IsInsideFace(double u, ref FaceOutline faceOutline)
             {
                 // This is an even-odd ray cast toward +tangent at height baseZ. A point within 1
                 // mm of any segment of non-zero length counts as inside, so boundary points are
                 // accepted.
                 bool inside = false;
-                foreach (var segment in topPlane.segments)
+                foreach (var segment in faceOutline.segments)
                 {
                     double dx = segment.Item3 - segment.Item1;
                     double dz = segment.Item4 - segment.Item2;
@@ -350,9 +350,9 @@ public sealed partial class AutoDimensionService
                 return inside;
             }
 
-            internal bool mxg((double, double) interval)
+            internal bool IntervalReachesLane((double, double) interval)
             {
-                return mxc(interval.Item1, interval.Item2);
+                return ReachesLane(interval.Item1, interval.Item2);
             }
         }
 
@@ -386,7 +386,7 @@ public sealed partial class AutoDimensionService
             public Wall wall;
         }
 
-        private struct aww
+        private struct FaceOutline
         {
             public List<(double, double, double, double)> segments;
         }

@@ -146,16 +146,16 @@ public sealed partial class AutoDimensionService
         internal void Capture() => reviewedSources = SourceState();
     }
 
-    private sealed partial class awv
+    private sealed partial class LaneReferenceCollector
     {
         public double baseZ, coordinate, lane;
         public Autodesk.Revit.DB.XYZ axis, tangent;
         public readonly List<(Reference Reference, double Position, int Kind)> found = new();
 
         // An extent along the tangent holds the lane when it reaches it within 1 mm.
-        internal bool mxc(double low, double high) => low - 0.0032808398950131233 <= lane && lane <= high + 0.0032808398950131233;
+        internal bool ReachesLane(double low, double high) => low - 0.0032808398950131233 <= lane && lane <= high + 0.0032808398950131233;
 
-        internal void mxb(Reference reference, double position, int kind)
+        internal void AddReference(Reference reference, double position, int kind)
         {
             if (reference is not null) found.Add((reference, position, kind));
         }
