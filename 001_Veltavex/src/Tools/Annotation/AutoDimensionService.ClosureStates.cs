@@ -103,7 +103,7 @@ public sealed partial class AutoDimensionService
             }
         }
 
-    private sealed class awz
+    private sealed class SurfaceLaneRowState
     {
         public HashSet<long> selected;
         public List<Dictionary<string, object>> issues;
@@ -113,12 +113,12 @@ public sealed partial class AutoDimensionService
         public Dictionary<long, string> facades;
         public Dictionary<long, string> runs;
 
-        internal bool mxw(WallFootprint2D item)
+        internal bool IsSelectedFootprint(WallFootprint2D item)
         {
             return selected.Contains(item.Id);
         }
 
-        internal void mxx(int index, string reason, bool block)
+        internal void ReportLaneIssue(int index, string reason, bool block)
         {
             // Blocking issues are categorised as unverified surface lanes and the row index is
             // recorded in blocked. Non-blocking issues are logged only.
@@ -134,35 +134,35 @@ public sealed partial class AutoDimensionService
             }
         }
 
-        internal bool mxy(int index)
+        internal bool IsExteriorRow(int index)
         {
             return rows[index].Exterior;
         }
 
-        internal long mxz(int index)
+        internal long LowestHostId(int index)
         {
             // Hosts must be non-empty, or Min throws.
             return rows[index].Hosts.Min();
         }
 
-        internal string mya(int index)
+        internal string RowKind(int index)
         {
             return rows[index].Kind;
         }
 
-        internal string myb(long id)
+        internal string FacadeKeyOf(long id)
         {
             return (!facades.TryGetValue(id, out string a)) ? null : a;
         }
 
-        internal string myc(long id)
+        internal string RunKeyOf(long id)
         {
             // The indexer throws when the id has no run entry, unlike the facade lookup, which
             // returns null.
             return runs[id];
         }
 
-        internal bool myd(AutoDimensionService.NativeLocalRow row, int index)
+        internal bool IsUnblockedRow(AutoDimensionService.NativeLocalRow row, int index)
         {
             return !blocked.Contains(index);
         }
