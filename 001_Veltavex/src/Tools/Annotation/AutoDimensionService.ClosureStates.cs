@@ -93,11 +93,11 @@ public sealed partial class AutoDimensionService
             }
         }
 
-    private sealed class awy
+    private sealed class RoomCandidateMatch
         {
             public Dictionary<string, object> candidate;
 
-            internal bool mxp(Dictionary<string, object> record)
+            internal bool IsCandidateRoom(Dictionary<string, object> record)
             {
                 return (long)record["id"] == (long)candidate["room_id"];
             }
@@ -356,18 +356,18 @@ public sealed partial class AutoDimensionService
             }
         }
 
-        private static class aum
+        private static class CachedDelegates
         {
-            public static Func<WallFootprint2D, Dictionary<string, object>> mbs;
-            public static Func<View, bool> mbt;
-            public static Func<WallType, string> mbu;
-            public static Func<DimensionType, string> mbv;
-            public static Func<ElementId, long> mbw;
-            public static Func<XYZ, double[]> mbx;
-            public static Func<ElementId, long> mby;
+            public static Func<WallFootprint2D, Dictionary<string, object>> ToWallRuleRecord;
+            public static Func<View, bool> ViewFilter;
+            public static Func<WallType, string> WallTypeName;
+            public static Func<DimensionType, string> DimensionTypeName;
+            public static Func<ElementId, long> ElementIdValue;
+            public static Func<XYZ, double[]> PointCoordinates;
+            public static Func<ElementId, long> OtherElementIdValue;
         }
 
-        private struct ave
+        private struct SolidCaptureTally
         {
             public List<string> localErrors;
             public int zero;
@@ -375,12 +375,12 @@ public sealed partial class AutoDimensionService
             public int nonbody;
         }
 
-        private struct avp
+        private struct CapturedLine
         {
             public DB.Line line;
         }
 
-        private struct avy
+        private struct CapturedWallContext
         {
             public Document doc;
             public Wall wall;
