@@ -128,7 +128,7 @@ public sealed partial class AutoDimensionService
 
     private sealed partial class SourceReviewScope
     {
-        readonly AutoDimensionService mqo;
+        readonly AutoDimensionService service;
         readonly List<Dictionary<string, object?>> perViewList;
         readonly int layoutFamilyIndex;
         readonly bool nativeRoomDimensions, selectedWallsOnly, surfaceLaneLayout, includeGrids, includeColumns;
@@ -139,7 +139,7 @@ public sealed partial class AutoDimensionService
 
         internal SourceReviewScope(WallDimensionRun run)
         {
-            (mqo, perViewList, layoutFamilyIndex, nativeRoomDimensions, selectedWallsOnly, allowedWallTypes, surfaceLaneLayout,
+            (service, perViewList, layoutFamilyIndex, nativeRoomDimensions, selectedWallsOnly, allowedWallTypes, surfaceLaneLayout,
                 includeGrids, includeColumns, dimType, overviewGuards) = run.ReviewInputs();
         }
 

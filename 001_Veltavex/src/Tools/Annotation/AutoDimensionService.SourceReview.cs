@@ -20,14 +20,14 @@ public sealed partial class AutoDimensionService
             foreach (var entry in perViewList)
             {
                 var view = (View)entry["view"]!;
-                if (!view.IsValidObject || !Equals(view.Document, mqo._doc))
+                if (!view.IsValidObject || !Equals(view.Document, service._doc))
                     throw new System.InvalidOperationException("A source view is no longer available.");
-                states.Add(NativeRoomViewState(mqo._doc, view));
+                states.Add(NativeRoomViewState(service._doc, view));
                 if (layoutFamilyIndex == 1)
-                    states.Add(OverviewAnnotationState(mqo._doc, view));
+                    states.Add(OverviewAnnotationState(service._doc, view));
                 if (nativeRoomDimensions)
                     states.Add(NativeRoomSnapshot(CaptureNativeRooms(
-                        mqo._doc,
+                        service._doc,
                         view,
                         new HashSet<System.Int64>(((List<Wall>)entry["measured_walls"]!).Select(w => Ids.Value(w.Id))),
                         selectedWallsOnly || allowedWallTypes is not null)));
@@ -35,7 +35,7 @@ public sealed partial class AutoDimensionService
                 // were collected.
                 foreach (var wallElement in ((List<Wall>)entry["context_walls"]!).OrderBy(w => Ids.Value(w.Id)))
                 {
-                    if (!wallElement.IsValidObject || !Equals(wallElement.Document, mqo._doc))
+                    if (!wallElement.IsValidObject || !Equals(wallElement.Document, service._doc))
                         throw new System.InvalidOperationException("A source wall is no longer available.");
                     states.Add(new object?[]
                     {
@@ -52,7 +52,7 @@ public sealed partial class AutoDimensionService
                     {
                         // An insert id that no longer resolves means the opening was deleted,
                         // which is treated as a changed source.
-                        var insert = mqo._doc.GetElement(insertId) ?? throw new System.InvalidOperationException(
+                        var insert = service._doc.GetElement(insertId) ?? throw new System.InvalidOperationException(
                             "A source opening is no longer available.");
                         states.Add(new object?[]
                         {
@@ -68,7 +68,7 @@ public sealed partial class AutoDimensionService
             foreach (var entry in perViewList)
             {
                 var sourceView = (View)entry["view"]!;
-                using (var gathered = new FilteredElementCollector(mqo._doc, sourceView.Id))
+                using (var gathered = new FilteredElementCollector(service._doc, sourceView.Id))
                 {
                     // Elements hidden in the view are left out, so hiding or unhiding a grid or
                     // column counts as a change.
@@ -86,7 +86,7 @@ public sealed partial class AutoDimensionService
             {
                 dimType.UniqueId,
                 DimensionReferences.ParameterState(dimType),
-                DimensionReferences.NativeFormatState(mqo._doc, dimType)
+                DimensionReferences.NativeFormatState(service._doc, dimType)
             });
             // The arguments 128 and null are passed unchanged to the shared serializer.
             return Json.Dumps(states, null, 128);
