@@ -9,25 +9,25 @@ using Veltavex.Shared.Revit;
 namespace Veltavex.Tools.Annotation {
     public sealed partial class AutoDimensionService {
         private static OverviewCapture CaptureOverviewSources(Document doc, View view, IReadOnlyList<Wall> walls, Dictionary<string, object?> settings) {
-            // Returns true when point (cb, @is) lies on the segment from (it, sw) to (tc, tg)
+            // Returns true when point (pointX, pointY) lies on the segment from (startX, startY) to (endX, endY)
             // within 1E-06. The cross product bounds the perpendicular distance, and the
-            // projection vm / up must fall in [0, up]. For example, with a segment from (0,0) to
+            // projection dot / length must fall in [0, length]. For example, with a segment from (0,0) to
             // (2,0), the point (1,0) passes and (3,0) fails.
-            static bool OnSegment(double cb, double @is, double it, double sw, double tc, double tg) {
-                var tr = tc - it;
-                var tx = tg - sw;
-                var up = Math.Sqrt(tr * tr + tx * tx);
+            static bool OnSegment(double pointX, double pointY, double startX, double startY, double endX, double endY) {
+                var segmentX = endX - startX;
+                var segmentY = endY - startY;
+                var length = Math.Sqrt(segmentX * segmentX + segmentY * segmentY);
                 // A segment of near-zero length is treated as a point, so the test becomes a plain
-                // distance check and avoids dividing by up.
-                if (up <= 1E-06) {
-                    return Math.Sqrt((cb - it) * (cb - it) + (@is - sw) * (@is - sw)) <= 1E-06;
+                // distance check and avoids dividing by length.
+                if (length <= 1E-06) {
+                    return Math.Sqrt((pointX - startX) * (pointX - startX) + (pointY - startY) * (pointY - startY)) <= 1E-06;
                 }
-                var vm = (cb - it) * tr + (@is - sw) * tx;
-                return Math.Abs((cb - it) * tx - (@is - sw) * tr) <= 1E-06 * up && vm / up >= -1E-06 && vm / up <= up + 1E-06;
+                var dot = (pointX - startX) * segmentX + (pointY - startY) * segmentY;
+                return Math.Abs((pointX - startX) * segmentY - (pointY - startY) * segmentX) <= 1E-06 * length && dot / length >= -1E-06 && dot / length <= length + 1E-06;
             }
             var result = new OverviewCapture();
             // Source findings are kept as issues of the capture, keyed by code, with their host, reference and axis.
-            void Mui(string code, string reason, long? owner = null, string? referenceKey = null, string? axisName = null) =>
+            void AddIssue(string code, string reason, long? owner = null, string? referenceKey = null, string? axisName = null) =>
                 result.Issues.Add(new Dictionary<string, object> { ["code"] = code, ["reason"] = reason, ["host_id"] = owner, ["reference_key"] = referenceKey, ["axis_name"] = axisName });
             // World points in view (right, up) coordinates.
             double[] uv(double[] point) { var p = new XYZ(point[0], point[1], point.Length > 2 ? point[2] : 0.0); return new[] { p.DotProduct(view.RightDirection), p.DotProduct(view.UpDirection) }; }
@@ -49,17 +49,17 @@ namespace Veltavex.Tools.Annotation {
                 var owner = Ids.Value(wall.Id);
                 var ownerUid = wall.UniqueId;
                 if (!wall.IsValidObject || !Equals(wall.Document, doc) || wall.IsHidden(view)) {
-                    Mui("overview_source_out_of_scope", "Source is not an original visible active-document wall.", owner);
+                    AddIssue("overview_source_out_of_scope", "Source is not an original visible active-document wall.", owner);
                     continue;
                 }
                 if (wall.Location is not LocationCurve { Curve: Line wallLine }) {
-                    Mui("overview_unsupported_wall", "Curved wall discovery/reference support is unavailable.", owner);
+                    AddIssue("overview_unsupported_wall", "Curved wall discovery/reference support is unavailable.", owner);
                     continue;
                 }
                 sourceStates.Add(new object?[] { owner, ownerUid, DimensionReferences.ProfileState(wall), DimensionReferences.SolidState(wall) });
                 var wallProofWarnings = new List<string>();
                 var proofs = NativeOverviewProofs(doc, wall, wallProofWarnings);
-                foreach (var warning in wallProofWarnings) Mui("overview_native_geometry", warning, owner);
+                foreach (var warning in wallProofWarnings) AddIssue("overview_native_geometry", warning, owner);
                 var visibleWallPrimitives = primitives
                     .Where(primitive => DimensionReferences.IdentityEquals(
                         Convert.ToString(primitive["owner_id"], CultureInfo.InvariantCulture)!,
@@ -185,7 +185,7 @@ namespace Veltavex.Tools.Annotation {
                         var candidate = match.Candidate;
                         var proof = candidate.Proof;
                         if (conflictingReferences.Contains(pair.Key)) {
-                            Mui("overview_ambiguous_reference", "Distinct native references share one displayed coordinate; no alias is assumed.", owner, proof.Key, axisName);
+                            AddIssue("overview_ambiguous_reference", "Distinct native references share one displayed coordinate; no alias is assumed.", owner, proof.Key, axisName);
                             continue;
                         }
                         // The event id is a digest of owner, occurrence, reference and axis, so
@@ -221,7 +221,7 @@ namespace Veltavex.Tools.Annotation {
                 // Only events added for this wall are counted. Earlier walls' events are excluded
                 // by the count taken before the axis loop.
                 if (events.Count == eventsBefore) {
-                    Mui("overview_no_finite_binding", "No unique original reference matches final finite visible wall support.", owner);
+                    AddIssue("overview_no_finite_binding", "No unique original reference matches final finite visible wall support.", owner);
                 }
                 // Every in-scope straight wall ends up with at least one event per view axis. A
                 // placeholder event is added when no binding was made on that axis.
@@ -250,7 +250,7 @@ namespace Veltavex.Tools.Annotation {
             // Openings are recorded only as issues and source states. They never produce bound
             // events.
             foreach (var host in OverviewOpenings(doc, view, walls, settings)) {
-                Mui("overview_opening_calibration_required", "Nearby named jambs require finite host support and native two-anchor calibration; nominal family widths are not ready scan events.", Ids.Value(host.Id));
+                AddIssue("overview_opening_calibration_required", "Nearby named jambs require finite host support and native two-anchor calibration; nominal family widths are not ready scan events.", Ids.Value(host.Id));
                 sourceStates.Add(new object?[] {
                     host.UniqueId,
                     DimensionReferences.ParameterState(host),
@@ -261,7 +261,7 @@ namespace Veltavex.Tools.Annotation {
             var requiredAxes = direction == "horizontal" ? new[] { "view_x" } :
                 direction == "vertical" ? new[] { "view_y" } :
                 new[] { "view_x", "view_y" };
-            // ToList copies the matching issues first. The loop body calls no Mui, but the copy
+            // ToList copies the matching issues first. The loop body calls no AddIssue, but the copy
             // keeps the enumeration stable if that changes.
             foreach (var issue in result.Issues.Where(issue => issue["code"] is "overview_native_geometry" or
                 "overview_ambiguous_reference" or "overview_unsupported_wall" or
@@ -334,7 +334,7 @@ namespace Veltavex.Tools.Annotation {
             if (scale <= 0 || clearanceMillimetres <= 0 || compactSpacingMillimetres <= 0) {
                 throw new InvalidOperationException("Overview scale and printed lane spacing must be positive.");
             }
-            Mui("overview_region_mask_unverified", "Visible wall references do not establish an occupied-building, void or disconnected-wing mask; rows are display alignment only.");
+            AddIssue("overview_region_mask_unverified", "Visible wall references do not establish an occupied-building, void or disconnected-wing mask; rows are display alignment only.");
             result.Plain = new Dictionary<string, object?> {
                 ["events"] = events,
                 ["bounds_ft"] = findingPoints.Count == 0 ? modelBounds : Bounds(findingPoints),
