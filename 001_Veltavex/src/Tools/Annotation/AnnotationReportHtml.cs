@@ -61,11 +61,11 @@ namespace Veltavex.Tools.Annotation
             string donutSvg = RenderReadinessDonutSvg(score, htmlLang);
 
             var sb = new StringBuilder();
-            // Every piece of dynamic text goes through cdp before insertion, including titles,
+            // Every piece of dynamic text goes through EscapeText before insertion, including titles,
             // labels and the timestamp. Literal markup and invariant-formatted numbers are
             // appended as they are.
             sb.Append("<!DOCTYPE html><html lang='").Append(htmlLang).Append("'><head><meta charset='utf-8' />")
-              .Append("<title>").Append(cdp(titleDisp)).Append(" — ").Append(cdp(modeLabel)).Append("</title>")
+              .Append("<title>").Append(EscapeText(titleDisp)).Append(" — ").Append(EscapeText(modeLabel)).Append("</title>")
               .Append("<style>")
               .Append(":root{--bg:#F4F7FB;--card:#FFFFFF;--alt:#F8FAFC;--ink:#0F172A;--muted:#475569;--line:#DCE3EC;--brand:#1D4ED8;--good:#059669;--warn:#D97706;--bad:#DC2626;}")
               .Append("html.prm-dark,html[data-theme='dark']{--bg:#0B111E;--card:#111927;--alt:#172235;--ink:#F8FAFC;--muted:#CBD5E1;--line:#263449;--brand:#60A5FA;--good:#34D399;--warn:#FBBF24;--bad:#F87171;}")
@@ -95,15 +95,15 @@ namespace Veltavex.Tools.Annotation
 
             // Hero Banner
             sb.Append("<header class='rpt-hero'><div>")
-              .Append("<h1>").Append(cdp(titleDisp)).Append(" — ").Append(cdp(modeLabel)).Append("</h1>")
-              .Append("<p>").Append(cdp(T("Tarih", "Generated"))).Append(": ")
-              .Append(cdp(DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)))
-              .Append(" &bull; ").Append(cdp(T("Görünüm", "Views"))).Append(": <strong>").Append(views.ToString(CultureInfo.InvariantCulture)).Append("</strong>")
-              .Append(" &bull; ").Append(cdp(T("Ölçülen Duvar", "Measured Walls"))).Append(": <strong>").Append(walls.ToString(CultureInfo.InvariantCulture)).Append("</strong>")
+              .Append("<h1>").Append(EscapeText(titleDisp)).Append(" — ").Append(EscapeText(modeLabel)).Append("</h1>")
+              .Append("<p>").Append(EscapeText(T("Tarih", "Generated"))).Append(": ")
+              .Append(EscapeText(DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)))
+              .Append(" &bull; ").Append(EscapeText(T("Görünüm", "Views"))).Append(": <strong>").Append(views.ToString(CultureInfo.InvariantCulture)).Append("</strong>")
+              .Append(" &bull; ").Append(EscapeText(T("Ölçülen Duvar", "Measured Walls"))).Append(": <strong>").Append(walls.ToString(CultureInfo.InvariantCulture)).Append("</strong>")
               .Append("</p>")
               .Append("<div class='rpt-pills'>")
-              .Append("<span class='rpt-pill'>").Append(cdp(dryRun ? T("Mod: Dry-Run (Değişiklik Yok)", "Mode: Dry-Run (No Commit)") : T("Mod: Commit (ExtensibleStorage İzli)", "Mode: Committed (ExtensibleStorage Tracked)"))).Append("</span>")
-              .Append("<span class='rpt-pill'>").Append(cdp(T("Tahmini Tasarruf", "Est. Drafting Saved"))).Append(": ").Append(hoursSaved.ToString("0.##", CultureInfo.InvariantCulture)).Append(" h</span>")
+              .Append("<span class='rpt-pill'>").Append(EscapeText(dryRun ? T("Mod: Dry-Run (Değişiklik Yok)", "Mode: Dry-Run (No Commit)") : T("Mod: Commit (ExtensibleStorage İzli)", "Mode: Committed (ExtensibleStorage Tracked)"))).Append("</span>")
+              .Append("<span class='rpt-pill'>").Append(EscapeText(T("Tahmini Tasarruf", "Est. Drafting Saved"))).Append(": ").Append(hoursSaved.ToString("0.##", CultureInfo.InvariantCulture)).Append(" h</span>")
               .Append("</div>")
               .Append("</div><div style='flex-shrink:0;'>").Append(donutSvg).Append("</div></header>");
 
@@ -117,19 +117,19 @@ namespace Veltavex.Tools.Annotation
               .Append("</div>");
 
             // Export/Commit Log Section
-            sb.Append("<section class='rpt-section'><h2>").Append(cdp(T($"Ölçü & Tanısal Satırlar ({rows.Count})", $"Dimension & Diagnostic Rows ({rows.Count})"))).Append("</h2>");
+            sb.Append("<section class='rpt-section'><h2>").Append(EscapeText(T($"Ölçü & Tanısal Satırlar ({rows.Count})", $"Dimension & Diagnostic Rows ({rows.Count})"))).Append("</h2>");
 
             if (rows.Count == 0)
             {
                 // The empty-state paragraph replaces the whole table, so no header row is printed
                 // without data.
-                sb.Append("<p class='rpt-empty'>").Append(cdp(T("Bu çalıştırmada kaydedilen ölçü veya tanısal kayıt bulunmuyor.", "No created dimensions or diagnostic items recorded in this run."))).Append("</p>");
+                sb.Append("<p class='rpt-empty'>").Append(EscapeText(T("Bu çalıştırmada kaydedilen ölçü veya tanısal kayıt bulunmuyor.", "No created dimensions or diagnostic items recorded in this run."))).Append("</p>");
             }
             else
             {
                 sb.Append("<table><thead><tr>")
-                  .Append("<th>").Append(cdp(T("Kategori", "Category"))).Append("</th><th>").Append(cdp(T("Görünüm", "View"))).Append("</th>")
-                  .Append("<th>").Append(cdp(T("Tür", "Kind"))).Append("</th><th>ID</th><th>").Append(cdp(T("Segment", "Segments"))).Append("</th><th>").Append(cdp(T("Detay", "Detail"))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(T("Kategori", "Category"))).Append("</th><th>").Append(EscapeText(T("Görünüm", "View"))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(T("Tür", "Kind"))).Append("</th><th>ID</th><th>").Append(EscapeText(T("Segment", "Segments"))).Append("</th><th>").Append(EscapeText(T("Detay", "Detail"))).Append("</th>")
                   .Append("</tr></thead><tbody>");
 
                 // Only the first 1000 rows are written to keep the printable page bounded. The
@@ -145,20 +145,20 @@ namespace Veltavex.Tools.Annotation
                     // lands in the query string as a link. Any other value is shown as escaped
                     // plain text.
                     string idLink = !string.IsNullOrWhiteSpace(idText) && idText.All(c => c >= '0' && c <= '9')
-                        ? $"<a class='rpt-link' href='revit://veltavex?cmd=focus&amp;ids={cdp(idText)}'><code>{cdp(idText)}</code></a>"
-                        : cdp(idText);
+                        ? $"<a class='rpt-link' href='revit://veltavex?cmd=focus&amp;ids={EscapeText(idText)}'><code>{EscapeText(idText)}</code></a>"
+                        : EscapeText(idText);
 
                     // Any category containing "Diagnostic", in any case, gets the warning badge.
                     // Everything else is shown as OK.
                     string isWarn = cat.IndexOf("Diagnostic", StringComparison.OrdinalIgnoreCase) >= 0 ? "badge-warn" : "badge-ok";
 
                     sb.Append("<tr>")
-                      .Append("<td><span class='").Append(isWarn).Append("'>").Append(cdp(cat)).Append("</span></td>")
-                      .Append("<td>").Append(cdp(r["View"])).Append("</td>")
-                      .Append("<td>").Append(cdp(r["Kind"])).Append("</td>")
+                      .Append("<td><span class='").Append(isWarn).Append("'>").Append(EscapeText(cat)).Append("</span></td>")
+                      .Append("<td>").Append(EscapeText(r["View"])).Append("</td>")
+                      .Append("<td>").Append(EscapeText(r["Kind"])).Append("</td>")
                       .Append("<td>").Append(idLink).Append("</td>")
-                      .Append("<td>").Append(cdp(r["Segments"])).Append("</td>")
-                      .Append("<td>").Append(cdp(r["Detail"])).Append("</td>")
+                      .Append("<td>").Append(EscapeText(r["Segments"])).Append("</td>")
+                      .Append("<td>").Append(EscapeText(r["Detail"])).Append("</td>")
                       .Append("</tr>");
                 }
 
@@ -167,7 +167,7 @@ namespace Veltavex.Tools.Annotation
                 // the note will misreport how many rows were shown.
                 if (rows.Count > 1000)
                 {
-                    sb.Append("<p class='rpt-empty'>").Append(cdp(T($"İlk {1000} kayıt yazdırılabilir rapora dahil edildi (toplam {rows.Count}).", $"First {1000} rows included (total {rows.Count}).")))
+                    sb.Append("<p class='rpt-empty'>").Append(EscapeText(T($"İlk {1000} kayıt yazdırılabilir rapora dahil edildi (toplam {rows.Count}).", $"First {1000} rows included (total {rows.Count}).")))
                       .Append("</p>");
                 }
             }
@@ -179,10 +179,10 @@ namespace Veltavex.Tools.Annotation
             if (ownedList.Count > 0)
             {
                 sb.Append("<section class='rpt-section'>")
-                  .Append("<h2>").Append(cdp(T($"İzlenen Algoritma Ölçüleri ({ownedList.Count})", $"Tracked Algorithm Dimensions ({ownedList.Count})"))).Append("</h2>")
+                  .Append("<h2>").Append(EscapeText(T($"İzlenen Algoritma Ölçüleri ({ownedList.Count})", $"Tracked Algorithm Dimensions ({ownedList.Count})"))).Append("</h2>")
                   .Append("<table><thead><tr>")
-                  .Append("<th>ID</th><th>").Append(cdp(T("Görünüm", "View"))).Append("</th><th>").Append(cdp(T("Stil", "Style"))).Append("</th>")
-                  .Append("<th>").Append(cdp(T("Tür", "Kind"))).Append("</th><th>").Append(cdp(T("Segment", "Segments"))).Append("</th><th>").Append(cdp(T("Durum", "Status"))).Append("</th>")
+                  .Append("<th>ID</th><th>").Append(EscapeText(T("Görünüm", "View"))).Append("</th><th>").Append(EscapeText(T("Stil", "Style"))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(T("Tür", "Kind"))).Append("</th><th>").Append(EscapeText(T("Segment", "Segments"))).Append("</th><th>").Append(EscapeText(T("Durum", "Status"))).Append("</th>")
                   .Append("</tr></thead><tbody>");
 
                 // The tracked table is capped at 500 rows with no truncation note, so the count in
@@ -194,12 +194,12 @@ namespace Veltavex.Tools.Annotation
                     // an empty id.
                     string id = r.TryGetValue("dimension_id_text", out var v) ? (Convert.ToString(v, CultureInfo.InvariantCulture) ?? "") : "";
                     sb.Append("<tr>")
-                      .Append("<td><a class='rpt-link' href='revit://veltavex?cmd=focus&amp;ids=").Append(cdp(id)).Append("'><code>").Append(cdp(id)).Append("</code></a></td>")
-                      .Append("<td>").Append(cdp(r.TryGetValue("view_name", out var v1) ? v1 : "")).Append("</td>")
-                      .Append("<td>").Append(cdp(r.TryGetValue("style_name", out var v2) ? v2 : "")).Append("</td>")
-                      .Append("<td>").Append(cdp(r.TryGetValue("row_kind", out var v3) ? v3 : "")).Append("</td>")
-                      .Append("<td>").Append(cdp(r.TryGetValue("segment_count", out var v4) ? v4 : "")).Append("</td>")
-                      .Append("<td>").Append(cdp(r.TryGetValue("status", out var v5) ? v5 : "")).Append("</td>")
+                      .Append("<td><a class='rpt-link' href='revit://veltavex?cmd=focus&amp;ids=").Append(EscapeText(id)).Append("'><code>").Append(EscapeText(id)).Append("</code></a></td>")
+                      .Append("<td>").Append(EscapeText(r.TryGetValue("view_name", out var v1) ? v1 : "")).Append("</td>")
+                      .Append("<td>").Append(EscapeText(r.TryGetValue("style_name", out var v2) ? v2 : "")).Append("</td>")
+                      .Append("<td>").Append(EscapeText(r.TryGetValue("row_kind", out var v3) ? v3 : "")).Append("</td>")
+                      .Append("<td>").Append(EscapeText(r.TryGetValue("segment_count", out var v4) ? v4 : "")).Append("</td>")
+                      .Append("<td>").Append(EscapeText(r.TryGetValue("status", out var v5) ? v5 : "")).Append("</td>")
                       .Append("</tr>");
                 }
 
@@ -298,6 +298,6 @@ namespace Veltavex.Tools.Annotation
         /// Values are first converted to Unicode text with the true flag and then HTML-escaped. Any
         /// object, including null, is accepted.
         /// </summary>
-        internal static string cdp(object val) => PyText.EscapeHtml(TurkishText.ToUnicode(val, true));
+        internal static string EscapeText(object val) => PyText.EscapeHtml(TurkishText.ToUnicode(val, true));
     }
 }
