@@ -52,7 +52,7 @@ public static class ArchitecturalDimensionRules
         if (Math.Abs(xs) >= Math.Abs(ys) ? xs < 0 : ys < 0) ordered = Scale(ordered, -1);
         return ordered;
     }
-    public static List<List<long>> ContinuousRunGroups(IEnumerable<IDictionary<string, object?>> records, double gap, double lineTolerance = 0.0032808398950131233)
+    public static List<List<long>> ContinuousRunGroups(IEnumerable<IDictionary<string, object?>> records, double gap, double lineTolerance = DrawingTolerance.Feet)
     {
         var source = records.OrderBy(Id).ToList();
         var assigned = new HashSet<long>();

@@ -179,9 +179,9 @@ public sealed partial class AutoDimensionService
                 // The tolerance 0.0032808398950131233 ft is 1 mm in Revit internal feet. An edge
                 // qualifies only if both ends lie within 1 mm of the dimension height and of the
                 // face coordinate along the axis.
-                if (Math.Abs(p0.Z - baseZ) > 0.0032808398950131233 || Math.Abs(p1.Z - baseZ) > 0.0032808398950131233 ||
-                    Math.Abs(p0.DotProduct(axis) - coordinate) > 0.0032808398950131233 ||
-                    Math.Abs(p1.DotProduct(axis) - coordinate) > 0.0032808398950131233)
+                if (Math.Abs(p0.Z - baseZ) > DrawingTolerance.Feet || Math.Abs(p1.Z - baseZ) > DrawingTolerance.Feet ||
+                    Math.Abs(p0.DotProduct(axis) - coordinate) > DrawingTolerance.Feet ||
+                    Math.Abs(p1.DotProduct(axis) - coordinate) > DrawingTolerance.Feet)
                 {
                     return;
                 }
@@ -220,7 +220,7 @@ public sealed partial class AutoDimensionService
                             // candidates.
                             if (Math.Abs(planarNormal.Z) > 1e-09 ||
                                 Math.Abs(Math.Abs(planarNormal.DotProduct(axis)) - 1.0) > 1e-09 ||
-                                Math.Abs(planarOrigin.DotProduct(axis) - coordinate) > 0.0032808398950131233)
+                                Math.Abs(planarOrigin.DotProduct(axis) - coordinate) > DrawingTolerance.Feet)
                             {
                                 continue;
                             }
@@ -257,9 +257,9 @@ public sealed partial class AutoDimensionService
                             List<double> crossings = new List<double>();
                             foreach (var segment in faceOutline.segments)
                             {
-                                if (Math.Abs(segment.Item2 - baseZ) <= 0.0032808398950131233)
+                                if (Math.Abs(segment.Item2 - baseZ) <= DrawingTolerance.Feet)
                                     crossings.Add(segment.Item1);
-                                if (Math.Abs(segment.Item4 - baseZ) <= 0.0032808398950131233)
+                                if (Math.Abs(segment.Item4 - baseZ) <= DrawingTolerance.Feet)
                                     crossings.Add(segment.Item3);
                                 if (Math.Min(segment.Item2, segment.Item4) < baseZ &&
                                     baseZ < Math.Max(segment.Item2, segment.Item4))
@@ -275,14 +275,14 @@ public sealed partial class AutoDimensionService
                             {
                                 // Sorted crossings closer than 1 mm are merged into one root, so
                                 // shared vertices do not produce zero-width intervals.
-                                if (roots.Count == 0 || crossing - roots[roots.Count - 1] > 0.0032808398950131233)
+                                if (roots.Count == 0 || crossing - roots[roots.Count - 1] > DrawingTolerance.Feet)
                                     roots.Add(crossing);
                             }
                             var intervals = new List<(double, double)>();
                             for (int i = 0; i + 1 < roots.Count; i++)
                             {
                                 double a = roots[i], b = roots[i + 1];
-                                if (b - a <= 0.0032808398950131233)
+                                if (b - a <= DrawingTolerance.Feet)
                                     continue;
                                 // An interval counts only if its midpoint at the dimension height
                                 // lies inside or on the face outline. For example, roots 0, 2 and
@@ -291,7 +291,7 @@ public sealed partial class AutoDimensionService
                                     continue;
                                 // An interval that starts within 1 mm of the previous one's end is
                                 // joined to it, giving one continuous span.
-                                if (intervals.Count > 0 && Math.Abs(intervals[intervals.Count - 1].Item2 - a) <= 0.0032808398950131233)
+                                if (intervals.Count > 0 && Math.Abs(intervals[intervals.Count - 1].Item2 - a) <= DrawingTolerance.Feet)
                                 {
                                     intervals[intervals.Count - 1] = (intervals[intervals.Count - 1].Item1, b);
                                 }
@@ -336,8 +336,8 @@ public sealed partial class AutoDimensionService
                     double len = Math.Sqrt(dx * dx + dz * dz);
                     double cross = (u - segment.Item1) * dz - (baseZ - segment.Item2) * dx;
                     double projection = ((u - segment.Item1) * dx + (baseZ - segment.Item2) * dz) / len;
-                    if (len > 0.0032808398950131233 && Math.Abs(cross) <= 0.0032808398950131233 * len &&
-                        projection >= -0.0032808398950131233 && projection <= len + 0.0032808398950131233)
+                    if (len > DrawingTolerance.Feet && Math.Abs(cross) <= DrawingTolerance.Feet * len &&
+                        projection >= -DrawingTolerance.Feet && projection <= len + DrawingTolerance.Feet)
                     {
                         return true;
                     }

@@ -216,7 +216,7 @@ public sealed partial class AutoDimensionService {
                     double.IsNaN(value)
                     || double.IsInfinity(value))
                 || roomBaseValues.Max()
-                    - roomBaseValues.Min() > 0.0032808398950131233) {
+                    - roomBaseValues.Min() > DrawingTolerance.Feet) {
             throw new InvalidOperationException(
                 "Exact native Room boundary baseZ is unavailable or nonplanar.");
         }
@@ -231,9 +231,9 @@ public sealed partial class AutoDimensionService {
                 loopPoints[^1][2]);
         // Both ends of the captured segment must lie on the dimension coordinate along the axis,
         // otherwise this segment is not the side being dimensioned and no reference is returned.
-        if (Math.Abs(first.DotProduct(axis) - coordinate) > 0.0032808398950131233
+        if (Math.Abs(first.DotProduct(axis) - coordinate) > DrawingTolerance.Feet
             || Math.Abs(second.DotProduct(axis) - coordinate)
-                > 0.0032808398950131233) {
+                > DrawingTolerance.Feet) {
             return (null, 0);
         }
         var low = Math.Min(
@@ -245,9 +245,9 @@ public sealed partial class AutoDimensionService {
         // A segment shorter than the tolerance along the tangent is rejected, as is one whose
         // extent does not contain the dimension lane; with ends at tangent 2.0 and 8.0, a lane at
         // 5.0 qualifies and one at 9.0 does not.
-        if (high - low <= 0.0032808398950131233
-            || lane < low - 0.0032808398950131233
-            || lane > high + 0.0032808398950131233) {
+        if (high - low <= DrawingTolerance.Feet
+            || lane < low - DrawingTolerance.Feet
+            || lane > high + DrawingTolerance.Feet) {
             return (null, 0);
         }
         var matches = new List<

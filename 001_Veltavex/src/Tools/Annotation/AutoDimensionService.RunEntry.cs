@@ -153,7 +153,7 @@ public sealed partial class AutoDimensionService
         public readonly List<(Reference Reference, double Position, int Kind)> found = new();
 
         // An extent along the tangent holds the lane when it reaches it within 1 mm.
-        internal bool ReachesLane(double low, double high) => low - 0.0032808398950131233 <= lane && lane <= high + 0.0032808398950131233;
+        internal bool ReachesLane(double low, double high) => low - DrawingTolerance.Feet <= lane && lane <= high + DrawingTolerance.Feet;
 
         internal void AddReference(Reference reference, double position, int kind)
         {
