@@ -409,8 +409,8 @@ public static class AnnotationTextEngines
         // the full filtered list.
         foreach (var wall in walls.Take(200))
         {
-            double lenM = GetParamDouble(wall, BuiltInParameter.CURVE_ELEM_LENGTH) * 0.3048;
-            double widthMm = wall.Width * 304.8;
+            double lenM = GetParamDouble(wall, BuiltInParameter.CURVE_ELEM_LENGTH) * FeetToMeters;
+            double widthMm = wall.Width * FeetToMm;
             totalWallLength += lenM;
             var wt = GetWallTypeName(doc, wall);
             var lvl = wall.LevelId != null ? (levelLookup.TryGetValue(GetIdValue(wall.LevelId), out var lName) ? lName : "Kat Atanmamış") : "Kat Atanmamış";
@@ -468,7 +468,7 @@ public static class AnnotationTextEngines
             string name = GetParamText(room, BuiltInParameter.ROOM_NAME);
             // Square feet are converted to square metres. A room with area ≤ 0.05 m², which
             // includes an unplaced or unbounded room reporting 0, is a FAIL.
-            double areaM2 = GetParamDouble(room, BuiltInParameter.ROOM_AREA) * 0.09290304;
+            double areaM2 = GetParamDouble(room, BuiltInParameter.ROOM_AREA) * SqFtToSqM;
             // Trimming spaces and dashes means a missing number or name leaves no stray " - ".
             string roomName = (num + " - " + name).Trim(new[] { ' ', '-' });
             if (string.IsNullOrWhiteSpace(roomName)) roomName = "(İsimsiz Mahal)";
@@ -589,7 +589,7 @@ public static class AnnotationTextEngines
                         if (!string.IsNullOrWhiteSpace(seg.ValueOverride)) overrides.Add(seg.ValueOverride.Trim());
                         if (seg.Value.HasValue && seg.Value.Value > 0.0001)
                         {
-                            double mmVal = seg.Value.Value * 304.8;
+                            double mmVal = seg.Value.Value * FeetToMm;
                             if (mmVal < minSegmentMm) minSegmentMm = mmVal;
                             if (firstUnsnappedMm < 0 && IsUnsnapped(mmVal, modularSnapMm)) firstUnsnappedMm = mmVal;
                         }
@@ -621,7 +621,7 @@ public static class AnnotationTextEngines
                     }
                 }
 
-                double valMm = valFt * 304.8;
+                double valMm = valFt * FeetToMm;
                 // Multi-segment chains use their shortest segment for the short check. A
                 // single-segment dimension uses its overall value.
                 double actualMeasuredMm = minSegmentMm < double.MaxValue ? minSegmentMm : valMm;
@@ -799,8 +799,8 @@ public static class AnnotationTextEngines
         {
             foreach (var wall in walls.Take(150))
             {
-                double lenM = GetParamDouble(wall, BuiltInParameter.CURVE_ELEM_LENGTH) * 0.3048;
-                double widthMm = wall.Width * 304.8;
+                double lenM = GetParamDouble(wall, BuiltInParameter.CURVE_ELEM_LENGTH) * FeetToMeters;
+                double widthMm = wall.Width * FeetToMm;
                 string wt = GetWallTypeName(doc, wall);
 
                 if (lenM <= 0.001)
@@ -978,7 +978,7 @@ public static class AnnotationTextEngines
                 lenFt = ce.GeometryCurve.Length;
             }
 
-            double lenM = lenFt * 0.3048;
+            double lenM = lenFt * FeetToMeters;
             if (lenM <= 0.001)
             {
                 warn++;
