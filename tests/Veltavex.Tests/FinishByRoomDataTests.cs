@@ -50,10 +50,10 @@ public class FinishByRoomDataTests
             JsonDocument.Parse(Studio.ExecuteStudioAction(Ctx, action, payload ?? new Dictionary<string, object?>())!).RootElement;
     }
 
-    private static Model Build()
+    private static Model Build(string modelJson = ModelJson)
     {
         var app = new Autodesk.Revit.ApplicationServices.Application();
-        var doc = Autodesk.Revit.ApplicationServices.ModelFile.Read(app, ModelJson, "FinishByRoomData");
+        var doc = Autodesk.Revit.ApplicationServices.ModelFile.Read(app, modelJson, "FinishByRoomData");
         using (var t = new Transaction(doc, "ceiling type"))
         {
             t.Start();
@@ -96,6 +96,17 @@ public class FinishByRoomDataTests
         Assert.Equal(5, m.All<Wall>().Count);
         Assert.Empty(m.All<Floor>());
         Assert.Empty(m.All<Ceiling>());
+    }
+
+    [Fact]
+    public void A_room_with_several_floor_codes_gets_the_type_of_a_code_after_the_first()
+    {
+        var m = Build(ModelJson.Replace("\"ROOM_FINISH_FLOOR\": \"FL-PRK-01\"", "\"ROOM_FINISH_FLOOR\": \"FL-TIL-02, FL-PRK-01\""));
+        m.Post("reload_rooms");
+
+        m.Post("run", new() { ["create_walls"] = false, ["create_ceilings"] = false });
+
+        Assert.Equal("FL-PRK-01_Parquet", m.TypeName(Assert.Single(m.All<Floor>())));
     }
 
     [Fact]
