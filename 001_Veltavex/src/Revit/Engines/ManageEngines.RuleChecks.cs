@@ -7,7 +7,7 @@ namespace Veltavex.Revit.Engines;
 
 public static partial class ManageEngines
 {
-    private sealed partial class bka
+    private sealed partial class RuleCheckPredicates
     {
         internal double WallLengthMeters(Autodesk.Revit.DB.Wall w)
         {
