@@ -10,7 +10,7 @@ namespace Veltavex.Tools.Capitalizer;
 
 /// <summary>
 /// Builds one self-contained HTML page with inline CSS; every row-supplied string passes through
-/// ccw before it reaches the markup.
+/// EscapeText before it reaches the markup.
 /// </summary>
 public static class CapitalizerReportHtml
 {
@@ -85,7 +85,7 @@ public static class CapitalizerReportHtml
         // The lang attribute follows the same isEn switch as the text, so the page language
         // matches the labels.
         sb.Append("<!DOCTYPE html><html lang='").Append(isEn ? "en" : "tr").Append("'><head><meta charset='utf-8' />");
-        sb.Append("<title>").Append(ccw(titleText)).Append(" — ").Append(ccw(LocText("Capitalizer Metin & Proje Adı Fark Raporu", "Capitalizer Text & Project Naming Diff Report"))).Append("</title>");
+        sb.Append("<title>").Append(EscapeText(titleText)).Append(" — ").Append(EscapeText(LocText("Capitalizer Metin & Proje Adı Fark Raporu", "Capitalizer Text & Project Naming Diff Report"))).Append("</title>");
         sb.Append("<style>");
         sb.Append(":root{--bg:#F4F7FB;--card:#FFFFFF;--alt:#F8FAFC;--ink:#0F172A;--muted:#475569;--line:#DCE3EC;--brand:#1D4ED8;--good:#047857;--warn:#B45309;--bad:#B91C1C;}");
         // Dark palette applies when the host page sets the prm-dark class or data-theme='dark' on
@@ -126,18 +126,18 @@ public static class CapitalizerReportHtml
 
         // Hero
         sb.Append("<header class='rpt-hero'><div>");
-        sb.Append("<h1>").Append(ccw(titleText)).Append(" — ").Append(ccw(LocText("Capitalizer Metin & Proje Adı Fark Raporu", "Capitalizer Text & Project Naming Diff Report"))).Append("</h1>");
+        sb.Append("<h1>").Append(EscapeText(titleText)).Append(" — ").Append(EscapeText(LocText("Capitalizer Metin & Proje Adı Fark Raporu", "Capitalizer Text & Project Naming Diff Report"))).Append("</h1>");
         // The timestamp uses local time with an invariant format so digits and separators don't
         // follow the machine culture.
-        sb.Append("<p>").Append(ccw(LocText("Tarih", "Generated"))).Append(": ").Append(ccw(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture))).Append(" &bull; ").Append(ccw(LocText("Mod", "Mode"))).Append(": <code>").Append(ccw(opts.Mode)).Append("</code> &bull; ").Append(ccw(LocText("Alfabe", "Culture"))).Append(": <code>").Append(ccw(opts.Culture)).Append("</code></p>");
+        sb.Append("<p>").Append(EscapeText(LocText("Tarih", "Generated"))).Append(": ").Append(EscapeText(System.DateTime.Now.ToString("yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture))).Append(" &bull; ").Append(EscapeText(LocText("Mod", "Mode"))).Append(": <code>").Append(EscapeText(opts.Mode)).Append("</code> &bull; ").Append(EscapeText(LocText("Alfabe", "Culture"))).Append(": <code>").Append(EscapeText(opts.Culture)).Append("</code></p>");
         sb.Append("<div class='rpt-pills'>");
-        sb.Append("<span class='rpt-pill'>").Append(ccw(LocText("Kapsam", "Scope"))).Append(": ").Append(ccw(opts.Scope)).Append("</span>");
-        sb.Append("<span class='rpt-pill'>").Append(opts.Trim ? ccw(LocText("Boşluk Temizleme: Açık", "Trim Spaces: On")) : ccw(LocText("Boşluk Temizleme: Kapalı", "Trim Spaces: Off"))).Append("</span>");
+        sb.Append("<span class='rpt-pill'>").Append(EscapeText(LocText("Kapsam", "Scope"))).Append(": ").Append(EscapeText(opts.Scope)).Append("</span>");
+        sb.Append("<span class='rpt-pill'>").Append(opts.Trim ? EscapeText(LocText("Boşluk Temizleme: Açık", "Trim Spaces: On")) : EscapeText(LocText("Boşluk Temizleme: Kapalı", "Trim Spaces: Off"))).Append("</span>");
         // The Find/Replace pill is shown only when a find string is set; an empty Replace still
         // prints as an arrow to nothing.
         if (!string.IsNullOrEmpty(opts.Find))
         {
-            sb.Append("<span class='rpt-pill'>").Append(ccw(LocText("Bul/Değiştir", "Find/Replace"))).Append(": ").Append(ccw(opts.Find)).Append(" &rarr; ").Append(ccw(opts.Replace)).Append("</span>");
+            sb.Append("<span class='rpt-pill'>").Append(EscapeText(LocText("Bul/Değiştir", "Find/Replace"))).Append(": ").Append(EscapeText(opts.Find)).Append(" &rarr; ").Append(EscapeText(opts.Replace)).Append("</span>");
         }
         // The gauge SVG is appended without escaping because it is markup produced by TextCase,
         // not row text.
@@ -158,14 +158,14 @@ public static class CapitalizerReportHtml
         {
             // Sorted by ready count, then total, then label, so the categories with most pending
             // changes lead the table.
-            sb.Append("<section class='rpt-section'><h2>").Append(ccw(LocText("Kategori Bazlı Dönüşüm Dağılımı", "Category Transformation Breakdown"))).Append("</h2>");
-            sb.Append("<table><thead><tr><th>").Append(ccw(LocText("Ad Grubu", "Name Group"))).Append("</th><th>").Append(ccw(LocText("Toplam", "Total"))).Append("</th><th>").Append(ccw(LocText("Değişecek", "Ready"))).Append("</th><th>").Append(ccw(LocText("Engellenen", "Blocked"))).Append("</th><th>").Append(ccw(LocText("Değişim Oranı", "Change Ratio"))).Append("</th></tr></thead><tbody>");
+            sb.Append("<section class='rpt-section'><h2>").Append(EscapeText(LocText("Kategori Bazlı Dönüşüm Dağılımı", "Category Transformation Breakdown"))).Append("</h2>");
+            sb.Append("<table><thead><tr><th>").Append(EscapeText(LocText("Ad Grubu", "Name Group"))).Append("</th><th>").Append(EscapeText(LocText("Toplam", "Total"))).Append("</th><th>").Append(EscapeText(LocText("Değişecek", "Ready"))).Append("</th><th>").Append(EscapeText(LocText("Engellenen", "Blocked"))).Append("</th><th>").Append(EscapeText(LocText("Değişim Oranı", "Change Ratio"))).Append("</th></tr></thead><tbody>");
             foreach (var cate in byKind)
             {
                 // The ratio uses ready over the category total, so blocked rows lower it; e.g. 3
                 // ready of 8 gives 37.5 and a 37.5% bar width.
                 double kindPct = cate.total > 0 ? Math.Round(100.0 * cate.ready / cate.total, 1) : 0;
-                sb.Append("<tr><td><strong>").Append(ccw(cate.label)).Append("</strong></td><td>").Append(cate.total.ToString(CultureInfo.InvariantCulture)).Append("</td>");
+                sb.Append("<tr><td><strong>").Append(EscapeText(cate.label)).Append("</strong></td><td>").Append(cate.total.ToString(CultureInfo.InvariantCulture)).Append("</td>");
                 sb.Append("<td>").Append(cate.ready.ToString(CultureInfo.InvariantCulture)).Append("</td>");
                 sb.Append("<td>").Append(cate.blocked.ToString(CultureInfo.InvariantCulture)).Append("</td>");
                 // Invariant formatting keeps a dot as the decimal separator so the CSS width stays
@@ -176,14 +176,14 @@ public static class CapitalizerReportHtml
         }
 
         // Diff rows
-        sb.Append("<section class='rpt-section'><h2>").Append(ccw(LocText($"Değişecek & Engellenen Kayıtlar ({previewItems.Count})", $"Planned Changes & Blocked Items ({previewItems.Count})"))).Append("</h2>");
+        sb.Append("<section class='rpt-section'><h2>").Append(EscapeText(LocText($"Değişecek & Engellenen Kayıtlar ({previewItems.Count})", $"Planned Changes & Blocked Items ({previewItems.Count})"))).Append("</h2>");
         if (previewItems.Count == 0)
         {
-            sb.Append("<p class='rpt-note'>").Append(ccw(LocText("Mevcut ayarlara göre değişecek veya engellenen kayıt bulunmadı.", "No pending changes or blocked items for current settings."))).Append("</p>");
+            sb.Append("<p class='rpt-note'>").Append(EscapeText(LocText("Mevcut ayarlara göre değişecek veya engellenen kayıt bulunmadı.", "No pending changes or blocked items for current settings."))).Append("</p>");
         }
         else
         {
-            sb.Append("<table><thead><tr><th>ID</th><th>").Append(ccw(LocText("Grup", "Group"))).Append("</th><th>").Append(ccw(LocText("Mevcut Ad / Metin", "Current Name / Text"))).Append("</th><th>").Append(ccw(LocText("Yeni Ad / Metin", "Proposed Name / Text"))).Append("</th><th>").Append(ccw(LocText("Terminoloji", "Terminology"))).Append("</th><th>").Append(ccw(LocText("Durum", "Status"))).Append("</th></tr></thead><tbody>");
+            sb.Append("<table><thead><tr><th>ID</th><th>").Append(EscapeText(LocText("Grup", "Group"))).Append("</th><th>").Append(EscapeText(LocText("Mevcut Ad / Metin", "Current Name / Text"))).Append("</th><th>").Append(EscapeText(LocText("Yeni Ad / Metin", "Proposed Name / Text"))).Append("</th><th>").Append(EscapeText(LocText("Terminoloji", "Terminology"))).Append("</th><th>").Append(EscapeText(LocText("Durum", "Status"))).Append("</th></tr></thead><tbody>");
             // Only the first 1200 previewed rows are written to keep the printable page a
             // manageable size; the note below reports the cut.
             foreach (var item in previewItems.Take(1200))
@@ -203,16 +203,16 @@ public static class CapitalizerReportHtml
                 // A Reason overrides the Ready label, and its text is shown as given by the row.
                 string statusStr = r.Reason.Length > 0 ? r.Reason : LocText("Hazır", "Ready");
                 // The link uses &amp; because it sits inside an HTML attribute; the id itself is
-                // escaped by ccw.
-                sb.Append("<tr><td><a class='rpt-link' href='revit://veltavex?cmd=focus&amp;ids=").Append(ccw(r.Id)).Append("'><code>").Append(ccw(r.Id)).Append("</code></a></td><td>").Append(ccw(CapitalizerProjectOptions.GetCategoryLabel(r.Kind, isEn))).Append("</td>");
-                sb.Append("<td><span class='diff-old'>").Append(ccw(r.Before)).Append("</span></td><td><span class='diff-new'>").Append(ccw(r.After)).Append("</span></td>");
-                sb.Append("<td><code>").Append(ccw(suggestions)).Append("</code></td>");
-                sb.Append("<td><span class='").Append(badgeClass).Append("'>").Append(ccw(statusStr)).Append("</span></td></tr>");
+                // escaped by EscapeText.
+                sb.Append("<tr><td><a class='rpt-link' href='revit://veltavex?cmd=focus&amp;ids=").Append(EscapeText(r.Id)).Append("'><code>").Append(EscapeText(r.Id)).Append("</code></a></td><td>").Append(EscapeText(CapitalizerProjectOptions.GetCategoryLabel(r.Kind, isEn))).Append("</td>");
+                sb.Append("<td><span class='diff-old'>").Append(EscapeText(r.Before)).Append("</span></td><td><span class='diff-new'>").Append(EscapeText(r.After)).Append("</span></td>");
+                sb.Append("<td><code>").Append(EscapeText(suggestions)).Append("</code></td>");
+                sb.Append("<td><span class='").Append(badgeClass).Append("'>").Append(EscapeText(statusStr)).Append("</span></td></tr>");
             }
             sb.Append("</tbody></table>");
             if (previewItems.Count > 1200)
             {
-                sb.Append("<p class='rpt-note'>").Append(ccw(LocText($"İlk {1200} kayıt yazdırılabilir rapora dahil edildi (toplam {previewItems.Count}). Tam liste için CSV / XLSX dışa aktarımını kullanın.", $"First {1200} records included in printable report (total {previewItems.Count}). Export CSV/XLSX for the complete list."))).Append("</p>");
+                sb.Append("<p class='rpt-note'>").Append(EscapeText(LocText($"İlk {1200} kayıt yazdırılabilir rapora dahil edildi (toplam {previewItems.Count}). Tam liste için CSV / XLSX dışa aktarımını kullanın.", $"First {1200} records included in printable report (total {previewItems.Count}). Export CSV/XLSX for the complete list."))).Append("</p>");
             }
         }
         sb.Append("</section>");
@@ -225,7 +225,7 @@ public static class CapitalizerReportHtml
 
     private static string KpiCard(string label, string value)
     {
-        // Labels and values are escaped without the Turkish Unicode conversion that ccw applies.
+        // Labels and values are escaped without the Turkish Unicode conversion that EscapeText applies.
         return "<div class='rpt-kpi'><div class='rpt-kpi-lbl'>" + PyText.HtmlEscape(label, quote: true) + "</div><div class='rpt-kpi-val'>" + PyText.HtmlEscape(value, quote: true) + "</div></div>";
     }
 
@@ -233,7 +233,7 @@ public static class CapitalizerReportHtml
     /// Converts through TurkishText.ToUnicode first and escapes quotes too, so the result is usable
     /// both in text and in single-quoted attributes.
     /// </summary>
-    internal static string ccw(object val)
+    internal static string EscapeText(object val)
     {
         return PyText.HtmlEscape(TurkishText.ToUnicode(val, true), quote: true);
     }
