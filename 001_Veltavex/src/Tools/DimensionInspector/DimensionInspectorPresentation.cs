@@ -395,7 +395,7 @@ namespace Veltavex.Tools.DimensionInspector
             // a render that had no message.
             string statusBlock = string.IsNullOrWhiteSpace(statusMessage)
                 ? "<div id='spDimStatus' class='dim-status' role='status' aria-live='polite' style='display:none'></div>"
-                : $"<div id='spDimStatus' class='dim-status {(statusError ? "is-error" : "is-ok")}' role='status' aria-live='polite'>{Svg(statusError ? "warn" : "check")}<span>{cbv(statusMessage)}</span></div>";
+                : $"<div id='spDimStatus' class='dim-status {(statusError ? "is-error" : "is-ok")}' role='status' aria-live='polite'>{Svg(statusError ? "warn" : "check")}<span>{EscapeDeckText(statusMessage)}</span></div>";
 
             string dryRunHtml = BuildDryRunSectionHtml(dryRunPlan, isEn);
             // When a dry-run plan is supplied, the deck opens on the preview tab so the user sees
@@ -439,29 +439,29 @@ namespace Veltavex.Tools.DimensionInspector
             // 1. Hero Header
             html.Append("<header class='dim-hero'>")
                 .Append("<div class='dim-hero-main'>")
-                .Append("<div class='dim-hero-title-row'>").Append(toolIcon).Append("<div><h1>").Append(cbv(T("Dimension Inspector — ISO 128-30 Ölçü & Referans Denetçisi", "Dimension Inspector — ISO 128-30 Dimension & Reference Auditor"))).Append("</h1>")
-                .Append("<p>").Append(cbv(T("Kağıt okunabilirliği, sahte ValueOverride tespiti, modüler ızgara uyumu ve duvar uç referansları için kurumsal stüdyo.", "Corporate studio for paper-space readability, fake ValueOverride detection, modular grid compliance, and wall end references."))).Append("</p>")
+                .Append("<div class='dim-hero-title-row'>").Append(toolIcon).Append("<div><h1>").Append(EscapeDeckText(T("Dimension Inspector — ISO 128-30 Ölçü & Referans Denetçisi", "Dimension Inspector — ISO 128-30 Dimension & Reference Auditor"))).Append("</h1>")
+                .Append("<p>").Append(EscapeDeckText(T("Kağıt okunabilirliği, sahte ValueOverride tespiti, modüler ızgara uyumu ve duvar uç referansları için kurumsal stüdyo.", "Corporate studio for paper-space readability, fake ValueOverride detection, modular grid compliance, and wall end references."))).Append("</p>")
                 .Append("</div></div>")
                 .Append("<div class='dim-hero-pills'>")
-                .Append("<span class='dim-pill'>").Append(cbv(T("Görünüm", "View"))).Append(": <strong>").Append(cbv(vName)).Append("</strong></span>")
-                .Append("<span class='dim-pill'>").Append(cbv(T("Ölçek", "Scale"))).Append(": <strong>1:").Append(viewScale.ToString(CultureInfo.InvariantCulture)).Append("</strong></span>")
-                .Append("<span class='dim-pill'>").Append(cbv(T("Kalite Notu", "Grade"))).Append(": <strong>").Append(cbv(grade)).Append("</strong></span>")
-                .Append("<span class='dim-pill'>").Append(cbv(T("Aksiyon", "Action Needed"))).Append(": <strong>").Append(actionCnt.ToString(CultureInfo.InvariantCulture)).Append("</strong></span>")
+                .Append("<span class='dim-pill'>").Append(EscapeDeckText(T("Görünüm", "View"))).Append(": <strong>").Append(EscapeDeckText(vName)).Append("</strong></span>")
+                .Append("<span class='dim-pill'>").Append(EscapeDeckText(T("Ölçek", "Scale"))).Append(": <strong>1:").Append(viewScale.ToString(CultureInfo.InvariantCulture)).Append("</strong></span>")
+                .Append("<span class='dim-pill'>").Append(EscapeDeckText(T("Kalite Notu", "Grade"))).Append(": <strong>").Append(EscapeDeckText(grade)).Append("</strong></span>")
+                .Append("<span class='dim-pill'>").Append(EscapeDeckText(T("Aksiyon", "Action Needed"))).Append(": <strong>").Append(actionCnt.ToString(CultureInfo.InvariantCulture)).Append("</strong></span>")
                 .Append("</div></div>")
                 .Append("<div class='dim-hero-right'>")
                 .Append("<div class='dim-export-wrap'>")
-                .Append("<button type='button' id='dimExportMenuBtn' class='dim-hero-btn' onclick='dimToggleExportMenu()'>").Append(Svg("export")).Append(cbv(T("Raporlar & Dışa Aktar", "Reports & Export"))).Append("</button>")
+                .Append("<button type='button' id='dimExportMenuBtn' class='dim-hero-btn' onclick='dimToggleExportMenu()'>").Append(Svg("export")).Append(EscapeDeckText(T("Raporlar & Dışa Aktar", "Reports & Export"))).Append("</button>")
                 .Append("<div id='dimExportMenu' class='dim-export-menu' role='menu'>")
-                .Append("<button type='button' role='menuitem' onclick=\"dimRunAction('export_csv')\">").Append(Svg("csv")).Append(cbv(T("CSV Raporu (.csv)", "CSV Report (.csv)"))).Append("</button>")
-                .Append("<button type='button' role='menuitem' onclick=\"dimRunAction('export_xlsx')\">").Append(Svg("xlsx")).Append(cbv(T("Excel Çalışma Kitabı (.xlsx)", "Excel Workbook (.xlsx)"))).Append("</button>")
-                .Append("<button type='button' role='menuitem' onclick=\"dimRunAction('export_html_report')\">").Append(Svg("export")).Append(cbv(T("Yazdırılabilir Yönetici HTML", "Printable Executive HTML"))).Append("</button>")
-                .Append("<button type='button' role='menuitem' onclick='dimPrintSummary()'>").Append(Svg("print")).Append(cbv(T("Yazdır / PDF Kaydet", "Print / Save PDF"))).Append("</button>")
+                .Append("<button type='button' role='menuitem' onclick=\"dimRunAction('export_csv')\">").Append(Svg("csv")).Append(EscapeDeckText(T("CSV Raporu (.csv)", "CSV Report (.csv)"))).Append("</button>")
+                .Append("<button type='button' role='menuitem' onclick=\"dimRunAction('export_xlsx')\">").Append(Svg("xlsx")).Append(EscapeDeckText(T("Excel Çalışma Kitabı (.xlsx)", "Excel Workbook (.xlsx)"))).Append("</button>")
+                .Append("<button type='button' role='menuitem' onclick=\"dimRunAction('export_html_report')\">").Append(Svg("export")).Append(EscapeDeckText(T("Yazdırılabilir Yönetici HTML", "Printable Executive HTML"))).Append("</button>")
+                .Append("<button type='button' role='menuitem' onclick='dimPrintSummary()'>").Append(Svg("print")).Append(EscapeDeckText(T("Yazdır / PDF Kaydet", "Print / Save PDF"))).Append("</button>")
                 .Append("</div></div>")
                 .Append(donutSvg)
                 .Append("</div></header>");
 
             // 2. KPI Strip
-            html.Append("<section class='dim-kpi-strip' aria-label='").Append(cbv(T("Ölçü Denetim Özeti", "Dimension Audit Summary"))).Append("'>")
+            html.Append("<section class='dim-kpi-strip' aria-label='").Append(EscapeDeckText(T("Ölçü Denetim Özeti", "Dimension Audit Summary"))).Append("'>")
                 .Append(KpiHtml(T("ISO 128-30 Skor", "ISO 128-30 Score"), healthPct.ToString("0.0", CultureInfo.InvariantCulture) + "%", T($"Not {grade} · {totalDims} ölçü", $"Grade {grade} · {totalDims} dims"), healthPct >= 85 ? "good" : (healthPct >= 60 ? "warn" : "bad")))
                 .Append(KpiHtml(T("Şaşırtılabilir", "Auto-Staggerable"), staggerable.ToString(CultureInfo.InvariantCulture), T("Dar segment zinciri", "Crowded dim chains"), staggerable > 0 ? "warn" : "good"))
                 .Append(KpiHtml(T("Sahte Metin", "Fake Overrides"), fakeOv.ToString(CultureInfo.InvariantCulture), T("Manuel ValueOverride", "Manual ValueOverride"), fakeOv > 0 ? "bad" : "good"))
@@ -470,37 +470,37 @@ namespace Veltavex.Tools.DimensionInspector
                 .Append("</section>");
 
             // 3. Studio Tabs
-            html.Append("<nav class='dim-tabs' role='tablist' aria-label='").Append(cbv(T("Dimension Inspector Sekmeleri", "Dimension Inspector Tabs"))).Append("'>")
-                .Append("<button type='button' role='tab' class='dim-tab-btn is-active' data-dim-tab='findings' onclick=\"dimSwitchTab('findings')\">").Append(Svg("ruler")).Append(cbv(T("1 · Denetim & Bulgular", "1 · Audit & Findings"))).Append("</button>")
-                .Append("<button type='button' role='tab' class='dim-tab-btn' data-dim-tab='controls' onclick=\"dimSwitchTab('controls')\">").Append(Svg("sliders")).Append(cbv(T("2 · Kurallar & Filtreler", "2 · Rules & Filters"))).Append("</button>")
-                .Append("<button type='button' role='tab' class='dim-tab-btn' data-dim-tab='dryrun' onclick=\"dimSwitchTab('dryrun')\">").Append(Svg("flask")).Append(cbv(T("3 · Dry-Run Önizleme", "3 · Dry-Run Preview"))).Append(dryRunPlan != null ? $" <span class='dim-tab-badge'>{GetInt(dryRunPlan, "target_count", 0)}</span>" : string.Empty).Append("</button>")
+            html.Append("<nav class='dim-tabs' role='tablist' aria-label='").Append(EscapeDeckText(T("Dimension Inspector Sekmeleri", "Dimension Inspector Tabs"))).Append("'>")
+                .Append("<button type='button' role='tab' class='dim-tab-btn is-active' data-dim-tab='findings' onclick=\"dimSwitchTab('findings')\">").Append(Svg("ruler")).Append(EscapeDeckText(T("1 · Denetim & Bulgular", "1 · Audit & Findings"))).Append("</button>")
+                .Append("<button type='button' role='tab' class='dim-tab-btn' data-dim-tab='controls' onclick=\"dimSwitchTab('controls')\">").Append(Svg("sliders")).Append(EscapeDeckText(T("2 · Kurallar & Filtreler", "2 · Rules & Filters"))).Append("</button>")
+                .Append("<button type='button' role='tab' class='dim-tab-btn' data-dim-tab='dryrun' onclick=\"dimSwitchTab('dryrun')\">").Append(Svg("flask")).Append(EscapeDeckText(T("3 · Dry-Run Önizleme", "3 · Dry-Run Preview"))).Append(dryRunPlan != null ? $" <span class='dim-tab-badge'>{GetInt(dryRunPlan, "target_count", 0)}</span>" : string.Empty).Append("</button>")
                 .Append("</nav>");
 
             // Tab 1: Audit & Findings
             html.Append("<section class='dim-tab-pane' data-dim-pane='findings'>")
                 .Append("<div class='dim-toolbar'>")
-                .Append("<div class='dim-search-box'><input id='dimSearchInput' type='search' placeholder='").Append(cbv(T("ID, etiket, kategori veya detay ara...", "Search ID, label, category or detail..."))).Append("' oninput='dimFilterTable()' /></div>")
+                .Append("<div class='dim-search-box'><input id='dimSearchInput' type='search' placeholder='").Append(EscapeDeckText(T("ID, etiket, kategori veya detay ara...", "Search ID, label, category or detail..."))).Append("' oninput='dimFilterTable()' /></div>")
                 .Append("<div class='dim-cat-pills'>")
-                .Append("<button type='button' class='dim-cat-pill is-active' data-dim-cat='' onclick=\"dimPickCategory('')\">").Append(cbv(T("Tümü", "All"))).Append("</button>")
-                .Append("<button type='button' class='dim-cat-pill' data-dim-cat='readability' onclick=\"dimPickCategory('readability')\">").Append(cbv(T("Okunabilirlik", "Readability"))).Append("</button>")
-                .Append("<button type='button' class='dim-cat-pill' data-dim-cat='overrides' onclick=\"dimPickCategory('overrides')\">").Append(cbv(T($"Ezilenler ({fakeOv})", $"Overrides ({fakeOv})"))).Append("</button>")
-                .Append("<button type='button' class='dim-cat-pill' data-dim-cat='unsnapped' onclick=\"dimPickCategory('unsnapped')\">").Append(cbv(T($"Modüler ({unsnapped})", $"Unsnapped ({unsnapped})"))).Append("</button>")
-                .Append("<button type='button' class='dim-cat-pill' data-dim-cat='wall_refs' onclick=\"dimPickCategory('wall_refs')\">").Append(cbv(T($"Duvar Uçları ({wallRefs})", $"Wall Refs ({wallRefs})"))).Append("</button>")
+                .Append("<button type='button' class='dim-cat-pill is-active' data-dim-cat='' onclick=\"dimPickCategory('')\">").Append(EscapeDeckText(T("Tümü", "All"))).Append("</button>")
+                .Append("<button type='button' class='dim-cat-pill' data-dim-cat='readability' onclick=\"dimPickCategory('readability')\">").Append(EscapeDeckText(T("Okunabilirlik", "Readability"))).Append("</button>")
+                .Append("<button type='button' class='dim-cat-pill' data-dim-cat='overrides' onclick=\"dimPickCategory('overrides')\">").Append(EscapeDeckText(T($"Ezilenler ({fakeOv})", $"Overrides ({fakeOv})"))).Append("</button>")
+                .Append("<button type='button' class='dim-cat-pill' data-dim-cat='unsnapped' onclick=\"dimPickCategory('unsnapped')\">").Append(EscapeDeckText(T($"Modüler ({unsnapped})", $"Unsnapped ({unsnapped})"))).Append("</button>")
+                .Append("<button type='button' class='dim-cat-pill' data-dim-cat='wall_refs' onclick=\"dimPickCategory('wall_refs')\">").Append(EscapeDeckText(T($"Duvar Uçları ({wallRefs})", $"Wall Refs ({wallRefs})"))).Append("</button>")
                 .Append("</div></div>");
 
             // Native Action Bar
             html.Append("<div class='dim-action-bar'>")
                 .Append("<div class='dim-action-group'>")
-                .Append("<button type='button' class='dim-btn dim-btn-primary' onclick=\"dimRunAction('dryrun_stagger')\">").Append(Svg("flask")).Append(cbv(T($"Dry-Run Şaşırtma ({staggerable})", $"Dry-Run Stagger ({staggerable})"))).Append("</button>")
-                .Append("<button type='button' class='dim-btn' onclick=\"dimRunAction('dryrun_reset_overrides')\">").Append(Svg("undo")).Append(cbv(T($"Dry-Run Ezme Sıfırla ({fakeOv})", $"Dry-Run Reset Overrides ({fakeOv})"))).Append("</button>")
-                .Append("<button type='button' class='dim-btn' onclick=\"dimRunAction('apply')\">").Append(Svg("stagger")).Append(cbv(T("Hemen Şaşırt", "Auto-Stagger Now"))).Append("</button>")
-                .Append("<button type='button' class='dim-btn' onclick=\"dimRunAction('reset_overrides')\">").Append(Svg("undo")).Append(cbv(T("Ezmeleri Temizle", "Reset Overrides"))).Append("</button>")
+                .Append("<button type='button' class='dim-btn dim-btn-primary' onclick=\"dimRunAction('dryrun_stagger')\">").Append(Svg("flask")).Append(EscapeDeckText(T($"Dry-Run Şaşırtma ({staggerable})", $"Dry-Run Stagger ({staggerable})"))).Append("</button>")
+                .Append("<button type='button' class='dim-btn' onclick=\"dimRunAction('dryrun_reset_overrides')\">").Append(Svg("undo")).Append(EscapeDeckText(T($"Dry-Run Ezme Sıfırla ({fakeOv})", $"Dry-Run Reset Overrides ({fakeOv})"))).Append("</button>")
+                .Append("<button type='button' class='dim-btn' onclick=\"dimRunAction('apply')\">").Append(Svg("stagger")).Append(EscapeDeckText(T("Hemen Şaşırt", "Auto-Stagger Now"))).Append("</button>")
+                .Append("<button type='button' class='dim-btn' onclick=\"dimRunAction('reset_overrides')\">").Append(Svg("undo")).Append(EscapeDeckText(T("Ezmeleri Temizle", "Reset Overrides"))).Append("</button>")
                 .Append("</div>")
                 .Append("<div class='dim-action-group'>")
-                .Append("<button type='button' class='dim-btn' onclick=\"dimRunAction('select_flagged')\">").Append(Svg("target")).Append(cbv(T("Görünümde Seç", "Select in View"))).Append("</button>")
-                .Append("<button type='button' class='dim-btn' onclick=\"dimRunAction('isolate')\">").Append(Svg("eye")).Append(cbv(T("İzole Et", "Isolate"))).Append("</button>")
-                .Append("<button type='button' class='dim-btn' onclick=\"dimRunAction('reset_isolation')\">").Append(Svg("undo")).Append(cbv(T("İzolasyonu Sıfırla", "Reset Isolation"))).Append("</button>")
-                .Append("<button type='button' class='dim-btn' onclick=\"dimRunAction('refresh')\">").Append(Svg("refresh")).Append(cbv(T("Yeniden Tara", "Re-Scan"))).Append("</button>")
+                .Append("<button type='button' class='dim-btn' onclick=\"dimRunAction('select_flagged')\">").Append(Svg("target")).Append(EscapeDeckText(T("Görünümde Seç", "Select in View"))).Append("</button>")
+                .Append("<button type='button' class='dim-btn' onclick=\"dimRunAction('isolate')\">").Append(Svg("eye")).Append(EscapeDeckText(T("İzole Et", "Isolate"))).Append("</button>")
+                .Append("<button type='button' class='dim-btn' onclick=\"dimRunAction('reset_isolation')\">").Append(Svg("undo")).Append(EscapeDeckText(T("İzolasyonu Sıfırla", "Reset Isolation"))).Append("</button>")
+                .Append("<button type='button' class='dim-btn' onclick=\"dimRunAction('refresh')\">").Append(Svg("refresh")).Append(EscapeDeckText(T("Yeniden Tara", "Re-Scan"))).Append("</button>")
                 .Append("</div>")
                 .Append("<span id='dimSelectionSummary' class='dim-selection-meta'></span>")
                 .Append("</div>")
@@ -509,34 +509,34 @@ namespace Veltavex.Tools.DimensionInspector
 
             // Tab 2: Rules & Filters
             html.Append("<section class='dim-tab-pane' data-dim-pane='controls' style='display:none'>")
-                .Append("<div class='studio-SectionLabel'>").Append(Svg("ruler")).Append(cbv(T("Ölçü Okunabilirliği, Sahte Ezme ve Duvar Uç Referans Kontrolleri", "Dimension Readability, Fake Overrides & Wall End Reference Controls"))).Append("</div>")
+                .Append("<div class='studio-SectionLabel'>").Append(Svg("ruler")).Append(EscapeDeckText(T("Ölçü Okunabilirliği, Sahte Ezme ve Duvar Uç Referans Kontrolleri", "Dimension Readability, Fake Overrides & Wall End Reference Controls"))).Append("</div>")
                 .Append("<div class='studio-FormGrid dim-form-grid'>")
-                .Append("<div class='studio-Field'><label>").Append(cbv(T("Denetim Kapsamı (Filter Scope)", "Filter Scope"))).Append("</label><select data-studio-param='scope' data-prm-key='scope'>")
-                .Append($"<option value='action' {SelScope("action")}>{cbv(T("Yalnız Aksiyon Gerektirenler (Önerilen)", "Action Needed Only (Recommended)"))}</option>")
-                .Append($"<option value='all' {SelScope("all")}>{cbv(T("Tüm Ölçüler & Duvarlar", "All Dimensions & Walls"))}</option>")
-                .Append($"<option value='readability' {SelScope("readability")}>{cbv(T("Yalnız Ölçü Okunabilirliği", "Dimension Readability Only"))}</option>")
-                .Append($"<option value='overrides' {SelScope("overrides")}>{cbv(T($"Sahte Metin Ezmeleri ({fakeOv})", $"Fake Text Overrides ({fakeOv})"))}</option>")
-                .Append($"<option value='unsnapped' {SelScope("unsnapped")}>{cbv(T($"Modüler Olmayan Değerler ({unsnapped})", $"Non-Modular / Unsnapped Values ({unsnapped})"))}</option>")
-                .Append($"<option value='wall_refs' {SelScope("wall_refs")}>{cbv(T("Yalnız Duvar Uç Referansları", "Wall End References Only"))}</option>")
+                .Append("<div class='studio-Field'><label>").Append(EscapeDeckText(T("Denetim Kapsamı (Filter Scope)", "Filter Scope"))).Append("</label><select data-studio-param='scope' data-prm-key='scope'>")
+                .Append($"<option value='action' {SelScope("action")}>{EscapeDeckText(T("Yalnız Aksiyon Gerektirenler (Önerilen)", "Action Needed Only (Recommended)"))}</option>")
+                .Append($"<option value='all' {SelScope("all")}>{EscapeDeckText(T("Tüm Ölçüler & Duvarlar", "All Dimensions & Walls"))}</option>")
+                .Append($"<option value='readability' {SelScope("readability")}>{EscapeDeckText(T("Yalnız Ölçü Okunabilirliği", "Dimension Readability Only"))}</option>")
+                .Append($"<option value='overrides' {SelScope("overrides")}>{EscapeDeckText(T($"Sahte Metin Ezmeleri ({fakeOv})", $"Fake Text Overrides ({fakeOv})"))}</option>")
+                .Append($"<option value='unsnapped' {SelScope("unsnapped")}>{EscapeDeckText(T($"Modüler Olmayan Değerler ({unsnapped})", $"Non-Modular / Unsnapped Values ({unsnapped})"))}</option>")
+                .Append($"<option value='wall_refs' {SelScope("wall_refs")}>{EscapeDeckText(T("Yalnız Duvar Uç Referansları", "Wall End References Only"))}</option>")
                 .Append("</select></div>")
-                .Append("<div class='studio-Field'><label>").Append(cbv(T("Modüler Izgara Toleransı (mm)", "Modular Grid Tolerance (mm)"))).Append("</label><select data-studio-param='snap_mm' data-prm-key='snap_mm'>")
-                .Append($"<option value='5' {SelSnap(5.0)}>{cbv(T("5 mm Modüler Izgara", "5 mm Modular Grid"))}</option>")
-                .Append($"<option value='10' {SelSnap(10.0)}>{cbv(T("10 mm (1 cm) Izgara", "10 mm (1 cm) Grid"))}</option>")
-                .Append($"<option value='1' {SelSnap(1.0)}>{cbv(T("1 mm Hassasiyet", "1 mm Precision"))}</option>")
-                .Append($"<option value='0' {SelSnap(0.0)}>{cbv(T("Kapalı (Izgara Kontrolünü Atla)", "Off (Skip Grid Check)"))}</option>")
+                .Append("<div class='studio-Field'><label>").Append(EscapeDeckText(T("Modüler Izgara Toleransı (mm)", "Modular Grid Tolerance (mm)"))).Append("</label><select data-studio-param='snap_mm' data-prm-key='snap_mm'>")
+                .Append($"<option value='5' {SelSnap(5.0)}>{EscapeDeckText(T("5 mm Modüler Izgara", "5 mm Modular Grid"))}</option>")
+                .Append($"<option value='10' {SelSnap(10.0)}>{EscapeDeckText(T("10 mm (1 cm) Izgara", "10 mm (1 cm) Grid"))}</option>")
+                .Append($"<option value='1' {SelSnap(1.0)}>{EscapeDeckText(T("1 mm Hassasiyet", "1 mm Precision"))}</option>")
+                .Append($"<option value='0' {SelSnap(0.0)}>{EscapeDeckText(T("Kapalı (Izgara Kontrolünü Atla)", "Off (Skip Grid Check)"))}</option>")
                 .Append("</select></div>")
-                .Append("<div class='studio-Field'><label>").Append(cbv(T("Kısa Segment Eşiği (mm, 0 = ISO Oto)", "Short Segment Threshold (mm, 0 = ISO Auto)"))).Append("</label>")
+                .Append("<div class='studio-Field'><label>").Append(EscapeDeckText(T("Kısa Segment Eşiği (mm, 0 = ISO Oto)", "Short Segment Threshold (mm, 0 = ISO Auto)"))).Append("</label>")
                 .Append($"<input type='number' min='0' step='50' data-studio-param='short_limit_mm' data-prm-key='short_limit_mm' value='{shortLimitVal}'/>").Append("</div>")
-                .Append("<div class='studio-Field'><label>").Append(cbv(T("Denetim & Şaşırtma Seçenekleri", "Audit & Stagger Options"))).Append("</label>")
+                .Append("<div class='studio-Field'><label>").Append(EscapeDeckText(T("Denetim & Şaşırtma Seçenekleri", "Audit & Stagger Options"))).Append("</label>")
                 .Append("<div class='studio-CheckRow dim-check-row'>")
-                .Append($"<label class='studio-Check'><input type='checkbox' data-studio-param='enable_leader' data-prm-key='enable_leader' {(enableLeader ? "checked" : "")}/> {cbv(T("Şaşırtılan Metinde Ok Çizgisi (Leader) Aç", "Enable Leader on Staggered Text"))}</label>")
-                .Append($"<label class='studio-Check'><input type='checkbox' data-studio-param='isolate' data-prm-key='isolate' {(isolate ? "checked" : "")}/> {cbv(T("Seçimde Geçici İzole Et", "Temporary Isolate on Select"))}</label>")
-                .Append($"<label class='studio-Check'><input type='checkbox' data-studio-param='flag_overrides' data-prm-key='flag_overrides' {(flagOverrides ? "checked" : "")}/> {cbv(T("Sahte Metin Ezmelerini İşaretle", "Flag Text Overrides"))}</label>")
-                .Append($"<label class='studio-Check'><input type='checkbox' data-studio-param='flag_unsnapped' data-prm-key='flag_unsnapped' {(flagUnsnapped ? "checked" : "")}/> {cbv(T("Modüler Dışı Değerleri İşaretle", "Flag Unsnapped Values"))}</label>")
+                .Append($"<label class='studio-Check'><input type='checkbox' data-studio-param='enable_leader' data-prm-key='enable_leader' {(enableLeader ? "checked" : "")}/> {EscapeDeckText(T("Şaşırtılan Metinde Ok Çizgisi (Leader) Aç", "Enable Leader on Staggered Text"))}</label>")
+                .Append($"<label class='studio-Check'><input type='checkbox' data-studio-param='isolate' data-prm-key='isolate' {(isolate ? "checked" : "")}/> {EscapeDeckText(T("Seçimde Geçici İzole Et", "Temporary Isolate on Select"))}</label>")
+                .Append($"<label class='studio-Check'><input type='checkbox' data-studio-param='flag_overrides' data-prm-key='flag_overrides' {(flagOverrides ? "checked" : "")}/> {EscapeDeckText(T("Sahte Metin Ezmelerini İşaretle", "Flag Text Overrides"))}</label>")
+                .Append($"<label class='studio-Check'><input type='checkbox' data-studio-param='flag_unsnapped' data-prm-key='flag_unsnapped' {(flagUnsnapped ? "checked" : "")}/> {EscapeDeckText(T("Modüler Dışı Değerleri İşaretle", "Flag Unsnapped Values"))}</label>")
                 .Append("</div></div></div>")
                 .Append("<div class='dim-action-bar' style='margin-top:10px'>")
-                .Append("<button type='button' class='dim-btn dim-btn-primary' onclick=\"dimRunAction('refresh')\">").Append(Svg("refresh")).Append(cbv(T("Kurallarla Yeniden Tara", "Re-Scan with Rules"))).Append("</button>")
-                .Append("<button type='button' class='dim-btn' onclick=\"dimRunAction('dryrun_stagger')\">").Append(Svg("flask")).Append(cbv(T("Dry-Run Şaşırtma Önizle", "Preview Stagger Dry-Run"))).Append("</button>")
+                .Append("<button type='button' class='dim-btn dim-btn-primary' onclick=\"dimRunAction('refresh')\">").Append(Svg("refresh")).Append(EscapeDeckText(T("Kurallarla Yeniden Tara", "Re-Scan with Rules"))).Append("</button>")
+                .Append("<button type='button' class='dim-btn' onclick=\"dimRunAction('dryrun_stagger')\">").Append(Svg("flask")).Append(EscapeDeckText(T("Dry-Run Şaşırtma Önizle", "Preview Stagger Dry-Run"))).Append("</button>")
                 .Append("</div></section>");
 
             // Tab 3: Dry-Run Approval Panel
@@ -569,11 +569,11 @@ namespace Veltavex.Tools.DimensionInspector
             if (dryRunPlan == null)
             {
                 return "<div class='dim-dryrun-empty'>"
-                    + "<h3>" + cbz(T("Toplu Değişiklik Öncesi Dry-Run Simülasyonu", "Pre-Commit Dry-Run Simulation")) + "</h3>"
-                    + "<p>" + cbz(T("Revit modelinde toplu ölçü şaşırtma (Auto-Stagger) veya ValueOverride sıfırlaması yapmadan önce etkilenecek tüm Int64 ölçü zincirlerini, kağıt ofset vektörlerini ve korunan kullanıcı düzenlemelerini inceleyin.", "Preview every affected Int64 dimension chain, paper-space stagger vector, and preserved user-modified override before modifying the Revit model.")) + "</p>"
+                    + "<h3>" + EscapeDryRunText(T("Toplu Değişiklik Öncesi Dry-Run Simülasyonu", "Pre-Commit Dry-Run Simulation")) + "</h3>"
+                    + "<p>" + EscapeDryRunText(T("Revit modelinde toplu ölçü şaşırtma (Auto-Stagger) veya ValueOverride sıfırlaması yapmadan önce etkilenecek tüm Int64 ölçü zincirlerini, kağıt ofset vektörlerini ve korunan kullanıcı düzenlemelerini inceleyin.", "Preview every affected Int64 dimension chain, paper-space stagger vector, and preserved user-modified override before modifying the Revit model.")) + "</p>"
                     + "<div class='dim-action-bar'>"
-                    + "<button type='button' class='dim-btn dim-btn-primary' onclick=\"dimRunAction('dryrun_stagger')\">" + Svg("flask") + cbz(T("Auto-Stagger Dry-Run Başlat", "Run Auto-Stagger Dry-Run")) + "</button>"
-                    + "<button type='button' class='dim-btn' onclick=\"dimRunAction('dryrun_reset_overrides')\">" + Svg("undo") + cbz(T("ValueOverride Sıfırlama Dry-Run Başlat", "Run Override Reset Dry-Run")) + "</button>"
+                    + "<button type='button' class='dim-btn dim-btn-primary' onclick=\"dimRunAction('dryrun_stagger')\">" + Svg("flask") + EscapeDryRunText(T("Auto-Stagger Dry-Run Başlat", "Run Auto-Stagger Dry-Run")) + "</button>"
+                    + "<button type='button' class='dim-btn' onclick=\"dimRunAction('dryrun_reset_overrides')\">" + Svg("undo") + EscapeDryRunText(T("ValueOverride Sıfırlama Dry-Run Başlat", "Run Override Reset Dry-Run")) + "</button>"
                     + "</div></div>";
             }
 
@@ -610,25 +610,25 @@ namespace Veltavex.Tools.DimensionInspector
             var sb = new StringBuilder();
             sb.Append("<div class='dim-dryrun-panel'>")
               .Append("<div class='dim-dryrun-head'><div>")
-              .Append("<h3>").Append(cbz(opLabel)).Append("</h3>")
-              .Append("<p>").Append(cbz(summary)).Append("</p>")
+              .Append("<h3>").Append(EscapeDryRunText(opLabel)).Append("</h3>")
+              .Append("<p>").Append(EscapeDryRunText(summary)).Append("</p>")
               .Append("</div><div class='dim-action-group'>")
-              .Append($"<button type='button' class='dim-btn dim-btn-primary' id='dimApplyDryRunBtn' {(canApply ? "" : "disabled")} onclick=\"dimRunAction('apply_dryrun')\">{Svg("check")}{cbz(T($"Onayla & Uygula ({targetCnt})", $"Confirm & Apply ({targetCnt})"))}</button>")
-              .Append($"<button type='button' class='dim-btn' onclick=\"dimRunAction('dryrun_stagger')\">{Svg("stagger")}{cbz(T("Şaşırtma Önizle", "Preview Stagger"))}</button>")
-              .Append($"<button type='button' class='dim-btn' onclick=\"dimRunAction('dryrun_reset_overrides')\">{Svg("undo")}{cbz(T("Ezme Sıfırlama Önizle", "Preview Overrides"))}</button>")
+              .Append($"<button type='button' class='dim-btn dim-btn-primary' id='dimApplyDryRunBtn' {(canApply ? "" : "disabled")} onclick=\"dimRunAction('apply_dryrun')\">{Svg("check")}{EscapeDryRunText(T($"Onayla & Uygula ({targetCnt})", $"Confirm & Apply ({targetCnt})"))}</button>")
+              .Append($"<button type='button' class='dim-btn' onclick=\"dimRunAction('dryrun_stagger')\">{Svg("stagger")}{EscapeDryRunText(T("Şaşırtma Önizle", "Preview Stagger"))}</button>")
+              .Append($"<button type='button' class='dim-btn' onclick=\"dimRunAction('dryrun_reset_overrides')\">{Svg("undo")}{EscapeDryRunText(T("Ezme Sıfırlama Önizle", "Preview Overrides"))}</button>")
               .Append("</div></div>");
 
             // The preserved note appears only for a positive count. Zero or a missing key means no
             // note is shown.
             if (preservedCnt > 0)
             {
-                sb.Append("<div class='dim-dryrun-note'>").Append(Svg("check")).Append(cbz(T($"{preservedCnt} kullanıcı tarafından elle düzenlenmiş ölçü güvenli şekilde korunacak (değiştirilmeyecek).", $"{preservedCnt} user-modified dimension(s) will be safely preserved (untouched)."))).Append("</div>");
+                sb.Append("<div class='dim-dryrun-note'>").Append(Svg("check")).Append(EscapeDryRunText(T($"{preservedCnt} kullanıcı tarafından elle düzenlenmiş ölçü güvenli şekilde korunacak (değiştirilmeyecek).", $"{preservedCnt} user-modified dimension(s) will be safely preserved (untouched)."))).Append("</div>");
             }
 
             if (rows.Count > 0)
             {
                 sb.Append("<div class='dim-dryrun-table-wrap'><table class='dim-dryrun-table'><thead><tr>")
-                  .Append("<th>ID</th><th>").Append(cbz(T("Ölçü", "Dimension"))).Append("</th><th>").Append(cbz(T("Planlanan İşlem", "Planned Action"))).Append("</th><th>").Append(cbz(T("Mevcut", "Before"))).Append("</th><th>").Append(cbz(T("Sonrası", "After"))).Append("</th><th>").Append(cbz(T("Durum", "Status"))).Append("</th><th>").Append(cbz(T("Gezin", "Navigate"))).Append("</th></tr></thead><tbody>");
+                  .Append("<th>ID</th><th>").Append(EscapeDryRunText(T("Ölçü", "Dimension"))).Append("</th><th>").Append(EscapeDryRunText(T("Planlanan İşlem", "Planned Action"))).Append("</th><th>").Append(EscapeDryRunText(T("Mevcut", "Before"))).Append("</th><th>").Append(EscapeDryRunText(T("Sonrası", "After"))).Append("</th><th>").Append(EscapeDryRunText(T("Durum", "Status"))).Append("</th><th>").Append(EscapeDryRunText(T("Gezin", "Navigate"))).Append("</th></tr></thead><tbody>");
                 // The preview table renders at most 200 rows to keep the page light. The apply
                 // button and the tab badge still show the full target_count. For example, 350
                 // targets show 200 rows but a "(350)" label.
@@ -642,13 +642,13 @@ namespace Veltavex.Tools.DimensionInspector
                     // The status text itself comes from the plan unchanged.
                     bool preserved = PyText.Truthy(item.TryGetValue("preserved", out var pr) ? pr : null);
                     sb.Append("<tr>")
-                      .Append("<td><code>").Append(cbz(eid)).Append("</code></td>")
-                      .Append("<td>").Append(cbz(GetStr(item, "label", ""))).Append("</td>")
-                      .Append("<td>").Append(cbz(GetStr(item, "action", ""))).Append("</td>")
-                      .Append("<td>").Append(cbz(GetStr(item, "before", ""))).Append("</td>")
-                      .Append("<td>").Append(cbz(GetStr(item, "after", ""))).Append("</td>")
-                      .Append("<td><span class='dim-badge ").Append(preserved ? "is-muted" : "is-ready").Append("'>").Append(cbz(GetStr(item, "status", ""))).Append("</span></td>")
-                      .Append("<td><button type='button' class='dim-mini-btn' onclick=\"dimFocusElement('").Append(cbz(eid)).Append("')\">").Append(cbz(T("Odakla", "Focus"))).Append("</button> <button type='button' class='dim-mini-btn' onclick=\"dimOpenView('").Append(cbz(eid)).Append("')\">").Append(cbz(T("Görünüm", "View"))).Append("</button></td>")
+                      .Append("<td><code>").Append(EscapeDryRunText(eid)).Append("</code></td>")
+                      .Append("<td>").Append(EscapeDryRunText(GetStr(item, "label", ""))).Append("</td>")
+                      .Append("<td>").Append(EscapeDryRunText(GetStr(item, "action", ""))).Append("</td>")
+                      .Append("<td>").Append(EscapeDryRunText(GetStr(item, "before", ""))).Append("</td>")
+                      .Append("<td>").Append(EscapeDryRunText(GetStr(item, "after", ""))).Append("</td>")
+                      .Append("<td><span class='dim-badge ").Append(preserved ? "is-muted" : "is-ready").Append("'>").Append(EscapeDryRunText(GetStr(item, "status", ""))).Append("</span></td>")
+                      .Append("<td><button type='button' class='dim-mini-btn' onclick=\"dimFocusElement('").Append(EscapeDryRunText(eid)).Append("')\">").Append(EscapeDryRunText(T("Odakla", "Focus"))).Append("</button> <button type='button' class='dim-mini-btn' onclick=\"dimOpenView('").Append(EscapeDryRunText(eid)).Append("')\">").Append(EscapeDryRunText(T("Görünüm", "View"))).Append("</button></td>")
                       .Append("</tr>");
                 }
                 sb.Append("</tbody></table></div>");
@@ -729,7 +729,7 @@ namespace Veltavex.Tools.DimensionInspector
                       .Replace("\u2029", "\\u2029");
         }
 
-        internal static string cbv(object val) { return PyText.EscapeHtml(TurkishText.ToUnicode(val, true)); }
-        internal static string cbz(object val) { return PyText.EscapeHtml(TurkishText.ToUnicode(val, true)); }
+        internal static string EscapeDeckText(object val) { return PyText.EscapeHtml(TurkishText.ToUnicode(val, true)); }
+        internal static string EscapeDryRunText(object val) { return PyText.EscapeHtml(TurkishText.ToUnicode(val, true)); }
     }
 }
