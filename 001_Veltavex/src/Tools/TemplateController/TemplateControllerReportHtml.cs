@@ -15,7 +15,7 @@ namespace Veltavex.Tools.TemplateController
     public static class TemplateControllerReportHtml
     {
         /// <summary>Converts a value to readable Unicode text and escapes it for HTML emission.</summary>
-        internal static string bro(object? val)
+        internal static string EscapeText(object? val)
         {
             // Every value coming from the model or the user goes through this helper before it is
             // written into the HTML text or attributes.
@@ -111,7 +111,7 @@ namespace Veltavex.Tools.TemplateController
 
             StringBuilder out_ = new StringBuilder();
             out_.Append("<!DOCTYPE html><html lang='").Append(isEn ? "en" : "tr").Append("'><head><meta charset='utf-8' />")
-               .Append("<title>").Append(bro(reportTitle)).Append(" — ").Append(bro(T("ISO 19650 İsimlendirme & Şablon Denetim Raporu", "ISO 19650 Naming & Template Audit Report"))).Append("</title>")
+               .Append("<title>").Append(EscapeText(reportTitle)).Append(" — ").Append(EscapeText(T("ISO 19650 İsimlendirme & Şablon Denetim Raporu", "ISO 19650 Naming & Template Audit Report"))).Append("</title>")
                .Append("<style>")
                .Append(":root{--bg:#F4F7FB;--card:#FFFFFF;--alt:#F8FAFC;--ink:#0F172A;--muted:#475569;--line:#DCE3EC;--brand:#1D4ED8;}")
                .Append("html.prm-dark,html[data-theme='dark']{--bg:#0B111E;--card:#111927;--alt:#172235;--ink:#F8FAFC;--muted:#CBD5E1;--line:#263449;--brand:#60A5FA;}")
@@ -148,17 +148,17 @@ namespace Veltavex.Tools.TemplateController
 
             // --- Hero Header ---
             out_.Append("<header class='rpt-hero'><div>")
-                .Append("<h1>").Append(bro(reportTitle)).Append(" — ").Append(bro(T("ISO 19650 İsimlendirme & Şablon Denetim Raporu", "ISO 19650 Naming & Template Audit Report"))).Append("</h1>")
-                .Append("<p>").Append(bro(T("Tarih", "Generated"))).Append(": ").Append(bro(DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)))
-                .Append(" &bull; ").Append(bro(T("Önek", "Prefix"))).Append(": <code>").Append(bro(string.IsNullOrEmpty(prefix) ? T("(Yok)", "(None)") : prefix)).Append("</code>")
-                .Append(" &bull; ").Append(bro(T("Ayırıcı", "Separator"))).Append(": <code>").Append(bro(separator)).Append("</code>")
+                .Append("<h1>").Append(EscapeText(reportTitle)).Append(" — ").Append(EscapeText(T("ISO 19650 İsimlendirme & Şablon Denetim Raporu", "ISO 19650 Naming & Template Audit Report"))).Append("</h1>")
+                .Append("<p>").Append(EscapeText(T("Tarih", "Generated"))).Append(": ").Append(EscapeText(DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)))
+                .Append(" &bull; ").Append(EscapeText(T("Önek", "Prefix"))).Append(": <code>").Append(EscapeText(string.IsNullOrEmpty(prefix) ? T("(Yok)", "(None)") : prefix)).Append("</code>")
+                .Append(" &bull; ").Append(EscapeText(T("Ayırıcı", "Separator"))).Append(": <code>").Append(EscapeText(separator)).Append("</code>")
                 .Append("</p><div class='rpt-meta-pills'>")
-                .Append("<span class='rpt-pill'>").Append(bro(asciiOnly ? T("ASCII Dönüşüm: Açık", "ASCII Transliteration: On") : T("ASCII: Kapalı", "ASCII: Off"))).Append("</span>");
+                .Append("<span class='rpt-pill'>").Append(EscapeText(asciiOnly ? T("ASCII Dönüşüm: Açık", "ASCII Transliteration: On") : T("ASCII: Kapalı", "ASCII: Off"))).Append("</span>");
             if (!string.IsNullOrEmpty(csvPath))
-                out_.Append("<span class='rpt-pill'>").Append(bro(T("Sözlük", "Dictionary"))).Append(": ").Append(bro(csvPath)).Append("</span>");
+                out_.Append("<span class='rpt-pill'>").Append(EscapeText(T("Sözlük", "Dictionary"))).Append(": ").Append(EscapeText(csvPath)).Append("</span>");
             if (csvMatchCount > 0)
-                out_.Append("<span class='rpt-pill'>").Append(bro(T("Sözlük Eşleşmesi", "Dictionary Matches"))).Append(": ").Append(csvMatchCount.ToString(CultureInfo.InvariantCulture)).Append("</span>");
-            // The donut and sparkline SVG strings are inserted raw, not passed through bro,
+                out_.Append("<span class='rpt-pill'>").Append(EscapeText(T("Sözlük Eşleşmesi", "Dictionary Matches"))).Append(": ").Append(csvMatchCount.ToString(CultureInfo.InvariantCulture)).Append("</span>");
+            // The donut and sparkline SVG strings are inserted raw, not passed through EscapeText,
             // because they are markup.
             out_.Append("</div></div><div style='flex-shrink:0;'>")
                 .Append(donutSvg)
@@ -174,15 +174,15 @@ namespace Veltavex.Tools.TemplateController
 
             // --- Compliance Breakdown + Sparkline Row ---
             out_.Append("<div class='rpt-grid'>")
-                .Append("<section class='rpt-section'><h2>").Append(bro(T("Kategori Bazlı İsimlendirme Uyumu", "Category Compliance Breakdown"))).Append("</h2>")
-                .Append("<table><thead><tr><th>").Append(bro(T("Kategori Grubu", "Category Group"))).Append("</th><th>").Append(bro(T("Toplam", "Total"))).Append("</th><th>").Append(bro(T("Geçerli", "Valid"))).Append("</th><th>").Append(bro(T("Hatalı", "Invalid"))).Append("</th><th>").Append(bro(T("Uyum %", "Rate %"))).Append("</th></tr></thead><tbody>");
+                .Append("<section class='rpt-section'><h2>").Append(EscapeText(T("Kategori Bazlı İsimlendirme Uyumu", "Category Compliance Breakdown"))).Append("</h2>")
+                .Append("<table><thead><tr><th>").Append(EscapeText(T("Kategori Grubu", "Category Group"))).Append("</th><th>").Append(EscapeText(T("Toplam", "Total"))).Append("</th><th>").Append(EscapeText(T("Geçerli", "Valid"))).Append("</th><th>").Append(EscapeText(T("Hatalı", "Invalid"))).Append("</th><th>").Append(EscapeText(T("Uyum %", "Rate %"))).Append("</th></tr></thead><tbody>");
             foreach (var bg in breakdown)
             {
                 // A group with no rows shows 100.0% rather than dividing by zero. For example, 7
                 // valid out of 9 gives 77.8, and that one rounded value drives both the bar width
                 // and the label.
                 double bgPct = bg.total > 0 ? Math.Round(bg.valid * 100.0 / bg.total, 1) : 100.0;
-                out_.Append("<tr><td><strong>").Append(bro(bg.label)).Append("</strong></td>")
+                out_.Append("<tr><td><strong>").Append(EscapeText(bg.label)).Append("</strong></td>")
                     .Append("<td>").Append(bg.total.ToString(CultureInfo.InvariantCulture)).Append("</td>")
                     .Append("<td>").Append(bg.valid.ToString(CultureInfo.InvariantCulture)).Append("</td>")
                     .Append("<td>").Append(bg.invalid.ToString(CultureInfo.InvariantCulture)).Append("</td>")
@@ -191,15 +191,15 @@ namespace Veltavex.Tools.TemplateController
                     .Append("<span>").Append(bgPct.ToString("0.0", CultureInfo.InvariantCulture)).Append("%</span></div></td></tr>");
             }
             out_.Append("</tbody></table></section>")
-                .Append("<section class='rpt-section'><h2>").Append(bro(T("Uyum Trendi Geçmişi", "Compliance Trend History"))).Append("</h2>").Append(sparklineSvg);
+                .Append("<section class='rpt-section'><h2>").Append(EscapeText(T("Uyum Trendi Geçmişi", "Compliance Trend History"))).Append("</h2>").Append(sparklineSvg);
             if (historyRows.Count > 0)
             {
-                out_.Append("<table style='margin-top:8px;'><thead><tr><th>").Append(bro(T("Zaman", "Timestamp"))).Append("</th><th>").Append(bro(T("İşlem", "Action"))).Append("</th><th>").Append(bro(T("Uyum", "Rate"))).Append("</th></tr></thead><tbody>");
+                out_.Append("<table style='margin-top:8px;'><thead><tr><th>").Append(EscapeText(T("Zaman", "Timestamp"))).Append("</th><th>").Append(EscapeText(T("İşlem", "Action"))).Append("</th><th>").Append(EscapeText(T("Uyum", "Rate"))).Append("</th></tr></thead><tbody>");
                 foreach (var hrow in historyRows.AsEnumerable().Reverse().Take(5))
                 {
                     double hPct = ToDouble(hrow, "overall_compliance_pct", 100.0);
-                    out_.Append("<tr><td>").Append(bro(GetStr(hrow, "timestamp_iso"))).Append("</td>")
-                        .Append("<td>").Append(bro(GetStr(hrow, "action"))).Append("</td>")
+                    out_.Append("<tr><td>").Append(EscapeText(GetStr(hrow, "timestamp_iso"))).Append("</td>")
+                        .Append("<td>").Append(EscapeText(GetStr(hrow, "action"))).Append("</td>")
                         .Append("<td><strong>").Append(hPct.ToString("0.0", CultureInfo.InvariantCulture)).Append("%</strong></td></tr>");
                 }
                 out_.Append("</tbody></table>");
@@ -208,16 +208,16 @@ namespace Veltavex.Tools.TemplateController
 
             // --- Non-Compliant / Warning Items Table (with Diff Visualization) ---
             out_.Append("<section class='rpt-section'><h2>")
-                .Append(bro(T($"Hatalı & Uyarılı Öğeler ({ncItems.Count})", $"Non-Compliant & Warning Items ({ncItems.Count})")))
+                .Append(EscapeText(T($"Hatalı & Uyarılı Öğeler ({ncItems.Count})", $"Non-Compliant & Warning Items ({ncItems.Count})")))
                 .Append("</h2>");
 
             if (ncItems.Count == 0)
             {
-                out_.Append("<p class='nc-empty-note'>").Append(bro(T("Tüm denetlenen öğeler mevcut isimlendirme kurallarına tam uyumludur.", "All audited elements fully comply with current naming conventions."))).Append("</p>");
+                out_.Append("<p class='nc-empty-note'>").Append(EscapeText(T("Tüm denetlenen öğeler mevcut isimlendirme kurallarına tam uyumludur.", "All audited elements fully comply with current naming conventions."))).Append("</p>");
             }
             else
             {
-                out_.Append("<table><thead><tr><th>").Append(bro(T("Bölüm", "Section"))).Append("</th><th>ID</th><th>").Append(bro(T("Kategori", "Category"))).Append("</th><th>").Append(bro(T("Mevcut İsim", "Current Name"))).Append("</th><th>").Append(bro(T("Önerilen Değişim", "Proposed Change"))).Append("</th><th>").Append(bro(T("Durum", "Status"))).Append("</th><th>").Append(bro(T("Açıklama / Kural", "Rule / Reason"))).Append("</th></tr></thead><tbody>");
+                out_.Append("<table><thead><tr><th>").Append(EscapeText(T("Bölüm", "Section"))).Append("</th><th>ID</th><th>").Append(EscapeText(T("Kategori", "Category"))).Append("</th><th>").Append(EscapeText(T("Mevcut İsim", "Current Name"))).Append("</th><th>").Append(EscapeText(T("Önerilen Değişim", "Proposed Change"))).Append("</th><th>").Append(EscapeText(T("Durum", "Status"))).Append("</th><th>").Append(EscapeText(T("Açıklama / Kural", "Rule / Reason"))).Append("</th></tr></thead><tbody>");
                 // At most 1000 rows are emitted to keep the printable HTML bounded. The note
                 // written after the table reports the real total when this cap cuts rows.
                 foreach (var row in ncItems.Take(1000)) // limit for huge payloads
@@ -231,21 +231,21 @@ namespace Veltavex.Tools.TemplateController
                     // status string.
                     string statT = (!IsValid(row)) ? "badge-invalid" : "badge-warn";
 
-                    out_.Append("<tr><td>").Append(bro(GetStr(row, "section"))).Append("</td>")
-                        .Append("<td><a class='rpt-link' href='revit://veltavex?cmd=focus&amp;ids=").Append(bro(rid)).Append("'><code>").Append(bro(rid)).Append("</code></a></td>")
-                        .Append("<td>").Append(bro(GetStr(row, "category"))).Append("</td>")
-                        .Append("<td>").Append(bro(cur)).Append("</td>")
+                    out_.Append("<tr><td>").Append(EscapeText(GetStr(row, "section"))).Append("</td>")
+                        .Append("<td><a class='rpt-link' href='revit://veltavex?cmd=focus&amp;ids=").Append(EscapeText(rid)).Append("'><code>").Append(EscapeText(rid)).Append("</code></a></td>")
+                        .Append("<td>").Append(EscapeText(GetStr(row, "category"))).Append("</td>")
+                        .Append("<td>").Append(EscapeText(cur)).Append("</td>")
                         .Append("<td>").Append(TemplateControllerRules.RenderNamingInlineDiffHtml(cur, sug));
                     if (refCode.Length > 0)
-                        out_.Append("<div><span class='badge-ref'>").Append(bro(T("Sözlük", "Ref"))).Append(": ").Append(bro(refCode)).Append("</span></div>");
+                        out_.Append("<div><span class='badge-ref'>").Append(EscapeText(T("Sözlük", "Ref"))).Append(": ").Append(EscapeText(refCode)).Append("</span></div>");
                     out_.Append("</td>")
-                        .Append("<td><span class='").Append(statT).Append("'>").Append(bro(GetStr(row, "status"))).Append("</span></td>")
-                        .Append("<td>").Append(bro(GetStr(row, "reason"))).Append("</td></tr>");
+                        .Append("<td><span class='").Append(statT).Append("'>").Append(EscapeText(GetStr(row, "status"))).Append("</span></td>")
+                        .Append("<td>").Append(EscapeText(GetStr(row, "reason"))).Append("</td></tr>");
                 }
                 out_.Append("</tbody></table>");
                 if (ncItems.Count > 1000)
                 {
-                    out_.Append("<p class='nc-empty-note'>").Append(bro(T($"İlk {1000} kayıt yazdırılabilir rapora dahil edildi (toplam {ncItems.Count}). Tam liste için CSV / XLSX dışa aktarımını kullanın.", $"First {1000} items shown in printable report (total {ncItems.Count}). Export CSV/XLSX for the complete list."))).Append("</p>");
+                    out_.Append("<p class='nc-empty-note'>").Append(EscapeText(T($"İlk {1000} kayıt yazdırılabilir rapora dahil edildi (toplam {ncItems.Count}). Tam liste için CSV / XLSX dışa aktarımını kullanın.", $"First {1000} items shown in printable report (total {ncItems.Count}). Export CSV/XLSX for the complete list."))).Append("</p>");
                 }
             }
             out_.Append("</section>");
@@ -253,14 +253,14 @@ namespace Veltavex.Tools.TemplateController
             if (rollbackRows.Count > 0)
             {
                 out_.Append("<section class='rpt-section'><h2>")
-                    .Append(bro(T("Son Toplu Adlandırma & Rollback Kayıtları", "Recent Rename & Rollback Batches")))
+                    .Append(EscapeText(T("Son Toplu Adlandırma & Rollback Kayıtları", "Recent Rename & Rollback Batches")))
                     .Append("</h2>")
-                    .Append("<table><thead><tr><th>").Append(bro(T("Zaman", "Timestamp"))).Append("</th><th>").Append(bro(T("İşlem", "Action"))).Append("</th><th>").Append(bro(T("Transaction", "Transaction"))).Append("</th><th>").Append(bro(T("Değişen Öğe", "Items"))).Append("</th></tr></thead><tbody>");
+                    .Append("<table><thead><tr><th>").Append(EscapeText(T("Zaman", "Timestamp"))).Append("</th><th>").Append(EscapeText(T("İşlem", "Action"))).Append("</th><th>").Append(EscapeText(T("Transaction", "Transaction"))).Append("</th><th>").Append(EscapeText(T("Değişen Öğe", "Items"))).Append("</th></tr></thead><tbody>");
                 foreach (var brat in rollbackRows.AsEnumerable().Reverse().Take(8))
                 {
-                    out_.Append("<tr><td>").Append(bro(GetStr(brat, "timestamp_iso"))).Append("</td>")
-                        .Append("<td>").Append(bro(GetStr(brat, "action"))).Append("</td>")
-                        .Append("<td>").Append(bro(GetStr(brat, "transaction_name"))).Append("</td>")
+                    out_.Append("<tr><td>").Append(EscapeText(GetStr(brat, "timestamp_iso"))).Append("</td>")
+                        .Append("<td>").Append(EscapeText(GetStr(brat, "action"))).Append("</td>")
+                        .Append("<td>").Append(EscapeText(GetStr(brat, "transaction_name"))).Append("</td>")
                         .Append("<td><strong>").Append(ToInt(brat, "count", 0).ToString(CultureInfo.InvariantCulture)).Append("</strong></td></tr>");
                 }
                 out_.Append("</tbody></table></section>");

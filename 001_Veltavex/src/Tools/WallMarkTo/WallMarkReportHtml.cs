@@ -12,7 +12,7 @@ using Veltavex.UI;
 namespace Veltavex.Tools.WallMarkTo
 {
     /// <summary>
-    /// Static renderer for the printable transfer report. Every caller string passes through BpE
+    /// Static renderer for the printable transfer report. Every caller string passes through EscapeText
     /// before it goes into the markup, so it is HTML-escaped.
     /// </summary>
     public static class WallMarkReportHtml
@@ -91,19 +91,19 @@ namespace Veltavex.Tools.WallMarkTo
                 : WallMarkMath.RenderWallMarkTransferGaugeSvg(
                     totalInstances, hostedTypeList.Count, distinctHostWallCount, htmlLang);
 
-            // Bp takes isEn by ref only to read it. It never writes to it, so the language stays
+            // Localize takes isEn by ref only to read it. It never writes to it, so the language stays
             // the same for the whole page.
             string modeLabel = modeKey == "sequential"
-                ? Bp("Sıralı Wall Mark / Type Mark Numaralandırma",
+                ? Localize("Sıralı Wall Mark / Type Mark Numaralandırma",
                     "Sequential Wall Mark / Type Mark Numbering", ref isEn)
-                : Bp("Host Duvar -> Hosted Eleman Parametre Aktarımı",
+                : Localize("Host Duvar -> Hosted Eleman Parametre Aktarımı",
                     "Host Wall -> Hosted Element Parameter Transfer", ref isEn);
 
             var sb = new StringBuilder();
             sb.Append("<!DOCTYPE html><html lang=\"").Append(htmlLang)
               .Append("\"><head><meta charset=\"utf-8\" />")
-              .Append("<title>").Append(BpE(title)).Append(" — ")
-              .Append(BpE(Bp("Duvar Pozlandırma & Parametre Aktarım Raporu",
+              .Append("<title>").Append(EscapeText(title)).Append(" — ")
+              .Append(EscapeText(Localize("Duvar Pozlandırma & Parametre Aktarım Raporu",
                   "Wall Mark & Parameter Transfer Report", ref isEn)))
               .Append("</title>")
               .Append("<style>")
@@ -136,34 +136,34 @@ namespace Veltavex.Tools.WallMarkTo
             // --- Hero ---
             sb.Append("<div class=\"hero\">")
               .Append("<div class=\"hero-eyebrow\">VELTAVEX STUDIO — ")
-              .Append(BpE(Bp("DUVAR POZLANDIRMA & PARAMETRE AKTARIM RAPORU",
+              .Append(EscapeText(Localize("DUVAR POZLANDIRMA & PARAMETRE AKTARIM RAPORU",
                   "WALL MARK & PARAMETER TRANSFER REPORT", ref isEn)))
               .Append("</div>")
-              .Append("<h1>").Append(BpE(title)).Append("</h1>")
+              .Append("<h1>").Append(EscapeText(title)).Append("</h1>")
               .Append("<div class=\"hero-meta\">")
-              .Append("<span><strong>").Append(BpE(Bp("Mod", "Mode", ref isEn)))
-              .Append(":</strong> ").Append(BpE(modeLabel)).Append("</span>")
-              .Append("<span><strong>").Append(BpE(Bp("Tarih", "Generated", ref isEn)))
+              .Append("<span><strong>").Append(EscapeText(Localize("Mod", "Mode", ref isEn)))
+              .Append(":</strong> ").Append(EscapeText(modeLabel)).Append("</span>")
+              .Append("<span><strong>").Append(EscapeText(Localize("Tarih", "Generated", ref isEn)))
               .Append(":</strong> ").Append(DateTime.Now.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture)).Append("</span>")
               .Append("</div></div>");
 
             // --- KPI kartları ---
             sb.Append("<div class=\"kpi-grid\">")
-              .Append("<div class=\"kpi\"><div class=\"kpi-lbl\">").Append(BpE(Bp("Güncellenecek", "Will Change", ref isEn))).Append("</div><div class=\"kpi-val\">")
+              .Append("<div class=\"kpi\"><div class=\"kpi-lbl\">").Append(EscapeText(Localize("Güncellenecek", "Will Change", ref isEn))).Append("</div><div class=\"kpi-val\">")
               .Append(changedCount).Append("</div></div>")
-              .Append("<div class=\"kpi\"><div class=\"kpi-lbl\">").Append(BpE(Bp("Aynı / Değişmeyen", "Unchanged", ref isEn))).Append("</div><div class=\"kpi-val good\">")
+              .Append("<div class=\"kpi\"><div class=\"kpi-lbl\">").Append(EscapeText(Localize("Aynı / Değişmeyen", "Unchanged", ref isEn))).Append("</div><div class=\"kpi-val good\">")
               .Append(unchangedCount).Append("</div></div>")
-              .Append("<div class=\"kpi\"><div class=\"kpi-lbl\">").Append(BpE(Bp("Korunan / Boş Kaynak", "Protected / Unset", ref isEn))).Append("</div><div class=\"kpi-val warn\">")
+              .Append("<div class=\"kpi\"><div class=\"kpi-lbl\">").Append(EscapeText(Localize("Korunan / Boş Kaynak", "Protected / Unset", ref isEn))).Append("</div><div class=\"kpi-val warn\">")
               .Append(skippedCount + unsetCount).Append("</div></div>")
-              .Append("<div class=\"kpi\"><div class=\"kpi-lbl\">").Append(BpE(Bp("Konuk Eleman / Duvar", "Hosted / Host Walls", ref isEn))).Append("</div><div class=\"kpi-val\">")
+              .Append("<div class=\"kpi\"><div class=\"kpi-lbl\">").Append(EscapeText(Localize("Konuk Eleman / Duvar", "Hosted / Host Walls", ref isEn))).Append("</div><div class=\"kpi-val\">")
               .Append(totalInstances).Append(" / ").Append(distinctHostWallCount).Append("</div></div>")
-              .Append("<div class=\"kpi\"><div class=\"kpi-lbl\">").Append(BpE(Bp("Yangın / Akustik Bulgu", "Fire / Acoustic Findings", ref isEn))).Append("</div><div class=\"kpi-val ")
+              .Append("<div class=\"kpi\"><div class=\"kpi-lbl\">").Append(EscapeText(Localize("Yangın / Akustik Bulgu", "Fire / Acoustic Findings", ref isEn))).Append("</div><div class=\"kpi-val ")
               .Append(mismatchCount == 0 ? "good" : "warn").Append("\">")
               .Append(mismatchCount).Append("</div></div>")
               .Append("</div>");
 
             // --- Gauge ---
-            sb.Append("<div class=\"card\"><h2>").Append(BpE(Bp("Aktarım / Kapsam Özeti", "Transfer / Scope Summary", ref isEn))).Append("</h2>")
+            sb.Append("<div class=\"card\"><h2>").Append(EscapeText(Localize("Aktarım / Kapsam Özeti", "Transfer / Scope Summary", ref isEn))).Append("</h2>")
               .Append(gaugeHtml)
               .Append("</div>");
 
@@ -172,26 +172,26 @@ namespace Veltavex.Tools.WallMarkTo
             {
                 // The heading count is the reported mismatch_count, not mismatches.Count. The two
                 // can differ when the audit's count and its list disagree.
-                sb.Append("<div class=\"card fa-card\"><h2>").Append(BpE(Bp("Yangın & Akustik Tutarlılık Bulguları", "Fire & Acoustic Consistency Findings", ref isEn))).Append(" (").Append(mismatchCount).Append(")</h2>")
+                sb.Append("<div class=\"card fa-card\"><h2>").Append(EscapeText(Localize("Yangın & Akustik Tutarlılık Bulguları", "Fire & Acoustic Consistency Findings", ref isEn))).Append(" (").Append(mismatchCount).Append(")</h2>")
                   .Append("<table><thead><tr>")
-                  .Append("<th>").Append(BpE(Bp("Host Duvar", "Host Wall", ref isEn))).Append("</th>")
-                  .Append("<th>").Append(BpE(Bp("Hosted ID", "Hosted ID", ref isEn))).Append("</th>")
-                  .Append("<th>").Append(BpE(Bp("Bulgu", "Finding", ref isEn))).Append("</th>")
-                  .Append("<th>").Append(BpE(Bp("Duvar Değeri", "Wall Value", ref isEn))).Append("</th>")
-                  .Append("<th>").Append(BpE(Bp("Eleman Değeri", "Element Value", ref isEn))).Append("</th>")
-                  .Append("<th>").Append(BpE(Bp("Açıklama", "Details", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Host Duvar", "Host Wall", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Hosted ID", "Hosted ID", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Bulgu", "Finding", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Duvar Değeri", "Wall Value", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Eleman Değeri", "Element Value", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Açıklama", "Details", ref isEn))).Append("</th>")
                   .Append("</tr></thead><tbody>");
                 // The table is capped at 200 findings. Unlike the preview table, this one prints
                 // no note when it is truncated.
                 foreach (var m in mismatches.Take(200))
                 {
                     sb.Append("<tr>")
-                      .Append("<td><code>#").Append(BpE(m.TryGetValue("host_wall_id", out var hw) ? hw : "-")).Append("</code></td>")
-                      .Append("<td><code>#").Append(BpE(m.TryGetValue("hosted_id", out var hd) ? hd : "-")).Append("</code></td>")
-                      .Append("<td><span class=\"badge\">").Append(BpE(m.TryGetValue("check_type", out var ct) ? ct : "")).Append("</span></td>")
-                      .Append("<td>").Append(BpE(m.TryGetValue("wall_value", out var wv) ? wv : "")).Append("</td>")
-                      .Append("<td>").Append(BpE(m.TryGetValue("hosted_value", out var hv) ? hv : "")).Append("</td>")
-                      .Append("<td>").Append(BpE(m.TryGetValue("message_tr", out var mt) ? mt : "")).Append("</td>")
+                      .Append("<td><code>#").Append(EscapeText(m.TryGetValue("host_wall_id", out var hw) ? hw : "-")).Append("</code></td>")
+                      .Append("<td><code>#").Append(EscapeText(m.TryGetValue("hosted_id", out var hd) ? hd : "-")).Append("</code></td>")
+                      .Append("<td><span class=\"badge\">").Append(EscapeText(m.TryGetValue("check_type", out var ct) ? ct : "")).Append("</span></td>")
+                      .Append("<td>").Append(EscapeText(m.TryGetValue("wall_value", out var wv) ? wv : "")).Append("</td>")
+                      .Append("<td>").Append(EscapeText(m.TryGetValue("hosted_value", out var hv) ? hv : "")).Append("</td>")
+                      .Append("<td>").Append(EscapeText(m.TryGetValue("message_tr", out var mt) ? mt : "")).Append("</td>")
                       .Append("</tr>");
                 }
                 sb.Append("</tbody></table></div>");
@@ -200,41 +200,41 @@ namespace Veltavex.Tools.WallMarkTo
             // --- Preview rows ---
             if (rows.Count > 0)
             {
-                sb.Append("<div class=\"card\"><h2>").Append(BpE(Bp("İncelenen Parametre Aktarım / Pozlandırma Listesi",
+                sb.Append("<div class=\"card\"><h2>").Append(EscapeText(Localize("İncelenen Parametre Aktarım / Pozlandırma Listesi",
                     "Reviewed Parameter Transfer / Numbering Schedule", ref isEn)))
                   .Append(" (").Append(rows.Count).Append(")</h2>")
                   .Append("<table><thead><tr>")
-                  .Append("<th>").Append(BpE(Bp("Kaynak Duvar", "Source Wall", ref isEn))).Append("</th>")
-                  .Append("<th>").Append(BpE(Bp("Hedef Eleman", "Target Element", ref isEn))).Append("</th>")
-                  .Append("<th>").Append(BpE(Bp("Kaynak Değer", "Source Value", ref isEn))).Append("</th>")
-                  .Append("<th>").Append(BpE(Bp("Mevcut Değer", "Current Value", ref isEn))).Append("</th>")
-                  .Append("<th>").Append(BpE(Bp("Önerilen Değer", "Proposed Value", ref isEn))).Append("</th>")
-                  .Append("<th>").Append(BpE(Bp("Durum", "Status", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Kaynak Duvar", "Source Wall", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Hedef Eleman", "Target Element", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Kaynak Değer", "Source Value", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Mevcut Değer", "Current Value", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Önerilen Değer", "Proposed Value", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Durum", "Status", ref isEn))).Append("</th>")
                   .Append("</tr></thead><tbody>");
                 // Preview rows are capped at 1500 to keep the print view manageable. The footer
                 // further down reports the full total when the cap applies.
                 foreach (var r in rows.Take(1500))
                 {
                     // A missing key prints "-" for IDs and an empty cell for labels. Stored values
-                    // of any type are converted to text through BpE.
-                    string wallId = BpE(r.TryGetValue("wall_id", out var wi) ? wi : "-");
-                    string wallType = BpE(r.TryGetValue("wall_type", out var wt) ? wt : "");
-                    string tid = BpE(r.TryGetValue("target_id", out var ti) ? ti : "-");
-                    string tlab = BpE(r.TryGetValue("type_label", out var tl) ? tl : "");
+                    // of any type are converted to text through EscapeText.
+                    string wallId = EscapeText(r.TryGetValue("wall_id", out var wi) ? wi : "-");
+                    string wallType = EscapeText(r.TryGetValue("wall_type", out var wt) ? wt : "");
+                    string tid = EscapeText(r.TryGetValue("target_id", out var ti) ? ti : "-");
+                    string tlab = EscapeText(r.TryGetValue("type_label", out var tl) ? tl : "");
                     sb.Append("<tr>")
                       .Append("<td><code>#").Append(wallId).Append("</code> ").Append(wallType).Append("</td>")
                       .Append("<td><code>#").Append(tid).Append("</code> ").Append(tlab).Append("</td>")
-                      .Append("<td>").Append(BpE(r.TryGetValue("source_txt", out var st) ? st : "")).Append("</td>")
-                      .Append("<td>").Append(BpE(r.TryGetValue("before_txt", out var bt) ? bt : "")).Append("</td>")
-                      .Append("<td><strong>").Append(BpE(r.TryGetValue("after_txt", out var at) ? at : "")).Append("</strong></td>")
-                      .Append("<td><span class=\"badge\">").Append(BpE(r.TryGetValue("status_tr", out var sv) ? sv
+                      .Append("<td>").Append(EscapeText(r.TryGetValue("source_txt", out var st) ? st : "")).Append("</td>")
+                      .Append("<td>").Append(EscapeText(r.TryGetValue("before_txt", out var bt) ? bt : "")).Append("</td>")
+                      .Append("<td><strong>").Append(EscapeText(r.TryGetValue("after_txt", out var at) ? at : "")).Append("</strong></td>")
+                      .Append("<td><span class=\"badge\">").Append(EscapeText(r.TryGetValue("status_tr", out var sv) ? sv
                           : (r.TryGetValue("status", out var sr) ? sr : ""))).Append("</span></td>")
                       .Append("</tr>");
                 }
                 sb.Append("</tbody></table>");
                 if (rows.Count > 1500)
                     sb.Append("<div class=\"foot\">")
-                      .Append(BpE(isEn
+                      .Append(EscapeText(isEn
                           ? $"Print schedule capped at {1500} rows ({rows.Count} total). Export CSV/Excel for the complete list."
                           : $"Yazdırma tablosu ilk {1500} satırla sınırlandı (toplam {rows.Count}). Tam liste için CSV/Excel dışa aktarın."))
                       .Append("</div>");
@@ -243,25 +243,25 @@ namespace Veltavex.Tools.WallMarkTo
             else if (hostedTypeList.Count > 0)
             {
                 // Without preview rows: render hosted type inventory
-                sb.Append("<div class=\"card\"><h2>").Append(BpE(Bp("Duvara Bağlı Family Envanteri",
+                sb.Append("<div class=\"card\"><h2>").Append(EscapeText(Localize("Duvara Bağlı Family Envanteri",
                     "Wall-Hosted Family Inventory", ref isEn)))
                   .Append(" (").Append(hostedTypeList.Count).Append(")</h2>")
                   .Append("<table><thead><tr>")
-                  .Append("<th>").Append(BpE(Bp("Tip ID", "Type ID", ref isEn))).Append("</th>")
-                  .Append("<th>").Append(BpE(Bp("Family & Tip", "Family & Type", ref isEn))).Append("</th>")
-                  .Append("<th>").Append(BpE(Bp("Kategori", "Category", ref isEn))).Append("</th>")
-                  .Append("<th>").Append(BpE(Bp("Adet", "Count", ref isEn))).Append("</th>")
-                  .Append("<th>").Append(BpE(Bp("Örnek Host Duvarlar", "Sample Host Walls", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Tip ID", "Type ID", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Family & Tip", "Family & Type", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Kategori", "Category", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Adet", "Count", ref isEn))).Append("</th>")
+                  .Append("<th>").Append(EscapeText(Localize("Örnek Host Duvarlar", "Sample Host Walls", ref isEn))).Append("</th>")
                   .Append("</tr></thead><tbody>");
                 // The inventory is capped at 500 type rows and shows no truncation note.
                 foreach (var ht in hostedTypeList.Take(500))
                 {
                     sb.Append("<tr>")
-                      .Append("<td><code>").Append(BpE(ht.TypeId)).Append("</code></td>")
-                      .Append("<td>").Append(BpE(ht.Label)).Append("</td>")
-                      .Append("<td><span class=\"badge\">").Append(BpE(ht.Category)).Append("</span></td>")
+                      .Append("<td><code>").Append(EscapeText(ht.TypeId)).Append("</code></td>")
+                      .Append("<td>").Append(EscapeText(ht.Label)).Append("</td>")
+                      .Append("<td><span class=\"badge\">").Append(EscapeText(ht.Category)).Append("</span></td>")
                       .Append("<td>").Append(ht.InstanceCount).Append("</td>")
-                      .Append("<td><code>").Append(BpE(ht.SampleHostIds)).Append("</code></td>")
+                      .Append("<td><code>").Append(EscapeText(ht.SampleHostIds)).Append("</code></td>")
                       .Append("</tr>");
                 }
                 sb.Append("</tbody></table></div>");
@@ -277,14 +277,14 @@ namespace Veltavex.Tools.WallMarkTo
             return html;
         }
 
-        private static string Bp(string tr, string en, ref bool isEn)
+        private static string Localize(string tr, string en, ref bool isEn)
             => isEn ? en : tr;
 
         /// <summary>
         /// Null becomes an empty string. The text is run through TurkishText.ToUnicode first and
         /// then escaped, so escaping applies to the converted characters.
         /// </summary>
-        internal static string BpE(object val)
+        internal static string EscapeText(object val)
             => PyText.HtmlEscape(TurkishText.ToUnicode(val ?? string.Empty, true), true);
     }
 }
