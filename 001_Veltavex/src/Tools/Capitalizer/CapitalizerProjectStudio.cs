@@ -73,29 +73,29 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
     {
         string lang = ThemeShell.GetUiLanguage();
         bool isEn = string.Equals(lang, "en", StringComparison.OrdinalIgnoreCase);
-        string Lig(string tr, string en) => isEn ? en : tr;
+        string Localize(string tr, string en) => isEn ? en : tr;
         try
         {
             ctx.ValidateActiveDocument();
             if (ctx.Doc is null || ctx.UiDoc is null)
-                throw new InvalidOperationException(Lig("Önce bir Revit projesi açın.", "Open a Revit project first."));
+                throw new InvalidOperationException(Localize("Önce bir Revit projesi açın.", "Open a Revit project first."));
             payload ??= new Dictionary<string, object?>(StringComparer.Ordinal);
             UpdateUiState(payload);
             // A null subAction defaults to "preview".
             string action = (subAction ?? "preview").Trim().ToLowerInvariant();
             if (action == "load_sample")
             {
-                ctx.ReportProgress(35, 100, Lig("Modelden örnek TextNote okunuyor...", "Reading sample TextNote from model..."));
+                ctx.ReportProgress(35, 100, Localize("Modelden örnek TextNote okunuyor...", "Reading sample TextNote from model..."));
                 string sample = LoadSampleText(ctx);
-                ctx.ReportProgress(100, 100, Lig("Örnek okuma tamamlandı.", "Sample read complete."));
+                ctx.ReportProgress(100, 100, Localize("Örnek okuma tamamlandı.", "Sample read complete."));
                 return Json.Dumps(new Dictionary<string, object?>
                 {
                     ["ok"] = true,
                     ["handled"] = true,
                     ["sample"] = sample,
                     ["message"] = sample.Length > 0
-                        ? Lig("Modelden örnek TextNote metni yüklendi.", "Sample TextNote text loaded from model.")
-                        : Lig("Seçimde veya aktif görünümde örnek yüklenecek TextNote bulunamadı.", "No TextNote found in selection or active view."),
+                        ? Localize("Modelden örnek TextNote metni yüklendi.", "Sample TextNote text loaded from model.")
+                        : Localize("Seçimde veya aktif görünümde örnek yüklenecek TextNote bulunamadı.", "No TextNote found in selection or active view."),
                 });
             }
             if (action == "sample_transform")
@@ -108,7 +108,7 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
                     ["ok"] = true,
                     ["handled"] = true,
                     ["sample_output"] = sampleOpts.Transform(sample),
-                    ["message"] = Lig("Örnek önizleme güncellendi.", "Sample preview updated."),
+                    ["message"] = Localize("Örnek önizleme güncellendi.", "Sample preview updated."),
                 });
             }
             // && binds tighter than ||, so "run" rescans only while no review token exists. Once a
@@ -128,9 +128,9 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
 
                 // Snapshots from an older preview are dropped so Apply cannot match against them.
                 _notes.Clear();
-                ctx.ReportProgress(5, 100, Lig("Proje öğeleri ve metin kayıtları toplanıyor...", "Collecting project elements and text records..."));
+                ctx.ReportProgress(5, 100, Localize("Proje öğeleri ve metin kayıtları toplanıyor...", "Collecting project elements and text records..."));
                 _rows = Collect(ctx, _options, isEn);
-                ctx.ReportProgress(88, 100, Lig("Türkçe BIM kısaltma denetimi ve önizleme hazırlanıyor...", "Running BIM terminology audit and building preview..."));
+                ctx.ReportProgress(88, 100, Localize("Türkçe BIM kısaltma denetimi ve önizleme hazırlanıyor...", "Running BIM terminology audit and building preview..."));
 
                 // The review token is required by every later export, focus, dry-run and apply action.
                 _review = Guid.NewGuid().ToString("N");
@@ -146,7 +146,7 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
                 // Visual diff gauge for the preview.
                 string gaugeSvg = TextCase.RenderCapitalizerDiffGaugeSvg(previewRecs, _options.Mode, _options.Culture);
 
-                ctx.ReportProgress(100, 100, Lig("Önizleme tamamlandı.", "Preview completed."));
+                ctx.ReportProgress(100, 100, Localize("Önizleme tamamlandı.", "Preview completed."));
                 var response = new Dictionary<string, object?>
                 {
                     ["ok"] = true, ["handled"] = true,
@@ -154,15 +154,15 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
                     ["review"] = _review,
                     ["audit_flagged"] = auditFlagged,
                     ["audit_summary"] = auditFlagged > 0
-                        ? Lig($"Türkçe/BIM Kısaltma & Kodlama Denetimi: {auditFlagged} kayıtta düzeltme önerisi (m², m³, WC, MEP, HVAC, kodlama) bulundu.",
+                        ? Localize($"Türkçe/BIM Kısaltma & Kodlama Denetimi: {auditFlagged} kayıtta düzeltme önerisi (m², m³, WC, MEP, HVAC, kodlama) bulundu.",
                               $"BIM Terminology & Encoding Audit: {auditFlagged} record(s) have improvement suggestions (m², m³, WC, MEP, HVAC, encoding).")
-                        : Lig("Türkçe/BIM Kısaltma & Kodlama Denetimi: Tüm kayıtlar standartlarla uyumlu.",
+                        : Localize("Türkçe/BIM Kısaltma & Kodlama Denetimi: Tüm kayıtlar standartlarla uyumlu.",
                               "BIM Terminology & Encoding Audit: All records comply with standards."),
                     ["gauge_svg"] = gaugeSvg,
                     ["message"] = action == "run"
-                        ? Lig($"Güvenlik önizlemesi hazırlandı ({_rows.Count} kayıt, {_rows.Count(r => r.Ready)} uygun). Uygulamak için satır seçip Dry-Run onayı verin.",
+                        ? Localize($"Güvenlik önizlemesi hazırlandı ({_rows.Count} kayıt, {_rows.Count(r => r.Ready)} uygun). Uygulamak için satır seçip Dry-Run onayı verin.",
                               $"Safety preview prepared ({_rows.Count} records, {_rows.Count(r => r.Ready)} ready). Select rows and confirm via Dry-Run to apply.")
-                        : Lig($"{_rows.Count} kayıt incelendi. {_rows.Count(r => r.Ready)} değişiklik uygulanabilir. Uygulanacak satırları seçin.",
+                        : Localize($"{_rows.Count} kayıt incelendi. {_rows.Count(r => r.Ready)} değişiklik uygulanabilir. Uygulanacak satırları seçin.",
                               $"{_rows.Count} records scanned. {_rows.Count(r => r.Ready)} changes ready. Select rows to apply."),
                 };
                 if (action == "run")
@@ -175,7 +175,7 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
             // without previewing again is rejected here.
             if (_options == null || _review.Length == 0 || CapitalizerProjectOptions.String(payload, "review", "") != _review ||
                 CapitalizerProjectOptions.Read(CheckPayload(payload)).Fingerprint != _options.Fingerprint)
-                throw new InvalidOperationException(Lig("Önizleme güncel değil. Ayarlarınızla yeniden önizleyin.", "Preview is stale. Re-run preview with your current settings."));
+                throw new InvalidOperationException(Localize("Önizleme güncel değil. Ayarlarınızla yeniden önizleyin.", "Preview is stale. Re-run preview with your current settings."));
 
 
             if (action == "export" || action == "export_csv")
@@ -197,16 +197,16 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
             if (action == "open_view")
             {
                 string elemIdStr = CapitalizerProjectOptions.String(payload, "element_id", "").Trim();
-                if (elemIdStr.Length == 0) throw new ArgumentException(Lig("Açılacak geçerli bir görünüş seçilmedi.", "No valid view selected."));
+                if (elemIdStr.Length == 0) throw new ArgumentException(Localize("Açılacak geçerli bir görünüş seçilmedi.", "No valid view selected."));
                 var row = _rows.FirstOrDefault(r => string.Equals(r.Id, elemIdStr, StringComparison.Ordinal))
-                          ?? throw new ArgumentException(Lig("İncelenmemiş görünüş kimliği.", "Unreviewed view identifier."));
+                          ?? throw new ArgumentException(Localize("İncelenmemiş görünüş kimliği.", "Unreviewed view identifier."));
                 // Templates are previewed rows, but they cannot become the active view, so they
                 // are refused here.
                 if (Live(ctx.Doc, row, isEn) is not View view || view.IsTemplate)
-                    throw new InvalidOperationException(Lig("Bu kayıt aktif görünüş olarak açılamaz.", "This element cannot be opened as an active view."));
+                    throw new InvalidOperationException(Localize("Bu kayıt aktif görünüş olarak açılamaz.", "This element cannot be opened as an active view."));
                 ctx.UiDoc.ActiveView = view;
                 string vi = TurkishText.ToUnicode(view.Name ?? row.Id, true);
-                return Message(Lig($"'{vi}' görünüşü Revit'te açıldı.", $"Opened view '{vi}' in Revit."));
+                return Message(Localize($"'{vi}' görünüşü Revit'te açıldı.", $"Opened view '{vi}' in Revit."));
             }
 
             var selectedIds = CapitalizerProjectOptions.Strings(payload, "selected_ids")
@@ -215,22 +215,22 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
             // Dry-Run (read-only): summarizes the planned changes before touching the model.
             if (action == "dryrun" || action == "dryrun_apply")
             {
-                ctx.ReportProgress(45, 100, Lig("Dry-Run etki simülasyonu hesaplanıyor...", "Computing Dry-Run impact simulation..."));
+                ctx.ReportProgress(45, 100, Localize("Dry-Run etki simülasyonu hesaplanıyor...", "Computing Dry-Run impact simulation..."));
                 var impact = CapitalizerProjectReview.BuildDryRunSummary(_rows, selectedIds, _options, isEn);
                 int selCount = Convert.ToInt32(impact["planned_count"] ?? 0, CultureInfo.InvariantCulture);
-                ctx.ReportProgress(100, 100, Lig("Dry-Run simülasyonu hazır.", "Dry-Run simulation ready."));
+                ctx.ReportProgress(100, 100, Localize("Dry-Run simülasyonu hazır.", "Dry-Run simulation ready."));
                 return Json.Dumps(new Dictionary<string, object?>
                 {
                     ["ok"] = true,
                     ["handled"] = true,
                     ["dryrun_summary"] = impact,
                     ["message"] = selCount > 0
-                        ? Lig($"Dry-Run hazır: {selCount} değişiklik etki özetinde listelendi. Onay kutusunu işaretleyip uygulayabilirsiniz.", $"Dry-Run ready: {selCount} planned change(s) summarized. Check the confirmation box to apply.")
-                        : Lig("Dry-Run: Seçili veya uygun değişiklik bulunmadı.", "Dry-Run: No ready changes found in selection."),
+                        ? Localize($"Dry-Run hazır: {selCount} değişiklik etki özetinde listelendi. Onay kutusunu işaretleyip uygulayabilirsiniz.", $"Dry-Run ready: {selCount} planned change(s) summarized. Check the confirmation box to apply.")
+                        : Localize("Dry-Run: Seçili veya uygun değişiklik bulunmadı.", "Dry-Run: No ready changes found in selection."),
                 });
             }
 
-            if (selectedIds.Count == 0) throw new ArgumentException(Lig("Önce önizleme tablosundan en az bir satır işaretleyin.", "Check at least one row in the preview table first."));
+            if (selectedIds.Count == 0) throw new ArgumentException(Localize("Önce önizleme tablosundan en az bir satır işaretleyin.", "Check at least one row in the preview table first."));
             var selected = CapitalizerProjectReview.SelectReviewed(_rows, selectedIds);
             if (action == "focus")
             {
@@ -239,10 +239,10 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
                 // ShowElements can fail for project-level records that have no graphics. The
                 // selection set above still stands.
                 try { ctx.UiDoc.ShowElements(ids); }
-                catch { return Message(Lig("Elemanlar seçildi; bazı proje kayıtları görünüşte gösterilemiyor.", "Elements selected; some project-level records cannot be shown in the active view.")); }
-                return Message(Lig($"{ids.Count} eleman Revit'te seçildi.", $"{ids.Count} element(s) selected in Revit."));
+                catch { return Message(Localize("Elemanlar seçildi; bazı proje kayıtları görünüşte gösterilemiyor.", "Elements selected; some project-level records cannot be shown in the active view.")); }
+                return Message(Localize($"{ids.Count} eleman Revit'te seçildi.", $"{ids.Count} element(s) selected in Revit."));
             }
-            if (action != "apply" && action != "run") throw new ArgumentException(Lig("Bilinmeyen Capitalizer işlemi.", "Unknown Capitalizer action."));
+            if (action != "apply" && action != "run") throw new ArgumentException(Localize("Bilinmeyen Capitalizer işlemi.", "Unknown Capitalizer action."));
             // The options are captured from the preview that passed the token and fingerprint
             // check above.
             var applyOptions = _options;
@@ -251,14 +251,14 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
             _review = "";
 
             int changed = Apply(ctx, selected, applyOptions, isEn);
-            ctx.ReportProgress(100, 100, Lig("Değişiklikler uygulandı.", "Changes applied."));
+            ctx.ReportProgress(100, 100, Localize("Değişiklikler uygulandı.", "Changes applied."));
             return Json.Dumps(new Dictionary<string, object?> { ["ok"] = true, ["handled"] = true, ["applied"] = true,
-                ["message"] = Lig($"{changed} kayıt değiştirildi. Yeni bir işlem için tekrar önizleyin.", $"{changed} record(s) updated. Run preview again for a new operation.") });
+                ["message"] = Localize($"{changed} kayıt değiştirildi. Yeni bir işlem için tekrar önizleyin.", $"{changed} record(s) updated. Run preview again for a new operation.") });
         }
         catch (OperationCanceledException ex)
         {
             // An empty cancel message is replaced by the localized default text.
-            string cancelled = string.IsNullOrWhiteSpace(ex.Message) ? Lig("İşlem kullanıcı tarafından iptal edildi.", "Operation cancelled by user.") : ex.Message;
+            string cancelled = string.IsNullOrWhiteSpace(ex.Message) ? Localize("İşlem kullanıcı tarafından iptal edildi.", "Operation cancelled by user.") : ex.Message;
             return Json.Dumps(new Dictionary<string, object?> { ["handled"] = true, ["cmd"] = "tool_action", ["ok"] = false, ["cancelled"] = true,
                 ["message"] = cancelled, ["status_message_tr"] = cancelled });
         }
@@ -297,14 +297,14 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
     // Builds preview rows for every targeted category in scope; other named project elements are kept as naming-collision candidates.
     private List<CapitalizerProjectRow> Collect(ToolLaunchContext ctx, CapitalizerProjectOptions options, bool isEn)
     {
-        string Lig(string tr, string en) => isEn ? en : tr;
+        string Localize(string tr, string en) => isEn ? en : tr;
         HashSet<string>? selectedIds = null;
         if (options.Scope == "selected")
         {
             // In selected scope, an empty Revit selection is an error rather than an empty
             // preview.
             selectedIds = ctx.UiDoc!.Selection.GetElementIds().Select(Ids.Text).ToHashSet(StringComparer.Ordinal);
-            if (selectedIds.Count == 0) throw new InvalidOperationException(Lig("Revit'te seçili eleman yok. Önce en az bir eleman seçin veya kapsamı değiştirin.",
+            if (selectedIds.Count == 0) throw new InvalidOperationException(Localize("Revit'te seçili eleman yok. Önce en az bir eleman seçin veya kapsamı değiştirin.",
                 "No elements selected in Revit. Select at least one element or switch scope."));
         }
         else if (options.Scope == "current_view")
@@ -312,7 +312,7 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
             // The ids of elements visible in the active view become the scope filter. Views that
             // cannot be iterated are refused.
             if (!FilteredElementCollector.IsViewValidForElementIteration(ctx.Doc, ctx.UiDoc!.ActiveView.Id))
-                throw new InvalidOperationException(Lig("Bu görünüşte görünür eleman kapsamı kullanılamıyor. Tüm proje veya seçili elemanları kullanın.", "Visible element scope is not supported in this view. Use Entire Project or Selected Elements."));
+                throw new InvalidOperationException(Localize("Bu görünüşte görünür eleman kapsamı kullanılamıyor. Tüm proje veya seçili elemanları kullanın.", "Visible element scope is not supported in this view. Use Entire Project or Selected Elements."));
             using var viewCollector = new FilteredElementCollector(ctx.Doc, ctx.UiDoc!.ActiveView.Id);
             selectedIds = viewCollector.ToElementIds().Select(Ids.Text).ToHashSet(StringComparer.Ordinal);
         }
@@ -332,10 +332,10 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
                 if (++scanned % 250 == 0)
                 {
                     if (ctx.IsCancelled || WindowCancelled())
-                        throw new OperationCanceledException(Lig("Proje taraması kullanıcı tarafından iptal edildi.", "Project scan cancelled by user."));
+                        throw new OperationCanceledException(Localize("Proje taraması kullanıcı tarafından iptal edildi.", "Project scan cancelled by user."));
                     // The bar moves from 10 to at most 70. For example, 1500 scanned gives 10 + 10
                     // = 20, and 9000 or more gives 70.
-                    ctx.ReportProgress(10 + (int)Math.Min(60, scanned / 150.0), 100, Lig($"Proje öğeleri taranıyor ({scanned})...", $"Scanning project elements ({scanned})..."));
+                    ctx.ReportProgress(10 + (int)Math.Min(60, scanned / 150.0), 100, Localize($"Proje öğeleri taranıyor ({scanned})...", $"Scanning project elements ({scanned})..."));
                 }
                 string kind = Kind(element);
                 // Elements with no handled kind, or with a zero id, are skipped entirely.
@@ -389,34 +389,34 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
                     // document, grouped element, unrenameable type, in-place family, then an
                     // unusable spatial name parameter.
                     if (ctx.Doc.IsReadOnly)
-                        row.Reason = Lig("Belge salt okunur", "Document is read-only");
+                        row.Reason = Localize("Belge salt okunur", "Document is read-only");
                     else if (element.GroupId != null && Ids.SafeValue(element.GroupId) > 0)
-                        row.Reason = Lig("Grup içindeki eleman bu araçla düzenlenemiyor", "Grouped elements cannot be edited");
+                        row.Reason = Localize("Grup içindeki eleman bu araçla düzenlenemiyor", "Grouped elements cannot be edited");
                     else if (element is ElementType { CanBeRenamed: false })
-                        row.Reason = Lig("Bu sistem tipinin adı değiştirilemez", "This system type cannot be renamed");
+                        row.Reason = Localize("Bu sistem tipinin adı değiştirilemez", "This system type cannot be renamed");
                     else if (element is Family family && family.IsInPlace)
-                        row.Reason = Lig("Yerinde aile adı bu araçta düzenlenmiyor", "In-place family names are skipped");
+                        row.Reason = Localize("Yerinde aile adı bu araçta düzenlenmiyor", "In-place family names are skipped");
                     else if (kind == "rooms" || kind == "spaces" || kind == "areas")
                     {
                         Parameter? nameParam = NameParameter(element);
                         if (nameParam == null || nameParam.IsReadOnly || nameParam.StorageType != StorageType.String)
-                            row.Reason = Lig("Ad parametresi düzenlenemiyor", "Name parameter is read-only");
+                            row.Reason = Localize("Ad parametresi düzenlenemiyor", "Name parameter is read-only");
                     }
                     // Note text may be empty or hold characters that are not valid in names, so
                     // this name validation applies to every kind except notes. It also overrides
                     // any Reason set above.
                     if (kind != "notes" && (string.IsNullOrWhiteSpace(row.After) || !NamingUtils.IsValidName(row.After)))
-                        row.Reason = Lig("Yeni ad boş veya Revit için geçersiz", "Proposed name is empty or invalid for Revit");
+                        row.Reason = Localize("Yeni ad boş veya Revit için geçersiz", "Proposed name is empty or invalid for Revit");
                 }
                 catch (Exception ex)
                 {
-                    row.Reason = Lig("Önizlenemiyor: ", "Cannot preview: ") + ex.Message;
+                    row.Reason = Localize("Önizlenemiyor: ", "Cannot preview: ") + ex.Message;
                 }
                 changes.Add(row);
             }
 
-            ctx.ThrowIfCancelled(Lig("Proje taraması kullanıcı tarafından iptal edildi.", "Project scan cancelled by user."));
-            ctx.ReportProgress(75, 100, Lig($"Ad çakışmaları denetleniyor ({changes.Count} kayıt)...", $"Checking naming collisions ({changes.Count} records)..."));
+            ctx.ThrowIfCancelled(Localize("Proje taraması kullanıcı tarafından iptal edildi.", "Project scan cancelled by user."));
+            ctx.ReportProgress(75, 100, Localize($"Ad çakışmaları denetleniyor ({changes.Count} kayıt)...", $"Checking naming collisions ({changes.Count} records)..."));
             CapitalizerProjectReview.CheckCollisions(changes, candidates, isEn);
             // Rows are sorted by localized category label, then by current text, using the current
             // UI culture.
@@ -483,8 +483,8 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
 
     private int Apply(ToolLaunchContext ctx, List<CapitalizerProjectRow> selected, CapitalizerProjectOptions options, bool isEn)
     {
-        string Lip(string tr, string en) => isEn ? en : tr;
-        if (ctx.Doc.IsReadOnly) throw new InvalidOperationException(Lip("Belge salt okunur.", "Document is read-only."));
+        string Localize(string tr, string en) => isEn ? en : tr;
+        if (ctx.Doc.IsReadOnly) throw new InvalidOperationException(Localize("Belge salt okunur.", "Document is read-only."));
 
         void Checkpoint()
         {
@@ -493,24 +493,24 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
             if (_window is not null) PumpWindow();
             ctx.ValidateActiveDocument();
             if (ctx.IsCancelled || WindowCancelled())
-                throw new OperationCanceledException(Lip("İşlem kullanıcı tarafından iptal edildi.", "Operation cancelled by user."));
+                throw new OperationCanceledException(Localize("İşlem kullanıcı tarafından iptal edildi.", "Operation cancelled by user."));
         }
 
-        ctx.ReportProgress(5, 100, Lip("Seçili kayıtlar ve çakışmalar doğrulanıyor...", "Validating selected records and collisions..."));
+        ctx.ReportProgress(5, 100, Localize("Seçili kayıtlar ve çakışmalar doğrulanıyor...", "Validating selected records and collisions..."));
         foreach (var row in selected)
         {
             Checkpoint();
             Element live = Live(ctx.Doc, row, isEn);
             // A row that was ungrouped at preview but is grouped now aborts the apply.
-            if (live.GroupId != null && Ids.SafeValue(live.GroupId) > 0) throw new InvalidOperationException(Lip("Grup içindeki eleman önizlemeden sonra gruplandırılmış. Yeniden önizleyin.", "Element was grouped after preview. Re-run preview."));
+            if (live.GroupId != null && Ids.SafeValue(live.GroupId) > 0) throw new InvalidOperationException(Localize("Grup içindeki eleman önizlemeden sonra gruplandırılmış. Yeniden önizleyin.", "Element was grouped after preview. Re-run preview."));
             // Any name edited in the model since the preview aborts the whole apply before
             // anything is written.
-            if (Name(live, row.Kind) != row.Before) throw new InvalidOperationException(Lip("Bir ad önizlemeden sonra değişti. Yeniden önizleyin.", "A name changed since preview. Re-run preview."));
+            if (Name(live, row.Kind) != row.Before) throw new InvalidOperationException(Localize("Bir ad önizlemeden sonra değişti. Yeniden önizleyin.", "A name changed since preview. Re-run preview."));
             if (live is TextNote note)
             {
                 using var formatted = note.GetFormattedText();
                 if (!_notes.TryGetValue(row.Id, out FormattedNoteSnapshot? snapshot) || !snapshot.Equals(CapitalizerService.FormattedSnapshot(formatted)))
-                    throw new InvalidOperationException(Lip("Metin biçimlendirmesi önizlemeden sonra değişti. Yeniden önizleyin.", "Text formatting changed since preview. Re-run preview."));
+                    throw new InvalidOperationException(Localize("Metin biçimlendirmesi önizlemeden sonra değişti. Yeniden önizleyin.", "Text formatting changed since preview. Re-run preview."));
             }
         }
         using (var candidates = new FilteredElementCollector(ctx.Doc))
@@ -524,7 +524,7 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
         }
         // CheckCollisions marks colliding rows as not Ready, and one such row blocks the entire
         // apply.
-        if (selected.Any(r => !r.Ready)) throw new InvalidOperationException(Lip("Ad çakışması oluştu. Yeniden önizleyin.", "A naming collision occurred. Re-run preview."));
+        if (selected.Any(r => !r.Ready)) throw new InvalidOperationException(Localize("Ad çakışması oluştu. Yeniden önizleyin.", "A naming collision occurred. Re-run preview."));
 
         // Apply all detail and project-object changes atomically. If any item fails,
         // Revit rolls back the complete grouped transaction.
@@ -546,7 +546,7 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
                         // Notes fill 15 to 90 percent in proportion to all work. For example, with
                         // 4 notes and 6 names, note 2 reports 15 + round(75 × 2 / 10) = 30.
                         ctx.ReportProgress(15 + (int)Math.Round(75.0 * current / totalWork), 100,
-                            Lip($"Metin notu güncelleniyor ({current}/{notes.Count})...", $"Updating TextNote ({current}/{notes.Count})..."));
+                            Localize($"Metin notu güncelleniyor ({current}/{notes.Count})...", $"Updating TextNote ({current}/{notes.Count})..."));
                         // Every 25 notes the UI is pumped and cancellation and the active document
                         // are checked.
                         if (current % 25 == 0) Checkpoint();
@@ -554,8 +554,8 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
                     options.FindReplace, options.Trim);
                 // A cancelled or failed note update throws inside the group, which rolls back the
                 // whole group.
-                if (result.Cancelled) throw new OperationCanceledException(Lip("İşlem kullanıcı tarafından iptal edildi.", "Operation cancelled by user."));
-                if (!result.Success) throw new InvalidOperationException(Lip("Metin notları güncellenemedi.", "Failed to update TextNotes."));
+                if (result.Cancelled) throw new OperationCanceledException(Localize("İşlem kullanıcı tarafından iptal edildi.", "Operation cancelled by user."));
+                if (!result.Success) throw new InvalidOperationException(Localize("Metin notları güncellenemedi.", "Failed to update TextNotes."));
             }
 
             if (names.Count > 0)
@@ -570,17 +570,17 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
                         // to keep UI traffic low.
                         if (index == 1 || index % 10 == 0 || index == names.Count)
                             ctx.ReportProgress(15 + (int)Math.Round(75.0 * (notes.Count + index) / totalWork), 100,
-                                Lip($"Ad güncelleniyor ({index}/{names.Count})...", $"Updating name ({index}/{names.Count})..."));
+                                Localize($"Ad güncelleniyor ({index}/{names.Count})...", $"Updating name ({index}/{names.Count})..."));
                         Checkpoint();
                         Element live = Live(ctx.Doc, row, isEn);
                         // The name is checked again inside the transaction, in case it changed
                         // after validation.
-                        if (Name(live, row.Kind) != row.Before) throw new InvalidOperationException(Lip("Ad işlem sırasında değişti.", "Name changed during transaction."));
+                        if (Name(live, row.Kind) != row.Before) throw new InvalidOperationException(Localize("Ad işlem sırasında değişti.", "Name changed during transaction."));
                         if (row.Kind is "rooms" or "spaces" or "areas")
                         {
                             // Spatial names live on an instance parameter (2D Room/Area or MEP Space); Element.Name is ordinarily read-only.
                             Parameter? nameParam = NameParameter(live);
-                            if (nameParam == null || nameParam.IsReadOnly || !nameParam.Set(row.After)) throw new InvalidOperationException(Lip("Ad parametresi yazılamadı: ", "Could not write Name parameter: ") + row.Before);
+                            if (nameParam == null || nameParam.IsReadOnly || !nameParam.Set(row.After)) throw new InvalidOperationException(Localize("Ad parametresi yazılamadı: ", "Could not write Name parameter: ") + row.Before);
                         }
                         else live.Name = row.After;
                     }
@@ -593,7 +593,7 @@ public sealed class CapitalizerProjectStudio : IStudioToolHandler
             // throws, so the group is rolled back instead of committed.
             foreach (var row in selected)
             {
-                if (Name(Live(ctx.Doc, row, isEn), row.Kind) != row.After) throw new InvalidOperationException(Lip("Bir ad istenen değeri korumadı; işlem geri alındı.", "A name did not retain its target value; transaction rolled back."));
+                if (Name(Live(ctx.Doc, row, isEn), row.Kind) != row.After) throw new InvalidOperationException(Localize("Bir ad istenen değeri korumadı; işlem geri alındı.", "A name did not retain its target value; transaction rolled back."));
             }
             return selected.Count;
         });

@@ -75,7 +75,7 @@ public static class EnterpriseStudioHtml
         // Panel dili: "en" seçiliyse statik ve alt-araç etiketleri İngilizce; "tr" varsayılandır.
         var isEn = string.Equals((activeLang ?? "").Trim(), "en", StringComparison.OrdinalIgnoreCase);
         // The label picker is passed to the section builders as T.
-        string knt(string tr, string en) => isEn ? en : tr;
+        string Localize(string tr, string en) => isEn ? en : tr;
         // Later health_score lookups read from this map, so a null argument acts as an empty map.
         health ??= new Dictionary<string, object?>();
         // When synthesis has no catalog_summary, the built-in catalog summary is used. Its engine
@@ -191,14 +191,14 @@ public static class EnterpriseStudioHtml
             // These names select the .score.pass, .warn, .fail and .pending rules in the
             // stylesheet.
             var scoreClass = !isExecuted ? "pending" : (score >= 85.0 ? "pass" : (score >= 65.0 ? "warn" : "fail"));
-            var scoreLabel = !isExecuted ? knt("Beklemede", "Pending") : $"{score.ToString("0.0", CultureInfo.InvariantCulture)}/100";
-            var remBadge = remKind == "MODEL_FIX" ? $@"<span class=""tag tag-fix"">{H(knt("Model Düzeltmesi", "Model Fix"))}</span>" : (remKind == "AUDIT_STAMP" ? $@"<span class=""tag tag-stamp"">{H(knt("Yorum Damgası", "Audit Stamp"))}</span>" : $@"<span class=""tag tag-audit"">{H(knt("Salt Denetim", "Audit Only"))}</span>");
+            var scoreLabel = !isExecuted ? Localize("Beklemede", "Pending") : $"{score.ToString("0.0", CultureInfo.InvariantCulture)}/100";
+            var remBadge = remKind == "MODEL_FIX" ? $@"<span class=""tag tag-fix"">{H(Localize("Model Düzeltmesi", "Model Fix"))}</span>" : (remKind == "AUDIT_STAMP" ? $@"<span class=""tag tag-stamp"">{H(Localize("Yorum Damgası", "Audit Stamp"))}</span>" : $@"<span class=""tag tag-audit"">{H(Localize("Salt Denetim", "Audit Only"))}</span>");
             // The button sits in the title cell, not the actions cell, so it stops propagation
             // itself; otherwise opening the tool would also select the row.
             var dedStr = dedTool.HasValue ? string.Format(CultureInfo.InvariantCulture, " <button type=\"button\" class=\"tag tag-tool\" onclick=\"event.stopPropagation();triggerRevitAction('open_dedicated_tool','','{0}')\">{1}</button>", H(dedTool.Value.Target), H(isEn ? dedTool.Value.TitleEn : dedTool.Value.TitleTr)) : "";
-            var heavyFlag = EnterpriseSuiteCatalog.IsHeavySheetViewportEngine(engineId) ? " <span class=\"tag tag-heavy\">" + H(knt("Pafta/VP (Opsiyonel)", "Sheet/VP (Optional)")) + "</span>" : "";
+            var heavyFlag = EnterpriseSuiteCatalog.IsHeavySheetViewportEngine(engineId) ? " <span class=\"tag tag-heavy\">" + H(Localize("Pafta/VP (Opsiyonel)", "Sheet/VP (Optional)")) + "</span>" : "";
             var idsCsv = string.Join(",", eids.Take(15));
-            var firstIds = eids.Count > 0 ? string.Join(", ", eids.Take(4).Select(v => "#" + v)) : knt("Temiz", "Clean");
+            var firstIds = eids.Count > 0 ? string.Join(", ", eids.Take(4).Select(v => "#" + v)) : Localize("Temiz", "Clean");
 
             // The checkbox cell and the actions cell stop click propagation, so ticking a box or
             // pressing a button does not also run the row's selectEngineRow. data-suite,
@@ -209,8 +209,8 @@ public static class EnterpriseStudioHtml
             // id list as ids and the engine id as extra.
             tableRows.Add(string.Format(CultureInfo.InvariantCulture, @"<tr id=""eng-row-{0}"" class=""engine-row"" data-index=""{0}"" data-suite=""{1}"" data-domain=""{2}"" data-rem=""{3}"" data-rem-kind=""{4}"" data-executed=""{5}"" data-score=""{6:0.0}"" data-count=""{7}"" style=""cursor:pointer;"" onclick=""selectEngineRow({0})""><td style=""text-align:center;"" onclick=""event.stopPropagation();""><input type=""checkbox"" class=""eng-chk"" data-index=""{0}"" onchange=""updateCheckedBadge()"" /></td><td><span class=""badge {8}"">{9}</span></td><td><strong>{10}</strong><br/><span class=""ent-muted"" style=""font-size:11px;"">{11} &bull; <code>{12}</code></span><div style=""margin-top:4px;display:flex;gap:4px;flex-wrap:wrap;"">{13}{14}</div></td><td><span class=""score {8}"">{9}</span></td><td><strong>{7}</strong><br/><span class=""ent-muted"" style=""font-size:10.5px;"">{15}</span></td><td style=""white-space:nowrap;"" onclick=""event.stopPropagation();""><button type=""button"" class=""act-btn primary"" style=""padding:4px 8px;margin-right:4px;"" onclick=""selectEngineRow({0});triggerRevitAction('run_engine','{16}','{12}')"">{17}</button>{18}{19}</td></tr>",
                 engIndex, H(suiteId), H(domain), supportsRem ? "1" : "0", H(remKind), isExecuted ? "1" : "0", score, eids.Count, scoreClass, H(scoreLabel),
-                H(Default(row, "title_tr", engineId)), H(suiteTitle), H(engineId), remBadge + heavyFlag, dedStr, H(firstIds), H(idsCsv), H(knt("Çalıştır", "Run")),
-                eids.Count > 0 ? string.Format(CultureInfo.InvariantCulture, $@"<button type=""button"" class=""act-btn"" style=""padding:4px 8px;margin-right:4px;"" onclick=""selectEngineRow({{0}});triggerRevitAction('focus','{{1}}','{{2}}')"">{H(knt("Odakla", "Focus"))}</button>", engIndex, H(idsCsv), H(engineId)) : "",
+                H(Default(row, "title_tr", engineId)), H(suiteTitle), H(engineId), remBadge + heavyFlag, dedStr, H(firstIds), H(idsCsv), H(Localize("Çalıştır", "Run")),
+                eids.Count > 0 ? string.Format(CultureInfo.InvariantCulture, $@"<button type=""button"" class=""act-btn"" style=""padding:4px 8px;margin-right:4px;"" onclick=""selectEngineRow({{0}});triggerRevitAction('focus','{{1}}','{{2}}')"">{H(Localize("Odakla", "Focus"))}</button>", engIndex, H(idsCsv), H(engineId)) : "",
                 supportsRem ? string.Format(CultureInfo.InvariantCulture, "<button type=\"button\" class=\"act-btn rem-btn\" style=\"padding:4px 8px;\" onclick=\"selectEngineRow({0});triggerRevitAction('dryrun_engine','{1}','{2}')\">Dry-Run</button>", engIndex, H(idsCsv), H(engineId)) : ""));
         }
 
@@ -280,7 +280,7 @@ public static class EnterpriseStudioHtml
         // prm-live-op-banner element. Each dark-theme rule lists both html.prm-dark and
         // html[data-theme="dark"] and uses !important to win over the light rules.
         sb.Append("<!DOCTYPE html><html lang=\"").Append(isEn ? "en" : "tr").Append("\"><head><meta charset=\"utf-8\"><title>")
-          .Append(H(modelTitle)).Append(" — ").Append(H(knt("Enterprise BIM Auditor Studio", "Enterprise BIM Auditor Studio"))).Append("</title>")
+          .Append(H(modelTitle)).Append(" — ").Append(H(Localize("Enterprise BIM Auditor Studio", "Enterprise BIM Auditor Studio"))).Append("</title>")
           .Append(BrandAssetsHtml.RenderVeltavexFaviconLinkHtml())
           .Append("<style>")
           .Append(@"
@@ -785,13 +785,13 @@ public static class EnterpriseStudioHtml
         // Sections are written in this order, which is also their order on the page. Each
         // section's initial display comes from activeSection, and the script applies setSection
         // again at start-up.
-        AppendHero(sb, modelTitle, banner, overallScore, hasScores, ringText, executedCount, knt);
-        AppendControlStrip(sb, banner, knt);
-        AppendSuiteAndSectionBars(sb, normSuite, activeSection, isEn, knt);
-        AppendHubSection(sb, activeSection, suiteSummaries, executedCount, overallScore, hasScores, modelFixExecuted, auditStampsExecuted, flaggedCount, historyEntries, isEn, knt);
-        AppendEnginesSection(sb, activeSection, domains, tableRows, isEn, knt);
-        AppendHotspotsSection(sb, activeSection, synthesis, knt);
-        AppendQueueSection(sb, activeSection, synthesis, idMap, knt);
+        AppendHero(sb, modelTitle, banner, overallScore, hasScores, ringText, executedCount, Localize);
+        AppendControlStrip(sb, banner, Localize);
+        AppendSuiteAndSectionBars(sb, normSuite, activeSection, isEn, Localize);
+        AppendHubSection(sb, activeSection, suiteSummaries, executedCount, overallScore, hasScores, modelFixExecuted, auditStampsExecuted, flaggedCount, historyEntries, isEn, Localize);
+        AppendEnginesSection(sb, activeSection, domains, tableRows, isEn, Localize);
+        AppendHotspotsSection(sb, activeSection, synthesis, Localize);
+        AppendQueueSection(sb, activeSection, synthesis, idMap, Localize);
 
         // The scripts come after all markup, so the start-up code at the end of the second block
         // can find elements by id as it runs. The toast sits outside ent-wrap and uses fixed

@@ -46,7 +46,7 @@ public static partial class ModelHealthRules
         // other language renders Turkish.
         var isEn = string.Equals((activeLang ?? "").Trim(), "en", StringComparison.OrdinalIgnoreCase);
         // The Turkish text is always the first argument and the English text the second.
-        string gmp(string trText, string enText) => isEn ? enText : trText;
+        string Localize(string trText, string enText) => isEn ? enText : trText;
 
         // Precomputed intelligence wins. Otherwise the raw records are analysed with by_signature
         // grouping.
@@ -73,7 +73,7 @@ public static partial class ModelHealthRules
         // decimal point into a comma. Score 82.46 with grade B renders as "82.5/100 (B)". In
         // standby the score text is replaced entirely.
         var scoreDisp = isStandby
-            ? gmp("Beklemede", "Standby")
+            ? Localize("Beklemede", "Standby")
             : string.Format(CultureInfo.InvariantCulture, "{0:0.0}/100 ({1})", weightedHealthScore, letterGrade);
 
         var groupingPayload = new Dictionary<string, object>();
@@ -307,7 +307,7 @@ public static partial class ModelHealthRules
 
         var sb = new StringBuilder();
         // The html lang attribute follows the same English/Turkish switch as the text.
-        sb.Append("<!DOCTYPE html><html lang=\"").Append(isEn ? "en" : "tr").Append("\"><head><meta charset=\"utf-8\"><title>").Append(WH(modelTitle)).Append(" — ").Append(WH(gmp("BIM Uyarı Zekası ve Model Sağlığı Stüdyosu", "BIM Warning Intelligence & Model Health Studio"))).Append("</title>");
+        sb.Append("<!DOCTYPE html><html lang=\"").Append(isEn ? "en" : "tr").Append("\"><head><meta charset=\"utf-8\"><title>").Append(WH(modelTitle)).Append(" — ").Append(WH(Localize("BIM Uyarı Zekası ve Model Sağlığı Stüdyosu", "BIM Warning Intelligence & Model Health Studio"))).Append("</title>");
         sb.Append(BrandAssetsHtml.RenderVeltavexFaviconLinkHtml());
         // The CSS is a verbatim string, so data-theme=""dark"" reaches the page as
         // data-theme="dark". --mh-sticky-top is only a 116px starting value that syncMhStickyTop
@@ -912,9 +912,9 @@ public static partial class ModelHealthRules
 
         // The order of these appends is the on-page order: hero, control strip, KPI strip, then
         // the standby card. The standby card therefore sits directly under the KPIs.
-        AppendHeroSection(sb, modelTitle, lastActionBannerTr, weightedHealthScore, scoreDisp, geoTruncated, geoSampled, totalRaw, gmp, isStandby);
-        AppendControlStrip(sb, lastActionBannerTr, runScanWarn, runScanHyg, runScanPre, runScanSheet, isStandby, gmp);
-        AppendKpiStrip(sb, kpis, summary, totalRaw, warningHealthScore, warningGrade, scoreDisp, gmp, isStandby);
+        AppendHeroSection(sb, modelTitle, lastActionBannerTr, weightedHealthScore, scoreDisp, geoTruncated, geoSampled, totalRaw, Localize, isStandby);
+        AppendControlStrip(sb, lastActionBannerTr, runScanWarn, runScanHyg, runScanPre, runScanSheet, isStandby, Localize);
+        AppendKpiStrip(sb, kpis, summary, totalRaw, warningHealthScore, warningGrade, scoreDisp, Localize, isStandby);
 
         if (isStandby)
         {
@@ -922,19 +922,19 @@ public static partial class ModelHealthRules
             // primary action sends.
             sb.AppendFormat(CultureInfo.InvariantCulture, "<section id=\"mhStandbyPanel\" class=\"mh-standby-card\"><div><div class=\"mh-standby-title\">{0} <span>{1}</span></div><div class=\"mh-standby-sub\">{2}</div></div><button type=\"button\" class=\"action-btn primary\" style=\"flex:none;padding:8px 16px;\" onclick=\"triggerRevitAction('refresh','','')\">{3}</button></section>\n",
                 StudioSvgIcons.Icon("bolt", "currentColor", 15),
-                WH(gmp("Hızlı Açılış — İsteğe Bağlı Model Tarama Modu", "Fast Open — On-Demand Model Audit Mode")),
-                WH(gmp("Açılış süresini kısaltmak için uyarı, 8 eksenli hijyen ve pafta/viewport motorları başlangıçta çalıştırılmadı. Yukarıdaki motorları seçip taramayı başlatabilirsiniz.", "Warning, 8-axis hygiene, and sheet/viewport engines are paused on open for instant startup. Choose engines above and start scanning.")),
-                WH(gmp("Model Taramasını Başlat", "Start Model Scan")));
+                WH(Localize("Hızlı Açılış — İsteğe Bağlı Model Tarama Modu", "Fast Open — On-Demand Model Audit Mode")),
+                WH(Localize("Açılış süresini kısaltmak için uyarı, 8 eksenli hijyen ve pafta/viewport motorları başlangıçta çalıştırılmadı. Yukarıdaki motorları seçip taramayı başlatabilirsiniz.", "Warning, 8-axis hygiene, and sheet/viewport engines are paused on open for instant startup. Choose engines above and start scanning.")),
+                WH(Localize("Model Taramasını Başlat", "Start Model Scan")));
         }
 
         // The script looks up fixed element ids such as sec-groups, searchInput, groupTableBody,
         // previewGrid and inspectorBody. It returns quietly when one is absent, so renaming an id
         // in the markup disables that feature without an error.
-        AppendWorkspaceTabs(sb, uiSection, gmp);
-        AppendGroupsWorkspace(sb, uiSection, uiGroupMode, clientDomainSet, domainLabelById, clientOwnerSet, gmp);
-        AppendHealthWorkspace(sb, uiSection, healthScorecard, warningHealthScore, summary, preflightSummary, preflightProfile, snapshotDiff, dryRunReport, historyEntries, isEn, gmp);
-        AppendCascadeWorkspace(sb, uiSection, intel, gmp);
-        AppendGalleryWorkspace(sb, uiSection, previews, gmp);
+        AppendWorkspaceTabs(sb, uiSection, Localize);
+        AppendGroupsWorkspace(sb, uiSection, uiGroupMode, clientDomainSet, domainLabelById, clientOwnerSet, Localize);
+        AppendHealthWorkspace(sb, uiSection, healthScorecard, warningHealthScore, summary, preflightSummary, preflightProfile, snapshotDiff, dryRunReport, historyEntries, isEn, Localize);
+        AppendCascadeWorkspace(sb, uiSection, intel, Localize);
+        AppendGalleryWorkspace(sb, uiSection, previews, Localize);
 
         // This closes mh-wrap and adds the toast container that showToast writes into, before any
         // script runs.

@@ -96,7 +96,7 @@ public sealed class WallAreaStudio : IStudioToolHandler
     {
         var uiLang = ThemeShell.GetUiLanguage("tr");
         var isEn = string.Equals(uiLang, "en", StringComparison.OrdinalIgnoreCase);
-        var dsu = (string tr, string en) => isEn ? en : tr;
+        var localize = (string tr, string en) => isEn ? en : tr;
         var savedUnit = WallAreaMath.NormalizeDisplayUnit(GetString(_uiState, "display_unit", "auto"));
 
         var doc = ctx?.Doc;
@@ -104,7 +104,7 @@ public sealed class WallAreaStudio : IStudioToolHandler
         // Without a document, an empty report is rendered with the same millimetre defaults that
         // GetDouble uses: 390, 190, 200, 10 and 20.
         if (doc == null)
-            return WallAreaService.RenderWallAreaHtmlReport(null, new List<WallAreaMath.WallMeasurementResult>(), dsu("Tüm Model Duvarları", "All Walls in Model"), 0, null, string.Empty, string.Empty, false,
+            return WallAreaService.RenderWallAreaHtmlReport(null, new List<WallAreaMath.WallMeasurementResult>(), localize("Tüm Model Duvarları", "All Walls in Model"), 0, null, string.Empty, string.Empty, false,
                 390, 190, 200, 10, 20, uiLang, _uiState, _lastDryRunPlan, savedUnit);
 
         var selectedWalls = uidoc != null ? WallAreaService.CollectWalls(doc, uidoc, "selected") : new List<Autodesk.Revit.DB.Element>();
@@ -112,11 +112,11 @@ public sealed class WallAreaStudio : IStudioToolHandler
         // The page's scope control shows the scope its table is measured with.
         _uiState["scope"] = scopeKey;
 
-        ctx!.ReportProgress(15, 100, dsu("Kapsamdaki duvarlar toplanıyor...", "Collecting walls in scope..."));
+        ctx!.ReportProgress(15, 100, localize("Kapsamdaki duvarlar toplanıyor...", "Collecting walls in scope..."));
         var walls = selectedWalls.Count > 0 ? selectedWalls : WallAreaService.CollectWalls(doc, uidoc, "all");
         var scopeLabel = scopeKey == "selected"
             ? (isEn ? $"Selected Walls ({walls.Count})" : $"Seçili Duvarlar ({walls.Count})")
-            : dsu("Tüm Model Duvarları", "All Walls in Model");
+            : localize("Tüm Model Duvarları", "All Walls in Model");
 
         ctx.ReportProgress(20, 100, isEn ? $"Calculating wall areas and openings ({walls.Count} walls)..." : $"Duvar alan ve boşluk ölçümleri hesaplanıyor ({walls.Count} duvar)...");
         List<WallAreaMath.WallMeasurementResult> measurements;
@@ -135,13 +135,13 @@ public sealed class WallAreaStudio : IStudioToolHandler
             // On cancel, an empty report is rendered and the scope label carries the cancel
             // message.
             measurements = new List<WallAreaMath.WallMeasurementResult>();
-            scopeLabel = dsu("İşlem kullanıcı tarafından iptal edildi", "Operation cancelled by user");
+            scopeLabel = localize("İşlem kullanıcı tarafından iptal edildi", "Operation cancelled by user");
         }
         // Walls that produced no measurement are counted as skipped. The clamp keeps the count
         // from going below zero.
         var skipped = Math.Max(0, walls.Count - measurements.Count);
 
-        ctx.ReportProgress(85, 100, dsu("Ortak alan parametreleri hazırlanıyor...", "Preparing common area parameters..."));
+        ctx.ReportProgress(85, 100, localize("Ortak alan parametreleri hazırlanıyor...", "Preparing common area parameters..."));
         var choices = WallAreaService.AreaParameterChoices(walls);
         var preferred = PickPreferredChoice(choices);
 
@@ -153,12 +153,12 @@ public sealed class WallAreaStudio : IStudioToolHandler
     {
         var uiLang = ThemeShell.GetUiLanguage("tr");
         var isEn = string.Equals(uiLang, "en", StringComparison.OrdinalIgnoreCase);
-        var dsu = (string tr, string en) => isEn ? en : tr;
+        var localize = (string tr, string en) => isEn ? en : tr;
 
         var doc = ctx?.Doc;
         var uidoc = ctx?.UiDoc;
         if (doc == null)
-            return Veltavex.Shared.Core.Json.Dumps(new Dictionary<string, object?> { ["ok"] = false, ["message"] = dsu("Aktif Revit dokümanı bulunamadı.", "No active Revit document found.") });
+            return Veltavex.Shared.Core.Json.Dumps(new Dictionary<string, object?> { ["ok"] = false, ["message"] = localize("Aktif Revit dokümanı bulunamadı.", "No active Revit document found.") });
         // The document is validated only after the null check, because the null case returns its
         // own message.
         ctx!.ValidateActiveDocument();
@@ -168,11 +168,11 @@ public sealed class WallAreaStudio : IStudioToolHandler
         UpdateUiState(payload);
         try
         {
-            return ExecuteStudioActionCore(ctx, doc, uidoc, subAction, payload, Cancelled, uiLang, isEn, dsu);
+            return ExecuteStudioActionCore(ctx, doc, uidoc, subAction, payload, Cancelled, uiLang, isEn, localize);
         }
         catch (OperationCanceledException)
         {
-            var cancelMessage = dsu("İşlem kullanıcı tarafından iptal edildi; modelde değişiklik yapılmadı.", "Operation cancelled by user; no model changes were retained.");
+            var cancelMessage = localize("İşlem kullanıcı tarafından iptal edildi; modelde değişiklik yapılmadı.", "Operation cancelled by user; no model changes were retained.");
             return Veltavex.Shared.Core.Json.Dumps(new Dictionary<string, object?>
             {
                 ["handled"] = true,
