@@ -259,7 +259,7 @@ namespace Veltavex.Tools.RoomMaterialCollector
                 });
             }
 
-            Func<string, bool, bool> fay = (key, fallback) =>
+            Func<string, bool, bool> readFlag = (key, fallback) =>
             {
                 object v;
                 // Missing keys, nulls and blank text all take the fallback. This is why every
@@ -282,14 +282,14 @@ namespace Veltavex.Tools.RoomMaterialCollector
             }
 
             var levelIds = ExtractMultiValues(payload, "levels");
-            bool incArea = fay("area", true);
-            bool incVol = fay("vol", true);
-            bool incElem = fay("elem", true);
-            bool incMat = fay("mat", true);
-            bool incOpenings = fay("deduct_openings", true);
-            bool incBreakdown = fay("breakdown", true);
-            bool incFinishSchedule = fay("finish_schedule", true);
-            bool incSkirting = fay("skirting", true);
+            bool incArea = readFlag("area", true);
+            bool incVol = readFlag("vol", true);
+            bool incElem = readFlag("elem", true);
+            bool incMat = readFlag("mat", true);
+            bool incOpenings = readFlag("deduct_openings", true);
+            bool incBreakdown = readFlag("breakdown", true);
+            bool incFinishSchedule = readFlag("finish_schedule", true);
+            bool incSkirting = readFlag("skirting", true);
             double skirtingMm = SafeParsePositiveDouble(GetPayloadString(payload, "skirting_height_mm", "100"), 100.0);
             string targetParam = GetPayloadString(payload, "target_param", "Comments");
 
@@ -547,7 +547,7 @@ namespace Veltavex.Tools.RoomMaterialCollector
                 string defaultFileName = "room_materials_report." + extension;
 
                 string pathRaw = GetPayloadString(payload, "export_path", string.Empty);
-                bool chooseFile = fay("choose_file", false);
+                bool chooseFile = readFlag("choose_file", false);
                 string destPath;
                 if (!string.IsNullOrWhiteSpace(pathRaw))
                 {
