@@ -653,8 +653,8 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
         private string MatchingData(RoomSyncData source, RoomSyncData target) =>
             Json.Dumps(new object?[]
             {
-                bub(source),
-                bub(target),
+                RoomMatchingInputs(source),
+                RoomMatchingInputs(target),
                 CurrentMatchStateSignature(),
                 _useNamePattern ? target.RoomName : null
             });
@@ -1217,7 +1217,7 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
         /// Per-room matching inputs used in the snapshot. Disabled filters contribute null, so
         /// changes to fields that are not used do not invalidate a review.
         /// </summary>
-        private object?[] bub(RoomSyncData room) => new object?[]
+        private object?[] RoomMatchingInputs(RoomSyncData room) => new object?[]
         {
             room.UniqueId,
             room.Context.PhaseUid,
