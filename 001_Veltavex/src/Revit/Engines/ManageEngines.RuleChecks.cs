@@ -11,7 +11,7 @@ public static partial class ManageEngines
     {
         internal double WallLengthMeters(Autodesk.Revit.DB.Wall w)
         {
-            return ManageEngines.GetParamDouble((Element) w, Autodesk.Revit.DB.BuiltInParameter.CURVE_ELEM_LENGTH) * ManageEngines.FeetToMeters;
+            return ManageEngines.GetParamDouble(w, Autodesk.Revit.DB.BuiltInParameter.CURVE_ELEM_LENGTH) * ManageEngines.FeetToMeters;
         }
 
         /// <summary>
@@ -32,7 +32,7 @@ public static partial class ManageEngines
         /// </summary>
         internal bool HasScaleElement(View v)
         {
-            Parameter parameter = ((Element) v).get_Parameter(Autodesk.Revit.DB.BuiltInParameter.VIEW_SCALE);
+            Parameter parameter = v.get_Parameter(Autodesk.Revit.DB.BuiltInParameter.VIEW_SCALE);
             return parameter != null && parameter.AsInteger() > 0;
         }
 
@@ -146,7 +146,7 @@ public static partial class ManageEngines
 
         internal bool HasNoCategory(FamilyInstance fi)
         {
-            Category category = ((Element) fi).Category;
+            Category category = fi.Category;
             return category == null || string.IsNullOrWhiteSpace(category.Name);
         }
 
@@ -347,7 +347,7 @@ public static partial class ManageEngines
         /// </summary>
         internal bool IsNotPlaced(View v)
         {
-            return !this.placedViewIds.Contains(ManageEngines.GetIdValue(((Element) v).Id));
+            return !this.placedViewIds.Contains(ManageEngines.GetIdValue(v.Id));
         }
     }
 
@@ -417,17 +417,17 @@ public static partial class ManageEngines
 
         internal bool IsLevelUnused(Level l)
         {
-            return !this.levelIdsWithElements.Contains(ManageEngines.GetIdValue(((Element) l).Id));
+            return !this.levelIdsWithElements.Contains(ManageEngines.GetIdValue(l.Id));
         }
 
         internal bool IsViewNotPlaced(View v)
         {
-            return !this.placedIds.Contains(ManageEngines.GetIdValue(((Element) v).Id));
+            return !this.placedIds.Contains(ManageEngines.GetIdValue(v.Id));
         }
 
         internal bool IsSymbolUnused(FamilySymbol fs)
         {
-            return !this.usedSymbolIds.Contains(ManageEngines.GetIdValue(((Element) fs).Id));
+            return !this.usedSymbolIds.Contains(ManageEngines.GetIdValue(fs.Id));
         }
 
         internal bool MatchesWave(ToolResultRow r)
