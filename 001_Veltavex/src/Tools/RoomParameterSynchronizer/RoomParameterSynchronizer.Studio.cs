@@ -306,9 +306,9 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
             var roomTypes = vm.RoomTypes.Count > 0 ? vm.RoomTypes.ToList() : new List<string> { "All Types" };
             // A room is identified by its element-id text, or by its UniqueId when it has no
             // element. The option values use the same formula, so selected flags line up.
-            var srcSet = new HashSet<string>(vm.SourceRooms.Select(s => ((Element)s.Room)?.Id != null ? Ids.Text(((Element)s.Room).Id) : s.UniqueId), StringComparer.Ordinal);
+            var srcSet = new HashSet<string>(vm.SourceRooms.Select(s => s.Room?.Id != null ? Ids.Text(s.Room.Id) : s.UniqueId), StringComparer.Ordinal);
             var sourceOptions = vm.Rooms.Select(r => {
-                var id = ((Element)r.Room)?.Id != null ? Ids.Text(((Element)r.Room).Id) : r.UniqueId;
+                var id = r.Room?.Id != null ? Ids.Text(r.Room.Id) : r.UniqueId;
                 var label = $"{r.RoomNumber} — {r.RoomName} ({r.LevelName})".Trim();
                 return (id, label, srcSet.Contains(id));
             }).ToList();
@@ -762,7 +762,7 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
                 // A room matches when the payload holds its element-id text, the same form the
                 // options use, or its UniqueId. Rooms without an element id are offered under
                 // their UniqueId.
-                var newSourceRooms = vm.Rooms.Where(r => srcIdSet.Contains(((Element)r.Room)?.Id != null ? Ids.Text(((Element)r.Room).Id) : r.UniqueId) || srcIdSet.Contains(r.UniqueId)).ToList();
+                var newSourceRooms = vm.Rooms.Where(r => srcIdSet.Contains(r.Room?.Id != null ? Ids.Text(r.Room.Id) : r.UniqueId) || srcIdSet.Contains(r.UniqueId)).ToList();
                 // The comparison is order-sensitive and by reference. Any change in membership or
                 // order rebuilds SourceRooms and re-derives AvailableParameters. An identical
                 // selection skips that work, so parameter choices tied to the old list are not
@@ -835,7 +835,7 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
                     var reqSet = new HashSet<string>(checkedIds, StringComparer.Ordinal);
                     foreach (var r in vm.TargetRooms)
                     {
-                        if (((Element)r.Room)?.Id != null && reqSet.Contains(Ids.Text(((Element)r.Room).Id)))
+                        if (r.Room?.Id != null && reqSet.Contains(Ids.Text(r.Room.Id)))
                             win.TargetRoomsListBox.SelectedItems.Add(r);
                     }
                 }
@@ -885,7 +885,7 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
             {
                 // Rows are keyed by element-id text only. A target without an element id gets an
                 // empty id and cannot be matched by checked ids later.
-                var rid = ((Element)r.Room)?.Id != null ? Ids.Text(((Element)r.Room).Id) : string.Empty;
+                var rid = r.Room?.Id != null ? Ids.Text(r.Room.Id) : string.Empty;
                 var finishVals = new Dictionary<string, string>(StringComparer.Ordinal);
 
                 foreach (var k in RoomParameterSynchronizerRules.FinishParameterKeys)
@@ -905,7 +905,7 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
                     }
                     if (string.IsNullOrEmpty(val) && r.Room != null)
                     {
-                        val = Veltavex.Shared.Revit.Parameters.GetParamString((Element)r.Room, k, "-");
+                        val = Veltavex.Shared.Revit.Parameters.GetParamString(r.Room, k, "-");
                     }
                     finishVals[k] = string.IsNullOrEmpty(val) ? "-" : val;
                 }
@@ -936,12 +936,12 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
 
             var jsRows = BuildTargetRowPayloads(win, en);
 
-            var srcSelIds = vm.SourceRooms.Select(s => ((Element)s.Room)?.Id != null ? Ids.Text(((Element)s.Room).Id) : s.UniqueId).ToList();
+            var srcSelIds = vm.SourceRooms.Select(s => s.Room?.Id != null ? Ids.Text(s.Room.Id) : s.UniqueId).ToList();
 
             var paramChoices = "<input type='checkbox' data-prm-multi='sync_params' value='__NONE__' checked hidden/>" + (vm.AvailableParameters.Count > 0
                 ? string.Join(string.Empty, vm.AvailableParameters.Select(p => "<label class='prm-pill' style='font-size:11px;'><input type='checkbox' data-prm-multi='sync_params' value='" + EscAttr(ParameterToken(p)) + "'" + (vm.SelectedParameters.Any(ch => ch.Key.Equals(p.Key)) ? " checked='checked'" : string.Empty) + "/> " + EscHtml(p.Label) + "</label>"))
                 : "<span>" + EscHtml(en ? "Select source rooms and review matches first; only common writable model parameters are listed." : "Önce kaynak oda seçip eşleşmeleri inceleyin; yalnızca modeldeki ortak yazılabilir parametreler listelenir.") + "</span>");
-            var sourceOptions = string.Join(string.Empty, vm.Rooms.Select(r => "<option value='" + EscAttr(((Element)r.Room)?.Id != null ? Ids.Text(((Element)r.Room).Id) : r.UniqueId) + "'>" + EscHtml(r.RoomNumber + " — " + r.RoomName + " (" + r.LevelName + ")") + "</option>"));
+            var sourceOptions = string.Join(string.Empty, vm.Rooms.Select(r => "<option value='" + EscAttr(r.Room?.Id != null ? Ids.Text(r.Room.Id) : r.UniqueId) + "'>" + EscHtml(r.RoomNumber + " — " + r.RoomName + " (" + r.LevelName + ")") + "</option>"));
             var tiedBadgeText = vm.LastTiedTargetCount > 0 ? (en ? $"Ambiguous (tied score) skipped targets: {vm.LastTiedTargetCount}" : $"Belirsiz (eşit puanlı) atlanan hedef: {vm.LastTiedTargetCount}") : (en ? "No tied ambiguous targets" : "Eşit puanlı belirsiz hedef yok");
 
             var sb = new StringBuilder();
@@ -1145,7 +1145,7 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
             if (requestedIds.Count > 0)
             {
                 var reqSet = new HashSet<string>(requestedIds, StringComparer.Ordinal);
-                targets = vm.TargetRooms.Where(r => ((Element)r.Room)?.Id != null && reqSet.Contains(Ids.Text(((Element)r.Room).Id))).ToList();
+                targets = vm.TargetRooms.Where(r => r.Room?.Id != null && reqSet.Contains(Ids.Text(r.Room.Id))).ToList();
             }
             else
             {
@@ -1248,7 +1248,7 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
                     case "set_source_from_selection":
                         {
                             var picked = new HashSet<string>(uiDoc.Selection.GetElementIds().Select(Ids.Text), StringComparer.Ordinal);
-                            var candidates = vm.Rooms.Where(r => ((Element)r.Room)?.Id != null && picked.Contains(Ids.Text(((Element)r.Room).Id))).ToList();
+                            var candidates = vm.Rooms.Where(r => r.Room?.Id != null && picked.Contains(Ids.Text(r.Room.Id))).ToList();
                             if (candidates.Count == 0) throw new InvalidOperationException(en ? "No valid placed room found in Revit selection. Select source room(s) first." : "Revit'te seçili geçerli bir mahal bulunamadı. Önce kaynak odayı seçin.");
                             vm.SourceRooms.Clear();
                             foreach (var r in candidates) vm.SourceRooms.Add(r);
@@ -1271,7 +1271,7 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
                             {
                                 // Source rooms and existing targets are excluded, so a room can
                                 // never become its own target and no target is listed twice.
-                                if (((Element)r.Room)?.Id != null && picked.Contains(Ids.Text(((Element)r.Room).Id)) && !vm.SourceRooms.Contains(r) && !vm.TargetRooms.Contains(r))
+                                if (r.Room?.Id != null && picked.Contains(Ids.Text(r.Room.Id)) && !vm.SourceRooms.Contains(r) && !vm.TargetRooms.Contains(r))
                                 {
                                     vm.TargetRooms.Add(r);
                                     added++;
@@ -1363,7 +1363,7 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
                             if (requestedIds.Count > 0)
                             {
                                 var reqSet = new HashSet<string>(requestedIds, StringComparer.Ordinal);
-                                focusTargets = vm.TargetRooms.Where(r => ((Element)r.Room)?.Id != null && reqSet.Contains(Ids.Text(((Element)r.Room).Id))).ToList();
+                                focusTargets = vm.TargetRooms.Where(r => r.Room?.Id != null && reqSet.Contains(Ids.Text(r.Room.Id))).ToList();
                             }
                             else if (vm.TargetRooms.Count > 0)
                             {
@@ -1420,7 +1420,7 @@ namespace Veltavex.Tools.RoomParameterSynchronizer
                         if (vm.SelectedParameters.Count == 0) throw new InvalidOperationException(en ? "No parameters selected to synchronize. Model unchanged." : "Senkronize edilecek parametre seçilmedi. Model değiştirilmedi.");
                         if (vm.TargetRooms.Count == 0) throw new InvalidOperationException(en ? "Review matches first. Model unchanged." : "Önce eşleşmeleri inceleyin. Model değiştirilmedi.");
                         var reviewed = win.WebViewSelectedTargetIds ?? new List<string>();
-                        var reviewedSet = new HashSet<string>(vm.TargetRooms.Where(r => ((Element)r.Room)?.Id != null).Select(r => Ids.Text(((Element)r.Room).Id)), StringComparer.Ordinal);
+                        var reviewedSet = new HashSet<string>(vm.TargetRooms.Where(r => r.Room?.Id != null).Select(r => Ids.Text(r.Room.Id)), StringComparer.Ordinal);
                         // Every row id checked in the page must belong to the current TargetRooms.
                         // One stale id rejects the run before anything is written. An empty
                         // checked list passes this check.

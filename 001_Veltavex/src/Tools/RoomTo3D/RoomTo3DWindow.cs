@@ -1701,7 +1701,7 @@ namespace Veltavex.Tools.RoomTo3D
                     // during preparation. If the room changed between preparation and family
                     // creation, the run stops, so a family never reflects stale room data.
                     if (RoomShapeIdentity.SourceFingerprint(request) !=
-                        identity.Planned[(((Element)request.Room).UniqueId, request.Prefix)])
+                        identity.Planned[(request.Room.UniqueId, request.Prefix)])
                         throw new ArgumentException("Room shape source changed after preparation; refresh before loading a family.");
                     if (plan == "existing" && !overwriteConfirmedAll)
                     {
@@ -1852,7 +1852,7 @@ namespace Veltavex.Tools.RoomTo3D
                             // transaction, because the room can still change after its family was
                             // loaded.
                             if (RoomShapeIdentity.SourceFingerprint(placementData.ShapeRequest) !=
-                                identity.Planned[(((Element)placementData.ShapeRequest.Room).UniqueId, placementData.ShapeRequest.Prefix)])
+                                identity.Planned[(placementData.ShapeRequest.Room.UniqueId, placementData.ShapeRequest.Prefix)])
                                 throw new ArgumentException("Room shape source changed before placement; the operation must be retried.");
                             var familySymbol = placementData.Symbol;
                             var location = placementData.Location;
