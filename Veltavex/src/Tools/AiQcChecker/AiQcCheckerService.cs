@@ -853,8 +853,9 @@ namespace Veltavex.Tools.AiQcChecker
             var data = new Dictionary<string, object>(StringComparer.Ordinal);
             if (File.Exists(configPath))
             {
-                // An unreadable config is left untouched and the registration is aborted.
-                try { data = Json.DeserializeDictionary(File.ReadAllText(configPath, Encoding.UTF8)) ?? new Dictionary<string, object>(StringComparer.Ordinal); }
+                // An unreadable config is left untouched and the registration is aborted; an empty
+                // one holds nothing to keep and is written afresh.
+                try { string text = File.ReadAllText(configPath, Encoding.UTF8); if (text.Trim().Length > 0) data = Json.DeserializeDictionary(text) ?? new Dictionary<string, object>(StringComparer.Ordinal); }
                 catch (Exception ex) { throw new InvalidOperationException("The existing MCP config could not be read; it was left unchanged.", ex); }
             }
             if (!data.TryGetValue("mcpServers", out object raw) || !(raw is IDictionary<string, object> servers))
