@@ -586,7 +586,9 @@ namespace Veltavex.Shared.Studio
             {
                 if (System.IO.File.Exists(path))
                 {
-                    var parsed = Json.Parse(System.IO.File.ReadAllText(path, Encoding.UTF8));
+                    // An empty file holds no secrets and reads as an empty store.
+                    var text = System.IO.File.ReadAllText(path, Encoding.UTF8);
+                    var parsed = text.Trim().Length == 0 ? null : Json.Parse(text);
                     if (parsed is IDictionary<string, object> dict)
                         return new Dictionary<string, object>(dict, StringComparer.OrdinalIgnoreCase);
                 }

@@ -333,8 +333,10 @@ namespace Veltavex.Tools.ModelHealthAuditor
         {
             if (!string.IsNullOrWhiteSpace(historyPath) && File.Exists(historyPath))
             {
-                // Read and parse errors surface here so an existing history is not overwritten.
-                Json.Parse(File.ReadAllText(historyPath));
+                // Read and parse errors surface here so an existing history is not overwritten; an
+                // empty file holds no history and is written afresh.
+                string existing = File.ReadAllText(historyPath);
+                if (existing.Trim().Length > 0) Json.Parse(existing);
             }
             var history = LoadWarningHistory(historyPath);
             var root = WDict(intelligence);
