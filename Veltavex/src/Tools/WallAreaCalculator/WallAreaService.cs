@@ -567,12 +567,6 @@ namespace Veltavex.Tools.WallAreaCalculator
             }
         }
 
-        /// <summary>Delete probe inserts and return the ids Revit removed; caller MUST rollback.</summary>
-        private static List<ElementId> DeleteProbeInsertIds(Document doc, IReadOnlyList<ElementId> insertIds)
-        {
-            return DeleteProbeInsertIdsWithTracking(doc, insertIds).Item1;
-        }
-
         /// <summary>
         /// After <see cref="Transactions.RollbackIfStarted"/>, ensure the host and every
         /// deleted insert id resolve again in the document; net must still match the baseline.
