@@ -58,6 +58,14 @@ public class SharedCoreTests
     }
 
     [Fact]
+    public void A_label_that_holds_a_shorter_label_is_cleaned_whole()
+    {
+        Assert.Equal("All Walls", UiI18n.CleanBilingualText("Tüm Duvarlar (All Walls)", "en"));
+        Assert.Equal("Sadece Duvar", UiI18n.CleanBilingualText("Walls Only", "tr"));
+        Assert.Equal("Select Checked Rooms in Model", UiI18n.CleanBilingualText("Seçili Odaları Modelde Seç", "en"));
+    }
+
+    [Fact]
     public void Mojibake_is_repaired_only_when_it_round_trips()
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
