@@ -88,6 +88,18 @@ public class EnterpriseBimAuditorTests : TempConfigHome
     }
 
     [Fact]
+    public void Bep_stage_runs_every_engine_of_the_catalog()
+    {
+        var m = Build();
+
+        var reply = Run(m, "run_stage", new() { ["ids"] = "", ["extra"] = "bep" });
+
+        Assert.True(reply.GetProperty("ok").GetBoolean(), reply.GetProperty("message").GetString());
+        var expected = EnterpriseSuiteCatalog.GetEngineIdsForScope("bep").Where(id => !EnterpriseSuiteCatalog.IsHeavySheetViewportEngine(id)).ToHashSet();
+        Assert.Equal(expected, m.Session.ExecutedEngineIds);
+    }
+
+    [Fact]
     public void Dry_run_counts_the_targets_and_leaves_the_model_unchanged()
     {
         var m = Build();

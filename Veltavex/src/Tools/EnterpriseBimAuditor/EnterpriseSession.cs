@@ -181,7 +181,7 @@ namespace Veltavex.Tools.EnterpriseBimAuditor
             string key = NormalizeStageKey(stageKey);
             var engines = Enterprise75Catalog.Engines();
             // Ids with an empty engine_id are dropped in every branch.
-            if (key == "all")
+            if (key == "all" || key == "bep")
             {
                 return engines.Select(e => EnterpriseEvidence.S(EnterpriseEvidence.Get(e, "engine_id", null))).Where(id => id.Length > 0).ToList();
             }
