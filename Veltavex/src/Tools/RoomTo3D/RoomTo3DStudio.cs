@@ -927,6 +927,7 @@ namespace Veltavex.Tools.RoomTo3D
 
             string statusLine = null;
             string conflictHtml = null;
+            string switchToTab = null;
             string updatedRft = null;
             List<Dictionary<string, object>> currentRows;
 
@@ -962,11 +963,12 @@ namespace Veltavex.Tools.RoomTo3D
                             statusLine = en
                                 ? $"Conflict Detected: {conflicts.Count} room(s) already have 3D shapes ({string.Join(", ", names)}). Check overwrite confirmation or use a new Prefix."
                                 : $"Çakışma Tespiti: {conflicts.Count} odada mevcut 3B hacim/family bulundu ({string.Join(", ", names)}). Üzerine yazmak için onay kutusunu işaretleyin veya farklı bir önek (Prefix) girin.";
+                            conflictHtml = statusLine;
                         }
                         currentRows = win.BuildRoom3DRecords(fallbackAll: true);
-                        // Setting conflictHtml here also drives switchToTab further down, so
-                        // preview and dry-run results move the client to the rooms tab.
-                        conflictHtml = "rooms";
+                        // switchToTab moves the client to the rooms tab after preview and dry-run
+                        // results.
+                        switchToTab = "rooms";
                         break;
                     case "dryrun_create":
                     case "dryrun":
@@ -979,7 +981,7 @@ namespace Veltavex.Tools.RoomTo3D
                         win.UpdateStatus(en
                             ? $"Dry-Run ready: {_lastDryRun.NewToCreateCount} new, {_lastDryRun.OverwriteCount} overwrite, {_lastDryRun.SkippedConflictCount} skipped ({_lastDryRun.EstimatedVolumeM3:F1} m³)."
                             : $"Dry-Run hazır: {_lastDryRun.NewToCreateCount} yeni, {_lastDryRun.OverwriteCount} üzerine yazım, {_lastDryRun.SkippedConflictCount} korumalı atlama ({_lastDryRun.EstimatedVolumeM3:F1} m³).");
-                        conflictHtml = "rooms";
+                        switchToTab = "rooms";
                         break;
                     case "select_shapes":
                         win.SelectShapes_Click(null, null);
@@ -1118,7 +1120,7 @@ namespace Veltavex.Tools.RoomTo3D
 
             // The banner and palette are always rebuilt, so the boxes on the client are refreshed
             // on every action. A null _lastDryRun gives the "ready" placeholder.
-            string btmScript = BuildRoomsTableScript(currentRows, subAction, statusLine, conflictHtml, updatedRft, BuildDryRunBannerHtml(_lastDryRun, lang), BuildDepartmentPaletteHtml(currentRows, en), switchToTab: conflictHtml);
+            string btmScript = BuildRoomsTableScript(currentRows, subAction, statusLine, conflictHtml, updatedRft, BuildDryRunBannerHtml(_lastDryRun, lang), BuildDepartmentPaletteHtml(currentRows, en), switchToTab: switchToTab);
 
             // For create and run, ok needs LastOperationSucceeded. Every other action that got
             // here is ok.
