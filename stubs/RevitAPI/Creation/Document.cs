@@ -61,8 +61,8 @@ namespace Autodesk.Revit.DB
             Host = host;
             BoundaryRect = new List<XYZ> { start, end };
             LevelId = host.LevelId;
-            AddParameter(BuiltInParameter.ALL_MODEL_MARK, StorageType.String, string.Empty);
-            AddParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, string.Empty);
+            AddParameter(BuiltInParameter.ALL_MODEL_MARK, StorageType.String, null);
+            AddParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, null);
         }
 
         public Element Host { get; }

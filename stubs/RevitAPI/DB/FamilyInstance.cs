@@ -21,8 +21,8 @@ namespace Autodesk.Revit.DB
                 if (Enum.TryParse(name, out BuiltInParameter bip) && bip != BuiltInParameter.INVALID) AddParameter(bip, type, type == StorageType.String ? string.Empty : 0, dataType);
                 else AddParameter(name, type, type == StorageType.String ? string.Empty : 0, dataType);
             // Every placed family carries the instance Mark and Comments, as in Revit.
-            AddParameter(BuiltInParameter.ALL_MODEL_MARK, StorageType.String, string.Empty);
-            AddParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, string.Empty);
+            AddParameter(BuiltInParameter.ALL_MODEL_MARK, StorageType.String, null);
+            AddParameter(BuiltInParameter.ALL_MODEL_INSTANCE_COMMENTS, StorageType.String, null);
         }
 
         public FamilySymbol Symbol
