@@ -78,6 +78,18 @@ public class WallElevationsTests
     }
 
     [Fact]
+    public void A_skip_existing_room_run_adds_no_marker_for_a_room_whose_four_views_exist()
+    {
+        var m = WallSampleModel.Open("rooms.json"); // rooms 101 Office and 102 Meeting
+        string first = new FilteredElementCollector(m.Doc).OfCategory(BuiltInCategory.OST_Rooms).FirstElementId().Value.ToString();
+        Run(m, "create_views", new() { ["scope"] = "rooms", ["room_ids"] = first });
+        Run(m, "create_views", new() { ["scope"] = "rooms", ["skip_existing"] = true });
+
+        // One marker per room: the second run skips the first room and makes one for the other.
+        Assert.Equal(2, new FilteredElementCollector(m.Doc).OfClass(typeof(ElevationMarker)).GetElementCount());
+    }
+
+    [Fact]
     public void Walls_matching_the_exclusion_rule_get_no_elevation()
     {
         var m = WallSampleModel.Open();

@@ -2246,10 +2246,6 @@ namespace Veltavex.Tools.WallElevations
                             for (int cIdx = 0; cIdx < 4; cIdx++)
                             {
                                 int markerScale = effViewScale > 0 ? effViewScale : (rmPlan.Scale > 0 ? rmPlan.Scale : 50);
-                                // One marker is created per room and shared by all four
-                                // directions. It is created before the skip check, so a room whose
-                                // four views are all skipped still leaves an empty marker.
-                                if (marker is null) marker = ElevationMarker.CreateElevationMarker(doc, typeId, centroid, markerScale);
                                 Autodesk.Revit.DB.ViewSection? ev = null;
                                 string dirTag = cardinals[cIdx];
 
@@ -2312,6 +2308,10 @@ namespace Veltavex.Tools.WallElevations
                                     continue;
                                 }
 
+                                // One marker is created per room, on first use, and shared by all
+                                // four directions, so a room whose four views are all skipped or
+                                // updated leaves no empty marker.
+                                if (marker is null) marker = ElevationMarker.CreateElevationMarker(doc, typeId, centroid, markerScale);
                                 // Uses the shared marker slot when the marker holds four views and
                                 // that index is free. Otherwise it falls back to a single view
                                 // rotated to the cardinal direction.
