@@ -135,6 +135,16 @@ public class CapitalizerTests : TempConfigHome
     }
 
     [Fact]
+    public void Load_sample_replies_with_the_text_of_a_note_in_the_model()
+    {
+        var m = Build();
+
+        var reply = JsonDocument.Parse(new CapitalizerStudio().ExecuteStudioAction(m.Context, "load_sample", new Dictionary<string, object?> { ["scope"] = "all" })).RootElement;
+
+        Assert.Equal("istanbul şubesi", reply.GetProperty("sample").GetString());
+    }
+
+    [Fact]
     public void A_new_name_that_would_repeat_another_level_name_is_not_ready()
     {
         var m = Build();

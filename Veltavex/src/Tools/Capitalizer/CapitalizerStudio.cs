@@ -162,6 +162,7 @@ namespace Veltavex.Tools.Capitalizer
                         ["handled"] = true,
                         ["cmd"] = "tool_action",
                         ["skip_deck_restore"] = !string.IsNullOrEmpty(sampleTxt),
+                        ["sample"] = sampleTxt,
                         ["message"] = msg,
                         ["status_message_tr"] = msg
                     };
