@@ -339,7 +339,8 @@ internal static class Program
     }
 
     /// <summary>
-    /// Removes timestamped fallback folders and any leftover *.old_* files
+    /// Removes timestamped fallback folders, except the one the current manifest points at,
+    /// and any leftover *.old_* files
     /// that a previous update could not delete while they were locked.
     /// Safe to call repeatedly.
     /// </summary>
@@ -353,9 +354,13 @@ internal static class Program
         try
         {
             // The underscore limits this to timestamped fallbacks, so the primary
-            // VeltavexStudio folder is never removed here.
+            // VeltavexStudio folder is never removed here. The fallback the existing manifest
+            // points at (Revit may have loaded it) is kept, matched as BuildManifestXml writes it.
+            string addinFilePath = Path.Combine(yearDir, "VeltavexStudio.addin");
+            string manifest = File.Exists(addinFilePath) ? File.ReadAllText(addinFilePath) : string.Empty;
             foreach (string dir in Directory.GetDirectories(yearDir, "VeltavexStudio_*"))
             {
+                if (manifest.Contains("<Assembly>" + SecurityElement.Escape(Path.Combine(dir, "Veltavex.Revit.dll")) + "</Assembly>")) continue;
                 try
                 {
                     Directory.Delete(dir, recursive: true);

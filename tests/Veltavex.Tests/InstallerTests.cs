@@ -50,6 +50,21 @@ public class InstallerTests : IDisposable
             Assert.Empty(Directory.GetFileSystemEntries(YearDir(year), "VeltavexStudio*"));
     }
 
+    [Fact]
+    public void Reinstall_keeps_the_fallback_folder_the_current_manifest_points_at()
+    {
+        Program.PerformInstall(new[] { "2025" }, out _);
+        string manifest = Path.Combine(YearDir("2025"), "VeltavexStudio.addin");
+        string fallback = Path.Combine(YearDir("2025"), "VeltavexStudio_20240101_000000");
+        Directory.CreateDirectory(fallback);
+        File.WriteAllText(Path.Combine(fallback, "Veltavex.Revit.dll"), "loaded by Revit");
+        File.WriteAllText(manifest, File.ReadAllText(manifest).Replace(Path.Combine(YearDir("2025"), "VeltavexStudio", "Veltavex.Revit.dll"), Path.Combine(fallback, "Veltavex.Revit.dll")));
+
+        Program.PerformInstall(new[] { "2025" }, out _);
+
+        Assert.True(File.Exists(Path.Combine(fallback, "Veltavex.Revit.dll")));
+    }
+
     [Theory]
     [InlineData("../outside.dll")]
     [InlineData("../VeltavexStudio_x/Veltavex.Revit.dll")]
