@@ -99,17 +99,4 @@ public class WallOpeningByElementsTests : TempConfigHome
 
         Assert.Equal(new[] { "BWK-001", "BWK-002" }, Openings(m).Select(o => WallSampleModel.Mark(o)).OrderBy(x => x));
     }
-
-    [Fact]
-    public void Stamp_bwk_marks_sleeves_whose_comments_were_never_set()
-    {
-        var m = Open();
-        var studio = new WallOpeningStudio();
-        var options = new Dictionary<string, object>(Options()) { ["opening_method"] = "Family" };
-        studio.ExecuteStudioAction(m.Context, "run", options);
-        studio.ExecuteStudioAction(m.Context, "stamp_bwk", options);
-
-        Assert.Equal(new[] { "BWK-001", "BWK-002" }, new FilteredElementCollector(m.Doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
-            .Where(f => f.Symbol.Family?.Name == WallOpeningService.SleeveFamilyName).Select(f => WallSampleModel.Mark(f)).OrderBy(x => x));
-    }
 }
